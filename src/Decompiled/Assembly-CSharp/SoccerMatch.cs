@@ -1,0 +1,962 @@
+using System;
+using System.Collections.Generic;
+using MWImporter;
+using UnityEngine;
+
+public sealed class SoccerMatch : MonoBehaviour
+{
+    private struct MechSample
+    {
+        public Vector3 feet;
+
+        public Vector3 top;
+
+        public Vector3 velocity;
+
+        public float radius;
+    }
+
+    private static readonly string[] CueClips = new string[10]
+    {
+        "GameBeginsIn", "1", "2", "3", "4", "5", "Begin", "Resetting", "TeamA_Scores", "TeamB_Scores"
+    };
+
+    private const string BallShape = "S_1TRGTA";
+
+    private const int StatusTicks = 181;
+
+    private const float DefaultRadius = 300f;
+
+    private const float MaxSpeed = 20000f;
+
+    private const int EventStatus = 0;
+
+    private const int EventCue = 6;
+
+    private const int EventOver = 4;
+
+    private const int PhaseIntro = 0;
+
+    private const int PhasePlaying = 1;
+
+    private const int PhaseSequence = 2;
+
+    private const int PhaseOver = 3;
+
+    private const int NoTeam = 255;
+
+    private const int CueBeginsIn = 0;
+
+    private const int CueBegin = 6;
+
+    private const int CueResetting = 7;
+
+    private const int CueTeamAScores = 8;
+
+    private static SoccerMatch s_instance;
+
+    private SoccerField field;
+
+    private int[] goals = new int[2];
+
+    private int ticksLeft;
+
+    private int phase;
+
+    private int statusSent;
+
+    private bool introScheduled;
+
+    private List<(int at, int cue)> cues = new List<(int, int)>();
+
+    private Vector3 ballAt;
+
+    private Vector3 ballVelocity;
+
+    private Transform ball;
+
+    private Transform shape;
+
+    private bool shapeCentred;
+
+    private int lastBallStep = -1;
+
+    private float radius = 300f;
+
+    private List<(float time, Vector3 at)> drawn = new List<(float, Vector3)>();
+
+    private Vector3 lastDrawn;
+
+    private bool hasDrawn;
+
+    private Dictionary<int, (Vector3 at, Vector3 velocity, MechSample[] mechs)> kept = new Dictionary<int, (Vector3, Vector3, MechSample[])>();
+
+    private const int KeepSteps = 64;
+
+    private int pendingAck = -1;
+
+    private Vector3 pendingAt;
+
+    private Vector3 pendingVelocity;
+
+    private Vector3 correction;
+
+    private int soloRespawnAfter;
+
+    private const int Second = 181;
+
+    private const int HalfSecond = 90;
+
+    private Dictionary<int, Vector3> hostKept = new Dictionary<int, Vector3>();
+
+    private Vector3? rewoundAt;
+
+    private AssetSource ballSource;
+
+    private const string BodyShape = "S_1TRGTB";
+
+    private const int CyclePeriod = 10;
+
+    private const string CycleData = "0;53,53,54,54,55,55,56,56,57,57,56,56,55,55,54,54";
+
+    private const string BodyCycleData = "10;48,48,49,49,50,50,51,51,52,52,51,51,50,50,49,49";
+
+    private const string TrainingPalette = "TRNJ_DA";
+
+    private static Color[] s_trainingPalette;
+
+    private static bool s_trainingPaletteRead;
+
+    public static bool Active => s_instance != null;
+
+    public static bool PowerLocked
+    {
+        get
+        {
+            if ((UnityEngine.Object)s_instance != (UnityEngine.Object)null)
+            {
+                return s_instance.phase == 0;
+            }
+            return false;
+        }
+    }
+
+    public static int Goals(int p_team)
+    {
+        if (!((UnityEngine.Object)s_instance != (UnityEngine.Object)null) || p_team < 0 || p_team >= 2)
+        {
+            return 0;
+        }
+        return s_instance.goals[p_team];
+    }
+
+    public static int TicksLeft
+    {
+        get
+        {
+            if (!((UnityEngine.Object)s_instance != (UnityEngine.Object)null))
+            {
+                return 0;
+            }
+            return s_instance.ticksLeft;
+        }
+    }
+
+    public static void Begin(GameObject p_host, string p_code, int p_minutes)
+    {
+        SoccerMatch soccerMatch = p_host.AddComponent<SoccerMatch>();
+        soccerMatch.field = SoccerField.Load(p_code);
+        if (soccerMatch.field.radius > 0f)
+        {
+            soccerMatch.radius = soccerMatch.field.radius;
+        }
+        soccerMatch.ticksLeft = SoccerField.CheckMinutes(p_minutes) * 60 * 181;
+        soccerMatch.ballAt = soccerMatch.SpawnPoint();
+        s_instance = soccerMatch;
+        Debug.Log((object)$"SoccerMatch: {p_code}, {p_minutes} min, field {SoccerField.PathOf(p_code)}");
+    }
+
+    private void OnDestroy()
+    {
+        if ((UnityEngine.Object)s_instance == (UnityEngine.Object)this)
+        {
+            s_instance = null;
+        }
+        if ((UnityEngine.Object)ball != (UnityEngine.Object)null)
+        {
+            UnityEngine.Object.Destroy((UnityEngine.Object)ball.gameObject);
+        }
+    }
+
+    private static float Ground(Vector3 p_at)
+    {
+        if (Combat.Terrain == null)
+        {
+            return 0f;
+        }
+        return Combat.Terrain.GetTerrainHeight(p_at);
+    }
+
+    private Vector3 SpawnPoint()
+    {
+        Vector3 result = new Vector3(field.spawnX, 0f, field.spawnZ);
+        result.y = Ground(result) + field.spawnHeight + radius;
+        return result;
+    }
+
+    public static void Step()
+    {
+        if (!((UnityEngine.Object)s_instance == (UnityEngine.Object)null) && NetMatchDriver.Started)
+        {
+            if (NetMatchDriver.Hosting)
+            {
+                s_instance.HostStep();
+            }
+            else
+            {
+                s_instance.ClientStep();
+            }
+        }
+    }
+
+    private void ClientStep()
+    {
+        if (phase == 1)
+        {
+            ticksLeft -= SimClock.Delta;
+        }
+        int stepCount = NetMatchDriver.StepCount;
+        RollBack(stepCount);
+        MechSample[] array = SampleMechs();
+        if (phase == 1 || phase == 2)
+        {
+            MoveBall(SimClock.Delta / 181f);
+            PushByMechs(array);
+        }
+        kept[stepCount] = (ballAt, ballVelocity, array);
+        kept.Remove(stepCount - 64);
+        drawn.Add((Time.time, ballAt));
+    }
+
+    private void RollBack(int p_step)
+    {
+        if (pendingAck < 0)
+        {
+            return;
+        }
+        int num = pendingAck;
+        pendingAck = -1;
+        Vector3 vector = ballAt;
+        ballAt = pendingAt;
+        ballVelocity = pendingVelocity;
+        if (num > 0 && num < p_step && kept.ContainsKey(num))
+        {
+            float p_dt = 0.09944751f;
+            for (int i = num + 1; i < p_step && kept.TryGetValue(i, out var value); i++)
+            {
+                if (phase == 1 || phase == 2)
+                {
+                    MoveBall(p_dt);
+                    PushByMechs(value.mechs);
+                }
+                kept[i] = (ballAt, ballVelocity, value.mechs);
+            }
+        }
+        Vector3 vector2 = vector - ballAt;
+        correction = ((vector2.magnitude < radius * 8f) ? (correction + vector2) : Vector3.zero);
+    }
+
+    private static MechSample[] SampleMechs()
+    {
+        List<MechSample> list = new List<MechSample>();
+        foreach (MechPilot mech in Combat.Mechs)
+        {
+            if (!((UnityEngine.Object)mech == (UnityEngine.Object)null))
+            {
+                list.Add(new MechSample
+                {
+                    feet = (Vector3)mech.Position,
+                    top = (Vector3)mech.ObjectPosition,
+                    velocity = (Vector3)mech.Velocity * 0.0027618408f,
+                    radius = mech.Radius
+                });
+            }
+        }
+        return list.ToArray();
+    }
+
+    private void HostStep()
+    {
+        if (phase == 3)
+        {
+            return;
+        }
+        if (!introScheduled)
+        {
+            introScheduled = true;
+            int num = Cue(0, SimClock.Current);
+            num = Cue(3, num + ClipTicks(0) + 90);
+            num = Cue(2, num + 181);
+            num = Cue(1, num + 181);
+            Cue(6, num + 181);
+        }
+        RunCues();
+        if (phase == 0 || phase == 3)
+        {
+            KeepHostBall();
+            return;
+        }
+        if (phase == 2)
+        {
+            MoveBall(SimClock.Delta / 181f);
+            PushByMechs(SampleMechs());
+            KeepHostBall();
+            return;
+        }
+        ticksLeft -= SimClock.Delta;
+        if (ticksLeft <= 0)
+        {
+            ticksLeft = 0;
+            EndMatch();
+            return;
+        }
+        Vector3 from = ballAt;
+        MoveBall(SimClock.Delta / 181f);
+        PushByMechs(SampleMechs());
+        KeepHostBall();
+        int num2 = CrossedGoal(from, ballAt);
+        if (num2 != 255)
+        {
+            goals[num2]++;
+            StartResetSequence(Cue(8 + num2, SimClock.Current) + 181);
+        }
+        else
+        {
+            int num3 = CountStanding(out var p_standing, out var p_soloDown);
+            if (num3 >= 2 && p_standing <= 1)
+            {
+                StartResetSequence(SimClock.Current);
+                return;
+            }
+            else if (num3 == 1 && p_soloDown && SimClock.Current >= soloRespawnAfter)
+            {
+                soloRespawnAfter = SimClock.Current + 181;
+                NetMatchDriver.SoccerRespawnAll();
+            }
+            if (SimClock.Current - statusSent >= 181)
+            {
+                SendEvent(0, 255, 0);
+            }
+        }
+    }
+
+    private void MoveBall(float p_dt)
+    {
+        ballVelocity = Vector3.ClampMagnitude(ballVelocity, 20000f);
+        int num = Mathf.Clamp(Mathf.CeilToInt(ballVelocity.magnitude * p_dt / radius), 1, 8);
+        float num2 = p_dt / (float)num;
+        for (int i = 0; i < num; i++)
+        {
+            ballVelocity.y -= field.gravity * num2;
+            ballVelocity *= Mathf.Max(0f, 1f - field.drag * num2);
+            ballAt += ballVelocity * num2;
+            float num3 = Ground(ballAt);
+            if (ballAt.y - radius <= num3)
+            {
+                ballAt.y = num3 + radius;
+                if (ballVelocity.y < 0f)
+                {
+                    ballVelocity.y = (0f - ballVelocity.y) * field.restitution;
+                }
+                if (ballVelocity.y < 50f)
+                {
+                    ballVelocity.y = 0f;
+                }
+                float num4 = Mathf.Max(0f, 1f - field.friction * num2);
+                ballVelocity.x *= num4;
+                ballVelocity.z *= num4;
+            }
+            Bounce(ref ballAt.x, ref ballVelocity.x, field.wallMinX, field.wallMaxX);
+            Bounce(ref ballAt.z, ref ballVelocity.z, field.wallMinZ, field.wallMaxZ);
+            if (ballAt.y + radius > field.ceiling)
+            {
+                ballAt.y = field.ceiling - radius;
+                ballVelocity.y = (0f - Mathf.Abs(ballVelocity.y)) * field.restitution;
+            }
+        }
+    }
+
+    private void Bounce(ref float p_at, ref float p_velocity, float p_min, float p_max)
+    {
+        if (p_at - radius < p_min)
+        {
+            p_at = p_min + radius;
+            p_velocity = Mathf.Abs(p_velocity) * field.restitution;
+        }
+        else if (p_at + radius > p_max)
+        {
+            p_at = p_max - radius;
+            p_velocity = (0f - Mathf.Abs(p_velocity)) * field.restitution;
+        }
+    }
+
+    private void PushByMechs(MechSample[] p_mechs)
+    {
+        foreach (MechSample mechSample in p_mechs)
+        {
+            Vector3 feet = mechSample.feet;
+            Vector3 vector = mechSample.top - feet;
+            float num = ((vector.sqrMagnitude > 0f) ? Mathf.Clamp01(Vector3.Dot(ballAt - feet, vector) / vector.sqrMagnitude) : 0f);
+            Vector3 vector2 = feet + vector * num;
+            Vector3 vector3 = ballAt - vector2;
+            float num2 = radius + mechSample.radius;
+            float magnitude = vector3.magnitude;
+            if (!(magnitude >= num2))
+            {
+                Vector3 vector4 = ((magnitude > 0.01f) ? (vector3 / magnitude) : Vector3.forward);
+                ballAt = vector2 + vector4 * num2;
+                float num3 = Vector3.Dot(ballVelocity - mechSample.velocity, vector4);
+                if (num3 < 0f)
+                {
+                    ballVelocity -= vector4 * num3 * (1f + field.restitution) * field.mechPush;
+                }
+            }
+        }
+    }
+
+    private int CrossedGoal(Vector3 p_from, Vector3 p_to)
+    {
+        if (field.goals == null)
+        {
+            return 255;
+        }
+        for (int i = 0; i < field.goals.Length; i++)
+        {
+            SoccerField.Goal goal = field.goals[i];
+            if (goal == null)
+            {
+                continue;
+            }
+            float num = (goal.OnX ? p_from.x : p_from.z) - goal.line;
+            float num2 = (goal.OnX ? p_to.x : p_to.z) - goal.line;
+            if (num == num2 || (num < 0f == num2 < 0f && num2 != 0f))
+            {
+                continue;
+            }
+            float num3 = num / (num - num2);
+            if (Mathf.Abs((goal.OnX ? Mathf.Lerp(p_from.z, p_to.z, num3) : Mathf.Lerp(p_from.x, p_to.x, num3)) - goal.center) > goal.width * 0.5f)
+            {
+                continue;
+            }
+            Vector3 vector = Vector3.Lerp(p_from, p_to, num3);
+            float num4 = Ground(vector);
+            if (!(vector.y < num4) && !(vector.y > num4 + goal.Crossbar))
+            {
+                return 1 - NetProtocol.CheckTeam(goal.defendingTeam);
+            }
+        }
+        return 255;
+    }
+
+    private static int CountStanding(out int p_standing, out bool p_soloDown)
+    {
+        int result = 0;
+        p_standing = 0;
+        p_soloDown = false;
+        for (int i = 0; i < NetMatchDriver.SlotCount; i++)
+        {
+            MechPilot mechPilot = NetMatchDriver.SlotMech(i);
+            if ((UnityEngine.Object)mechPilot == (UnityEngine.Object)null)
+            {
+                continue;
+            }
+            result++;
+            bool flag = mechPilot.PowerState != 4 && mechPilot.PowerState != 5 && (mechPilot.PlayerFlags & 6) == 0;
+            if (flag && (mechPilot.Flags & 0x20) == 0)
+            {
+                p_standing++;
+            }
+            p_soloDown = !flag;
+        }
+        return result;
+    }
+
+    private int Cue(int p_cue, int p_at)
+    {
+        cues.Add((p_at, p_cue));
+        return p_at;
+    }
+
+    private static int ClipTicks(int p_cue)
+    {
+        AudioClip audioClip = Resources.Load<AudioClip>("Soccer/" + CueClips[p_cue]);
+        if (!((UnityEngine.Object)audioClip != (UnityEngine.Object)null))
+        {
+            return 0;
+        }
+        return Mathf.CeilToInt(audioClip.length * 181f);
+    }
+
+    private void StartResetSequence(int p_at)
+    {
+        phase = 2;
+        int num = Cue(7, p_at) + ClipTicks(7) + 90;
+        for (int num2 = 5; num2 >= 1; num2--)
+        {
+            num = Cue(num2, num) + 181;
+        }
+        Cue(6, num);
+    }
+
+    private void RunCues()
+    {
+        while (cues.Count > 0 && cues[0].at <= SimClock.Current)
+        {
+            int p_cue = cues[0].cue;
+            cues.RemoveAt(0);
+            if (p_cue == 6)
+            {
+                if (phase == 2)
+                {
+                    Reset();
+                }
+                phase = 1;
+            }
+            SendEvent(6, p_cue, 0);
+        }
+    }
+
+    private void Reset()
+    {
+        ballAt = SpawnPoint();
+        ballVelocity = Vector3.zero;
+        drawn.Clear();
+        NetMatchDriver.SoccerRespawnAll();
+    }
+
+    private void EndMatch()
+    {
+        int num = ((goals[0] <= goals[1]) ? ((goals[1] > goals[0]) ? 1 : 255) : 0);
+        int p_gain = ((num != 255) ? (-1) : (-2));
+        for (int num2 = 0; num2 < NetMatchDriver.SlotCount && num != 255 && p_gain < 0; num2++)
+        {
+            if (NetMatchDriver.SlotTeam(num2) == num && NetMatchDriver.SlotPlayer(num2) >= 0)
+            {
+                p_gain = NetMatchDriver.SlotPlayer(num2);
+            }
+        }
+        Combat.Career.Winner = p_gain;
+        SendEvent(4, num, 0);
+    }
+
+    private void KeepHostBall()
+    {
+        int stepCount = NetMatchDriver.StepCount;
+        hostKept[stepCount] = ballAt;
+        hostKept.Remove(stepCount - 64);
+    }
+
+    public static void RewindBall(int p_step)
+    {
+        SoccerMatch soccerMatch = s_instance;
+        if ((UnityEngine.Object)soccerMatch != (UnityEngine.Object)null && soccerMatch.hostKept.TryGetValue(p_step, out var value))
+        {
+            soccerMatch.rewoundAt = value;
+        }
+    }
+
+    public static void RestoreBall()
+    {
+        if ((UnityEngine.Object)s_instance != (UnityEngine.Object)null)
+        {
+            s_instance.rewoundAt = null;
+        }
+    }
+
+    public static bool ShotHitsBall(Shot p_shot, FixVec p_from, FixVec p_to, out FixVec p_at, out FixVec p_back)
+    {
+        p_at = (p_back = default(FixVec));
+        SoccerMatch soccerMatch = s_instance;
+        if ((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null)
+        {
+            return false;
+        }
+        Vector3 vector = p_from.ToFloat();
+        Vector3 vector2 = p_to.ToFloat() - vector;
+        float magnitude = vector2.magnitude;
+        if (magnitude < 0.001f)
+        {
+            return false;
+        }
+        Vector3 vector3 = vector2 / magnitude;
+        Vector3 vector4 = vector - (soccerMatch.rewoundAt ?? soccerMatch.ballAt);
+        float num = Vector3.Dot(vector4, vector3);
+        float num2 = vector4.sqrMagnitude - soccerMatch.radius * soccerMatch.radius;
+        if (num2 > 0f && num > 0f)
+        {
+            return false;
+        }
+        float num3 = num * num - num2;
+        if (num3 < 0f)
+        {
+            return false;
+        }
+        float num4 = Mathf.Max(0f, (0f - num) - Mathf.Sqrt(num3));
+        if (num4 > magnitude)
+        {
+            return false;
+        }
+        Vector3 vector5 = vector + vector3 * num4;
+        p_at = FixVec.FromFloat(vector5);
+        p_back = FixVec.FromFloat(vector5 - vector3 * 100f);
+        if (NetMatchDriver.Hosting && (soccerMatch.phase == 1 || soccerMatch.phase == 2))
+        {
+            soccerMatch.ballVelocity += vector3 * (Mathf.Max((float)p_shot.Damage / 65536f * soccerMatch.field.weaponPush, soccerMatch.field.minHitPush) / Mathf.Max(0.01f, soccerMatch.field.mass));
+        }
+        return true;
+    }
+
+    public static void SplashBall(FixVec p_at, long p_radius, int p_rate)
+    {
+        SoccerMatch soccerMatch = s_instance;
+        if (!((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null) && NetMatchDriver.Hosting && (soccerMatch.phase == 1 || soccerMatch.phase == 2))
+        {
+            Vector3 vector = soccerMatch.ballAt - p_at.ToFloat();
+            if (!(vector.magnitude >= (float)p_radius / 65536f + soccerMatch.radius))
+            {
+                Vector3 vector2 = ((vector.sqrMagnitude > 0.01f) ? vector.normalized : Vector3.up);
+                float num = (float)p_rate * (float)SimClock.Delta / 65536f;
+                soccerMatch.ballVelocity += vector2 * (num * soccerMatch.field.splashPush / Mathf.Max(0.01f, soccerMatch.field.mass));
+            }
+        }
+    }
+
+    public static void HostAfterStep()
+    {
+        SoccerMatch m = s_instance;
+        if (!((UnityEngine.Object)m == (UnityEngine.Object)null))
+        {
+            NetMatchDriver.SendSoccerAcked((int ack) => new NetProtocol.Writer(NetProtocol.PeerMsg.SoccerBall).U32((uint)NetMatchDriver.StepCount).U32((uint)ack).F32(m.ballAt.x)
+                .F32(m.ballAt.y)
+                .F32(m.ballAt.z)
+                .F32(m.ballVelocity.x)
+                .F32(m.ballVelocity.y)
+                .F32(m.ballVelocity.z)
+                .ToArray());
+            m.drawn.Add((Time.time, m.ballAt));
+        }
+    }
+
+    public static void OnBall(NetProtocol.Reader p_r)
+    {
+        SoccerMatch soccerMatch = s_instance;
+        if ((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null)
+        {
+            return;
+        }
+        int num = (int)p_r.U32();
+        int num2 = (int)p_r.U32();
+        Vector3 value = new Vector3(p_r.F32(), p_r.F32(), p_r.F32());
+        Vector3 value2 = new Vector3(p_r.F32(), p_r.F32(), p_r.F32());
+        if (p_r.Ok)
+        {
+            if (num > soccerMatch.lastBallStep)
+            {
+                soccerMatch.lastBallStep = num;
+                soccerMatch.pendingAck = num2;
+                soccerMatch.pendingAt = value;
+                soccerMatch.pendingVelocity = value2;
+            }
+        }
+    }
+
+    private void SendEvent(int p_kind, int p_team, int p_countdown)
+    {
+        statusSent = SimClock.Current;
+        NetMatchDriver.SendSoccer(new NetProtocol.Writer(NetProtocol.PeerMsg.SoccerEvent).U8(p_kind).U8(p_team)
+            .U8(Mathf.Min(goals[0], 255))
+            .U8(Mathf.Min(goals[1], 255))
+            .U32((uint)Mathf.Max(0, ticksLeft))
+            .U16(p_countdown)
+            .ToArray(), true);
+        Apply(p_kind, p_team, p_countdown);
+    }
+
+    public static void OnEvent(NetProtocol.Reader p_r)
+    {
+        SoccerMatch soccerMatch = s_instance;
+        if ((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null)
+        {
+            return;
+        }
+        int p_kind = p_r.U8();
+        int p_team = p_r.U8();
+        int num = p_r.U8();
+        int num2 = p_r.U8();
+        int num3 = (int)p_r.U32();
+        int p_countdown = p_r.U16();
+        if (p_r.Ok)
+        {
+            soccerMatch.goals[0] = num;
+            soccerMatch.goals[1] = num2;
+            soccerMatch.ticksLeft = num3;
+            soccerMatch.Apply(p_kind, p_team, p_countdown);
+        }
+    }
+
+    private void Apply(int p_kind, int p_team, int p_countdown)
+    {
+        string p_score = $"{goals[0]} - {goals[1]}";
+        switch (p_kind)
+        {
+            case 4:
+                if (phase != 3)
+                {
+                    phase = 3;
+                    TimedOverlays.ShowInGameMessage((p_team == 255) ? ("DRAW  " + p_score) : (NetProtocol.TeamNames[NetProtocol.CheckTeam(p_team)].ToUpper() + " WINS  " + p_score), 1, 1086, 200);
+                    MissionEnd.Resolve();
+                }
+                break;
+            case 6:
+                SayCue(p_team, p_score);
+                break;
+        }
+    }
+
+    private void SayCue(int p_cue, string p_score)
+    {
+        if (p_cue < 0 || p_cue >= CueClips.Length)
+        {
+            return;
+        }
+        AudioClip audioClip = Resources.Load<AudioClip>("Soccer/" + CueClips[p_cue]);
+        if ((UnityEngine.Object)audioClip != (UnityEngine.Object)null)
+        {
+            CockpitBus.Play(audioClip, SoundConfig.VoiceScale, 0f, false);
+        }
+        else
+        {
+            Debug.LogWarning((object)("SoccerMatch: no Resources/Soccer/" + CueClips[p_cue]));
+        }
+        string p_text = p_cue switch
+        {
+            0 => "GAME BEGINS IN",
+            6 => "BEGIN!",
+            7 => "RESETTING",
+            _ when p_cue >= 8 => "GOAL! " + NetProtocol.TeamNames[p_cue - 8].ToUpper() + " SCORES  " + p_score,
+            _ => p_cue.ToString(),
+        };
+        TimedOverlays.ShowInGameMessage(p_text, 1, 181, 200);
+        if (p_cue == 0)
+        {
+            phase = 0;
+            foreach (MechPilot mech in Combat.Mechs)
+            {
+                mech?.SoccerPowerDown();
+            }
+        }
+        else if (p_cue == 7 || p_cue >= 8)
+        {
+            phase = 2;
+        }
+        else if (p_cue == 6)
+        {
+            phase = 1;
+            drawn.Clear();
+            foreach (MechPilot mech2 in Combat.Mechs)
+            {
+                mech2?.SoccerPowerUp();
+            }
+        }
+    }
+
+    private void Update()
+    {
+        if ((UnityEngine.Object)ball == (UnityEngine.Object)null && !BuildBall())
+        {
+            return;
+        }
+        MeasureShape();
+        float time = Time.time - 0.09944751f;
+        while (drawn.Count > 2 && drawn[1].time <= time)
+        {
+            drawn.RemoveAt(0);
+        }
+        Vector3 vector = ballAt;
+        if (drawn.Count >= 2 && drawn[0].time <= time)
+        {
+            float num = drawn[1].time - drawn[0].time;
+            vector = Vector3.Lerp(drawn[0].at, drawn[1].at, (num > 0f) ? Mathf.Clamp01((time - drawn[0].time) / num) : 1f);
+        }
+        else if (drawn.Count > 0)
+        {
+            vector = drawn[0].at;
+        }
+        if (hasDrawn)
+        {
+            Vector3 vector2 = vector - lastDrawn;
+            Vector3 vector3 = Vector3.Cross(Vector3.up, vector2);
+            if (vector3.sqrMagnitude > 0.0001f && vector2.magnitude < radius * 4f)
+            {
+                ball.localRotation = Quaternion.AngleAxis(vector2.magnitude / radius * 57.29578f, vector3.normalized) * ball.localRotation;
+            }
+        }
+        correction *= Mathf.Exp((0f - Time.deltaTime) * 10f);
+        vector += correction;
+        lastDrawn = vector;
+        hasDrawn = true;
+        ball.localPosition = vector / 100f;
+    }
+
+    private bool BuildBall()
+    {
+        Transform transform = ((SimShapeObject.Root != null) ? SimShapeObject.Root : ((Combat.World != null) ? Combat.World.transform : null));
+        if ((UnityEngine.Object)transform == (UnityEngine.Object)null)
+        {
+            return false;
+        }
+        ball = new GameObject("SoccerBall").transform;
+        ball.SetParent(transform, false);
+        ballSource = BallSource();
+        AssetScope.Mark(ball.gameObject, ballSource);
+        GameObject gameObject = Resources.Load<GameObject>("Prefabs/MeshLoader");
+        if ((UnityEngine.Object)gameObject == (UnityEngine.Object)null)
+        {
+            Debug.LogWarning((object)"SoccerMatch: no MeshLoader prefab");
+            return true;
+        }
+        shape = BuildPart(gameObject, "S_1TRGTA", ball);
+        StartColorCycle(shape, "S_1TRGTA", "0;53,53,54,54,55,55,56,56,57,57,56,56,55,55,54,54");
+        Transform p_part = BuildPart(gameObject, "S_1TRGTB", shape);
+        StartColorCycle(p_part, "S_1TRGTB", "10;48,48,49,49,50,50,51,51,52,52,51,51,50,50,49,49");
+        return true;
+    }
+
+    private static AssetSource BallSource()
+    {
+        AssetSource instance = AssetSource.Local;
+        if (instance?.Prj != null && PrjCache.FindResourceIdByName(instance.Prj, 1, "S_1TRGTA") > 0)
+        {
+            return instance;
+        }
+        return AssetSource.World;
+    }
+
+    private static Transform BuildPart(GameObject p_loader, string p_shape, Transform p_parent)
+    {
+        GameObject gameObject = UnityEngine.Object.Instantiate(p_loader);
+        gameObject.name = p_shape + ".WTB";
+        gameObject.transform.SetParent(p_parent, false);
+        if (gameObject.TryGetComponent<Collider>(out var component))
+        {
+            component.enabled = false;
+        }
+        return gameObject.transform;
+    }
+
+    private void StartColorCycle(Transform p_part, string p_shape, string p_data)
+    {
+        AssetSource assetSource = ballSource ?? AssetSource.World;
+        PrjFile prj = assetSource?.Prj;
+        int num = ((prj != null) ? PrjCache.FindResourceIdByName(prj, 1, p_shape) : (-1));
+        WtbShape p_wtb = ((num > 0) ? WtbShape.Read(PrjCache.Resource(prj, "POLY", num), assetSource.Version == MWImporter.MWArchive.ArchiveVersion.MW_3DFX) : null);
+        if (p_wtb == null)
+        {
+            Debug.LogWarning((object)("SoccerMatch: " + p_shape + " not in " + assetSource?.Prj?.Path + "; no color cycle"));
+            return;
+        }
+        Color[] array = TrainingPaletteColors();
+        if (array == null)
+        {
+            array = assetSource.Palette;
+            Debug.LogWarning((object)"SoccerMatch: no 31CC TRNJ_DA.COL found; the ball's colors are the map's palette's");
+        }
+        SimLoop.Ensure();
+        SimLoop.DetachedTasks.Create(new ColorCycleTask((int _) => p_part, (int _) => p_wtb, array), 10, p_data);
+    }
+
+    private static Color[] TrainingPaletteColors()
+    {
+        if (s_trainingPaletteRead)
+        {
+            return s_trainingPalette;
+        }
+        s_trainingPaletteRead = true;
+        s_trainingPalette = ReadPalette(MWArchive.Instance?.Prj);
+        if (s_trainingPalette != null)
+        {
+            return s_trainingPalette;
+        }
+        foreach (var item in GameFiles.SavedInstalls())
+        {
+            if (item.Item1 != MechWarriorGame.MW2)
+            {
+                continue;
+            }
+            string text2 = GameFiles.LocateIn(item.Item3, item.Item2, "MW2.PRJ");
+            if (text2 != null)
+            {
+                try
+                {
+                    s_trainingPalette = ReadPalette(PrjFile.Open(text2));
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogWarning((object)("SoccerMatch: " + text2 + ": " + ex.Message));
+                }
+                if (s_trainingPalette != null)
+                {
+                    return s_trainingPalette;
+                }
+            }
+        }
+        return null;
+    }
+
+    private static Color[] ReadPalette(PrjFile p_prj)
+    {
+        if (p_prj == null)
+        {
+            return null;
+        }
+        int[] resourceIds = p_prj.GetResourceIds("PAL");
+        foreach (int num in resourceIds)
+        {
+            string resourceName = p_prj.GetResourceName("PAL", num);
+            if (resourceName != null && resourceName.StartsWith("TRNJ_DA", StringComparison.OrdinalIgnoreCase))
+            {
+                byte[] array = PrjCache.Resource(p_prj, "PAL", num);
+                if (array != null && array.Length >= 768)
+                {
+                    Color[] array2 = new Color[256];
+                    for (int j = 0; j < 256; j++)
+                    {
+                        array2[j] = new Color((float)(array[j * 3] & 0x3F) / 63f, (float)(array[j * 3 + 1] & 0x3F) / 63f, (float)(array[j * 3 + 2] & 0x3F) / 63f);
+                    }
+                    return array2;
+                }
+            }
+        }
+        return null;
+    }
+
+    private void MeasureShape()
+    {
+        if (shapeCentred || !((UnityEngine.Object)shape != (UnityEngine.Object)null) || !((Component)shape).TryGetComponent<MeshFilter>(out var component) || !((UnityEngine.Object)component.sharedMesh != (UnityEngine.Object)null))
+        {
+            return;
+        }
+        shapeCentred = true;
+        Bounds bounds = component.sharedMesh.bounds;
+        shape.localPosition = -Vector3.Scale(bounds.center, shape.localScale);
+        if (!(field.radius > 0f))
+        {
+            Vector3 vector = Vector3.Scale(bounds.extents, shape.localScale);
+            float num = Mathf.Max(new float[3] { vector.x, vector.y, vector.z }) * 100f;
+            if (num > 1f)
+            {
+                radius = num;
+            }
+        }
+    }
+}

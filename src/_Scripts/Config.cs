@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public static class GameInfo
+{
+    public static string edition = "3dfx";
+}
