@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 /// <summary> A sequence playing on the external MIDI synthesizer: one server thread walks every
 /// playing sequence's events in real-time XMIDI ticks and sends them.

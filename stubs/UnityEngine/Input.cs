@@ -1,0 +1,388 @@
+// Stand-in for Unity's input: the legacy Input class and KeyCode, and the Input System package's Keyboard,
+// Mouse and Gamepad with the controls the game reads. Both read one state that the Player feeds a frame at a
+// time (keys, mouse moves and clicks, typed text).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.InputSystem;
+
+namespace UnityEngine
+{
+    /// <summary>What the Player fed this frame and what is held.</summary>
+    internal static class InputState
+    {
+        internal static readonly HashSet<Key> Held = new HashSet<Key>();
+        internal static readonly HashSet<Key> Down = new HashSet<Key>();
+        internal static readonly HashSet<Key> Up = new HashSet<Key>();
+        internal static readonly bool[] Buttons = new bool[3];
+        internal static readonly bool[] ButtonsDown = new bool[3];
+        internal static readonly bool[] ButtonsUp = new bool[3];
+        internal static Vector2 MousePosition, MouseDelta, Scroll;
+        internal static string Typed = "";
+        private static readonly List<Action> s_NextFrame = new List<Action>();
+
+        internal static void Reset()
+        {
+            Held.Clear(); Down.Clear(); Up.Clear(); s_NextFrame.Clear();
+            for (int i = 0; i < 3; i++) Buttons[i] = ButtonsDown[i] = ButtonsUp[i] = false;
+            MousePosition = MouseDelta = Scroll = Vector2.zero; Typed = "";
+        }
+
+        internal static void KeyDown(Key key) { if (Held.Add(key)) Down.Add(key); }
+        internal static void KeyUp(Key key) { if (Held.Remove(key)) Up.Add(key); }
+        /// <summary>Down this frame, up the next.</summary>
+        internal static void Press(Key key) { KeyDown(key); s_NextFrame.Add(() => KeyUp(key)); }
+        internal static void Move(float x, float y) { MouseDelta += new Vector2(x, y) - MousePosition; MousePosition = new Vector2(x, y); }
+        internal static void ButtonDown(int b) { if (!Buttons[b]) { Buttons[b] = true; ButtonsDown[b] = true; } }
+        internal static void ButtonUp(int b) { if (Buttons[b]) { Buttons[b] = false; ButtonsUp[b] = true; } }
+        internal static void Click(float x, float y, int b) { Move(x, y); ButtonDown(b); s_NextFrame.Add(() => ButtonUp(b)); }
+        internal static void Type(string text)
+        {
+            Typed += text;
+            foreach (char c in text) Keyboard.current.RaiseText(c);
+        }
+
+        /// <summary>Clears what lasts one frame and applies the releases that were held over.</summary>
+        internal static void EndFrame()
+        {
+            Down.Clear(); Up.Clear(); Typed = ""; MouseDelta = Scroll = Vector2.zero;
+            for (int i = 0; i < 3; i++) ButtonsDown[i] = ButtonsUp[i] = false;
+            Action[] later = s_NextFrame.ToArray();
+            s_NextFrame.Clear();
+            foreach (Action a in later) a();
+        }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39, LeftParen = 40, RightParen = 41,
+        Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310, LeftWindows = 311, RightWindows = 312,
+        AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5,
+        JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9
+    }
+
+    public static class Input
+    {
+        internal static Key ToKey(KeyCode code)
+        {
+            if (code >= KeyCode.A && code <= KeyCode.Z) return Key.A + (code - KeyCode.A);
+            if (code >= KeyCode.Alpha1 && code <= KeyCode.Alpha9) return Key.Digit1 + (code - KeyCode.Alpha1);
+            if (code == KeyCode.Alpha0) return Key.Digit0;
+            if (code >= KeyCode.F1 && code <= KeyCode.F12) return Key.F1 + (code - KeyCode.F1);
+            if (code >= KeyCode.Keypad0 && code <= KeyCode.Keypad9) return Key.Numpad0 + (code - KeyCode.Keypad0);
+            switch (code)
+            {
+                case KeyCode.Backspace: return Key.Backspace;
+                case KeyCode.Tab: return Key.Tab;
+                case KeyCode.Return: return Key.Enter;
+                case KeyCode.KeypadEnter: return Key.NumpadEnter;
+                case KeyCode.Escape: return Key.Escape;
+                case KeyCode.Space: return Key.Space;
+                case KeyCode.Quote: return Key.Quote;
+                case KeyCode.Comma: return Key.Comma;
+                case KeyCode.Minus: return Key.Minus;
+                case KeyCode.Period: return Key.Period;
+                case KeyCode.Slash: return Key.Slash;
+                case KeyCode.Semicolon: return Key.Semicolon;
+                case KeyCode.Equals: return Key.Equals;
+                case KeyCode.LeftBracket: return Key.LeftBracket;
+                case KeyCode.RightBracket: return Key.RightBracket;
+                case KeyCode.Backslash: return Key.Backslash;
+                case KeyCode.BackQuote: return Key.Backquote;
+                case KeyCode.Delete: return Key.Delete;
+                case KeyCode.UpArrow: return Key.UpArrow;
+                case KeyCode.DownArrow: return Key.DownArrow;
+                case KeyCode.LeftArrow: return Key.LeftArrow;
+                case KeyCode.RightArrow: return Key.RightArrow;
+                case KeyCode.Insert: return Key.Insert;
+                case KeyCode.Home: return Key.Home;
+                case KeyCode.End: return Key.End;
+                case KeyCode.PageUp: return Key.PageUp;
+                case KeyCode.PageDown: return Key.PageDown;
+                case KeyCode.LeftShift: return Key.LeftShift;
+                case KeyCode.RightShift: return Key.RightShift;
+                case KeyCode.LeftControl: return Key.LeftCtrl;
+                case KeyCode.RightControl: return Key.RightCtrl;
+                case KeyCode.LeftAlt: return Key.LeftAlt;
+                case KeyCode.RightAlt: return Key.RightAlt;
+                case KeyCode.KeypadPlus: return Key.NumpadPlus;
+                case KeyCode.KeypadMinus: return Key.NumpadMinus;
+                case KeyCode.KeypadMultiply: return Key.NumpadMultiply;
+                case KeyCode.KeypadDivide: return Key.NumpadDivide;
+                case KeyCode.KeypadPeriod: return Key.NumpadPeriod;
+                case KeyCode.Pause: return Key.Pause;
+            }
+            return Key.None;
+        }
+
+        private static int Button(KeyCode code) => code >= KeyCode.Mouse0 && code <= KeyCode.Mouse2 ? code - KeyCode.Mouse0 : -1;
+
+        public static bool GetKey(KeyCode key) { int b = Button(key); return b >= 0 ? InputState.Buttons[b] : InputState.Held.Contains(ToKey(key)); }
+        public static bool GetKeyDown(KeyCode key) { int b = Button(key); return b >= 0 ? InputState.ButtonsDown[b] : InputState.Down.Contains(ToKey(key)); }
+        public static bool GetKeyUp(KeyCode key) { int b = Button(key); return b >= 0 ? InputState.ButtonsUp[b] : InputState.Up.Contains(ToKey(key)); }
+        public static bool GetMouseButton(int button) => InputState.Buttons[button];
+        public static bool GetMouseButtonDown(int button) => InputState.ButtonsDown[button];
+        public static bool GetMouseButtonUp(int button) => InputState.ButtonsUp[button];
+        public static Vector3 mousePosition => InputState.MousePosition;
+        public static Vector2 mouseScrollDelta => InputState.Scroll;
+        public static string inputString => InputState.Typed;
+        public static bool anyKey => InputState.Held.Count > 0 || InputState.Buttons.Any(b => b);
+        public static bool anyKeyDown => InputState.Down.Count > 0 || InputState.ButtonsDown.Any(b => b);
+        public static bool mousePresent => true;
+        public static float GetAxis(string axisName)
+        {
+            switch (axisName)
+            {
+                case "Mouse X": return InputState.MouseDelta.x * 0.1f;
+                case "Mouse Y": return InputState.MouseDelta.y * 0.1f;
+                case "Mouse ScrollWheel": return InputState.Scroll.y / 120f;
+                case "Horizontal": return (GetKey(KeyCode.RightArrow) || GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.LeftArrow) || GetKey(KeyCode.A) ? 1f : 0f);
+                case "Vertical": return (GetKey(KeyCode.UpArrow) || GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.DownArrow) || GetKey(KeyCode.S) ? 1f : 0f);
+            }
+            return 0f;
+        }
+        public static float GetAxisRaw(string axisName) => Mathf.Sign(GetAxis(axisName)) * (GetAxis(axisName) != 0 ? 1f : 0f);
+        public static string[] GetJoystickNames() => new string[0];
+    }
+}
+
+namespace UnityEngine.InputSystem
+{
+    public enum Key
+    {
+        None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket,
+        Minus, Equals, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
+        LeftShift, RightShift, LeftAlt, RightAlt, AltGr = RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta,
+        LeftWindows = LeftMeta, RightWindows = RightMeta, LeftApple = LeftMeta, RightApple = RightMeta, LeftCommand = LeftMeta, RightCommand = RightMeta,
+        ContextMenu, Escape, LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete,
+        CapsLock, NumLock, PrintScreen, ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus,
+        NumpadPeriod, NumpadEquals, Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, OEM1, OEM2, OEM3, OEM4, OEM5, IMESelected
+    }
+
+    public class InputControl
+    {
+        public string name { get; internal set; } = "";
+        public string displayName => name;
+        public InputDevice device { get; internal set; }
+        public string path => "/" + device?.name + "/" + name;
+        public virtual object ReadValueAsObject() => null;
+    }
+
+    public abstract class InputControl<TValue> : InputControl where TValue : struct
+    {
+        public abstract TValue ReadValue();
+        public override object ReadValueAsObject() => ReadValue();
+        public TValue value => ReadValue();
+    }
+
+    public class AxisControl : InputControl<float>
+    {
+        internal Func<float> m_Read = () => 0f;
+        public override float ReadValue() => m_Read();
+    }
+
+    public class ButtonControl : AxisControl
+    {
+        internal Func<bool> m_Held = () => false, m_Down = () => false, m_Up = () => false;
+        public ButtonControl() { m_Read = () => m_Held() ? 1f : 0f; }
+        public bool isPressed => m_Held();
+        public bool wasPressedThisFrame => m_Down();
+        public bool wasReleasedThisFrame => m_Up();
+    }
+
+    public class KeyControl : ButtonControl
+    {
+        public Key keyCode { get; internal set; }
+        internal KeyControl(Key key)
+        {
+            keyCode = key;
+            name = key.ToString();
+            m_Held = () => InputState.Held.Contains(key);
+            m_Down = () => InputState.Down.Contains(key);
+            m_Up = () => InputState.Up.Contains(key);
+        }
+    }
+
+    public class Vector2Control : InputControl<Vector2>
+    {
+        internal Func<Vector2> m_Read = () => Vector2.zero;
+        public override Vector2 ReadValue() => m_Read();
+        public AxisControl x => new AxisControl { m_Read = () => m_Read().x };
+        public AxisControl y => new AxisControl { m_Read = () => m_Read().y };
+    }
+
+    public class StickControl : Vector2Control { }
+    public class DpadControl : Vector2Control
+    {
+        public ButtonControl up { get; } = new ButtonControl();
+        public ButtonControl down { get; } = new ButtonControl();
+        public ButtonControl left { get; } = new ButtonControl();
+        public ButtonControl right { get; } = new ButtonControl();
+    }
+
+    public class InputDevice : InputControl
+    {
+        public bool added => true;
+        public int deviceId { get; } = s_Next++;
+        private static int s_Next = 1;
+        public double lastUpdateTime => Time.realtimeSinceStartupAsDouble;
+        public InputDeviceDescription description { get; internal set; }
+        public void MakeCurrent() { }
+    }
+
+    public struct InputDeviceDescription
+    {
+        public string product { get; set; }
+        public string manufacturer { get; set; }
+        public string deviceClass { get; set; }
+        public string interfaceName { get; set; }
+    }
+
+    public class Keyboard : InputDevice
+    {
+        private static Keyboard s_Current;
+        public static Keyboard current => s_Current ?? (s_Current = new Keyboard());
+        private readonly Dictionary<Key, KeyControl> m_Keys = new Dictionary<Key, KeyControl>();
+        public event Action<char> onTextInput;
+
+        public Keyboard()
+        {
+            name = "Keyboard";
+            foreach (Key k in Enum.GetValues(typeof(Key))) if (!m_Keys.ContainsKey(k)) m_Keys[k] = new KeyControl(k) { device = this };
+            anyKey = new ButtonControl { name = "anyKey", device = this, m_Held = () => InputState.Held.Count > 0, m_Down = () => InputState.Down.Count > 0, m_Up = () => InputState.Up.Count > 0 };
+            shiftKey = Either(Key.LeftShift, Key.RightShift, "shift");
+            ctrlKey = Either(Key.LeftCtrl, Key.RightCtrl, "ctrl");
+            altKey = Either(Key.LeftAlt, Key.RightAlt, "alt");
+        }
+
+        private ButtonControl Either(Key a, Key b, string n) => new ButtonControl
+        {
+            name = n, device = this,
+            m_Held = () => InputState.Held.Contains(a) || InputState.Held.Contains(b),
+            m_Down = () => InputState.Down.Contains(a) || InputState.Down.Contains(b),
+            m_Up = () => InputState.Up.Contains(a) || InputState.Up.Contains(b),
+        };
+
+        internal void RaiseText(char c) => onTextInput?.Invoke(c);
+
+        public KeyControl this[Key key] => m_Keys[key];
+        public IEnumerable<KeyControl> allKeys => m_Keys.Values.Where(k => k.keyCode != Key.None);
+        public ButtonControl anyKey { get; }
+        public ButtonControl shiftKey { get; }
+        public ButtonControl ctrlKey { get; }
+        public ButtonControl altKey { get; }
+        public KeyControl spaceKey => m_Keys[Key.Space];
+        public KeyControl enterKey => m_Keys[Key.Enter];
+        public KeyControl numpadEnterKey => m_Keys[Key.NumpadEnter];
+        public KeyControl tabKey => m_Keys[Key.Tab];
+        public KeyControl escapeKey => m_Keys[Key.Escape];
+        public KeyControl backspaceKey => m_Keys[Key.Backspace];
+        public KeyControl deleteKey => m_Keys[Key.Delete];
+        public KeyControl insertKey => m_Keys[Key.Insert];
+        public KeyControl homeKey => m_Keys[Key.Home];
+        public KeyControl endKey => m_Keys[Key.End];
+        public KeyControl pageUpKey => m_Keys[Key.PageUp];
+        public KeyControl pageDownKey => m_Keys[Key.PageDown];
+        public KeyControl upArrowKey => m_Keys[Key.UpArrow];
+        public KeyControl downArrowKey => m_Keys[Key.DownArrow];
+        public KeyControl leftArrowKey => m_Keys[Key.LeftArrow];
+        public KeyControl rightArrowKey => m_Keys[Key.RightArrow];
+        public KeyControl leftShiftKey => m_Keys[Key.LeftShift];
+        public KeyControl rightShiftKey => m_Keys[Key.RightShift];
+        public KeyControl leftCtrlKey => m_Keys[Key.LeftCtrl];
+        public KeyControl rightCtrlKey => m_Keys[Key.RightCtrl];
+        public KeyControl leftAltKey => m_Keys[Key.LeftAlt];
+        public KeyControl rightAltKey => m_Keys[Key.RightAlt];
+        public KeyControl backquoteKey => m_Keys[Key.Backquote];
+        public KeyControl pauseKey => m_Keys[Key.Pause];
+        public KeyControl printScreenKey => m_Keys[Key.PrintScreen];
+        public KeyControl minusKey => m_Keys[Key.Minus];
+        public KeyControl equalsKey => m_Keys[Key.Equals];
+        public KeyControl numpadPlusKey => m_Keys[Key.NumpadPlus];
+        public KeyControl numpadMinusKey => m_Keys[Key.NumpadMinus];
+        public KeyControl aKey => m_Keys[Key.A]; public KeyControl bKey => m_Keys[Key.B]; public KeyControl cKey => m_Keys[Key.C];
+        public KeyControl dKey => m_Keys[Key.D]; public KeyControl eKey => m_Keys[Key.E]; public KeyControl fKey => m_Keys[Key.F];
+        public KeyControl gKey => m_Keys[Key.G]; public KeyControl hKey => m_Keys[Key.H]; public KeyControl iKey => m_Keys[Key.I];
+        public KeyControl jKey => m_Keys[Key.J]; public KeyControl kKey => m_Keys[Key.K]; public KeyControl lKey => m_Keys[Key.L];
+        public KeyControl mKey => m_Keys[Key.M]; public KeyControl nKey => m_Keys[Key.N]; public KeyControl oKey => m_Keys[Key.O];
+        public KeyControl pKey => m_Keys[Key.P]; public KeyControl qKey => m_Keys[Key.Q]; public KeyControl rKey => m_Keys[Key.R];
+        public KeyControl sKey => m_Keys[Key.S]; public KeyControl tKey => m_Keys[Key.T]; public KeyControl uKey => m_Keys[Key.U];
+        public KeyControl vKey => m_Keys[Key.V]; public KeyControl wKey => m_Keys[Key.W]; public KeyControl xKey => m_Keys[Key.X];
+        public KeyControl yKey => m_Keys[Key.Y]; public KeyControl zKey => m_Keys[Key.Z];
+        public KeyControl digit0Key => m_Keys[Key.Digit0]; public KeyControl digit1Key => m_Keys[Key.Digit1]; public KeyControl digit2Key => m_Keys[Key.Digit2];
+        public KeyControl digit3Key => m_Keys[Key.Digit3]; public KeyControl digit4Key => m_Keys[Key.Digit4]; public KeyControl digit5Key => m_Keys[Key.Digit5];
+        public KeyControl digit6Key => m_Keys[Key.Digit6]; public KeyControl digit7Key => m_Keys[Key.Digit7]; public KeyControl digit8Key => m_Keys[Key.Digit8];
+        public KeyControl digit9Key => m_Keys[Key.Digit9];
+        public KeyControl f1Key => m_Keys[Key.F1]; public KeyControl f2Key => m_Keys[Key.F2]; public KeyControl f3Key => m_Keys[Key.F3];
+        public KeyControl f4Key => m_Keys[Key.F4]; public KeyControl f5Key => m_Keys[Key.F5]; public KeyControl f6Key => m_Keys[Key.F6];
+        public KeyControl f7Key => m_Keys[Key.F7]; public KeyControl f8Key => m_Keys[Key.F8]; public KeyControl f9Key => m_Keys[Key.F9];
+        public KeyControl f10Key => m_Keys[Key.F10]; public KeyControl f11Key => m_Keys[Key.F11]; public KeyControl f12Key => m_Keys[Key.F12];
+    }
+
+    public class Pointer : InputDevice
+    {
+        public Vector2Control position { get; } = new Vector2Control { name = "position", m_Read = () => InputState.MousePosition };
+        public Vector2Control delta { get; } = new Vector2Control { name = "delta", m_Read = () => InputState.MouseDelta };
+        public ButtonControl press { get; } = new ButtonControl { name = "press", m_Held = () => InputState.Buttons[0], m_Down = () => InputState.ButtonsDown[0], m_Up = () => InputState.ButtonsUp[0] };
+    }
+
+    public class Mouse : Pointer
+    {
+        private static Mouse s_Current;
+        public static Mouse current => s_Current ?? (s_Current = new Mouse { name = "Mouse" });
+        private static ButtonControl Button(int b, string n) => new ButtonControl { name = n, m_Held = () => InputState.Buttons[b], m_Down = () => InputState.ButtonsDown[b], m_Up = () => InputState.ButtonsUp[b] };
+        public ButtonControl leftButton { get; } = Button(0, "leftButton");
+        public ButtonControl rightButton { get; } = Button(1, "rightButton");
+        public ButtonControl middleButton { get; } = Button(2, "middleButton");
+        public ButtonControl forwardButton { get; } = new ButtonControl { name = "forwardButton" };
+        public ButtonControl backButton { get; } = new ButtonControl { name = "backButton" };
+        public Vector2Control scroll { get; } = new Vector2Control { name = "scroll", m_Read = () => InputState.Scroll };
+        public void WarpCursorPosition(Vector2 position) => InputState.Move(position.x, position.y);
+    }
+
+    /// <summary>No gamepad is attached to the Player: current is null and all is empty.</summary>
+    public class Gamepad : InputDevice
+    {
+        public static Gamepad current => null;
+        public static IReadOnlyList<Gamepad> all => new Gamepad[0];
+        public StickControl leftStick { get; } = new StickControl();
+        public StickControl rightStick { get; } = new StickControl();
+        public DpadControl dpad { get; } = new DpadControl();
+        public ButtonControl buttonSouth { get; } = new ButtonControl();
+        public ButtonControl buttonNorth { get; } = new ButtonControl();
+        public ButtonControl buttonEast { get; } = new ButtonControl();
+        public ButtonControl buttonWest { get; } = new ButtonControl();
+        public ButtonControl startButton { get; } = new ButtonControl();
+        public ButtonControl selectButton { get; } = new ButtonControl();
+        public ButtonControl leftShoulder { get; } = new ButtonControl();
+        public ButtonControl rightShoulder { get; } = new ButtonControl();
+        public ButtonControl leftTrigger { get; } = new ButtonControl();
+        public ButtonControl rightTrigger { get; } = new ButtonControl();
+        public ButtonControl leftStickButton { get; } = new ButtonControl();
+        public ButtonControl rightStickButton { get; } = new ButtonControl();
+    }
+
+    public static class InputSystem
+    {
+        public static IReadOnlyList<InputDevice> devices => new InputDevice[] { Keyboard.current, Mouse.current };
+        public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
+    }
+
+    public enum InputDeviceChange { Added, Removed, Disconnected, Reconnected, Enabled, Disabled, UsageChanged, ConfigurationChanged, SoftReset, HardReset }
+}
