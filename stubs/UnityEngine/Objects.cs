@@ -63,7 +63,7 @@ namespace UnityEngine
 
         internal virtual void OnDestroyed() { }
 
-        internal Object ShallowCopy() => (Object)MemberwiseClone();
+        internal virtual Object ShallowCopy() => (Object)MemberwiseClone();
         internal void ResetIdentity() => Unsafe_SetId(this);
         private static void Unsafe_SetId(Object o)
         {

@@ -222,6 +222,15 @@ namespace UnityEngine
         public double value => denominator == 0 ? 0 : (double)numerator / denominator;
     }
 
+    public struct DisplayInfo
+    {
+        public ulong handle;
+        public int width, height;
+        public RefreshRate refreshRate;
+        public RectInt workArea;
+        public string name;
+    }
+
     public static class Screen
     {
         public static int width { get; internal set; } = 640;
@@ -235,6 +244,7 @@ namespace UnityEngine
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
         public static void SetResolution(int w, int h, FullScreenMode mode, RefreshRate rate) => SetResolution(w, h, mode);
         public static Rect safeArea => new Rect(0, 0, width, height);
+        public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { width = width, height = height, refreshRate = currentResolution.refreshRateRatio, workArea = new RectInt(0, 0, width, height), name = "Player" };
     }
 
     /// <summary>PlayerPrefs, kept in PlayerPrefs.txt in the data folder: a line per key, "key=type:value".</summary>
