@@ -289,21 +289,6 @@ namespace UnityEngine
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
     }
 
-    /// <summary>The display's HDR output: the stand-in's display has none.</summary>
-    public class HDROutputSettings
-    {
-        private static readonly HDROutputSettings s_Main = new HDROutputSettings();
-        public static HDROutputSettings main => s_Main;
-        public static HDROutputSettings[] displays => new[] { s_Main };
-
-        public bool available => false;
-        public bool active => false;
-        public GraphicsFormat graphicsFormat => GraphicsFormat.None;
-        public int paperWhiteNits { get; set; } = 160;
-        public int maxToneMapLuminance => 0;
-        public void RequestHDRModeChange(bool enabled) { }
-    }
-
     public static class Gizmos
     {
         public static Color color { get; set; } = Color.white;
@@ -495,7 +480,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum LightUnit { Lumen = 0, Candela = 1, Lux = 2, Nits = 3, Ev100 = 4 }
     public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, XboxOne = 14, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Switch = 22 }
@@ -554,12 +538,5 @@ namespace UnityEngine.Rendering
     /// <summary>The render pipeline's context for a frame; nothing is submitted anywhere.</summary>
     public struct ScriptableRenderContext
     {
-    }
-
-    /// <summary>The render pipeline's events. Nothing renders in the stand-in, so nothing raises them.</summary>
-    public static class RenderPipelineManager
-    {
-        public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
-        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
     }
 }

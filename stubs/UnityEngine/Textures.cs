@@ -86,6 +86,9 @@ namespace UnityEngine
             return result;
         }
 
+        /// <summary>The slice's own 8-bit pixels, for a view that writes into them.</summary>
+        internal Color32[] Raw32(int slice) => m_Bytes[slice];
+
         internal Color32[] GetAll32(int slice)
         {
             if (!hdr) return (Color32[])m_Bytes[slice].Clone();
@@ -302,6 +305,12 @@ namespace UnityEngine
 
         public Color[] GetPixels() { CheckReadable(); return m_Pixels.GetAll(0); }
         public Color32[] GetPixels32() { CheckReadable(); return m_Pixels.GetAll32(0); }
+        /// <summary>A view over the script-side pixels of an 8-bit RGBA texture: writes land in the texture.</summary>
+        public Unity.Collections.NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct
+        {
+            CheckReadable();
+            return new Unity.Collections.NativeArray<T>((T[])(object)m_Pixels.Raw32(0));
+        }
 
         private void CheckArray(int length)
         {
