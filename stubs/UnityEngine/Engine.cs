@@ -39,7 +39,11 @@ namespace UnityEngine
             PendingScene = null; PendingSceneIndex = -1; QuitRequested = false; ExitCode = 0;
             Time.ResetClock();
             InputState.Reset();
+            Resetting?.Invoke();
         }
+
+        /// <summary>Run by Reset: the other stand-in modules forget the statics they keep.</summary>
+        internal static Action Resetting;
 
         // ---- objects -------------------------------------------------------------------------------------
 

@@ -1,10 +1,11 @@
 // Stand-in for Unity's input: the legacy Input class and KeyCode, and the Input System package's Keyboard,
-// Mouse and Gamepad with the controls the game reads. Both read one state that the Player feeds a frame at a
-// time (keys, mouse moves and clicks, typed text).
+// Mouse, Gamepad and Joystick with the controls the game reads (in UnityEngine.InputSystem.Controls, as in
+// Unity). Both read one state that the Player feeds a frame at a time (keys, mouse moves and clicks, typed text).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine
 {
@@ -182,6 +183,18 @@ namespace UnityEngine.InputSystem
         public InputDevice device { get; internal set; }
         public string path => "/" + device?.name + "/" + name;
         public virtual object ReadValueAsObject() => null;
+        /// <summary>The controls under this one (a device's own controls); none unless a device lists them.</summary>
+        public IReadOnlyList<InputControl> children => m_Children;
+        internal readonly List<InputControl> m_Children = new List<InputControl>();
+        /// <summary>Actuated at least to the default press point (0.5): a held button, an axis pushed half way.</summary>
+        public bool IsPressed(float buttonPressPoint = 0)
+        {
+            float point = buttonPressPoint > 0 ? buttonPressPoint : 0.5f;
+            if (this is ButtonControl b) return buttonPressPoint <= 0 ? b.isPressed : b.ReadValue() >= point;
+            if (this is AxisControl a) return Math.Abs(a.ReadValue()) >= point;
+            if (this is Vector2Control v) return v.ReadValue().magnitude >= point;
+            return false;
+        }
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
@@ -189,51 +202,6 @@ namespace UnityEngine.InputSystem
         public abstract TValue ReadValue();
         public override object ReadValueAsObject() => ReadValue();
         public TValue value => ReadValue();
-    }
-
-    public class AxisControl : InputControl<float>
-    {
-        internal Func<float> m_Read = () => 0f;
-        public override float ReadValue() => m_Read();
-    }
-
-    public class ButtonControl : AxisControl
-    {
-        internal Func<bool> m_Held = () => false, m_Down = () => false, m_Up = () => false;
-        public ButtonControl() { m_Read = () => m_Held() ? 1f : 0f; }
-        public bool isPressed => m_Held();
-        public bool wasPressedThisFrame => m_Down();
-        public bool wasReleasedThisFrame => m_Up();
-    }
-
-    public class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; internal set; }
-        internal KeyControl(Key key)
-        {
-            keyCode = key;
-            name = key.ToString();
-            m_Held = () => InputState.Held.Contains(key);
-            m_Down = () => InputState.Down.Contains(key);
-            m_Up = () => InputState.Up.Contains(key);
-        }
-    }
-
-    public class Vector2Control : InputControl<Vector2>
-    {
-        internal Func<Vector2> m_Read = () => Vector2.zero;
-        public override Vector2 ReadValue() => m_Read();
-        public AxisControl x => new AxisControl { m_Read = () => m_Read().x };
-        public AxisControl y => new AxisControl { m_Read = () => m_Read().y };
-    }
-
-    public class StickControl : Vector2Control { }
-    public class DpadControl : Vector2Control
-    {
-        public ButtonControl up { get; } = new ButtonControl();
-        public ButtonControl down { get; } = new ButtonControl();
-        public ButtonControl left { get; } = new ButtonControl();
-        public ButtonControl right { get; } = new ButtonControl();
     }
 
     public class InputDevice : InputControl
@@ -378,6 +346,12 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightStickButton { get; } = new ButtonControl();
     }
 
+    /// <summary>No joystick is attached to the Player either.</summary>
+    public class Joystick : InputDevice
+    {
+        public Vector2Control hatswitch { get; } = new Vector2Control();
+    }
+
     public static class InputSystem
     {
         public static IReadOnlyList<InputDevice> devices => new InputDevice[] { Keyboard.current, Mouse.current };
@@ -385,4 +359,57 @@ namespace UnityEngine.InputSystem
     }
 
     public enum InputDeviceChange { Added, Removed, Disconnected, Reconnected, Enabled, Disabled, UsageChanged, ConfigurationChanged, SoftReset, HardReset }
+}
+
+namespace UnityEngine.InputSystem.Controls
+{
+    public class AxisControl : InputControl<float>
+    {
+        internal Func<float> m_Read = () => 0f;
+        public override float ReadValue() => m_Read();
+    }
+
+    public class ButtonControl : AxisControl
+    {
+        internal Func<bool> m_Held = () => false, m_Down = () => false, m_Up = () => false;
+        public ButtonControl() { m_Read = () => m_Held() ? 1f : 0f; }
+        public bool isPressed => m_Held();
+        public bool wasPressedThisFrame => m_Down();
+        public bool wasReleasedThisFrame => m_Up();
+    }
+
+    public class KeyControl : ButtonControl
+    {
+        public Key keyCode { get; internal set; }
+        internal KeyControl(Key key)
+        {
+            keyCode = key;
+            name = key.ToString();
+            m_Held = () => InputState.Held.Contains(key);
+            m_Down = () => InputState.Down.Contains(key);
+            m_Up = () => InputState.Up.Contains(key);
+        }
+    }
+
+    public class Vector2Control : InputControl<Vector2>
+    {
+        internal Func<Vector2> m_Read = () => Vector2.zero;
+        public override Vector2 ReadValue() => m_Read();
+        public AxisControl x => new AxisControl { m_Read = () => m_Read().x };
+        public AxisControl y => new AxisControl { m_Read = () => m_Read().y };
+    }
+
+    public class StickControl : Vector2Control { }
+    public class DpadControl : Vector2Control
+    {
+        public ButtonControl up { get; } = new ButtonControl();
+        public ButtonControl down { get; } = new ButtonControl();
+        public ButtonControl left { get; } = new ButtonControl();
+        public ButtonControl right { get; } = new ButtonControl();
+    }
+}
+
+namespace UnityEngine.InputSystem.LowLevel
+{
+    public enum InputUpdateType { None = 0, Dynamic = 1, Fixed = 2, BeforeRender = 4, Editor = 8, Manual = 16 }
 }

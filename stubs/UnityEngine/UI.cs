@@ -1,5 +1,7 @@
 // Stand-in for Unity's UI layout: RectTransform, with its rect worked out from the anchors, pivot and size
-// against the parent's rect (a root rect is the screen), as the game's shell panels place their images.
+// against the parent's rect (a root rect is the screen, a root with a screen-space Canvas covers the screen at the
+// canvas's scale factor), placed on the screen through each parent's position and scale, as the game's shell
+// panels place their images.
 using System;
 
 namespace UnityEngine
@@ -12,37 +14,79 @@ namespace UnityEngine
         private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f);
         private Vector2 m_AnchoredPosition, m_SizeDelta = new Vector2(100, 100), m_Pivot = new Vector2(0.5f, 0.5f);
 
-        public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
-        public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
-        public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-        public Vector3 anchoredPosition3D { get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, localPosition.z); set => m_AnchoredPosition = value; }
-        public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
-        public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
+        public Vector2 anchorMin { get { DriveByCanvas(); return m_AnchorMin; } set => m_AnchorMin = value; }
+        public Vector2 anchorMax { get { DriveByCanvas(); return m_AnchorMax; } set => m_AnchorMax = value; }
+        public Vector2 anchoredPosition { get { DriveByCanvas(); return m_AnchoredPosition; } set => m_AnchoredPosition = value; }
+        public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPosition.z); set => m_AnchoredPosition = value; }
+        public Vector2 sizeDelta { get { DriveByCanvas(); return m_SizeDelta; } set => m_SizeDelta = value; }
+        public Vector2 pivot { get { DriveByCanvas(); return m_Pivot; } set => m_Pivot = value; }
 
-        private Rect ParentRect => parent is RectTransform p ? p.WorldRect() : new Rect(0, 0, Screen.width, Screen.height);
+        /// <summary>The parent's rect in the parent's own space; a root's parent is the screen.</summary>
+        private Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0, 0, Screen.width, Screen.height);
 
-        /// <summary>The rect in the parent's space, from the anchors and size.</summary>
+        /// <summary>A root with a screen-space Canvas is laid over the whole screen at the canvas's scale factor,
+        /// as Unity drives it: anchors at the corner, the screen's size over the scale, scaled back up.</summary>
+        private void DriveByCanvas()
+        {
+            if (m_Parent != null || m_GameObject == null) return;
+            Canvas canvas = m_GameObject.GetComponent<Canvas>();
+            if (canvas == null || canvas.renderMode == RenderMode.WorldSpace) return;
+            float scale = canvas.scaleFactor;
+            if (scale <= 0f) scale = 1f;
+            Vector2 screen = new Vector2(Screen.width, Screen.height);
+            m_AnchorMin = m_AnchorMax = Vector2.zero;
+            m_Pivot = new Vector2(0.5f, 0.5f);
+            m_SizeDelta = screen / scale;
+            m_AnchoredPosition = screen / 2f;
+            if (localScale != new Vector3(scale, scale, scale)) localScale = new Vector3(scale, scale, scale);
+        }
+
+        /// <summary>The rect in the object's own space, from the anchors and size against the parent's rect.</summary>
         public Rect rect
         {
             get
             {
+                DriveByCanvas();
                 Rect pr = ParentRect;
                 Vector2 size = new Vector2(pr.width * (m_AnchorMax.x - m_AnchorMin.x) + m_SizeDelta.x, pr.height * (m_AnchorMax.y - m_AnchorMin.y) + m_SizeDelta.y);
                 return new Rect(-m_Pivot.x * size.x, -m_Pivot.y * size.y, size.x, size.y);
             }
         }
 
+        /// <summary>Where the pivot sits in the parent's space.</summary>
+        private Vector2 PivotInParent()
+        {
+            DriveByCanvas();
+            Rect pr = ParentRect;
+            return new Vector2(
+                pr.x + pr.width * (m_AnchorMin.x + (m_AnchorMax.x - m_AnchorMin.x) * m_Pivot.x),
+                pr.y + pr.height * (m_AnchorMin.y + (m_AnchorMax.y - m_AnchorMin.y) * m_Pivot.y)) + m_AnchoredPosition;
+        }
+
+        /// <summary>A point of the object's own space in screen pixels from the bottom-left, through every parent's
+        /// placement and scale (rotation is not taken into account).</summary>
+        internal Vector2 ToScreen(Vector2 local)
+        {
+            Vector3 s = localScale;
+            Vector2 inParent = PivotInParent() + new Vector2(local.x * s.x, local.y * s.y);
+            return parent is RectTransform p ? p.ToScreen(inParent) : inParent;
+        }
+
+        /// <summary>A screen point in the object's own space.</summary>
+        internal Vector2 FromScreen(Vector2 screen)
+        {
+            Vector2 inParent = parent is RectTransform p ? p.FromScreen(screen) : screen;
+            Vector3 s = localScale;
+            Vector2 d = inParent - PivotInParent();
+            return new Vector2(s.x != 0 ? d.x / s.x : 0f, s.y != 0 ? d.y / s.y : 0f);
+        }
+
         /// <summary>The rect in screen pixels from the bottom-left, as drawn.</summary>
         internal Rect WorldRect()
         {
-            Rect pr = ParentRect;
             Rect r = rect;
-            Vector2 anchorRef = new Vector2(
-                pr.x + pr.width * (m_AnchorMin.x + (m_AnchorMax.x - m_AnchorMin.x) * m_Pivot.x),
-                pr.y + pr.height * (m_AnchorMin.y + (m_AnchorMax.y - m_AnchorMin.y) * m_Pivot.y));
-            Vector3 s = localScale;
-            Vector2 origin = anchorRef + m_AnchoredPosition;
-            return new Rect(origin.x + r.x * s.x, origin.y + r.y * s.y, r.width * s.x, r.height * s.y);
+            Vector2 a = ToScreen(r.min), b = ToScreen(r.max);
+            return Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
         }
 
         public Vector2 offsetMin
@@ -118,8 +162,7 @@ namespace UnityEngine
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => rect.WorldRect().Contains(screenPoint);
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, object cam, out Vector2 localPoint)
         {
-            Rect w = rect.WorldRect(), r = rect.rect;
-            localPoint = new Vector2(screenPoint.x - w.x + r.x, screenPoint.y - w.y + r.y);
+            localPoint = rect.FromScreen(screenPoint);
             return true;
         }
     }
