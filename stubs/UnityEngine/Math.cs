@@ -568,6 +568,11 @@ namespace UnityEngine
         }
 
         public Matrix4x4 inverse => Inverse(this);
+        public float determinant =>
+            m00 * (m11 * (m22 * m33 - m23 * m32) - m12 * (m21 * m33 - m23 * m31) + m13 * (m21 * m32 - m22 * m31))
+          - m01 * (m10 * (m22 * m33 - m23 * m32) - m12 * (m20 * m33 - m23 * m30) + m13 * (m20 * m32 - m22 * m30))
+          + m02 * (m10 * (m21 * m33 - m23 * m31) - m11 * (m20 * m33 - m23 * m30) + m13 * (m20 * m31 - m21 * m30))
+          - m03 * (m10 * (m21 * m32 - m22 * m31) - m11 * (m20 * m32 - m22 * m30) + m12 * (m20 * m31 - m21 * m30));
         public static Matrix4x4 Inverse(Matrix4x4 m)
         {
             float[] a = new float[16], inv = new float[16];

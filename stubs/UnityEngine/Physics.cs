@@ -1,36 +1,10 @@
-// Stand-in for Unity's physics module, written from the game's calls: Physics queries, colliders, RaycastHit,
-// and LayerMask. No collider is simulated, so every cast finds nothing. The layers are Unity's built-in ones; the
-// project's own layer names are not in the repository, so they are unknown (-1), as Unity answers for them.
+// Stand-in for Unity's physics module, written from the game's calls: Physics queries, colliders and RaycastHit.
+// No collider is simulated, so every cast finds nothing. LayerMask is in Rendering.cs.
 using System;
 
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-
-    public struct LayerMask
-    {
-        private static readonly string[] Builtin = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
-
-        private int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
-        public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(Builtin, layerName);
-
-        public static int GetMask(params string[] layerNames)
-        {
-            if (layerNames == null) throw new ArgumentNullException(nameof(layerNames));
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer != -1) mask |= 1 << layer;
-            }
-            return mask;
-        }
-    }
 
     public class Collider : Component
     {
