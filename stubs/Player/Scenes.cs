@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Player
@@ -18,6 +19,12 @@ namespace Player
         {
             { "MainMenu", () => { } },
             { "World", () => { } },
+            // The tool scenes: each MonoBehaviour with the references it declares; MWOVisualizer opens
+            // the archive for the tools that read it without opening it.
+            { "TextureViewer", () => Tool(typeof(TextureViewer), false, ("quad", Quad()), ("text", Text())) },
+            { "MeshPreview", () => Tool(typeof(MeshPreview), true, ("text", Text()), ("meshPrefab", Prefab("Mesh"))) },
+            { "SoundAudition", () => Tool(typeof(SoundAudition), true, ("text", Text())) },
+            { "TestMEK", () => Tool(typeof(TestMEK), true) },
         };
 
         public static void Build(string name, int index)
@@ -32,6 +39,31 @@ namespace Player
             }
             Host(type);
         }
+
+        /// <summary>A tool MonoBehaviour with its serialized fields filled before it wakes, after an
+        /// MWOVisualizer when <paramref name="archive"/> is set.</summary>
+        private static void Tool(Type type, bool archive, params (string field, object value)[] fields)
+        {
+            if (archive) Host(typeof(MWOVisualizer));
+            GameObject go = new GameObject(type.Name);
+            go.SetActive(false);
+            Component tool = go.AddComponent(type);
+            foreach (var (field, value) in fields)
+                type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(tool, value);
+            go.SetActive(true);
+        }
+
+        private static TextMesh Text() => new GameObject("Text").AddComponent<TextMesh>();
+
+        private static MeshRenderer Quad()
+        {
+            MeshRenderer quad = new GameObject("Quad").AddComponent<MeshRenderer>();
+            quad.sharedMaterial = new Material(Shader.Find("Unlit/Texture"));
+            return quad;
+        }
+
+        /// <summary>A prefab with no components of its own: a plain GameObject.</summary>
+        private static GameObject Prefab(string name) => new GameObject(name);
 
         /// <summary>A tool scene: the MonoBehaviour on a fresh GameObject named after it.</summary>
         public static MonoBehaviour Host(Type type)

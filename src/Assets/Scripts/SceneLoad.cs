@@ -70,7 +70,7 @@ public class SceneLoad : MonoBehaviour
         int j = 0;
         pals = bwd.GetTagsInChildren<BWDPalg>();
         ObjectParams parms;
-        if (MWArchive.Instance.Version == MWArchive.Version.XENY)
+        if (MWArchive.Instance.Version == MWArchive.ArchiveVersion.MW_DOS)
         {
             foreach (KeyValuePair<int, BWDTextureID> texture in textures[0].Textures)
             {
@@ -353,7 +353,7 @@ public class SceneLoad : MonoBehaviour
                 }
 
                 Transform playerParentTransform = null;
-                if (gps.control == BWDGPS.ControlTypes.ADRENALINE)
+                if (gps.control == BWDGPS.ControlTypes.Player)
                 {
                     GameObject tempGo = GameObject.Instantiate(rootPrefab);
                     playerParentTransform = tempGo.transform;
@@ -396,7 +396,7 @@ public class SceneLoad : MonoBehaviour
 
                 GameObject go2 = GameObject.Instantiate(loaded, pos, Quaternion.Euler(rot));
                 levelRoots.Add(go2.transform);
-                if (gps.control == BWDGPS.ControlTypes.ADRENALINE)
+                if (gps.control == BWDGPS.ControlTypes.Player)
                 {
                     go2.transform.parent = playerParentTransform;
                     go2.GetComponent<WalkCycleTarget>().isPlayer = true;
@@ -675,7 +675,7 @@ public class SceneLoad : MonoBehaviour
         MWMEKFile mek;
         mek = mwi.Load<MWMEKFile>("MEK/" + mekFileName + ".MEK");
         MWMEKFile.WeaponData[] weaponsOrig = mek.Weapons;
-        ushort[] ammoArray = mek.WeaponsAmmo;
+        MWMEKFile.AmmoData[] ammoArray = mek.WeaponsAmmo;
 
         for (int i = weaponsOrig.Length - 1; i > -1; i--)
         {

@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using UnityEngine;
+
+namespace MWImporter
+{
+    /// <summary>
+    /// A CEL for viewing: <see cref="texture"/> as the edition draws it (an 8-bit cel through the
+    /// mission palette), <see cref="texture555"/> its bytes read as 16-bit RGB 555 texels whatever the
+    /// edition, and the size of its art.
+    /// </summary>
+    public class MW555File : MWFileBase
+    {
+        public Texture2D texture;
+        public Texture2D texture555;
+        public int artWidth;
+        public int artHeight;
+
+        public override void Load(BinaryReader br)
+        {
+            base.Load(br);
+
+            TextureHelper.TextureInfo info = TextureHelper.Paletted(TextureHelper.Decode(MWArchive.Loading.Prj, Data, FullName, true), MissionData.pal);
+            texture = info.texture;
+            artWidth = texture != null ? texture.width : 0;
+            artHeight = texture != null ? texture.height : 0;
+
+            int width = Data.Length < 4 ? 0 : BitConverter.ToUInt16(Data, 0);
+            int height = Data.Length < 4 ? 0 : BitConverter.ToUInt16(Data, 2);
+            if (width == 0 || height == 0 || Data.Length < 4 + width * height * 2)
+                return;
+            Color32[] pixels = new Color32[width * height];
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    int texel = BitConverter.ToUInt16(Data, 4 + (y * width + x) * 2);
+                    pixels[(height - 1 - y) * width + x] = new Color32((byte)((texel >> 10 & 31) * 255 / 31), (byte)((texel >> 5 & 31) * 255 / 31), (byte)((texel & 31) * 255 / 31), 255);
+                }
+            }
+            texture555 = new Texture2D(width, height, TextureFormat.RGBA32, false) { name = FullName + " (555)" };
+            texture555.SetPixels32(pixels);
+            texture555.Apply();
+        }
+    }
+}

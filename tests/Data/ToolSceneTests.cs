@@ -1,0 +1,132 @@
+using System.Reflection;
+using MWImporter;
+using Tests.Fixtures;
+using UnityEngine;
+using Xunit;
+
+namespace Tests.Data
+{
+    /// <summary>The data layer's tool scenes, started as the Player starts them, on a game folder a fixture writes.</summary>
+    public class ToolSceneTests
+    {
+        internal static Player.Player Boot(params string[] args)
+        {
+            Player.Player player = Player.Player.Parse(args);
+            player.Boot();
+            player.Frame();
+            return player;
+        }
+
+        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
+
+        [Fact]
+        public void TextureViewerShowsTheArchivesCelsAndArrowKeysPage()
+        {
+            using var folder = new GameFolder(GameFolder.Archive());
+            Player.Player player = Boot("--scene", "TextureViewer");
+            TextMesh text = Find<TextMesh>();
+            Assert.Equal("GRID.XEL\n0", text.text);
+            Assert.Equal("GRID.XEL", Find<MeshRenderer>().material.mainTexture.name);
+
+            player.Apply("key RightArrow");
+            player.Frame();
+            Assert.Equal("LOGO.XEL\n1", text.text);
+            player.Apply("key LeftArrow");
+            player.Frame();
+            Assert.Equal("GRID.XEL\n0", text.text);
+        }
+
+        [Fact]
+        public void MeshPreviewStepsThroughThePolyMeshes()
+        {
+            using var folder = new GameFolder(GameFolder.Archive());
+            Player.Player player = Boot("--scene", "MeshPreview");
+            TextMesh text = Find<TextMesh>();
+            Assert.Equal("Mesh File: TRI.WTB\n Index: 0", text.text);
+
+            player.Apply("key RightArrow");
+            player.Frame();
+            player.Frame();
+            Assert.Equal("Mesh File: QUAD.WTB\n Index: 1", text.text);
+            Assert.NotNull(GameObject.Find("QUAD.WTB"));
+            player.Apply("key PageUp");
+            player.Frame();
+            Assert.Equal("Mesh File: TRI.WTB\n Index: 0", text.text);
+        }
+
+        [Fact]
+        public void SoundAuditionDecodesTheSoundsAndPlaysOne()
+        {
+            using var folder = new GameFolder(GameFolder.Archive());
+            Player.Player player = Boot("--scene", "SoundAudition");
+            SoundAudition audition = Find<SoundAudition>();
+            Assert.Equal(new[] { 16, 8 }, audition.audioClips.Select(c => c.samples));
+
+            player.Apply("key RightArrow");
+            player.Frame();
+            Assert.Equal("Sound File: HUM.SFL\n Index: 1", Find<TextMesh>().text);
+            player.Apply("key Space");
+            player.Frame();
+            AudioSource source = audition.GetComponent<AudioSource>();
+            Assert.True(source.isPlaying);
+            Assert.Equal("HUM.SFL", source.clip.name);
+        }
+
+        [Fact]
+        public void MWOVisualizerOpensTheChosenFoldersArchive()
+        {
+            using var folder = new GameFolder(GameFolder.Archive());
+            Boot("--scene", "MWOVisualizer");
+            Assert.Equal(Path.Combine(folder.Game, "MW2.PRJ"), MWArchive.Instance.Prj.Path);
+            Assert.Equal(MWArchive.ArchiveVersion.MW_DOS, MWArchive.Instance.Version);
+        }
+
+        [Fact]
+        public void TestMEKLoadsTheTimberWolf()
+        {
+            using var folder = new GameFolder(GameFolder.Archive());
+            var problems = new List<string>();
+            Application.LogCallback log = (text, stack, type) => { if (stack.Contains("TestMEK")) problems.Add(text); };
+            Application.logMessageReceived += log;
+            try { Boot("--scene", "TestMEK"); }
+            finally { Application.logMessageReceived -= log; }
+            Assert.Empty(problems);
+            Assert.Equal(75, MWArchive.Instance.Load<MWMEKFile>("MEK/TBR00STD.MEK").Weight);
+        }
+
+        [Fact]
+        public void DumpTexturesWritesEveryCelAsAPng()
+        {
+            using var folder = new GameFolder(GameFolder.Archive());
+            Player.Player player = Boot("--scene", "MWOVisualizer", "-dumptextures");
+            FieldInfo args = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
+            object before = args.GetValue(null);
+            args.SetValue(null, new[] { "Player" }.Concat(player.GameArguments).ToArray());
+            try { TextureDump.RunOnce(); }
+            finally { args.SetValue(null, before); }
+
+            string dump = Path.Combine(folder.Root, "TextureDump", "MW2.PRJ", "CEL");
+            Assert.Equal(new[] { "GRID.XEL.png", "LOGO.XEL.png" }, Directory.GetFiles(dump).Select(Path.GetFileName).Order());
+            byte[] png = File.ReadAllBytes(Path.Combine(dump, "GRID.XEL.png"));
+            Assert.Equal((2, 3), (png[19] | png[18] << 8, png[23] | png[22] << 8));
+        }
+
+        [Fact]
+        public void AGameFolderInsideADiscImageIsReadThroughTheImage()
+        {
+            var files = new Dictionary<string, byte[]> { ["KEATING/"] = null, ["MEK/"] = null, ["SMK/"] = null };
+            byte[] prj = GameFolder.Archive().Build();
+            files["MW2.PRJ"] = prj.Concat(new byte[(1 << 20) - prj.Length]).ToArray();
+            foreach (string name in new[] { "DATABASE.MW2", "ARCHWO.MW2", "ARCHJF.MW2" }) files[name] = GameData.Ints(0);
+            using var folder = new GameFolder(new PrjWriter(), Path.Combine(Path.GetTempPath(), "unused"));
+            string image = Path.Combine(folder.Root, "MW2.iso");
+            IsoWriter.Write(image, files);
+            File.WriteAllText(Path.Combine(folder.Data, "gamefolder.txt"), image + "\n");
+
+            Boot("--scene", "TestMEK");
+            Assert.Equal(Path.Combine(image, "MW2.PRJ"), MWArchive.Instance.Prj.Path);
+            Assert.Equal(new[] { "GRID.XEL", "LOGO.XEL" }, MWArchive.Instance.ListDirectory("CEL"));
+            Assert.Equal(75, MWArchive.Instance.Load<MWMEKFile>("MEK/TBR00STD.MEK").Weight);
+        }
+    }
+}

@@ -1,0 +1,50 @@
+namespace Tests.Fixtures
+{
+    /// <summary>
+    /// A temporary Player data folder ($MW2RT_DATA, with gamefolder.txt naming the game folder) and a
+    /// game folder an Original edition start accepts: KEATING\, MEK\, SMK\, MW2.PRJ (1 MiB),
+    /// DATABASE.MW2, ARCHWO.MW2, ARCHJF.MW2. Mods and dumps go beside the data folder, as GameFiles puts them.
+    /// </summary>
+    public sealed class GameFolder : IDisposable
+    {
+        private readonly string previous = Environment.GetEnvironmentVariable("MW2RT_DATA");
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "mw2rt-" + Guid.NewGuid().ToString("N"));
+        public string Data => Path.Combine(Root, "data");
+        public string Game => Path.Combine(Root, "game");
+
+        /// <summary>The game folder holds <paramref name="prj"/>; gamefolder.txt names <paramref name="chosen"/>
+        /// (the game folder by default).</summary>
+        public GameFolder(PrjWriter prj, string chosen = null)
+        {
+            Directory.CreateDirectory(Data);
+            foreach (string dir in new[] { "KEATING", "MEK", "SMK" }) Directory.CreateDirectory(Path.Combine(Game, dir));
+            foreach (string file in new[] { "DATABASE.MW2", "ARCHWO.MW2", "ARCHJF.MW2" })
+                File.WriteAllBytes(Path.Combine(Game, file), GameData.Ints(0));
+            prj.Write(Path.Combine(Game, "MW2.PRJ"));
+            File.WriteAllText(Path.Combine(Data, "gamefolder.txt"), (chosen ?? Game) + "\n");
+            Environment.SetEnvironmentVariable("MW2RT_DATA", Data);
+        }
+
+        /// <summary>The archive most tests read: two 8-bit cels, two shapes, two sounds, the MEK TestMEK
+        /// loads, a palette, and the sounds' name table.</summary>
+        public static PrjWriter Archive() => new PrjWriter()
+            .Add("CEL", "GRID.XEL", GameData.Xel(2, 3, 0, 1, 2, 3, 4, 255))
+            .Add("CEL", "LOGO.XEL", GameData.Xel(1, 1, 7))
+            .Add("POLY", "TRI.WTB", GameData.Wtb("TRI", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 } }, new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2 }) }))
+            .Add("POLY", "QUAD.WTB", GameData.Wtb("QUAD", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 100, 100, 0 }, new[] { 0, 100, 0 } }, new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }) }))
+            .Add("SNDS", "BEEP.SFL", GameData.Sfl(Raw(8, 200), new byte[] { 0 }))
+            .Add("SNDS", "HUM.SFL", GameData.Sfl(Raw(8, 100)))
+            .Add("MEK", "TBR00STD.MEK", GameData.Mek(75, new[] { 9, 30, 40, 30, 20, 20, 30, 30 }, new[] { (2300, 1) }, "Timber Wolf"))
+            .Add("PAL", "DAY.PAL", GameData.Pal())
+            .Table(11, ("BEEP", 1), ("HUM", 2));
+
+        /// <summary>A raw sound frame: coding 5 and <paramref name="count"/> samples of one value.</summary>
+        public static byte[] Raw(int count, byte value) => new byte[] { 5 }.Concat(Enumerable.Repeat(value, count)).ToArray();
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MW2RT_DATA", previous);
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+}
