@@ -17,7 +17,7 @@ namespace Player
 
         private static readonly Dictionary<string, Action> Table = new Dictionary<string, Action>
         {
-            { "MainMenu", () => { } },
+            { "MainMenu", Shell },
             { "World", () => { } },
             // The tool scenes: each MonoBehaviour with the references it declares; MWOVisualizer opens
             // the archive for the tools that read it without opening it.
@@ -51,6 +51,20 @@ namespace Player
             foreach (var (field, value) in fields)
                 type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(tool, value);
             go.SetActive(true);
+        }
+
+        /// <summary>The shell: a screen-space canvas scaled to fit the 640x480 panel on the screen, its ShellView and
+        /// ShellMain.</summary>
+        private static void Shell()
+        {
+            GameObject shell = new GameObject("Shell", typeof(RectTransform), typeof(Canvas), typeof(UnityEngine.UI.CanvasScaler));
+            shell.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            UnityEngine.UI.CanvasScaler scaler = shell.GetComponent<UnityEngine.UI.CanvasScaler>();
+            scaler.uiScaleMode = UnityEngine.UI.CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(640, 480);
+            scaler.screenMatchMode = UnityEngine.UI.CanvasScaler.ScreenMatchMode.Expand;
+            shell.AddComponent<ShellView>();
+            shell.AddComponent<ShellMain>();
         }
 
         private static TextMesh Text() => new GameObject("Text").AddComponent<TextMesh>();

@@ -1,4 +1,4 @@
-// Stand-in for the Smacker video library, written from the game's calls (LoopingMovie): SmackerFile.Open reads
+// Stand-in for the Smacker video library, written from the game's calls (LoopingMovie, ShellVideo): SmackerFile.Open reads
 // the real SMK header (signature, size, frame count, frame rate, flags); SmackerPlayer steps through the frames in
 // time and draws them through the palette into a texture of the movie's size. The frame data is not decoded, so
 // every frame is blank (palette entry 0).
@@ -103,6 +103,15 @@ namespace Smacker
                 Frame = frame;
                 Redraw();
             }
+        }
+
+        /// <summary>Goes to a frame (clamped to the movie's) and draws it; a movie that had run out plays on from there.</summary>
+        public void Seek(int frame)
+        {
+            Frame = Math.Max(0, Math.Min(frame, File.FrameCount - 1));
+            Finished = false;
+            m_Time = 0;
+            Redraw();
         }
 
         /// <summary>Draws the current frame through the palette into the texture, bottom row first as textures are.</summary>

@@ -38,6 +38,9 @@ namespace Tests.Fixtures
             .Add("PAL", "DAY.PAL", GameData.Pal())
             .Table(11, ("BEEP", 1), ("HUM", 2));
 
+        /// <summary>Writes a file under the game folder.</summary>
+        public void Write(string relative, byte[] data) => File.WriteAllBytes(Path.Combine(Game, relative), data);
+
         /// <summary>A raw sound frame: coding 5 and <paramref name="count"/> samples of one value.</summary>
         public static byte[] Raw(int count, byte value) => new byte[] { 5 }.Concat(Enumerable.Repeat(value, count)).ToArray();
 

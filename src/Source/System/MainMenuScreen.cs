@@ -12,7 +12,7 @@ public sealed class MainMenuScreen : IShellScreen {
 	const string LogoVideo = "amwlogo1"; // the logo video
 	const int LogoLeft = 111;
 	const int LogoTop = 33;
-	const int ButtonCount = 3;
+	const int ButtonCount = 4;
 	readonly ShellMain shell;
 	ButtonMenu menu;
 	ShellSample intro;

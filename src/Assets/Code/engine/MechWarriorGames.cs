@@ -48,7 +48,7 @@ public static class MechWarriorGames
     /// <summary>Whether this session plays Ghost Bear's Legacy.</summary>
     public static bool IsGhostBearsLegacy { get { return Current == MechWarriorGame.GhostBearsLegacy; } }
 
-    public static readonly MechWarriorGame[] All = (MechWarriorGame[])System.Enum.GetValues(typeof(MechWarriorGame));
+    public static readonly MechWarriorGame[] All = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct((MechWarriorGame[])System.Enum.GetValues(typeof(MechWarriorGame))));
 
     public static bool OnEdition(MechWarriorGame game, GameEdition edition)
     {

@@ -8,7 +8,7 @@ public readonly struct MenuButton
     public readonly int TextY;
     public readonly string Text;
 
-    public MenuButton(int left, int top, int right, int bottom, int textX, int textY, string text)
+    public MenuButton(int left, int top, int right, int bottom, int textX = 0, int textY = 0, string text = null)
     {
         Left = left;
         Top = top;

@@ -77,6 +77,16 @@ public static class GameFiles
         }
     }
 
+    /// <summary>The game played last time, or <c>null</c> if gamefolder.txt names none.</summary>
+    public static MechWarriorGame? LastGame
+    {
+        get
+        {
+            LoadSettings();
+            return lastGame;
+        }
+    }
+
     /// <summary>The folder kept for that edition of the current game (empty if none) -- not necessarily
     /// a valid one; the startup check decides that.</summary>
     public static string SavedPath(GameEdition e) => SavedPath(MechWarriorGames.Current, e);

@@ -1,0 +1,113 @@
+using System.Text;
+
+namespace Tests.Fixtures
+{
+    /// <summary>The shell's files as its readers take them apart: DATABASE.MW2 item archives (MW2Database), PCX
+    /// pictures (VfxPcx), WAV sounds (WavUtility), bitmap fonts (VfxFont), shapes (VfxShape) and SMK movie headers
+    /// (Smacker).</summary>
+    public static class ShellData
+    {
+        /// <summary>The fixture's palette: 0 black, 1-15 the shell chrome's greys with 1 white, then shades of blue.</summary>
+        public static (byte, byte, byte) Colour(int i) =>
+            i == 1 ? ((byte)255, (byte)255, (byte)255) : i < 16 ? ((byte)(i * 16), (byte)(i * 16), (byte)(i * 16)) : ((byte)(i / 4), (byte)(i / 2), (byte)i);
+
+        /// <summary>The DATABASE.MW2 items the classic main menu reads: the background (1, a grid of colours 16-31), the
+        /// pointer (25), the title and the button/body fonts (27, 32), the menu music (74, two seconds) and the intro
+        /// chime (104, a fifth of a second).</summary>
+        public static byte[] MainMenu() => Database(new Dictionary<int, byte[]>
+        {
+            [1] = Pcx(640, 480, (x, y) => (byte)(16 + (x / 40 + y / 40) % 16), Colour),
+            [25] = Shape(6, 6, 15),
+            [27] = Font(12, 9),
+            [32] = Font(8, 6),
+            [74] = Wav(22050),
+            [104] = Wav(2205),
+        });
+
+        /// <summary>An item archive: the count, each item's absolute offset, the items; ids start at 1.</summary>
+        public static byte[] Database(params byte[][] items)
+        {
+            int at = 4 + 4 * items.Length;
+            var offsets = new int[items.Length];
+            for (int i = 0; i < items.Length; i++) { offsets[i] = at; at += items[i].Length; }
+            return GameData.Cat(BitConverter.GetBytes(items.Length), GameData.Ints(offsets), GameData.Cat(items));
+        }
+
+        /// <summary>Items at their ids, the ids between them empty.</summary>
+        public static byte[] Database(IDictionary<int, byte[]> items)
+        {
+            var all = new byte[items.Keys.Max()][];
+            for (int id = 1; id <= all.Length; id++) all[id - 1] = items.TryGetValue(id, out byte[] item) ? item : new byte[0];
+            return Database(all);
+        }
+
+        /// <summary>An 8-bit, one-plane PCX: the 128-byte header, the rows run-length coded, then 0x0C and the
+        /// 256-colour palette as 8-bit guns.</summary>
+        public static byte[] Pcx(int width, int height, Func<int, int, byte> pixel, Func<int, (byte r, byte g, byte b)> colour)
+        {
+            var head = new byte[128];
+            head[0] = 0x0A; head[1] = 5; head[2] = 1; head[3] = 8;
+            BitConverter.GetBytes((short)(width - 1)).CopyTo(head, 8);
+            BitConverter.GetBytes((short)(height - 1)).CopyTo(head, 10);
+            head[65] = 1;
+            BitConverter.GetBytes((short)width).CopyTo(head, 66);
+            var body = new List<byte>();
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width;)
+                {
+                    byte value = pixel(x, y);
+                    int run = 1;
+                    while (x + run < width && run < 63 && pixel(x + run, y) == value) run++;
+                    if (run > 1 || (value & 0xC0) == 0xC0) body.Add((byte)(0xC0 | run));
+                    body.Add(value);
+                    x += run;
+                }
+            body.Add(0x0C);
+            for (int i = 0; i < 256; i++) { var (r, g, b) = colour(i); body.Add(r); body.Add(g); body.Add(b); }
+            return GameData.Cat(head, body.ToArray());
+        }
+
+        /// <summary>A RIFF/WAVE file of 8-bit mono PCM at 11025 Hz.</summary>
+        public static byte[] Wav(int samples)
+        {
+            byte[] data = Enumerable.Range(0, samples).Select(i => (byte)(128 + (i % 16 < 8 ? 20 : -20))).ToArray();
+            return GameData.Cat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes(36 + data.Length), Encoding.ASCII.GetBytes("WAVEfmt "),
+                GameData.Ints(16), GameData.Shorts(1, 1), GameData.Ints(11025, 11025), GameData.Shorts(1, 8),
+                Encoding.ASCII.GetBytes("data"), BitConverter.GetBytes(data.Length), data);
+        }
+
+        /// <summary>A bitmap font: the height at byte 8, 256 glyph pointers from byte 16, each glyph its width and
+        /// its rows. The printable characters are drawn as boxes of colour 1 on 0, <paramref name="width"/> wide
+        /// (a space half as wide); the others have no glyph.</summary>
+        public static byte[] Font(int height, int width)
+        {
+            var glyphs = new List<byte>();
+            var pointers = new int[256];
+            int at = 16 + 256 * 4;
+            for (int c = 32; c < 127; c++)
+            {
+                int w = c == ' ' ? width / 2 : width;
+                pointers[c] = at + glyphs.Count;
+                glyphs.AddRange(BitConverter.GetBytes(w));
+                for (int y = 0; y < height; y++)
+                    for (int x = 0; x < w; x++)
+                        glyphs.Add((byte)(c != ' ' && x > 0 && x < w - 1 && y > 0 && y < height - 1 ? 1 : 0));
+            }
+            return GameData.Cat(GameData.Ints(0, 0, height, 0), GameData.Ints(pointers), glyphs.ToArray());
+        }
+
+        /// <summary>A one-frame shape: the frame count at 4, the frame's entry at 8, its bounds at 8-23 of the frame,
+        /// then per row runs of one colour (spec count*2) ended by 0.</summary>
+        public static byte[] Shape(int width, int height, byte colour)
+        {
+            var rows = new List<byte>();
+            for (int y = 0; y < height; y++) { rows.Add((byte)(width * 2)); rows.Add(colour); rows.Add(0); }
+            return GameData.Cat(GameData.Ints(0, 1, 16, 0), GameData.Ints(0, 0, 0, 0, width - 1, height - 1), rows.ToArray());
+        }
+
+        /// <summary>A Smacker header: signature, size, frame count, the frame time in milliseconds, no flags, the
+        /// rest of the 104 bytes empty.</summary>
+        public static byte[] Smk(int width, int height, int frames, int milliseconds) =>
+            GameData.Cat(Encoding.ASCII.GetBytes("SMK2"), GameData.Ints(width, height, frames, milliseconds), new byte[84]);
+    }
+}
