@@ -846,7 +846,7 @@ public static class TextPages
         int height,
         string name,
         VfxFont font,
-        string quote)
+        string quote = null)
     {
         byte[] bwd = ShellBwd.GetResource(ShellMain.Instance.Prj, name);
         int node = ShellBwd.FindNextNode(bwd, ShellBwd.TagHtxt, -1);

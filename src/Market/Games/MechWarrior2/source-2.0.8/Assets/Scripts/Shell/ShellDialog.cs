@@ -175,7 +175,7 @@ public sealed class ShellDialog : MonoBehaviour
 
 	// A message of up to three lines split at '|'; after a '#' come the
 	// buttons: Yes and No when two are named, OK otherwise.
-	public static ShellDialog ShowMessage(string text, Action<int> done)
+	public static ShellDialog ShowMessage(string text, Action<int> done = null)
 	{
 		var lines = new string[3];
 		int index = 0, count = 0;
