@@ -287,7 +287,7 @@ public static class CelTextures
                 return new Decoded { TableNoTexture = true };
             }
 
-            Decoded result = new Decoded
+            Decoded tex = new Decoded
             {
                 Width = texture.Width,
                 Height = texture.Height,
@@ -303,7 +303,7 @@ public static class CelTextures
                 ModPalette = p_palette,
                 ModFlip = true,
             };
-            return result;
+            return tex;
         }
 
         if (p_data == null || p_data.Length < 4)
