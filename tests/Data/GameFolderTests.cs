@@ -1,4 +1,6 @@
+using MWImporter;
 using Tests.Fixtures;
+using UnityEngine;
 using Xunit;
 
 namespace Tests.Data
@@ -62,7 +64,7 @@ namespace Tests.Data
         }
 
         [Fact]
-        public void AModReplacementIsFoundInLoadOrderOrThroughAPointer()
+        public void AModReplacementIsFoundInLoadOrderOrThroughAPointerAndAnXelOneIsPaletted()
         {
             using var folder = new GameFolder(GameFolder.Archive());
             string mods = Path.Combine(folder.Root, "Mods");
@@ -74,6 +76,7 @@ namespace Tests.Data
             Directory.CreateDirectory(Path.Combine(mods, "late", "art"));
             File.WriteAllText(Path.Combine(mods, "late", "art", "grid.tga"), "");
             File.WriteAllText(Path.Combine(mods, "off", "MW2.PRJ", "CEL", "LOGO.png"), "");
+            File.WriteAllBytes(Path.Combine(mods, "late", "MW2.PRJ", "CEL", "LOGO.XEL.tga"), GameData.Tga(1, 1, 0xFF040000));
             File.WriteAllText(Path.Combine(mods, "late", "mod.txt"), "Late textures\nReplaces the grid.");
             File.WriteAllLines(Path.Combine(mods, "loadorder.txt"), new[] { "early", "LATE", "missing" });
             ToolSceneTests.Boot("--scene", "MWOVisualizer");
@@ -84,6 +87,11 @@ namespace Tests.Data
             Assert.Equal(Path.Combine(mods, "late", "art", "grid.tga"), Mods.Replacement("MW2.PRJ", "CEL/GRID.XEL", images));
             Assert.Equal(Path.Combine(mods, "early", "MW2.PRJ", "CEL", "GRID.png"), Mods.Replacement("MW2.PRJ", "CEL/GRID", images));
             Assert.Null(Mods.Replacement("MW2.PRJ", "CEL/LOGO", images));
+
+            // Under the .XEL name the replacement's red channel is an index into the level's palette.
+            MWColFile pal = MWArchive.Instance.Load<MWColFile>("PAL/DAY.PAL");
+            Texture2D logo = TextureHelper.ProcessXEL(TextureHelper.GetTexture("CEL/LOGO.XEL", true), pal).texture;
+            Assert.Equal(((Color32)pal.colors[4], "LOGO.XEL.tga"), (logo.GetPixels32()[0], logo.name));
         }
     }
 }

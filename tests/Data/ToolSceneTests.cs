@@ -37,6 +37,26 @@ namespace Tests.Data
         }
 
         [Fact]
+        public void TextureViewerShowsAModsReplacementInPlaceOfTheArchivesCel()
+        {
+            using var folder = new GameFolder(GameFolder.Archive());
+            string mod = Path.Combine(folder.Root, "Mods", "grid");
+            Directory.CreateDirectory(Path.Combine(mod, "MW2.PRJ", "CEL"));
+            File.WriteAllText(Path.Combine(mod, "mod.txt"), "Coloured grid");
+            File.WriteAllLines(Path.Combine(folder.Root, "Mods", "loadorder.txt"), new[] { "grid" });
+            File.WriteAllBytes(Path.Combine(mod, "MW2.PRJ", "CEL", "GRID.tga"), GameData.Tga(2, 2, 0xFFFF0000, 0xFF00FF00, 0xFF0000FF, 0x00FFFFFF));
+            Player.Player player = Boot("--scene", "TextureViewer");
+
+            TextMesh text = Find<TextMesh>();
+            Assert.Equal("GRID.tga\n0", text.text);
+            Texture2D shown = (Texture2D)Find<MeshRenderer>().material.mainTexture;
+            Assert.Equal(new Color32[] { new(255, 0, 0, 255), new(0, 255, 0, 255), new(0, 0, 255, 255), new(255, 255, 255, 255) }, shown.GetPixels32());
+            player.Apply("key RightArrow");
+            player.Frame();
+            Assert.Equal("LOGO.XEL\n1", text.text);
+        }
+
+        [Fact]
         public void MeshPreviewStepsThroughThePolyMeshes()
         {
             using var folder = new GameFolder(GameFolder.Archive());

@@ -5,8 +5,9 @@ using UnityEngine;
 namespace MWImporter
 {
     /// <summary>
-    /// A CEL for viewing: <see cref="texture"/> as the edition draws it (an 8-bit cel through the
-    /// mission palette), <see cref="texture555"/> its bytes read as 16-bit RGB 555 texels whatever the
+    /// A CEL for viewing: <see cref="texture"/> as the edition draws it in the table form
+    /// (<see cref="CelTextures.Table"/>: an 8-bit cel through the mission palette, or a mod's
+    /// replacement), <see cref="texture555"/> its bytes read as 16-bit RGB 555 texels whatever the
     /// edition, and the size of its art.
     /// </summary>
     public class MW555File : MWFileBase
@@ -20,10 +21,12 @@ namespace MWImporter
         {
             base.Load(br);
 
-            TextureHelper.TextureInfo info = TextureHelper.Paletted(TextureHelper.Decode(MWArchive.Loading.Prj, Data, FullName, true), MissionData.pal);
-            texture = info.texture;
-            artWidth = texture != null ? texture.width : 0;
-            artHeight = texture != null ? texture.height : 0;
+            PrjFile prj = MWArchive.Loading.Prj;
+            int id = MWArchive.Loading.Find("CEL", FullName);
+            texture = CelTextures.Table(prj, id, MissionData.pal).texture;
+            Vector2Int art = CelTextures.Pixels(prj, id, CelTextures.Kind.Table, MissionData.pal).Logical;
+            artWidth = art.x;
+            artHeight = art.y;
 
             int width = Data.Length < 4 ? 0 : BitConverter.ToUInt16(Data, 0);
             int height = Data.Length < 4 ? 0 : BitConverter.ToUInt16(Data, 2);
