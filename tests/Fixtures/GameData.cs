@@ -58,6 +58,28 @@ namespace Tests.Fixtures
             return s.ToArray();
         }
 
+        /// <summary>A MEK as the mech lab keeps it: tons, speed (kph), jump jets, heat sinks; per location front,
+        /// rear, internal, its slots (their number is the slot count) and flags; weapons (id, flags); ammo (id, weapon);
+        /// the 30-byte name and five ints.</summary>
+        public static byte[] Mek(int[] header, (int front, int rear, int inner, int[] slots, int flags)[] locations,
+            (int id, int flags)[] weapons, (int ammo, int weapon)[] ammo, string name, params int[] trailer)
+        {
+            var w = new BinaryWriter(new MemoryStream());
+            foreach (int value in header) w.Write(value);
+            w.Write(weapons.Length); w.Write(ammo.Length);
+            foreach (var l in locations)
+            {
+                w.Write(l.front); w.Write(l.rear); w.Write(l.inner);
+                for (int c = 0; c < 12; c++) w.Write((ushort)(c < l.slots.Length ? l.slots[c] : 0));
+                w.Write((short)l.slots.Length); w.Write((ushort)l.flags);
+            }
+            foreach (var (id, flags) in weapons) { w.Write(id); w.Write(flags); }
+            foreach (var (a, weapon) in ammo) { w.Write(a); w.Write(weapon); }
+            w.Write(Text(name, 30));
+            foreach (int value in trailer) w.Write(value);
+            return ((MemoryStream)w.BaseStream).ToArray();
+        }
+
         /// <summary>A BWD: a 12-byte root record holding the whole file, then tag records.</summary>
         public static byte[] Bwd(params (string tag, byte[] body)[] records)
         {
