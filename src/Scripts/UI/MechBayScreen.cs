@@ -1269,7 +1269,7 @@ public sealed class MechBayScreen : IShellScreen
 
     static string ItemName(int id, string count)
     {
-        if (id < 5000)
+        if (id < MechLab.Equip(5000))
             return string.Format("{0} #{1}{2}", MechLab.Weapons[id / 100].Name, id % 100, count);
         if (id < 10000)
         {

@@ -692,6 +692,13 @@ public sealed class StarConfigScreen : IShellScreen
         starSound = null;
         mechLabSound = null;
         ShellVideo.CloseAll();
+        foreach (ShellImage glyph in positionGlyphs)
+        {
+            if (glyph != null)
+            {
+                UnityEngine.Object.Destroy(glyph.gameObject);
+            }
+        }
         shell.View.ClearGlyphs();
         starTipShown = false;
         shell.Unregister(this);
