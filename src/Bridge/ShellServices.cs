@@ -458,6 +458,7 @@ public sealed class ShellPage : IDisposable
                     }
 
                 case Token.GoTo:
+                case Token.End:
                     {
                         break;
                     }
@@ -659,7 +660,7 @@ public sealed class PopupPicture : IDisposable
 public static class ShellBwd
 {
     public const int TableBwd = 14;
-    public const int TagHtxt = 62;
+    public const int TagHtxt = 68;
 
     /// <summary>Top-level tag table of a BWD.</summary>
     private static readonly string[] Tags =

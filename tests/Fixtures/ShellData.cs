@@ -14,7 +14,9 @@ namespace Tests.Fixtures
         /// <summary>The DATABASE.MW2 items the classic main menu reads: the background (1, a grid of colours 16-31), the
         /// pointer (25), the title and the button/body fonts (27, 32), the menu music (74, two seconds) and the intro
         /// chime (104, a fifth of a second).</summary>
-        public static byte[] MainMenu() => Database(new Dictionary<int, byte[]>
+        public static byte[] MainMenu() => Database(MainMenuItems());
+
+        private static Dictionary<int, byte[]> MainMenuItems() => new Dictionary<int, byte[]>
         {
             [1] = Pcx(640, 480, (x, y) => (byte)(16 + (x / 40 + y / 40) % 16), Colour),
             [25] = Shape(6, 6, 15),
@@ -22,7 +24,63 @@ namespace Tests.Fixtures
             [32] = Font(8, 6),
             [74] = Wav(22050),
             [104] = Wav(2205),
-        });
+        };
+
+        /// <summary>The classic screens' DATABASE.MW2: the main menu's items, the screens' backgrounds (items 9-24, each a
+        /// 4x4 picture whose colour 2 is four times its item in red, so a test sees which is up) and their sounds (76-82,
+        /// 100, 103, 105: a fifth of a second each).</summary>
+        public static byte[] Classic()
+        {
+            Dictionary<int, byte[]> items = MainMenuItems();
+            for (int item = 9; item <= 24; item++)
+            {
+                int red = item * 4;
+                items[item] = Pcx(4, 4, (x, y) => 16, i => i == 2 ? ((byte)red, (byte)0, (byte)0) : Colour(i));
+            }
+            foreach (int item in new[] { 76, 77, 78, 79, 81, 82, 100, 103, 105 }) items[item] = Wav(2205);
+            return Database(items);
+        }
+
+        /// <summary>MW2REG.CFG: twenty 60-byte pilot records, ten Clan Wolf then ten Jade Falcon: in use, active, clan,
+        /// mission, rank, honor, four counters, then the callsign in 16 bytes (PilotRecord).</summary>
+        public static byte[] Roster(params (int slot, string callsign, int mission)[] pilots)
+        {
+            var data = new byte[20 * 60];
+            for (int i = 10; i < 20; i++) data[i * 60 + 8] = 1;
+            foreach (var (slot, callsign, mission) in pilots)
+                GameData.Cat(GameData.Ints(1, 1, slot / 10, mission, 1, 1500, 0, 0, 0, 0), GameData.Text(callsign, 16)).CopyTo(data, slot * 60);
+            return data;
+        }
+
+        /// <summary>A mission's "xxxxbrf2" BWD as the shell reads it: SUPS (the mission's name), PDSC (the briefing
+        /// movie's number, then its lines, each ended by a byte under 32), and an SDSC per star (0: the enemy's difficulty;
+        /// then the tonnage, the count, the size and the three 16-byte variants).</summary>
+        public static byte[] Brf2(string name, (int tons, string[] mechs) player, (int difficulty, int tons, string[] mechs) enemy) => GameData.Bwd(
+            ("SUPS", GameData.Text(name, 16)),
+            ("PDSC", GameData.Cat(GameData.Ints(2), Padded(name + "\n" + "Objective\n"))),
+            ("SDSC", Star(0, player.tons, player.mechs)),
+            ("SDSC", Star(enemy.difficulty, enemy.tons, enemy.mechs)));
+
+        private static byte[] Star(int difficulty, int tons, string[] mechs) =>
+            GameData.Cat(GameData.Ints(difficulty, tons, mechs.Length, 3), GameData.Cat(Enumerable.Range(0, 3).Select(i => GameData.Text(i < mechs.Length ? mechs[i] : "", 16)).ToArray()));
+
+        /// <summary>A briefing's "XXXXBRF1" BWD: its HTXT, NUL-ended.</summary>
+        public static byte[] Brf1(string text) => GameData.Bwd(("HTXT", Padded(text)));
+
+        /// <summary>ASCII, NUL-ended and padded to whole ints, as BWD records are.</summary>
+        private static byte[] Padded(string text) => GameData.Text(text, (text.Length + 4) & ~3);
+
+        /// <summary>The commands of an archive chapter (an item of ARCHWO.MW2 / ARCHJF.MW2), a short each: 256 the title,
+        /// 512 text (lines each ended by '\n', then a 0), 768 a picture (its item in a byte, then one skipped), 1024 a topic
+        /// (its chapter's item, then a name), -256 the end.</summary>
+        public static class Chapter
+        {
+            public static byte[] Title(string title) => GameData.Cat(GameData.Shorts(256), GameData.Text(title, title.Length + 1));
+            public static byte[] Text(params string[] lines) => GameData.Cat(GameData.Shorts(512), Encoding.ASCII.GetBytes(string.Concat(lines.Select(l => l + "\n"))), new byte[1]);
+            public static byte[] Picture(int item) => GameData.Cat(GameData.Shorts(768), new[] { (byte)item, (byte)0 });
+            public static byte[] Topic(int item, string name) => GameData.Cat(GameData.Shorts(1024, (short)item), GameData.Text(name, name.Length + 1));
+            public static readonly byte[] End = GameData.Shorts(-256);
+        }
 
         /// <summary>An item archive: the count, each item's absolute offset, the items; ids start at 1.</summary>
         public static byte[] Database(params byte[][] items)

@@ -73,13 +73,13 @@ namespace Tests.Shell
             Player.Player player = Boot(2);
             ShellMain shell = ShellMain.Instance;
             Assert.True(ShellMain.IsPorted(ShellMessage.MainMenu));
-            Assert.False(ShellMain.IsPorted(ShellMessage.Briefing));
+            Assert.False(ShellMain.IsPorted(ShellMessage.Debrief));
 
-            shell.PostMessage(ShellMessage.Briefing, ShellMessage.Trials);
+            shell.PostMessage(ShellMessage.EndingVideo, ShellMessage.Debrief);
             shell.PostMessage(ShellMessage.ScreenFrame, ShellMessage.None);
-            shell.PostMessage(ShellMessage.Debrief, ShellMessage.Briefing);
+            shell.PostMessage(ShellMessage.Debrief, ShellMessage.EndingVideo);
             List<string> logged = Logged(() => Run(player, 1));
-            Assert.Equal(new[] { "Log: ShellMain: Briefing isn't ported yet; back to Trials", "Log: ShellMain: Debrief isn't ported yet; back to Briefing" },
+            Assert.Equal(new[] { "Log: ShellMain: EndingVideo isn't ported yet; back to Debrief", "Log: ShellMain: Debrief isn't ported yet; back to EndingVideo" },
                 logged.Where(l => l.Contains("ShellMain")));
             // Neither comes from a screen the shell has: both go to the main menu, on the next frame.
             Assert.Single(UnityEngine.Object.FindObjectsOfType<ShellImage>(), i => i.name == "Net lobby button");
@@ -104,6 +104,9 @@ namespace Tests.Shell
             Assert.NotNull(GameObject.Find("ONE"));
             Assert.NotNull(GameObject.Find("TWO"));
             Assert.Null(GameObject.Find("THREE"));
+            // The story's last word comes with its end.
+            pages[1].Show();
+            Assert.NotNull(GameObject.Find("THREE"));
         }
     }
 }

@@ -56,7 +56,25 @@ public sealed class ShellMain : MonoBehaviour
         {
             { ShellMessage.MainMenu, (shell, from) => shell.Register(MainMenuScreen.Draw(shell)) },
             { ShellMessage.Quit, (shell, from) => Application.Quit() },
+            { ShellMessage.Trials, (shell, from) => shell.Register(MissionBriefingScreen.Draw(shell, from)) },
+            // The clan's landing movie (the code names none: awoland, ajfland), then its pilot roster.
+            { ShellMessage.LandingVideo, (shell, from) => ShellFullscreenVideo.Begin(shell, shell.SelectedCampaign == 1 ? "ajfland" : "awoland", ShellMessage.PilotRoster, ShellMessage.LandingVideo) },
+            { ShellMessage.PilotRoster, (shell, from) => shell.Register(PilotRosterScreen.Draw(shell, shell.SelectedCampaign)) },
+            { ShellMessage.ClanHall, (shell, from) => shell.Register(ArmoredCoreOne.Shell.ClanHallScreen.Draw(shell, shell.SelectedCampaign, from)) },
+            { ShellMessage.CadetTraining, (shell, from) => shell.Register(CadetTrainingScreen.Draw(shell, shell.SelectedCampaign, from)) },
+            { ShellMessage.Archive, (shell, from) => shell.Register(ArchiveScreen.Draw(shell, shell.SelectedCampaign, from)) },
+            // The Trials have no ready room: back to their own screen.
+            { ShellMessage.ReadyRoom, (shell, from) => shell.Register(shell.SelectedCampaign == 2 ? MissionBriefingScreen.Draw(shell, from) : ReadyRoomScreen.Draw(shell, shell.SelectedCampaign, from)) },
+            { ShellMessage.Briefing, (shell, from) => shell.Register(CampaignBriefingScreen.Draw(shell, shell.Scenario, shell.SelectedCampaign)) },
+            { ShellMessage.LaunchSim, (shell, from) => shell.LaunchSim(from) },
         };
+
+    /// <summary>Where the last launch came from, its campaign and scenario, and whether the shell comes back to them
+    /// from the simulation.</summary>
+    private static ShellMessage launchedFrom;
+    private static int launchedCampaign;
+    private static string launchedScenario;
+    private static bool returning;
 
     private static List<int> songItems;
 
@@ -72,6 +90,10 @@ public sealed class ShellMain : MonoBehaviour
     {
         Instance = null;
         songItems = null;
+        launchedFrom = ShellMessage.None;
+        launchedCampaign = 0;
+        launchedScenario = null;
+        returning = false;
     }
 
     /// <summary>Whether the shell has somewhere to send the message.</summary>
@@ -111,7 +133,41 @@ public sealed class ShellMain : MonoBehaviour
             WindowMenu.SetShellEnabled(true, QuickTips);
         }
         started = true;
+        if (returning)
+        {
+            // Back from the simulation: the stars as they left, and the screen the launch came from.
+            returning = false;
+            SelectedCampaign = launchedCampaign;
+            Scenario = launchedScenario;
+            StarState.RestoreStars();
+            PostMessage(launchedFrom, ShellMessage.LaunchSim);
+            return;
+        }
         PostMessage(ShellMessage.MainMenu, ShellMessage.None);
+    }
+
+    /// <summary>
+    /// Hands the mission to the simulation: the scenario's command line, the stars (saved for the way back, their
+    /// templates written, their formations added to the command line), mw2prm.cfg; then the World scene. The shell
+    /// comes back to <paramref name="from"/>.
+    /// </summary>
+    public void LaunchSim(ShellMessage from)
+    {
+        launchedFrom = from;
+        launchedCampaign = SelectedCampaign;
+        launchedScenario = Scenario;
+        SimHandoff.CmdLine = Scenario + " -b=launch.scr";
+        StarState.SaveStars();
+        StarState.WriteStarFiles();
+        SimHandoff.Write(from);
+        SceneManager.LoadScene("World");
+    }
+
+    /// <summary>The simulation is over: the shell again, at the screen the launch came from.</summary>
+    public static void ReturnFromSim()
+    {
+        returning = launchedFrom != ShellMessage.None;
+        SceneManager.LoadScene("MainMenu");
     }
 
     /// <summary>

@@ -33,6 +33,8 @@ public static class ShellKeyboard
     static void ResetStatics()
     {
         keys.Clear();
+        if (hooked != null)
+            hooked.onTextInput -= OnText;
         hooked = null;
         Key = 0;
     }

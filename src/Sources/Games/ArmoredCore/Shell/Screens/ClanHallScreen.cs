@@ -1,5 +1,3 @@
-using PD.Sdk;
-using DrabeTix;
 using UnityEngine;
 
 namespace ArmoredCoreOne.Shell
@@ -30,7 +28,7 @@ namespace ArmoredCoreOne.Shell
 
         private const int WelcomeItem = 105;
         private const int WolfAmbienceItem = 79;
-        private const int ButtonCount = 4;
+        private const int ButtonCount = 5;
 
         private static ShellSample ambience;
         private static ShellSample welcome;
