@@ -10,6 +10,10 @@ namespace UnityEngine
 {
     public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
 
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+
+    public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
+
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
 
     public sealed class AudioClip : Object
@@ -203,6 +207,9 @@ namespace UnityEngine
         private bool m_IgnoreListenerPause;
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
         public float maxDistance { get => m_MaxDistance; set => m_MaxDistance = Mathf.Max(value, 0f); }
+        public AudioRolloffMode rolloffMode { get; set; }
+        private readonly Dictionary<AudioSourceCurveType, AnimationCurve> m_Curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => m_Curves[type] = curve;
 
         public bool isPlaying { get { Sync(); return m_Playing && !m_Paused; } }
 

@@ -44,6 +44,63 @@ namespace Tests.Shell
         }
 
         [Fact]
+        public void AudioSettingsAreSavedToAudioJsonAndReadBackOnTheNextStart()
+        {
+            using var folder = Folder();
+            Player.Player player = Boot(2);
+            Choose(player, "O", "A");
+            Assert.Equal(1, ShellDialog.OpenCount);
+            player.Apply("click 427 317");  // the Redbook music's "<"
+            Run(player, 2);
+            player.Apply("key Enter");
+            Run(player, 2);
+            Assert.Equal(0, ShellDialog.OpenCount);
+            Assert.Equal(0.98f, JsonUtility.FromJson<AudioConfig.Settings>(File.ReadAllText(AudioConfig.FilePath)).redbook, 3);
+
+            Boot(2);
+            Assert.Equal(0.98f, AudioConfig.Live.redbook, 3);
+        }
+
+        [Fact]
+        public void AudioDialogCancelDropsTheChangesAndOkAppliesTheSpeakerSetupAndWavefront()
+        {
+            using var folder = Folder();
+            Player.Player player = Boot(2);
+            Choose(player, "O", "A");
+            player.Apply("click 427 317");  // the Redbook music's "<"
+            Run(player, 2);
+            Assert.Equal(0.98f, AudioConfig.Live.redbook, 3);
+            player.Apply("key C");
+            Run(player, 2);
+            Assert.Equal(0, ShellDialog.OpenCount);
+            Assert.Equal(1f, AudioConfig.Live.redbook);
+            Assert.False(File.Exists(AudioConfig.FilePath));
+
+            // The stereo driver offers mono and stereo; the row starts on the driver's own mode.
+            Choose(player, "O", "A");
+            player.Apply("click 457 341");  // the speaker setup's ">"
+            Run(player, 2);
+            player.Apply("key W");
+            Run(player, 1);
+            player.Apply("key Enter");
+            Run(player, 2);
+            Assert.Equal(AudioSpeakerMode.Mono, AudioSettings.GetConfiguration().speakerMode);
+            Assert.Equal((int)AudioSpeakerMode.Mono, AudioConfig.Saved.speakerMode);
+            Assert.True(SoundSettings.SpeedOfSoundDelay);
+        }
+
+        [Fact]
+        public void AnUnreadableAudioJsonStartsOnTheDefaults()
+        {
+            using var folder = Folder();
+            Boot(2);
+            File.WriteAllText(AudioConfig.FilePath, "{ \"redbook\": ");
+            List<string> logged = Logged(() => Boot(2));
+            Assert.Equal(1f, AudioConfig.Live.redbook);
+            Assert.Contains(logged, line => line.StartsWith("Warning: AudioConfig: "));
+        }
+
+        [Fact]
         public void QuickTipsChangeGameAndFleeToWindows()
         {
             using var folder = Folder();

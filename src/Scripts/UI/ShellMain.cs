@@ -364,6 +364,9 @@ public sealed class ShellMain : MonoBehaviour
             case ShellContextMenu.VoiceSettings:
                 VoiceDialog.Open();
                 break;
+            case ShellContextMenu.Audio:
+                AudioDialog.Open();
+                break;
             case ShellContextMenu.QuickTips:
                 QuickTips = !QuickTips;
                 WindowMenu.SetChecked(id, QuickTips);

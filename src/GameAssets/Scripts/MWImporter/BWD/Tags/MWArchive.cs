@@ -8,7 +8,8 @@ namespace MWImporter {
   /// An open game archive: its .prj, and the loose files beside it. A file is asked for as
   /// "TAG/NAME" ("CEL/COCKPIT.XEL", "BWD/ARC1SCN1.BWD") or by its tag and resource id, and comes
   /// back decoded by the MWFileBase subclass asked for. A name the .prj does not hold is read as a
-  /// loose file; one that is in neither throws MWArchiveLoadException. Decoded files are kept until
+  /// loose file; one that is in neither throws MWArchiveLoadException. A resource id the .prj does not
+  /// hold gives null (EffectSound.Clip and MissionSpeech test for it). Decoded files are kept until
   /// ClearResourceCache.
   /// </summary>
   public class MWArchive {
@@ -122,7 +123,7 @@ namespace MWImporter {
       }
       byte[] data = Prj.ReadPrjResource(tag, id);
       if(data == null) {
-        throw new MWArchiveLoadException(string.Format("{0} resource {1} is not in {2}.", tag, id, Prj.Path));
+        return null;
       }
       return Decode<T>(key, Prj.GetResourceName(tag, id), data);
     }
