@@ -420,6 +420,9 @@ public sealed class ShellMain : MonoBehaviour
             case ShellContextMenu.VoiceSettings:
                 VoiceDialog.Open();
                 break;
+            case ShellContextMenu.Audio:
+                AudioDialog.Open();
+                break;
             case ShellContextMenu.QuickTips:
                 QuickTips = !QuickTips;
                 WindowMenu.SetChecked(id, QuickTips);
