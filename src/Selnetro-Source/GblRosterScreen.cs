@@ -158,6 +158,7 @@ public sealed class GblRosterScreen : IShellScreen
                 continue;
             if (i >= GblShell.Missions.Length || !CanLaunch(pilot, i)) return false;
             GblPilots.Current = pilot;
+            StarState.SetStarMech(0, null, pilot.Name);
             GblShell.OldMission = i;
             Done(GblShell.Message(5));
             return true;
@@ -206,6 +207,7 @@ public sealed class GblRosterScreen : IShellScreen
             case 10:
                 if (selected < 0 || selected >= GblPilots.All.Count) return;
                 GblPilots.Current = GblPilots.All[selected];
+                StarState.SetStarMech(0, null, GblPilots.Current.Name);
                 Done(GblShell.Message(1));
                 break;
             case 11:

@@ -38,6 +38,18 @@ namespace Tests.Fixtures
             .Add("PAL", "DAY.PAL", GameData.Pal())
             .Table(11, ("BEEP", 1), ("HUM", 2));
 
+        /// <summary>Makes the folder Ghost Bear's Legacy's too (GameFilesManifest's GBL folders and files beside the
+        /// classic ones, DATABASE.MW2 with its shell's items) and keeps GBL in gamefolder.txt as the last game.</summary>
+        public GameFolder Gbl()
+        {
+            foreach (string dir in new[] { "VFX", "LAUNCH", "GIDDI" }) Directory.CreateDirectory(Path.Combine(Game, dir));
+            foreach (string file in new[] { "DBSOUND.MW2", "INPUT.MAP", "GAMEKEY.MAP", "MW2DIF.CFG", "MW2SND.CFG" })
+                File.WriteAllBytes(Path.Combine(Game, file), GameData.Ints(0));
+            Write("DATABASE.MW2", ShellData.Gbl());
+            File.WriteAllText(Path.Combine(Data, "gamefolder.txt"), "last=Original\r\nlastgame=GBL\r\n[GBL:Original]\r\npath=" + Game + "\r\n");
+            return this;
+        }
+
         /// <summary>Writes a file under the game folder.</summary>
         public void Write(string relative, byte[] data) => File.WriteAllBytes(Path.Combine(Game, relative), data);
 

@@ -82,6 +82,30 @@ namespace Tests.Fixtures
             public static readonly byte[] End = GameData.Shorts(-256);
         }
 
+        /// <summary>The DATABASE.MW2 items Ghost Bear's Legacy's shell reads: the rooms' backgrounds, each a PCX filled
+        /// with its own item number (the title 1, the combat simulator 9 and its mech lab 10, the main-menu rooms 11-13,
+        /// the mission computer 14, the mech lab 16, the roster 18), the pointer (27), the title and the button/body
+        /// fonts (29, 34) and the rooms' sounds (79-81, 121-126, a fifth of a second each).</summary>
+        public static byte[] Gbl()
+        {
+            var items = new Dictionary<int, byte[]> { [27] = Shape(6, 6, 15), [29] = Font(12, 9), [34] = Font(8, 6) };
+            foreach (int background in new[] { 1, 9, 10, 11, 12, 13, 14, 16, 18 }) items[background] = Pcx(640, 480, (x, y) => (byte)background, Colour);
+            foreach (int sound in new[] { 79, 80, 81, 121, 122, 123, 124, 126 }) items[sound] = Wav(2205);
+            return Database(items);
+        }
+
+        /// <summary>A pilot of Ghost Bear's Legacy's roster file (GblPilots), 160 bytes: the name in 16 bytes, the
+        /// mission, the failed missions, the starmates, whether a star follows, then the star (formation, selected,
+        /// size, count, tonnage) and its three 36-byte mechs (chassis, variant[16], pilot[16]).</summary>
+        public static byte[] GblPilot(string name, int mission, int failed = 0, int starmates = 0, params (int chassis, string variant, string pilot)[] mechs)
+        {
+            byte[] star = mechs.Length == 0 ? new byte[132] : GameData.Cat(GameData.Ints(1, 0, 0, 3, mechs.Length, 100),
+                GameData.Cat(Enumerable.Range(0, 3).Select(i => i < mechs.Length
+                    ? GameData.Cat(GameData.Ints(mechs[i].chassis), GameData.Text(mechs[i].variant, 16), GameData.Text(mechs[i].pilot, 16))
+                    : new byte[36]).ToArray()));
+            return GameData.Cat(GameData.Text(name, 16), GameData.Ints(mission, failed, starmates), star);
+        }
+
         /// <summary>An item archive: the count, each item's absolute offset, the items; ids start at 1.</summary>
         public static byte[] Database(params byte[][] items)
         {

@@ -113,7 +113,7 @@ namespace Tests.Shell
         }
 
         /// <summary>The Player run as the program, on the fixture's data folder.</summary>
-        private static (int code, string errors) RunPlayer(GameFolder folder, params string[] args)
+        internal static (int code, string errors) RunPlayer(GameFolder folder, params string[] args)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
             start.ArgumentList.Add(typeof(Player.Player).Assembly.Location);
