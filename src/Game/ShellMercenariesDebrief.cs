@@ -1087,6 +1087,9 @@ public sealed class MercsItem
     public const int Ammo = 1;
     public const int Equipment = 2;
 
+    /// <summary>The kinds a stored raw value denotes (MercsItems.KindOf); AllDone ends a list.</summary>
+    public const int KindWeapon = Weapon, KindAmmo = Ammo, KindEquipment = Equipment, KindAllDone = 3;
+
     public int Id;
     public int Price;
     public int Kind;

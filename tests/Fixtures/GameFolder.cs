@@ -50,6 +50,17 @@ namespace Tests.Fixtures
             return this;
         }
 
+        /// <summary>Makes the folder Mercenaries' too (its folders and MW2DIF.CFG beside the classic ones, DATABASE.MW2
+        /// with its shell's items) and keeps Mercenaries in gamefolder.txt as the last game.</summary>
+        public GameFolder Mercs()
+        {
+            foreach (string dir in new[] { "RMG", "MISSIONS", "GIDDI" }) Directory.CreateDirectory(Path.Combine(Game, dir));
+            File.WriteAllBytes(Path.Combine(Game, "MW2DIF.CFG"), GameData.Ints(0));
+            Write("DATABASE.MW2", ShellData.Mercs());
+            File.WriteAllText(Path.Combine(Data, "gamefolder.txt"), "last=Original\r\nlastgame=Mercenaries\r\n[Mercenaries:Original]\r\npath=" + Game + "\r\n");
+            return this;
+        }
+
         /// <summary>Writes a file under the game folder.</summary>
         public void Write(string relative, byte[] data) => File.WriteAllBytes(Path.Combine(Game, relative), data);
 

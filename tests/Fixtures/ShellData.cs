@@ -94,6 +94,13 @@ namespace Tests.Fixtures
             return Database(items);
         }
 
+        /// <summary>The DATABASE.MW2 items Mercenaries' shell reads first: the pointer (4), the title, button and body fonts
+        /// (6, 7, 11) and the main menu's background (14, filled with its item number).</summary>
+        public static byte[] Mercs() => Database(new Dictionary<int, byte[]>
+        {
+            [4] = Shape(6, 6, 15), [6] = Font(12, 9), [7] = Font(8, 6), [11] = Font(8, 6), [14] = Pcx(640, 480, (x, y) => 14, Colour),
+        });
+
         /// <summary>A pilot of Ghost Bear's Legacy's roster file (GblPilots), 160 bytes: the name in 16 bytes, the
         /// mission, the failed missions, the starmates, whether a star follows, then the star (formation, selected,
         /// size, count, tonnage) and its three 36-byte mechs (chassis, variant[16], pilot[16]).</summary>

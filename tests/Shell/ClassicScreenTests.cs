@@ -253,13 +253,15 @@ namespace Tests.Shell
             Assert.Equal(14, Screen);
             Assert.Equal("Pyre Light", StarState.MissionName);
             Assert.NotNull(Shown("IRENE"));     // every mission, for this callsign
-            List<string> logged = Logged(() =>
-            {
-                Click(player, 430, 370);        // MECH LAB: no movie for the mech, straight on
-                Click(player, 535, 445);        // STAR CONFIG
-            });
-            Assert.Equal(new[] { "Log: ShellMain: MechBay isn't ported yet; back to ReadyRoom", "Log: ShellMain: StarConfig isn't ported yet; back to ReadyRoom" },
-                logged.Where(l => l.Contains("ShellMain")));
+            Click(player, 430, 370);            // MECH LAB: no movie for the mech, straight on
+            Assert.Equal(15, Screen);
+            Assert.NotNull(Shown("CALLSIGN: FREEBIRTHTOAD"));
+            Click(player, 100, 457);            // its EXIT
+            Assert.Equal(14, Screen);
+            Click(player, 535, 445);            // STAR CONFIG
+            Assert.Equal(15, Screen);
+            Assert.NotNull(Shown("Echelon Left"));
+            Click(player, 100, 457);            // EXIT CONFIG
             Assert.Equal(14, Screen);
             Click(player, 460, 187, 15);        // SABLE: picked, then briefed
             Assert.Equal(5, PilotRoster.CurrentPilot.Mission);

@@ -26,5 +26,14 @@ namespace Tests.Shell
             Run(player, 3);
             Assert.True(player.Quit);
         }
+
+        [Fact]
+        public void MercenariesStartsOnItsOwnShellsMainMenu()
+        {
+            using var folder = Folder().Mercs();
+            Boot(3);
+            Assert.Equal(14, ShellMain.Instance.View.SaveRegion(0, 0, 1, 1).Pixels[0]);
+            Assert.NotNull(UnityEngine.GameObject.Find("MERCENARY CAMPAIGN"));
+        }
     }
 }

@@ -10,15 +10,11 @@ namespace Tests.Shell
     /// and clicked through the Player.</summary>
     public class MechBayTests
     {
-        // ShellMain's switch takes MechBay to MechBayScreen.Draw(shell, campaign, wParam) and StarConfig to
-        // StarConfigScreen.Draw(shell, campaign) once the two screens build: they name the Ghost Bear's Legacy and
-        // Mercenaries shell classes (GblShell, GblPilots, MercsGame, MercsShell...), which are not in the build yet.
-        private const string Waiting = "MechBayScreen and StarConfigScreen wait on the GBL and Mercenaries shell classes";
-
-        // The shell's folder with the Timber Wolf's two standard variants loose in its MEK folder.
+        // The classic screens' folder with the Timber Wolf's two standard variants loose in its MEK folder.
         private static GameFolder LabFolder()
         {
             GameFolder folder = Folder();
+            folder.Write("DATABASE.MW2", ShellData.Classic());
             folder.Write("MEK/TBR00STD.MEK", MechLabTests.TimberWolf("Prime"));
             folder.Write("MEK/TBR01STD.MEK", MechLabTests.TimberWolf("Archive"));
             return folder;
@@ -61,7 +57,7 @@ namespace Tests.Shell
 
         private static bool Shown(string text) => GameObject.Find(text) != null;
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void TheLabPicksCustomizesSavesReloadsRefusesDeletesAndExits()
         {
             using var folder = LabFolder();
@@ -120,12 +116,12 @@ namespace Tests.Shell
             Assert.False(File.Exists(saved));
             Assert.Equal("Prime", MechLab.Variant.VariantName);
 
-            // Exit: to the ready room, which comes with the classic screens; until then the shell sends it back.
-            List<string> logged = Logged(() => Click(player, 100, 457));
-            Assert.Contains(logged, l => l.Contains("ShellMain: ReadyRoom isn't ported yet"));
+            // Exit: back to the ready room it came from.
+            Click(player, 100, 457);
+            Assert.Equal(14, ClassicScreenTests.Screen);
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void TheStarGetsAFormationStarmatesPilotNamesAndAMechKeptInTheStarFiles()
         {
             using var folder = LabFolder();

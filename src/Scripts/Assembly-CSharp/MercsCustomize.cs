@@ -105,7 +105,7 @@ public sealed class MercsCustomize : MercsScreen
 	private bool Mercenary => Game.Mode == 1;
 	private int Location => mech.Variant.SelectedLocation;
 
-	private MercsCustomize(ShellMain shell) : base(shell, 0xc0af)
+	private MercsCustomize(ShellMain shell) : base(shell, 0xc02f)
 	{
 	}
 

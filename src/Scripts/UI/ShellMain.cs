@@ -66,6 +66,9 @@ public sealed class ShellMain : MonoBehaviour
             // The Trials have no ready room: back to their own screen.
             { ShellMessage.ReadyRoom, (shell, from) => shell.Register(shell.SelectedCampaign == 2 ? MissionBriefingScreen.Draw(shell, from) : ReadyRoomScreen.Draw(shell, shell.SelectedCampaign, from)) },
             { ShellMessage.Briefing, (shell, from) => shell.Register(CampaignBriefingScreen.Draw(shell, shell.Scenario, shell.SelectedCampaign)) },
+            // The mech lab, Mechs being its own name for itself as where a screen came from, and the star's configuration.
+            { ShellMessage.MechBay, (shell, from) => shell.Register(MechBayScreen.Draw(shell, shell.SelectedCampaign, from)) },
+            { ShellMessage.StarConfig, (shell, from) => shell.Register(StarConfigScreen.Draw(shell, shell.SelectedCampaign)) },
             { ShellMessage.LaunchSim, (shell, from) => shell.LaunchSim(from) },
         };
 
@@ -387,6 +390,11 @@ public sealed class ShellMain : MonoBehaviour
         foreach (Action<bool> function in menuFunctions.ToArray())
         {
             function(false);
+        }
+        // Mercenaries routes its own screens first; it leaves Quit to the shell.
+        if (MechWarriorGames.Current == MechWarriorGame.Mercenaries && MercsShell.Dispatch(this, message, wParam))
+        {
+            return;
         }
         if (Screens.TryGetValue(message, out Action<ShellMain, ShellMessage> open))
         {

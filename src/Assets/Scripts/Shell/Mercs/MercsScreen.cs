@@ -23,10 +23,10 @@ public abstract class MercsScreen : IShellScreen
     protected MercsGame Game { get { return MercsGame.Current; } }
 
     /// <summary>Draws the window's background resource full screen.</summary>
-    protected void Background(int item) { Shell.View.LoadBackground(Shell.Database, MercsShell.Item(item)); }
+    protected internal void Background(int item) { Shell.View.LoadBackground(Shell.Database, MercsShell.Item(item)); }
 
     /// <summary>Installs the window's button table.</summary>
-    protected void Buttons(MenuButton[] table, int count = -1, int fontItem = MercsShell.ButtonFontItem) { Menu?.Dispose(); Menu = new ButtonMenu(MercsShell.Font(Shell, fontItem), table, count < 0 ? table.Length : count, MercsShell.Colors(22)); }
+    protected internal void Buttons(MenuButton[] table, int count = -1, int fontItem = MercsShell.ButtonFontItem) { Menu?.Dispose(); Menu = new ButtonMenu(MercsShell.Font(Shell, fontItem), table, count < 0 ? table.Length : count, MercsShell.Colors(22)); }
 
     /// <summary>Loads one of the window's WAV resources and keeps it for the
     /// screen's Frame().</summary>
@@ -49,8 +49,9 @@ public abstract class MercsScreen : IShellScreen
         sample.Dispose();
     }
 
-    /// <summary>Starts an .fla at a flags-informed position; fps sets its frame rate and from selects another edition's resources.  -1 if no slot is free.</summary>
-    protected int Video(string name, int left, int top, int flags, int fps = 0, GameEdition? from = null) { var s = ShellVideo.PlayInFreeSlot(name, left, top, flags & ~32, fps, from); if (s >= 0) videos.Add(s); return s; }
+    /// <summary>Starts an .fla at a flags-informed position; fps sets its frame rate and from selects another edition's resources.  -1 if no slot is free.
+    /// Without flags it is a button picture held on its frame, as the other screens pass them (33).</summary>
+    protected int Video(string name, int left, int top, int flags = 33, int fps = 0, GameEdition? from = null) { var s = ShellVideo.PlayInFreeSlot(name, left, top, flags & ~32, fps, from); if (s >= 0) videos.Add(s); return s; }
 
     protected void CloseVideo(int slot) { if (slot < 0) return; ShellVideo.Close(slot); videos.Remove(slot); }
 

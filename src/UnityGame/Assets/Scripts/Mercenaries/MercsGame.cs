@@ -13,6 +13,12 @@ public sealed class MercsGame
     public const int Mercenary = 1;
     public const int Instant = 2;
 
+    /// <summary>The modes by what they play: the novice tutorial, the mercenary campaign, instant action's free battle.</summary>
+    public static class CareerMode
+    {
+        public const int Tutorial = Novice, Campaign = Mercenary, FreeBattle = Instant;
+    }
+
     /// <summary>The shell's Mercenaries game.</summary>
     public static MercsGame Current;
 

@@ -53,7 +53,7 @@ public sealed class MercsDutyRoster : MercsScreen
             return;
         }
 
-        screen.Buttons(Buttons, btMove: 7);
+        screen.Buttons(Buttons, fontItem: 7);
 
         int cash = ShellVideo.PlayInFreeSlot("cashboxd", 470, 0, 33);
 

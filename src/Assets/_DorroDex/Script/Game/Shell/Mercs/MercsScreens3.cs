@@ -49,7 +49,7 @@ public sealed class MercsMissionCommand : MercsScreen
         screen.Sample(63, 30, true, true);
         screen.click = screen.Sample(61, 40);
         ShellVideo.PlayInFreeSlot("ocbed", 283, 48, 33);
-        screen.Buttons(Buttons, btMove: 7);
+        screen.Buttons(Buttons, fontItem: 7);
 
         // No starport to restock: nothing to abort to.
         if (game.Mode == 0)
@@ -167,7 +167,7 @@ public sealed class MercsDock : MercsScreen
         screen.pageButton = ShellVideo.PlayInFreeSlot("lbas", 114, 422, 33, 1000);
         screen.launchPicture = ShellVideo.PlayInFreeSlot("lbal", 351, 433, 33, 1000);
         screen.exitPicture = screen.Video("lbbe", 510, 440, 33, 1000);
-        screen.Buttons(Buttons, btMove: 7);
+        screen.Buttons(Buttons, fontItem: 7);
 
         bool newCampaign = false;
 
@@ -459,7 +459,7 @@ public sealed class MercsNoviceMissions : MercsScreen
         screen.type[2] = screen.Video("laarecn", 361, 98, 33);
         screen.Video("solarsys", 88, 193, 40);
         screen.Video("ships", 356, 193, 40);
-        screen.Buttons(Buttons, btMove: 7);
+        screen.Buttons(Buttons, fontItem: 7);
 
         screen.Menu?.DisableButton(1);
 

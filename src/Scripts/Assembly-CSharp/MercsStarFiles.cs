@@ -1,0 +1,57 @@
+using System;
+
+/// <summary>
+/// The star files of the Mercenaries games: the player's star (userstar.bwd) and the first enemy star
+/// (en01star.bwd, which the random mission generator wrote first), written from StarState's stars as the
+/// instant action and the unit's lance set them.  The player's star flies at the skill the star files give the
+/// player (level 0); the enemy's at DifficultyOverride when one is set, otherwise at the skill the generator
+/// gave the enemy commander.
+/// </summary>
+public static class MercsStarFiles
+{
+    /// <summary>An enemy skill level (1-8) to write the enemy star at; -1 for none.</summary>
+    public static int DifficultyOverride = -1;
+
+    // The five skill values of each level, as the star files give them (StarTemplates).
+    private static readonly short[,] Skills =
+    {
+        { 0, 0, 0, 0, 0 },
+        { 1, 850, 1, 850, 1 },
+        { 2, 700, 1, 700, 2 },
+        { 3, 650, 1, 650, 2 },
+        { 3, 550, 1, 550, 3 },
+        { 4, 450, 1, 450, 3 },
+        { 4, 350, 1, 350, 4 },
+        { 5, 300, 1, 300, 4 },
+        { 5, 250, 1, 250, 5 },
+    };
+
+    [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
+    private static void ResetStatics() => DifficultyOverride = -1;
+
+    public static void WritePlayer()
+    {
+        Write(StarState.PlayerStar, true, 0, "userstar.bwd");
+    }
+
+    public static void WriteEnemy()
+    {
+        int level = DifficultyOverride >= 0 ? DifficultyOverride : MercsRandomMissions.Current.EnemySkill;
+        Write(StarState.EnemyStar, false, Math.Max(1, Math.Min(level, Skills.GetLength(0) - 1)), "en01star.bwd");
+    }
+
+    private static void Write(CustomStar star, bool player, int level, string file)
+    {
+        MercsBwdWriter writer = new MercsBwdWriter();
+        writer.Begin();
+        MercsBwdWriter.Group = player ? 0 : 1;
+        for (int i = 0; i < star.Count && i < star.Mechs.Length; i++)
+        {
+            StarMech mech = star.Mechs[i];
+            if (mech.Chassis < 0 || mech.Chassis >= MercsData.Chassis.Length) continue;
+            writer.Gps(player && i == 0, mech.Pilot, mech.Pilot, MercsData.Chassis[mech.Chassis].File, i == 0, mech.Variant,
+                Skills[level, 0], Skills[level, 1], Skills[level, 2], Skills[level, 3], Skills[level, 4], 0, 0);
+        }
+        MercsRandomMissions.ShowError(writer.End(file));
+    }
+}
