@@ -124,9 +124,11 @@ public sealed class ShellMain : MonoBehaviour
             MWArchive.Instance.Open(GameFiles.Prj);
         }
         Prj = MWArchive.Instance.Prj;
-        TitleFont = Font(TitleFontItem);
-        ButtonFont = Font(ButtonFontItem);
-        BodyFont = Font(BodyFontItem);
+        // Mercenaries has its own fonts (MercsShell's items), which its dialogs and window menu take too.
+        bool mercs = MechWarriorGames.Current == MechWarriorGame.Mercenaries;
+        TitleFont = Font(mercs ? MercsShell.TitleFontItem : TitleFontItem);
+        ButtonFont = Font(mercs ? MercsShell.ButtonFontItem : ButtonFontItem);
+        BodyFont = Font(mercs ? MercsShell.BodyFontItem : BodyFontItem);
         TextureDump.RunOnce();
         ShellVideo.CloseAll();
         ShellCursor.Create(View, Database);
