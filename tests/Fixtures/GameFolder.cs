@@ -38,6 +38,29 @@ namespace Tests.Fixtures
             .Add("PAL", "DAY.PAL", GameData.Pal())
             .Table(11, ("BEEP", 1), ("HUM", 2));
 
+        /// <summary>Makes the folder Ghost Bear's Legacy's too (GameFilesManifest's GBL folders and files beside the
+        /// classic ones, DATABASE.MW2 with its shell's items) and keeps GBL in gamefolder.txt as the last game.</summary>
+        public GameFolder Gbl()
+        {
+            foreach (string dir in new[] { "VFX", "LAUNCH", "GIDDI" }) Directory.CreateDirectory(Path.Combine(Game, dir));
+            foreach (string file in new[] { "DBSOUND.MW2", "INPUT.MAP", "GAMEKEY.MAP", "MW2DIF.CFG", "MW2SND.CFG" })
+                File.WriteAllBytes(Path.Combine(Game, file), GameData.Ints(0));
+            Write("DATABASE.MW2", ShellData.Gbl());
+            File.WriteAllText(Path.Combine(Data, "gamefolder.txt"), "last=Original\r\nlastgame=GBL\r\n[GBL:Original]\r\npath=" + Game + "\r\n");
+            return this;
+        }
+
+        /// <summary>Makes the folder Mercenaries' too (its folders and MW2DIF.CFG beside the classic ones, DATABASE.MW2
+        /// with its shell's items) and keeps Mercenaries in gamefolder.txt as the last game.</summary>
+        public GameFolder Mercs()
+        {
+            foreach (string dir in new[] { "RMG", "MISSIONS", "GIDDI" }) Directory.CreateDirectory(Path.Combine(Game, dir));
+            File.WriteAllBytes(Path.Combine(Game, "MW2DIF.CFG"), GameData.Ints(0));
+            Write("DATABASE.MW2", ShellData.Mercs());
+            File.WriteAllText(Path.Combine(Data, "gamefolder.txt"), "last=Original\r\nlastgame=Mercenaries\r\n[Mercenaries:Original]\r\npath=" + Game + "\r\n");
+            return this;
+        }
+
         /// <summary>Writes a file under the game folder.</summary>
         public void Write(string relative, byte[] data) => File.WriteAllBytes(Path.Combine(Game, relative), data);
 
