@@ -17,7 +17,7 @@ namespace Tests.Shell
             return (BitConverter.ToInt32(kept, pilot * 160 + 16), BitConverter.ToInt32(kept, pilot * 160 + 20));
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void PilotsAreReadFromTheGamesRosterFileAndWrittenBackAsTheyWere()
         {
             using var folder = GblFolder();
@@ -36,7 +36,7 @@ namespace Tests.Shell
             Assert.Equal(GameData.Cat(roster, ShellData.GblPilot("CID", 0)), File.ReadAllBytes(GameFiles.PilotRoster));
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void AWonMissionTakesThePilotAndItsStageOnALostOneCountsAndATrialWantsKills()
         {
             using var folder = GblFolder(("JESSBRF1", "Defend."), ("JESSDBFS", "Held."), ("CLAIBRF1", "Patrol."), ("CLAIDBFF", "Lost."),
@@ -86,7 +86,7 @@ namespace Tests.Shell
             Assert.Equal((13, 0), Kept(2));
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void TheCheatPilotNamesWidenTheCombatSimulatorsChassisList()
         {
             foreach (var (name, last) in new[] { ("PNCHP", "Tarantula"), ("knsskb@r^", "Elemental"), ("ACE", "Atlas") })

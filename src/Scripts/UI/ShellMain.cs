@@ -66,6 +66,9 @@ public sealed class ShellMain : MonoBehaviour
             // The Trials have no ready room: back to their own screen.
             { ShellMessage.ReadyRoom, (shell, from) => shell.Register(shell.SelectedCampaign == 2 ? MissionBriefingScreen.Draw(shell, from) : ReadyRoomScreen.Draw(shell, shell.SelectedCampaign, from)) },
             { ShellMessage.Briefing, (shell, from) => shell.Register(CampaignBriefingScreen.Draw(shell, shell.Scenario, shell.SelectedCampaign)) },
+            // The mech lab, Mechs being its own name for itself as where a screen came from, and the star's configuration.
+            { ShellMessage.MechBay, (shell, from) => shell.Register(MechBayScreen.Draw(shell, shell.SelectedCampaign, from)) },
+            { ShellMessage.StarConfig, (shell, from) => shell.Register(StarConfigScreen.Draw(shell, shell.SelectedCampaign)) },
             { ShellMessage.LaunchSim, (shell, from) => shell.LaunchSim(from) },
         };
 
@@ -121,9 +124,10 @@ public sealed class ShellMain : MonoBehaviour
             MWArchive.Instance.Open(GameFiles.Prj);
         }
         Prj = MWArchive.Instance.Prj;
-        TitleFont = Font(TitleFontItem);
-        ButtonFont = Font(ButtonFontItem);
-        BodyFont = Font(BodyFontItem);
+        bool gbl = MechWarriorGames.IsGhostBearsLegacy;
+        TitleFont = Font(gbl ? GblShell.TitleFontItem : TitleFontItem);
+        ButtonFont = Font(gbl ? GblShell.ButtonFontItem : ButtonFontItem);
+        BodyFont = Font(gbl ? GblShell.BodyFontItem : BodyFontItem);
         TextureDump.RunOnce();
         ShellVideo.CloseAll();
         ShellCursor.Create(View, Database);
@@ -143,7 +147,8 @@ public sealed class ShellMain : MonoBehaviour
             PostMessage(launchedFrom, ShellMessage.LaunchSim);
             return;
         }
-        PostMessage(ShellMessage.MainMenu, ShellMessage.None);
+        // Ghost Bear's Legacy opens on its title room.
+        PostMessage(gbl ? GblShell.Message(GblShell.Title) : ShellMessage.MainMenu, ShellMessage.None);
     }
 
     /// <summary>
@@ -387,6 +392,16 @@ public sealed class ShellMain : MonoBehaviour
         foreach (Action<bool> function in menuFunctions.ToArray())
         {
             function(false);
+        }
+        // Mercenaries routes its own screens first; it leaves Quit to the shell.
+        if (MechWarriorGames.Current == MechWarriorGame.Mercenaries && MercsShell.Dispatch(this, message, wParam))
+        {
+            return;
+        }
+        // Ghost Bear's Legacy its own too: its rooms and screens (1280 and up) and its main menu.
+        if (MechWarriorGames.IsGhostBearsLegacy && GblShell.Dispatch(this, message, wParam))
+        {
+            return;
         }
         if (Screens.TryGetValue(message, out Action<ShellMain, ShellMessage> open))
         {
