@@ -10,12 +10,6 @@ namespace Tests.Shell
     /// combat simulator, the launch and the debrief.</summary>
     public class GblShellTests
     {
-        // GblShell, and every GBL screen with it, builds once MechBayScreen does, which waits on the Mercenaries shell
-        // classes (MercsGame, MercsMech, MercsMechs, MercsShell, GameplayOptions.MoonBunnyEdition). Then ShellMain takes
-        // Ghost Bear's Legacy's fonts (GblShell.TitleFontItem, ButtonFontItem, BodyFontItem), opens on its title room
-        // (GblShell.Message(GblShell.Title)) and hands its messages to GblShell.Dispatch before its own switch.
-        internal const string Waiting = "GblShell waits on MechBayScreen, which waits on the Mercenaries shell classes";
-
         /// <summary>A Ghost Bear's Legacy folder whose archive holds each text as a story BWD ("XXXXBRF1" / "XXXXDBFS"...)
         /// named in the BWD name table.</summary>
         internal static GameFolder GblFolder(params (string name, string text)[] texts)
@@ -71,7 +65,7 @@ namespace Tests.Shell
             return line;
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void TitleRoomLeadsToTheRosterWhosePilotsAreKeptForTheNextStart()
         {
             using var folder = GblFolder();
@@ -119,7 +113,7 @@ namespace Tests.Shell
             Assert.Contains("SMK/aintro03.smk could not be played", errors);
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void TheMainMenuRoomIsThePilotsStagesAndEachExitGoesWhereItSays()
         {
             using var folder = GblFolder(("CLAIBRF1", "Patrol."));
@@ -160,7 +154,7 @@ namespace Tests.Shell
             Assert.Equal(13, Background());
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void TheMissionComputerBriefsSpeaksSetsTheStarAndLaunches()
         {
             using var folder = GblFolder(("CLAIBRF1", "Patrol the valley."));
@@ -197,7 +191,7 @@ namespace Tests.Shell
         private static readonly string[] SimulatorScenarios =
             { "jackscn1", "chedscn1", "edamscn1", "provscn1", "goudscn1", "colbscn1", "goatscn1", "whizscn1", "swisscn1" };
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void TheCombatSimulatorPicksOneOfItsNineScenariosLinksToTheMechLabAndLaunches()
         {
             using var folder = GblFolder(SimulatorScenarios.Select(s => (s.Substring(0, 4).ToUpperInvariant() + "DBFS", "Simulation over.")).ToArray());
@@ -225,7 +219,7 @@ namespace Tests.Shell
             Assert.Equal((2, 0), (BitConverter.ToInt32(kept, 16), BitConverter.ToInt32(kept, 20)));
         }
 
-        [Fact(Skip = Waiting)]
+        [Fact]
         public void TheDebriefFollowsTheWinMoviesAndTheLastMissionsWinEndsOnTheFinale()
         {
             using var folder = GblFolder(("CLAIBRF1", "Patrol."), ("CLAIDBFS", "Valley cleared."), ("NEWCBRF1", "Next trial."),

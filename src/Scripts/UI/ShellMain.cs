@@ -124,11 +124,12 @@ public sealed class ShellMain : MonoBehaviour
             MWArchive.Instance.Open(GameFiles.Prj);
         }
         Prj = MWArchive.Instance.Prj;
-        // Mercenaries has its own fonts (MercsShell's items), which its dialogs and window menu take too.
-        bool mercs = MechWarriorGames.Current == MechWarriorGame.Mercenaries;
-        TitleFont = Font(mercs ? MercsShell.TitleFontItem : TitleFontItem);
-        ButtonFont = Font(mercs ? MercsShell.ButtonFontItem : ButtonFontItem);
-        BodyFont = Font(mercs ? MercsShell.BodyFontItem : BodyFontItem);
+        // Mercenaries and Ghost Bear's Legacy have their own fonts (MercsShell's, GblShell's items), which their
+        // dialogs and window menu take too.
+        bool mercs = MechWarriorGames.Current == MechWarriorGame.Mercenaries, gbl = MechWarriorGames.IsGhostBearsLegacy;
+        TitleFont = Font(mercs ? MercsShell.TitleFontItem : gbl ? GblShell.TitleFontItem : TitleFontItem);
+        ButtonFont = Font(mercs ? MercsShell.ButtonFontItem : gbl ? GblShell.ButtonFontItem : ButtonFontItem);
+        BodyFont = Font(mercs ? MercsShell.BodyFontItem : gbl ? GblShell.BodyFontItem : BodyFontItem);
         TextureDump.RunOnce();
         ShellVideo.CloseAll();
         ShellCursor.Create(View, Database);
@@ -148,7 +149,8 @@ public sealed class ShellMain : MonoBehaviour
             PostMessage(launchedFrom, ShellMessage.LaunchSim);
             return;
         }
-        PostMessage(ShellMessage.MainMenu, ShellMessage.None);
+        // Ghost Bear's Legacy opens on its title room.
+        PostMessage(gbl ? GblShell.Message(GblShell.Title) : ShellMessage.MainMenu, ShellMessage.None);
     }
 
     /// <summary>
@@ -395,6 +397,11 @@ public sealed class ShellMain : MonoBehaviour
         }
         // Mercenaries routes its own screens first; it leaves Quit to the shell.
         if (MechWarriorGames.Current == MechWarriorGame.Mercenaries && MercsShell.Dispatch(this, message, wParam))
+        {
+            return;
+        }
+        // Ghost Bear's Legacy its own too: its rooms and screens (1280 and up) and its main menu.
+        if (MechWarriorGames.IsGhostBearsLegacy && GblShell.Dispatch(this, message, wParam))
         {
             return;
         }
