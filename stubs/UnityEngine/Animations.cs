@@ -11,15 +11,14 @@ namespace UnityEngine.Animations
         public float weight { get; set; }
     }
 
-    public sealed class PositionConstraint : Behaviour
+    /// <summary>What the two constraints share: their sources, weight and whether they act.</summary>
+    public abstract class Constraint : Behaviour
     {
         private readonly List<ConstraintSource> m_Sources = new List<ConstraintSource>();
 
         public float weight { get; set; } = 1f;
         public bool constraintActive { get; set; }
         public bool locked { get; set; }
-        public Vector3 translationAtRest { get; set; }
-        public Vector3 translationOffset { get; set; }
         public int sourceCount => m_Sources.Count;
 
         public void GetSources(List<ConstraintSource> sources)
@@ -35,27 +34,15 @@ namespace UnityEngine.Animations
         }
     }
 
-    public sealed class RotationConstraint : Behaviour
+    public sealed class PositionConstraint : Constraint
     {
-        private readonly List<ConstraintSource> m_Sources = new List<ConstraintSource>();
+        public Vector3 translationAtRest { get; set; }
+        public Vector3 translationOffset { get; set; }
+    }
 
-        public float weight { get; set; } = 1f;
-        public bool constraintActive { get; set; }
-        public bool locked { get; set; }
+    public sealed class RotationConstraint : Constraint
+    {
         public Vector3 rotationAtRest { get; set; }
         public Vector3 rotationOffset { get; set; }
-        public int sourceCount => m_Sources.Count;
-
-        public void GetSources(List<ConstraintSource> sources)
-        {
-            sources.Clear();
-            sources.AddRange(m_Sources);
-        }
-
-        public void SetSources(List<ConstraintSource> sources)
-        {
-            m_Sources.Clear();
-            m_Sources.AddRange(sources);
-        }
     }
 }
