@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using MWImporter;
-namespace QUANEREL.Engine {
   public sealed partial class MechPilot : MonoBehaviour, ICockpitMech {
     bool CollideWithMechs(ref int p_x, ref int p_y, ref int p_z, ref MechPilot p_hit) {
       int pilotIndex = player.Index;
@@ -526,4 +525,3 @@ namespace QUANEREL.Engine {
       }
     }
   }
-}
