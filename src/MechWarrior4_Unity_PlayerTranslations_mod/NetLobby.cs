@@ -780,7 +780,7 @@ public sealed class NetLobby
         while ((size = Take(() => MekNetNative.MekNet_ServerReceive(buffer, buffer.Length))) > 0)
             HandleServer(size);
         while ((size = Take(() => MekNetNative.MekNet_TakeSignal(out to, buffer, buffer.Length))) > 0)
-            Send(new NetProtocol.Writer(NetProtocol.Msg.Signal).U64(to).Blob(buffer, size));
+            Send(new NetProtocol.Writer(NetProtocol.Msg.SignalTo).U64(to).Blob(buffer, size));
         while ((size = Take(() => MekNetNative.MekNet_P2PReceive(out from, buffer, buffer.Length))) > 0)
         {
             lastHeard[from] = Time.unscaledTime;
@@ -943,7 +943,7 @@ public sealed class NetLobby
                 joiners[net_id] = name;
                 joinOrder.Remove(net_id);
                 joinOrder.Add(net_id);
-                joinerStates[net_id] = NetProtocol.PeerState.Pending;
+                joinerStates[net_id] = NetProtocol.PeerState.Connecting;
                 Say(name + " is joining");
                 RebuildRoom();
                 SendStatus();

@@ -177,6 +177,20 @@ public sealed class ShellMain : MonoBehaviour
         SceneManager.LoadScene("MainMenu");
     }
 
+    /// <summary>A network match is over: the shell again, at its main menu, which brings the parked lobby back
+    /// (NetLobbyScreen).</summary>
+    public static void ReturnFromNetMatch()
+    {
+        returning = false;
+        SceneManager.LoadScene("MainMenu");
+    }
+
+    /// <summary>A movie has played out: the shell again, at its main menu.</summary>
+    public static void ReturnFromMovie()
+    {
+        ReturnFromNetMatch();
+    }
+
     /// <summary>
     /// Settles the game, the edition and the data folder from the command line (-game=NAME, -edition=KEY,
     /// -gamefolder=PATH) and, for what it doesn't give, from what GameFiles kept. A folder given is kept once it

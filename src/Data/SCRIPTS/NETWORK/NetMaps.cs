@@ -12,7 +12,7 @@ public static class NetMaps
   public static string NetPrjIn(string folder, GameEdition edition) => GameFiles.LocateIn(folder, edition, NetPrj);
 
   /// <summary>Whether the PRJ holds the scenario for this map code.</summary>
-  public static bool HasScenario(PrjFile prj, string code) => prj != null && !string.IsNullOrEmpty(code) && PrjCache.FindResourceIdByName(prj, MWResType.SCN, code + "SCN1") >= 0;
+  public static bool HasScenario(PrjFile prj, string code) => prj != null && !string.IsNullOrEmpty(code) && PrjCache.FindResourceIdByName(prj, PrjTable.Bwd, code + "SCN1") >= 0;
 
   public static List<Map> Load(PrjFile prj)
   {
@@ -142,7 +142,7 @@ public static class NetMaps
 
   private static string Ntxt(PrjFile prj, string name)
   {
-    int index = prj.FindResourceIdByName(MWResType.NTXT, name);
+    int index = prj.FindResourceIdByName(PrjTable.Ntxt, name);
     if (index < 0)
       return null;
 
