@@ -919,7 +919,7 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             return null;
         }
-        int[] resourceIds = p_prj.GetResourceIds("PAL");
+        var resourceIds = p_prj.GetResourceIds("PAL");
         foreach (int num in resourceIds)
         {
             string resourceName = p_prj.GetResourceName("PAL", num);

@@ -68,7 +68,7 @@ public sealed class SoccerFieldEditable : MonoBehaviour
 
     public float Floor
     {
-        get { return Ground(field.spawnX, field.spawnZ); }
+        get { return Ground(this.field.spawnX, this.field.spawnZ); }
     }
 
     void OnDrawGizmos()
