@@ -1,0 +1,150 @@
+using Tests.Fixtures;
+using Xunit;
+
+namespace Tests.Net
+{
+    /// <summary>The network lobby's jobs between two NetLobby instances in this process (each on its own thread,
+    /// so each its own MekNet endpoint) over the lobby server stand-in.</summary>
+    public class NetLobbyTests
+    {
+        /// <summary>A port of the tests' own, so that a lobby server started by hand on 3057 is left alone.</summary>
+        private const int Port = 3157;
+        private const string Address = "127.0.0.1:3157";
+
+        private static LobbyServer.Server Server()
+        {
+            var server = new LobbyServer.Server(Port) { Log = _ => { } };
+            Assert.True(server.Start(), server.Error);
+            return server;
+        }
+
+        private static void Connect(LobbyThread player, string callsign)
+        {
+            Assert.True(player.Do(() => player.Lobby.Connect(Address, callsign, 0)));
+            LobbyThread.Until(() => player.Lobby.State != NetLobby.Phase.Connecting, player);
+        }
+
+        /// <summary>Both in the host's room, the joiner connected to the host.</summary>
+        private static void Meet(LobbyThread host, LobbyThread joiner, string password, string given)
+        {
+            host.Do(() => host.Lobby.HostGame("Arena", 4, password, 0));
+            LobbyThread.Until(() => host.Lobby.State == NetLobby.Phase.Room && joiner.Lobby.Games.Count == 1, host, joiner);
+            joiner.Do(() => joiner.Lobby.JoinGame(joiner.Lobby.Games[0], given));
+            LobbyThread.Until(() => host.Lobby.Room.Count == 2 && host.Lobby.Room.TrueForAll(p => p.State == NetProtocol.PeerState.Connected)
+                && joiner.Lobby.Room.Exists(p => p.IsHost && p.State == NetProtocol.PeerState.Connected), host, joiner);
+        }
+
+        [Fact]
+        public void ConnectsListsGamesAndGoesOfflineWhenTheServerGoes()
+        {
+            var server = Server();
+            using var alpha = new LobbyThread();
+            using var bravo = new LobbyThread();
+            Connect(alpha, "ALPHA");
+            Connect(bravo, "BRAVO");
+            Assert.Equal(NetLobby.Phase.Lobby, alpha.Lobby.State);
+            Assert.Empty(bravo.Lobby.Games);
+
+            alpha.Do(() => alpha.Lobby.HostGame("Arena", 4, "", 0));
+            LobbyThread.Until(() => bravo.Lobby.Games.Count == 1, alpha, bravo);
+            NetLobby.GameInfo game = bravo.Lobby.Games[0];
+            Assert.Equal(("Arena", "ALPHA", 1, 4, false), (game.Name, game.Host, game.Players, game.MaxPlayers, game.Locked));
+
+            server.Dispose();
+            LobbyThread.Until(() => alpha.Lobby.State == NetLobby.Phase.Offline && bravo.Lobby.State == NetLobby.Phase.Offline, alpha, bravo);
+            Assert.Contains("!The lobby server is shutting down", bravo.Said);
+        }
+
+        [Theory]
+        [InlineData("", "!Enter a callsign")]
+        [InlineData("SIXTEEN_LETTERS_", "!Callsigns are at most 15 characters")]
+        [InlineData("alpha", "!The callsign alpha is already in the lobby")]
+        public void AWrongCallsignIsRefused(string callsign, string refusal)
+        {
+            using var server = Server();
+            using var alpha = new LobbyThread();
+            using var other = new LobbyThread();
+            Connect(alpha, "ALPHA");
+            Connect(other, callsign);
+            LobbyThread.Until(() => other.Lobby.State == NetLobby.Phase.Offline, other);
+            Assert.Equal(refusal, other.Said[other.Said.Count - 1]);
+        }
+
+        [Fact]
+        public void HostsJoinsWithThePasswordChatsAndLeaves()
+        {
+            using var server = Server();
+            using var alpha = new LobbyThread();
+            using var bravo = new LobbyThread();
+            Connect(alpha, "ALPHA");
+            Connect(bravo, "BRAVO");
+
+            // A wrong password is refused and leaves the joiner in the lobby.
+            alpha.Do(() => alpha.Lobby.HostGame("Arena", 4, "secret", 0));
+            LobbyThread.Until(() => bravo.Lobby.Games.Count == 1 && bravo.Lobby.Games[0].Locked, alpha, bravo);
+            bravo.Do(() => bravo.Lobby.JoinGame(bravo.Lobby.Games[0], "guess"));
+            LobbyThread.Until(() => bravo.Said.Contains("!Wrong password"), alpha, bravo);
+            Assert.Equal(NetLobby.Phase.Lobby, bravo.Lobby.State);
+
+            bravo.Do(() => bravo.Lobby.JoinGame(bravo.Lobby.Games[0], "secret"));
+            LobbyThread.Until(() => alpha.Lobby.Room.Count == 2 && bravo.Lobby.Room.Exists(p => p.IsHost && p.State == NetProtocol.PeerState.Connected)
+                && alpha.Lobby.Room.TrueForAll(p => p.State == NetProtocol.PeerState.Connected), alpha, bravo);
+            Assert.Equal(new[] { "ALPHA", "BRAVO" }, alpha.Lobby.Room.ConvertAll(p => p.Callsign));
+            Assert.Equal(new[] { "ALPHA", "BRAVO" }, bravo.Lobby.Room.ConvertAll(p => p.Callsign));
+
+            bravo.Do(() => bravo.Lobby.SendChat("hello"));
+            alpha.Do(() => alpha.Lobby.SendChat("welcome"));
+            LobbyThread.Until(() => alpha.Chats.Contains("BRAVO: hello") && bravo.Chats.Contains("ALPHA: welcome"), alpha, bravo);
+
+            bravo.Do(bravo.Lobby.LeaveRoom);
+            LobbyThread.Until(() => alpha.Lobby.Room.Count == 1 && bravo.Lobby.State == NetLobby.Phase.Lobby, alpha, bravo);
+        }
+
+        [Fact]
+        public void ChoicesAndTheHostsSettingsReachTheOtherSide()
+        {
+            using var server = Server();
+            using var alpha = new LobbyThread();
+            using var bravo = new LobbyThread();
+            alpha.Do(() => alpha.Lobby.SetCatalog(new HashSet<string> { "TIMBER WOLF", "MAD DOG" }, new HashSet<string> { "EN00" }));
+            bravo.Do(() => bravo.Lobby.SetCatalog(new HashSet<string> { "TIMBER WOLF", "SUMMONER" }, new HashSet<string> { "EN00" }));
+            Connect(alpha, "ALPHA");
+            Connect(bravo, "BRAVO");
+            Meet(alpha, bravo, "", "");
+
+            // Only the chassis both have are shared; a mech the other lacks is marked.
+            LobbyThread.Until(() => bravo.Lobby.SharedChassis.SetEquals(new[] { "TIMBER WOLF" }), alpha, bravo);
+            Assert.Equal(new[] { "TIMBER WOLF" }, alpha.Lobby.SharedChassis);
+            bravo.Do(() => bravo.Lobby.SetMech("Summoner", "SUM00STD", 45, NetProtocol.NoFaction, "SUMMONER", "sum00std"));
+            LobbyThread.Until(() => Player(alpha, "BRAVO").Unshared, alpha, bravo);
+            bravo.Do(() => bravo.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std"));
+            LobbyThread.Until(() => Player(alpha, "BRAVO").Mech == "Timber Wolf - TBR00STD" && !Player(alpha, "BRAVO").Unshared, alpha, bravo);
+            Assert.Equal(75, Player(alpha, "BRAVO").Tons);
+
+            // The host's map and rules.
+            alpha.Do(() =>
+            {
+                alpha.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
+                alpha.Lobby.SetSettings("Arena (31st)", "EN00", 60, "EN00", true);
+                alpha.Lobby.SetMatchRules(false, true, 5);
+            });
+            LobbyThread.Until(() => bravo.Lobby.MapCode == "EN00" && !bravo.Lobby.Regenerate, alpha, bravo);
+            Assert.Equal(("Arena (31st)", 60, true, true, 5), (bravo.Lobby.MapName, bravo.Lobby.TonnageLimit, bravo.Lobby.TeamMode, bravo.Lobby.SpawnProtection, bravo.Lobby.SoccerMinutes));
+
+            // Team, spectator and ready.
+            int other = 1 - Player(alpha, "BRAVO").Team;
+            bravo.Do(() => bravo.Lobby.RequestTeam(other));
+            LobbyThread.Until(() => Player(alpha, "BRAVO").Team == other && bravo.Lobby.Team == other, alpha, bravo);
+            bravo.Do(() => bravo.Lobby.SetSpectator(true));
+            LobbyThread.Until(() => Player(alpha, "BRAVO").Spectator, alpha, bravo);
+            bravo.Do(() => bravo.Lobby.SetSpectator(false));
+            LobbyThread.Until(() => !Player(alpha, "BRAVO").Spectator, alpha, bravo);
+            Assert.Equal("Waiting for every player to be ready", alpha.Do(alpha.Lobby.LaunchBlocked));
+            bravo.Do(() => bravo.Lobby.SetReady(true));
+            LobbyThread.Until(() => Player(alpha, "BRAVO").Ready, alpha, bravo);
+            Assert.Null(alpha.Do(alpha.Lobby.LaunchBlocked));
+        }
+
+        private static NetLobby.RoomPlayer Player(LobbyThread viewer, string callsign) => viewer.Lobby.Room.Find(p => p.Callsign == callsign);
+    }
+}
