@@ -37,7 +37,7 @@ namespace Tests.Net
         [Fact]
         public void ConnectsListsGamesAndGoesOfflineWhenTheServerGoes()
         {
-            var server = Server();
+            using var server = Server();
             using var alpha = new LobbyThread();
             using var bravo = new LobbyThread();
             Connect(alpha, "ALPHA");

@@ -13,9 +13,10 @@ using UnityEngine;
 public static class NetLobbyScreen {
 	const int Margin = 4;
 
-	/// The settings the lobby keeps between runs.
-	const string AddressKey = "NetLobbyAddress";
-	const string CallsignKey = "NetLobbyCallsign";
+	/// The settings the lobby keeps between runs: the lobby server's address, and the callsign, which WindowTitle
+	/// puts on the window at the start.
+	const string AddressKey = "NetMek.Address";
+	const string CallsignKey = "NetMek.Callsign";
 
 	/// Whether the lobby is up.
 	public static bool Open { get; private set; }
