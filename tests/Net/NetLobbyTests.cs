@@ -4,7 +4,8 @@ using Xunit;
 namespace Tests.Net
 {
     /// <summary>The network lobby's jobs between two NetLobby instances in this process (each on its own thread,
-    /// so each its own MekNet endpoint) over the lobby server stand-in.</summary>
+    /// so each its own MekNet endpoint) over the lobby server stand-in, on a fixture game folder (the lobby beeps
+    /// with the archive's sounds).</summary>
     public class NetLobbyTests
     {
         /// <summary>A port of the tests' own, so that a lobby server started by hand on 3057 is left alone.</summary>
@@ -37,6 +38,7 @@ namespace Tests.Net
         [Fact]
         public void ConnectsListsGamesAndGoesOfflineWhenTheServerGoes()
         {
+            using var folder = new GameFolder(GameFolder.Archive());
             using var server = Server();
             using var alpha = new LobbyThread();
             using var bravo = new LobbyThread();
@@ -61,6 +63,7 @@ namespace Tests.Net
         [InlineData("alpha", "!The callsign alpha is already in the lobby")]
         public void AWrongCallsignIsRefused(string callsign, string refusal)
         {
+            using var folder = new GameFolder(GameFolder.Archive());
             using var server = Server();
             using var alpha = new LobbyThread();
             using var other = new LobbyThread();
@@ -73,6 +76,7 @@ namespace Tests.Net
         [Fact]
         public void HostsJoinsWithThePasswordChatsAndLeaves()
         {
+            using var folder = new GameFolder(GameFolder.Archive());
             using var server = Server();
             using var alpha = new LobbyThread();
             using var bravo = new LobbyThread();
@@ -103,6 +107,7 @@ namespace Tests.Net
         [Fact]
         public void ChoicesAndTheHostsSettingsReachTheOtherSide()
         {
+            using var folder = new GameFolder(GameFolder.Archive());
             using var server = Server();
             using var alpha = new LobbyThread();
             using var bravo = new LobbyThread();
