@@ -6,7 +6,8 @@
  * connecting hands out (MekNet_TakeSignal) a signal with its address, the game carries it through the lobby server,
  * and the listening side (MekNet_ReceivedSignal) connects back. STUN and TURN settings are accepted and unused.
  *
- * Everything is done in the calls; MekNet_Poll receives, resends, pings and times out. Each thread that calls in is
+ * Everything is done in the calls; MekNet_Poll receives, resends, pings and times out. The lobby server's closing
+ * of the link is told (EventServerClosed) once the messages it sent before it have been read. Each thread that calls in is
  * its own endpoint with its own socket and net id: a Player uses it from its main thread only, and a test can run
  * two lobbies on two threads of one process.
  *
@@ -74,6 +75,7 @@ typedef struct Conn {
     struct sockaddr_in addr;
     double started, last_heard, last_ping, last_connect;
     int ping_ms;
+    const char *closing;         /* the server's close, told once its messages have been read */
     uint32_t send_seq;
     Fragment *flight, *flight_tail;   /* sent, not yet acknowledged */
     Fragment *waiting, *waiting_tail; /* not yet sent */
@@ -405,7 +407,7 @@ static void receive_packet(const unsigned char *p, int size, const struct sockad
         connected(c);
         return;
     }
-    if (c == NULL) return;
+    if (c == NULL || c->closing) return;
     c->last_heard = now();
     switch (kind)
     {
@@ -435,13 +437,19 @@ static void receive_packet(const unsigned char *p, int size, const struct sockad
             }
             break;
         case PacketClose:
-            closed(c, c->server ? "the lobby server closed the connection" : "closed by the peer");
+            if (c->server) c->closing = "the lobby server closed the connection";
+            else closed(c, "closed by the peer");
             break;
     }
 }
 
 static void tick(Conn *c, double t)
 {
+    if (c->closing)
+    {
+        if (g->server_in.head == NULL) closed(c, c->closing);
+        return;
+    }
     if (!c->connected)
     {
         if (t - c->started > CONNECT_TIMEOUT)

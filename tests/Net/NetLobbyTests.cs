@@ -136,10 +136,10 @@ namespace Tests.Net
             LobbyThread.Until(() => bravo.Lobby.MapCode == "EN00" && !bravo.Lobby.Regenerate, alpha, bravo);
             Assert.Equal(("Arena (31st)", 60, true, true, 5), (bravo.Lobby.MapName, bravo.Lobby.TonnageLimit, bravo.Lobby.TeamMode, bravo.Lobby.SpawnProtection, bravo.Lobby.SoccerMinutes));
 
-            // Team, spectator and ready.
-            int other = 1 - Player(alpha, "BRAVO").Team;
-            bravo.Do(() => bravo.Lobby.RequestTeam(other));
-            LobbyThread.Until(() => Player(alpha, "BRAVO").Team == other && bravo.Lobby.Team == other, alpha, bravo);
+            // Team (one of two players can't leave a team of one), spectator and ready.
+            Assert.NotEqual(Player(alpha, "ALPHA").Team, Player(alpha, "BRAVO").Team);
+            bravo.Do(() => bravo.Lobby.RequestTeam(Player(alpha, "ALPHA").Team));
+            LobbyThread.Until(() => bravo.Said.Contains("!You can't leave your team: it would have no players"), alpha, bravo);
             bravo.Do(() => bravo.Lobby.SetSpectator(true));
             LobbyThread.Until(() => Player(alpha, "BRAVO").Spectator, alpha, bravo);
             bravo.Do(() => bravo.Lobby.SetSpectator(false));
