@@ -151,6 +151,12 @@ public sealed class SceneModel : MonoBehaviour
         public bool HorizonBand;
         public int HorizonBandHeight;
         public int HorizonIndex = -1;
+        /// <summary>What a jump jet's climb is divided by for its drag.</summary>
+        public int JumpJetDrag = 4;
+        /// <summary>The slope (16.16 sine) beyond which a mech on the ground slides.</summary>
+        public int SlideSlope = 0x8000;
+        /// <summary>Damaged parts are drawn brighter rather than darker (Titanium).</summary>
+        public bool BrightenDamage;
     }
 
     public sealed class StaticEntry
@@ -281,9 +287,23 @@ public sealed class SceneModel : MonoBehaviour
         return PlayerSide(p_a) == PlayerSide(p_b);
     }
 
-    /// <summary>The lead mech of a team: its leader while alive, else its first living member; -1 for none.</summary>
+    /// <summary>Each team's leader as chosen in the mission; -1 until one is.</summary>
+    private readonly Dictionary<int, int> teamLeaders = new Dictionary<int, int>();
+
+    public void SetTeamLeader(int p_team, int p_leader)
+    {
+        teamLeaders[p_team] = p_leader;
+    }
+
+    /// <summary>The lead mech of a team: the one chosen while it lives, else the star's leader, else its first
+    /// living member; -1 for none.</summary>
     public int TeamLeader(int p_team)
     {
+        if (teamLeaders.TryGetValue(p_team, out int chosen) && chosen >= 0 && chosen < Players.Count
+            && (Players[chosen].Flags & (PlayerDead | PlayerEjected)) == 0)
+        {
+            return chosen;
+        }
         int first = -1;
         foreach (Player player in Players)
         {
@@ -516,50 +536,87 @@ public sealed class SceneModel : MonoBehaviour
         return true;
     }
 
-    /// <summary>
-    /// Damage to the shape of a game thing; at no health left the thing is destroyed, its shape stops
-    /// colliding and its object gives way to the wrecked one, with an explosion at the point hit.
-    /// </summary>
+    /// <summary>Damage to the shape of a game thing, as a shot or a collision deals it (16.16 points); in a net
+    /// match it is reported to the other players too.</summary>
     public void DamageGameThing(int p_shooter, CollisionShape p_shape, int p_damage, FixVec p_at)
     {
         for (int i = 0; i < GameThings.Count; i++)
         {
+            if (GameThings[i].Shape == p_shape)
+            {
+                if (NetMatch.Active)
+                {
+                    NetMatchDriver.ThingDamaged(p_shooter, i, p_shape.Kind, p_damage, p_at);
+                }
+                DamageGameThing(p_shooter, i, p_shape.Kind, p_damage, p_at);
+                return;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Damage (16.16 points) to game thing p_thing; at no health left the thing is destroyed, its shape
+    /// stops colliding and its object gives way to its wreck, and the kill goes to the tally.
+    /// </summary>
+    public void DamageGameThing(int p_shooter, int p_thing, int p_kind, int p_damage, FixVec p_at)
+    {
+        if (p_thing < 0 || p_thing >= GameThings.Count)
+        {
+            return;
+        }
+        GameThing thing = GameThings[p_thing];
+        if ((thing.Flags & ThingDestroyed) != 0)
+        {
+            return;
+        }
+        thing.Health -= p_damage >> 16;
+        if (thing.Health > 0)
+        {
+            return;
+        }
+        thing.Flags |= ThingDestroyed;
+        ShapeCollision.Disable(thing.Shape);
+        Transform wreck = FindObject(thing.AlternateId);
+        if (wreck != null)
+        {
+            wreck.gameObject.SetActive(true);
+            if (thing.Object != null && thing.Object != wreck)
+            {
+                thing.Object.gameObject.SetActive(false);
+            }
+        }
+        int side = ThingSide(p_thing);
+        CareerRecord career = Combat.Career;
+        if (p_shooter == Combat.LocalPlayerId)
+        {
+            if (side == 0) career.DirectFriendlyThingKills++;
+            else if (side == 1) career.DirectThingKills++;
+            else career.DirectNeutralThingKills++;
+        }
+        else if (p_shooter >= 0 && p_shooter < Players.Count && Players[p_shooter].Team == LocalStar)
+        {
+            if (side == 0) career.TeamFriendlyThingKills++;
+            else if (side == 1) career.TeamThingKills++;
+            else career.TeamNeutralThingKills++;
+        }
+    }
+
+    /// <summary>Splash damage: every standing thing whose shape reaches within p_radius (16.16 units) of p_at
+    /// takes p_rate for the step.</summary>
+    public void DamageThingsInRadius(int p_owner, FixVec p_at, long p_radius, int p_rate)
+    {
+        for (int i = 0; i < GameThings.Count; i++)
+        {
             GameThing thing = GameThings[i];
-            if (thing.Shape != p_shape || (thing.Flags & ThingDestroyed) != 0)
+            if ((thing.Flags & ThingDestroyed) != 0 || thing.Shape == null)
             {
                 continue;
             }
-            thing.Health -= p_damage >> 16;
-            if (thing.Health > 0)
+            if ((thing.Shape.FxCenter - p_at).ApproxLength < thing.Shape.FxRadius + p_radius)
             {
-                return;
+                long damage = (long)p_rate * SimClock.Delta;
+                DamageGameThing(p_owner, i, thing.Shape.Kind, (int)Math.Min(damage, int.MaxValue), p_at);
             }
-            thing.Flags |= ThingDestroyed;
-            ShapeCollision.Disable(p_shape);
-            Transform wreck = FindObject(thing.AlternateId);
-            if (wreck != null)
-            {
-                wreck.gameObject.SetActive(true);
-                if (thing.Object != null && thing.Object != wreck)
-                {
-                    thing.Object.gameObject.SetActive(false);
-                }
-            }
-            int side = ThingSide(i);
-            CareerRecord career = Combat.Career;
-            if (p_shooter == Combat.LocalPlayerId)
-            {
-                if (side == 0) career.DirectFriendlyThingKills++;
-                else if (side == 1) career.DirectThingKills++;
-                else career.DirectNeutralThingKills++;
-            }
-            else if (p_shooter >= 0 && p_shooter < Players.Count && Players[p_shooter].Team == LocalStar)
-            {
-                if (side == 0) career.TeamFriendlyThingKills++;
-                else if (side == 1) career.TeamThingKills++;
-                else career.TeamNeutralThingKills++;
-            }
-            return;
         }
     }
 

@@ -57,9 +57,9 @@ public static class WorldBuilder
             return 0;
         }
         string name = System.IO.Path.GetFileNameWithoutExtension(p_file);
-        for (int i = 0; i < StarBuilder.FormationOptions.Length; i++)
+        for (int i = 0; i < StarState.FormationOptions.Length; i++)
         {
-            if (string.Equals(StarBuilder.FormationOptions[i].File, name, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(StarState.FormationOptions[i].File, name, StringComparison.OrdinalIgnoreCase))
             {
                 return i;
             }
@@ -163,6 +163,8 @@ public static class WorldBuilder
             yield return null;
         }
         ResolveObjectives(world);
+        root.AddComponent<WorldEntities>().SetStatics(WorldEntities.StaticsAsEntities);
+        world.Settings.BrightenDamage = GameEditions.IsTitanium(AssetSource.World.Edition);
 
         if (p_environment != null)
         {
@@ -246,11 +248,11 @@ public static class WorldBuilder
                     block.SetParent(p_root, false);
                     block.localPosition = (Vector3)place / 100f;
                     block.localRotation = Quaternion.Euler(0f, heading / 65536f, 0f);
-                    Vector3 at = new Vector3(record.S32(8), record.S32(12), record.S32(16));
+                    Vector3 corner = new Vector3(record.S32(8), record.S32(12), record.S32(16));
                     Vector3 size = new Vector3(record.S32(20), record.S32(24), record.S32(28));
                     p_world.Blocks.Add(new SceneModel.Block
                     {
-                        Min = at, Max = at + size,
+                        Min = corner, Max = corner + size,
                         Matrix = Matrix4x4.TRS(place, block.localRotation, Vector3.one),
                     });
                     break;

@@ -18,6 +18,9 @@ public sealed class CollisionShape
 
 	public int Kind;
 
+	/// <summary>The shape kind of the object's record: 0x50 smashable, 0x70 shattering, 0xA0 glass...</summary>
+	public int KindType => Kind & 0xF0;
+
 	public int Owner = -1;
 
 	public int PartId;
