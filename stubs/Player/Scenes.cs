@@ -18,7 +18,11 @@ namespace Player
         private static readonly Dictionary<string, Action> Table = new Dictionary<string, Action>
         {
             { "MainMenu", Shell },
-            { "World", () => { } },
+            { "World", World },
+            // The viewers read the archive themselves; they look at the world through the main camera.
+            { "MechViewer", () => { Sun(); MainCamera(); Tool(typeof(MechViewer), false); } },
+            { "WorldViewer", () => { Sun(); Tool(typeof(WorldViewer), false, ("environment", Environment()),
+                ("freeCamera", MainCamera().AddComponent<FreeCamera>()), ("autoLoad", GameArgument("-world="))) } },
             // The tool scenes: each MonoBehaviour with the references it declares; MWOVisualizer opens
             // the archive for the tools that read it without opening it.
             { "TextureViewer", () => Tool(typeof(TextureViewer), false, ("quad", Quad()), ("text", Text())) },
@@ -66,6 +70,31 @@ namespace Player
             shell.AddComponent<ShellView>();
             shell.AddComponent<ShellMain>();
         }
+
+        /// <summary>The World scene: WorldScene with its environment and its free camera, which carries the
+        /// cockpit camera the cockpit attaches to.</summary>
+        private static void World()
+        {
+            GameObject camera = MainCamera();
+            camera.AddComponent<CockpitCamera>();
+            Tool(typeof(WorldScene), false, ("environment", Environment()), ("freeCamera", camera.AddComponent<FreeCamera>()));
+        }
+
+        /// <summary>The main camera, tagged as Unity's scenes tag it.</summary>
+        private static GameObject MainCamera()
+        {
+            GameObject camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
+            return camera;
+        }
+
+        private static WorldEnvironment Environment() => new GameObject("Environment").AddComponent<WorldEnvironment>();
+
+        private static void Sun() => new GameObject("Sun").AddComponent<Light>().type = LightType.Directional;
+
+        /// <summary>The value of a game argument given as NAME=value, or null.</summary>
+        private static string GameArgument(string prefix) =>
+            System.Environment.GetCommandLineArgs().FirstOrDefault(a => a.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))?.Substring(prefix.Length);
 
         private static TextMesh Text() => new GameObject("Text").AddComponent<TextMesh>();
 
