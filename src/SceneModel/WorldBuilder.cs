@@ -148,12 +148,7 @@ public static class WorldBuilder
         yield return LoadSteps.NextFrame;
 
         p_status?.Invoke("Placing the world");
-        ReadRecords(world, prj, records, root.transform);
-        world.SetTeamFormation(0, FormationOf(p_playerFormation));
-        for (int team = 1; team < world.TeamSides.Count; team++)
-        {
-            world.SetTeamFormation(team, FormationOf(p_otherFormation));
-        }
+        ReadRecords(world, prj, records, root.transform, p_playerFormation, p_otherFormation);
         yield return LoadSteps.NextFrame;
 
         p_status?.Invoke("Building mechs");
@@ -219,7 +214,8 @@ public static class WorldBuilder
     }
 
     /// <summary>Decodes the mission's records into the model.</summary>
-    private static void ReadRecords(SceneModel p_world, PrjFile p_prj, List<BwdRecord> p_records, Transform p_root)
+    private static void ReadRecords(SceneModel p_world, PrjFile p_prj, List<BwdRecord> p_records, Transform p_root,
+        string p_playerFormation, string p_otherFormation)
     {
         Vector3Int place = Vector3Int.zero;
         int heading = 0;
@@ -234,7 +230,7 @@ public static class WorldBuilder
                     for (int at = 8; at + 24 <= record.Size; at += 24)
                     {
                         p_world.TeamSides.Add(record.S32(at + 4));
-                        p_world.TeamFormations.Add(0);
+                        p_world.TeamFormations.Add(FormationOf(Text(record, at + 8, 16)));
                     }
                     break;
                 case "BLKX":
@@ -271,7 +267,6 @@ public static class WorldBuilder
                         AlternateId = record.S16(10),
                         Team = record.S16(12),
                         Health = record.S16(24),
-                        Flags = record.S16(26),
                         Name = record.Text(32),
                     });
                     break;
@@ -310,12 +305,6 @@ public static class WorldBuilder
                         Name = record.Text(36),
                         Used = 1,
                     });
-                    if (!p_world.Settings.HasStart)
-                    {
-                        p_world.Settings.HasStart = true;
-                        p_world.Settings.StartPosition = new Vector3(record.S32(8), record.S32(12) + 1000, record.S32(16));
-                        p_world.Settings.StartAngles = new Vector2(0f, -record.S16(22) / 65.535f);
-                    }
                     break;
                 case "MTBL":
                     p_world.Missions.Add(ReadMission(record));
@@ -340,6 +329,18 @@ public static class WorldBuilder
                 p_world.TeamFormations.Add(0);
             }
         }
+        SceneModel.Player local = p_world.Players.Find(p => p.Ai == 0);
+        p_world.LocalStar = local != null ? local.Team : 0;
+        // The shell's formations stand in for the stars' own: -of= the player's star's, -oe= the others'.
+        for (int team = 0; team < p_world.TeamSides.Count; team++)
+        {
+            string formation = team == p_world.LocalStar ? p_playerFormation : p_otherFormation;
+            if (!string.IsNullOrEmpty(formation))
+            {
+                p_world.SetTeamFormation(team, FormationOf(formation));
+            }
+        }
+        PlacePlayers(p_world);
         foreach (SceneModel.GameThing thing in p_world.GameThings)
         {
             foreach (SceneModel.StaticEntry entry in p_world.Statics)
@@ -367,6 +368,54 @@ public static class WorldBuilder
             }
         }
     }
+
+    /// <summary>
+    /// Each star's leader stands on the star's start nav (the first nav point of its group), facing
+    /// the nav's way, and the others take their places in the star's formation behind it; a star
+    /// without a start nav stays where its blocks put it. The start view is the player's eye, else the
+    /// first nav's.
+    /// </summary>
+    private static void PlacePlayers(SceneModel p_world)
+    {
+        foreach (SceneModel.Player player in p_world.Players)
+        {
+            if (player.Index != p_world.TeamLeader(player.Team))
+            {
+                continue;
+            }
+            SceneModel.NavPoint start = p_world.Navs.Find(n => n.Team == player.Team);
+            if (start != null)
+            {
+                player.Position = start.Position;
+                player.Heading = start.Heading;
+            }
+        }
+        foreach (SceneModel.Player player in p_world.Players)
+        {
+            if (p_world.GetTeamSlotPosition(player.Index, out int x, out int z, out int y))
+            {
+                SceneModel.Player leader = p_world.Players[p_world.TeamLeader(player.Team)];
+                player.Position = new Vector3Int(x, y, z);
+                player.Heading = leader.Heading;
+            }
+        }
+        SceneModel.Player local = p_world.Players.Find(p => p.Ai == 0);
+        if (local != null)
+        {
+            p_world.Settings.HasStart = true;
+            p_world.Settings.StartPosition = local.Position + new Vector3(0f, EyeHeight, 0f);
+            p_world.Settings.StartAngles = new Vector2(local.Heading / 65536f, 0f);
+        }
+        else if (p_world.Navs.Count > 0)
+        {
+            p_world.Settings.HasStart = true;
+            p_world.Settings.StartPosition = p_world.Navs[0].Position + new Vector3(0f, EyeHeight, 0f);
+            p_world.Settings.StartAngles = new Vector2(p_world.Navs[0].Heading / 65536f, 0f);
+        }
+    }
+
+    /// <summary>How far above the feet the start view is, in units.</summary>
+    private const int EyeHeight = 1000;
 
     /// <summary>An MTBL record: the star's id and time limit, then 151-byte objectives from byte 38.</summary>
     private static SceneModel.StarMission ReadMission(BwdRecord p_record)
