@@ -55,7 +55,7 @@ public sealed class SceneModel : MonoBehaviour
         public int Ai;
         /// <summary>Gunnery, leash range, rest alert range, alert range, piloting, and three more words.</summary>
         public int[] AiParams = new int[8];
-        /// <summary>The chassis BWD, without extension.</summary>
+        /// <summary>The chassis BWD, as the archive names it (TIMBRWLF.BWD).</summary>
         public string Chassis;
         /// <summary>The variant (MEK) name.</summary>
         public string Config;
@@ -194,6 +194,8 @@ public sealed class SceneModel : MonoBehaviour
     /// <summary>Each star's disposition to the player's star (0 friendly, 1 enemy, 2 neutral), and its formation.</summary>
     public readonly List<int> TeamSides = new List<int>();
     public readonly List<int> TeamFormations = new List<int>();
+    /// <summary>Each star's faction, for its mechs' colours.</summary>
+    public readonly List<int> TeamFactions = new List<int>();
 
     /// <summary>The player's star.</summary>
     public int LocalStar;

@@ -74,6 +74,12 @@ public static class WorldBuilder
         return root < 0 ? new List<int>() : BwdStream.Includes(p_prj, root);
     }
 
+    /// <summary>A BWD name as the archive lists it: with its extension.</summary>
+    private static string WithExtension(string p_name)
+    {
+        return p_name.IndexOf('.') < 0 ? p_name + ".BWD" : p_name;
+    }
+
     private static string Stem(string p_name)
     {
         int dot = p_name.IndexOf('.');
@@ -154,7 +160,8 @@ public static class WorldBuilder
         p_status?.Invoke("Building mechs");
         foreach (SceneModel.Player player in world.Players)
         {
-            BuildMech(world, prj, player, root.transform);
+            BuildMech(world, prj, player, root.transform,
+                player.Team < world.TeamFactions.Count ? world.TeamFactions[player.Team] : -1);
             yield return null;
         }
         ResolveObjectives(world);
@@ -229,6 +236,7 @@ public static class WorldBuilder
                 case "STAR":
                     for (int at = 8; at + 24 <= record.Size; at += 24)
                     {
+                        p_world.TeamFactions.Add(record.S32(at));
                         p_world.TeamSides.Add(record.S32(at + 4));
                         p_world.TeamFormations.Add(FormationOf(Text(record, at + 8, 16)));
                     }
@@ -282,7 +290,7 @@ public static class WorldBuilder
                         Leader = record.Data[record.Offset + 13] != 0,
                         Ai = record.S16(14),
                         Slot = slot,
-                        Chassis = record.Text(36),
+                        Chassis = WithExtension(record.Text(36)),
                         Config = record.Text(45),
                         Name = record.Text(54),
                         Position = place,
@@ -485,7 +493,7 @@ public static class WorldBuilder
                 foreach (SceneModel.Player player in p_world.Players)
                 {
                     if (string.Equals(player.Name, target, StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(player.Chassis, target, StringComparison.OrdinalIgnoreCase))
+                        || string.Equals(Stem(player.Chassis ?? ""), target, StringComparison.OrdinalIgnoreCase))
                     {
                         objective.Targets.Add(SceneModel.PlayerClass | player.Index);
                     }
@@ -563,49 +571,19 @@ public static class WorldBuilder
         }
     }
 
-    /// <summary>A player's mech: its chassis BWD's objects under a "player" object at its place, reels driven by MechModel.</summary>
-    private static void BuildMech(SceneModel p_world, PrjFile p_prj, SceneModel.Player p_player, Transform p_root)
+    /// <summary>A player's mech, as the mech viewer spawns one: the chassis BWD's parts under its MechLoad root, in
+    /// its star's colours, at its place.</summary>
+    private static void BuildMech(SceneModel p_world, PrjFile p_prj, SceneModel.Player p_player, Transform p_root, int p_faction)
     {
-        int chassis = p_prj != null ? PrjCache.FindResourceIdByName(p_prj, 14, Stem(p_player.Chassis ?? "")) : -1;
-        if (chassis < 0)
+        if (p_prj == null || MechModel.FindBwd(p_prj, p_player.Chassis) < 0)
         {
             p_world.Problems.Add("Player " + p_player.Index + "'s chassis " + p_player.Chassis + " is missing.");
             return;
         }
-        GameObject model = new GameObject("player " + p_player.Chassis);
+        GameObject model = MechViewer.SpawnMech(p_player.Chassis, (MWImporter.BWD.BWDStar.Star.Faction)p_faction);
         model.transform.SetParent(p_root, false);
         model.transform.localPosition = (Vector3)p_player.Position / 100f;
         model.transform.localRotation = Quaternion.Euler(0f, p_player.Heading / 65536f, 0f);
-        List<BwdRecord> objects = new List<BwdRecord>();
-        foreach (BwdRecord record in BwdStream.Read(p_prj, chassis))
-        {
-            if (record.Tag == "OBJ")
-            {
-                objects.Add(record);
-            }
-        }
-        int statics = p_world.Statics.Count;
-        AddObjects(p_world, p_prj, objects, model.transform, -1);
-        // A mech's parts are its own: they leave the statics, and their shapes are the mech's to make.
-        for (int i = p_world.Statics.Count - 1; i >= statics; i--)
-        {
-            if (p_world.Statics[i].Shape != null)
-            {
-                ShapeCollision.Disable(p_world.Statics[i].Shape);
-            }
-            p_world.Statics.RemoveAt(i);
-        }
         p_player.Model = model;
-        MechModel.AnimateExisting(model, p_prj, chassis, objId =>
-        {
-            foreach (ObjectParams part in model.GetComponentsInChildren<ObjectParams>(true))
-            {
-                if (part.objID == objId)
-                {
-                    return part.transform;
-                }
-            }
-            return null;
-        });
     }
 }

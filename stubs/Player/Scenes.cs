@@ -33,6 +33,7 @@ namespace Player
 
         public static void Build(string name, int index)
         {
+            LegacyPrefabs();
             if (name == null && index >= 0 && index < BuildIndex.Length) name = BuildIndex[index];
             if (name != null && Table.TryGetValue(name, out Action build)) { build(); return; }
             Type type = name == null ? null : Player.Game.GetTypes().FirstOrDefault(t => t.Name == name && typeof(MonoBehaviour).IsAssignableFrom(t) && !t.IsAbstract);
@@ -78,6 +79,21 @@ namespace Player
             GameObject camera = MainCamera();
             camera.AddComponent<CockpitCamera>();
             Tool(typeof(WorldScene), false, ("environment", Environment()), ("freeCamera", camera.AddComponent<FreeCamera>()));
+        }
+
+        /// <summary>The legacy loaders' prefabs under Resources/Prefabs, once: MeshLoader (a part: ObjectParams
+        /// and UseMesh) and MechLoader (a mech's root: MechLoad, making its parts from MeshLoader).</summary>
+        private static void LegacyPrefabs()
+        {
+            if (Resources.Assets.ContainsKey("Prefabs/MechLoader")) return;
+            GameObject mesh = GameObject.Asset("MeshLoader");
+            mesh.AddComponent<ObjectParams>();
+            mesh.AddComponent<UseMesh>();
+            GameObject mech = GameObject.Asset("MechLoader");
+            MechLoad load = mech.AddComponent<MechLoad>();
+            typeof(MechLoad).GetField("prefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(load, mesh);
+            Resources.Assets["Prefabs/MeshLoader"] = mesh;
+            Resources.Assets["Prefabs/MechLoader"] = mech;
         }
 
         /// <summary>The main camera, tagged as Unity's scenes tag it.</summary>

@@ -135,7 +135,7 @@ namespace UnityEngine
         {
             if (!(c is MonoBehaviour mb)) return;
             s_Behaviours.Add(mb);
-            if (c.gameObject.activeInHierarchy) Wake(mb);
+            if (c.gameObject.activeInHierarchy && InScene(c.gameObject)) Wake(mb);
         }
 
         private static void Wake(MonoBehaviour mb)

@@ -303,10 +303,13 @@ namespace UnityEngine
         public override string ToString() => text;
     }
 
-    /// <summary>Resources: a file under the data folder's Resources/ answers Load for a TextAsset; anything else,
-    /// or a path with nothing there, gives null, as in Unity.</summary>
+    /// <summary>Resources: the project's prefabs the Player's scene table holds (Assets), then a file under the data
+    /// folder's Resources/ answers Load for a TextAsset; anything else, or a path with nothing there, gives null,
+    /// as in Unity.</summary>
     public static class Resources
     {
+        internal static readonly Dictionary<string, Object> Assets = new Dictionary<string, Object>();
+
         private static string Find(string path)
         {
             string dir = Path.Combine(Application.dataPath, "Resources", Path.GetDirectoryName(path) ?? "");
@@ -319,6 +322,7 @@ namespace UnityEngine
         public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
+            if (Assets.TryGetValue(path, out Object asset) && type.IsInstanceOfType(asset)) return asset;
             string file = Find(path);
             if (file == null) return null;
             if (type.IsAssignableFrom(typeof(TextAsset))) return new TextAsset(File.ReadAllBytes(file)) { name = Path.GetFileNameWithoutExtension(file) };
