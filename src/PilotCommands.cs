@@ -17,7 +17,7 @@ public static class PilotCommands
     public static void SetAutoEject(bool p_on)
     {
         if (Combat.NetRules) Combat.AutoEject = p_on;
-        Issue(PilotCommand.SetAutoEject, p_on ? 1 : 0);
+        Issue(PilotCommand.AutoEject, p_on ? 1 : 0);
     }
 
     public static List<(PilotCommand Command, int Arg)> Drain()

@@ -5,6 +5,9 @@ public static class SoundSettings
     /// their source to the listener at the speed of sound (SoundWavefront).
     public static bool SpeedOfSoundDelay;
 
+    /// The engine hum as a held MIDI note (EngineNote).
+    public static bool EngineNote;
+
     [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
-    private static void ResetStatics() => SpeedOfSoundDelay = false;
+    private static void ResetStatics() => SpeedOfSoundDelay = EngineNote = false;
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Generated;
 using UnityEngine;
 
 public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
@@ -33,6 +32,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
     public static int AiStateTime;
     public static bool ValvatoCheat;
     public static bool ZombieCheat;
+    public static bool LairdoCheat;
 
     // Rule-set assignment and evaluation stack.
     private int rulesBase;

@@ -546,7 +546,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         public long Y;
         public long Z;
         public int Heading;
-        public readonly List<(UnityEngine.Transform, UnityEngine.Transform, Vector3, Quaternion, Vector3, bool, bool, SimNode.Saved)> Objects =
+        public readonly List<(UnityEngine.Transform Node, UnityEngine.Transform Parent, Vector3 LocalPosition, Quaternion LocalRotation, Vector3 LocalScale, bool Active, bool HasNode, SimNode.Saved Sim)> Objects =
             new List<(UnityEngine.Transform, UnityEngine.Transform, Vector3, Quaternion, Vector3, bool, bool, SimNode.Saved)>();
         public readonly List<(Renderer, bool)> Renderers = new List<(Renderer, bool)>();
         public readonly List<(CollisionShape, int, int, int, bool)> Shapes = new List<(CollisionShape, int, int, int, bool)>();

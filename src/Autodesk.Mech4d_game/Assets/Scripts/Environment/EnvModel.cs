@@ -70,25 +70,25 @@ public static class TaskObject
 {
 	public static void SetPosition(Transform p_obj, long p_x, long p_y, long p_z)
 	{
-		SimNodes l_nodes = SimNodes.Of(p_obj);
+		SimNode l_nodes = SimNodes.Of(p_obj);
 		if (l_nodes != null) l_nodes.SetLocalPosition(new FixVec(p_x, p_y, p_z));
 	}
 
 	public static void Move(Transform p_obj, long p_x, long p_y, long p_z)
 	{
-		SimNodes l_nodes = SimNodes.Of(p_obj);
+		SimNode l_nodes = SimNodes.Of(p_obj);
 		if (l_nodes != null) l_nodes.MoveLocal(new FixVec(p_x, p_y, p_z));
 	}
 
 	public static void SetRotation(Transform p_obj, long p_x, long p_y, long p_z)
 	{
-		SimNodes l_nodes = SimNodes.Of(p_obj);
+		SimNode l_nodes = SimNodes.Of(p_obj);
 		if (l_nodes != null) l_nodes.SetLocalRotation(SimRotation.Euler(p_x, p_y, p_z), Fixed.Rotation(p_x, p_y, p_z));
 	}
 
 	public static void Rotate(Transform p_obj, long p_x, long p_y, long p_z)
 	{
-		SimNodes l_nodes = SimNodes.Of(p_obj);
+		SimNode l_nodes = SimNodes.Of(p_obj);
 		if (l_nodes != null) l_nodes.RotateLocal(SimRotation.Euler(p_x, p_y, p_z), Fixed.Rotation(p_x, p_y, p_z));
 	}
 

@@ -157,7 +157,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         return onGround;
     }
 
-    private void SetJumpJets(bool p_value) => Steering["jumpjet_enabled"] = p_value ? 1 : 0;
+    private void SetJumpJets(bool on) => Steering["jumpjet_enabled"] = on ? 1 : 0;
 
     private bool AvoidObstacles()
     {
