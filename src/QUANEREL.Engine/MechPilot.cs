@@ -411,7 +411,7 @@ using MWImporter;
               Type = record.S16(10);
               break;
             case "MGDF":
-              byte[] geometry = PrjCache.Resource(prj, "MGEO", record.Ref(8).Resolve(prj));
+              byte[] geometry = PrjCache.Resource(prj, "MGEO", record.Ref(8).Resolve(prj, PrjTable.Mgeo));
               if (geometry != null && geometry.Length >= 28) {
                 height = BitConverter.ToInt32(geometry, 0);
                 CockpitHeight = BitConverter.ToInt32(geometry, 4);

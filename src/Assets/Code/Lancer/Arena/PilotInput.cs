@@ -173,7 +173,7 @@ public sealed class Bundle
     public static Bundle Read(NetProtocol.Reader r)
     {
         var b = new Bundle { Step = (int)r.U32() };
-        int count = System.Math.Min(r.U8(), 8);
+        int count = System.Math.Min((int)r.U8(), 8);
         int mask = r.U8();
         b.Inputs = new PilotInput[count];
         for (int i = 0; i < count; i++)
