@@ -314,6 +314,11 @@ namespace UnityEngine.InputSystem
     {
         private static Mouse s_Current;
         public static Mouse current => s_Current ?? (s_Current = new Mouse { name = "Mouse" });
+        public Mouse()
+        {
+            foreach (InputControl control in new InputControl[] { leftButton, rightButton, middleButton, forwardButton, backButton, scroll })
+                control.device = this;
+        }
         private static ButtonControl Button(int b, string n) => new ButtonControl { name = n, m_Held = () => InputState.Buttons[b], m_Down = () => InputState.ButtonsDown[b], m_Up = () => InputState.ButtonsUp[b] };
         public ButtonControl leftButton { get; } = Button(0, "leftButton");
         public ButtonControl rightButton { get; } = Button(1, "rightButton");
