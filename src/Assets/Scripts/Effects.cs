@@ -5,7 +5,6 @@ using System.Text;
 using UnityEngine;
 using Unity.Entities;
 using Unity.Rendering;
-using Bands;
 public static class Effects
 {
     public readonly struct EffectInfo

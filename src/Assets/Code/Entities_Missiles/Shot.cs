@@ -966,3 +966,74 @@ public static class Shots
         { 12, 253.17978f },   // MissileTitaniumGuided
     };
 }
+
+/// <summary>
+/// A shot slot of Shots.g_shots: a projectile in flight while Flags is non-zero.
+/// </summary>
+public sealed class Shot
+{
+    /// <summary>Position, velocity a tick and the steering added to it a tick, in 16.16 units.</summary>
+    public FixVec Position;
+
+    public FixVec Velocity;
+
+    public FixVec Steering;
+
+    /// <summary>Ticks flown, and ticks left to fly.</summary>
+    public int Age;
+
+    public int Lifetime;
+
+    /// <summary>Damage and heat it deals, 16.16.</summary>
+    public int Damage;
+
+    public int Heat;
+
+    /// <summary>Non-zero while in flight; Shots.ProximityFuse once it is close enough to its target to burst.</summary>
+    public int Flags;
+
+    /// <summary>The flags of the weapon that fired it (WeaponDef.Flags).</summary>
+    public int DefFlags;
+
+    /// <summary>The effect type to spawn where it ends, with the kind of thing hit in the high byte.</summary>
+    public int Impact;
+
+    /// <summary>The id of what it is guided to and its kind (Shots.TargetPlayer, Shots.TargetGameThing); 0 unguided.</summary>
+    public int Target;
+
+    public int TargetKind;
+
+    /// <summary>The player who fired it.</summary>
+    public int Shooter;
+
+    /// <summary>The shot shape type of the slot, and the weapon type that fired it.</summary>
+    public int Type;
+
+    public int Weapon = -1;
+
+    /// <summary>The shape that draws it, and the shape, scale and offset it was built from.</summary>
+    public SimShapeObject Object;
+
+    public WtbShape Shape;
+
+    public Vector3 ShapeScale;
+
+    public Vector3 ShapeOffset;
+
+    /// <summary>The camera follows it.</summary>
+    public bool Tracked;
+
+    /// <summary>It has lost its steering and flies on until its lifetime ends.</summary>
+    public bool Runaway;
+
+    public int SwayPhase;
+
+    /// <summary>The distance, in units, at which an anti-missile system stops it; -1 before one has rolled it.</summary>
+    public int AmsDistance = -1;
+
+    /// <summary>It opens its volley and carries the volley's light.</summary>
+    public bool VolleyLight;
+
+    /// <summary>Non-zero holds the shot still: the step does not move it.</summary>
+    public int Unk0x3c;
+}
