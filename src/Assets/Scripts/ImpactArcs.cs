@@ -68,7 +68,7 @@ public sealed class ImpactArcs : MonoBehaviour
 		var used = 0;
 		var points = new Vector3[p_line.positionCount];
 		p_line.GetPositions(points);
-		Grow(p_line, points, width: 1f, depth: 0, p_branching, p_jitter, forks, ref used);
+		Grow(p_line, points, p_width: 1f, p_depth: 0, p_branching, p_jitter, forks, ref used);
 		// Every slot of the bolt beyond what this seed uses; an earlier roll may have left
 		// it lit.
 		for (var i = used; i < forks.Count; i++)

@@ -666,11 +666,11 @@ public static class Shots
             {
                 if (p_shot.Shooter == Combat.LocalPlayerId)
                 {
-                    MissionSpeech.PlayCockpitSound(36);
+                    MissionSpeech.PlayCockpitSound(36, -1);
                 }
                 else if (playerId == Combat.LocalPlayerId)
                 {
-                    MissionSpeech.PlayCockpitSound(37);
+                    MissionSpeech.PlayCockpitSound(37, -1);
                 }
             }
         }
