@@ -57,7 +57,8 @@ public struct WeaponDef
 	public int Flags;
 	public int AnimSlot;
 
-	/// <summary>Ranges in units (centimetres): a lock holds between the two.</summary>
+	/// <summary>Ranges in units (centimetres): the minimum range and the long range. A lock holds, and the AI fires,
+	/// between the two.</summary>
 	public int ShortRange;
 	public int LongRange;
 
@@ -244,7 +245,7 @@ public struct WeaponDef
 		def.HeatFx = (int)(def.Heat / def.Volley * 65536f);
 		def.ShotHeatFx = (int)(def.ShotHeat * 65536f);
 		def.VolleysPerBin = row.AmmoPerTon > 0 ? row.AmmoPerTon : -1;
-		def.ShortRange = Math.Max(row.ShortRange, 0) * Hex;
+		def.ShortRange = Math.Max(row.MinimumRange, 0) * Hex;
 		def.LongRange = Math.Max(row.Range, 0) * Hex;
 		def.Selectable = kind != Kind.Ams;
 		def.LaunchesShot = kind == Kind.Ams ? 0 : 1;
