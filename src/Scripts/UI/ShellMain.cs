@@ -146,8 +146,17 @@ public sealed class ShellMain : MonoBehaviour
             SelectedCampaign = launchedCampaign;
             Scenario = launchedScenario;
             StarState.RestoreStars();
-            PostMessage(launchedFrom, ShellMessage.LaunchSim);
-            return;
+            if (!mercs)
+            {
+                PostMessage(launchedFrom, ShellMessage.LaunchSim);
+                return;
+            }
+            // Mercenaries takes the mission's results and posts its debrief, or instant action's screen.
+            MercsHandoff.Read(this, true);
+            if (MercsGame.Current != null)
+            {
+                return;
+            }
         }
         // Ghost Bear's Legacy opens on its title room.
         PostMessage(gbl ? GblShell.Message(GblShell.Title) : ShellMessage.MainMenu, ShellMessage.None);
@@ -170,10 +179,11 @@ public sealed class ShellMain : MonoBehaviour
         SceneManager.LoadScene("World");
     }
 
-    /// <summary>The simulation is over: the shell again, at the screen the launch came from.</summary>
+    /// <summary>The simulation is over: the shell again, at the screen the launch came from (Ghost Bear's Legacy's
+    /// launch comes from its debrief); Mercenaries, which launches through MercsShell, at its debrief.</summary>
     public static void ReturnFromSim()
     {
-        returning = launchedFrom != ShellMessage.None;
+        returning = launchedFrom != ShellMessage.None || MechWarriorGames.Current == MechWarriorGame.Mercenaries;
         SceneManager.LoadScene("MainMenu");
     }
 
