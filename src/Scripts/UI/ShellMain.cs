@@ -437,6 +437,9 @@ public sealed class ShellMain : MonoBehaviour
             case ShellContextMenu.VoiceSettings:
                 VoiceDialog.Open();
                 break;
+            case ShellContextMenu.Graphics:
+                GraphicsDialog.Open();
+                break;
             case ShellContextMenu.Audio:
                 AudioDialog.Open();
                 break;
