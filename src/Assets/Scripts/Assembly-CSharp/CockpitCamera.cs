@@ -26,6 +26,7 @@ public sealed class CockpitCamera : MonoBehaviour
     public const int ViewOrdinance = 3;
     public const int ViewDrop = 4;
     public const int ViewSatellite = 6;
+    public static class ViewMode { public const int FirstPerson = ViewCockpit, Tracking = ViewTrack, Spectator = ViewFreeEye; }
     public static bool InCockpitView { get; private set; }
     public static bool EyeSteady { get; private set; }
     public static int TrackedPlayer { get; private set; }

@@ -14,6 +14,9 @@ public static class TimedOverlays
 
     private const int Background = 76;
 
+    /// <summary>The message levels, by the font they are shown in.</summary>
+    public static class eGemDisplayLevel { public const int eGemDisplayLevel_Low = 1; }
+
     private static readonly Overlay[] s_overlays =
         { new Overlay(), new Overlay() };
 
