@@ -36,7 +36,7 @@ public static class ShapeMesh {
         foreach (var face in p_shape.Faces) {
             if (face.Indices.Length < 3) continue;
             var colors = FaceColors.Resolve(p_prj, face, p_affiliation);
-            if (colors.Kind == FaceColors.Kind.Invisible) continue;
+            if (colors.Kind == FaceColors.Kind.None) continue;
 
             int key;
             Vector2 textureSize = Vector2.one;
@@ -54,7 +54,7 @@ public static class ShapeMesh {
             foreach (var index in face.Indices) {
                 var v = p_shape.Vertices[index >= real ? 0 : index];
                 vertices.Add(new Vector3(v.X, v.Y, v.Z) / 100f);
-                normals.Add(-new Vector3(v.NormalX, v.NormalY, v.NormalZ));
+                normals.Add(-new Vector3((float)v.NormalX, (float)v.NormalY, (float)v.NormalZ));
                 // V is flipped.
                 uvs.Add(new Vector2(v.U / textureSize.x, 1f - v.V / textureSize.y));
             }

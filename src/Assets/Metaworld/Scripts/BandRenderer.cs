@@ -295,6 +295,51 @@ public sealed partial class BandRenderer : MonoBehaviour
         p_batch.Twin.enabled = true;
     }
 
+    /// <summary>Picks the batch's material from the effect settings: without alpha effects the
+    /// batch's own cutout (dithered when unlit), with them the alpha material, or the additive
+    /// one for an emissive frame; the frame goes onto the one chosen, and the reflection twin
+    /// follows.</summary>
+    private static void ChooseBlend(Batch p_batch, float p_boost, Texture2D p_frame)
+    {
+        var settings = GraphicsConfig.Current;
+        Material chosen;
+        if (!settings.alphaEffects)
+        {
+            if (p_batch.Unlit && p_batch.Dithered == null)
+                p_batch.Dithered = DitheredUnlitMaterial(p_boost, p_batch.CardFrames);
+            chosen = p_batch.Unlit ? p_batch.Dithered : p_batch.Material;
+        }
+        else if (settings.additiveEffects && p_batch.Emissive)
+        {
+            if (p_batch.Additive == null) p_batch.Additive = EffectMaterial(p_batch, p_frame, true, p_boost);
+            chosen = p_batch.Additive;
+        }
+        else
+        {
+            if (p_batch.Alpha == null) p_batch.Alpha = EffectMaterial(p_batch, p_frame, false, p_boost);
+            chosen = p_batch.Alpha;
+        }
+
+        if (chosen != p_batch.Blended)
+        {
+            if (chosen.HasProperty(UnlitColorMap)) chosen.SetTexture(UnlitColorMap, p_frame);
+            else chosen.SetTexture(BaseColorMap, p_frame);
+            if (p_batch.Entry != null && chosen != p_batch.Material) TextureOverrides.ShowFrame(chosen, p_batch.Entry, p_frame);
+            p_batch.Blended = chosen;
+            p_batch.Renderer.sharedMaterial = chosen;
+        }
+        ReflectionTwin(p_batch, settings, p_boost, p_frame);
+    }
+
+    /// <summary>A batch's alpha or additive material: lit with the frame's override where it has
+    /// one and the batch is not unlit, else unlit.</summary>
+    private static Material EffectMaterial(Batch p_batch, Texture2D p_frame, bool p_additive, float p_boost)
+    {
+        return p_batch.Entry != null && !p_batch.Unlit
+            ? LitEffectMaterial(p_batch.Entry, p_frame, p_additive, p_boost)
+            : EffectAlphaMaterial(p_boost, p_additive);
+    }
+
     void LateUpdate()
     {
         foreach (var batch in batches.Values)

@@ -188,7 +188,7 @@ public class UseMesh : MonoBehaviour
             foreach (MWImporter.MWMeshFile.MWMeshObject entry in ml)
             {
                 if (WindshieldFaces.IsGlass(entry.textureID, entry.materialID))
-                    RecursiveSurfaces.Mark(materials[entry.subMesh]);
+                    RecursiveSurfaces.Mark(materials[entry.subMesh], 1f);
             }
             WindshieldFaces.Attach(gameObject, mf, shared, ml);
 
@@ -607,7 +607,7 @@ public class UseMesh : MonoBehaviour
 				Material p_effectMaterial;
 				if (p_override != null)
 				{
-					p_effectMaterial = BandRenderer.LitEffectMaterial(p_override, tex, p_additive);
+					p_effectMaterial = BandRenderer.LitEffectMaterial(p_override, tex, p_additive, 1f);
 					p_effectMaterial.SetColor("_BaseColor", mat.GetColor("_BaseColor"));
 					p_effectMaterial.SetTextureScale("_BaseColorMap", mat.GetTextureScale("_BaseColorMap"));
 					p_effectMaterial.SetTextureOffset("_BaseColorMap", mat.GetTextureOffset("_BaseColorMap"));
@@ -619,7 +619,7 @@ public class UseMesh : MonoBehaviour
 				}
 				else
 				{
-					p_effectMaterial = BandRenderer.EffectAlphaMaterial();
+					p_effectMaterial = BandRenderer.EffectAlphaMaterial(1f, p_additive);
 					Color p_faceColor = mat.GetColor("_BaseColor");
 					p_effectMaterial.SetColor("_UnlitColor", new Color(p_faceColor.r, p_faceColor.g, p_faceColor.b, 1f));
 					p_effectMaterial.SetTexture("_UnlitColorMap", tex);

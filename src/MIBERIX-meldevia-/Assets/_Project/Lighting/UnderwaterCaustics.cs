@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Environments;
-using Fx;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
