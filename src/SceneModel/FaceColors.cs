@@ -93,7 +93,7 @@ public static class FaceColors
 			return new Color32(0, 0, 0, 0xFF);
 		}
 
-		Color32[] pixels = tex.GetPixels32();
+		Color32[] pixels = TextureOverrides.Pixels(tex);
 		long r = 0, g = 0, b = 0;
 		foreach(Color32 p in pixels)
 		{

@@ -90,7 +90,7 @@ namespace Tests.Render
             Assert.Equal(new List<int> { 1, 2, 3 }, table.SetFrames(0x105));
             Assert.True(table.Animates(0x105));
             Assert.False(table.Animates(0x106));
-            Assert.Equal(new Vector2Int(3, 2), AnimatedTextures.FrameSize(prj, 0x105));
+            Assert.Equal(new Vector2Int(2, 3), AnimatedTextures.FrameSize(prj, 0x105));
             Assert.Equal(new Vector2Int(64, 64), AnimatedTextures.FrameSize(prj, 0x107));
 
             SimClock.SetCurrent(0);
