@@ -646,14 +646,14 @@ public sealed class SceneModel : MonoBehaviour
         return LightObject != null;
     }
 
-    /// <summary>The (mesh, collision type, moving) of every static shape, for the ground's height.</summary>
-    public IEnumerable<(Transform Mesh, int Kind, bool Moving)> GroundShapes()
+    /// <summary>The (mesh, collision type, colliding) of every static shape, for the ground's height.</summary>
+    public IEnumerable<(Transform Mesh, int Kind, bool Collides)> GroundShapes()
     {
         foreach (StaticEntry entry in Statics)
         {
             if (entry.Mesh != null)
             {
-                yield return (entry.Mesh, entry.Kind, entry.Parent >= 0 || entry.Kind == 5);
+                yield return (entry.Mesh, entry.Kind, entry.Shape != null && entry.Shape.Collides);
             }
         }
     }

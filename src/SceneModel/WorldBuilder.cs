@@ -127,6 +127,10 @@ public static class WorldBuilder
         string p_playerFormation, string p_otherFormation)
     {
         p_status?.Invoke("Reading " + p_mission);
+        if (AssetSource.World.IsLocal && MWArchive.Instance.Prj == null)
+        {
+            MWArchive.Instance.Open(GameFiles.Prj);
+        }
         PrjFile prj = AssetSource.World.Prj;
         GameObject root = new GameObject("World " + p_mission);
         SceneModel world = root.AddComponent<SceneModel>();
@@ -463,7 +467,8 @@ public static class WorldBuilder
 
     /// <summary>
     /// Each objective's targets by the name it gives: a nav point's text, a game thing's name, or a
-    /// player's callsign or chassis; a target of class Type only when the objective names one.
+    /// mech's callsign or chassis; of the class its type names (0x100 navs, 0x200 mechs, 0x400 things),
+    /// of any class when it names none. A name the world lacks is a problem of the mission.
     /// </summary>
     private static void ResolveObjectives(SceneModel p_world)
     {
@@ -476,26 +481,36 @@ public static class WorldBuilder
                 {
                     continue;
                 }
-                for (int i = 0; i < p_world.Navs.Count; i++)
+                int classes = (objective.Type & 0x700) != 0 ? objective.Type & 0x700 : 0x700;
+                if ((classes & SceneModel.NavClass) != 0)
                 {
-                    if (string.Equals(p_world.Navs[i].Name, target, StringComparison.OrdinalIgnoreCase))
+                    for (int i = 0; i < p_world.Navs.Count; i++)
                     {
-                        objective.Targets.Add(SceneModel.NavClass | i);
+                        if (string.Equals(p_world.Navs[i].Name, target, StringComparison.OrdinalIgnoreCase))
+                        {
+                            objective.Targets.Add(SceneModel.NavClass | i);
+                        }
                     }
                 }
-                for (int i = 0; i < p_world.GameThings.Count; i++)
+                if ((classes & SceneModel.ThingClass) != 0)
                 {
-                    if (string.Equals(p_world.GameThings[i].Name, target, StringComparison.OrdinalIgnoreCase))
+                    for (int i = 0; i < p_world.GameThings.Count; i++)
                     {
-                        objective.Targets.Add(SceneModel.ThingClass | i);
+                        if (string.Equals(p_world.GameThings[i].Name, target, StringComparison.OrdinalIgnoreCase))
+                        {
+                            objective.Targets.Add(SceneModel.ThingClass | i);
+                        }
                     }
                 }
-                foreach (SceneModel.Player player in p_world.Players)
+                if ((classes & SceneModel.PlayerClass) != 0)
                 {
-                    if (string.Equals(player.Name, target, StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(Stem(player.Chassis ?? ""), target, StringComparison.OrdinalIgnoreCase))
+                    foreach (SceneModel.Player player in p_world.Players)
                     {
-                        objective.Targets.Add(SceneModel.PlayerClass | player.Index);
+                        if (string.Equals(player.Name, target, StringComparison.OrdinalIgnoreCase)
+                            || string.Equals(Stem(player.Chassis ?? ""), target, StringComparison.OrdinalIgnoreCase))
+                        {
+                            objective.Targets.Add(SceneModel.PlayerClass | player.Index);
+                        }
                     }
                 }
                 if (objective.Targets.Count == 0)
