@@ -23,12 +23,14 @@ namespace Tests.Render
         /// <summary>The archive with a third CEL and the TEST world's palette and map files, opened.</summary>
         internal static GameFolder OpenWorld() => OpenWorld(out _);
 
-        internal static GameFolder OpenWorld(out Player.Player player)
+        internal static GameFolder OpenWorld(out Player.Player player, params (string tag, string name, byte[] data)[] p_more)
         {
-            var folder = new GameFolder(GameFolder.Archive()
+            PrjWriter archive = GameFolder.Archive()
                 .Add("CEL", "DOT.XEL", GameData.Xel(1, 1, 9))
                 .Add("BWD", "TESTPAL1.BWD", GameData.Bwd(("PALG", GameData.Shorts(1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0))))
-                .Add("BWD", "TESTMAP1.BWD", MapBwd()));
+                .Add("BWD", "TESTMAP1.BWD", MapBwd());
+            foreach (var (tag, name, data) in p_more) archive.Add(tag, name, data);
+            var folder = new GameFolder(archive);
             player = ToolSceneTests.Boot("--scene", "MWOVisualizer");
             WorldTextures.Load(MWArchive.Instance.Prj, "TEST");
             return folder;

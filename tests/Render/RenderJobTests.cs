@@ -1,0 +1,115 @@
+using MWImporter;
+using MWImporter.BWD;
+using Tests.Data;
+using Tests.Fixtures;
+using UnityEngine;
+using Xunit;
+
+namespace Tests.Render
+{
+    /// <summary>The world's meshes and textures built from fixture data as the viewers and the world build them:
+    /// the mission's palettes and animations into the texture slots, a WTB object's mesh and materials, a shape
+    /// through the WtbShape path.</summary>
+    public class RenderJobTests
+    {
+        /// <summary>A triangle coloured by the palette (face 0x0110) and a quad showing texture slot 5 (face 0x0550).</summary>
+        private static byte[] Hut() => GameData.Wtb("HUT",
+            new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 }, new[] { 0, 0, 200 }, new[] { 100, 0, 200 }, new[] { 100, 100, 200 }, new[] { 0, 100, 200 } },
+            new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2 }), ((ushort)0x0550, new ushort[] { 3, 4, 5, 6 }) });
+
+        /// <summary>The TEST mission's palette and animations, loaded into a scene manager's texture slots.</summary>
+        private static SceneLoad LoadMission(out Player.Player player, out GameFolder folder)
+        {
+            folder = RenderRulesTests.OpenWorld(out player, ("POLY", "HUT.WTB", Hut()));
+            PrjFile prj = MWArchive.Instance.Prj;
+            var manager = new GameObject("SceneManager") { tag = "SceneManager" };
+            SceneLoad scene = manager.AddComponent<SceneLoad>();
+            scene.enabled = false;
+            var tree = prj.GetResourceIds("BWD").ToList();
+            LoadSteps.Drain(ScenarioTextures.Load(prj, tree, "TEST", scene));
+            return scene;
+        }
+
+        [Fact]
+        public void ScenarioTexturesFillTheSlotsTheMapAnimatesWithTheMissionPalette()
+        {
+            SceneLoad scene = LoadMission(out _, out GameFolder folder);
+            using (folder)
+            {
+                Assert.Equal("TEST", scene.bwdFile);
+                BWDTextureContainer slots = Assert.Single(scene.textures);
+                Assert.Equal(new[] { 5, 6 }, slots.Textures.Keys.OrderBy(k => k));
+                Assert.True(slots.Textures[5].IsAnimated);
+                Assert.Equal(new[] { "GRID", "LOGO", "DOT" }, slots.Textures[5].Frames.Select(f => f.TextureName));
+                Assert.False(slots.Textures[6].IsAnimated);
+                // The day palette of the PALG group, at 8 bits.
+                Assert.Equal(new Color32(73, 36, 16, 255), (Color32)MissionData.pal[18]);
+            }
+        }
+
+        [Fact]
+        public void UseMeshBuildsAnObjectsMeshAndMaterialsFromItsWtb()
+        {
+            SceneLoad scene = LoadMission(out Player.Player player, out GameFolder folder);
+            using (folder)
+            {
+                var hut = new GameObject("HUT.WTB", typeof(MeshFilter), typeof(MeshRenderer), typeof(MeshCollider));
+                UseMesh use = hut.AddComponent<UseMesh>();
+                use.loadTexture = true;
+                use.mats = Enumerable.Range(0, 9).Select(i => new Material(Shader.Find("HDRP/Lit")) { name = "Template " + i }).ToArray();
+                player.Frame();
+
+                Mesh mesh = hut.GetComponent<MeshFilter>().sharedMesh;
+                Assert.Equal(2, mesh.subMeshCount);
+                Assert.Equal(7, mesh.vertexCount);
+                Assert.Same(mesh, hut.GetComponent<MeshCollider>().sharedMesh);
+                Material[] materials = hut.GetComponent<MeshRenderer>().sharedMaterials;
+                Assert.Equal(2, materials.Length);
+                Assert.All(materials, m => Assert.Equal("HDRP/Lit", m.shader.name));
+                Texture frame = materials[1].GetTexture("_BaseColorMap");
+                Assert.Equal(new Vector2(64f / frame.width, 64f / frame.height), materials[1].GetTextureScale("_BaseColorMap"));
+                Assert.StartsWith("HUT tID = ", hut.name);
+
+                // The textured face steps through its animation's frames with the frame clock.
+                Assert.NotNull(hut.GetComponent<AnimatedFaceTexture>());
+                AnimatedTextures.SetAnimFrame(0x105, 1);
+                AnimatedFaceTexture.ShowFrames();
+                Assert.Equal("LOGO.XEL", materials[1].GetTexture("_BaseColorMap").name);
+                Assert.Equal(new Vector2(64f / frame.width, 64f / frame.height), materials[1].GetTextureScale("_BaseColorMap"));
+            }
+        }
+
+        [Fact]
+        public void ShapeMeshBuildsASubmeshPerAnimationAndAPaletteStripForColours()
+        {
+            using var folder = RenderRulesTests.OpenWorld();
+            PrjFile prj = MWArchive.Instance.Prj;
+            WtbShape shape = WtbShape.Read(GameData.Wtb("SHED",
+                new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 }, new[] { 100, 100, 0 } },
+                new[] { ((ushort)0x0120, new ushort[] { 0, 1, 2 }), ((ushort)0x0130, new ushort[] { 1, 3, 2 }), ((ushort)0x0120, new ushort[] { 0, 2, 3 }),
+                        ((ushort)0x5005, new ushort[] { 0, 1, 3, 2 }), ((ushort)0x2000, new ushort[] { 0, 1, 2 }) }), false);
+            var materials = new ShapeMaterials(prj, new Material(Shader.Find("HDRP/Lit")));
+
+            Mesh mesh = ShapeMesh.Build(prj, shape, 0, materials, out Material[] used);
+            // Three colour faces and the textured quad; the transparency slot's face is left out.
+            Assert.Equal(13, mesh.vertexCount);
+            Assert.Equal(2, mesh.subMeshCount);
+            Assert.Equal(new Vector3(1, 0, 0), mesh.vertices[1]);
+            Assert.Equal(("Colors", "Anim 105"), (used[0].name, used[1].name));
+            Assert.Equal((9, 6), (mesh.GetTriangles(0).Length, mesh.GetTriangles(1).Length));
+            var strip = (Texture2D)used[0].GetTexture("_BaseColorMap");
+            Assert.Equal((2, 1), (strip.width, strip.height));
+            Assert.Equal(new Vector2(0.25f, 0.5f), mesh.uv[0]);
+            Assert.Equal(new Vector2(0.75f, 0.5f), mesh.uv[3]);
+            Assert.Equal(new Vector2(0.25f, 0.5f), mesh.uv[6]);
+            Assert.NotNull(used[1].GetTexture("_BaseColorMap"));
+            Assert.Equal(Color.white, used[1].GetColor("_BaseColor"));
+
+            // Without a frame the animated faces turn fully transparent.
+            AnimatedTextures.SetAnimMode(0x105, 2);
+            AnimatedTextures.SetAnimFrame(0x105, 3);
+            materials.Update();
+            Assert.Equal(0f, used[1].GetColor("_BaseColor").a);
+        }
+    }
+}
