@@ -1,11 +1,12 @@
+using Tests.Data;
 using Tests.Fixtures;
 using Xunit;
 
 namespace Tests.Net
 {
     /// <summary>The network lobby's jobs between two NetLobby instances in this process (each on its own thread,
-    /// so each its own MekNet endpoint) over the lobby server stand-in, on a fixture game folder (the lobby beeps
-    /// with the archive's sounds).</summary>
+    /// so each its own MekNet endpoint) over the lobby server stand-in, with the Player started on a fixture game
+    /// folder's archive (the lobby beeps with its sounds).</summary>
     public class NetLobbyTests
     {
         /// <summary>A port of the tests' own, so that a lobby server started by hand on 3057 is left alone.</summary>
@@ -39,6 +40,7 @@ namespace Tests.Net
         public void ConnectsListsGamesAndGoesOfflineWhenTheServerGoes()
         {
             using var folder = new GameFolder(GameFolder.Archive());
+            ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = Server();
             using var alpha = new LobbyThread();
             using var bravo = new LobbyThread();
@@ -64,6 +66,7 @@ namespace Tests.Net
         public void AWrongCallsignIsRefused(string callsign, string refusal)
         {
             using var folder = new GameFolder(GameFolder.Archive());
+            ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = Server();
             using var alpha = new LobbyThread();
             using var other = new LobbyThread();
@@ -77,6 +80,7 @@ namespace Tests.Net
         public void HostsJoinsWithThePasswordChatsAndLeaves()
         {
             using var folder = new GameFolder(GameFolder.Archive());
+            ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = Server();
             using var alpha = new LobbyThread();
             using var bravo = new LobbyThread();
@@ -108,6 +112,7 @@ namespace Tests.Net
         public void ChoicesAndTheHostsSettingsReachTheOtherSide()
         {
             using var folder = new GameFolder(GameFolder.Archive());
+            ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = Server();
             using var alpha = new LobbyThread();
             using var bravo = new LobbyThread();
