@@ -1,0 +1,78 @@
+using System.Globalization;
+using Tests.Fixtures;
+using UnityEngine;
+using Xunit;
+using static Tests.Shell.ShellStartTests;
+
+namespace Tests.Net
+{
+    /// <summary>The lobby screen as the Player runs it from the main menu's NETWORK button, against the lobby server
+    /// stand-in and a second player's lobby on a thread of its own.</summary>
+    public class NetLobbyScreenTests
+    {
+        private const int Port = 3157;
+
+        /// <summary>Clicks the shell pixel, a few pixels into the control whose top-left it is.</summary>
+        private static void Click(Player.Player player, int x, int y)
+        {
+            Vector2 at = ShellMain.Instance.View.ToScreen(x + 4, y + 4);
+            player.Apply(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", at.x, at.y));
+            Run(player, 2);
+        }
+
+        /// <summary>Runs the Player's frames, the other lobby polled between them, until <paramref name="done"/>.</summary>
+        private static void Until(Player.Player player, LobbyThread other, Func<bool> done)
+        {
+            for (int frame = 0; frame < 600 && !done(); frame++)
+            {
+                player.Frame();
+                other.Do(other.Lobby.Poll);
+                Thread.Sleep(2);
+            }
+            Assert.True(done());
+        }
+
+        [Fact]
+        public void TheCornerButtonOpensTheLobbyWhichConnectsWithTheTypedCallsignAndJoinsAGame()
+        {
+            using var folder = Folder();
+            using var server = new LobbyServer.Server(Port) { Log = _ => { } };
+            Assert.True(server.Start());
+            using var bravo = new LobbyThread();
+            Player.Player player = Boot(2);
+            PlayerPrefs.SetString("NetMek.Address", "127.0.0.1:" + Port);
+            int line = ShellMain.Instance.BodyFont.Height + 8;   // the panel's line: a font line and its gaps
+
+            Click(player, ShellView.Width - 30, 4);
+            Assert.True(NetLobbyScreen.Open);
+            Assert.NotNull(GameObject.Find("Net lobby"));
+            Run(player, 2);
+
+            // The callsign field, typed in; CONNECT.
+            Click(player, 12 + 110, 8 + line);
+            player.Apply("type ALPHA");
+            Run(player, 1);
+            player.Apply("key Enter");
+            Run(player, 1);
+            Assert.Equal("ALPHA", PlayerPrefs.GetString("NetMek.Callsign"));
+            Click(player, 12, 8 + line * 4);
+            Until(player, bravo, () => NetLobby.Current != null && NetLobby.Current.State == NetLobby.Phase.Lobby);
+            NetLobby alpha = NetLobby.Current;
+            Assert.Equal("ALPHA", alpha.Callsign);
+
+            // BRAVO hosts; the list shows the game; its row, then JOIN.
+            Assert.True(bravo.Do(() => bravo.Lobby.Connect("127.0.0.1:" + Port, "BRAVO", 0)));
+            Until(player, bravo, () => bravo.Lobby.State == NetLobby.Phase.Lobby);
+            bravo.Do(() => bravo.Lobby.HostGame("Arena", 4, "", 0));
+            Until(player, bravo, () => alpha.Games.Count == 1);
+            Run(player, 40);
+            int list = 8 + line + ShellMain.Instance.BodyFont.Height + 4;
+            Click(player, 20, list);
+            int buttons = 8 + line * 2 + 8 * (ShellMain.Instance.BodyFont.Height + 2) + 4;
+            int join = 12 + ShellChrome.Width(ShellMain.Instance.BodyFont, "REFRESH") + 18;
+            Click(player, join, buttons);
+            Until(player, bravo, () => bravo.Lobby.Room.Count == 2 && alpha.State == NetLobby.Phase.Room);
+            Assert.Equal(new[] { "BRAVO", "ALPHA" }, alpha.Room.ConvertAll(p => p.Callsign));
+        }
+    }
+}
