@@ -155,6 +155,54 @@ namespace Tests.Net
             Assert.Null(alpha.Do(alpha.Lobby.LaunchBlocked));
         }
 
+        [Fact]
+        public void LaunchGivesBothTheSameSlotsAndEachTeamItsOwnKey()
+        {
+            using var folder = new GameFolder(GameFolder.Archive());
+            ToolSceneTests.Boot("--scene", "MWOVisualizer");
+            using var server = Server();
+            using var alpha = new LobbyThread();
+            using var bravo = new LobbyThread();
+            Connect(alpha, "ALPHA");
+            Connect(bravo, "BRAVO");
+            Meet(alpha, bravo, "", "");
+            int started = 0;
+            alpha.Do(() => alpha.Lobby.MatchStarted += () => started++);
+            bravo.Do(() => bravo.Lobby.MatchStarted += () => started++);
+
+            // Without a map, a mech or everyone ready the host can't launch.
+            Assert.False(alpha.Do(alpha.Lobby.StartMatch));
+            Assert.Contains("!Pick a map first", alpha.Said);
+            alpha.Do(() =>
+            {
+                alpha.Lobby.SetSettings("Arena", "TEST", 100, "TEST", true);
+                alpha.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
+            });
+            bravo.Do(() => bravo.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std"));
+            LobbyThread.Until(() => Player(alpha, "BRAVO").Mech.Length > 0 && bravo.Lobby.MapCode == "TEST", alpha, bravo);
+            Assert.False(alpha.Do(alpha.Lobby.StartMatch));
+            bravo.Do(() => bravo.Lobby.SetReady(true));
+            LobbyThread.Until(() => Player(alpha, "BRAVO").Ready, alpha, bravo);
+
+            Assert.True(alpha.Do(alpha.Lobby.StartMatch));
+            LobbyThread.Until(() => started == 2 && bravo.Lobby.TeamSecret != null, alpha, bravo);
+            Assert.Equal(NetLobby.Phase.InMatch, bravo.Lobby.State);
+            Assert.Equal((0, 1), (alpha.Lobby.LocalSlot, bravo.Lobby.LocalSlot));
+            Assert.Equal(new[] { "ALPHA", "BRAVO" }, bravo.Lobby.Match.ConvertAll(s => s.Name));
+            Assert.Equal(alpha.Lobby.Match.ConvertAll(s => (s.NetId, s.ChassisKey, s.Variant, s.Team)),
+                bravo.Lobby.Match.ConvertAll(s => (s.NetId, s.ChassisKey, s.Variant, s.Team)));
+            Assert.Equal(("TEST", true), (bravo.Lobby.MatchCode, bravo.Lobby.MatchTeamMode));
+            Assert.NotEqual(alpha.Lobby.Match[0].Team, alpha.Lobby.Match[1].Team);
+            Assert.NotEqual(alpha.Lobby.TeamSecret, bravo.Lobby.TeamSecret);
+
+            // Leaving the match: the host marks the slot gone; both are back in the room.
+            var left = new List<int>();
+            alpha.Do(() => alpha.Lobby.SlotLeft += left.Add);
+            bravo.Do(bravo.Lobby.LeaveMatch);
+            LobbyThread.Until(() => left.Contains(1), alpha, bravo);
+            Assert.Equal(NetLobby.Phase.Room, bravo.Lobby.State);
+        }
+
         private static NetLobby.RoomPlayer Player(LobbyThread viewer, string callsign) => viewer.Lobby.Room.Find(p => p.Callsign == callsign);
     }
 }
