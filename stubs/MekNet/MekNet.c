@@ -7,7 +7,8 @@
  * and the listening side (MekNet_ReceivedSignal) connects back. STUN and TURN settings are accepted and unused.
  *
  * Everything is done in the calls; MekNet_Poll receives, resends, pings and times out. The lobby server's closing
- * of the link is told (EventServerClosed) once the messages it sent before it have been read. Each thread that calls in is
+ * of the link is told (EventServerClosed) once the messages it sent before it have been read; the events of a link
+ * the game closes itself are dropped with it. Each thread that calls in is
  * its own endpoint with its own socket and net id: a Player uses it from its main thread only, and a test can run
  * two lobbies on two threads of one process.
  *
@@ -128,6 +129,24 @@ static void event(int type, uint64_t peer, const char *text)
     copy_text(e->text, sizeof e->text, text ? text : "");
     if (g->events_tail) g->events_tail->next = e; else g->events = e;
     g->events_tail = e;
+}
+
+/* Forgets the queued events of links the game closed itself: the server's, one peer's, or every peer's. */
+static void drop_events(int server, uint64_t peer, int every_peer)
+{
+    Event *kept = NULL, *tail = NULL;
+    for (Event *e = g->events, *next; e; e = next)
+    {
+        next = e->next;
+        int of_server = e->type == EventServerConnected || e->type == EventServerClosed;
+        int of_peer = e->type == EventPeerConnected || e->type == EventPeerClosed || e->type == EventPeerConnecting;
+        if ((server && of_server) || (of_peer && (every_peer || e->peer == peer))) { free(e); continue; }
+        e->next = NULL;
+        if (tail) tail->next = e; else kept = e;
+        tail = e;
+    }
+    g->events = kept;
+    g->events_tail = tail;
 }
 
 static void push(Queue *q, uint64_t peer, const unsigned char *data, int size)
@@ -588,6 +607,7 @@ EXPORT int MekNet_ServerConnect(const char *address, char *error, int error_size
     }
     Conn *old = server_conn();
     if (old) close_conn(old);
+    drop_events(1, 0, 0);
     Conn *c = add_conn(0, 1);
     c->addr = *(struct sockaddr_in *)found->ai_addr;
     c->addr.sin_port = htons((uint16_t)port);
@@ -603,6 +623,7 @@ EXPORT void MekNet_ServerClose(void)
     Conn *c = server_conn();
     if (c) close_conn(c);
     clear_queue(&state()->server_in);
+    drop_events(1, 0, 0);
 }
 
 EXPORT int MekNet_ServerSend(const unsigned char *data, int size)
@@ -655,6 +676,7 @@ EXPORT void MekNet_P2PCloseAll(void)
     }
     clear_queue(&g->peer_in);
     clear_queue(&g->signals);
+    drop_events(0, 0, 1);
 }
 
 EXPORT int MekNet_P2PConnect(uint64_t peer)
@@ -675,6 +697,7 @@ EXPORT void MekNet_P2PClose(uint64_t peer)
 {
     Conn *c = find(peer);
     if (c) close_conn(c);
+    drop_events(0, peer, 0);
 }
 
 EXPORT int MekNet_P2PSend(uint64_t peer, const unsigned char *data, int size, int reliable)
