@@ -411,8 +411,10 @@ static void receive_packet(const unsigned char *p, int size, const struct sockad
     int body_size = size - HEADER;
     Conn *c = find(sender);
     Conn *server = server_conn();
-    if (c == NULL && server && (server->id == sender || (server->id == 0 && server->addr.sin_port == from->sin_port
-        && server->addr.sin_addr.s_addr == from->sin_addr.s_addr)))
+    /* The server is known by its address until its accept gives its net id; after that a packet from an earlier
+     * server at the same address (one that has since gone) is not this one's. */
+    if (c == NULL && server && (server->id == sender || (server->id == 0 && kind == PacketAccept
+        && server->addr.sin_port == from->sin_port && server->addr.sin_addr.s_addr == from->sin_addr.s_addr)))
         c = server;
     if (kind == PacketConnect)
     {
