@@ -38,6 +38,14 @@ namespace Tests.Fixtures
 
         public void Do(Action call) => Do(() => { call(); return 0; });
 
+        /// <summary>A UDP port on 127.0.0.1 that nothing holds now, for a test's own lobby server (other test runs on
+        /// this machine may hold a fixed one).</summary>
+        public static int FreePort()
+        {
+            using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            return ((System.Net.IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+
         /// <summary>Polls the lobbies until <paramref name="done"/> holds; fails after ten seconds.</summary>
         public static void Until(Func<bool> done, params LobbyThread[] lobbies)
         {

@@ -10,7 +10,7 @@ namespace Tests.Net
     /// stand-in and a second player's lobby on a thread of its own.</summary>
     public class NetLobbyScreenTests
     {
-        private const int Port = 3157;
+        private readonly int Port = LobbyThread.FreePort();
 
         /// <summary>Clicks the shell pixel, a few pixels into the control whose top-left it is.</summary>
         private static void Click(Player.Player player, int x, int y)

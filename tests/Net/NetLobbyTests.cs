@@ -9,18 +9,19 @@ namespace Tests.Net
     /// folder's archive (the lobby beeps with its sounds).</summary>
     public class NetLobbyTests
     {
-        /// <summary>A port of the tests' own, so that a lobby server started by hand on 3057 is left alone.</summary>
-        private const int Port = 3157;
-        private const string Address = "127.0.0.1:3157";
+        /// <summary>The test's lobby server, on a port of its own (a server started by hand on 3057, or another test
+        /// run, is left alone).</summary>
+        private readonly int Port = LobbyThread.FreePort();
+        private string Address => "127.0.0.1:" + Port;
 
-        private static LobbyServer.Server Server()
+        private LobbyServer.Server Server()
         {
             var server = new LobbyServer.Server(Port) { Log = _ => { } };
             Assert.True(server.Start(), server.Error);
             return server;
         }
 
-        private static void Connect(LobbyThread player, string callsign)
+        private void Connect(LobbyThread player, string callsign)
         {
             Assert.True(player.Do(() => player.Lobby.Connect(Address, callsign, 0)));
             LobbyThread.Until(() => player.Lobby.State != NetLobby.Phase.Connecting, player);
