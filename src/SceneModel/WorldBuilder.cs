@@ -580,6 +580,7 @@ public static class WorldBuilder
                 {
                     Kind = entry.ShapeKind & 0xFF,
                     CollisionType = entry.Kind,
+                    BuildQuadtreeOnEnable = true,
                 }, entry.Kind != 4);
             }
             p_world.Statics.Add(entry);

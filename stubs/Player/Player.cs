@@ -65,6 +65,8 @@ namespace Player
         {
             Engine.Reset();
             PlayerPrefs.Forget();
+            // The project's Logs folder beside the data folder, as the editor keeps one.
+            Directory.CreateDirectory(Path.Combine(Application.dataPath, "..", "Logs"));
             Engine.SceneBuilder = Scenes.Build;
             UnityEngine.SceneManagement.SceneManager.BuildScenes = Scenes.BuildIndex;
             RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration);

@@ -167,7 +167,7 @@ namespace Tests.Fixtures
                 new Objective(1 << 1, 0x400, "DEPOT", "Destroy the depot", Priority: 2, Critical: false)));
 
         /// <summary>The Timber Wolf's chassis: a body (object 1, the torso's pivot) with a torso (2) holding the eye (3);
-        /// its parts' shapes, hit sections, game piece and geometry.</summary>
+        /// its parts' shapes, hit sections, game piece and geometry, and a reel turning the torso.</summary>
         public static byte[] ChassisBwd() => GameData.Bwd(
             Obj(1, -1, 6, 5, 0, 0, 100, 0),
             Obj(2, 1, 6, 6, 0, 0, 300, 0),
@@ -179,7 +179,9 @@ namespace Tests.Fixtures
             Objl(1, 1),
             Objl(2, 2),
             Gp(1, 1),
-            Mgdf(1, "TBRGEO"));
+            Mgdf(1, "TBRGEO"),
+            Anim(1, "TBRANIM"),
+            ReelTask(2, 10, 1, 0));
 
         /// <summary>The archive with the mission: the scenario and chassis BWDs, the ground, building and mech part shapes,
         /// the Timber Wolf's MEK and geometry, and the name tables the builders look names up in.</summary>
@@ -196,6 +198,8 @@ namespace Tests.Fixtures
             .Add("MEK", "TBR00STD.MEK", GameData.Mek(75, new[] { 9, 30, 40, 30, 20, 20, 30, 30 }, new[] { (2300, 1) }, "Timber Wolf"))
             .Add("MGEO", "TBRGEO.MGO", Mgeo(900, 800, 60 << 16, 500))
             .Add("PAL", "DAY.PAL", GameData.Pal())
+            .Add("ANIM", "TBRANIM.ANM", AnimFile((4, new[] { (1 << 16, 0u, new sbyte[0]), (-(1 << 16), 0u, new sbyte[0]) })))
+            .Table(2, ("TBRANIM", 1))
             .Table(1, ("TRI", 1), ("QUAD", 2), ("GROUND", 3), ("DEPOT", 4), ("TB1BODY", 5), ("TB1TORSO", 6), ("TB1EYE", 7))
             .Table(5, ("TBRGEO", 1))
             .Table(6, ("TBR00STD", 1))
