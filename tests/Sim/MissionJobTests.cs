@@ -9,12 +9,12 @@ namespace Tests.Sim
     /// <summary>The mission model's jobs, from the Player, on a game folder whose mission the fixtures write.</summary>
     public class MissionJobTests
     {
-        /// <summary>Boots the Player with its arguments on the process's command line too, as a Player process has them.</summary>
+        /// <summary>Boots the Player with its game arguments on the process's command line, as the game reads them.</summary>
         internal static Player.Player Boot(params string[] args)
         {
             FieldInfo line = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
             object before = line.GetValue(null);
-            line.SetValue(null, new[] { "Player" }.Concat(args).ToArray());
+            line.SetValue(null, new[] { "Player" }.Concat(Player.Player.Parse(args).GameArguments).ToArray());
             try { return Tests.Data.ToolSceneTests.Boot(args); }
             finally { line.SetValue(null, before); }
         }
