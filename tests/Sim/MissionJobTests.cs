@@ -67,7 +67,7 @@ namespace Tests.Sim
             Assert.Equal(new[] { 3, 800, 1, 800, 2, 0, 0, 0 }, player.AiParams);
             // The leader stands on its star's start nav, facing its way.
             Assert.Equal(new Vector3Int(1000, 0, 2000), player.Position);
-            Assert.Equal(90 << 16, player.Heading, 1 << 8);
+            Assert.InRange(player.Heading, (90 << 16) - 256, (90 << 16) + 256);
             Assert.Equal((1, 2, 1), (world.Players[2].Team, world.Players[2].Ai, world.PlayerSide(2)));
             Assert.Equal(world.Navs[1].Position, world.Players[2].Position);
 
