@@ -530,7 +530,7 @@ public static class WorldBuilder
     {
         Dictionary<int, Transform> byId = new Dictionary<int, Transform>();
         bool is3Dfx = MWArchive.Instance.Version == MWArchive.ArchiveVersion.MW_3DFX;
-        ShapeMaterials materials = p_prj != null ? new ShapeMaterials(p_prj, null) : null;
+        ShapeMaterials materials = p_prj != null ? new ShapeMaterials(p_prj, new Material(Shader.Find("HDRP/Lit"))) : null;
         foreach (BwdRecord record in p_objects)
         {
             int poly = record.S32(56);
