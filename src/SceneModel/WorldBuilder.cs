@@ -132,6 +132,8 @@ public static class WorldBuilder
             MWArchive.Instance.Open(GameFiles.Prj);
         }
         PrjFile prj = AssetSource.World.Prj;
+        // The world's shapes are the only ones to collide with.
+        ShapeCollision.Reset();
         GameObject root = new GameObject("World " + p_mission);
         SceneModel world = root.AddComponent<SceneModel>();
         SimShapeObject.Root = root.transform;

@@ -22,6 +22,7 @@ namespace Tests.Fixtures
             w.Write((short)mekId); w.Write((short)chassisId);
             w.Write((byte)team); w.Write((byte)(leader ? 1 : 0)); w.Write((short)control);
             for (int i = 0; i < 8; i++) w.Write(i < ai.Length ? ai[i] : (short)0);
+            w.Write((short)6); w.Write((short)0x400);
             w.Write(GameData.Text(chassis, 9)); w.Write(GameData.Text(variant, 9));
             w.Write(GameData.Text(callsign, 21)); w.Write(GameData.Text("", 21)); w.Write((short)0);
             return ("GPS", ((MemoryStream)w.BaseStream).ToArray());
