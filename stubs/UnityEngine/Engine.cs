@@ -35,6 +35,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in s_Roots.ToArray()) DestroyNow(go);
             s_Roots.Clear(); s_Behaviours.Clear(); s_Coroutines.Clear(); s_DestroyQueue.Clear();
+            Resources.Assets.Clear();
             s_FixedAccumulator = 0;
             PendingScene = null; PendingSceneIndex = -1; QuitRequested = false; ExitCode = 0;
             Time.ResetClock();
