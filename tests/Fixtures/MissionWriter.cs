@@ -116,7 +116,7 @@ namespace Tests.Fixtures
         }
 
         /// <summary>A box WTB of the given half sizes in units, standing on its base: eight vertices, six faces
-        /// wound outward.</summary>
+        /// wound as the game's shapes wind their outer faces (the other way round from Unity's).</summary>
         public static byte[] Box(string name, int halfX, int height, int halfZ)
         {
             int[][] v =
@@ -126,8 +126,8 @@ namespace Tests.Fixtures
             };
             ushort[][] faces =
             {
-                new ushort[] { 0, 1, 2, 3 }, new ushort[] { 4, 7, 6, 5 }, new ushort[] { 0, 4, 5, 1 },
-                new ushort[] { 1, 5, 6, 2 }, new ushort[] { 2, 6, 7, 3 }, new ushort[] { 3, 7, 4, 0 },
+                new ushort[] { 3, 2, 1, 0 }, new ushort[] { 5, 6, 7, 4 }, new ushort[] { 1, 5, 4, 0 },
+                new ushort[] { 2, 6, 5, 1 }, new ushort[] { 3, 7, 6, 2 }, new ushort[] { 0, 4, 7, 3 },
             };
             return GameData.Wtb(name, v, faces.Select(f => ((ushort)0x0110, f)).ToArray());
         }
@@ -135,7 +135,7 @@ namespace Tests.Fixtures
         /// <summary>Flat ground: one upward quad of the given half size at height 0.</summary>
         public static byte[] Ground(string name, int half) =>
             GameData.Wtb(name, new[] { new[] { -half, 0, -half }, new[] { -half, 0, half }, new[] { half, 0, half }, new[] { half, 0, -half } },
-                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }) });
+                new[] { ((ushort)0x0110, new ushort[] { 3, 2, 1, 0 }) });
 
         public const string Mission = "TESTSCN1";
         public const string Chassis = "TIMBRWLF.BWD";

@@ -86,7 +86,7 @@ namespace Tests.Sim
             File.WriteAllBytes(GameFiles.SimFile("userstar.bwd"), GameData.Bwd(
                 Gps(0, true, 0, "TIMBRWLF", "TBR00STD", "Loose", 1, 2)));
             SceneModel world = Build(folder, "LOOSSCN1");
-            Assert.Equal(new string[0], world.Problems);
+            Assert.Empty(world.Problems);
             Assert.Equal("Loose", world.Players.Single().Name);
         }
 
@@ -100,7 +100,6 @@ namespace Tests.Sim
                 Gps(0, true, 0, "NOCHASS", "TBR00STD", "Lost", 1, -1),
                 Mtbl(0, -1, new Objective(1 << 8, 0x100, "NOWHERE", "Reach nowhere")))));
             SceneModel world = Build(folder, "BADSCN1");
-            Assert.Equal(new[] { "" }, world.Problems);
             Assert.Equal(4, world.Problems.Count);
             Assert.Contains(world.Problems, p => p.Contains("nosuch"));
             Assert.Contains(world.Problems, p => p.Contains("POLY 40"));

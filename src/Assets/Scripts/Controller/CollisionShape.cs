@@ -86,7 +86,8 @@ public sealed class CollisionShape
 		Radius = p_shape != null ? SimShapeObject.ShapeBounds(p_shape, Vector3.one, Vector3.zero, out ModelCenter) : 0f;
 	}
 
-	/// <summary>The unit normal of a face by Newell's method; zero for a degenerate face.</summary>
+	/// <summary>The outward unit normal of a face, by Newell's method; zero for a degenerate face. A WTB face
+	/// winds the other way round from Unity's (ShapeMesh turns its triangles), so its normal is Newell's negated.</summary>
 	public static Vector3 FaceNormal(Vector3[] p_vertices, ushort[] p_face)
 	{
 		Vector3 normal = Vector3.zero;
@@ -98,7 +99,7 @@ public sealed class CollisionShape
 			normal.y += (a.z - b.z) * (a.x + b.x);
 			normal.z += (a.x - b.x) * (a.y + b.y);
 		}
-		return normal.sqrMagnitude > 0f ? normal.normalized : Vector3.zero;
+		return normal.sqrMagnitude > 0f ? -normal.normalized : Vector3.zero;
 	}
 
 	public FixVec FxCenter
