@@ -137,16 +137,24 @@ namespace Tests.Fixtures
             GameData.Wtb(name, new[] { new[] { -half, 0, -half }, new[] { -half, 0, half }, new[] { half, 0, half }, new[] { half, 0, -half } },
                 new[] { ((ushort)0x0110, new ushort[] { 3, 2, 1, 0 }) });
 
+        /// <summary>The scenario's map: its palette group (every phase the archive's palette 1) and one bitmap,
+        /// CEL 1, in texture slot 257.</summary>
+        public static byte[] Map() => GameData.Bwd(
+            ("PALG", GameData.Shorts(Enumerable.Repeat((short)1, 20).ToArray())),
+            ("BMPJ", GameData.Cat(GameData.Shorts(1), GameData.Text("GRID", 10))),
+            ("BMID", GameData.Cat(GameData.Shorts(257), GameData.Text("GRID", 10))));
+
         public const string Mission = "TESTSCN1";
         public const string Chassis = "TIMBRWLF.BWD";
 
         /// <summary>
-        /// The mission's SCN1 BWD: two stars (the player's, friendly, in a wedge; the enemy's, hostile), a start nav
+        /// The mission's SCN1 BWD: its map, two stars (the player's, friendly, in a wedge; the enemy's, hostile), a start nav
         /// for each and a third to reach, a block holding the ground and a building that is a game thing, the
         /// player's Timber Wolf with a wingman and an enemy, and the player's star's mission: reach nav C, then
         /// destroy the enemy.
         /// </summary>
         public static byte[] Scenario() => GameData.Bwd(
+            Incl(-1, "TESTMAP1"),
             Star((0, 0, "wedge"), (1, 1, "lineabreast")),
             Navp(1000, 0, 2000, 90, 0, "ALPHA"),
             Navp(50000, 0, 60000, 270, 1, "BRAVO"),
@@ -184,11 +192,13 @@ namespace Tests.Fixtures
             Anim(1, "TBRANIM"),
             ReelTask(2, 10, 1, 0));
 
-        /// <summary>The archive with the mission: the scenario and chassis BWDs, the ground, building and mech part shapes,
+        /// <summary>The archive with the mission: the scenario, chassis and map BWDs, the map's bitmap, the ground, building and mech part shapes,
         /// the Timber Wolf's MEK and geometry, and the name tables the builders look names up in.</summary>
         public static PrjWriter Archive() => new PrjWriter()
             .Add("BWD", Mission + ".BWD", Scenario())
             .Add("BWD", Chassis, ChassisBwd())
+            .Add("BWD", "TESTMAP1.BWD", Map())
+            .Add("CEL", "GRID.XEL", GameData.Xel(2, 3, 0, 1, 2, 3, 4, 255))
             .Add("POLY", "TRI.WTB", GameData.Wtb("TRI", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 } }, new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2 }) }))
             .Add("POLY", "QUAD.WTB", GameData.Wtb("QUAD", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 100, 100, 0 }, new[] { 0, 100, 0 } }, new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }) }))
             .Add("POLY", "GROUND.WTB", Ground("GROUND", 100000))
@@ -204,6 +214,7 @@ namespace Tests.Fixtures
             .Table(1, ("TRI", 1), ("QUAD", 2), ("GROUND", 3), ("DEPOT", 4), ("TB1BODY", 5), ("TB1TORSO", 6), ("TB1EYE", 7))
             .Table(5, ("TBRGEO", 1))
             .Table(6, ("TBR00STD", 1))
-            .Table(14, (Mission, 1), ("TIMBRWLF", 2));
+            .Table(8, ("GRID", 1))
+            .Table(14, (Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3));
     }
 }
