@@ -137,10 +137,8 @@ namespace Tests.Fixtures
             GameData.Wtb(name, new[] { new[] { -half, 0, -half }, new[] { -half, 0, half }, new[] { half, 0, half }, new[] { half, 0, -half } },
                 new[] { ((ushort)0x0110, new ushort[] { 3, 2, 1, 0 }) });
 
-        /// <summary>The scenario's map: its palette group (every phase the archive's palette 1) and one bitmap,
-        /// CEL 1, in texture slot 257.</summary>
+        /// <summary>The scenario's map: one bitmap, CEL 1, in texture slot 257.</summary>
         public static byte[] Map() => GameData.Bwd(
-            ("PALG", GameData.Shorts(Enumerable.Repeat((short)1, 20).ToArray())),
             ("BMPJ", GameData.Cat(GameData.Shorts(1), GameData.Text("GRID", 10))),
             ("BMID", GameData.Cat(GameData.Shorts(257), GameData.Text("GRID", 10))));
 
@@ -148,12 +146,13 @@ namespace Tests.Fixtures
         public const string Chassis = "TIMBRWLF.BWD";
 
         /// <summary>
-        /// The mission's SCN1 BWD: its map, two stars (the player's, friendly, in a wedge; the enemy's, hostile), a start nav
+        /// The mission's SCN1 BWD: its palette group (every phase the archive's palette 1), its map, two stars (the player's, friendly, in a wedge; the enemy's, hostile), a start nav
         /// for each and a third to reach, a block holding the ground and a building that is a game thing, the
         /// player's Timber Wolf with a wingman and an enemy, and the player's star's mission: reach nav C, then
         /// destroy the enemy.
         /// </summary>
         public static byte[] Scenario() => GameData.Bwd(
+            ("PALG", GameData.Shorts(Enumerable.Repeat((short)1, 20).ToArray())),
             Incl(-1, "TESTMAP1"),
             Star((0, 0, "wedge"), (1, 1, "lineabreast")),
             Navp(1000, 0, 2000, 90, 0, "ALPHA"),
