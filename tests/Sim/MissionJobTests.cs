@@ -45,7 +45,7 @@ namespace Tests.Sim
 
             GameObject mech = GameObject.Find("player " + MissionWriter.Chassis);
             Assert.NotNull(mech);
-            Assert.Equal(new[] { 1, 2 }, mech.GetComponentsInChildren<ObjectParams>(true).Select(p => p.objID).Where(id => id > 0).Order());
+            Assert.Equal(new[] { 1, 2, 3 }, mech.GetComponentsInChildren<ObjectParams>(true).Select(p => p.objID).Where(id => id > 0).Order());
             Assert.NotNull(mech.GetComponent<LegacyMechAnimation>().Player);
             string dump = Path.Combine(Application.dataPath, "..", "Logs", "MechViewerMaterials.txt");
             Assert.Contains("TB1BODY", File.ReadAllText(dump));
