@@ -423,6 +423,7 @@ public sealed class ShellPage : IDisposable
 
                 case Token.PageBreak:
                     {
+                        FlushLine(ref line, null);
                         return pos;
                     }
 

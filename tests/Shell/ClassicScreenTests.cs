@@ -28,7 +28,7 @@ namespace Tests.Shell
             var folder = new GameFolder(prj);
             folder.Write("DATABASE.MW2", ShellData.Classic());
             folder.Write("ARCHWO.MW2", ShellData.Database(
-                GameData.Cat(Title("WOLF"), Picture(3), Text("see \\a00Wolves more\\n", "\\sSECOND PAGE"), Topic(2, "Wolves"), End),
+                GameData.Cat(Title("WOLF"), Picture(3), Text("see \\a00Wolves more\\sSECOND PAGE"), Topic(2, "Wolves"), End),
                 GameData.Cat(Title("WOLVES"), Text("ABOUT WOLVES"), End),
                 ShellData.Shape(20, 10, 15)));
             folder.Write("SMK/awoland.smk", ShellData.Smk(8, 8, 100, 100));
