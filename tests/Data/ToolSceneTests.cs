@@ -34,6 +34,14 @@ namespace Tests.Data
             player.Apply("key LeftArrow");
             player.Frame();
             Assert.Equal("GRID.XEL\n0", text.text);
+
+            // Space reads the 8-bit cel's bytes as 555 texels: 2 x 3 from its header, black past its six bytes.
+            player.Apply("key Space");
+            player.Frame();
+            Assert.Equal("GRID.XEL (555)\n0", text.text);
+            Color32[] texels = ((Texture2D)Find<MeshRenderer>().material.mainTexture).GetPixels32();
+            Assert.Equal(new Color32(0, 65, 0, 255), texels[4]);
+            Assert.Equal(new Color32(0, 0, 0, 255), texels[0]);
         }
 
         [Fact]

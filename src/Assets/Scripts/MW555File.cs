@@ -30,14 +30,15 @@ namespace MWImporter
 
             int width = Data.Length < 4 ? 0 : BitConverter.ToUInt16(Data, 0);
             int height = Data.Length < 4 ? 0 : BitConverter.ToUInt16(Data, 2);
-            if (width == 0 || height == 0 || Data.Length < 4 + width * height * 2)
+            if (width == 0 || height == 0)
                 return;
             Color32[] pixels = new Color32[width * height];
             for (int y = 0; y < height; y++)
             {
                 for (int x = 0; x < width; x++)
                 {
-                    int texel = BitConverter.ToUInt16(Data, 4 + (y * width + x) * 2);
+                    int at = 4 + (y * width + x) * 2;
+                    int texel = at + 2 <= Data.Length ? BitConverter.ToUInt16(Data, at) : 0;
                     pixels[(height - 1 - y) * width + x] = new Color32((byte)((texel >> 10 & 31) * 255 / 31), (byte)((texel >> 5 & 31) * 255 / 31), (byte)((texel & 31) * 255 / 31), 255);
                 }
             }
