@@ -8,7 +8,7 @@ namespace Tests.Shell
     public class WindowMenuTests
     {
         /// <summary>Opens the menu with a right click and picks through it by key.</summary>
-        private static void Choose(Player.Player player, params string[] keys)
+        internal static void Choose(Player.Player player, params string[] keys)
         {
             player.Apply("click 300 280 right");
             Run(player, 3);

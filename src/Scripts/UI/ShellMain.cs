@@ -135,7 +135,7 @@ public sealed class ShellMain : MonoBehaviour
         ShellCursor.Create(View, Database);
         if (BodyFont != null)
         {
-            WindowMenu = ShellContextMenu.Create(View, BodyFont, Command);
+            WindowMenu = ShellContextMenu.Create(View, BodyFont, Command, mercs);
             WindowMenu.SetShellEnabled(true, QuickTips);
         }
         started = true;
