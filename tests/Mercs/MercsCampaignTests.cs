@@ -1,0 +1,84 @@
+using Tests.Fixtures;
+using Xunit;
+using static Tests.Shell.ClassicScreenTests;
+using static Tests.Shell.ShellStartTests;
+
+namespace Tests.Mercs
+{
+    /// <summary>A mercenary career clicked through from Mercenaries' main menu on a fixture folder.</summary>
+    public class MercsCampaignTests
+    {
+        /// <summary>A Mercenaries folder whose campaign (CAMP) gives the unit two Timber Wolves and offers one contract,
+        /// CON1, on scenario con1scn1.</summary>
+        internal static GameFolder Folder()
+        {
+            (string name, byte[] data)[] bwds =
+            {
+                ("CAMP", MercsWriter.Campaign("", 100000, new[] { "CON1" }, new[] { "tbr01std", "tbr01std" }, "")),
+                ("CON1", MercsWriter.Campaign("con1scn1", 200000, new string[0], new string[0], "GUARD THE DEPOT")),
+                ("CON1BRF1", MercsWriter.Briefing("GUARD THE DEPOT")),
+                ("con1brf2", ShellData.Brf2("Depot", (75, new[] { "tbr00std" }), (4, 100, new[] { "jnr00std" }))),
+            };
+            PrjWriter prj = GameFolder.Archive().Add("MEK", "TBR01STD.MEK", Tests.Shell.MechLabTests.TimberWolf("Prime")).Table(6, ("TBR00STD", 1), ("TBR01STD", 2));
+            foreach (var (name, data) in bwds) prj.Add("BWD", name.ToUpperInvariant() + ".BWD", data);
+            prj.Table(14, bwds.Select((b, i) => (b.name, i + 1)).ToArray());
+            return new GameFolder(prj).Mercs();
+        }
+
+        private static MercsGame Game => MercsGame.Current;
+
+        /// <summary>Types a name into the field open and accepts it.</summary>
+        private static void Enter(Player.Player player, string text)
+        {
+            player.Apply("type " + text);
+            Run(player, 1);
+            player.Apply("key Enter");
+            Run(player, 3);
+        }
+
+        [Fact]
+        public void ANewMercenaryRegistersTakesAMechOnTheDutyRosterAndLaunchesTheContractAccepted()
+        {
+            using var folder = Folder();
+            Player.Player player = Boot(3);
+            Click(player, 320, 212);            // MERCENARY CAMPAIGN
+            Assert.Equal(MercsShell.ContractOffer, Game.CurrentScreen);
+            Enter(player, "ACE");               // the pilot, then the unit
+            Enter(player, "HAMMERS");
+            Assert.Equal(MercsShell.Starport, Game.CurrentScreen);
+            Assert.Equal("HAMMERS", Game.UnitName);
+            MercsPilot pilot = Assert.Single(Game.Pilots);
+            Assert.True(pilot.IsPlayer);
+            Assert.Equal("ACE", pilot.Name);
+
+            Click(player, 120, 180);            // OFFICE, COMPUTER, CONTRACTS
+            Click(player, 320, 200);
+            Click(player, 320, 147);
+            Assert.Equal(MercsShell.Contracts, Game.CurrentScreen);
+            Click(player, 450, 450);            // ACCEPT, back at the computer
+            Assert.False(Game.NewCampaign);
+            Click(player, 550, 450);            // the computer's EXIT, the office's
+            Click(player, 560, 450);
+            Click(player, 320, 375);            // TAKE OFF: the contract's mission
+            Assert.Equal(MercsShell.MissionCommand, Game.CurrentScreen);
+            Assert.Equal("con1scn1", Game.Scenario);
+            Click(player, 280, 250);            // MISSION COMMAND: the dropship
+            Click(player, 120, 420);            // LAUNCH wants the player in a mech
+            Assert.Equal(1, ShellDialog.OpenCount);
+            player.Apply("key Enter");
+            Run(player, 2);
+
+            Click(player, 120, 240);            // DUTY ROSTER: the player's line, the next mech
+            Click(player, 200, 100);
+            Click(player, 570, 315);
+            Assert.Equal(Game.Mechs[0].Id, pilot.Mech);
+            Click(player, 550, 450);            // its EXIT, the dropship's LAUNCH: the dock
+            Click(player, 120, 420);
+            Assert.Equal(MercsShell.Dock, Game.CurrentScreen);
+            Click(player, 420, 447);            // launch
+
+            Assert.Equal("con1scn1 -b=launch.scr", Launched());
+            Assert.Equal("ACE", SimHandoff.PlayerStar.Mechs[0].Pilot);
+        }
+    }
+}
