@@ -999,7 +999,7 @@ public sealed class MercsDebrief : MercsScreen
             if (!item.Kept) continue;
             switch (item.Kind)
             {
-                case 0:
+                case 2:
                     MercsItems.SetEquipmentPrice(item);
                     game.Weapons.Add(item);
                     break;
@@ -1007,7 +1007,7 @@ public sealed class MercsDebrief : MercsScreen
                     MercsItems.SetAmmoPrice(item);
                     game.Ammo.Add(item);
                     break;
-                case 2:
+                case 0:
                     MercsItems.SetWeaponPrice(item);
                     game.Weapons.Add(item);
                     break;
