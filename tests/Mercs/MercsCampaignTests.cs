@@ -36,15 +36,21 @@ namespace Tests.Mercs
             Run(player, 3);
         }
 
+        /// <summary>A new mercenary career from the main menu, its player ACE and its unit HAMMERS registered.</summary>
+        internal static void Register(Player.Player player)
+        {
+            Click(player, 320, 212);            // MERCENARY CAMPAIGN
+            Assert.Equal(MercsShell.ContractOffer, Game.CurrentScreen);
+            Enter(player, "ACE");               // the pilot, then the unit
+            Enter(player, "HAMMERS");
+        }
+
         [Fact]
         public void ANewMercenaryRegistersTakesAMechOnTheDutyRosterAndLaunchesTheContractAccepted()
         {
             using var folder = Folder();
             Player.Player player = Boot(3);
-            Click(player, 320, 212);            // MERCENARY CAMPAIGN
-            Assert.Equal(MercsShell.ContractOffer, Game.CurrentScreen);
-            Enter(player, "ACE");               // the pilot, then the unit
-            Enter(player, "HAMMERS");
+            Register(player);
             Assert.Equal(MercsShell.Starport, Game.CurrentScreen);
             Assert.Equal("HAMMERS", Game.UnitName);
             MercsPilot pilot = Assert.Single(Game.Pilots);

@@ -1,19 +1,119 @@
+using UnityEngine;
 using Xunit;
+using static Tests.Shell.ClassicScreenTests;
 using static Tests.Shell.ShellStartTests;
 using static Tests.Shell.WindowMenuTests;
 
 namespace Tests.Mercs
 {
-    /// <summary>Mercenaries' window menu (a right click, then the items' mnemonic keys) and the commands it runs.</summary>
+    /// <summary>Mercenaries' window menu (a right click, then the items' mnemonic keys) and what MercsMenu.Command makes
+    /// of its items.</summary>
     public class MercsWindowMenuTests
     {
+        /// <summary>A movie shown in one of ShellVideo's slots.</summary>
+        private static UnityEngine.UI.RawImage Movie(string name) =>
+            UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>().FirstOrDefault(m => m.name.StartsWith("Movie ") && m.name.EndsWith("(" + name + ")"));
+
         [Fact]
-        public void MercenariesShowsItsOwnWindowMenu()
+        public void MercLordsShowsTheDefaultHighScoresUntilAClick()
         {
-            using var folder = Folder().Mercs();
+            using var folder = Tests.Shell.ShellStartTests.Folder().Mercs();
             Player.Player player = Boot(3);
-            List<string> logged = Logged(() => Choose(player, "M", "M"));
-            Assert.Contains("Log: ShellMain: window menu command 40089 isn't ported yet", logged);
+            Choose(player, "M", "M");
+            Assert.NotNull(Shown("Grayson Death Carlyle"));
+            Assert.NotNull(Shown("Wilson's Hussars"));
+            Click(player, 300, 300);
+            Assert.Null(Shown("Grayson Death Carlyle"));
+        }
+
+        [Fact]
+        public void NewMercenaryAsksToSaveFirstAndFleeToWindowsAsksToSellOut()
+        {
+            using var folder = MercsCampaignTests.Folder();
+            Player.Player player = Boot(3);
+            MercsCampaignTests.Register(player);
+            Choose(player, "M", "N");
+            Assert.Equal(1, ShellDialog.OpenCount);
+            player.Apply("key N");
+            Run(player, 3);
+            Assert.Equal(MercsShell.MainMenu, MercsGame.Current.CurrentScreen);
+
+            Choose(player, "M", "F");
+            Assert.Equal(1, ShellDialog.OpenCount);
+            player.Apply("key N");
+            Run(player, 3);
+            Assert.False(player.Quit);
+            Choose(player, "M", "F");
+            player.Apply("key Y");
+            Run(player, 3);
+            Assert.True(player.Quit);
+        }
+
+        [Fact]
+        public void FirstCircuitScrollsItsCredits()
+        {
+            using var folder = Tests.Shell.ShellStartTests.Folder().Mercs();
+            Player.Player player = Boot(3);
+            Choose(player, "H", "F");
+            Run(player, 10);
+            Assert.NotNull(Shown("PRILETIA presents"));
+        }
+
+        [Fact]
+        public void CockpitControlsRebindAKeyThatIsKeptForTheNextStart()
+        {
+            using var folder = Tests.Shell.ShellStartTests.Folder().Mercs();
+            Player.Player player = Boot(3);
+            Choose(player, "O", "P");
+            Assert.Equal(1, ShellDialog.OpenCount);
+            Click(player, 452, 105, 2);     // the first action's ">", then the key
+            player.Apply("key G");
+            Run(player, 2);
+            player.Apply("key Enter");
+            Run(player, 2);
+            Assert.Equal(0, ShellDialog.OpenCount);
+            Assert.False(ShellMain.Instance.MenuDialogOpen);
+
+            Boot(3);
+            Assert.Equal("<Keyboard>/g", ControlBindings.Current[ControlBindings.Actions[0].Id].slots[0].path);
+        }
+
+        [Fact]
+        public void CockpitControlsCancelKeepsTheBindingsInForceAndTheLeftArrowUnbinds()
+        {
+            using var folder = Tests.Shell.ShellStartTests.Folder().Mercs();
+            Player.Player player = Boot(3);
+            Func<string> first = () => ControlBindings.Get(ControlBindings.Current, ControlBindings.Actions[0]).slots[0].path;
+            Choose(player, "O", "P");
+            Click(player, 452, 105, 2);
+            player.Apply("key G");
+            Run(player, 2);
+            player.Apply("key C");          // Cancel
+            Run(player, 2);
+            Assert.Equal("", first());
+
+            Choose(player, "O", "P");
+            Click(player, 452, 105, 2);
+            player.Apply("key G");
+            Run(player, 2);
+            Click(player, 422, 105, 2);     // "<": unbound again
+            player.Apply("key Enter");
+            Run(player, 2);
+            Assert.Equal("", first());
+            Assert.Contains("\"id\": \"" + ControlBindings.Actions[0].Id + "\"", File.ReadAllText(GameFiles.SimFile("controls.json")));
+        }
+
+        [Fact]
+        public void MoviePlaybackPlaysTheMoviePickedUntilItEnds()
+        {
+            using var folder = Tests.Shell.ShellStartTests.Folder().Mercs();
+            Player.Player player = Boot(3);
+            Choose(player, "O", "M");
+            Click(player, 250, 105, 2);     // the first movie: amwlogo1, a second long
+            Assert.Equal(0, ShellDialog.OpenCount);
+            Assert.NotNull(Movie("amwlogo1"));
+            Run(player, 80);
+            Assert.Null(Movie("amwlogo1"));
         }
     }
 }

@@ -72,6 +72,13 @@ public sealed class ShellMain : MonoBehaviour
             { ShellMessage.LaunchSim, (shell, from) => shell.LaunchSim(from) },
         };
 
+    /// <summary>The window menu's items that MercsMenu.Command runs in Mercenaries.</summary>
+    private static readonly int[] MercsCommands =
+    {
+        MercsMenu.NewMercenary, MercsMenu.FleeToWindows, MercsMenu.CockpitControls, MercsMenu.CombatVariables, MercsMenu.TechnicalHelp,
+        MercsMenu.MoviePlayback, MercsMenu.SaveLoad, MercsMenu.MercLords, MercsMenu.FirstCircuit,
+    };
+
     /// <summary>Where the last launch came from, its campaign and scenario, and whether the shell comes back to them
     /// from the simulation.</summary>
     private static ShellMessage launchedFrom;
@@ -429,9 +436,14 @@ public sealed class ShellMain : MonoBehaviour
         }
     }
 
-    /// <summary>A window menu command.</summary>
+    /// <summary>A window menu command; in Mercenaries its own items go to MercsMenu's commands.</summary>
     private void Command(int id)
     {
+        if (MechWarriorGames.Current == MechWarriorGame.Mercenaries && Array.IndexOf(MercsCommands, id) >= 0)
+        {
+            MercsMenu.Command(this, id, WindowMenu.CloseAll, Leave);
+            return;
+        }
         switch (id)
         {
             case ShellContextMenu.VoiceSettings:
