@@ -132,6 +132,8 @@ public static class WorldBuilder
             MWArchive.Instance.Open(GameFiles.Prj);
         }
         PrjFile prj = AssetSource.World.Prj;
+        // The world's shapes are the only ones to collide with.
+        ShapeCollision.Reset();
         GameObject root = new GameObject("World " + p_mission);
         SceneModel world = root.AddComponent<SceneModel>();
         SimShapeObject.Root = root.transform;
@@ -530,7 +532,7 @@ public static class WorldBuilder
     {
         Dictionary<int, Transform> byId = new Dictionary<int, Transform>();
         bool is3Dfx = MWArchive.Instance.Version == MWArchive.ArchiveVersion.MW_3DFX;
-        ShapeMaterials materials = p_prj != null ? new ShapeMaterials(p_prj, null) : null;
+        ShapeMaterials materials = p_prj != null ? new ShapeMaterials(p_prj, new Material(Shader.Find("HDRP/Lit"))) : null;
         foreach (BwdRecord record in p_objects)
         {
             int poly = record.S32(56);
@@ -580,6 +582,7 @@ public static class WorldBuilder
                 {
                     Kind = entry.ShapeKind & 0xFF,
                     CollisionType = entry.Kind,
+                    BuildQuadtreeOnEnable = true,
                 }, entry.Kind != 4);
             }
             p_world.Statics.Add(entry);

@@ -22,6 +22,7 @@ namespace Tests.Fixtures
             w.Write((short)mekId); w.Write((short)chassisId);
             w.Write((byte)team); w.Write((byte)(leader ? 1 : 0)); w.Write((short)control);
             for (int i = 0; i < 8; i++) w.Write(i < ai.Length ? ai[i] : (short)0);
+            w.Write((short)6); w.Write((short)0x400);
             w.Write(GameData.Text(chassis, 9)); w.Write(GameData.Text(variant, 9));
             w.Write(GameData.Text(callsign, 21)); w.Write(GameData.Text("", 21)); w.Write((short)0);
             return ("GPS", ((MemoryStream)w.BaseStream).ToArray());
@@ -115,7 +116,7 @@ namespace Tests.Fixtures
         }
 
         /// <summary>A box WTB of the given half sizes in units, standing on its base: eight vertices, six faces
-        /// wound outward.</summary>
+        /// wound as the game's shapes wind their outer faces (the other way round from Unity's).</summary>
         public static byte[] Box(string name, int halfX, int height, int halfZ)
         {
             int[][] v =
@@ -125,8 +126,8 @@ namespace Tests.Fixtures
             };
             ushort[][] faces =
             {
-                new ushort[] { 0, 1, 2, 3 }, new ushort[] { 4, 7, 6, 5 }, new ushort[] { 0, 4, 5, 1 },
-                new ushort[] { 1, 5, 6, 2 }, new ushort[] { 2, 6, 7, 3 }, new ushort[] { 3, 7, 4, 0 },
+                new ushort[] { 3, 2, 1, 0 }, new ushort[] { 5, 6, 7, 4 }, new ushort[] { 1, 5, 4, 0 },
+                new ushort[] { 2, 6, 5, 1 }, new ushort[] { 3, 7, 6, 2 }, new ushort[] { 0, 4, 7, 3 },
             };
             return GameData.Wtb(name, v, faces.Select(f => ((ushort)0x0110, f)).ToArray());
         }
@@ -134,7 +135,7 @@ namespace Tests.Fixtures
         /// <summary>Flat ground: one upward quad of the given half size at height 0.</summary>
         public static byte[] Ground(string name, int half) =>
             GameData.Wtb(name, new[] { new[] { -half, 0, -half }, new[] { -half, 0, half }, new[] { half, 0, half }, new[] { half, 0, -half } },
-                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }) });
+                new[] { ((ushort)0x0110, new ushort[] { 3, 2, 1, 0 }) });
 
         public const string Mission = "TESTSCN1";
         public const string Chassis = "TIMBRWLF.BWD";
@@ -167,7 +168,7 @@ namespace Tests.Fixtures
                 new Objective(1 << 1, 0x400, "DEPOT", "Destroy the depot", Priority: 2, Critical: false)));
 
         /// <summary>The Timber Wolf's chassis: a body (object 1, the torso's pivot) with a torso (2) holding the eye (3);
-        /// its parts' shapes, hit sections, game piece and geometry.</summary>
+        /// its parts' shapes, hit sections, game piece and geometry, and a reel turning the torso.</summary>
         public static byte[] ChassisBwd() => GameData.Bwd(
             Obj(1, -1, 6, 5, 0, 0, 100, 0),
             Obj(2, 1, 6, 6, 0, 0, 300, 0),
@@ -179,7 +180,9 @@ namespace Tests.Fixtures
             Objl(1, 1),
             Objl(2, 2),
             Gp(1, 1),
-            Mgdf(1, "TBRGEO"));
+            Mgdf(1, "TBRGEO"),
+            Anim(1, "TBRANIM"),
+            ReelTask(2, 10, 1, 0));
 
         /// <summary>The archive with the mission: the scenario and chassis BWDs, the ground, building and mech part shapes,
         /// the Timber Wolf's MEK and geometry, and the name tables the builders look names up in.</summary>
@@ -196,6 +199,8 @@ namespace Tests.Fixtures
             .Add("MEK", "TBR00STD.MEK", GameData.Mek(75, new[] { 9, 30, 40, 30, 20, 20, 30, 30 }, new[] { (2300, 1) }, "Timber Wolf"))
             .Add("MGEO", "TBRGEO.MGO", Mgeo(900, 800, 60 << 16, 500))
             .Add("PAL", "DAY.PAL", GameData.Pal())
+            .Add("ANIM", "TBRANIM.ANM", AnimFile((4, new[] { (1 << 16, 0u, new sbyte[0]), (-(1 << 16), 0u, new sbyte[0]) })))
+            .Table(2, ("TBRANIM", 1))
             .Table(1, ("TRI", 1), ("QUAD", 2), ("GROUND", 3), ("DEPOT", 4), ("TB1BODY", 5), ("TB1TORSO", 6), ("TB1EYE", 7))
             .Table(5, ("TBRGEO", 1))
             .Table(6, ("TBR00STD", 1))
