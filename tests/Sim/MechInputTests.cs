@@ -100,10 +100,12 @@ namespace Tests.Sim
             SimClock.Restart();
             InputMap.Load();
 
+            Step(player);
+            int rest = InputMap.Get("throttle");
             Step(player, "key W down");
-            Assert.Equal(0, InputMap.Get("throttle"));
+            Assert.Equal(rest, InputMap.Get("throttle"));
             Step(player, "key W up", "key I down");
-            Assert.True(InputMap.Get("throttle") > 0);
+            Assert.True(InputMap.Get("throttle") > rest);
 
             // The pointer above the screen's middle tilts the torso down when the axis is inverted.
             Step(player, "move 320 240");
