@@ -28,4 +28,10 @@ public static class GameplayOptions
         if (UnityPhysicsHitDetection) options.Add("physics hit detection");
         return options;
     }
+
+    /// <summary>Every lockstep session is recorded and, when it ends, replayed twice to check that it comes out the same.</summary>
+    public static bool VerifyDeterminism;
+
+    /// <summary>Every lockstep session is kept as a movie under GameRecordings.</summary>
+    public static bool RecordMovies;
 }

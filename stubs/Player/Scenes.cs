@@ -18,7 +18,11 @@ namespace Player
         private static readonly Dictionary<string, Action> Table = new Dictionary<string, Action>
         {
             { "MainMenu", Shell },
-            { "World", () => { } },
+            { "World", World },
+            // The viewers read the archive themselves; they look at the world through the main camera.
+            { "MechViewer", () => { Sun(); MainCamera(); Tool(typeof(MechViewer), false); } },
+            { "WorldViewer", () => { Sun(); Tool(typeof(WorldViewer), false, ("environment", Environment()),
+                ("freeCamera", MainCamera().AddComponent<FreeCamera>()), ("autoLoad", GameArgument("-world="))); } },
             // The tool scenes: each MonoBehaviour with the references it declares; MWOVisualizer opens
             // the archive for the tools that read it without opening it.
             { "TextureViewer", () => Tool(typeof(TextureViewer), false, ("quad", Quad()), ("text", Text())) },
@@ -29,6 +33,7 @@ namespace Player
 
         public static void Build(string name, int index)
         {
+            LegacyPrefabs();
             if (name == null && index >= 0 && index < BuildIndex.Length) name = BuildIndex[index];
             if (name != null && Table.TryGetValue(name, out Action build)) { build(); return; }
             Type type = name == null ? null : Player.Game.GetTypes().FirstOrDefault(t => t.Name == name && typeof(MonoBehaviour).IsAssignableFrom(t) && !t.IsAbstract);
@@ -66,6 +71,46 @@ namespace Player
             shell.AddComponent<ShellView>();
             shell.AddComponent<ShellMain>();
         }
+
+        /// <summary>The World scene: WorldScene with its environment and its free camera, which carries the
+        /// cockpit camera the cockpit attaches to.</summary>
+        private static void World()
+        {
+            GameObject camera = MainCamera();
+            camera.AddComponent<CockpitCamera>();
+            Tool(typeof(WorldScene), false, ("environment", Environment()), ("freeCamera", camera.AddComponent<FreeCamera>()));
+        }
+
+        /// <summary>The legacy loaders' prefabs under Resources/Prefabs, once: MeshLoader (a part: ObjectParams
+        /// and UseMesh) and MechLoader (a mech's root: MechLoad, making its parts from MeshLoader).</summary>
+        private static void LegacyPrefabs()
+        {
+            if (Resources.Assets.ContainsKey("Prefabs/MechLoader")) return;
+            GameObject mesh = GameObject.Asset("MeshLoader");
+            mesh.AddComponent<ObjectParams>();
+            mesh.AddComponent<UseMesh>();
+            GameObject mech = GameObject.Asset("MechLoader");
+            MechLoad load = mech.AddComponent<MechLoad>();
+            typeof(MechLoad).GetField("prefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(load, mesh);
+            Resources.Assets["Prefabs/MeshLoader"] = mesh;
+            Resources.Assets["Prefabs/MechLoader"] = mech;
+        }
+
+        /// <summary>The main camera, tagged as Unity's scenes tag it.</summary>
+        private static GameObject MainCamera()
+        {
+            GameObject camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
+            return camera;
+        }
+
+        private static WorldEnvironment Environment() => new GameObject("Environment").AddComponent<WorldEnvironment>();
+
+        private static void Sun() => new GameObject("Sun").AddComponent<Light>().type = LightType.Directional;
+
+        /// <summary>The value of a game argument given as NAME=value, or null.</summary>
+        private static string GameArgument(string prefix) =>
+            System.Environment.GetCommandLineArgs().FirstOrDefault(a => a.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))?.Substring(prefix.Length);
 
         private static TextMesh Text() => new GameObject("Text").AddComponent<TextMesh>();
 
