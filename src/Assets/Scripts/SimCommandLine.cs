@@ -42,6 +42,12 @@ public static class SimCommandLine
         }
     }
 
+    [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
+    private static void ResetStatics()
+    {
+        s_parsed = false;
+    }
+
     private static void Parse()
     {
         if (s_parsed)
