@@ -13,7 +13,7 @@ namespace Tests.Cockpit
         {
             using var folder = Folder();
             Player.Player player = Boot(2);
-            Choose(player, "O", "G");
+            Choose(player, "O", "G", "Enter");  // G lights Graphics first, then Gameplay
             Assert.Equal(1, ShellDialog.OpenCount);
             player.Apply("key F");  // Fog
             Run(player, 1);
@@ -33,7 +33,7 @@ namespace Tests.Cockpit
         {
             using var folder = Folder();
             Player.Player player = Boot(2);
-            Choose(player, "O", "G");
+            Choose(player, "O", "G", "Enter");  // G lights Graphics first, then Gameplay
             player.Apply("key F");
             Run(player, 1);
             player.Apply("key C");
