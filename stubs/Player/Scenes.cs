@@ -22,7 +22,7 @@ namespace Player
             // The viewers read the archive themselves; they look at the world through the main camera.
             { "MechViewer", () => { Sun(); MainCamera(); Tool(typeof(MechViewer), false); } },
             { "WorldViewer", () => { Sun(); Tool(typeof(WorldViewer), false, ("environment", Environment()),
-                ("freeCamera", MainCamera().AddComponent<FreeCamera>()), ("autoLoad", GameArgument("-world="))) } },
+                ("freeCamera", MainCamera().AddComponent<FreeCamera>()), ("autoLoad", GameArgument("-world="))); } },
             // The tool scenes: each MonoBehaviour with the references it declares; MWOVisualizer opens
             // the archive for the tools that read it without opening it.
             { "TextureViewer", () => Tool(typeof(TextureViewer), false, ("quad", Quad()), ("text", Text())) },
