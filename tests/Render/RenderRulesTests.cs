@@ -266,6 +266,21 @@ namespace Tests.Render
                 TextureOverrides.Pixels(normal));
         }
 
+        [Fact]
+        public void CausticsAreForGhostBearsLegacysUnderwaterStrikeAloneAndFollowTheSetting()
+        {
+            using var folder = OpenWorld();
+            MechWarriorGames.Current = MechWarriorGame.GhostBearsLegacy;
+            Assert.True(UnderwaterCaustics.IsUnderwaterStrike("PETE"));
+            Assert.False(UnderwaterCaustics.IsUnderwaterStrike("azte"));
+            GraphicsConfig.Current.caustics = false;
+            Assert.False(UnderwaterCaustics.For("pete"));
+            GraphicsConfig.Current.caustics = true;
+            Assert.True(UnderwaterCaustics.For("pete"));
+            MechWarriorGames.Current = MechWarriorGame.ThirtyFirstCentury;
+            Assert.False(UnderwaterCaustics.For("pete"));
+        }
+
         private static float Value(char c, int x, int y) => c switch { 'R' => x * 0.5f, 'G' => y * 0.25f, 'B' => -1.5f, 'A' => 4.5f, _ => 0.75f };
 
         [Fact]
