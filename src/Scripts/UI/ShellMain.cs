@@ -72,6 +72,13 @@ public sealed class ShellMain : MonoBehaviour
             { ShellMessage.LaunchSim, (shell, from) => shell.LaunchSim(from) },
         };
 
+    /// <summary>The window menu's items that MercsMenu.Command runs in Mercenaries.</summary>
+    private static readonly int[] MercsCommands =
+    {
+        MercsMenu.NewMercenary, MercsMenu.FleeToWindows, MercsMenu.CockpitControls, MercsMenu.CombatVariables, MercsMenu.TechnicalHelp,
+        MercsMenu.MoviePlayback, MercsMenu.SaveLoad, MercsMenu.MercLords, MercsMenu.FirstCircuit,
+    };
+
     /// <summary>Where the last launch came from, its campaign and scenario, and whether the shell comes back to them
     /// from the simulation.</summary>
     private static ShellMessage launchedFrom;
@@ -135,7 +142,7 @@ public sealed class ShellMain : MonoBehaviour
         ShellCursor.Create(View, Database);
         if (BodyFont != null)
         {
-            WindowMenu = ShellContextMenu.Create(View, BodyFont, Command);
+            WindowMenu = ShellContextMenu.Create(View, BodyFont, Command, mercs);
             WindowMenu.SetShellEnabled(true, QuickTips);
         }
         started = true;
@@ -146,8 +153,17 @@ public sealed class ShellMain : MonoBehaviour
             SelectedCampaign = launchedCampaign;
             Scenario = launchedScenario;
             StarState.RestoreStars();
-            PostMessage(launchedFrom, ShellMessage.LaunchSim);
-            return;
+            if (!mercs)
+            {
+                PostMessage(launchedFrom, ShellMessage.LaunchSim);
+                return;
+            }
+            // Mercenaries takes the mission's results and posts its debrief, or instant action's screen.
+            MercsHandoff.Read(this, true);
+            if (MercsGame.Current != null)
+            {
+                return;
+            }
         }
         // Ghost Bear's Legacy opens on its title room.
         PostMessage(gbl ? GblShell.Message(GblShell.Title) : ShellMessage.MainMenu, ShellMessage.None);
@@ -170,11 +186,26 @@ public sealed class ShellMain : MonoBehaviour
         SceneManager.LoadScene("World");
     }
 
-    /// <summary>The simulation is over: the shell again, at the screen the launch came from.</summary>
+    /// <summary>The simulation is over: the shell again, at the screen the launch came from (Ghost Bear's Legacy's
+    /// launch comes from its debrief); Mercenaries, which launches through MercsShell, at its debrief.</summary>
     public static void ReturnFromSim()
     {
-        returning = launchedFrom != ShellMessage.None;
+        returning = launchedFrom != ShellMessage.None || MechWarriorGames.Current == MechWarriorGame.Mercenaries;
         SceneManager.LoadScene("MainMenu");
+    }
+
+    /// <summary>A network match is over: the shell again, at its main menu, which brings the parked lobby back
+    /// (NetLobbyScreen).</summary>
+    public static void ReturnFromNetMatch()
+    {
+        returning = false;
+        SceneManager.LoadScene("MainMenu");
+    }
+
+    /// <summary>A movie has played out: the shell again, at its main menu.</summary>
+    public static void ReturnFromMovie()
+    {
+        ReturnFromNetMatch();
     }
 
     /// <summary>
@@ -429,13 +460,21 @@ public sealed class ShellMain : MonoBehaviour
         }
     }
 
-    /// <summary>A window menu command.</summary>
+    /// <summary>A window menu command; in Mercenaries its own items go to MercsMenu's commands.</summary>
     private void Command(int id)
     {
+        if (MechWarriorGames.Current == MechWarriorGame.Mercenaries && Array.IndexOf(MercsCommands, id) >= 0)
+        {
+            MercsMenu.Command(this, id, WindowMenu.CloseAll, Leave);
+            return;
+        }
         switch (id)
         {
             case ShellContextMenu.VoiceSettings:
                 VoiceDialog.Open();
+                break;
+            case ShellContextMenu.Graphics:
+                GraphicsDialog.Open();
                 break;
             case ShellContextMenu.Audio:
                 AudioDialog.Open();
