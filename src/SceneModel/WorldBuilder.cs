@@ -159,6 +159,18 @@ public static class WorldBuilder
         }
         yield return LoadSteps.NextFrame;
 
+        // The mission's textures into the scene's holder, for the shapes' meshes to take theirs from.
+        if (id >= 0 && p_textures != null)
+        {
+            List<int> tree = BwdStream.Includes(prj, id);
+            yield return ScenarioTextures.Load(prj, tree, stem.Length >= 4 ? stem.Substring(0, 4) : stem, p_textures,
+                MWImporter.BWD.BWDPalg.PaletteID.DAY_STANDARD, AssetSource.World.IsLocal ? null : AssetSource.World);
+            if (p_textures.textures.Count > 0)
+            {
+                MechViewer.ApplyLooseBitmaps(prj, tree, p_textures.textures[0]);
+            }
+        }
+
         p_status?.Invoke("Placing the world");
         ReadRecords(world, prj, records, root.transform, p_playerFormation, p_otherFormation);
         yield return LoadSteps.NextFrame;
