@@ -85,7 +85,7 @@ namespace Player
         /// and UseMesh) and MechLoader (a mech's root: MechLoad, making its parts from MeshLoader).</summary>
         private static void LegacyPrefabs()
         {
-            if (Resources.Assets.ContainsKey("Prefabs/MechLoader")) return;
+            if (Resources.Load<GameObject>("Prefabs/MechLoader") != null) return;
             GameObject mesh = GameObject.Asset("MeshLoader");
             mesh.AddComponent<ObjectParams>();
             mesh.AddComponent<UseMesh>();
