@@ -1,0 +1,79 @@
+using System.Reflection;
+using Tests.Fixtures;
+
+namespace Tests.Sim
+{
+    /// <summary>
+    /// A mission flown from the Player's World scene: a game folder with the fixture mission, the simulation's
+    /// command line naming it (as a command-line start passes it), frames run until the local mech has powered up.
+    /// A MEK written to the MEK folder stands in for the archive's Timber Wolf.
+    /// </summary>
+    internal sealed class MechFlight : IDisposable
+    {
+        public readonly GameFolder Folder;
+        public readonly Player.Player Player;
+
+        public MechFlight(PrjWriter p_archive = null, byte[] p_mek = null, bool p_powerUp = true)
+        {
+            Folder = new GameFolder(p_archive ?? MissionWriter.Archive());
+            if (p_mek != null)
+            {
+                Directory.CreateDirectory(GameFiles.MekFolder);
+                File.WriteAllBytes(Path.Combine(GameFiles.MekFolder, "TBR00STD.MEK"), p_mek);
+            }
+            FieldInfo line = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
+            object before = line.GetValue(null);
+            line.SetValue(null, new[] { "Player", MissionWriter.Mission });
+            try
+            {
+                Player = Tests.Data.ToolSceneTests.Boot("--scene", "World");
+            }
+            finally
+            {
+                line.SetValue(null, before);
+            }
+            Until(() => Combat.LocalMech != null && !SimLoop.Loading, 600);
+            if (p_powerUp)
+            {
+                Until(() => Mech.PowerState == 2, 1200);
+            }
+        }
+
+        public MechPilot Mech => Combat.LocalMech;
+
+        /// <summary>Input lines for the next frame, then that many frames.</summary>
+        public void Frames(int p_count, params string[] p_lines)
+        {
+            foreach (string line in p_lines)
+            {
+                Player.Apply(line);
+            }
+            for (int i = 0; i < p_count; i++)
+            {
+                Player.Frame();
+            }
+        }
+
+        /// <summary>Runs frames until the simulation has stepped p_steps times more.</summary>
+        public void Steps(int p_steps, params string[] p_lines)
+        {
+            int until = SimClock.Current + p_steps * 18;
+            Frames(0, p_lines);
+            Until(() => SimClock.Current >= until, p_steps * 8 + 20);
+        }
+
+        public void Until(Func<bool> p_done, int p_frames)
+        {
+            for (int i = 0; i < p_frames && !p_done(); i++)
+            {
+                Player.Frame();
+            }
+            if (!p_done())
+            {
+                throw new TimeoutException("not reached in " + p_frames + " frames");
+            }
+        }
+
+        public void Dispose() => Folder.Dispose();
+    }
+}
