@@ -9,15 +9,26 @@ namespace Tests.Sim
     public class WeaponsRulesTests
     {
         /// <summary>A fresh sim with one shot shape of <paramref name="p_shotType"/> and one effect shape of each
-        /// <paramref name="p_effectTypes"/>, registered as the world's loader registers them.</summary>
+        /// <paramref name="p_effectTypes"/>.</summary>
         internal static Player.Player Start(int p_shotType, params int[] p_effectTypes)
         {
             Player.Player player = Player.Player.Parse(new string[0]);
             player.Boot();
             SimClock.Restart();
+            Register(new[] { p_shotType }, p_effectTypes);
+            return player;
+        }
+
+        /// <summary>Shot and effect shapes of the given types, registered and built as the world's loader does it.</summary>
+        internal static void Register(int[] p_shotTypes, int[] p_effectTypes)
+        {
             Shots.FirstShots();
             Effects.FirstEffects();
-            Shots.AddBooyowThing(Shape("shot").transform, null, Vector3.one, Vector3.zero, p_shotType);
+            foreach (int type in p_shotTypes)
+            {
+                Shots.AddBooyowThing(Shape("shot " + type).transform, null, Vector3.one, Vector3.zero, type);
+            }
+
             foreach (int type in p_effectTypes)
             {
                 Effects.AddXplode(Shape("effect " + type).transform, null, Vector3.one, Vector3.zero, -1, type);
@@ -25,7 +36,6 @@ namespace Tests.Sim
 
             Shots.BuildPendingShapes();
             Effects.BuildPendingShapes();
-            return player;
         }
 
         private static GameObject Shape(string p_name)

@@ -1,0 +1,115 @@
+using Tests.Fixtures;
+using Xunit;
+using static Tests.Fixtures.WeaponsWriter;
+
+namespace Tests.Sim
+{
+    /// <summary>The weapons' jobs on the fixture mission, its mechs carrying the loadout the test writes, stepped as
+    /// SimLoop steps the simulation: firing, shots flying and hitting, damage, and the effects they leave.</summary>
+    public class WeaponsJobTests
+    {
+        /// <summary>The difficulty switches with heat tracking and splash damage on (MechConfig.LoadDifficulty's bytes).</summary>
+        internal static readonly byte[] HeatAndSplash = { 0, 0, 1, 1, 1, 1 };
+
+        /// <summary>The fixture mission with every mech carrying <paramref name="p_mek"/>, started as WorldScene starts a
+        /// mission with a cockpit, with the shapes of the given shot and effect types; the local mech powered up.</summary>
+        internal static (Player.Player, SceneModel) Mission(GameFolder p_folder, byte[] p_mek, int[] p_shotTypes, params int[] p_effectTypes)
+        {
+            p_folder.Write("MEK/TBR00STD.MEK", p_mek);
+            p_folder.Write("MW2DIF.CFG", HeatAndSplash);
+            Player.Player player = Tests.Data.ToolSceneTests.Boot("--scene", "WorldViewer");
+            SceneModel world = WorldBuilder.Build(MissionWriter.Mission, -1, MechViewer.CreateLegacyHolders(), null);
+            SimLoop.Loading = true;   // steps are run here, one by one
+            SimClock.Restart();
+            foreach (SceneModel.Player mech in world.Players)
+            {
+                mech.Model.AddComponent<LegacyMechAnimation>();
+            }
+
+            SimNodes.Reset();
+            TerrainHeight terrain = new TerrainHeight(world);
+            InputMap.Load();
+            Combat.Begin(world);
+            Combat.Terrain = terrain;
+            PlayerSteering.Local = new PlayerSteering(true);
+            MissionEnd.Begin();
+            AiScripts.Load();
+            foreach (SceneModel.Player mech in world.Players)
+            {
+                MechPilot.Attach(world, mech, terrain);
+            }
+
+            StarOrders.FirstAI();
+            SimNodes.Build(world.transform, world.Players.Select(p => p.Model.transform).ToList());
+            WeaponsRulesTests.Register(p_shotTypes, p_effectTypes);
+            while (Combat.LocalMech.PowerState != 2)
+            {
+                Step(player);
+            }
+
+            return (player, world);
+        }
+
+        /// <summary>One step: the Player's input lines, the frame's devices polled, SimLoop's step, the frame.</summary>
+        internal static void Step(Player.Player p_player, params string[] p_lines)
+        {
+            foreach (string line in p_lines)
+            {
+                p_player.Apply(line);
+            }
+
+            InputMap.PollFrame();
+            SimLoop.RunStep(null);
+            p_player.Frame();
+        }
+
+        private static Shot[] InFlight(int p_shooter, int p_weapon) =>
+            Shots.g_shots.Where(s => s != null && s.Flags != 0 && s.Shooter == p_shooter && s.Weapon == p_weapon).ToArray();
+
+        [Fact]
+        public void TheFireKeysFireTheSelectedWeaponAndTheGroupWhichRecycleSpendAmmunitionAndHeatTheMech()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            (Player.Player player, SceneModel world) = Mission(folder,
+                Mek(30, 20, new Weapon(23, 1, 4), new Weapon(0, 2, 3, AmmoTons: 2)), new[] { 2, 3 });
+            MechPilot mech = Combat.LocalMech;
+            WeaponSlot laser = mech.Config.Weapons[0], lrm = mech.Config.Weapons[1];
+            Assert.Equal((23, 1, -1), (laser.Type, laser.State, laser.Ammo));
+            Assert.Equal((0, 1, 2 * 6 * 20), (lrm.Type, lrm.State, lrm.Ammo));
+            Assert.Equal(0, mech.SelectedWeapon);
+
+            // The fire key fires the selected laser alone; releasing it moves the selection on to the group's next weapon.
+            Step(player, "key Enter down");
+            Assert.Single(InFlight(0, 23));
+            Assert.Empty(InFlight(0, 0));
+            Step(player, "key Enter up");
+            Assert.Equal(0, laser.State);   // recycling
+            Assert.Equal(1, mech.SelectedWeapon);
+            Assert.True(mech.Heat > 0);
+
+            // The launcher's volley leaves a missile every interval and spends a round of its bin for each.
+            Step(player, "key Enter down");
+            Step(player, "key Enter up");
+            for (int i = 0; i < 10; i++)
+            {
+                Step(player);
+            }
+
+            Assert.Equal(220, lrm.Ammo);
+            Assert.Equal(100, mech.Config.AmmoBins[lrm.Bin].Shots);
+            Assert.Equal(20, InFlight(0, 0).Length);
+
+            // Both are ready again after their recycle times, and the group key fires them together.
+            for (int ticks = 0; ticks < WeaponDef.Of(0).Recycle; ticks += SimClock.StepTicks)
+            {
+                Step(player);
+            }
+
+            Assert.Equal((1, 1), (laser.State, lrm.State));
+            Step(player, "key Digit1 down");
+            Step(player, "key Digit1 up");
+            Assert.Single(InFlight(0, 23));
+            Assert.True(lrm.Ammo < 220);
+        }
+    }
+}
