@@ -306,7 +306,7 @@ public struct WeaponDef
 				break;
 			case Kind.Gauss:
 				def.ShotType = 5;
-				def.Impact = 7;
+				def.Impact = 5;
 				def.Sound = 218;
 				def.Flags = 1;
 				def.LaunchEffect = 27;

@@ -12,7 +12,7 @@ public enum EffectType
     StreakHit = 4,
     BulletHit = 5,
     PpcHit = 6,
-    GaussHit = 7,
+    AmmoExplosion = 7,
     BulletHitMech = 8,
     GroundHit = 9,
     Burning = 10,
