@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text;
 using Tests.Fixtures;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -16,35 +17,27 @@ namespace Tests.Sim
 
         internal static Player.Player Player;
 
-        /// <summary>The mission as the World scene starts it with a cockpit, the local pilot flying mech 0; the
-        /// command line is the simulation's own for a command-line run.</summary>
+        /// <summary>The World scene with the mission, launched as the shell leaves it (mw2prm.cfg), or run from the
+        /// command line when it names the mission; loaded, the local pilot in mech 0.</summary>
         internal static SceneModel Mission(params string[] commandLine)
         {
+            File.WriteAllBytes(GameFiles.SimFile("mw2prm.cfg"), GameData.Cat(new byte[576],
+                Encoding.ASCII.GetBytes(MissionWriter.Mission + " -b=launch.scr"), new byte[836 - 576 - 22]));
             FieldInfo line = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
             object before = line.GetValue(null);
             line.SetValue(null, new[] { "Player" }.Concat(commandLine).ToArray());
             try
             {
-                Player = Tests.Data.ToolSceneTests.Boot("--scene", "WorldViewer");
+                Player = Tests.Data.ToolSceneTests.Boot("--scene", "World");
                 Assert.Equal(commandLine.Length > 0, SimCommandLine.Active);
             }
             finally { line.SetValue(null, before); }
-            SceneModel world = WorldBuilder.Build(MissionWriter.Mission, -1, MechViewer.CreateLegacyHolders(), null);
+            for (int i = 0; i < 100 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) Player.Frame();
+            SceneModel world = Combat.World;
+            Assert.Equal(3, Combat.Mechs.Count);
             // Every mech and the depot are targets the pilot may pick, as the mission's targeting byte marks them.
             foreach (SceneModel.Player player in world.Players) player.Flags |= 1 << 10;
             foreach (SceneModel.GameThing thing in world.GameThings) thing.Flags |= 1 << 10;
-            SimNodes.Reset();
-            TerrainHeight terrain = new TerrainHeight(world);
-            SimClock.Restart();
-            InputMap.Load();
-            Combat.Begin(world);
-            Combat.Terrain = terrain;
-            PlayerSteering.Local = new PlayerSteering(true);
-            Debris.LocalMechLost = false;
-            MissionEnd.Begin();
-            AiScripts.Load();
-            foreach (SceneModel.Player player in world.Players) MechPilot.Attach(world, player, terrain);
-            StarOrders.FirstAI();
             return world;
         }
 
@@ -147,7 +140,7 @@ namespace Tests.Sim
             Steps(1);
             Assert.Equal(1, world.MissionOf(0).Objectives[0].Status);
             Assert.True(MissionEnd.Resolved && MissionEnd.Ended);
-            Assert.Equal("WorldViewer", SceneManager.GetActiveScene().name);
+            Assert.Equal("World", SceneManager.GetActiveScene().name);
 
             // The end's delay runs out: the career record, the results, then the shell's scene.
             for (int i = 0; i < 200 && SimHandoff.MissionResults == null; i++) Steps(1);
