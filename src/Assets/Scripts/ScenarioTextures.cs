@@ -120,7 +120,7 @@ public static class ScenarioTextures
     {
         foreach (int index in p_tree)
         {
-            if (!BwdStream.Has(p_prj, index, "PALG"))
+            if (!BwdStream.Read(p_prj, index).Exists(r => r.Tag == "PALG"))
             {
                 continue; // no palette group in this file
             }
