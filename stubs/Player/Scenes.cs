@@ -85,10 +85,12 @@ namespace Player
         /// and UseMesh) and MechLoader (a mech's root: MechLoad, making its parts from MeshLoader).</summary>
         private static void LegacyPrefabs()
         {
-            if (Resources.Assets.ContainsKey("Prefabs/MechLoader")) return;
+            // A fresh start of the player (Engine.Reset) destroys the last start's prefabs: they are made again.
+            if (Resources.Assets.TryGetValue("Prefabs/MechLoader", out UnityEngine.Object loader) && loader != null) return;
             GameObject mesh = GameObject.Asset("MeshLoader");
             mesh.AddComponent<ObjectParams>();
-            mesh.AddComponent<UseMesh>();
+            // The part's template materials, blank HDRP/Lit ones: UseMesh copies them for the faces it textures.
+            mesh.AddComponent<UseMesh>().mats = Enumerable.Range(0, 9).Select(i => new Material(Shader.Find("HDRP/Lit")) { name = "MeshLoader " + i }).ToArray();
             GameObject mech = GameObject.Asset("MechLoader");
             MechLoad load = mech.AddComponent<MechLoad>();
             typeof(MechLoad).GetField("prefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(load, mesh);
