@@ -79,6 +79,62 @@ namespace Tests.Render
             }
         }
 
+        /// <summary>A BWD with records added after its own, its length patched.</summary>
+        private static byte[] Append(byte[] bwd, params (string tag, byte[] body)[] records)
+        {
+            byte[] more = GameData.Bwd(records).Skip(12).ToArray();
+            byte[] result = GameData.Cat(bwd, more);
+            BitConverter.GetBytes(result.Length).CopyTo(result, 4);
+            return result;
+        }
+
+        [Fact]
+        public void MechViewerSpawnsTheAnimatedMechWithItsPartsMeshesAndTexturedFaces()
+        {
+            // The TEST world's textures; the Timber Wolf animated, its torso with a face showing slot 5.
+            byte[] torso = GameData.Wtb("TB1TORSO",
+                new[] { new[] { -300, 0, -200 }, new[] { 300, 0, -200 }, new[] { 300, 300, -200 }, new[] { -300, 300, -200 }, new[] { 0, 150, -250 } },
+                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }), ((ushort)0x0550, new ushort[] { 0, 1, 4 }) });
+            PrjWriter archive = new PrjWriter()
+                .Add("BWD", "TESTSCN1.BWD", GameData.Bwd(MissionWriter.Incl(2, "TESTPAL1"), MissionWriter.Incl(3, "TESTMAP1")))
+                .Add("BWD", "TESTPAL1.BWD", GameData.Bwd(("PALG", GameData.Shorts(1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0))))
+                .Add("BWD", "TESTMAP1.BWD", RenderRulesTests.MapBwd())
+                .Add("BWD", MissionWriter.Chassis, Append(MissionWriter.ChassisBwd(), MissionWriter.Anim(1, "TBRANIM"), MissionWriter.ReelTask(1, 1, 1, 0)))
+                .Add("CEL", "GRID.XEL", GameData.Xel(2, 3, 0, 1, 2, 3, 4, 255))
+                .Add("CEL", "LOGO.XEL", GameData.Xel(1, 1, 7))
+                .Add("CEL", "DOT.XEL", GameData.Xel(1, 1, 9))
+                .Add("POLY", "TRI.WTB", GameData.Wtb("TRI", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 } }, new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2 }) }))
+                .Add("POLY", "QUAD.WTB", MissionWriter.Ground("QUAD", 100))
+                .Add("POLY", "GROUND.WTB", MissionWriter.Ground("GROUND", 100000))
+                .Add("POLY", "DEPOT.WTB", MissionWriter.Box("DEPOT", 1000, 2000, 1000))
+                .Add("POLY", "TB1BODY.WTB", MissionWriter.Box("TB1BODY", 200, 300, 200))
+                .Add("POLY", "TB1TORSO.WTB", torso)
+                .Add("POLY", "TB1EYE.WTB", MissionWriter.Box("TB1EYE", 50, 50, 50))
+                .Add("MEK", "TBR00STD.MEK", GameData.Mek(75, new[] { 9, 30, 40, 30, 20, 20, 30, 30 }, new[] { (2300, 1) }, "Timber Wolf"))
+                .Add("MGEO", "TBRGEO.MGO", MissionWriter.Mgeo(900, 800, 60 << 16, 500))
+                .Add("ANIM", "TBRANIM.ANM", MissionWriter.AnimFile((0, new[] { (0, 0u, new sbyte[0]) })))
+                .Add("PAL", "DAY.PAL", GameData.Pal())
+                .Table(1, ("TRI", 1), ("QUAD", 2), ("GROUND", 3), ("DEPOT", 4), ("TB1BODY", 5), ("TB1TORSO", 6), ("TB1EYE", 7))
+                .Table(5, ("TBRGEO", 1))
+                .Table(6, ("TBR00STD", 1))
+                .Table(14, ("TESTSCN1", 1), ("TESTPAL1", 2), ("TESTMAP1", 3), ("TIMBRWLF", 4));
+            using var folder = new GameFolder(archive);
+            Player.Player player = ToolSceneTests.Boot("--scene", "MechViewer");
+            player.Frame();
+
+            GameObject mech = GameObject.Find("player TIMBRWLF.BWD");
+            Assert.NotNull(mech);
+            UseMesh[] parts = mech.GetComponentsInChildren<UseMesh>();
+            Assert.Equal(new[] { "TB1BODY", "TB1EYE", "TB1TORSO" }, parts.Select(p => p.name.Split(' ')[0]).OrderBy(n => n));
+            GameObject part = parts.Single(p => p.name.StartsWith("TB1TORSO")).gameObject;
+            Mesh mesh = part.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(2, mesh.subMeshCount);
+            Assert.Equal(7, mesh.vertexCount);
+            Material[] materials = part.GetComponent<MeshRenderer>().sharedMaterials;
+            Assert.Equal("GRID.XEL", materials[1].GetTexture("_BaseColorMap").name);
+            Assert.NotNull(part.GetComponent<AnimatedFaceTexture>());
+        }
+
         [Fact]
         public void ShapeMeshBuildsASubmeshPerAnimationAndAPaletteStripForColours()
         {
