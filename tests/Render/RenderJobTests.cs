@@ -12,15 +12,10 @@ namespace Tests.Render
     /// through the WtbShape path.</summary>
     public class RenderJobTests
     {
-        /// <summary>A triangle coloured by the palette (face 0x0110) and a quad showing texture slot 5 (face 0x0550).</summary>
-        private static byte[] Hut() => GameData.Wtb("HUT",
-            new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 }, new[] { 0, 0, 200 }, new[] { 100, 0, 200 }, new[] { 100, 100, 200 }, new[] { 0, 100, 200 } },
-            new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2 }), ((ushort)0x0550, new ushort[] { 3, 4, 5, 6 }) });
-
         /// <summary>The TEST mission's palette and animations, loaded into a scene manager's texture slots.</summary>
         private static SceneLoad LoadMission(out Player.Player player, out GameFolder folder)
         {
-            folder = RenderRulesTests.OpenWorld(out player, ("POLY", "HUT.WTB", Hut()));
+            folder = RenderRulesTests.OpenWorld(out player);
             PrjFile prj = MWArchive.Instance.Prj;
             var manager = new GameObject("SceneManager") { tag = "SceneManager" };
             SceneLoad scene = manager.AddComponent<SceneLoad>();
@@ -44,38 +39,6 @@ namespace Tests.Render
                 Assert.False(slots.Textures[6].IsAnimated);
                 // The day palette of the PALG group, at 8 bits.
                 Assert.Equal(new Color32(73, 36, 16, 255), (Color32)MissionData.pal[18]);
-            }
-        }
-
-        [Fact]
-        public void UseMeshBuildsAnObjectsMeshAndMaterialsFromItsWtb()
-        {
-            SceneLoad scene = LoadMission(out Player.Player player, out GameFolder folder);
-            using (folder)
-            {
-                var hut = new GameObject("HUT.WTB", typeof(MeshFilter), typeof(MeshRenderer), typeof(MeshCollider));
-                UseMesh use = hut.AddComponent<UseMesh>();
-                use.loadTexture = true;
-                use.mats = Enumerable.Range(0, 9).Select(i => new Material(Shader.Find("HDRP/Lit")) { name = "Template " + i }).ToArray();
-                player.Frame();
-
-                Mesh mesh = hut.GetComponent<MeshFilter>().sharedMesh;
-                Assert.Equal(2, mesh.subMeshCount);
-                Assert.Equal(7, mesh.vertexCount);
-                Assert.Same(mesh, hut.GetComponent<MeshCollider>().sharedMesh);
-                Material[] materials = hut.GetComponent<MeshRenderer>().sharedMaterials;
-                Assert.Equal(2, materials.Length);
-                Assert.All(materials, m => Assert.Equal("HDRP/Lit", m.shader.name));
-                Texture frame = materials[1].GetTexture("_BaseColorMap");
-                Assert.Equal(new Vector2(64f / frame.width, 64f / frame.height), materials[1].GetTextureScale("_BaseColorMap"));
-                Assert.StartsWith("HUT tID = ", hut.name);
-
-                // The textured face steps through its animation's frames with the frame clock.
-                Assert.NotNull(hut.GetComponent<AnimatedFaceTexture>());
-                AnimatedTextures.SetAnimFrame(0x105, 1);
-                AnimatedFaceTexture.ShowFrames();
-                Assert.Equal("LOGO.XEL", materials[1].GetTexture("_BaseColorMap").name);
-                Assert.Equal(new Vector2(64f / frame.width, 64f / frame.height), materials[1].GetTextureScale("_BaseColorMap"));
             }
         }
 
@@ -131,8 +94,17 @@ namespace Tests.Render
             Assert.Equal(2, mesh.subMeshCount);
             Assert.Equal(7, mesh.vertexCount);
             Material[] materials = part.GetComponent<MeshRenderer>().sharedMaterials;
-            Assert.Equal("GRID.XEL", materials[1].GetTexture("_BaseColorMap").name);
-            Assert.NotNull(part.GetComponent<AnimatedFaceTexture>());
+            Assert.Same(mesh, part.GetComponent<MeshCollider>().sharedMesh);
+            Assert.Equal("HDRP/Lit", materials[1].shader.name);
+            Texture frame = materials[1].GetTexture("_BaseColorMap");
+            Assert.Equal("GRID.XEL", frame.name);
+            // Textures are scaled to the 64x64 reference size.
+            Assert.Equal(new Vector2(64f / frame.width, 64f / frame.height), materials[1].GetTextureScale("_BaseColorMap"));
+
+            // The textured face steps through its animation's frames with the frame clock.
+            AnimatedTextures.SetAnimFrame(0x105, 1);
+            AnimatedFaceTexture.ShowFrames();
+            Assert.Equal("LOGO.XEL", materials[1].GetTexture("_BaseColorMap").name);
         }
 
         [Fact]
