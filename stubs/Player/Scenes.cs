@@ -88,7 +88,8 @@ namespace Player
             if (Resources.Load<GameObject>("Prefabs/MechLoader") != null) return;
             GameObject mesh = GameObject.Asset("MeshLoader");
             mesh.AddComponent<ObjectParams>();
-            mesh.AddComponent<UseMesh>();
+            // The part's template materials, blank HDRP/Lit ones: UseMesh copies them for the faces it textures.
+            mesh.AddComponent<UseMesh>().mats = Enumerable.Range(0, 9).Select(i => new Material(Shader.Find("HDRP/Lit")) { name = "MeshLoader " + i }).ToArray();
             GameObject mech = GameObject.Asset("MechLoader");
             MechLoad load = mech.AddComponent<MechLoad>();
             typeof(MechLoad).GetField("prefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(load, mesh);
