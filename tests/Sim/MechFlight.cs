@@ -6,20 +6,24 @@ namespace Tests.Sim
     /// <summary>
     /// A mission flown from the Player's World scene: a game folder with the fixture mission, the simulation's
     /// command line naming it (as a command-line start passes it), frames run until the local mech has powered up.
-    /// A MEK written to the MEK folder stands in for the archive's Timber Wolf.
+    /// A MEK written to the MEK folder stands in for the archive's Timber Wolf; mw2dif.cfg gives the rules.
     /// </summary>
     internal sealed class MechFlight : IDisposable
     {
         public readonly GameFolder Folder;
         public readonly Player.Player Player;
 
-        public MechFlight(PrjWriter p_archive = null, byte[] p_mek = null, bool p_powerUp = true)
+        public MechFlight(PrjWriter p_archive = null, byte[] p_mek = null, byte[] p_difficulty = null, bool p_powerUp = true)
         {
             Folder = new GameFolder(p_archive ?? MissionWriter.Archive());
             if (p_mek != null)
             {
                 Directory.CreateDirectory(GameFiles.MekFolder);
                 File.WriteAllBytes(Path.Combine(GameFiles.MekFolder, "TBR00STD.MEK"), p_mek);
+            }
+            if (p_difficulty != null)
+            {
+                File.WriteAllBytes(GameFiles.SimFile("mw2dif.cfg"), p_difficulty);
             }
             FieldInfo line = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
             object before = line.GetValue(null);
@@ -40,6 +44,17 @@ namespace Tests.Sim
         }
 
         public MechPilot Mech => Combat.LocalMech;
+
+        /// <summary>mw2dif.cfg: unlimited ammo, invulnerable, splash damage, collision damage, heat tracking, enemy skill.</summary>
+        public static byte[] Difficulty(bool p_invulnerable = false, bool p_collisionDamage = true, bool p_heat = true) =>
+            new byte[] { 0, (byte)(p_invulnerable ? 1 : 0), 1, (byte)(p_collisionDamage ? 1 : 0), (byte)(p_heat ? 1 : 0), 0 };
+
+        /// <summary>A 75-ton MEK in the classic layout: walking speed, jump jets and heat sinks, a MASC slot when asked,
+        /// no weapons.</summary>
+        public static byte[] Mek(int p_speed, int p_jets, int p_sinks, bool p_masc = false) =>
+            GameData.Mek(new[] { 75, p_speed, p_jets, p_sinks },
+                Enumerable.Range(0, 8).Select(i => (20, 10, 10, i == 1 && p_masc ? new[] { 5000 } : new int[0], 0)).ToArray(),
+                new (int, int)[0], new (int, int)[0], "Test");
 
         /// <summary>Input lines for the next frame, then that many frames.</summary>
         public void Frames(int p_count, params string[] p_lines)

@@ -59,5 +59,83 @@ namespace Tests.Sim
             flight.Steps(20);
             Assert.InRange(mech.TorsoTwist, -(1 << 16), 1 << 16);
         }
+        [Fact]
+        public void ThePowerKeyShutsTheMechDownAndStartsItAgain()
+        {
+            using var flight = new MechFlight();
+            MechPilot mech = flight.Mech;
+
+            flight.Steps(2, "key P");
+            Assert.Equal(3, mech.PowerState);
+            Assert.NotEqual(0, mech.PlayerFlags & 16);
+            // Shut down, the throttle does nothing.
+            flight.Steps(10, "key W down");
+            Assert.Equal(0, mech.SpeedValue);
+
+            flight.Steps(2, "key W up", "key P");
+            Assert.Equal(1, mech.PowerState);
+            Assert.Equal(0, mech.PlayerFlags & 16);
+            flight.Until(() => mech.PowerState == 2, 1200);
+        }
+
+        [Fact]
+        public void TheJumpJetsLiftTheMechBurnFuelAndHeatItAndItsSinksCoolItAfter()
+        {
+            using var flight = new MechFlight(p_mek: MechFlight.Mek(5, 5, 10), p_difficulty: MechFlight.Difficulty());
+            MechPilot mech = flight.Mech;
+            Assert.Equal(1810, mech.JumpFuel);
+            // The drag on a climb, as a 16.16 divisor: the world's default of 4 brakes a jet's climb so hard that
+            // the mech falls back at a speed that breaks its legs.
+            Combat.World.Settings.JumpJetDrag = 0x10000;
+
+            flight.Steps(20, "key J down");
+            Assert.Equal(1810 - 20 * 18, mech.JumpFuel);
+            Assert.True(mech.Position.y > 0);
+            int heat = mech.Heat;
+            Assert.True(heat > 0);
+
+            flight.Steps(60, "key J up");
+            Assert.True(mech.Heat < heat);
+            flight.Until(() => mech.Position.y == 0, 1200);
+            Assert.Equal(2, mech.PowerState);
+            Assert.True(mech.JumpFuel > 1810 - 20 * 18);
+        }
+
+        [Fact]
+        public void MascEngagesOnlyOnAMechThatCarriesIt()
+        {
+            using (var flight = new MechFlight())
+            {
+                flight.Steps(2, "key M");
+                Assert.False(MechPilot.MascEngaged);
+            }
+            using (var flight = new MechFlight(p_mek: MechFlight.Mek(5, 0, 10, p_masc: true)))
+            {
+                flight.Steps(2, "key M");
+                Assert.True(MechPilot.MascEngaged);
+                flight.Steps(2, "key M");
+                Assert.False(MechPilot.MascEngaged);
+            }
+        }
+
+        [Fact]
+        public void EjectingAndSelfDestructingEndTheLocalMech()
+        {
+            using (var flight = new MechFlight())
+            {
+                flight.Steps(2, "key LeftCtrl down", "key E");
+                Assert.Equal(5, flight.Mech.PowerState);
+                Assert.True(Combat.EjectStarted);
+                flight.Until(() => Debris.LocalMechLost, 900);
+            }
+            using (var flight = new MechFlight())
+            {
+                flight.Steps(2, "key LeftCtrl down", "key D");
+                Assert.Equal(7, flight.Mech.PowerState);
+                // The charge goes off once the grace time is up: the mech is destroyed, its pilot not ejected.
+                flight.Until(() => flight.Mech.PowerState == 4, 300);
+                flight.Until(() => Debris.LocalMechLost, 60);
+            }
+        }
     }
 }
