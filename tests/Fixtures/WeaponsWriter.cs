@@ -13,7 +13,8 @@ namespace Tests.Fixtures
         public sealed record Weapon(int Type, int Hardpoint = 1, int Location = 4, int AmmoTons = 0);
 
         /// <summary>A 75-ton MEK carrying <paramref name="p_weapons"/>; every location has <paramref name="p_armor"/>
-        /// front armour, a third of it behind and <paramref name="p_internal"/> internal structure.</summary>
+        /// front armour, a third of it behind and <paramref name="p_internal"/> internal structure, and as many critical
+        /// slots as it holds items.</summary>
         public static byte[] Mek(int p_armor, int p_internal, params Weapon[] p_weapons)
         {
             var slots = new List<int>[8];
@@ -33,7 +34,7 @@ namespace Tests.Fixtures
                 }
             }
 
-            var locations = Enumerable.Range(0, 8).Select(l => (p_armor, p_armor / 3, p_internal, slots[l].Concat(new int[12]).Take(12).ToArray(), 0)).ToArray();
+            var locations = Enumerable.Range(0, 8).Select(l => (p_armor, p_armor / 3, p_internal, slots[l].ToArray(), 0)).ToArray();
             return GameData.Mek(new[] { 75, 5, 0, 10 }, locations, weapons.ToArray(), ammo.ToArray(), "Test loadout", 0, 0, 0, 0, 0);
         }
     }

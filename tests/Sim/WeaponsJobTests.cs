@@ -1,4 +1,5 @@
 using Tests.Fixtures;
+using UnityEngine;
 using Xunit;
 using static Tests.Fixtures.WeaponsWriter;
 
@@ -110,6 +111,63 @@ namespace Tests.Sim
             Step(player, "key Digit1 up");
             Assert.Single(InFlight(0, 23));
             Assert.True(lrm.Ammo < 220);
+        }
+
+        /// <summary>Armour and internal structure left on all of a mech's sections.</summary>
+        internal static int Structure(MechPilot p_mech) => p_mech.Config.Sections.Sum(x => x.Armor[0] + x.Armor[1] + x.Internal);
+
+        [Fact]
+        public void AGuidedMissileSteersToTheMechItIsLockedOnAndBurstsOnIt()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            (Player.Player player, SceneModel world) = Mission(folder, Mek(30, 20, new Weapon(0, 2, 3, AmmoTons: 1)), new[] { 3 }, 3, 11);
+            MechPilot enemy = Combat.MechOf(2);
+            int before = Structure(enemy);
+
+            // Launched beside the enemy and flying past it, it turns in and strikes.
+            Vector3 at = enemy.ObjectPosition;
+            Shot shot = WeaponsRulesTests.Launch(0, at + new Vector3(-1500, 600, 0), new Vector3(60, 0, 60));
+            shot.Target = 2;
+            shot.TargetKind = Shots.TargetPlayer;
+            Vector3 heading = shot.Velocity.ToFloat();
+            for (int i = 0; i < 20 && shot.Flags != 0; i++)
+            {
+                Step(player);
+                if (shot.Flags != 0)
+                {
+                    heading = shot.Velocity.ToFloat();
+                }
+            }
+
+            Assert.Equal(0, shot.Flags);
+            Assert.True(Vector3.Angle(new Vector3(60, 0, 60), heading) > 45f);
+            Assert.True(before - Structure(enemy) >= WeaponDef.Of(0).DamageFx);
+            Assert.Equal(1, Combat.Career.Hits);
+            Effects.Effect burst = Assert.Single(Effects.g_effects, e => e.Active && e.Type == 3);
+            Assert.InRange(Vector3.Distance(burst.Position.ToFloat(), at), 0f, 2000f);
+        }
+
+        [Fact]
+        public void ADestroyedSectionLosesItsWeaponsAndADestroyedMechDiesAndExplodes()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            (Player.Player player, SceneModel world) = Mission(folder,
+                Mek(30, 20, new Weapon(23, 1, 4), new Weapon(24, 1, 4), new Weapon(0, 2, 3, AmmoTons: 1)), new int[0], 13);
+            MechPilot enemy = Combat.MechOf(2);
+            MechSection arm = enemy.Config.Sections[4];
+            enemy.ApplyDamage(0, arm.Armor[0] + arm.Internal + 65536, 5);
+            Assert.Equal((0, 0), (arm.Armor[0], arm.Internal));
+            Assert.Equal(new[] { -1, -1, 1 }, enemy.Config.Weapons.Take(3).Select(w => w.State));
+
+            MechSection head = enemy.Config.Sections[0];
+            enemy.ApplyDamage(0, head.Armor[0] + head.Internal + 65536, 1);
+            Assert.Equal(4, enemy.PowerState);
+            Assert.Equal(6, enemy.PlayerFlags & 6);
+            Assert.Equal(1, Combat.Career.DirectMechKills);
+
+            Step(player);
+            Effects.Effect blast = Assert.Single(Effects.g_effects, e => e.Active && e.Type == 13);
+            Assert.Equal(enemy.ObjectPosition, Vector3Int.RoundToInt(blast.Position.ToFloat()));
         }
     }
 }

@@ -12,8 +12,7 @@ namespace Tests.Sim
         /// <paramref name="p_effectTypes"/>.</summary>
         internal static Player.Player Start(int p_shotType, params int[] p_effectTypes)
         {
-            Player.Player player = Player.Player.Parse(new string[0]);
-            player.Boot();
+            Player.Player player = Tests.Data.ToolSceneTests.Boot("--scene", "WorldViewer");
             SimClock.Restart();
             Register(new[] { p_shotType }, p_effectTypes);
             return player;
@@ -126,6 +125,124 @@ namespace Tests.Sim
 
             Assert.InRange(ticks, Effects.Info[9].Duration, Effects.Info[9].Duration + SimClock.StepTicks);
             Assert.False(burst.Object.Shown);
+        }
+
+        [Fact]
+        public void DamageTakesASectionsArmourThenItsInternalStructureAndRearHitsTheRearArmour()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            WeaponsJobTests.Mission(folder, WeaponsWriter.Mek(30, 20, new WeaponsWriter.Weapon(23, 1, 4)), new int[0]);
+            MechPilot enemy = Combat.MechOf(2);
+            MechSection torso = enemy.Config.Sections[1];   // the right torso: no critical slots to roll
+            MechSection arm = enemy.Config.Sections[4];
+            int armor = torso.Armor[0], rear = torso.Armor[1], structure = torso.Internal;
+
+            enemy.ApplyDamage(0, armor / 2, 2);
+            Assert.Equal((armor - armor / 2, structure), (torso.Armor[0], torso.Internal));
+            enemy.ApplyDamage(0, armor - armor / 2 + 65536, 2);
+            Assert.Equal((0, structure - 65536), (torso.Armor[0], torso.Internal));
+            enemy.ApplyDamage(0, 65536, 2 | 0x8000);
+            Assert.Equal((rear - 65536, structure - 65536), (torso.Armor[1], torso.Internal));
+
+            // A torso destroyed takes its arm with it; the mech stands.
+            enemy.ApplyDamage(0, structure, 2);
+            Assert.Equal((0, 0), (torso.Internal, arm.Internal));
+            Assert.Equal(-1, enemy.Config.Weapons[0].State);
+            Assert.Equal(2, enemy.PowerState);
+        }
+
+        [Fact]
+        public void AMechDestroyedWithAmmunitionAboardCooksItOffBeforeItDies()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            Player.Player player = WeaponsJobTests.Mission(folder, WeaponsWriter.Mek(30, 20,
+                new WeaponsWriter.Weapon(1, 2, 1, AmmoTons: 2)), new int[0], 7, 13).Item1;
+            MechPilot enemy = Combat.MechOf(2);
+            WeaponSlot lrm = enemy.Config.Weapons[0];
+            MechSection torso = enemy.Config.Sections[1];
+            Assert.Equal(240, lrm.Ammo);   // an LRM 15: two tons of eight volleys
+
+            enemy.DestroyMech(0);
+            Assert.InRange(lrm.Ammo, 0, 120);
+            Assert.Equal(0, enemy.Config.AmmoBins[0].Shots);
+            Assert.Equal(0, torso.Internal);   // 120 missiles' damage is more than the torso holds
+            Assert.Single(Effects.g_effects, e => e.Active && e.Type == 7);
+            Assert.Equal(2, enemy.PowerState);
+
+            for (int i = 0; i < 3 && enemy.PowerState == 2; i++)
+            {
+                enemy.DestroyMech(0);
+            }
+
+            Assert.Equal(4, enemy.PowerState);
+            Assert.True(lrm.Ammo <= 0);
+        }
+
+        [Fact]
+        public void EveryShotOfAVolleyHeatsTheMechThatFiresIt()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            Player.Player player = WeaponsJobTests.Mission(folder, WeaponsWriter.Mek(30, 20,
+                new WeaponsWriter.Weapon(0, 2, 3, AmmoTons: 1)), new[] { 3 }).Item1;
+            MechPilot mech = Combat.LocalMech;
+            mech.Cooling = 0;
+            WeaponsJobTests.Step(player, "key Enter down");
+            WeaponsJobTests.Step(player, "key Enter up");
+            for (int i = 0; i < 10; i++)
+            {
+                WeaponsJobTests.Step(player);
+            }
+
+            Assert.Equal(100, mech.Config.Weapons[0].Ammo);
+            Assert.Equal(20 * WeaponDef.Of(0).HeatFx, mech.Heat);
+        }
+
+        [Fact]
+        public void RadiusDamageHitsEverySectionOfTheMechsItReachesAndNoOther()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            WeaponsJobTests.Mission(folder, WeaponsWriter.Mek(30, 20, new WeaponsWriter.Weapon(23, 1, 4)), new int[0]);
+            MechPilot enemy = Combat.MechOf(2), wingman = Combat.MechOf(1);
+            int[] armor = enemy.Config.Sections.Select(x => x.Armor[0]).ToArray();
+            int wingmanBefore = WeaponsJobTests.Structure(wingman);
+
+            // A blast of no radius of its own reaches a mech standing in it, by the mech's radius.
+            MechPilot.DamageMechsInRadius(-1, FixVec.FromUnits(enemy.ObjectPosition), 0, 256);
+            // The head takes a quarter; a hit on the centre torso may land on either side torso instead.
+            int hit = 256 * SimClock.Delta;
+            Assert.Equal(armor[0] - hit / 4, enemy.Config.Sections[0].Armor[0]);
+            Assert.Equal(armor.Sum() - hit / 4 - 7 * hit, enemy.Config.Sections.Sum(x => x.Armor[0]));
+            for (int section = 4; section < 8; section++)
+            {
+                Assert.Equal(armor[section] - hit, enemy.Config.Sections[section].Armor[0]);
+            }
+
+            Assert.Equal(wingmanBefore, WeaponsJobTests.Structure(wingman));
+        }
+
+        [Fact]
+        public void ANukesBlastGrowsFromWhereItGoesOffAndReachesFartherMechsLater()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            // With no nuke shape of its own to measure, the blast grows to the table's 4 km.
+            Player.Player player = WeaponsJobTests.Mission(folder, WeaponsWriter.Mek(30, 20, new WeaponsWriter.Weapon(23, 1, 4)), new int[0]).Item1;
+            MechPilot enemy = Combat.MechOf(2), local = Combat.LocalMech;
+            int enemyBefore = WeaponsJobTests.Structure(enemy), localBefore = WeaponsJobTests.Structure(local);
+
+            Effects.StartNuke(enemy.ObjectPosition);
+            WeaponsJobTests.Step(player);
+            Assert.True(WeaponsJobTests.Structure(enemy) < enemyBefore);
+            Assert.Equal(localBefore, WeaponsJobTests.Structure(local));
+
+            // The player stands some 760 metres off: the blast, growing 2 metres a tick, is there within 500 ticks.
+            int steps = 1;
+            while (WeaponsJobTests.Structure(local) == localBefore && steps < 60)
+            {
+                WeaponsJobTests.Step(player);
+                steps++;
+            }
+
+            Assert.InRange(steps * SimClock.StepTicks, 300, 500);
         }
     }
 }
