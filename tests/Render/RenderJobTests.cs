@@ -54,10 +54,11 @@ namespace Tests.Render
         [Fact]
         public void MechViewerSpawnsTheAnimatedMechWithItsPartsMeshesAndTexturedFaces()
         {
-            // The TEST world's textures; the Timber Wolf animated, its torso with a face showing slot 5.
+            // The TEST world's textures; the Timber Wolf animated, its torso with a face showing slot 5 and one
+            // showing it see-through (material 0x70).
             byte[] torso = GameData.Wtb("TB1TORSO",
                 new[] { new[] { -300, 0, -200 }, new[] { 300, 0, -200 }, new[] { 300, 300, -200 }, new[] { -300, 300, -200 }, new[] { 0, 150, -250 } },
-                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }), ((ushort)0x0550, new ushort[] { 0, 1, 4 }) });
+                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }), ((ushort)0x0550, new ushort[] { 0, 1, 4 }), ((ushort)0x0570, new ushort[] { 2, 3, 4 }) });
             PrjWriter archive = new PrjWriter()
                 .Add("BWD", "TESTSCN1.BWD", GameData.Bwd(MissionWriter.Incl(2, "TESTPAL1"), MissionWriter.Incl(3, "TESTMAP1")))
                 .Add("BWD", "TESTPAL1.BWD", GameData.Bwd(("PALG", GameData.Shorts(1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0))))
@@ -91,8 +92,8 @@ namespace Tests.Render
             Assert.Equal(new[] { "TB1BODY", "TB1EYE", "TB1TORSO" }, parts.Select(p => p.name.Split(' ')[0]).OrderBy(n => n));
             GameObject part = parts.Single(p => p.name.StartsWith("TB1TORSO")).gameObject;
             Mesh mesh = part.GetComponent<MeshFilter>().sharedMesh;
-            Assert.Equal(2, mesh.subMeshCount);
-            Assert.Equal(7, mesh.vertexCount);
+            Assert.Equal(3, mesh.subMeshCount);
+            Assert.Equal(10, mesh.vertexCount);
             Material[] materials = part.GetComponent<MeshRenderer>().sharedMaterials;
             Assert.Same(mesh, part.GetComponent<MeshCollider>().sharedMesh);
             Assert.Equal("HDRP/Lit", materials[1].shader.name);
@@ -100,6 +101,14 @@ namespace Tests.Render
             Assert.Equal("GRID.XEL", frame.name);
             // Textures are scaled to the 64x64 reference size.
             Assert.Equal(new Vector2(64f / frame.width, 64f / frame.height), materials[1].GetTextureScale("_BaseColorMap"));
+
+            // The see-through face's frame has its index-255 texel clear, coloured from its neighbour.
+            var clear = (Texture2D)materials[2].GetTexture("_BaseColorMap");
+            Assert.Equal("GRID.XEL clear", clear.name);
+            Color32[] texels = clear.GetPixels32();
+            Assert.Equal(new byte[] { 255, 255, 255, 255, 255, 0 }, texels.Select(t => t.a));
+            Assert.Equal((texels[3].r, texels[3].g, texels[3].b), (texels[5].r, texels[5].g, texels[5].b));
+            Assert.Equal(1f, materials[2].GetFloat("_AlphaCutoffEnable"));
 
             // The textured face steps through its animation's frames with the frame clock.
             AnimatedTextures.SetAnimFrame(0x105, 1);
