@@ -13,12 +13,15 @@ namespace Player
         public const string Default = "MainMenu";
 
         /// <summary>The scenes in the build settings, by index.</summary>
-        public static readonly string[] BuildIndex = { "MainMenu", "World" };
+        public static readonly string[] BuildIndex = { "MainMenu", "MainMenu", "Mission", "World", "Briefing", "Debriefing" };
 
         private static readonly Dictionary<string, Action> Table = new Dictionary<string, Action>
         {
             { "MainMenu", Shell },
             { "World", () => { } },
+            // The prototype's numbered scenes (PrototypeScenes).
+            { "Briefing", PrototypeScenes.Briefing },
+            { "Debriefing", PrototypeScenes.Debriefing },
             // The tool scenes: each MonoBehaviour with the references it declares; MWOVisualizer opens
             // the archive for the tools that read it without opening it.
             { "TextureViewer", () => Tool(typeof(TextureViewer), false, ("quad", Quad()), ("text", Text())) },

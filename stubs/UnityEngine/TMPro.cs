@@ -1,6 +1,6 @@
 // Stand-in for TextMesh Pro (TMP_Text, TextMeshPro, TextMeshProUGUI) and Unity's TextMesh, written from the
 // game's calls: plain holders of their text. TMP_Text's textInfo counts the characters the text shows (rich text
-// tags left out), as TextMesh Pro works it out when it lays the text out.
+// tags left out, none past a NUL, which ends the text), as TextMesh Pro works it out when it lays the text out.
 using System.Text.RegularExpressions;
 using UnityEngine;
 
@@ -34,7 +34,7 @@ namespace TMPro
 
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => Layout();
 
-        private void Layout() => m_TextInfo.characterCount = Tag.Replace(m_Text, "").Length;
+        private void Layout() => m_TextInfo.characterCount = Tag.Replace(m_Text.Split('\0')[0], "").Length;
     }
 
     [RequireComponent(typeof(RectTransform))]

@@ -22,7 +22,8 @@ namespace Tests.Fixtures
                 ("CTNT", GameData.Text(contract, (contract.Length + 4) & ~3)));
         }
 
-        /// <summary>A briefing's "XXXXBRF1" BWD as MercsBriefing reads it: its ORDR text, NUL-ended.</summary>
+        /// <summary>A briefing's "XXXXBRF1" BWD (or a debriefing's) as MercsBriefing and the prototype's BWDOrdr read
+        /// it: its ORDR text, NUL-ended, "\s" breaking the pages.</summary>
         public static byte[] Briefing(string text) => GameData.Bwd(("ORDR", GameData.Text(text, (text.Length + 4) & ~3)));
     }
 }

@@ -465,6 +465,7 @@ public class SceneLoad : MonoBehaviour
                 {
                     wm.isAI = false;
                     PlayerControls pc = go2.gameObject.AddComponent<PlayerControls>();
+                    go2.AddComponent<PlayerWeapons>();
                     pc.faction = MissionData.stars[0].stars[gps.groupID].faction;
                 }
                 wm.pofos = new Dictionary<PofoParams.BodyPart, Dictionary<int, Transform>>();

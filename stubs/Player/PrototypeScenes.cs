@@ -1,0 +1,77 @@
+// The Player's table entries for the older GameObject prototype's numbered scenes, since the scenes themselves are
+// not in the repository: the briefing (build index 4), the mission (2) and the debriefing (5), each with the objects
+// its scripts look up by name, and the "Manager" whose BaseBWD names the mission, kept across them. The scenes'
+// uGUI buttons are stood in for by SceneButton: a screen rectangle that runs the screen's button method on a click.
+using System;
+using System.Linq;
+using UnityEngine;
+
+namespace Player
+{
+    public static class PrototypeScenes
+    {
+        /// <summary>The mission without -mission=NAME: the first of DebriefingScreen's Clan Jade Falcon missions.</summary>
+        private const string FirstMission = "PINK";
+
+        /// <summary>BriefingScreen with its text and sound, SITUATION and LAUNCH along the bottom.</summary>
+        public static void Briefing()
+        {
+            Manager();
+            BriefingScreen screen = (BriefingScreen)Screen(typeof(BriefingScreen));
+            SceneButton.Add("SITUATION", new RectInt(20, 10, 120, 30), screen.SituationButton);
+            SceneButton.Add("LAUNCH", new RectInt(500, 10, 120, 30), screen.LaunchButton);
+        }
+
+        /// <summary>DebriefingScreen with its text and sound, and LAUNCH (the next mission's briefing).</summary>
+        public static void Debriefing()
+        {
+            Manager();
+            DebriefingScreen screen = (DebriefingScreen)Screen(typeof(DebriefingScreen));
+            SceneButton.Add("LAUNCH", new RectInt(500, 10, 120, 30), screen.LaunchButton);
+        }
+
+        /// <summary>The "Manager" with BaseBWD, made once and kept across scenes: -mission=NAME names its mission.</summary>
+        private static void Manager()
+        {
+            if (GameObject.Find("Manager") != null) return;
+            GameObject manager = new GameObject("Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            string mission = Environment.GetCommandLineArgs().FirstOrDefault(a => a.StartsWith("-mission=", StringComparison.OrdinalIgnoreCase));
+            manager.AddComponent<BaseBWD>().baseBWD = mission != null ? mission.Substring(9).ToUpperInvariant() : FirstMission;
+        }
+
+        /// <summary>A briefing or debriefing screen: its text on "Briefing (TMP)", set before it wakes, and its sound.</summary>
+        private static MonoBehaviour Screen(Type type)
+        {
+            TMPro.TextMeshProUGUI text = new GameObject("Briefing (TMP)", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
+            GameObject go = new GameObject(type.Name);
+            go.SetActive(false);
+            go.AddComponent<AudioSource>();
+            MonoBehaviour screen = (MonoBehaviour)go.AddComponent(type);
+            type.GetField("briefingText").SetValue(screen, text);
+            go.SetActive(true);
+            return screen;
+        }
+    }
+
+    /// <summary>Stands in for a scene's uGUI Button: a click inside its screen rectangle (pixels from the bottom-left)
+    /// runs its method.</summary>
+    public sealed class SceneButton : MonoBehaviour
+    {
+        private RectInt m_Area;
+        private Action m_Click;
+
+        public static void Add(string name, RectInt area, Action click)
+        {
+            SceneButton button = new GameObject(name).AddComponent<SceneButton>();
+            button.m_Area = area;
+            button.m_Click = click;
+        }
+
+        private void Update()
+        {
+            Vector3 pointer = Input.mousePosition;
+            if (Input.GetMouseButtonDown(0) && m_Area.Contains(new Vector2Int((int)pointer.x, (int)pointer.y))) m_Click();
+        }
+    }
+}
