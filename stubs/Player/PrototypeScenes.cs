@@ -30,6 +30,50 @@ namespace Player
             SceneButton.Add("LAUNCH", new RectInt(500, 10, 120, 30), screen.LaunchButton);
         }
 
+        /// <summary>The mission: SceneLoad, MissionTracker and TargetManager on "SceneLoader", with the objects SceneLoad
+        /// declares (its nav mesh surface, prefabs, ground and escape menu) and those the mission's scripts look up
+        /// by name or tag (the target camera and texts, the reticle, the main camera). They wake together, as a
+        /// scene's objects do, under one root.</summary>
+        public static void Mission()
+        {
+            Manager();
+            GameObject scene = new GameObject("Mission");
+            scene.SetActive(false);
+            GameObject prefabs = Child("Prefabs", scene);
+            prefabs.SetActive(false);
+            Child("Main Camera", scene, typeof(Camera)).tag = "MainCamera";
+            Child("TargetCamera", scene, typeof(Camera));
+            Child("Target Name", scene, typeof(TMPro.TextMeshPro));
+            Child("Target Description", scene, typeof(TMPro.TextMeshPro));
+            Child("ReticleCorner", scene, typeof(TargetCornerReticleDrawer)).tag = "Target Box";
+
+            GameObject loader = Child("SceneLoader", scene, typeof(AudioSource));
+            SceneLoad load = loader.AddComponent<SceneLoad>();
+            load.navMeshSurface = loader.AddComponent<UnityEngine.AI.NavMeshSurface>();
+            Set(load, "prefab", Child("Object", prefabs, typeof(ObjectParams)));
+            Set(load, "rootPrefab", Child("Root", prefabs, typeof(ObjectParams)));
+            load.groundPrefab = Child("Ground", prefabs);
+            load.mechLoader = Child("Mech Loader", prefabs);
+            load.escapeMenuObj = Child("Escape Menu", scene);
+            load.escapeMenuObj.SetActive(false);
+            loader.AddComponent<MissionTracker>().descriptionDisplay = Child("Objectives", scene, typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
+            loader.AddComponent<TargetManager>();
+            scene.SetActive(true);
+        }
+
+        /// <summary>An object of the scene, its components added once it is under the scene's root.</summary>
+        private static GameObject Child(string name, GameObject parent, params Type[] components)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            foreach (Type component in components) go.AddComponent(component);
+            return go;
+        }
+
+        /// <summary>A [SerializeField] private field, as the scene sets it.</summary>
+        private static void Set(object target, string field, object value) =>
+            target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
+
         /// <summary>The "Manager" with BaseBWD, made once and kept across scenes: -mission=NAME names its mission.</summary>
         private static void Manager()
         {

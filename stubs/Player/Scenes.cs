@@ -21,6 +21,7 @@ namespace Player
             { "World", () => { } },
             // The prototype's numbered scenes (PrototypeScenes).
             { "Briefing", PrototypeScenes.Briefing },
+            { "Mission", PrototypeScenes.Mission },
             { "Debriefing", PrototypeScenes.Debriefing },
             // The tool scenes: each MonoBehaviour with the references it declares; MWOVisualizer opens
             // the archive for the tools that read it without opening it.

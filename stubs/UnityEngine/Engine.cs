@@ -39,6 +39,7 @@ namespace UnityEngine
             PendingScene = null; PendingSceneIndex = -1; QuitRequested = false; ExitCode = 0;
             Time.ResetClock();
             InputState.Reset();
+            SceneManagement.SceneManager.ForgetHandlers();
             Resetting?.Invoke();
         }
 

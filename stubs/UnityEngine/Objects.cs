@@ -407,8 +407,9 @@ namespace UnityEngine
             position = point + q * (position - point);
             rotation = q * rotation;
         }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
+        // As in Unity, no target leaves the rotation as it is.
+        public void LookAt(Transform target) => LookAt(target, Vector3.up);
+        public void LookAt(Transform target, Vector3 worldUp) { if (target) LookAt(target.position, worldUp); }
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {

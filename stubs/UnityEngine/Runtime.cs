@@ -378,12 +378,31 @@ namespace UnityEngine.SceneManagement
             if (index < 0 && name != null) index = Array.IndexOf(BuildScenes, name);
             s_Loaded.Add((name ?? index.ToString(), index));
             ActiveHandle = s_Loaded.Count - 1;
-            if (old.IsValid()) sceneUnloaded?.Invoke(old);
-            activeSceneChanged?.Invoke(old, GetActiveScene());
+            if (old.IsValid()) Raise(sceneUnloaded, old);
+            Raise(activeSceneChanged, old, GetActiveScene());
             Time.LevelLoaded();
         }
 
-        internal static void RaiseLoaded() => sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single);
+        internal static void RaiseLoaded() => Raise(sceneLoaded, GetActiveScene(), LoadSceneMode.Single);
+
+        /// <summary>Runs each handler of a scene event; one that throws is logged, as Unity logs it, and the others run.</summary>
+        private static void Raise(Delegate handlers, params object[] args)
+        {
+            if (handlers == null) return;
+            foreach (Delegate handler in handlers.GetInvocationList())
+            {
+                try { handler.DynamicInvoke(args); }
+                catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            }
+        }
+
+        /// <summary>A fresh start of the player: no handlers from the last one.</summary>
+        internal static void ForgetHandlers()
+        {
+            sceneLoaded = null;
+            sceneUnloaded = null;
+            activeSceneChanged = null;
+        }
 
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
         public static Scene GetSceneAt(int index) => GetActiveScene();

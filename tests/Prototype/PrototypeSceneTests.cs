@@ -11,9 +11,14 @@ namespace Tests.Prototype
     /// mission and the debriefing, on a fixture archive.</summary>
     public class PrototypeSceneTests
     {
-        /// <summary>The archive with PINK's briefing and debriefings and GREE's briefing (the next Clan Jade Falcon
-        /// mission).</summary>
-        internal static GameFolder Folder() => new GameFolder(GameFolder.Archive()
+        /// <summary>The archive with PINK's briefing, its mission (no objects; objective 0 its start, objective 1 to
+        /// destroy TGT), its debriefings, and GREE's briefing (the next Clan Jade Falcon mission). Its cel is a 16-bit
+        /// one, as the accelerated editions' are.</summary>
+        internal static GameFolder Folder() => new GameFolder(new PrjWriter()
+            .Add("CEL", "SKY.CEL", GameData.Cel555(1, 1, 0x7FFF))
+            .Add("PAL", "DAY.PAL", GameData.Pal())
+            .Add("BWD", "PINKPAL1.BWD", PrototypeWriter.Palettes(1))
+            .Add("BWD", "PINKSCN1.BWD", PrototypeWriter.Scenario(new[] { "PINKPAL1" }, (16, 79, "", "BEGIN"), (2, 77, "TGT", "DESTROY THE DEPOT")))
             .Add("BWD", "PINKBRF1.BWD", MercsWriter.Briefing("PINK ORDERS\\sSITUATION REPORT"))
             .Add("BWD", "PINKDBFS.BWD", MercsWriter.Briefing("WELL DONE %q"))
             .Add("BWD", "PINKDBFF.BWD", MercsWriter.Briefing("FAILED"))
@@ -46,22 +51,40 @@ namespace Tests.Prototype
             Assert.NotNull(GameObject.Find("Manager"));
         }
 
+        private static TMP_Text Objectives => GameObject.Find("Objectives").GetComponent<TMP_Text>();
+
         [Fact]
-        public void TheDebriefingShowsTheMissionsOutcomeAndLeadsToTheNextBriefing()
+        public void TheMissionCountsItsObjectivesAndTabSkipsToTheDebriefing()
         {
             using var folder = Folder();
             Player.Player player = Boot(1, "--scene", "Briefing");
-            BaseBWD manager = GameObject.Find("Manager").GetComponent<BaseBWD>();
-            manager.deBriefSuffix = "DBFS.BWD";
-            manager.missionStatus = "ALL TARGETS DOWN";
-            SceneManager.LoadScene(5);
+            Click(player, 560, 20);             // LAUNCH
+            Run(player, 5);
+            Assert.Contains("0 of 1 mandatory objectives completes", Objectives.text);
+            Assert.Contains("DESTROY THE DEPOT", Objectives.text);
+
+            player.Apply("key Tab");
             Run(player, 2);
             Assert.Equal("Debriefing", SceneManager.GetActiveScene().name);
-            Assert.Equal("WELL DONE ALL TARGETS DOWN", Text.text.TrimEnd('\0'));
+            Assert.Equal("FAILED", Text.text.TrimEnd('\0'));
+        }
+
+        [Fact]
+        public void ADestroyObjectiveWithNoTargetLeftSucceedsAndTheDebriefingLeadsToTheNextBriefing()
+        {
+            using var folder = Folder();
+            Player.Player player = Boot(1, "--scene", "Briefing");
+            Click(player, 560, 20);
+            Run(player, 5);
+            // The depot's objects all destroyed: its list in the tracker's registry is empty.
+            GameObject.Find("SceneLoader").GetComponent<MissionTracker>().entityRegistry["tgt.bwd"] = new List<GameObject>();
+            Run(player, 3);
+            Assert.Equal("Debriefing", SceneManager.GetActiveScene().name);
+            Assert.Equal("WELL DONE <color=green>BEGIN</color>\n<color=green>DESTROY THE DEPOT</color>\n", Text.text.TrimEnd('\0'));
 
             Click(player, 560, 20);             // LAUNCH: GREE's briefing
             Assert.Equal("Briefing", SceneManager.GetActiveScene().name);
-            Assert.Equal("GREE", manager.baseBWD);
+            Assert.Equal("GREE", GameObject.Find("Manager").GetComponent<BaseBWD>().baseBWD);
             Assert.Equal("GREE ORDERS", Text.text.TrimEnd('\0'));
         }
     }

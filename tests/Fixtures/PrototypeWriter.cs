@@ -1,0 +1,26 @@
+namespace Tests.Fixtures
+{
+    /// <summary>The prototype's mission BWDs as MWImporter's BWD tree takes them apart (BWDIncl, BWDPalg, BWDMtbl).</summary>
+    public static class PrototypeWriter
+    {
+        /// <summary>A "xxxxPAL1" BWD: PALG, the archive's palette number (from 1) for each of the 20 lights.</summary>
+        public static byte[] Palettes(short palette) => GameData.Bwd(("PALG", GameData.Shorts(Enumerable.Repeat(palette, 20).ToArray())));
+
+        /// <summary>A "xxxxSCN1" BWD: INCL of each file (an id, then the name in 10 bytes), then MTBL: the star (0), no
+        /// time limit and no sounds, then each objective in 151 bytes (the action, no type, no activation records, no
+        /// time limit, primary, critical 77 mandatory or 79 optional, no sounds, the target BWD in 9 bytes, the
+        /// description in 64).</summary>
+        public static byte[] Scenario(string[] includes, params (int action, byte critical, string target, string description)[] objectives)
+        {
+            byte[] NoSound() => GameData.Cat(GameData.Shorts(-1), new byte[9]);
+            byte[] table = GameData.Cat(GameData.Ints(0, -1), NoSound(), NoSound());
+            foreach (var (action, critical, target, description) in objectives)
+                table = GameData.Cat(table, GameData.Ints(action), GameData.Shorts(0), GameData.Ints(0),
+                    Enumerable.Repeat((byte)0xFF, 32).ToArray(), GameData.Ints(-1), new byte[] { 1, critical, 0, 0 },
+                    GameData.Shorts(0), new byte[9], GameData.Shorts(0), new byte[9], GameData.Shorts(0), GameData.Text(target, 9),
+                    GameData.Shorts(0, 0), GameData.Text(description, 64));
+            return GameData.Bwd(includes.Select(i => ("INCL", GameData.Cat(GameData.Shorts(0), GameData.Text(i, 10))))
+                .Append(("MTBL", table)).ToArray());
+        }
+    }
+}
