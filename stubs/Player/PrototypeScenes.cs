@@ -50,10 +50,16 @@ namespace Player
             GameObject loader = Child("SceneLoader", scene, typeof(AudioSource));
             SceneLoad load = loader.AddComponent<SceneLoad>();
             load.navMeshSurface = loader.AddComponent<UnityEngine.AI.NavMeshSurface>();
-            Set(load, "prefab", Child("Object", prefabs, typeof(ObjectParams)));
+            GameObject part = Child("Object", prefabs, typeof(ObjectParams));
+            Set(load, "prefab", part);
             Set(load, "rootPrefab", Child("Root", prefabs, typeof(ObjectParams)));
             load.groundPrefab = Child("Ground", prefabs);
-            load.mechLoader = Child("Mech Loader", prefabs);
+            // A mech without a prefab of its own: its parts loaded from the chassis BWD, its torso and eye point.
+            load.mechLoader = Child("Mech Loader", prefabs, typeof(AudioSource), typeof(WalkCycleTarget), typeof(MechLoad));
+            Set(load.mechLoader.GetComponent<MechLoad>(), "prefab", part);
+            WalkCycleTarget walker = load.mechLoader.GetComponent<WalkCycleTarget>();
+            walker.torso = Child("Torso", load.mechLoader).transform;
+            walker.firstPersonCam = Child("Eye", walker.torso.gameObject).transform;
             load.escapeMenuObj = Child("Escape Menu", scene);
             load.escapeMenuObj.SetActive(false);
             loader.AddComponent<MissionTracker>().descriptionDisplay = Child("Objectives", scene, typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();

@@ -10,7 +10,11 @@ namespace Tests.Fixtures
         /// time limit and no sounds, then each objective in 151 bytes (the action, no type, no activation records, no
         /// time limit, primary, critical 77 mandatory or 79 optional, no sounds, the target BWD in 9 bytes, the
         /// description in 64).</summary>
-        public static byte[] Scenario(string[] includes, params (int action, byte critical, string target, string description)[] objectives)
+        public static byte[] Scenario(string[] includes, params (int action, byte critical, string target, string description)[] objectives) =>
+            Scenario(includes, new (string, byte[])[0], objectives);
+
+        /// <summary>The same with other records (STAR, GPS) between the includes and the objectives.</summary>
+        public static byte[] Scenario(string[] includes, (string tag, byte[] body)[] records, params (int action, byte critical, string target, string description)[] objectives)
         {
             byte[] NoSound() => GameData.Cat(GameData.Shorts(-1), new byte[9]);
             byte[] table = GameData.Cat(GameData.Ints(0, -1), NoSound(), NoSound());
@@ -20,7 +24,17 @@ namespace Tests.Fixtures
                     GameData.Shorts(0), new byte[9], GameData.Shorts(0), new byte[9], GameData.Shorts(0), GameData.Text(target, 9),
                     GameData.Shorts(0, 0), GameData.Text(description, 64));
             return GameData.Bwd(includes.Select(i => ("INCL", GameData.Cat(GameData.Shorts(0), GameData.Text(i, 10))))
-                .Append(("MTBL", table)).ToArray());
+                .Concat(records).Append(("MTBL", table)).ToArray());
         }
+
+        /// <summary>A STAR record: each star's faction, its disposition (0 friendly) and its formation in 16 bytes.</summary>
+        public static (string, byte[]) Stars(params int[] factions) =>
+            ("STAR", GameData.Cat(factions.Select(f => GameData.Cat(GameData.Ints(f, 0), new byte[16])).ToArray()));
+
+        /// <summary>A GPS record, 90 bytes: a group's mech (its star, its control: 0 the player, 2 the computer; the chassis
+        /// and the configuration in 9 bytes each, then the target and content texts in 21).</summary>
+        public static (string, byte[]) Group(byte star, short control, string chassis, string config) =>
+            ("GPS", GameData.Cat(GameData.Ints(0), new byte[] { star, 1 }, GameData.Shorts(control, 5, 0, 0, 0, 5), GameData.Ints(0),
+                GameData.Shorts(0, 0), new byte[] { 0, 20 }, GameData.Text(chassis, 9), GameData.Text(config, 9), new byte[42], GameData.Shorts(0)));
     }
 }

@@ -11,14 +11,21 @@ namespace Tests.Prototype
     /// mission and the debriefing, on a fixture archive.</summary>
     public class PrototypeSceneTests
     {
-        /// <summary>The archive with PINK's briefing, its mission (no objects; objective 0 its start, objective 1 to
-        /// destroy TGT), its debriefings, and GREE's briefing (the next Clan Jade Falcon mission). Its cel is a 16-bit
-        /// one, as the accelerated editions' are.</summary>
+        /// <summary>The archive with PINK's briefing, its mission (the player's group in a Marauder of STM00STD.MEK;
+        /// objective 0 its start, objective 1 to destroy TGT), its debriefings, and GREE's briefing (the next Clan Jade
+        /// Falcon mission). Its cel is a 16-bit one, as the accelerated editions' are.</summary>
         internal static GameFolder Folder() => new GameFolder(new PrjWriter()
             .Add("CEL", "SKY.CEL", GameData.Cel555(1, 1, 0x7FFF))
             .Add("PAL", "DAY.PAL", GameData.Pal())
             .Add("BWD", "PINKPAL1.BWD", PrototypeWriter.Palettes(1))
-            .Add("BWD", "PINKSCN1.BWD", PrototypeWriter.Scenario(new[] { "PINKPAL1" }, (16, 79, "", "BEGIN"), (2, 77, "TGT", "DESTROY THE DEPOT")))
+            .Add("BWD", "PINKSCN1.BWD", PrototypeWriter.Scenario(new[] { "PINKPAL1" }, new[] { PrototypeWriter.Stars(1), PrototypeWriter.Group(0, 0, "", "") },
+                (16, 79, "", "BEGIN"), (2, 77, "TGT", "DESTROY THE DEPOT")))
+            .Add("BWD", "MARAUDER.BWD", GameData.Bwd())
+            .Add("SNDS", "BET73.SFL", GameData.Sfl(GameFolder.Raw(8, 200)))
+            .Add("SNDS", "MECXLOCK.SFL", GameData.Sfl(GameFolder.Raw(8, 200)))
+            .Add("SNDS", "MECGCLX1.SFL", GameData.Sfl(GameFolder.Raw(8, 200)))
+            .Add("SNDS", "MECHUDON.SFL", GameData.Sfl(GameFolder.Raw(8, 200)))
+            .Add("MEK", "STM00STD.MEK", GameData.Mek(75, new[] { 9, 30, 40, 30, 20, 20, 30, 30 }, new[] { (2300, 1) }, "Stormcrow"))
             .Add("BWD", "PINKBRF1.BWD", MercsWriter.Briefing("PINK ORDERS\\sSITUATION REPORT"))
             .Add("BWD", "PINKDBFS.BWD", MercsWriter.Briefing("WELL DONE %q"))
             .Add("BWD", "PINKDBFF.BWD", MercsWriter.Briefing("FAILED"))
@@ -54,7 +61,7 @@ namespace Tests.Prototype
         private static TMP_Text Objectives => GameObject.Find("Objectives").GetComponent<TMP_Text>();
 
         [Fact]
-        public void TheMissionCountsItsObjectivesAndTabSkipsToTheDebriefing()
+        public void TheMissionBuildsThePlayersMechCountsItsObjectivesAndTabSkipsToTheDebriefing()
         {
             using var folder = Folder();
             Player.Player player = Boot(1, "--scene", "Briefing");
@@ -62,6 +69,22 @@ namespace Tests.Prototype
             Run(player, 5);
             Assert.Contains("0 of 1 mandatory objectives completes", Objectives.text);
             Assert.Contains("DESTROY THE DEPOT", Objectives.text);
+
+            // The player's group: the mech under USERSTAR.BWD, its weapons from its MEK, driven by the keys and the mouse.
+            PlayerControls mech = UnityEngine.Object.FindObjectOfType<PlayerControls>();
+            Assert.Equal("Player / Clan_Jade_Falcon / marauder", mech.name);
+            Assert.Equal("USERSTAR.BWD", mech.transform.parent.name);
+            WeaponManager weapons = mech.GetComponent<WeaponManager>();
+            Assert.NotEmpty(weapons.weapons);
+            player.Apply("key W down");
+            Run(player, 1);
+            Assert.Equal(1f, mech.GetComponent<WalkCycleTarget>().mechControls.throttleInput);
+            player.Apply("key W up");
+            player.Apply("click 320 240");
+            Run(player, 1);
+            Assert.True(weapons.weapons[0].firing);
+            Run(player, 1);
+            Assert.False(weapons.weapons[0].firing);
 
             player.Apply("key Tab");
             Run(player, 2);
