@@ -27,6 +27,20 @@ namespace Tests.Fixtures
                 .Concat(records).Append(("MTBL", table)).ToArray());
         }
 
+        /// <summary>A BLK record, 24 bytes: the block's position and another vector, in centimetres (here none).</summary>
+        public static (string, byte[]) Block() => ("BLK", new byte[24]);
+
+        /// <summary>An OBJ record, 52 bytes: the object's id, its parent's (-1 the block), no collision, its scale, no
+        /// rotation, its position in centimetres, no scrounge, no type, its mesh (the archive's POLY number, from 1).</summary>
+        public static (string, byte[]) Object(short id, short parent, int mesh, int x, int z) =>
+            ("OBJ", GameData.Cat(GameData.Shorts(id, parent, 0), GameData.Ints(1, 1, 1, 0, 0, 0, x, 0, z), GameData.Shorts(0), GameData.Ints(0, mesh)));
+
+        /// <summary>A GT record, 68 bytes: the game thing's object, the object that stands in its place once it is
+        /// destroyed, its health, and its name and description in 22 bytes each.</summary>
+        public static (string, byte[]) Thing(short id, short alternate, short health, string name, string description) =>
+            ("GT", GameData.Cat(GameData.Shorts(id, alternate), new byte[12], GameData.Shorts(health, 0), GameData.Ints(0),
+                GameData.Text(name, 22), GameData.Text(description, 22)));
+
         /// <summary>A STAR record: each star's faction, its disposition (0 friendly) and its formation in 16 bytes.</summary>
         public static (string, byte[]) Stars(params int[] factions) =>
             ("STAR", GameData.Cat(factions.Select(f => GameData.Cat(GameData.Ints(f, 0), new byte[16])).ToArray()));

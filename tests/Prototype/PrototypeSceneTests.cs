@@ -11,14 +11,18 @@ namespace Tests.Prototype
     /// mission and the debriefing, on a fixture archive.</summary>
     public class PrototypeSceneTests
     {
-        /// <summary>The archive with PINK's briefing, its mission (the player's group in a Marauder of STM00STD.MEK;
-        /// objective 0 its start, objective 1 to destroy TGT), its debriefings, and GREE's briefing (the next Clan Jade
-        /// Falcon mission). Its cel is a 16-bit one, as the accelerated editions' are.</summary>
+        /// <summary>The archive with PINK's briefing, its mission (TGT's block: a depot, a game thing with its rubble; the
+        /// player's group in a Marauder of STM00STD.MEK; objective 0 its start, objective 1 to destroy TGT), its
+        /// debriefings, and GREE's briefing (the next Clan Jade Falcon mission). Its cel is a 16-bit one, as the
+        /// accelerated editions' are.</summary>
         internal static GameFolder Folder() => new GameFolder(new PrjWriter()
             .Add("CEL", "SKY.CEL", GameData.Cel555(1, 1, 0x7FFF))
             .Add("PAL", "DAY.PAL", GameData.Pal())
             .Add("BWD", "PINKPAL1.BWD", PrototypeWriter.Palettes(1))
-            .Add("BWD", "PINKSCN1.BWD", PrototypeWriter.Scenario(new[] { "PINKPAL1" }, new[] { PrototypeWriter.Stars(1), PrototypeWriter.Group(0, 0, "", "") },
+            .Add("POLY", "DEPOT.WTB", GameData.Wtb("DEPOT", new int[0][], new (ushort, ushort[])[0]))
+            .Add("BWD", "TGT.BWD", GameData.Bwd(PrototypeWriter.Block(), PrototypeWriter.Object(1, -1, 1, 5000, 9000),
+                PrototypeWriter.Object(0, -1, 1, 5000, 9000), PrototypeWriter.Thing(0, 1, 100, "DEPOT", "FUEL DEPOT")))
+            .Add("BWD", "PINKSCN1.BWD", PrototypeWriter.Scenario(new[] { "PINKPAL1", "TGT" }, new[] { PrototypeWriter.Stars(1), PrototypeWriter.Group(0, 0, "", "") },
                 (16, 79, "", "BEGIN"), (2, 77, "TGT", "DESTROY THE DEPOT")))
             .Add("BWD", "MARAUDER.BWD", GameData.Bwd())
             .Add("SNDS", "BET73.SFL", GameData.Sfl(GameFolder.Raw(8, 200)))
@@ -70,6 +74,12 @@ namespace Tests.Prototype
             Assert.Contains("0 of 1 mandatory objectives completes", Objectives.text);
             Assert.Contains("DESTROY THE DEPOT", Objectives.text);
 
+            // TGT's block: the depot, a game thing the objective counts, and its rubble, put away until it falls.
+            GameObject depot = GameObject.Find("DEPOT");
+            Assert.Equal(("DEPOT", new Vector3(50, 0, 90)), (depot.GetComponent<GameThingParams>().Name, depot.transform.position));
+            Assert.False(depot.GetComponent<GameThingParams>().AlternateReference.activeSelf);
+            Assert.Equal(new[] { depot }, GameObject.Find("SceneLoader").GetComponent<MissionTracker>().entityRegistry["tgt.bwd"]);
+
             // The player's group: the mech under USERSTAR.BWD, its weapons from its MEK, driven by the keys and the mouse.
             PlayerControls mech = UnityEngine.Object.FindObjectOfType<PlayerControls>();
             Assert.Equal("Player / Clan_Jade_Falcon / marauder", mech.name);
@@ -99,8 +109,8 @@ namespace Tests.Prototype
             Player.Player player = Boot(1, "--scene", "Briefing");
             Click(player, 560, 20);
             Run(player, 5);
-            // The depot's objects all destroyed: its list in the tracker's registry is empty.
-            GameObject.Find("SceneLoader").GetComponent<MissionTracker>().entityRegistry["tgt.bwd"] = new List<GameObject>();
+            // The depot destroyed: it leaves the tracker's registry, as its damage tracker takes it out.
+            GameObject.Find("SceneLoader").GetComponent<MissionTracker>().entityRegistry["tgt.bwd"].Remove(GameObject.Find("DEPOT"));
             Run(player, 3);
             Assert.Equal("Debriefing", SceneManager.GetActiveScene().name);
             Assert.Equal("WELL DONE <color=green>BEGIN</color>\n<color=green>DESTROY THE DEPOT</color>\n", Text.text.TrimEnd('\0'));
