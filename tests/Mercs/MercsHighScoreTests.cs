@@ -6,7 +6,7 @@ namespace Tests.Mercs
     /// <summary>Mercenaries' high scores, mw2high.cfg: the defaults, a record kept and read back.</summary>
     public class MercsHighScoreTests
     {
-        private static MercsGame Unit(string pilot, string unit, int funds)
+        internal static MercsGame Unit(string pilot, string unit, int funds)
         {
             var game = new MercsGame { UnitName = unit, Funds = funds };
             game.Pilots.Add(new MercsPilot { Name = pilot, IsPlayer = true });

@@ -15,7 +15,7 @@ namespace Tests.Mercs
             UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>().FirstOrDefault(m => m.name.StartsWith("Movie ") && m.name.EndsWith("(" + name + ")"));
 
         [Fact]
-        public void MercLordsShowsTheDefaultHighScoresUntilAClick()
+        public void MercLordsShowsTheHighScoresDefaultsWithoutMw2highCfgUntilAClick()
         {
             using var folder = Tests.Shell.ShellStartTests.Folder().Mercs();
             Player.Player player = Boot(3);
@@ -24,6 +24,11 @@ namespace Tests.Mercs
             Assert.NotNull(Shown("Wilson's Hussars"));
             Click(player, 300, 300);
             Assert.Null(Shown("Grayson Death Carlyle"));
+
+            MercsHighScores.Record(MercsHighScoreTests.Unit("ACE", "HAMMERS", 6000000));
+            Choose(player, "M", "M");
+            Assert.NotNull(Shown("HAMMERS"));
+            Assert.Null(Shown("Wilson's Hussars"));
         }
 
         [Fact]
