@@ -9,7 +9,7 @@ namespace Tests.Mercs
     public class MercsCampaignTests
     {
         /// <summary>A Mercenaries folder whose campaign (CAMP) gives the unit two Timber Wolves and offers one contract,
-        /// CON1, on scenario con1scn1.</summary>
+        /// CON1, on scenario con1scn1, with its briefing and its debriefing on a success.</summary>
         internal static GameFolder Folder()
         {
             (string name, byte[] data)[] bwds =
@@ -17,6 +17,7 @@ namespace Tests.Mercs
                 ("CAMP", MercsWriter.Campaign("", 100000, new[] { "CON1" }, new[] { "tbr01std", "tbr01std" }, "")),
                 ("CON1", MercsWriter.Campaign("con1scn1", 200000, new string[0], new string[0], "GUARD THE DEPOT")),
                 ("CON1BRF1", MercsWriter.Briefing("GUARD THE DEPOT")),
+                ("CON1DBFS", MercsWriter.Briefing("THE DEPOT STANDS")),
                 ("con1brf2", ShellData.Brf2("Depot", (75, new[] { "tbr00std" }), (4, 100, new[] { "jnr00std" }))),
             };
             PrjWriter prj = GameFolder.Archive().Add("MEK", "TBR01STD.MEK", Tests.Shell.MechLabTests.TimberWolf("Prime")).Table(6, ("TBR00STD", 1), ("TBR01STD", 2));
