@@ -245,5 +245,32 @@ namespace Tests.Sim
             Assert.Equal((1, 1, 3, "Destroy the enemy"), record.Objective(1));
             Assert.Equal((-1, 2, -1, "Destroy the depot"), record.Objective(2));
         }
+
+        [Fact]
+        public void EachMekKindReadsItsSectionsArmourAsItsGameWritesIt()
+        {
+            // Front 30, rear 15, internal 10 in every section: as whole numbers (MW2, Titanium's own and
+            // Mercenaries' stock MEKs), or as floats (a Titanium or Mercenaries player's MEK).
+            byte[] whole = GameData.Mek(75, new[] { 30, 30, 30, 30, 30, 30, 30, 30 }, new[] { (2300, 1) }, "Timber Wolf");
+            byte[] floats = (byte[])whole.Clone();
+            for (int at = 24; at < 24 + 8 * 40; at += 40)
+                for (int k = 0; k < 3; k++)
+                    BitConverter.GetBytes((float)BitConverter.ToInt32(whole, at + k * 4)).CopyTo(floats, at + k * 4);
+
+            // The damage levels: (front + internal) / 5 and (rear + internal) / 5.
+            const int levels = 8 | 5 << 4;
+            Assert.Equal(levels, MechConfig.Parse(whole, true, 0, 1).Sections[2].Flags & 0xFF);
+            Assert.Equal(levels, MechConfig.ParseTitanium(whole, true, 0, 1, 25, false).Sections[2].Flags & 0xFF);
+            Assert.Equal(levels, MechConfig.ParseTitanium(floats, true, 0, 1, 25, true).Sections[2].Flags & 0xFF);
+            try
+            {
+                MechConfig mercs = MechConfig.ParseMercs(floats, true, 0, 1, 25, "TBR00USR", true, true);
+                Assert.Equal(levels, mercs.Sections[2].Flags & 0xFF);
+                Assert.Equal("TBR00USR", mercs.ConfigName);
+                Assert.False(MechConfig.SaveConfigsAtEnd);   // a user's MEK is not written back
+            }
+            finally { MechConfig.SaveConfigsAtEnd = true; }
+            Assert.Null(MechConfig.Parse(new byte[343], true, 0, 1));
+        }
     }
 }
