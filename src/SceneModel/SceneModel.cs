@@ -785,7 +785,8 @@ public sealed class SceneModel : MonoBehaviour
     /// <summary>The mission's outcome so far, from the local star's point of view.</summary>
     public int Outcome { get; private set; }
 
-    private static int Settle(MissionObjective p_objective, int p_team, int p_now, SceneModel p_world)
+    /// <summary>An open objective's state at mission second p_now: 1 done, -1 failed, 0 still open.</summary>
+    private int Settle(MissionObjective p_objective, int p_team, int p_now)
     {
         bool timeUp = p_objective.Time >= 0 && p_now >= p_objective.Time;
         int action = p_objective.Action;
@@ -793,7 +794,7 @@ public sealed class SceneModel : MonoBehaviour
         {
             foreach (int target in p_objective.Targets)
             {
-                if (p_world.TargetDestroyed(target))
+                if (TargetDestroyed(target))
                 {
                     return -1;
                 }
@@ -805,14 +806,14 @@ public sealed class SceneModel : MonoBehaviour
         {
             foreach (int target in p_objective.Targets)
             {
-                all &= p_world.TargetDestroyed(target);
+                all &= TargetDestroyed(target);
             }
         }
         else if ((action & (ActionGoto | ActionRecon | ActionReturn)) != 0)
         {
             foreach (int target in p_objective.Targets)
             {
-                all &= p_world.TargetReached(target, p_team);
+                all &= TargetReached(target, p_team);
             }
         }
         else
@@ -824,11 +825,6 @@ public sealed class SceneModel : MonoBehaviour
             return 1;
         }
         return timeUp ? -1 : 0;
-    }
-
-    private int Settle(MissionObjective p_objective, int p_team, int p_now)
-    {
-        return Settle(p_objective, p_team, p_now, this);
     }
 
     private int MissionOutcome()
