@@ -191,10 +191,10 @@ namespace Tests.Fixtures
             Anim(1, "TBRANIM"),
             ReelTask(2, 10, 1, 0));
 
-        /// <summary>The archive with the mission: the scenario, chassis and map BWDs, the map's bitmap, the ground, building and mech part shapes,
+        /// <summary>The archive with the mission: the scenario (the one given, else the fixture's), chassis and map BWDs, the map's bitmap, the ground, building and mech part shapes,
         /// the Timber Wolf's MEK and geometry, and the name tables the builders look names up in.</summary>
-        public static PrjWriter Archive() => new PrjWriter()
-            .Add("BWD", Mission + ".BWD", Scenario())
+        public static PrjWriter Archive(byte[] p_scenario = null) => new PrjWriter()
+            .Add("BWD", Mission + ".BWD", p_scenario ?? Scenario())
             .Add("BWD", Chassis, ChassisBwd())
             .Add("BWD", "TESTMAP1.BWD", Map())
             .Add("CEL", "GRID.XEL", GameData.Xel(2, 3, 0, 1, 2, 3, 4, 255))
