@@ -112,5 +112,25 @@ namespace Tests.Sim
             Step(player, "move 320 400");
             Assert.True(InputMap.Get("torso_tilt") < 0);
         }
+        [Fact]
+        public void AGameKeyActsOncePerPressAndTheSatelliteKeyGoesBackToTheViewBeforeIt()
+        {
+            using var folder = new GameFolder(GameFolder.Archive());
+            Player.Player player = Start();
+            CockpitCamera.SetViewMode(CockpitCamera.ViewTrack);
+
+            Step(player, "key F5 down");
+            Assert.Equal(CockpitCamera.ViewSatellite, CockpitCamera.GetViewMode());
+            Step(player);
+            Step(player);
+            Assert.Equal(CockpitCamera.ViewSatellite, CockpitCamera.GetViewMode());
+
+            Step(player, "key F5 up");
+            Step(player, "key F5 down");
+            Assert.Equal(CockpitCamera.ViewTrack, CockpitCamera.GetViewMode());
+
+            Step(player, "key F5 up", "key F1 down");
+            Assert.Equal(CockpitCamera.ViewCockpit, CockpitCamera.GetViewMode());
+        }
     }
 }
