@@ -136,6 +136,8 @@ public sealed class WorldScene : MonoBehaviour
 
         SimClock.Restart();
         SimInterpolation.Clear();
+        Shots.FirstShots();
+        Effects.FirstEffects();
         SoundConfig.Load();
         DisplayBrightness.Load();
         SystemSettings.Reset(false);
