@@ -13,7 +13,7 @@ namespace Tests.Sim
         internal static readonly byte[] HeatAndSplash = { 0, 0, 1, 1, 1, 1 };
 
         /// <summary>The fixture mission with every mech carrying <paramref name="p_mek"/>, started as WorldScene starts a
-        /// mission with a cockpit, with the shapes of the given shot and effect types; the local mech powered up.</summary>
+        /// mission with a cockpit, with the shapes of the given shot and effect types; every mech powered up.</summary>
         internal static (Player.Player, SceneModel) Mission(GameFolder p_folder, byte[] p_mek, int[] p_shotTypes, params int[] p_effectTypes)
         {
             p_folder.Write("MEK/TBR00STD.MEK", p_mek);
@@ -43,7 +43,7 @@ namespace Tests.Sim
             StarOrders.FirstAI();
             SimNodes.Build(world.transform, world.Players.Select(p => p.Model.transform).ToList());
             WeaponsRulesTests.Register(p_shotTypes, p_effectTypes);
-            while (Combat.LocalMech.PowerState != 2)
+            while (Combat.Mechs.Any(m => m.PowerState != 2))
             {
                 Step(player);
             }
