@@ -21,17 +21,37 @@ namespace Tests.Sim
         /// command line when it names the mission; loaded, the local pilot in mech 0.</summary>
         internal static SceneModel Mission(params string[] commandLine)
         {
-            File.WriteAllBytes(GameFiles.SimFile("mw2prm.cfg"), GameData.Cat(new byte[576],
-                Encoding.ASCII.GetBytes(MissionWriter.Mission + " -b=launch.scr"), new byte[836 - 576 - 22]));
+            return Loaded(Boot(commandLine, () =>
+            {
+                Player.Player player = global::Player.Player.Parse(new[] { "--scene", "World" });
+                player.Boot();
+                File.WriteAllBytes(GameFiles.SimFile("mw2prm.cfg"), GameData.Cat(new byte[576],
+                    Encoding.ASCII.GetBytes(MissionWriter.Mission + " -b=launch.scr"), new byte[836 - 576 - 22]));
+                player.Frame();
+                return player;
+            }));
+        }
+
+        /// <summary>Boots the Player with the simulation's command line as the game reads it, the test host's own
+        /// arguments left out.</summary>
+        internal static Player.Player Boot(string[] p_commandLine, Func<Player.Player> p_boot)
+        {
             FieldInfo line = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
             object before = line.GetValue(null);
-            line.SetValue(null, new[] { "Player" }.Concat(commandLine).ToArray());
+            line.SetValue(null, new[] { "Player" }.Concat(p_commandLine).ToArray());
             try
             {
-                Player = Tests.Data.ToolSceneTests.Boot("--scene", "World");
-                Assert.Equal(commandLine.Length > 0, SimCommandLine.Active);
+                Player.Player player = p_boot();
+                Assert.Equal(p_commandLine.Length > 0, SimCommandLine.Active);
+                return player;
             }
             finally { line.SetValue(null, before); }
+        }
+
+        /// <summary>Frames until the World scene has loaded the mission and attached its three mechs.</summary>
+        internal static SceneModel Loaded(Player.Player p_player)
+        {
+            Player = p_player;
             for (int i = 0; i < 100 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) Player.Frame();
             SceneModel world = Combat.World;
             Assert.Equal(3, Combat.Mechs.Count);

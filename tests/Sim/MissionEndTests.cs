@@ -1,29 +1,33 @@
 using Tests.Fixtures;
 using Xunit;
-using static Tests.Shell.ShellStartTests;
+using static Tests.Sim.AiJobTests;
 
 namespace Tests.Sim
 {
-    /// <summary>The mission's end: the shell each game comes back to from the simulation.</summary>
+    /// <summary>The mission's end: what the simulation hands back, and the shell each game comes back to.</summary>
     public class MissionEndTests
     {
         [Fact]
-        public void MercenariesComesBackToItsDebriefWithTheMissionsResults()
+        public void AWonMercenariesMissionsResultsAndKillsReachItsDebrief()
         {
-            using var folder = Folder().Mercs();
-            Player.Player player = Boot(3);
-            MercsGame game = MercsGame.Current = new MercsGame { Mode = MercsGame.Novice, Scenario = "ran0scn1" };
+            using var folder = new GameFolder(MissionWriter.Archive()).Mercs();
+            Player.Player player = Boot(new string[0], () => Tests.Shell.ShellStartTests.Boot(3));
+            MercsGame game = MercsGame.Current = new MercsGame { Mode = MercsGame.Novice, Scenario = MissionWriter.Mission };
             ShellMain.Instance.PostMessage(MercsShell.Message(MercsShell.LaunchSim), MercsShell.Message(MercsShell.MissionCommand));
-            Run(player, 2);
-            Assert.Equal("World", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-            SimHandoff.MissionResults = GameData.Cat(GameData.Ints(0, 1, 0, 0, 2), GameData.Ints(1, 2, 0, 3, 0), GameData.Text("DESTROY THE BASE", 32));
-            SimHandoff.CareerRecord = GameData.Cat(new byte[30], GameData.Shorts(4), new byte[182]);
-            ShellMain.ReturnFromSim();
-            Run(player, 3);
+            SceneModel world = Loaded(player);
+            world.MissionOf(0).Objectives.RemoveAt(0);
+            Steps(1);
+            Combat.MechOf(Enemy).KillMech(Pilot);
+            for (int i = 0; i < 400 && SimHandoff.MissionResults == null; i++) Steps(1);
+            Tests.Shell.ShellStartTests.Run(player, 3);
+
             Assert.True(game.FromSim);
             Assert.Equal(MercsShell.Debrief, game.CurrentScreen);
-            Assert.Equal((2, 1, 4), (game.Record.Outcome, game.Record.ObjectiveCount, game.Record.Kills));
-            Assert.Equal((1, 2, 3, "DESTROY THE BASE"), game.Record.Objective(0));
+            Assert.Equal((2, 2, 1, 1), (game.Record.Outcome, game.Record.ObjectiveCount, game.Record.Kills, game.Record.PlayerStatus));
+            (int status, int priority, int time, string name) = game.Record.Objective(0);
+            Assert.Equal((1, 1, "Destroy the enemy"), (status, priority, name));
+            Assert.InRange(time, 0, 2);
+            Assert.Equal((-1, -1, "Destroy the depot"), (game.Record.Objective(1).Status, game.Record.Objective(1).Limit, game.Record.Objective(1).Name));
         }
     }
 }
