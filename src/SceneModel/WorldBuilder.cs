@@ -132,6 +132,8 @@ public static class WorldBuilder
             MWArchive.Instance.Open(GameFiles.Prj);
         }
         PrjFile prj = AssetSource.World.Prj;
+        // The world's shapes are the only ones to collide with.
+        ShapeCollision.Reset();
         GameObject root = new GameObject("World " + p_mission);
         SceneModel world = root.AddComponent<SceneModel>();
         SimShapeObject.Root = root.transform;
@@ -156,6 +158,18 @@ public static class WorldBuilder
             }
         }
         yield return LoadSteps.NextFrame;
+
+        // The mission's textures into the scene's holder, for the shapes' meshes to take theirs from.
+        if (id >= 0 && p_textures != null)
+        {
+            List<int> tree = BwdStream.Includes(prj, id);
+            yield return ScenarioTextures.Load(prj, tree, stem.Length >= 4 ? stem.Substring(0, 4) : stem, p_textures,
+                MWImporter.BWD.BWDPalg.PaletteID.DAY_STANDARD, AssetSource.World.IsLocal ? null : AssetSource.World);
+            if (p_textures.textures.Count > 0)
+            {
+                MechViewer.ApplyLooseBitmaps(prj, tree, p_textures.textures[0]);
+            }
+        }
 
         p_status?.Invoke("Placing the world");
         ReadRecords(world, prj, records, root.transform, p_playerFormation, p_otherFormation);
@@ -530,7 +544,7 @@ public static class WorldBuilder
     {
         Dictionary<int, Transform> byId = new Dictionary<int, Transform>();
         bool is3Dfx = MWArchive.Instance.Version == MWArchive.ArchiveVersion.MW_3DFX;
-        ShapeMaterials materials = p_prj != null ? new ShapeMaterials(p_prj, null) : null;
+        ShapeMaterials materials = p_prj != null ? new ShapeMaterials(p_prj, new Material(Shader.Find("HDRP/Lit"))) : null;
         foreach (BwdRecord record in p_objects)
         {
             int poly = record.S32(56);
@@ -580,6 +594,7 @@ public static class WorldBuilder
                 {
                     Kind = entry.ShapeKind & 0xFF,
                     CollisionType = entry.Kind,
+                    BuildQuadtreeOnEnable = true,
                 }, entry.Kind != 4);
             }
             p_world.Statics.Add(entry);

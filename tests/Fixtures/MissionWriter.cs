@@ -22,6 +22,7 @@ namespace Tests.Fixtures
             w.Write((short)mekId); w.Write((short)chassisId);
             w.Write((byte)team); w.Write((byte)(leader ? 1 : 0)); w.Write((short)control);
             for (int i = 0; i < 8; i++) w.Write(i < ai.Length ? ai[i] : (short)0);
+            w.Write((short)6); w.Write((short)0x400);
             w.Write(GameData.Text(chassis, 9)); w.Write(GameData.Text(variant, 9));
             w.Write(GameData.Text(callsign, 21)); w.Write(GameData.Text("", 21)); w.Write((short)0);
             return ("GPS", ((MemoryStream)w.BaseStream).ToArray());
@@ -115,7 +116,7 @@ namespace Tests.Fixtures
         }
 
         /// <summary>A box WTB of the given half sizes in units, standing on its base: eight vertices, six faces
-        /// wound outward.</summary>
+        /// wound as the game's shapes wind their outer faces (the other way round from Unity's).</summary>
         public static byte[] Box(string name, int halfX, int height, int halfZ)
         {
             int[][] v =
@@ -125,8 +126,8 @@ namespace Tests.Fixtures
             };
             ushort[][] faces =
             {
-                new ushort[] { 0, 1, 2, 3 }, new ushort[] { 4, 7, 6, 5 }, new ushort[] { 0, 4, 5, 1 },
-                new ushort[] { 1, 5, 6, 2 }, new ushort[] { 2, 6, 7, 3 }, new ushort[] { 3, 7, 4, 0 },
+                new ushort[] { 3, 2, 1, 0 }, new ushort[] { 5, 6, 7, 4 }, new ushort[] { 1, 5, 4, 0 },
+                new ushort[] { 2, 6, 5, 1 }, new ushort[] { 3, 7, 6, 2 }, new ushort[] { 0, 4, 7, 3 },
             };
             return GameData.Wtb(name, v, faces.Select(f => ((ushort)0x0110, f)).ToArray());
         }
@@ -134,18 +135,25 @@ namespace Tests.Fixtures
         /// <summary>Flat ground: one upward quad of the given half size at height 0.</summary>
         public static byte[] Ground(string name, int half) =>
             GameData.Wtb(name, new[] { new[] { -half, 0, -half }, new[] { -half, 0, half }, new[] { half, 0, half }, new[] { half, 0, -half } },
-                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }) });
+                new[] { ((ushort)0x0110, new ushort[] { 3, 2, 1, 0 }) });
+
+        /// <summary>The scenario's map: one bitmap, CEL 1, in texture slot 257.</summary>
+        public static byte[] Map() => GameData.Bwd(
+            ("BMPJ", GameData.Cat(GameData.Shorts(1), GameData.Text("GRID", 10))),
+            ("BMID", GameData.Cat(GameData.Shorts(257), GameData.Text("GRID", 10))));
 
         public const string Mission = "TESTSCN1";
         public const string Chassis = "TIMBRWLF.BWD";
 
         /// <summary>
-        /// The mission's SCN1 BWD: two stars (the player's, friendly, in a wedge; the enemy's, hostile), a start nav
+        /// The mission's SCN1 BWD: its palette group (every phase the archive's palette 1), its map, two stars (the player's, friendly, in a wedge; the enemy's, hostile), a start nav
         /// for each and a third to reach, a block holding the ground and a building that is a game thing, the
         /// player's Timber Wolf with a wingman and an enemy, and the player's star's mission: reach nav C, then
         /// destroy the enemy.
         /// </summary>
         public static byte[] Scenario() => GameData.Bwd(
+            ("PALG", GameData.Shorts(Enumerable.Repeat((short)1, 20).ToArray())),
+            Incl(-1, "TESTMAP1"),
             Star((0, 0, "wedge"), (1, 1, "lineabreast")),
             Navp(1000, 0, 2000, 90, 0, "ALPHA"),
             Navp(50000, 0, 60000, 270, 1, "BRAVO"),
@@ -167,7 +175,7 @@ namespace Tests.Fixtures
                 new Objective(1 << 1, 0x400, "DEPOT", "Destroy the depot", Priority: 2, Critical: false)));
 
         /// <summary>The Timber Wolf's chassis: a body (object 1, the torso's pivot) with a torso (2) holding the eye (3);
-        /// its parts' shapes, hit sections, game piece and geometry.</summary>
+        /// its parts' shapes, hit sections, game piece and geometry, and a reel turning the torso.</summary>
         public static byte[] ChassisBwd() => GameData.Bwd(
             Obj(1, -1, 6, 5, 0, 0, 100, 0),
             Obj(2, 1, 6, 6, 0, 0, 300, 0),
@@ -179,13 +187,17 @@ namespace Tests.Fixtures
             Objl(1, 1),
             Objl(2, 2),
             Gp(1, 1),
-            Mgdf(1, "TBRGEO"));
+            Mgdf(1, "TBRGEO"),
+            Anim(1, "TBRANIM"),
+            ReelTask(2, 10, 1, 0));
 
-        /// <summary>The archive with the mission: the scenario and chassis BWDs, the ground, building and mech part shapes,
+        /// <summary>The archive with the mission: the scenario, chassis and map BWDs, the map's bitmap, the ground, building and mech part shapes,
         /// the Timber Wolf's MEK and geometry, and the name tables the builders look names up in.</summary>
         public static PrjWriter Archive() => new PrjWriter()
             .Add("BWD", Mission + ".BWD", Scenario())
             .Add("BWD", Chassis, ChassisBwd())
+            .Add("BWD", "TESTMAP1.BWD", Map())
+            .Add("CEL", "GRID.XEL", GameData.Xel(2, 3, 0, 1, 2, 3, 4, 255))
             .Add("POLY", "TRI.WTB", GameData.Wtb("TRI", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 } }, new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2 }) }))
             .Add("POLY", "QUAD.WTB", GameData.Wtb("QUAD", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 100, 100, 0 }, new[] { 0, 100, 0 } }, new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }) }))
             .Add("POLY", "GROUND.WTB", Ground("GROUND", 100000))
@@ -196,9 +208,12 @@ namespace Tests.Fixtures
             .Add("MEK", "TBR00STD.MEK", GameData.Mek(75, new[] { 9, 30, 40, 30, 20, 20, 30, 30 }, new[] { (2300, 1) }, "Timber Wolf"))
             .Add("MGEO", "TBRGEO.MGO", Mgeo(900, 800, 60 << 16, 500))
             .Add("PAL", "DAY.PAL", GameData.Pal())
+            .Add("ANIM", "TBRANIM.ANM", AnimFile((4, new[] { (1 << 16, 0u, new sbyte[0]), (-(1 << 16), 0u, new sbyte[0]) })))
+            .Table(2, ("TBRANIM", 1))
             .Table(1, ("TRI", 1), ("QUAD", 2), ("GROUND", 3), ("DEPOT", 4), ("TB1BODY", 5), ("TB1TORSO", 6), ("TB1EYE", 7))
             .Table(5, ("TBRGEO", 1))
             .Table(6, ("TBR00STD", 1))
-            .Table(14, (Mission, 1), ("TIMBRWLF", 2));
+            .Table(8, ("GRID", 1))
+            .Table(14, (Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3));
     }
 }
