@@ -564,7 +564,7 @@ public static class InputMap {
 
     foreach (Input l_input in inputs) {
       l_input.Previous = l_input.Held;
-      l_input.Held = Pressed(l_input, l_mods);
+      l_input.Held = Pressed(l_input, l_mods) && !SimMenus.KeyTaken(l_input.Control);
       //  A tap belongs to the step that reads it.
       l_input.Tapped = false;
     }
