@@ -1,12 +1,11 @@
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 /// <summary>
 /// The HUD driver of a mission with a cockpit: <see cref="Attach"/> makes the HUD page at
 /// HudArt's page size over the mission's palette and the local pilot's <see cref="Cockpit"/>;
 /// each frame, after the camera has been placed, the page is drawn over again: the Dorcs
 /// interlude while it runs, else enhanced vision, the cockpit readouts, the timed messages and
-/// the in-mission menus.  Esc opens the main menu.
+/// the in-mission menus.  The menu cancel (Esc) opens the main menu.
 /// </summary>
 [DefaultExecutionOrder(100)]
 public sealed class CockpitDriver : MonoBehaviour
@@ -22,6 +21,7 @@ public sealed class CockpitDriver : MonoBehaviour
     private HudPage hud;
     private Cockpit cockpit;
     private Camera eye;
+    private bool abortSeen;
 
     public static CockpitDriver Attach(SceneModel p_world, MechPilot p_pilot, CockpitCamera p_camera)
     {
@@ -46,16 +46,16 @@ public sealed class CockpitDriver : MonoBehaviour
 
     private void Update()
     {
-        Keyboard keyboard = CheatCodes.GameKeyboard;
-        if (keyboard == null || !keyboard.escapeKey.wasPressedThisFrame || SimLoop.Loading)
+        // The menu cancel (Esc) opens the main menu when none is open; its press is taken here, so
+        // the menu it opens does not read it as its own cancel.
+        bool abort = InputMap.Get("menu_abort") != 0;
+        bool pressed = abort && !abortSeen;
+        abortSeen = abort;
+        if (!pressed || SimLoop.Loading || SimMenus.AnyMenuOpen || DevConsole.Blocking || Lockstep.Movie)
         {
             return;
         }
-        // Esc belongs to an open menu, the console, a code being typed and a movie first.
-        if (SimMenus.AnyMenuOpen || SimMenus.KeyTaken(Key.Escape) || DevConsole.Blocking || CheatCodes.Entering || Lockstep.Movie)
-        {
-            return;
-        }
+        InputMap.Set("menu_abort", 0);
         SimMenus.ToggleMenu(MainMenu);
     }
 
