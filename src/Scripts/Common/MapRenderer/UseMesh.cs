@@ -191,6 +191,7 @@ public class UseMesh : MonoBehaviour
                     RecursiveSurfaces.Mark(materials[entry.subMesh], 1f);
             }
             WindshieldFaces.Attach(gameObject, mf, shared, ml);
+            ShapeBands.Attach(transform, WtbShape.Read(file.Data, cardShape));
 
             gameObject.name += " tID = " + i_textureID + " mID=" + i_matID;
 
