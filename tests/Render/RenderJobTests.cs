@@ -54,11 +54,14 @@ namespace Tests.Render
         [Fact]
         public void MechViewerSpawnsTheAnimatedMechWithItsPartsMeshesAndTexturedFaces()
         {
-            // The TEST world's textures; the Timber Wolf animated, its torso with a face showing slot 5 and one
-            // showing it see-through (material 0x70).
+            // The TEST world's textures; the Timber Wolf animated, its torso with a face showing slot 5, one showing
+            // it see-through (material 0x70), and a beam of animation 5 from vertex 0 (U 0, V 0) to vertex 3 (U 0, V 64).
             byte[] torso = GameData.Wtb("TB1TORSO",
                 new[] { new[] { -300, 0, -200 }, new[] { 300, 0, -200 }, new[] { 300, 300, -200 }, new[] { -300, 300, -200 }, new[] { 0, 150, -250 } },
-                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }), ((ushort)0x0550, new ushort[] { 0, 1, 4 }), ((ushort)0x0570, new ushort[] { 2, 3, 4 }) });
+                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }), ((ushort)0x0550, new ushort[] { 0, 1, 4 }), ((ushort)0x0570, new ushort[] { 2, 3, 4 }),
+                        ((ushort)0x3050, new ushort[] { 0, 3, 1 }) });
+            BitConverter.GetBytes((short)64).CopyTo(torso, 32 + 16 * 3 + 14);
+            BitConverter.GetBytes((short)64).CopyTo(torso, 32 + 16 * 1 + 12);
             PrjWriter archive = new PrjWriter()
                 .Add("BWD", "TESTSCN1.BWD", GameData.Bwd(MissionWriter.Incl(2, "TESTPAL1"), MissionWriter.Incl(3, "TESTMAP1")))
                 .Add("BWD", "TESTPAL1.BWD", GameData.Bwd(("PALG", GameData.Shorts(1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0))))
@@ -85,17 +88,17 @@ namespace Tests.Render
             using var folder = new GameFolder(archive);
             Player.Player player = ToolSceneTests.Boot("--scene", "MechViewer");
             player.Frame();
+            player.Frame();
 
             GameObject mech = GameObject.Find("player TIMBRWLF.BWD");
             Assert.NotNull(mech);
             UseMesh[] parts = mech.GetComponentsInChildren<UseMesh>();
             Assert.Equal(new[] { "TB1BODY", "TB1EYE", "TB1TORSO" }, parts.Select(p => p.name.Split(' ')[0]).OrderBy(n => n));
             GameObject part = parts.Single(p => p.name.StartsWith("TB1TORSO")).gameObject;
-            Mesh mesh = part.GetComponent<MeshFilter>().sharedMesh;
-            Assert.Equal(3, mesh.subMeshCount);
-            Assert.Equal(10, mesh.vertexCount);
+            Mesh mesh = part.GetComponent<MeshCollider>().sharedMesh;
+            Assert.Equal(4, mesh.subMeshCount);
+            Assert.Equal(13, mesh.vertexCount);
             Material[] materials = part.GetComponent<MeshRenderer>().sharedMaterials;
-            Assert.Same(mesh, part.GetComponent<MeshCollider>().sharedMesh);
             Assert.Equal("HDRP/Lit", materials[1].shader.name);
             Texture frame = materials[1].GetTexture("_BaseColorMap");
             Assert.Equal("GRID.XEL", frame.name);
@@ -109,6 +112,13 @@ namespace Tests.Render
             Assert.Equal(new byte[] { 255, 255, 255, 255, 255, 0 }, texels.Select(t => t.a));
             Assert.Equal((texels[3].r, texels[3].g, texels[3].b), (texels[5].r, texels[5].g, texels[5].b));
             Assert.Equal(1f, materials[2].GetFloat("_AlphaCutoffEnable"));
+
+            // The beam is cut out of the drawn mesh and drawn as a band of its animation, facing the eye.
+            Mesh drawn = part.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal((3, 0), (drawn.GetTriangles(2).Length, drawn.GetTriangles(3).Length));
+            Transform band = GameObject.Find("Bands").transform.Find("Band 5 x1");
+            Assert.Equal(4, band.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+            Assert.Equal("DOT.XEL edge cleared", band.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseColorMap").name);
 
             // The textured face steps through its animation's frames with the frame clock.
             AnimatedTextures.SetAnimFrame(0x105, 1);

@@ -10,7 +10,7 @@ namespace Tests.Render
     /// frame clock, band batching, palette conversion, texture override files and the EXR maps they name.</summary>
     public class RenderRulesTests
     {
-        /// <summary>The map's animations: slot 0x105 cycles GRID, LOGO, DOT every 18 ticks; slot 0x106 holds LOGO.</summary>
+        /// <summary>The map's animations: slot 0x105 cycles GRID, LOGO, DOT every 18 ticks; slot 0x106 holds LOGO, slot 5 DOT.</summary>
         internal static byte[] MapBwd() => GameData.Bwd(
             ("BMPJ", GameData.Cat(GameData.Shorts(1), GameData.Text("GRID", 10))),
             ("BMPJ", GameData.Cat(GameData.Shorts(2), GameData.Text("LOGO", 10))),
@@ -18,7 +18,9 @@ namespace Tests.Render
             ("BMID", GameData.Shorts(0x105, -1)),
             ("BSEC", GameData.Shorts(0x105, 18)),
             ("BMPJ", GameData.Cat(GameData.Shorts(2), GameData.Text("LOGO", 10))),
-            ("BMID", GameData.Shorts(0x106, -1)));
+            ("BMID", GameData.Shorts(0x106, -1)),
+            ("BMPJ", GameData.Cat(GameData.Shorts(3), GameData.Text("DOT", 10))),
+            ("BMID", GameData.Shorts(0x005, -1)));
 
         /// <summary>The archive with a third CEL and the TEST world's palette and map files, opened.</summary>
         internal static GameFolder OpenWorld() => OpenWorld(out _);
