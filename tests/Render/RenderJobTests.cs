@@ -62,6 +62,9 @@ namespace Tests.Render
                         ((ushort)0x3050, new ushort[] { 0, 3, 1 }) });
             BitConverter.GetBytes((short)64).CopyTo(torso, 32 + 16 * 3 + 14);
             BitConverter.GetBytes((short)64).CopyTo(torso, 32 + 16 * 1 + 12);
+            // The eye with a pane of the windshield material (78).
+            byte[] eye = GameData.Wtb("TB1EYE", new[] { new[] { -50, 0, 50 }, new[] { 50, 0, 50 }, new[] { 50, 50, 50 }, new[] { -50, 50, 50 } },
+                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2 }), ((ushort)0x014E, new ushort[] { 0, 2, 3 }) });
             PrjWriter archive = new PrjWriter()
                 .Add("BWD", "TESTSCN1.BWD", GameData.Bwd(MissionWriter.Incl(2, "TESTPAL1"), MissionWriter.Incl(3, "TESTMAP1")))
                 .Add("BWD", "TESTPAL1.BWD", GameData.Bwd(("PALG", GameData.Shorts(1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0))))
@@ -76,7 +79,7 @@ namespace Tests.Render
                 .Add("POLY", "DEPOT.WTB", MissionWriter.Box("DEPOT", 1000, 2000, 1000))
                 .Add("POLY", "TB1BODY.WTB", MissionWriter.Box("TB1BODY", 200, 300, 200))
                 .Add("POLY", "TB1TORSO.WTB", torso)
-                .Add("POLY", "TB1EYE.WTB", MissionWriter.Box("TB1EYE", 50, 50, 50))
+                .Add("POLY", "TB1EYE.WTB", eye)
                 .Add("MEK", "TBR00STD.MEK", GameData.Mek(75, new[] { 9, 30, 40, 30, 20, 20, 30, 30 }, new[] { (2300, 1) }, "Timber Wolf"))
                 .Add("MGEO", "TBRGEO.MGO", MissionWriter.Mgeo(900, 800, 60 << 16, 500))
                 .Add("ANIM", "TBRANIM.ANM", MissionWriter.AnimFile((0, new[] { (0, 0u, new sbyte[0]) })))
@@ -119,6 +122,14 @@ namespace Tests.Render
             Transform band = GameObject.Find("Bands").transform.Find("Band 5 x1");
             Assert.Equal(4, band.GetComponent<MeshFilter>().sharedMesh.vertexCount);
             Assert.Equal("DOT.XEL edge cleared", band.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseColorMap").name);
+
+            // The windshield's faces go while the view is from inside and come back from outside.
+            GameObject head = parts.Single(p => p.name.StartsWith("TB1EYE")).gameObject;
+            Mesh pane = head.GetComponent<MeshFilter>().sharedMesh;
+            head.GetComponent<WindshieldFaces>().Show(false);
+            Assert.Equal((3, 0), (pane.GetTriangles(0).Length, pane.GetTriangles(1).Length));
+            head.GetComponent<WindshieldFaces>().Show(true);
+            Assert.Equal(3, pane.GetTriangles(1).Length);
 
             // The textured face steps through its animation's frames with the frame clock.
             AnimatedTextures.SetAnimFrame(0x105, 1);
