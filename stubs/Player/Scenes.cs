@@ -85,8 +85,7 @@ namespace Player
         /// and UseMesh) and MechLoader (a mech's root: MechLoad, making its parts from MeshLoader).</summary>
         private static void LegacyPrefabs()
         {
-            // A fresh start of the player (Engine.Reset) destroys the last start's prefabs: they are made again.
-            if (Resources.Assets.TryGetValue("Prefabs/MechLoader", out UnityEngine.Object loader) && loader != null) return;
+            if (Resources.Load<GameObject>("Prefabs/MechLoader") != null) return;
             GameObject mesh = GameObject.Asset("MeshLoader");
             mesh.AddComponent<ObjectParams>();
             // The part's template materials, blank HDRP/Lit ones: UseMesh copies them for the faces it textures.
