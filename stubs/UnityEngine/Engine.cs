@@ -35,10 +35,12 @@ namespace UnityEngine
         {
             foreach (GameObject go in s_Roots.ToArray()) DestroyNow(go);
             s_Roots.Clear(); s_Behaviours.Clear(); s_Coroutines.Clear(); s_DestroyQueue.Clear();
+            Resources.Assets.Clear();
             s_FixedAccumulator = 0;
             PendingScene = null; PendingSceneIndex = -1; QuitRequested = false; ExitCode = 0;
             Time.ResetClock();
             InputState.Reset();
+            SceneManagement.SceneManager.ForgetHandlers();
             Resetting?.Invoke();
         }
 

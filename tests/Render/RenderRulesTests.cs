@@ -10,7 +10,7 @@ namespace Tests.Render
     /// frame clock, band batching, palette conversion, texture override files and the EXR maps they name.</summary>
     public class RenderRulesTests
     {
-        /// <summary>The map's animations: slot 0x105 cycles GRID, LOGO, DOT every 18 ticks; slot 0x106 holds LOGO.</summary>
+        /// <summary>The map's animations: slot 0x105 cycles GRID, LOGO, DOT every 18 ticks; slot 0x106 holds LOGO, slot 5 DOT.</summary>
         internal static byte[] MapBwd() => GameData.Bwd(
             ("BMPJ", GameData.Cat(GameData.Shorts(1), GameData.Text("GRID", 10))),
             ("BMPJ", GameData.Cat(GameData.Shorts(2), GameData.Text("LOGO", 10))),
@@ -18,7 +18,9 @@ namespace Tests.Render
             ("BMID", GameData.Shorts(0x105, -1)),
             ("BSEC", GameData.Shorts(0x105, 18)),
             ("BMPJ", GameData.Cat(GameData.Shorts(2), GameData.Text("LOGO", 10))),
-            ("BMID", GameData.Shorts(0x106, -1)));
+            ("BMID", GameData.Shorts(0x106, -1)),
+            ("BMPJ", GameData.Cat(GameData.Shorts(3), GameData.Text("DOT", 10))),
+            ("BMID", GameData.Shorts(0x005, -1)));
 
         /// <summary>The archive with a third CEL and the TEST world's palette and map files, opened.</summary>
         internal static GameFolder OpenWorld() => OpenWorld(out _);
@@ -264,6 +266,21 @@ namespace Tests.Render
             Assert.Equal("bump.exr", normal.name);
             Assert.Equal(new Color32[] { new(0, 255, 255, 255), new(255, 255, 255, 255), new(0, 0, 255, 255), new(255, 0, 255, 255) },
                 TextureOverrides.Pixels(normal));
+        }
+
+        [Fact]
+        public void CausticsAreForGhostBearsLegacysUnderwaterStrikeAloneAndFollowTheSetting()
+        {
+            using var folder = OpenWorld();
+            MechWarriorGames.Current = MechWarriorGame.GhostBearsLegacy;
+            Assert.True(UnderwaterCaustics.IsUnderwaterStrike("PETE"));
+            Assert.False(UnderwaterCaustics.IsUnderwaterStrike("azte"));
+            GraphicsConfig.Current.caustics = false;
+            Assert.False(UnderwaterCaustics.For("pete"));
+            GraphicsConfig.Current.caustics = true;
+            Assert.True(UnderwaterCaustics.For("pete"));
+            MechWarriorGames.Current = MechWarriorGame.ThirtyFirstCentury;
+            Assert.False(UnderwaterCaustics.For("pete"));
         }
 
         private static float Value(char c, int x, int y) => c switch { 'R' => x * 0.5f, 'G' => y * 0.25f, 'B' => -1.5f, 'A' => 4.5f, _ => 0.75f };

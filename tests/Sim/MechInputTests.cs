@@ -100,15 +100,37 @@ namespace Tests.Sim
             SimClock.Restart();
             InputMap.Load();
 
+            Step(player);
+            int rest = InputMap.Get("throttle");
             Step(player, "key W down");
-            Assert.Equal(0, InputMap.Get("throttle"));
+            Assert.Equal(rest, InputMap.Get("throttle"));
             Step(player, "key W up", "key I down");
-            Assert.True(InputMap.Get("throttle") > 0);
+            Assert.True(InputMap.Get("throttle") > rest);
 
             // The pointer above the screen's middle tilts the torso down when the axis is inverted.
             Step(player, "move 320 240");
             Step(player, "move 320 400");
             Assert.True(InputMap.Get("torso_tilt") < 0);
+        }
+        [Fact]
+        public void AGameKeyActsOncePerPressAndTheSatelliteKeyGoesBackToTheViewBeforeIt()
+        {
+            using var folder = new GameFolder(GameFolder.Archive());
+            Player.Player player = Start();
+            CockpitCamera.SetViewMode(CockpitCamera.ViewTrack);
+
+            Step(player, "key F5 down");
+            Assert.Equal(CockpitCamera.ViewSatellite, CockpitCamera.GetViewMode());
+            Step(player);
+            Step(player);
+            Assert.Equal(CockpitCamera.ViewSatellite, CockpitCamera.GetViewMode());
+
+            Step(player, "key F5 up");
+            Step(player, "key F5 down");
+            Assert.Equal(CockpitCamera.ViewTrack, CockpitCamera.GetViewMode());
+
+            Step(player, "key F5 up", "key F1 down");
+            Assert.Equal(CockpitCamera.ViewCockpit, CockpitCamera.GetViewMode());
         }
     }
 }
