@@ -1,0 +1,88 @@
+using Tests.Data;
+using Tests.Fixtures;
+using Xunit;
+using static Tests.Fixtures.MissionWriter;
+
+namespace Tests.Net
+{
+    /// <summary>A network match launched from the lobby: the lobby's map read with a mech for each slot, built from
+    /// the star files NetHandoff writes for the match; the joiner is a second lobby on a thread of its own.</summary>
+    public class NetMatchTests
+    {
+        private readonly int Port = LobbyThread.FreePort();
+
+        /// <summary>A net map beside the fixture mission, loose in the game folder: its stars come from the match's
+        /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own.</summary>
+        private static byte[] NetScenario() => GameData.Bwd(
+            Star((0, 1, "wedge"), (1, 1, "wedge")),
+            Navp(1000, 0, 2000, 90, 0, "ALPHA"),
+            Navp(50000, 0, 60000, 270, 1, "BRAVO"),
+            Blkx(0, 0, 0, 0),
+            Blk(-100000, -1000, -100000, 200000, 20000, 200000),
+            Obj(1, -1, 5, 3),
+            Endb(),
+            Incl(-2, "en00star.bwd"),
+            Incl(-2, "en01star.bwd"));
+
+        [Fact]
+        public void TheMatchsMapHasEachSlotsMechFromTheStarFiles()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            folder.Write("NETTSCN1.BWD", NetScenario());
+            ToolSceneTests.Boot("--scene", "WorldViewer");
+            using var server = new LobbyServer.Server(Port) { Log = _ => { } };
+            Assert.True(server.Start());
+            using var bravo = new LobbyThread();
+            var alpha = new NetLobby();
+            try
+            {
+                void Poll()
+                {
+                    alpha.Poll();
+                    bravo.Do(bravo.Lobby.Poll);
+                    Thread.Sleep(2);
+                }
+                void Until(Func<bool> done)
+                {
+                    for (int i = 0; i < 2000 && !done(); i++) Poll();
+                    Assert.True(done());
+                }
+
+                Assert.True(alpha.Connect("127.0.0.1:" + Port, "ALPHA", 0));
+                Assert.True(bravo.Do(() => bravo.Lobby.Connect("127.0.0.1:" + Port, "BRAVO", 0)));
+                Until(() => alpha.State == NetLobby.Phase.Lobby && bravo.Lobby.State == NetLobby.Phase.Lobby);
+                alpha.HostGame("Arena", 2, "", 0);
+                Until(() => bravo.Lobby.Games.Count == 1);
+                bravo.Do(() => bravo.Lobby.JoinGame(bravo.Lobby.Games[0], ""));
+                Until(() => alpha.Room.Count == 2 && alpha.Room.TrueForAll(p => p.State == NetProtocol.PeerState.Connected));
+                alpha.SetSettings("Net arena", "NETT", 100, "NETT", true);
+                alpha.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
+                bravo.Do(() => bravo.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std"));
+                Until(() => bravo.Lobby.MapCode == "NETT" && alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Mech.Length > 0));
+                bravo.Do(() => bravo.Lobby.SetReady(true));
+                Until(() => alpha.LaunchBlocked() == null);
+
+                alpha.MatchStarted += () => NetMatch.Launch(alpha);
+                Assert.True(alpha.StartMatch());
+                Assert.True(NetMatch.Active);
+                Assert.Equal("NETTSCN1", NetMatch.CmdLine);
+                Until(() => bravo.Lobby.State == NetLobby.Phase.InMatch);
+
+                // The map read as the World scene reads it: its stars from the match's star files.
+                SceneModel world = null;
+                LoadSteps.Drain(WorldBuilder.BuildSteps(NetMatch.CmdLine, -1, MechViewer.CreateLegacyHolders(), null,
+                    built => world = built, _ => { }, null, null));
+                Assert.Empty(world.Problems);
+                // Lobby team A is the second star (en01star.bwd), B the first; the host is local, the joiner remote.
+                Assert.Equal(new[] { ("ALPHA", 1, 0, true), ("BRAVO", 0, 1, true) },
+                    world.Players.Select(p => (p.Name.Trim(), p.Team, p.Ai, p.Leader)).OrderBy(p => p.Item1).ToArray());
+                Assert.All(world.Players, p => Assert.Equal(("TIMBRWLF.BWD", "TBR00STD"), (p.Chassis.ToUpperInvariant(), p.Config.ToUpperInvariant())));
+                Assert.Equal("ALPHA", world.Players[NetMatch.LocalPlayerIndex(world)].Name.Trim());
+            }
+            finally
+            {
+                alpha.Shutdown();
+            }
+        }
+    }
+}
