@@ -6,28 +6,16 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 
 namespace LobbyServer
 {
     public sealed class Server : IDisposable
     {
-        public const int DefaultPort = 3057;
-        public const ushort ProtocolVersion = 10;
-        public const int MaxCallsign = 15;
-        public const int MaxGameName = 32;
-        public const int MaxPlayersLimit = 8;
+        public const int DefaultPort = NetProtocol.DefaultPort;
 
         /// <summary>How long a refused client keeps its connection, so that the refusal reaches it first.</summary>
         private const double LingerSeconds = 1.0;
-
-        private enum Msg : byte
-        {
-            Hello = 1, ListGames, HostGame, Heartbeat, CloseGame, JoinGame, LeaveGame, SignalTo, LeaveLobby, Shutdown,
-            Welcome = 64, Rejected, GameList, Hosted, JoinAccepted, JoinFailed, PeerJoining, SignalFrom, GameClosed,
-            RoomUpdate, Error, ServerShutdown,
-        }
 
         private sealed class Client
         {
@@ -86,8 +74,7 @@ namespace LobbyServer
 
         private void Run()
         {
-            byte[] error = new byte[256];
-            if (Native.MekNet_Init(error, error.Length) == 0 || Native.MekNet_Bind(port) == 0 || Native.MekNet_P2PListen() == 0)
+            if (!MekNetNative.Init(out string error) || Native.MekNet_Bind(port) == 0 || MekNetNative.MekNet_P2PListen() == 0)
             {
                 Error = "can't listen on 127.0.0.1:" + port;
                 Log("LobbyServer: " + Error);
@@ -102,9 +89,9 @@ namespace LobbyServer
                 Thread.Sleep(5);
             }
             foreach (Client client in clients.Values)
-                Send(client.Id, new Writer(Msg.ServerShutdown).Str("The lobby server is shutting down"));
-            for (int i = 0; i < 20; i++) { Native.MekNet_Poll(); Thread.Sleep(5); }
-            Native.MekNet_Shutdown();
+                Send(client.Id, new NetProtocol.Writer(NetProtocol.Msg.ServerShutdown).Str("The lobby server is shutting down"));
+            for (int i = 0; i < 20; i++) { MekNetNative.MekNet_Poll(); Thread.Sleep(5); }
+            MekNetNative.MekNet_Shutdown();
             Log("LobbyServer: stopped");
         }
 
@@ -112,64 +99,62 @@ namespace LobbyServer
 
         private void Pump()
         {
-            Native.MekNet_Poll();
-            byte[] text = new byte[512];
-            while (Native.MekNet_PollEvent(out int kind, out ulong peer, text, text.Length) != 0)
-                if (kind == 4) Gone(peer);
+            MekNetNative.MekNet_Poll();
+            while (MekNetNative.PollEvent(out int kind, out ulong peer, out string _))
+                if (kind == MekNetNative.EventPeerClosed) Gone(peer);
             int size;
             ulong from;
-            while ((size = Native.MekNet_P2PReceive(out from, buffer, buffer.Length)) != 0)
+            while ((size = MekNetNative.MekNet_P2PReceive(out from, buffer, buffer.Length)) != 0)
             {
                 if (size < 0) { buffer = new byte[-size]; continue; }
-                if (size > 0) Handle(from, new Reader(buffer, size));
+                if (size > 0) Handle(from, new NetProtocol.Reader(buffer, 1, size), (NetProtocol.Msg)buffer[0]);
             }
             double now = Now;
             for (int i = closing.Count - 1; i >= 0; i--)
             {
                 if (closing[i].at > now) continue;
-                Native.MekNet_P2PClose(closing[i].id);
+                MekNetNative.MekNet_P2PClose(closing[i].id);
                 closing.RemoveAt(i);
             }
         }
 
-        private void Handle(ulong from, Reader reader)
+        private void Handle(ulong from, NetProtocol.Reader reader, NetProtocol.Msg kind)
         {
-            Msg kind = (Msg)reader.U8();
             clients.TryGetValue(from, out Client client);
-            if (client == null && kind != Msg.Hello) return;
+            if (client == null && kind != NetProtocol.Msg.Hello) return;
             switch (kind)
             {
-                case Msg.Hello:
+                case NetProtocol.Msg.Hello:
                 {
                     int version = reader.U16();
                     string callsign = reader.Str().Trim();
                     reader.U64();
                     int region = reader.U8();
                     string build = reader.Str();
-                    string refusal = version != ProtocolVersion ? "The lobby speaks protocol " + ProtocolVersion + "; update the game"
+                    string refusal = version != NetProtocol.ProtocolVersion ? "The lobby speaks protocol " + NetProtocol.ProtocolVersion + "; update the game"
                         : callsign.Length == 0 ? "Enter a callsign"
-                        : callsign.Length > MaxCallsign ? "Callsigns are at most " + MaxCallsign + " characters"
+                        : callsign.Length > NetProtocol.MaxCallsign ? "Callsigns are at most " + NetProtocol.MaxCallsign + " characters"
                         : Find(callsign) != null ? "The callsign " + callsign + " is already in the lobby"
                         : null;
                     if (!reader.Ok) refusal = "Malformed hello";
                     if (refusal != null)
                     {
                         Log("LobbyServer: refused " + from.ToString("x16") + " (" + callsign + "): " + refusal);
-                        Send(from, new Writer(Msg.Rejected).Str(refusal));
+                        Send(from, new NetProtocol.Writer(NetProtocol.Msg.Rejected).Str(refusal));
                         closing.Add((from, Now + LingerSeconds));
                         return;
                     }
                     clients[from] = new Client { Id = from, Callsign = callsign, Region = region };
                     Log("LobbyServer: " + callsign + " (" + from.ToString("x16") + ", " + build + ") joined the lobby");
-                    Send(from, new Writer(Msg.Welcome).U64(from).Str("").Str("").Str("").Str("").Str("").Str(""));
+                    Send(from, new NetProtocol.Writer(NetProtocol.Msg.Welcome).U64(from).Str("").Str("").Str("").Str("").Str("").Str(""));
                     return;
                 }
-                case Msg.ListGames:
+                case NetProtocol.Msg.ListGames:
                     Send(from, GameList());
                     return;
-                case Msg.Heartbeat:
+                case NetProtocol.Msg.Heartbeat:
                     return;
-                case Msg.HostGame:
+                case NetProtocol.Msg.HostGame:
                 {
                     string name = reader.Str().Trim();
                     int max = reader.U8();
@@ -177,22 +162,22 @@ namespace LobbyServer
                     int region = reader.U8();
                     if (!reader.Ok) return;
                     Leave(client);
-                    if (name.Length > MaxGameName) name = name.Substring(0, MaxGameName);
+                    if (name.Length > NetProtocol.MaxGameName) name = name.Substring(0, NetProtocol.MaxGameName);
                     Game game = new Game
                     {
                         Id = nextGame++, Name = name.Length > 0 ? name : client.Callsign + "'s game", Password = password,
-                        MaxPlayers = Math.Clamp(max, 2, MaxPlayersLimit), Region = region, Host = client,
+                        MaxPlayers = Math.Clamp(max, 2, NetProtocol.MaxPlayersLimit), Region = region, Host = client,
                     };
                     game.Players.Add(client);
                     games.Add(game);
                     client.Game = game;
                     Log("LobbyServer: " + client.Callsign + " hosts " + game.Name + " (" + game.Id + ")");
-                    Send(from, new Writer(Msg.Hosted).U32(game.Id));
+                    Send(from, new NetProtocol.Writer(NetProtocol.Msg.Hosted).U32(game.Id));
                     RoomUpdate(game);
                     GamesChanged();
                     return;
                 }
-                case Msg.JoinGame:
+                case NetProtocol.Msg.JoinGame:
                 {
                     uint id = reader.U32();
                     string password = reader.Str();
@@ -205,36 +190,36 @@ namespace LobbyServer
                         : null;
                     if (failure != null)
                     {
-                        Send(from, new Writer(Msg.JoinFailed).Str(failure));
+                        Send(from, new NetProtocol.Writer(NetProtocol.Msg.JoinFailed).Str(failure));
                         return;
                     }
                     Leave(client);
                     game.Players.Add(client);
                     client.Game = game;
                     Log("LobbyServer: " + client.Callsign + " joins " + game.Name);
-                    Send(game.Host.Id, new Writer(Msg.PeerJoining).U64(client.Id).Str(client.Callsign));
-                    Send(from, new Writer(Msg.JoinAccepted).U32(game.Id).U64(game.Host.Id).Str(game.Host.Callsign));
+                    Send(game.Host.Id, new NetProtocol.Writer(NetProtocol.Msg.PeerJoining).U64(client.Id).Str(client.Callsign));
+                    Send(from, new NetProtocol.Writer(NetProtocol.Msg.JoinAccepted).U32(game.Id).U64(game.Host.Id).Str(game.Host.Callsign));
                     RoomUpdate(game);
                     GamesChanged();
                     return;
                 }
-                case Msg.CloseGame:
-                case Msg.LeaveGame:
+                case NetProtocol.Msg.CloseGame:
+                case NetProtocol.Msg.LeaveGame:
                     Leave(client);
                     return;
-                case Msg.SignalTo:
+                case NetProtocol.Msg.SignalTo:
                 {
                     ulong to = reader.U64();
                     byte[] signal = reader.Blob();
                     if (reader.Ok && clients.ContainsKey(to))
-                        Send(to, new Writer(Msg.SignalFrom).U64(from).Blob(signal));
+                        Send(to, new NetProtocol.Writer(NetProtocol.Msg.SignalFrom).U64(from).Blob(signal, signal.Length));
                     return;
                 }
-                case Msg.LeaveLobby:
+                case NetProtocol.Msg.LeaveLobby:
                     Gone(from);
                     return;
                 default:
-                    Send(from, new Writer(Msg.Error).Str("The lobby does not know message " + (int)kind));
+                    Send(from, new NetProtocol.Writer(NetProtocol.Msg.Error).Str("The lobby does not know message " + (int)kind));
                     return;
             }
         }
@@ -259,7 +244,7 @@ namespace LobbyServer
                 foreach (Client player in game.Players)
                 {
                     player.Game = null;
-                    Send(player.Id, new Writer(Msg.GameClosed).U32(game.Id));
+                    Send(player.Id, new NetProtocol.Writer(NetProtocol.Msg.GameClosed).U32(game.Id));
                 }
                 Log("LobbyServer: " + game.Name + " closed");
             }
@@ -277,16 +262,16 @@ namespace LobbyServer
 
         private void RoomUpdate(Game game)
         {
-            Writer writer = new Writer(Msg.RoomUpdate).U32(game.Id).U8(game.Players.Count);
+            NetProtocol.Writer writer = new NetProtocol.Writer(NetProtocol.Msg.RoomUpdate).U32(game.Id).U8(game.Players.Count);
             foreach (Client player in game.Players)
                 writer.Str(player.Callsign).U8(player.Region);
             foreach (Client player in game.Players)
                 Send(player.Id, writer);
         }
 
-        private Writer GameList()
+        private NetProtocol.Writer GameList()
         {
-            Writer writer = new Writer(Msg.GameList).U16(games.Count);
+            NetProtocol.Writer writer = new NetProtocol.Writer(NetProtocol.Msg.GameList).U16(games.Count);
             foreach (Game game in games)
                 writer.U32(game.Id).Str(game.Name).Str(game.Host.Callsign).U8(game.Players.Count).U8(game.MaxPlayers)
                     .U8(game.Password.Length > 0 ? 1 : 0).U8(game.Region);
@@ -296,75 +281,21 @@ namespace LobbyServer
         /// <summary>The clients in the lobby, not in a game, see the list as it is now.</summary>
         private void GamesChanged()
         {
-            Writer list = GameList();
+            NetProtocol.Writer list = GameList();
             foreach (Client client in clients.Values)
                 if (client.Game == null) Send(client.Id, list);
         }
 
-        private static void Send(ulong to, Writer writer)
+        private static void Send(ulong to, NetProtocol.Writer writer)
         {
             byte[] message = writer.ToArray();
-            Native.MekNet_P2PSend(to, message, message.Length, 1);
+            MekNetNative.MekNet_P2PSend(to, message, message.Length, 1);
         }
 
-        /// <summary>NetProtocol's wire format: little-endian, strings and blobs after a 2-byte length.</summary>
-        private sealed class Writer
-        {
-            private readonly List<byte> data = new List<byte>();
-            public Writer(Msg kind) { data.Add((byte)kind); }
-            public Writer U8(int v) { data.Add((byte)v); return this; }
-            public Writer U16(int v) { data.Add((byte)v); data.Add((byte)(v >> 8)); return this; }
-            public Writer U32(uint v) { for (int n = 0; n < 4; n++) data.Add((byte)(v >> (8 * n))); return this; }
-            public Writer U64(ulong v) { for (int n = 0; n < 8; n++) data.Add((byte)(v >> (8 * n))); return this; }
-            public Writer Blob(byte[] bytes) { U16(bytes.Length); data.AddRange(bytes); return this; }
-            public Writer Str(string s) => Blob(Encoding.UTF8.GetBytes(s ?? ""));
-            public byte[] ToArray() => data.ToArray();
-        }
-
-        private sealed class Reader
-        {
-            private readonly byte[] p;
-            private readonly int n;
-            private int at;
-            public bool Ok = true;
-            public Reader(byte[] data, int size) { p = data; n = size; }
-            private ulong Take(int size)
-            {
-                if (!Ok || at + size > n) { Ok = false; return 0; }
-                ulong v = 0;
-                for (int i = 0; i < size; i++) v |= (ulong)p[at + i] << (8 * i);
-                at += size;
-                return v;
-            }
-            public byte U8() => (byte)Take(1);
-            public ushort U16() => (ushort)Take(2);
-            public uint U32() => (uint)Take(4);
-            public ulong U64() => Take(8);
-            public byte[] Blob()
-            {
-                int count = U16();
-                if (!Ok || at + count > n) { Ok = false; return Array.Empty<byte>(); }
-                byte[] bytes = new byte[count];
-                Array.Copy(p, at, bytes, 0, count);
-                at += count;
-                return bytes;
-            }
-            public string Str() => Encoding.UTF8.GetString(Blob());
-        }
-
-        /// <summary>The MekNet stand-in's calls the server makes (stubs/MekNet/MekNet.c).</summary>
+        /// <summary>The MekNet stand-in's own call (stubs/MekNet/MekNet.c): the endpoint moved to the server's port.</summary>
         private static class Native
         {
-            private const string Dll = "MekNet";
-            [DllImport(Dll)] public static extern int MekNet_Init(byte[] error, int errorSize);
-            [DllImport(Dll)] public static extern int MekNet_Bind(int port);
-            [DllImport(Dll)] public static extern int MekNet_P2PListen();
-            [DllImport(Dll)] public static extern void MekNet_Poll();
-            [DllImport(Dll)] public static extern int MekNet_PollEvent(out int type, out ulong peer, byte[] text, int textSize);
-            [DllImport(Dll)] public static extern int MekNet_P2PReceive(out ulong peer, byte[] buffer, int capacity);
-            [DllImport(Dll)] public static extern int MekNet_P2PSend(ulong peer, byte[] data, int size, int reliable);
-            [DllImport(Dll)] public static extern void MekNet_P2PClose(ulong peer);
-            [DllImport(Dll)] public static extern void MekNet_Shutdown();
+            [DllImport("MekNet")] public static extern int MekNet_Bind(int port);
         }
     }
 }
