@@ -363,11 +363,12 @@ public struct WeaponDef
 				recycleSeconds = 5f;
 				break;
 			case Kind.Ams:
+				// Bursts of rounds, re-armed at once while missiles still close in.
 				def.Volley = 10;
 				def.Sound = 226;
 				def.Flags = 2;
 				metresPerSecond = 0f;
-				recycleSeconds = 1f;
+				recycleSeconds = 0.25f;
 				break;
 			case Kind.Nuke:
 				def.ShotType = 3;
