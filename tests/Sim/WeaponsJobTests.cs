@@ -14,11 +14,17 @@ namespace Tests.Sim
 
         /// <summary>The fixture mission with every mech carrying <paramref name="p_mek"/>, started as WorldScene starts a
         /// mission with a cockpit, with the shapes of the given shot and effect types; every mech powered up.</summary>
-        internal static (Player.Player, SceneModel) Mission(GameFolder p_folder, byte[] p_mek, int[] p_shotTypes, params int[] p_effectTypes)
+        internal static (Player.Player, SceneModel) Mission(GameFolder p_folder, byte[] p_mek, int[] p_shotTypes, params int[] p_effectTypes) =>
+            Mission(p_folder, MechWarriorGame.ThirtyFirstCentury, p_mek, p_shotTypes, p_effectTypes);
+
+        /// <summary>The same, in <paramref name="p_game"/>, its folder chosen as the shell chooses it.</summary>
+        internal static (Player.Player, SceneModel) Mission(GameFolder p_folder, MechWarriorGame p_game, byte[] p_mek, int[] p_shotTypes, params int[] p_effectTypes)
         {
             p_folder.Write("MEK/TBR00STD.MEK", p_mek);
             p_folder.Write("MW2DIF.CFG", HeatAndSplash);
             Player.Player player = Tests.Data.ToolSceneTests.Boot("--scene", "WorldViewer");
+            MechWarriorGames.Current = p_game;
+            GameFiles.SelectEdition(GameFiles.Edition);
             SceneModel world = WorldBuilder.Build(MissionWriter.Mission, -1, MechViewer.CreateLegacyHolders(), null);
             SimLoop.Loading = true;   // steps are run here, one by one
             SimClock.Restart();
@@ -168,6 +174,34 @@ namespace Tests.Sim
             Step(player);
             Effects.Effect blast = Assert.Single(Effects.g_effects, e => e.Active && e.Type == 13);
             Assert.Equal(enemy.ObjectPosition, Vector3Int.RoundToInt(blast.Position.ToFloat()));
+        }
+
+        [Fact]
+        public void AnAntiMissileSystemShootsDownAMissileClosingOnItsMech()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive()).Gbl();
+            (Player.Player player, SceneModel world) = Mission(folder, MechWarriorGame.GhostBearsLegacy,
+                Mek(30, 20, new Weapon(29, 1, 4, AmmoTons: 1), new Weapon(0, 2, 3, AmmoTons: 1)), new[] { 3 }, 3);
+            Assert.True(MechWarriorGames.IsGhostBearsLegacy);
+            MechPilot local = Combat.LocalMech;
+            WeaponSlot ams = local.Config.Weapons[0];
+            int before = Structure(local);
+            int ammo = ams.Ammo;
+
+            // An enemy missile 150 metres off, flying straight at the mech.
+            Vector3 at = local.ObjectPosition + new Vector3Int(0, 300, 0);
+            Shot shot = WeaponsRulesTests.Launch(0, at + new Vector3(15000, 0, 0), new Vector3(-WeaponDef.Of(0).Speed, 0, 0));
+            shot.Shooter = 2;
+            for (int i = 0; i < 40 && shot.Flags != 0; i++)
+            {
+                Step(player);
+            }
+
+            // It bursts short of the mech, which takes no damage.
+            Assert.Equal(0, shot.Flags);
+            Assert.True(shot.Position.ToFloat().x > at.x);
+            Assert.True(ams.Ammo < ammo);
+            Assert.Equal(before, Structure(local));
         }
     }
 }
