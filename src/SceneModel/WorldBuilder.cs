@@ -377,6 +377,12 @@ public static class WorldBuilder
                     thing.Shape = entry.Shape;
                     entry.Thing = p_world.GameThings.IndexOf(thing);
                     thing.Radius = entry.Shape != null ? entry.Shape.FxRadius : 0;
+                    if (entry.Shape != null)
+                    {
+                        // A game thing's shape: kind bit 512 and the thing's index, as shots and targeting read it.
+                        entry.Shape.Kind |= 1 << 9;
+                        entry.Shape.Owner = entry.Thing;
+                    }
                     break;
                 }
             }
