@@ -203,5 +203,30 @@ namespace Tests.Sim
             Assert.True(ams.Ammo < ammo);
             Assert.Equal(before, Structure(local));
         }
+
+        [Fact]
+        public void ShotsThatStrikeABuildingWearItDownUntilItFalls()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            (Player.Player player, SceneModel world) = Mission(folder, Mek(30, 20, new Weapon(23, 1, 4)), new[] { 3 }, 3, 19);
+            SceneModel.GameThing depot = world.GameThings.Single();
+            int health = depot.Health;
+
+            // LRM missiles, a point each, flown into the depot's wall from the west.
+            for (int i = 0; i < health; i++)
+            {
+                Shot shot = WeaponsRulesTests.Launch(0, new Vector3(7000, 1000, 10000), new Vector3(WeaponDef.Of(0).Speed, 0, 0));
+                for (int step = 0; step < 10 && shot.Flags != 0; step++)
+                {
+                    Step(player);
+                }
+
+                Assert.Equal(0, shot.Flags);
+                Assert.Equal(health - i - 1, Math.Max(depot.Health, 0));
+            }
+
+            Assert.NotEqual(0, depot.Flags & SceneModel.ThingDestroyed);
+            Assert.Contains(Effects.g_effects, e => e.Active && e.Type == 19);   // a missile's burst on a thing
+        }
     }
 }
