@@ -13,6 +13,8 @@ namespace Tests.Sim
         internal static Player.Player Start(int p_shotType, params int[] p_effectTypes)
         {
             Player.Player player = Tests.Data.ToolSceneTests.Boot("--scene", "WorldViewer");
+            Combat.End();   // no mission: as WorldScene leaves the combat state when one ends
+            Combat.Terrain = null;
             SimClock.Restart();
             Register(new[] { p_shotType }, p_effectTypes);
             return player;
@@ -67,12 +69,13 @@ namespace Tests.Sim
             return shot;
         }
 
-        /// <summary>One simulation step of the shots and effects, as SimLoop.Step runs them.</summary>
+        /// <summary>One simulation step of the shots, effects and debris, as SimLoop.Step runs them.</summary>
         internal static void Step()
         {
             SimClock.Step();
             Shots.UpdateAllShots();
             Effects.UpdateEffects();
+            Debris.UpdateDebris();
         }
 
         [Fact]
@@ -243,6 +246,34 @@ namespace Tests.Sim
             }
 
             Assert.InRange(steps * SimClock.StepTicks, 300, 500);
+        }
+
+        [Fact]
+        public void AnExplosionsDebrisFliesUpFallsBackToTheGroundAndIsGone()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            Start(3, 11, 11, 11, 11);
+            Vector3 at = new Vector3(0, 0, 0);
+
+            // Effect 11 with the mech-hit bit throws four pieces.
+            Effects.SpawnEffect(0, 11 | Effects.c_impactMech, at, at);
+            Effects.Effect[] pieces = Effects.g_effects.Where(e => e.Active && e.Type == 11).ToArray();
+            Assert.Equal(4, pieces.Length);
+            Assert.Equal(4, Debris.g_debrisCount);
+
+            Step();
+            Assert.All(pieces, p => Assert.True(p.Object.Position.y > 0));
+            float highest = pieces.Max(p => p.Object.Position.y);
+            int steps = 1;
+            while (Debris.g_debrisCount > 0 && steps < 200)
+            {
+                Step();
+                highest = Math.Max(highest, pieces.Max(p => p.Object.Position.y));
+                steps++;
+            }
+
+            Assert.Equal(0, Debris.g_debrisCount);
+            Assert.All(pieces, p => Assert.True(p.Object.Position.y < highest));
         }
     }
 }
