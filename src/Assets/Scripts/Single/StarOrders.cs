@@ -22,6 +22,9 @@ public static class StarOrders
 
     private static readonly string[] s_voices = new string[8];
 
+    /// <summary>The leader each team had when its leader last led.</summary>
+    private static readonly Dictionary<int, int> s_leaders = new Dictionary<int, int>();
+
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
     private static void ResetStatics()
     {
@@ -29,6 +32,7 @@ public static class StarOrders
         {
             s_voices[i] = null;
         }
+        s_leaders.Clear();
     }
 
     /// <summary>The mission's start: each team without a living leader gets one, then every AI unit, asleep
@@ -40,6 +44,7 @@ public static class StarOrders
         {
             return;
         }
+        s_leaders.Clear();
         HashSet<int> teams = new HashSet<int>();
         foreach (MechPilot mech in Combat.Mechs)
         {
@@ -113,11 +118,18 @@ public static class StarOrders
         }
     }
 
-    /// <summary>Run each step for the team's leader: mates left to engage at will that are following the leader
-    /// take on the mech the leader attacks.</summary>
+    /// <summary>Run each step for the team's leader: a new leader (the model hands a fallen leader's star to the
+    /// next living mech) takes the star up; mates left to engage at will that are following the leader take on the
+    /// mech the leader attacks.</summary>
     public static void LeadStar(int p_team)
     {
-        MechPilot leader = Combat.MechOf(Combat.World.TeamLeader(p_team));
+        int index = Combat.World.TeamLeader(p_team);
+        if (s_leaders.TryGetValue(p_team, out int was) && was != index)
+        {
+            RetargetGoals(p_team, was, index);
+        }
+        s_leaders[p_team] = index;
+        MechPilot leader = Combat.MechOf(index);
         if (leader == null || (leader.AiState != MechPilot.AiAttack && leader.AiState != MechPilot.AiTargetState))
         {
             return;
