@@ -122,7 +122,7 @@ namespace Tests.Sim
         }
 
         [Fact]
-        public void ThePilotTargetsTheNearestEnemyANavPointAndFliesThereOnAutopilot()
+        public void ThePilotTargetsTheNearestEnemyTheOneAtTheReticleANavPointAndFliesThereOnAutopilot()
         {
             using var folder = new GameFolder(MissionWriter.Archive());
             SceneModel world = Mission();
@@ -135,6 +135,10 @@ namespace Tests.Sim
             Assert.Equal(0x202, pilot.Target.Id);
             Targeting.CycleFriendlyTarget(pilot, 1);
             Assert.Equal(0x201, pilot.Target.Id);
+            // The enemy under the reticle.
+            pilot.PilotAimedShape = Combat.MechOf(Enemy).RootShape;
+            Targeting.TargetAtReticle(pilot);
+            Assert.Equal((0x202, true), (pilot.Target.Id, pilot.ReticleTargeting));
 
             // The star's own nav point, Alpha, under the pilot's feet; on autopilot to it, then past it.
             Targeting.CycleNavTarget(pilot, 1, false);
