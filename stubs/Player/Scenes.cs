@@ -13,7 +13,7 @@ namespace Player
         public const string Default = "MainMenu";
 
         /// <summary>The scenes in the build settings, by index.</summary>
-        public static readonly string[] BuildIndex = { "MainMenu", "World" };
+        public static readonly string[] BuildIndex = { "MainMenu", "MainMenu", "Mission", "World", "Briefing", "Debriefing" };
 
         private static readonly Dictionary<string, Action> Table = new Dictionary<string, Action>
         {
@@ -23,6 +23,10 @@ namespace Player
             { "MechViewer", () => { Sun(); MainCamera(); Tool(typeof(MechViewer), false); } },
             { "WorldViewer", () => { Sun(); Tool(typeof(WorldViewer), false, ("environment", Environment()),
                 ("freeCamera", MainCamera().AddComponent<FreeCamera>()), ("autoLoad", GameArgument("-world="))); } },
+            // The prototype's numbered scenes (PrototypeScenes).
+            { "Briefing", PrototypeScenes.Briefing },
+            { "Mission", PrototypeScenes.Mission },
+            { "Debriefing", PrototypeScenes.Debriefing },
             // The tool scenes: each MonoBehaviour with the references it declares; MWOVisualizer opens
             // the archive for the tools that read it without opening it.
             { "TextureViewer", () => Tool(typeof(TextureViewer), false, ("quad", Quad()), ("text", Text())) },
