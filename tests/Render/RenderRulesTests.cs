@@ -164,6 +164,9 @@ namespace Tests.Render
             using var folder = OpenWorld(out Player.Player player);
             PrjFile prj = MWArchive.Instance.Prj;
             GraphicsConfig.Current.alphaEffects = false;
+            string overrides = TextureOverrides.FilePath(MechWarriorGames.Current);
+            Directory.CreateDirectory(Path.GetDirectoryName(overrides));
+            File.WriteAllLines(overrides, new[] { "[LOGO]", "Emissive=yes" });
             var eye = new GameObject("Eye", typeof(Camera)) { tag = "MainCamera" };
             eye.transform.position = new Vector3(0, 0.5f, -10);
 
@@ -203,14 +206,22 @@ namespace Tests.Render
             player.Frame();
             Assert.Equal("LOGO.XEL edge cleared", renderer.sharedMaterial.GetTexture("_BaseColorMap").name);
 
-            // With alpha effects on, the batch blends; a hidden animation hides its batch.
+            // With alpha effects on, a frame whose override glows adds, lit by its override, or blends when
+            // additive effects are off; a frame without one blends unlit. A hidden animation hides its batch.
             GraphicsConfig.Current.alphaEffects = true;
             AnimatedTextures.SetAnimMode(0x106, 2);
             AnimatedTextures.SetAnimFrame(0x106, 1);
             player.Frame();
-            Assert.Equal("Band alpha", renderer.sharedMaterial.name);
-            Assert.Equal("LOGO.XEL edge cleared", renderer.sharedMaterial.GetTexture("_UnlitColorMap").name);
+            Assert.Equal("Band lit additive", renderer.sharedMaterial.name);
+            Assert.Equal("LOGO.XEL edge cleared", renderer.sharedMaterial.GetTexture("_EmissiveColorMap").name);
             Assert.False(bands.GetChild(2).GetComponent<MeshRenderer>().enabled);
+            GraphicsConfig.Current.additiveEffects = false;
+            player.Frame();
+            Assert.Equal("Band lit alpha", renderer.sharedMaterial.name);
+            AnimatedTextures.SetAnimFrame(0x105, 2);
+            player.Frame();
+            Assert.Equal("Band alpha", renderer.sharedMaterial.name);
+            Assert.Equal("DOT.XEL edge cleared", renderer.sharedMaterial.GetTexture("_UnlitColorMap").name);
 
             BandRenderer.Hidden = true;
             player.Frame();
