@@ -33,7 +33,7 @@ namespace Tests.Render
             {
                 Assert.Equal("TEST", scene.bwdFile);
                 BWDTextureContainer slots = Assert.Single(scene.textures);
-                Assert.Equal(new[] { 5, 6 }, slots.Textures.Keys.OrderBy(k => k));
+                Assert.Equal(new[] { 5, 6, 8 }, slots.Textures.Keys.OrderBy(k => k));
                 Assert.True(slots.Textures[5].IsAnimated);
                 Assert.Equal(new[] { "GRID", "LOGO", "DOT" }, slots.Textures[5].Frames.Select(f => f.TextureName));
                 Assert.False(slots.Textures[6].IsAnimated);

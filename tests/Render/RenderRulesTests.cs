@@ -10,7 +10,8 @@ namespace Tests.Render
     /// frame clock, band batching, palette conversion, texture override files and the EXR maps they name.</summary>
     public class RenderRulesTests
     {
-        /// <summary>The map's animations: slot 0x105 cycles GRID, LOGO, DOT every 18 ticks; slot 0x106 holds LOGO, slot 5 DOT.</summary>
+        /// <summary>The map's animations: slot 0x105 cycles GRID, LOGO, DOT every 18 ticks; slot 0x106 holds LOGO, slot 5 DOT,
+        /// and slot 0x108, named with no BMPJ before it, the same.</summary>
         internal static byte[] MapBwd() => GameData.Bwd(
             ("BMPJ", GameData.Cat(GameData.Shorts(1), GameData.Text("GRID", 10))),
             ("BMPJ", GameData.Cat(GameData.Shorts(2), GameData.Text("LOGO", 10))),
@@ -20,7 +21,8 @@ namespace Tests.Render
             ("BMPJ", GameData.Cat(GameData.Shorts(2), GameData.Text("LOGO", 10))),
             ("BMID", GameData.Shorts(0x106, -1)),
             ("BMPJ", GameData.Cat(GameData.Shorts(3), GameData.Text("DOT", 10))),
-            ("BMID", GameData.Shorts(0x005, -1)));
+            ("BMID", GameData.Shorts(0x005, -1)),
+            ("BMID", GameData.Shorts(0x108, -1)));
 
         /// <summary>The archive with a third CEL and the TEST world's palette and map files, opened.</summary>
         internal static GameFolder OpenWorld() => OpenWorld(out _);
@@ -94,6 +96,7 @@ namespace Tests.Render
             Assert.Equal(new List<int> { 1, 2, 3 }, table.SetFrames(0x105));
             Assert.True(table.Animates(0x105));
             Assert.False(table.Animates(0x106));
+            Assert.Equal(new List<int> { 3 }, table.SetFrames(0x108));
             Assert.Equal(new Vector2Int(2, 3), AnimatedTextures.FrameSize(prj, 0x105));
             Assert.Equal(new Vector2Int(64, 64), AnimatedTextures.FrameSize(prj, 0x107));
 

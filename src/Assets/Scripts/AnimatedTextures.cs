@@ -33,6 +33,8 @@ public static class AnimatedTextures
         private readonly int[] elapsed = new int[Slots];
         /// <summary>The BMPJ frames waiting for the BMID that names their slot.</summary>
         private readonly List<int> gathered = new List<int>();
+        /// <summary>The frames the last BMID took; a BMID with no BMPJ before it takes them too.</summary>
+        private List<int> last = new List<int>();
 
         /// <summary>The LUMA resource of the world's animated lighting; -1 for none.</summary>
         public int LumaResourceId = -1;
@@ -54,16 +56,17 @@ public static class AnimatedTextures
             (p_slot < 0 ? gathered : frames[Slot(p_slot)]).Add(p_resource);
         }
 
-        /// <summary>Gives a slot the gathered frames and starts it at its first frame, or at
-        /// p_frame when that is not negative.</summary>
+        /// <summary>Gives a slot the gathered frames (the last slot's when none were gathered) and
+        /// starts it at its first frame, or at p_frame when that is not negative.</summary>
         public void StartAnimation(int p_slot, int p_frame)
         {
             int slot = Slot(p_slot);
             if (gathered.Count > 0)
             {
-                frames[slot] = new List<int>(gathered);
+                last = new List<int>(gathered);
                 gathered.Clear();
             }
+            frames[slot] = new List<int>(last);
             frame[slot] = p_frame < 0 ? 0 : p_frame;
             elapsed[slot] = 0;
         }
