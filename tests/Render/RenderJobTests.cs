@@ -89,6 +89,13 @@ namespace Tests.Render
                 .Table(6, ("TBR00STD", 1))
                 .Table(14, ("TESTSCN1", 1), ("TESTPAL1", 2), ("TESTMAP1", 3), ("TIMBRWLF", 4));
             using var folder = new GameFolder(archive);
+            // A texture override for the GRID sheet: a tint, a glow and an EXR normal map.
+            string overrides = TextureOverrides.FilePath(MechWarriorGame.ThirtyFirstCentury);
+            Directory.CreateDirectory(Path.GetDirectoryName(overrides));
+            File.WriteAllLines(overrides, new[] { "[GRID]", "Tint=#FF000080", "NormalMap=maps/bump.exr", "Emissive=yes", "EmissiveColor=1,0.5,0.25" });
+            Directory.CreateDirectory(Path.Combine(GameFiles.ModsFolder, "maps"));
+            File.WriteAllBytes(Path.Combine(GameFiles.ModsFolder, "maps", "bump.exr"),
+                ExrWriter.Scanline(2, 2, "RGB", ExrWriter.Half, ExrWriter.Zip, (c, x, y) => c == 'R' ? x : c == 'G' ? y : 1));
             Player.Player player = ToolSceneTests.Boot("--scene", "MechViewer");
             player.Frame();
             player.Frame();
@@ -107,6 +114,15 @@ namespace Tests.Render
             Assert.Equal("GRID.XEL", frame.name);
             // Textures are scaled to the 64x64 reference size.
             Assert.Equal(new Vector2(64f / frame.width, 64f / frame.height), materials[1].GetTextureScale("_BaseColorMap"));
+
+            // The override tints the face, makes it glow with its frame and gives it the EXR's normals.
+            Assert.Equal(new Color(1, 0, 0, 128 / 255f), materials[1].GetColor("_BaseColor"));
+            Assert.Equal(new Color(1, 0.5f, 0.25f, 1), materials[1].GetColor("_EmissiveColor"));
+            Assert.Same(frame, materials[1].GetTexture("_EmissiveColorMap"));
+            var normal = (Texture2D)materials[1].GetTexture("_NormalMap");
+            Assert.Equal("bump.exr", normal.name);
+            Assert.Equal(new Color32[] { new(0, 255, 255, 255), new(255, 255, 255, 255), new(0, 0, 255, 255), new(255, 0, 255, 255) },
+                TextureOverrides.Pixels(normal));
 
             // The see-through face's frame has its index-255 texel clear, coloured from its neighbour.
             var clear = (Texture2D)materials[2].GetTexture("_BaseColorMap");

@@ -234,7 +234,7 @@ namespace Tests.Render
         }
 
         [Fact]
-        public void OverrideFilesMatchSheetsLaterSectionsFirstAndSetTheMaterialTheyName()
+        public void OverrideFilesMatchSheetsLaterSectionsFirstAndSectionsThatSetNothingMatchNothing()
         {
             using var folder = OpenWorld();
             string file = TextureOverrides.FilePath(MechWarriorGames.Current);
@@ -246,40 +246,19 @@ namespace Tests.Render
                 "Metallicity = 0.7",
                 "[CEL/GRID.XEL]",
                 "Smoothness=0.5",
-                "Tint=#FF000080",
-                "NormalMap=maps/bump.exr",
-                "Emissive=yes",
-                "EmissiveColor=1,0.5,0.25",
                 "[LOGO]",
                 "Smoothness=shiny",
                 "Frostdensity=0",
                 "[A9*]",
                 "Tint=white",
             });
-            Directory.CreateDirectory(Path.Combine(GameFiles.ModsFolder, "maps"));
-            File.WriteAllBytes(Path.Combine(GameFiles.ModsFolder, "maps", "bump.exr"),
-                ExrWriter.Scanline(2, 2, "RGB", ExrWriter.Half, ExrWriter.Zip, (c, x, y) => c == 'R' ? x : c == 'G' ? y : 1));
-
             TextureOverrides.Entry grid = TextureOverrides.For("GRID.XEL");
-            Assert.Equal("CEL/GRID.XEL", grid.Name);
+            Assert.Equal(("CEL/GRID.XEL", 0.5f, true, 0f), (grid.Name, grid.Smoothness, grid.SmoothnessSet, grid.Metallic));
             Assert.Equal("GR*", TextureOverrides.For("grass").Name);
             // Values that do not parse leave a section that sets nothing; as does white.
             Assert.Null(TextureOverrides.For("LOGO"));
             Assert.Null(TextureOverrides.For("A9FIRE"));
             Assert.Null(TextureOverrides.For("DOT"));
-
-            var material = new Material(Shader.Find("HDRP/Lit"));
-            var albedo = new Texture2D(2, 2) { name = "albedo" };
-            TextureOverrides.Apply(material, grid, albedo);
-            Assert.Same(grid, TextureOverrides.Of(material));
-            Assert.Equal(0.5f, material.GetFloat("_Smoothness"));
-            Assert.Equal(new Color(1, 0, 0, 128 / 255f), material.GetColor("_BaseColor"));
-            Assert.Equal(new Color(1, 0.5f, 0.25f, 1), material.GetColor("_EmissiveColor"));
-            Assert.Same(albedo, material.GetTexture("_EmissiveColorMap"));
-            var normal = (Texture2D)material.GetTexture("_NormalMap");
-            Assert.Equal("bump.exr", normal.name);
-            Assert.Equal(new Color32[] { new(0, 255, 255, 255), new(255, 255, 255, 255), new(0, 0, 255, 255), new(255, 0, 255, 255) },
-                TextureOverrides.Pixels(normal));
         }
 
         [Fact]
