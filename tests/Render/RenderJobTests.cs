@@ -65,14 +65,9 @@ namespace Tests.Render
             // The eye with a pane of the windshield material (78).
             byte[] eye = GameData.Wtb("TB1EYE", new[] { new[] { -50, 0, 50 }, new[] { 50, 0, 50 }, new[] { 50, 50, 50 }, new[] { -50, 50, 50 } },
                 new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2 }), ((ushort)0x014E, new ushort[] { 0, 2, 3 }) });
-            PrjWriter archive = new PrjWriter()
-                .Add("BWD", "TESTSCN1.BWD", GameData.Bwd(MissionWriter.Incl(2, "TESTPAL1"), MissionWriter.Incl(3, "TESTMAP1")))
-                .Add("BWD", "TESTPAL1.BWD", GameData.Bwd(("PALG", GameData.Shorts(1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0))))
-                .Add("BWD", "TESTMAP1.BWD", RenderRulesTests.MapBwd())
+            PrjWriter archive = RenderRulesTests.WithTestWorld(new PrjWriter()
+                .Add("BWD", "TESTSCN1.BWD", GameData.Bwd(MissionWriter.Incl(2, "TESTPAL1"), MissionWriter.Incl(3, "TESTMAP1"))))
                 .Add("BWD", MissionWriter.Chassis, Append(MissionWriter.ChassisBwd(), MissionWriter.Anim(1, "TBRANIM"), MissionWriter.ReelTask(1, 1, 1, 0)))
-                .Add("CEL", "GRID.XEL", GameData.Xel(2, 3, 0, 1, 2, 3, 4, 255))
-                .Add("CEL", "LOGO.XEL", GameData.Xel(1, 1, 7))
-                .Add("CEL", "DOT.XEL", GameData.Xel(1, 1, 9))
                 .Add("POLY", "TRI.WTB", GameData.Wtb("TRI", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 } }, new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2 }) }))
                 .Add("POLY", "QUAD.WTB", MissionWriter.Ground("QUAD", 100))
                 .Add("POLY", "GROUND.WTB", MissionWriter.Ground("GROUND", 100000))
@@ -83,7 +78,6 @@ namespace Tests.Render
                 .Add("MEK", "TBR00STD.MEK", GameData.Mek(75, new[] { 9, 30, 40, 30, 20, 20, 30, 30 }, new[] { (2300, 1) }, "Timber Wolf"))
                 .Add("MGEO", "TBRGEO.MGO", MissionWriter.Mgeo(900, 800, 60 << 16, 500))
                 .Add("ANIM", "TBRANIM.ANM", MissionWriter.AnimFile((0, new[] { (0, 0u, new sbyte[0]) })))
-                .Add("PAL", "DAY.PAL", GameData.Pal())
                 .Table(1, ("TRI", 1), ("QUAD", 2), ("GROUND", 3), ("DEPOT", 4), ("TB1BODY", 5), ("TB1TORSO", 6), ("TB1EYE", 7))
                 .Table(5, ("TBRGEO", 1))
                 .Table(6, ("TBR00STD", 1))
@@ -151,6 +145,36 @@ namespace Tests.Render
             AnimatedTextures.SetAnimFrame(0x105, 1);
             AnimatedFaceTexture.ShowFrames();
             Assert.Equal("LOGO.XEL", materials[1].GetTexture("_BaseColorMap").name);
+        }
+
+        [Fact]
+        public void WorldViewerBuildsAWorldObjectsShapeWithItsColourStripAndAnimationFrame()
+        {
+            // A world of one rock: a palette-coloured face and a face of animation 0x105, its textures from the
+            // palette and map files the scenario includes.
+            byte[] rock = GameData.Wtb("ROCK", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 }, new[] { 100, 100, 0 } },
+                new[] { ((ushort)0x0120, new ushort[] { 0, 1, 2 }), ((ushort)0x5005, new ushort[] { 1, 3, 2 }) });
+            PrjWriter archive = RenderRulesTests.WithTestWorld(new PrjWriter()
+                .Add("BWD", "ROCKSCN1.BWD", GameData.Bwd(MissionWriter.Incl(2, "TESTPAL1"), MissionWriter.Incl(3, "TESTMAP1"),
+                    MissionWriter.Blkx(0, 0, 0, 0), MissionWriter.Blk(-100000, -1000, -100000, 200000, 20000, 200000),
+                    MissionWriter.Obj(1, -1, 4, 1, 0, 1000, 0, 2000), MissionWriter.Endb())))
+                .Add("POLY", "ROCK.WTB", rock)
+                .Table(1, ("ROCK", 1))
+                .Table(14, ("ROCKSCN1", 1), ("TESTPAL1", 2), ("TESTMAP1", 3));
+            using var folder = new GameFolder(archive);
+            Tests.Sim.MissionJobTests.Boot("--scene", "WorldViewer", "-world=ROCKSCN1");
+
+            SceneModel world = UnityEngine.Object.FindObjectOfType<SceneModel>();
+            Transform shape = world.Statics.Single().Mesh;
+            Assert.Equal(new Vector3(10, 0, 20), shape.position);
+            Mesh mesh = shape.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal((6, 2), (mesh.vertexCount, mesh.subMeshCount));
+            Material[] materials = shape.GetComponent<MeshRenderer>().sharedMaterials;
+            Assert.Equal(new[] { "Colors", "Anim 105" }, materials.Select(m => m.name));
+            Assert.Equal((1, 1), (materials[0].GetTexture("_BaseColorMap").width, materials[0].GetTexture("_BaseColorMap").height));
+            Assert.Equal("GRID.XEL", materials[1].GetTexture("_BaseColorMap").name);
+            // U and V are measured in the frame's texels.
+            Assert.Equal(new Vector2(0, 1), mesh.uv[3]);
         }
 
         [Fact]

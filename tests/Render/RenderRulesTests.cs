@@ -24,15 +24,21 @@ namespace Tests.Render
             ("BMID", GameData.Shorts(0x005, -1)),
             ("BMID", GameData.Shorts(0x108, -1)));
 
-        /// <summary>The archive with a third CEL and the TEST world's palette and map files, opened.</summary>
+        /// <summary>The TEST world's palette and map files after the BWDs already added, its three CELs and the day palette.</summary>
+        internal static PrjWriter WithTestWorld(PrjWriter p_archive) => p_archive
+            .Add("BWD", "TESTPAL1.BWD", GameData.Bwd(("PALG", GameData.Shorts(1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0))))
+            .Add("BWD", "TESTMAP1.BWD", MapBwd())
+            .Add("CEL", "GRID.XEL", GameData.Xel(2, 3, 0, 1, 2, 3, 4, 255))
+            .Add("CEL", "LOGO.XEL", GameData.Xel(1, 1, 7))
+            .Add("CEL", "DOT.XEL", GameData.Xel(1, 1, 9))
+            .Add("PAL", "DAY.PAL", GameData.Pal());
+
+        /// <summary>An archive of the TEST world, opened, its palette and animations loaded.</summary>
         internal static GameFolder OpenWorld() => OpenWorld(out _);
 
         internal static GameFolder OpenWorld(out Player.Player player, params (string tag, string name, byte[] data)[] p_more)
         {
-            PrjWriter archive = GameFolder.Archive()
-                .Add("CEL", "DOT.XEL", GameData.Xel(1, 1, 9))
-                .Add("BWD", "TESTPAL1.BWD", GameData.Bwd(("PALG", GameData.Shorts(1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0))))
-                .Add("BWD", "TESTMAP1.BWD", MapBwd());
+            PrjWriter archive = WithTestWorld(new PrjWriter());
             foreach (var (tag, name, data) in p_more) archive.Add(tag, name, data);
             var folder = new GameFolder(archive);
             player = ToolSceneTests.Boot("--scene", "MWOVisualizer");
