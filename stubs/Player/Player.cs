@@ -137,6 +137,9 @@ namespace Player
         public static int Main(string[] args)
         {
             Player player = Parse(args);
+            // The game reads only its own options from the command line: the Player's are taken off it.
+            typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, new[] { Environment.GetCommandLineArgs()[0] }.Concat(player.GameArguments).ToArray());
             player.Boot();
             return player.Run();
         }
