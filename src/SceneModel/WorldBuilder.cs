@@ -307,6 +307,7 @@ public static class WorldBuilder
                         Team = team,
                         Leader = record.Data[record.Offset + 13] != 0,
                         Ai = record.S16(14),
+                        Flags = record.S16(34),
                         Slot = slot,
                         Chassis = WithExtension(record.Text(36)),
                         Config = record.Text(45),
