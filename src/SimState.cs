@@ -68,8 +68,9 @@ public static class SimState
         switch (p_group)
         {
             case Step:
+                // The step, not the clock: the clock follows the frames while the world loads, and loads take
+                // their own number of frames.
                 h.Add(p_step);
-                h.Add(SimClock.Current);
                 break;
             case Random:
                 foreach (int index in SimRandom.Indexes)

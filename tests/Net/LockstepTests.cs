@@ -1,0 +1,44 @@
+using Tests.Fixtures;
+using Tests.Sim;
+using UnityEngine;
+using Xunit;
+using static Tests.Shell.ShellStartTests;
+
+namespace Tests.Net
+{
+    /// <summary>Lockstep's recording of a single-player mission, its self-test replaying it twice and reporting, the
+    /// replay coming to the recording's checksums, and the movie kept of it.</summary>
+    public class LockstepTests
+    {
+        [Fact]
+        public void ARecordedMissionIsReplayedToItsChecksumsReportedAndKeptAsAMovie()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            GameplayOptions.VerifyDeterminism = GameplayOptions.RecordMovies = true;
+            try
+            {
+                List<string> logged = Logged(() =>
+                {
+                    AiJobTests.Mission();
+                    Assert.True(Lockstep.IsRecording);
+                    for (int frame = 0; frame < 60; frame++) AiJobTests.Player.Frame();
+                    Assert.True(Lockstep.StartSelfTest());
+                    for (int frame = 0; frame < 3000 && Lockstep.Current != Lockstep.Mode.Off; frame++) AiJobTests.Player.Frame();
+                });
+
+                Assert.Equal(Lockstep.Mode.Off, Lockstep.Current);
+                Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "lockstep", "last.lsr")));
+                // Both passes ran and the self-test reported; the replay with the render side off comes to the
+                // recording's checksums at every step.
+                Assert.Contains(logged, line => line.Contains("Lockstep self-test: pass 1 (render side on)"));
+                Assert.Contains(logged, line => line.Contains("Lockstep self-test pass 2:") && line.Contains("no divergence"));
+                Assert.Contains(logged, line => line.Contains("Lockstep self-test done: ") && line.Contains("pass 2: clean"));
+                Assert.Single(Directory.GetFiles(Lockstep.MovieFolder, "*" + Lockstep.MovieExtension));
+            }
+            finally
+            {
+                GameplayOptions.VerifyDeterminism = GameplayOptions.RecordMovies = false;
+            }
+        }
+    }
+}
