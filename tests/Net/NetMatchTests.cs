@@ -24,6 +24,48 @@ namespace Tests.Net
             Incl(-2, "en00star.bwd"),
             Incl(-2, "en01star.bwd"));
 
+        private NetLobby alpha;
+        private LobbyThread bravo;
+
+        private void Poll()
+        {
+            alpha.Poll();
+            bravo.Do(bravo.Lobby.Poll);
+            Thread.Sleep(2);
+        }
+
+        private void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 2000 && !done(); i++) Poll();
+            Assert.True(done());
+        }
+
+        /// <summary>ALPHA (this thread's lobby) hosts NETT in team mode, BRAVO joins; both in Timber Wolves, ready;
+        /// ALPHA launches and its match starts: NetMatch.Launch, as the lobby screen does it.</summary>
+        private void Launch(LobbyServer.Server server)
+        {
+            Assert.True(server.Start());
+            Assert.True(alpha.Connect("127.0.0.1:" + Port, "ALPHA", 0));
+            Assert.True(bravo.Do(() => bravo.Lobby.Connect("127.0.0.1:" + Port, "BRAVO", 0)));
+            Until(() => alpha.State == NetLobby.Phase.Lobby && bravo.Lobby.State == NetLobby.Phase.Lobby);
+            alpha.HostGame("Arena", 2, "", 0);
+            Until(() => bravo.Lobby.Games.Count == 1);
+            bravo.Do(() => bravo.Lobby.JoinGame(bravo.Lobby.Games[0], ""));
+            Until(() => alpha.Room.Count == 2 && alpha.Room.TrueForAll(p => p.State == NetProtocol.PeerState.Connected));
+            alpha.SetSettings("Net arena", "NETT", 100, "NETT", true);
+            alpha.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
+            bravo.Do(() => bravo.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std"));
+            Until(() => bravo.Lobby.MapCode == "NETT" && alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Mech.Length > 0));
+            bravo.Do(() => bravo.Lobby.SetReady(true));
+            Until(() => alpha.LaunchBlocked() == null);
+
+            alpha.MatchStarted += () => NetMatch.Launch(alpha);
+            Assert.True(alpha.StartMatch());
+            Assert.True(NetMatch.Active);
+            Assert.Equal("NETTSCN1", NetMatch.CmdLine);
+            Until(() => bravo.Lobby.State == NetLobby.Phase.InMatch);
+        }
+
         [Fact]
         public void TheMatchsMapHasEachSlotsMechFromTheStarFiles()
         {
@@ -31,57 +73,54 @@ namespace Tests.Net
             folder.Write("NETTSCN1.BWD", NetScenario());
             ToolSceneTests.Boot("--scene", "WorldViewer");
             using var server = new LobbyServer.Server(Port) { Log = _ => { } };
-            Assert.True(server.Start());
-            using var bravo = new LobbyThread();
-            var alpha = new NetLobby();
-            try
+            using (bravo = new LobbyThread())
             {
-                void Poll()
+                alpha = new NetLobby();
+                try
                 {
-                    alpha.Poll();
-                    bravo.Do(bravo.Lobby.Poll);
-                    Thread.Sleep(2);
+                    Launch(server);
+
+                    // The map read as the World scene reads it: its stars from the match's star files.
+                    SceneModel world = null;
+                    LoadSteps.Drain(WorldBuilder.BuildSteps(NetMatch.CmdLine, -1, MechViewer.CreateLegacyHolders(), null,
+                        built => world = built, _ => { }, null, null));
+                    Assert.Empty(world.Problems);
+                    // Lobby team A is the second star (en01star.bwd), B the first; the host is local, the joiner remote.
+                    Assert.Equal(new[] { ("ALPHA", 1, 0, true), ("BRAVO", 0, 1, true) },
+                        world.Players.Select(p => (p.Name.Trim(), p.Team, p.Ai, p.Leader)).OrderBy(p => p.Item1).ToArray());
+                    Assert.All(world.Players, p => Assert.Equal(("TIMBRWLF.BWD", "TBR00STD"), (p.Chassis.ToUpperInvariant(), p.Config.ToUpperInvariant())));
+                    Assert.Equal("ALPHA", world.Players[NetMatch.LocalPlayerIndex(world)].Name.Trim());
                 }
-                void Until(Func<bool> done)
-                {
-                    for (int i = 0; i < 2000 && !done(); i++) Poll();
-                    Assert.True(done());
-                }
-
-                Assert.True(alpha.Connect("127.0.0.1:" + Port, "ALPHA", 0));
-                Assert.True(bravo.Do(() => bravo.Lobby.Connect("127.0.0.1:" + Port, "BRAVO", 0)));
-                Until(() => alpha.State == NetLobby.Phase.Lobby && bravo.Lobby.State == NetLobby.Phase.Lobby);
-                alpha.HostGame("Arena", 2, "", 0);
-                Until(() => bravo.Lobby.Games.Count == 1);
-                bravo.Do(() => bravo.Lobby.JoinGame(bravo.Lobby.Games[0], ""));
-                Until(() => alpha.Room.Count == 2 && alpha.Room.TrueForAll(p => p.State == NetProtocol.PeerState.Connected));
-                alpha.SetSettings("Net arena", "NETT", 100, "NETT", true);
-                alpha.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
-                bravo.Do(() => bravo.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std"));
-                Until(() => bravo.Lobby.MapCode == "NETT" && alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Mech.Length > 0));
-                bravo.Do(() => bravo.Lobby.SetReady(true));
-                Until(() => alpha.LaunchBlocked() == null);
-
-                alpha.MatchStarted += () => NetMatch.Launch(alpha);
-                Assert.True(alpha.StartMatch());
-                Assert.True(NetMatch.Active);
-                Assert.Equal("NETTSCN1", NetMatch.CmdLine);
-                Until(() => bravo.Lobby.State == NetLobby.Phase.InMatch);
-
-                // The map read as the World scene reads it: its stars from the match's star files.
-                SceneModel world = null;
-                LoadSteps.Drain(WorldBuilder.BuildSteps(NetMatch.CmdLine, -1, MechViewer.CreateLegacyHolders(), null,
-                    built => world = built, _ => { }, null, null));
-                Assert.Empty(world.Problems);
-                // Lobby team A is the second star (en01star.bwd), B the first; the host is local, the joiner remote.
-                Assert.Equal(new[] { ("ALPHA", 1, 0, true), ("BRAVO", 0, 1, true) },
-                    world.Players.Select(p => (p.Name.Trim(), p.Team, p.Ai, p.Leader)).OrderBy(p => p.Item1).ToArray());
-                Assert.All(world.Players, p => Assert.Equal(("TIMBRWLF.BWD", "TBR00STD"), (p.Chassis.ToUpperInvariant(), p.Config.ToUpperInvariant())));
-                Assert.Equal("ALPHA", world.Players[NetMatch.LocalPlayerIndex(world)].Name.Trim());
+                finally { alpha.Shutdown(); }
             }
-            finally
+        }
+
+        [Fact]
+        public void OnASoccerMapTheHostsWorldPlaysASoccerMatchWithBothMechs()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            folder.Write("NETTSCN1.BWD", NetScenario());
+            Player.Player player = ToolSceneTests.Boot("--scene", "MWOVisualizer");
+            new SoccerField { radius = 300f }.Save("NETT");
+            using var server = new LobbyServer.Server(Port) { Log = _ => { } };
+            using (bravo = new LobbyThread())
             {
-                alpha.Shutdown();
+                alpha = new NetLobby();
+                try
+                {
+                    Launch(server);
+                    for (int frame = 0; frame < 200 && Combat.Mechs.Count(m => m != null) < 2; frame++)
+                    {
+                        player.Frame();
+                        Poll();
+                    }
+                    Assert.Equal(2, Combat.Mechs.Count(m => m != null));
+                    Assert.Equal("ALPHA", Combat.PlayerOf(Combat.LocalPlayerId).Name.Trim());
+                    Assert.NotNull(UnityEngine.Object.FindObjectOfType<SoccerMatch>());
+                    Assert.Equal((0, 0), (SoccerMatch.Goals(0), SoccerMatch.Goals(1)));
+                    Assert.Equal(SoccerField.DefaultMinutes * 60 * 181, SoccerMatch.TicksLeft);
+                }
+                finally { alpha.Shutdown(); }
             }
         }
     }
