@@ -1,6 +1,7 @@
 // Stand-in for Unity's player: the program's start. It does Unity's part and no more: runs the game's
 // [RuntimeInitializeOnLoadMethod] methods in Unity's order, builds the first scene from the scene table, then
-// runs frames at a fixed 1/60 s until Application.Quit or --frames N, feeding the input script.
+// runs frames at a fixed 1/60 s until Application.Quit or --frames N, feeding the input script. With --realtime the
+// frames keep to the wall clock, sixty a second, as Unity's player does (two Players on a network keep time so).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,6 +20,8 @@ namespace Player
 
         private readonly SortedDictionary<int, List<string>> m_Script = new SortedDictionary<int, List<string>>();
         public int Frames { get; private set; } = -1;
+        /// <summary>Frames paced to the wall clock, 1/60 s each, rather than run as fast as they go.</summary>
+        public bool RealTime { get; private set; }
         public string Scene { get; private set; } = Scenes.Default;
         /// <summary>Arguments the Player did not take: the game's own options.</summary>
         public List<string> GameArguments { get; } = new List<string>();
@@ -36,6 +39,7 @@ namespace Player
                 {
                     case "--scene": p.Scene = args[++i]; break;
                     case "--frames": p.Frames = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
+                    case "--realtime": p.RealTime = true; break;
                     case "--input": p.LoadScript(File.ReadAllLines(args[++i])); break;
                     case "--screen":
                         string[] wh = args[++i].Split('x');
@@ -107,7 +111,14 @@ namespace Player
         /// <summary>Runs frames until Application.Quit or the frame limit; gives the exit code.</summary>
         public int Run()
         {
-            while (!Quit && (Frames < 0 || FrameNumber < Frames)) Frame();
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            int first = FrameNumber;
+            while (!Quit && (Frames < 0 || FrameNumber < Frames))
+            {
+                Frame();
+                double ahead = (FrameNumber - first) * Time.Step - clock.Elapsed.TotalSeconds;
+                if (RealTime && ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
+            }
             return Quit ? ExitCode : 0;
         }
 

@@ -13,7 +13,7 @@ namespace Tests.Net
 
         /// <summary>A net map beside the fixture mission, loose in the game folder: its stars come from the match's
         /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own.</summary>
-        private static byte[] NetScenario() => GameData.Bwd(
+        internal static byte[] NetScenario() => GameData.Bwd(
             Star((0, 1, "wedge"), (1, 1, "wedge")),
             Navp(1000, 0, 2000, 90, 0, "ALPHA"),
             Navp(50000, 0, 60000, 270, 1, "BRAVO"),

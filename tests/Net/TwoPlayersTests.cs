@@ -2,68 +2,97 @@ using System.Diagnostics;
 using System.Globalization;
 using Tests.Fixtures;
 using Xunit;
-using static Tests.Shell.ShellStartTests;
 
 namespace Tests.Net
 {
     /// <summary>Two players on this machine: a second Player process, with its own data folder and callsign, opens the
-    /// lobby from its main menu, connects and joins the game this test's lobby hosts.</summary>
+    /// lobby from its main menu, connects, joins the game this test's Player hosts and readies; the host launches and
+    /// both load the match's World with both mechs.</summary>
     public class TwoPlayersTests
     {
         /// <summary>The screen point of a shell pixel a few pixels into a control (the screen is 640x480).</summary>
         private static string At(int x, int y) => string.Format(CultureInfo.InvariantCulture, "{0} {1}", x + 4.5, 480 - (y + 4) - 0.5);
 
         [Fact]
-        public void ASecondPlayerJoinsThroughItsLobbyScreen()
+        public void TheSecondPlayerLoadsTheMatchsWorldAndTellsTheHost()
         {
             int port = LobbyThread.FreePort();
-            using var joinerFolder = Folder();
-            using var hostFolder = Folder();
-            Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
+            using var joinerFolder = new GameFolder(MissionWriter.Archive());
+            joinerFolder.Write("DATABASE.MW2", ShellData.MainMenu());
+            joinerFolder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
+            using var hostFolder = new GameFolder(MissionWriter.Archive());
+            hostFolder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
+            Player.Player host = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = new LobbyServer.Server(port) { Log = _ => { } };
             Assert.True(server.Start());
-            using var alpha = new LobbyThread();
-            Assert.True(alpha.Do(() => alpha.Lobby.Connect("127.0.0.1:" + port, "ALPHA", 0)));
-            LobbyThread.Until(() => alpha.Lobby.State == NetLobby.Phase.Lobby, alpha);
-            alpha.Do(() => alpha.Lobby.HostGame("Arena", 4, "", 0));
-            LobbyThread.Until(() => alpha.Lobby.State == NetLobby.Phase.Room, alpha);
-
-            // The joiner's settings: this server's address and its callsign; its script clicks NETWORK, CONNECT, the
-            // game's row and JOIN (the fixture's body font is 8 pixels high: the panel's lines are 16).
-            File.WriteAllLines(Path.Combine(joinerFolder.Data, "PlayerPrefs.txt"),
-                new[] { "NetMek.Address=" + Uri.EscapeDataString("s:127.0.0.1:" + port), "NetMek.Callsign=" + Uri.EscapeDataString("s:BRAVO") });
-            string script = Path.Combine(joinerFolder.Root, "join.txt");
-            File.WriteAllLines(script, new[]
-            {
-                "3 click " + At(610, 4),
-                "8 click " + At(12, 8 + 16 * 4),
-                "1500 click " + At(20, 8 + 16 + 8 + 4),
-                "1503 click " + At(12 + 42 + 18, 8 + 16 * 2 + 8 * 10 + 4),
-            });
-            string playerDll = typeof(Player.Player).Assembly.Location;
-            var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string arg in new[] { playerDll, "--frames", "20000", "--input", script }) start.ArgumentList.Add(arg);
-            start.Environment["MW2RT_DATA"] = joinerFolder.Data;
-            using Process joiner = Process.Start(start);
-            joiner.OutputDataReceived += (_, _) => { };
-            joiner.ErrorDataReceived += (_, _) => { };
-            joiner.BeginOutputReadLine();
-            joiner.BeginErrorReadLine();
+            var alpha = new NetLobby();
+            var said = new List<string>();
+            alpha.Status += said.Add;
+            Process joiner = null;
             try
             {
-                var clock = Stopwatch.StartNew();
-                while (clock.Elapsed.TotalSeconds < 60 && !alpha.Lobby.Room.Exists(p => p.Callsign == "BRAVO" && p.State == NetProtocol.PeerState.Connected))
+                Assert.True(alpha.Connect("127.0.0.1:" + port, "ALPHA", 0));
+                for (int i = 0; i < 2000 && alpha.State != NetLobby.Phase.Lobby; i++) { alpha.Poll(); Thread.Sleep(2); }
+                alpha.HostGame("Arena", 4, "", 0);
+                alpha.SetSettings("Net arena", "NETT", 100, "NETT", false);
+                alpha.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
+
+                // The joiner's settings: this server's address and its callsign. Its script clicks NETWORK, CONNECT, the
+                // game's row, JOIN and, in the room (free for all), its Ready box (the fixture's body font is 8 pixels
+                // high: the panel's lines are 16).
+                File.WriteAllLines(Path.Combine(joinerFolder.Data, "PlayerPrefs.txt"),
+                    new[] { "NetMek.Address=" + Uri.EscapeDataString("s:127.0.0.1:" + port), "NetMek.Callsign=" + Uri.EscapeDataString("s:BRAVO") });
+                joiner = Start(joinerFolder, new[]
                 {
-                    alpha.Do(alpha.Lobby.Poll);
-                    Thread.Sleep(5);
-                }
-                Assert.Contains(alpha.Lobby.Room, p => p.Callsign == "BRAVO" && p.State == NetProtocol.PeerState.Connected);
+                    "3 click " + At(610, 4),
+                    "8 click " + At(12, 8 + 16 * 4),
+                    "60 click " + At(20, 8 + 16 + 8 + 4),
+                    "63 click " + At(12 + 42 + 18, 8 + 16 * 2 + 8 * 10 + 4),
+                    "120 click " + At(132, 8 + 16 + 8 + 4 + 8 * 10 + 4 + 16 * 2 + 3),
+                });
+                var clock = Stopwatch.StartNew();
+                bool ready() => alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready) && alpha.LaunchBlocked() == null;
+                while (clock.Elapsed.TotalSeconds < 30 && !ready()) Pace(host, alpha);
+                Assert.True(ready());
+
+                alpha.MatchStarted += () => NetMatch.Launch(alpha);
+                Assert.True(alpha.StartMatch());
+                while (clock.Elapsed.TotalSeconds < 60 && !(alpha.InWorld.Contains(1) && Combat.Mechs.Count(m => m != null) == 2))
+                    Pace(host, alpha);
+                Assert.True(alpha.InWorld.Contains(1), string.Join("|", said));
+                Assert.Equal(2, Combat.Mechs.Count(m => m != null));
             }
             finally
             {
-                if (!joiner.HasExited) joiner.Kill();
-                joiner.WaitForExit();
+                alpha.Shutdown();
+                if (joiner != null && !joiner.HasExited) joiner.Kill();
+                joiner?.WaitForExit();
             }
+        }
+
+        /// <summary>A frame of this process's Player and a poll of its lobby, at the pace of the wall clock as the second
+        /// Player keeps it (both lobbies time their keep-alives by their frames).</summary>
+        private static void Pace(Player.Player p_host, NetLobby p_lobby)
+        {
+            p_host.Frame();
+            p_lobby.Poll();
+            Thread.Sleep(16);
+        }
+
+        /// <summary>The second Player: its own data folder, an input script, its frames kept to the wall clock.</summary>
+        private static Process Start(GameFolder p_folder, string[] p_script)
+        {
+            string script = Path.Combine(p_folder.Root, "join.txt");
+            File.WriteAllLines(script, p_script);
+            var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string arg in new[] { typeof(Player.Player).Assembly.Location, "--realtime", "--frames", "7200", "--input", script }) start.ArgumentList.Add(arg);
+            start.Environment["MW2RT_DATA"] = p_folder.Data;
+            Process process = Process.Start(start);
+            process.OutputDataReceived += (_, _) => { };
+            process.ErrorDataReceived += (_, _) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
         }
     }
 }
