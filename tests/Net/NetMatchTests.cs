@@ -66,6 +66,14 @@ namespace Tests.Net
             Until(() => bravo.Lobby.State == NetLobby.Phase.InMatch);
         }
 
+        /// <summary>The World scene unloaded, as leaving it does: its objects destroyed, the match's clock and
+        /// lockstep ended with them, before the next test's mission.</summary>
+        internal static void EndWorld()
+        {
+            foreach (WorldScene scene in UnityEngine.Object.FindObjectsOfType<WorldScene>())
+                UnityEngine.Object.DestroyImmediate(scene.gameObject);
+        }
+
         [Fact]
         public void TheMatchsMapHasEachSlotsMechFromTheStarFiles()
         {
@@ -120,7 +128,11 @@ namespace Tests.Net
                     Assert.Equal((0, 0), (SoccerMatch.Goals(0), SoccerMatch.Goals(1)));
                     Assert.Equal(SoccerField.DefaultMinutes * 60 * 181, SoccerMatch.TicksLeft);
                 }
-                finally { alpha.Shutdown(); }
+                finally
+                {
+                    alpha.Shutdown();
+                    EndWorld();
+                }
             }
         }
     }

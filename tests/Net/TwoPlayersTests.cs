@@ -65,6 +65,7 @@ namespace Tests.Net
             finally
             {
                 alpha.Shutdown();
+                NetMatchTests.EndWorld();
                 if (joiner != null && !joiner.HasExited) joiner.Kill();
                 joiner?.WaitForExit();
             }
