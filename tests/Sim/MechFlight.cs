@@ -85,7 +85,9 @@ namespace Tests.Sim
             }
             if (!p_done())
             {
-                throw new TimeoutException("not reached in " + p_frames + " frames");
+                throw new TimeoutException("not reached in " + p_frames + " frames: clock " + SimClock.Current + ", power "
+                    + Mech?.PowerState + ", time scale " + UnityEngine.Time.timeScale + ", menus " + SimMenus.Paused + ", console "
+                    + DevConsole.Open + ", lockstep " + Lockstep.Current + ", match " + NetMatch.Active + ", flags " + Mech?.Flags + "/" + Mech?.PlayerFlags + ", heat " + Mech?.Heat + ", mechs " + Combat.Mechs.Count + ", local " + Combat.LocalPlayerId);
             }
         }
 

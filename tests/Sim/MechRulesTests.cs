@@ -111,6 +111,8 @@ namespace Tests.Sim
         {
             using var flight = new MechFlight(p_mek: MechFlight.Mek(5, 5, 10), p_difficulty: MechFlight.Difficulty());
             Combat.World.Settings.JumpJetDrag = 0x10000;
+            // The codes flip switches that outlive a mission: they start off here.
+            MechPilot.InfiniteJumpFuel = MechPilot.LairdoCheat = MechPilot.ZombieCheat = false;
             try
             {
                 Assert.Equal("Unlimited jump fuel on", CheatCodes.Run("mightymouse", null));
