@@ -85,7 +85,7 @@ namespace Tests.Sim
         }
 
         [Fact]
-        public void AMechWalkingIntoABuildingOrAnotherMechIsStoppedAtItsSide()
+        public void AMechWalkingIntoABuildingOrAnotherMechIsStoppedAtItsSideAndKnocksAWreckOver()
         {
             using (var flight = new MechFlight(Ahead(MissionWriter.Obj(2, -1, 0, 4, 0, 4000, 0, 2000), MissionWriter.Endb()),
                 MechFlight.Mek(40, 0, 10), MechFlight.Difficulty(p_collisionDamage: false)))
@@ -103,6 +103,13 @@ namespace Tests.Sim
                 flight.Steps(80, "key W down");
                 Assert.True(other.Position.x - flight.Mech.Position.x >= flight.Mech.Radius + other.Radius - 10);
                 Assert.Equal(2, other.PowerState);
+
+                // A destroyed mech in the way is knocked over, and walked through.
+                other.EjectPlayer(false);
+                Assert.Equal(4, other.PowerState);
+                flight.Steps(20);
+                Assert.NotEqual(0, other.Flags & MechPilot.TargetNav);
+                Assert.True(flight.Mech.Position.x > other.Position.x);
             }
         }
 
