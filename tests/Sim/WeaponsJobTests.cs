@@ -228,5 +228,41 @@ namespace Tests.Sim
             Assert.NotEqual(0, depot.Flags & SceneModel.ThingDestroyed);
             Assert.Contains(Effects.g_effects, e => e.Active && e.Type == 19);   // a missile's burst on a thing
         }
+
+        [Fact]
+        public void InTheWorldSceneTheFireKeyFiresTheLocalMechsWeaponWhichRecyclesAndHeatsTheMech()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            folder.Write("MEK/TBR00STD.MEK", Mek(30, 20, new Weapon(23, 1, 4)));
+            folder.Write("MW2DIF.CFG", HeatAndSplash);
+            AiJobTests.Mission();
+            Player.Player player = AiJobTests.Player;
+            MechPilot mech = Combat.LocalMech;
+            for (int i = 0; i < 1000 && mech.PowerState != 2; i++)
+            {
+                player.Frame();
+            }
+
+            WeaponSlot laser = mech.Config.Weapons[0];
+            Assert.Equal(1, laser.State);
+            player.Apply("key Enter down");
+            for (int i = 0; i < 12; i++)
+            {
+                player.Frame();
+            }
+
+            player.Apply("key Enter up");
+            player.Frame();
+            Assert.Equal(0, laser.State);   // fired, and recycling
+            Assert.True(mech.Heat > 0);
+
+            // A step every six frames at 60 frames a second: twice the frames the recycle time takes.
+            for (int i = 0; i < 12 * WeaponDef.Of(23).Recycle / SimClock.StepTicks && laser.State != 1; i++)
+            {
+                player.Frame();
+            }
+
+            Assert.Equal(1, laser.State);
+        }
     }
 }
