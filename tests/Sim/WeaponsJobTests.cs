@@ -38,6 +38,7 @@ namespace Tests.Sim
             InputMap.Load();
             Combat.Begin(world);
             Combat.Terrain = terrain;
+            SimRandom.InitRandom(0);   // the same rolls whatever ran before, as a recorded match has them
             PlayerSteering.Local = new PlayerSteering(true);
             MissionEnd.Begin();
             AiScripts.Load();
