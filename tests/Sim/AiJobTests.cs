@@ -55,9 +55,6 @@ namespace Tests.Sim
             for (int i = 0; i < 2000 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) Player.Frame();
             SceneModel world = Combat.World;
             Assert.Equal(3, Combat.Mechs.Count);
-            // Every mech and the depot are targets the pilot may pick, as the mission's targeting byte marks them.
-            foreach (SceneModel.Player player in world.Players) player.Flags |= 1 << 10;
-            foreach (SceneModel.GameThing thing in world.GameThings) thing.Flags |= 1 << 10;
             return world;
         }
 
@@ -108,7 +105,6 @@ namespace Tests.Sim
 
             // Attack my target, the whole star: the pilot's target, the enemy.
             Targeting.TargetNearestEnemy(pilot);
-            Targeting.CycleEnemyTarget(pilot, 1);
             StarOrders.RunStarCommand(MechPilot.AiTargetState, 0);
             Assert.Equal((MechPilot.AiTargetState, 0x202, 17), (wingman.AiState, wingman.AiGoal, wingman.AiFlags & 17));
 
@@ -128,10 +124,8 @@ namespace Tests.Sim
             SceneModel world = Mission();
             MechPilot pilot = Combat.LocalMech;
             Steps(1);
-            // The enemy's depot stands nearer than the enemy; stepping through the enemies comes to the mech.
+            // The enemy's depot stands nearer, but the mission marks it no target: the nearest enemy is the mech.
             Targeting.TargetNearestEnemy(pilot);
-            Assert.Equal(0x400, pilot.Target.Id);
-            Targeting.CycleEnemyTarget(pilot, 1);
             Assert.Equal(0x202, pilot.Target.Id);
             Targeting.CycleFriendlyTarget(pilot, 1);
             Assert.Equal(0x201, pilot.Target.Id);

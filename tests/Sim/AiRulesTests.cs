@@ -23,16 +23,18 @@ namespace Tests.Sim
             Steps(2);
             Assert.Equal((MechPilot.AiGoDirect, 0x101), (enemy.AiState, enemy.AiGoal));
 
-            // Without its targetable mark the enemy is passed over for the depot; destroyed, too.
+            // The depot, nearer, is no target the mission marks; without its mark, or destroyed, the enemy is none either.
             Targeting.TargetNearestEnemy(pilot);
-            Assert.Equal(0x400, pilot.Target.Id);
+            Assert.Equal(0x202, pilot.Target.Id);
             world.Players[Enemy].Flags &= ~(1 << 10);
             Targeting.CycleEnemyTarget(pilot, 1);
-            Assert.Equal(0x400, pilot.Target.Id);
+            Assert.Equal(0x1202, pilot.Target.Id);
             world.Players[Enemy].Flags |= 1 << 10;
+            Targeting.CycleEnemyTarget(pilot, 1);
+            Assert.Equal(0x202, pilot.Target.Id);
             enemy.KillMech(Pilot);
             Targeting.CycleEnemyTarget(pilot, 1);
-            Assert.Equal(0x400, pilot.Target.Id);
+            Assert.Equal(0x1202, pilot.Target.Id);
         }
 
         [Theory]
