@@ -180,7 +180,6 @@ public sealed class Cockpit
     /// <summary>The readouts of a live mech seen from its cockpit.</summary>
     public void DrawReadouts()
     {
-        Hud.Glitching = Glitching;
         if (Mech == null || Mech.PowerState == 4 || Debris.LocalMechLost)
         {
             return;

@@ -61,6 +61,7 @@ public sealed class CockpitDriver : MonoBehaviour
 
     private void LateUpdate()
     {
+        hud.Glitching = cockpit.Glitching;
         hud.Begin();
         if (Dorcs.Frame(hud, eye))
         {
