@@ -275,5 +275,30 @@ namespace Tests.Sim
             Assert.Equal(0, Debris.g_debrisCount);
             Assert.All(pieces, p => Assert.True(p.Object.Position.y < highest));
         }
+
+        [Fact]
+        public void AShotDamagesTheSectionOfThePartItStrikesAndItsRearArmourFromBehind()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            Player.Player player = WeaponsJobTests.Mission(folder, WeaponsWriter.Mek(30, 20, new WeaponsWriter.Weapon(23, 1, 4)), new[] { 3 }).Item1;
+            MechPilot enemy = Combat.MechOf(2);
+            MechSection torso = enemy.Config.Sections[1];   // the chassis' part 2, the torso
+            int front = torso.Armor[0], rear = torso.Armor[1];
+            int damage = WeaponDef.Of(0).DamageFx;
+
+            // The enemy faces -x: a missile flying -x strikes its back, one flying +x its front, both at its torso.
+            CollisionShape part = ShapeCollision.AllShapes.Single(x => (x.Kind & CollisionShape.KindBit256) != 0 && x.Owner == 2 && x.PartId == 2);
+            Vector3 at = part.FxCenter.ToFloat();
+            foreach (float side in new[] { 3000f, -3000f })
+            {
+                Shot shot = Launch(0, at + new Vector3(side, 0, 0), new Vector3(-Math.Sign(side) * WeaponDef.Of(0).Speed, 0, 0));
+                for (int i = 0; i < 10 && shot.Flags != 0; i++)
+                {
+                    WeaponsJobTests.Step(player);
+                }
+            }
+
+            Assert.Equal((front - damage, rear - damage), (torso.Armor[0], torso.Armor[1]));
+        }
     }
 }
