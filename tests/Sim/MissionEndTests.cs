@@ -8,7 +8,7 @@ namespace Tests.Sim
     public class MissionEndTests
     {
         [Fact]
-        public void AWonMercenariesMissionsResultsAndKillsReachItsDebrief()
+        public void AWonMercenariesMissionsResultsKillsAndSalvageReachItsDebrief()
         {
             using var folder = new GameFolder(MissionWriter.Archive()).Mercs();
             Player.Player player = Boot(new string[0], () => Tests.Shell.ShellStartTests.Boot(3));
@@ -28,6 +28,10 @@ namespace Tests.Sim
             Assert.Equal((1, 1, "Destroy the enemy"), (status, priority, name));
             Assert.InRange(time, 0, 2);
             Assert.Equal((-1, -1, "Destroy the depot"), (game.Record.Objective(1).Status, game.Record.Objective(1).Limit, game.Record.Objective(1).Name));
+            // The enemy the pilot destroyed is the salvage, its levels rolled.
+            MercsSalvageRecord wreck = Assert.Single(game.DynamicSalvage);
+            Assert.Equal("TBR00", wreck.Mek);
+            Assert.Contains(wreck.Rolls, roll => roll != 0);
         }
     }
 }
