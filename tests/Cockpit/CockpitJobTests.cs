@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Text;
 using Tests.Fixtures;
 using Tests.Shell;
 using UnityEngine;
@@ -6,8 +8,8 @@ using static Tests.Shell.ShellStartTests;
 
 namespace Tests.Cockpit
 {
-    /// <summary>The cockpit's jobs on a mission: the player's mech and an enemy attached as WorldScene attaches them, the
-    /// HUD driver on the local mech's camera, and the simulation running frame by frame.</summary>
+    /// <summary>The cockpit's jobs in the Player's World scene on the fixtures' mission: the player's Timber Wolf with a
+    /// wingman, an enemy 760 m off, the HUD driver on the local mech's camera, and the simulation running frame by frame.</summary>
     public class CockpitJobTests
     {
         /// <summary>The mission's archive with the HUD's fonts for the two smaller page sizes.</summary>
@@ -15,32 +17,25 @@ namespace Tests.Cockpit
             .Add("FONT", "HUD320.FNT", ShellData.Font(8, 6))
             .Add("FONT", "HUD640.FNT", ShellData.Font(12, 9));
 
-        /// <summary>The player's Timber Wolf and an enemy's, 780 m away, in a mission with its menus, under the HUD driver.</summary>
-        internal static (Player.Player, MechPilot local, MechPilot enemy) Mission()
+        /// <summary>The World scene on the mission, launched as the shell leaves it (mw2prm.cfg) with no sim command line,
+        /// run until loaded: the load waits on a thread-pool task, so the frames give it real time.</summary>
+        internal static Player.Player World()
         {
-            Player.Player player = Tests.Data.ToolSceneTests.Boot("--scene", "FreeCamera");
-            MWImporter.MWArchive.Instance.Open(GameFiles.Prj);
-            SceneModel world = new GameObject("World").AddComponent<SceneModel>();
-            SceneModel.Player Mech(int index, int team, int ai, Vector3Int at) => new SceneModel.Player
+            File.WriteAllBytes(GameFiles.SimFile("mw2prm.cfg"),
+                GameData.Cat(new byte[576], Encoding.ASCII.GetBytes(MissionWriter.Mission), new byte[SimHandoff.Size - 576 - MissionWriter.Mission.Length]));
+            FieldInfo arguments = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
+            object real = arguments.GetValue(null);
+            arguments.SetValue(null, new[] { "Player" });
+            Player.Player player;
+            try { player = Tests.Data.ToolSceneTests.Boot("--scene", "World"); }
+            finally { arguments.SetValue(null, real); }
+            for (int i = 0; i < 2000 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++)
             {
-                Index = index, Team = team, Ai = ai, Name = "Mech " + index, Chassis = "TIMBRWLF", Config = "TBR00STD",
-                MekId = 1, Position = at, Model = new GameObject("Mech " + index),
-            };
-            world.Players.Add(Mech(0, 0, 0, new Vector3Int(1000, 0, 2000)));
-            world.Players.Add(Mech(1, 1, 2, new Vector3Int(50000, 0, 60000)));
-            world.TeamSides.AddRange(new[] { 0, 1 });
-            SimClock.Restart();
-            Combat.Begin(world);
-            InputMap.Load();
-            SimMenus.FirstMenu();
-            MechPilot local = MechPilot.Attach(world, world.Players[0], null);
-            MechPilot enemy = MechPilot.Attach(world, world.Players[1], null);
-            SimLoop.Ensure();
-            Camera eye = new GameObject("Eye").AddComponent<Camera>();
-            Transform mech = world.Players[0].Model.transform;
-            CockpitDriver.Attach(world, local, CockpitCamera.Attach(eye, mech, mech, null, null, 0));
+                Thread.Sleep(1);
+                player.Frame();
+            }
             Run(player, 2);
-            return (player, local, enemy);
+            return player;
         }
 
         /// <summary>Keys pressed one after another, two frames apart.</summary>
@@ -62,27 +57,28 @@ namespace Tests.Cockpit
             ((Texture2D)Hud().GetComponentsInChildren<HudBatch>().First().Source).GetPixels32().Count(p => p.a != 0);
 
         [Fact]
-        public void TheHudDrawsTheMechsReadoutsAndTheEnemyOnTheRadar()
+        public void TheWorldScenesHudDrawsTheMechsReadoutsAndTheEnemyOnTheRadar()
         {
             using var folder = new GameFolder(Archive());
-            (Player.Player player, MechPilot local, _) = Mission();
+            Player.Player player = World();
             HudPage hud = Hud();
             Assert.Equal((640, 480), (hud.Width, hud.Height));
-            Assert.NotNull(local.Config);
+            Assert.Same(Combat.LocalMech, global::Cockpit.Current.Mech.Pilot);
+            Assert.True(CockpitCamera.InCockpitView);
             Assert.True(AtlasPixels() > 0);
             // The enemy's blip: one quad in the enemy colour; past the heat limit the heat bar takes the colour too.
             Color32 warning = HudArt.Palette[12];
             Assert.Equal(4, Drawn().Count(v => v.color.Equals(warning)));
-            local.Heat = 80 << 16;
+            Combat.LocalMech.Heat = 80 << 16;
             Run(player, 1);
             Assert.Equal(8, Drawn().Count(v => v.color.Equals(warning)));
         }
 
         [Fact]
-        public void EscOpensTheMainMenuWhichStopsTheSimulationAndItsPagesSetTheirValuesOnAccept()
+        public void InTheWorldSceneEscOpensTheMainMenuWhichStopsTheSimulationAndItsPagesSetTheirValuesOnAccept()
         {
             using var folder = new GameFolder(Archive());
-            (Player.Player player, _, _) = Mission();
+            Player.Player player = World();
             Run(player, 12);
             int clock = SimClock.Current;
             Assert.True(clock > 0);

@@ -15,7 +15,7 @@ namespace Tests.Cockpit
         public void TheHudSwitchHidesTheReadouts()
         {
             using var folder = new GameFolder(CockpitJobTests.Archive());
-            (Player.Player player, _, _) = CockpitJobTests.Mission();
+            Player.Player player = CockpitJobTests.World();
             Assert.NotEmpty(CockpitJobTests.Drawn());
             SystemSettings.Set(SystemSettings.SlotHud, 0);
             Run(player, 1);
@@ -27,7 +27,7 @@ namespace Tests.Cockpit
         public void OneMenuOpensAtATimeAndEscGoesToAnOpenConsoleFirst()
         {
             using var folder = new GameFolder(CockpitJobTests.Archive());
-            (Player.Player player, _, _) = CockpitJobTests.Mission();
+            Player.Player player = CockpitJobTests.World();
             Assert.True(SimMenus.RequestMenu(5));
             Run(player, 1);
             Assert.Equal(1, SimMenus.GetMenuSlotState(5));
@@ -49,7 +49,7 @@ namespace Tests.Cockpit
         public void TheSystemsStatusNumberKeysSwitchTheVisionModesAndAMissionStartsWithThemOff()
         {
             using var folder = new GameFolder(CockpitJobTests.Archive());
-            (Player.Player player, _, _) = CockpitJobTests.Mission();
+            Player.Player player = CockpitJobTests.World();
             SimMenus.ToggleMenu(5);
             Run(player, 2);
             CockpitJobTests.Press(player, "Digit1", "Digit2");
@@ -71,7 +71,7 @@ namespace Tests.Cockpit
         public void TheViewsAskedForAndTheTrackViewOnceTheMechIsLost()
         {
             using var folder = new GameFolder(CockpitJobTests.Archive());
-            (Player.Player player, _, _) = CockpitJobTests.Mission();
+            Player.Player player = CockpitJobTests.World();
             CockpitCamera.SetViewMode(CockpitCamera.ViewSatellite);
             Assert.True(global::Cockpit.IsSatelliteView);
             CockpitCamera.SetViewMode(CockpitCamera.ViewMode.Tracking);

@@ -54,6 +54,8 @@ namespace Tests.Cockpit
             Assert.Equal(fuel, MechPilot.InfiniteJumpFuel);
             Assert.Equal(!lairdo, MechPilot.LairdoCheat);
             Assert.Equal(lairdo, Combat.Difficulty.HeatTracking);
+            Enter(player, "lairdo");
+            Assert.Equal(lairdo, MechPilot.LairdoCheat);
 
             // Dorcs starts the credits interlude.
             Enter(player, "dorcs");
