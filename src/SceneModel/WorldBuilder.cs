@@ -307,6 +307,7 @@ public static class WorldBuilder
                         Team = team,
                         Leader = record.Data[record.Offset + 13] != 0,
                         Ai = record.S16(14),
+                        Flags = record.S16(34),
                         Slot = slot,
                         Chassis = WithExtension(record.Text(36)),
                         Config = record.Text(45),
@@ -377,6 +378,12 @@ public static class WorldBuilder
                     thing.Shape = entry.Shape;
                     entry.Thing = p_world.GameThings.IndexOf(thing);
                     thing.Radius = entry.Shape != null ? entry.Shape.FxRadius : 0;
+                    if (entry.Shape != null)
+                    {
+                        // A game thing's shape: kind bit 512 and the thing's index, as shots and targeting read it.
+                        entry.Shape.Kind |= 1 << 9;
+                        entry.Shape.Owner = entry.Thing;
+                    }
                     break;
                 }
             }

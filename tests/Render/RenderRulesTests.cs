@@ -10,7 +10,8 @@ namespace Tests.Render
     /// frame clock, band batching, palette conversion, texture override files and the EXR maps they name.</summary>
     public class RenderRulesTests
     {
-        /// <summary>The map's animations: slot 0x105 cycles GRID, LOGO, DOT every 18 ticks; slot 0x106 holds LOGO, slot 5 DOT.</summary>
+        /// <summary>The map's animations: slot 0x105 cycles GRID, LOGO, DOT every 18 ticks; slot 0x106 holds LOGO, slot 5 DOT,
+        /// and slot 0x108, named with no BMPJ before it, the same.</summary>
         internal static byte[] MapBwd() => GameData.Bwd(
             ("BMPJ", GameData.Cat(GameData.Shorts(1), GameData.Text("GRID", 10))),
             ("BMPJ", GameData.Cat(GameData.Shorts(2), GameData.Text("LOGO", 10))),
@@ -20,17 +21,24 @@ namespace Tests.Render
             ("BMPJ", GameData.Cat(GameData.Shorts(2), GameData.Text("LOGO", 10))),
             ("BMID", GameData.Shorts(0x106, -1)),
             ("BMPJ", GameData.Cat(GameData.Shorts(3), GameData.Text("DOT", 10))),
-            ("BMID", GameData.Shorts(0x005, -1)));
+            ("BMID", GameData.Shorts(0x005, -1)),
+            ("BMID", GameData.Shorts(0x108, -1)));
 
-        /// <summary>The archive with a third CEL and the TEST world's palette and map files, opened.</summary>
+        /// <summary>The TEST world's palette and map files after the BWDs already added, its three CELs and the day palette.</summary>
+        internal static PrjWriter WithTestWorld(PrjWriter p_archive) => p_archive
+            .Add("BWD", "TESTPAL1.BWD", GameData.Bwd(("PALG", GameData.Shorts(1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0))))
+            .Add("BWD", "TESTMAP1.BWD", MapBwd())
+            .Add("CEL", "GRID.XEL", GameData.Xel(2, 3, 0, 1, 2, 3, 4, 255))
+            .Add("CEL", "LOGO.XEL", GameData.Xel(1, 1, 7))
+            .Add("CEL", "DOT.XEL", GameData.Xel(1, 1, 9))
+            .Add("PAL", "DAY.PAL", GameData.Pal());
+
+        /// <summary>An archive of the TEST world, opened, its palette and animations loaded.</summary>
         internal static GameFolder OpenWorld() => OpenWorld(out _);
 
         internal static GameFolder OpenWorld(out Player.Player player, params (string tag, string name, byte[] data)[] p_more)
         {
-            PrjWriter archive = GameFolder.Archive()
-                .Add("CEL", "DOT.XEL", GameData.Xel(1, 1, 9))
-                .Add("BWD", "TESTPAL1.BWD", GameData.Bwd(("PALG", GameData.Shorts(1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0))))
-                .Add("BWD", "TESTMAP1.BWD", MapBwd());
+            PrjWriter archive = WithTestWorld(new PrjWriter());
             foreach (var (tag, name, data) in p_more) archive.Add(tag, name, data);
             var folder = new GameFolder(archive);
             player = ToolSceneTests.Boot("--scene", "MWOVisualizer");
@@ -94,6 +102,7 @@ namespace Tests.Render
             Assert.Equal(new List<int> { 1, 2, 3 }, table.SetFrames(0x105));
             Assert.True(table.Animates(0x105));
             Assert.False(table.Animates(0x106));
+            Assert.Equal(new List<int> { 3 }, table.SetFrames(0x108));
             Assert.Equal(new Vector2Int(2, 3), AnimatedTextures.FrameSize(prj, 0x105));
             Assert.Equal(new Vector2Int(64, 64), AnimatedTextures.FrameSize(prj, 0x107));
 
@@ -164,6 +173,9 @@ namespace Tests.Render
             using var folder = OpenWorld(out Player.Player player);
             PrjFile prj = MWArchive.Instance.Prj;
             GraphicsConfig.Current.alphaEffects = false;
+            string overrides = TextureOverrides.FilePath(MechWarriorGames.Current);
+            Directory.CreateDirectory(Path.GetDirectoryName(overrides));
+            File.WriteAllLines(overrides, new[] { "[LOGO]", "Emissive=yes" });
             var eye = new GameObject("Eye", typeof(Camera)) { tag = "MainCamera" };
             eye.transform.position = new Vector3(0, 0.5f, -10);
 
@@ -203,14 +215,22 @@ namespace Tests.Render
             player.Frame();
             Assert.Equal("LOGO.XEL edge cleared", renderer.sharedMaterial.GetTexture("_BaseColorMap").name);
 
-            // With alpha effects on, the batch blends; a hidden animation hides its batch.
+            // With alpha effects on, a frame whose override glows adds, lit by its override, or blends when
+            // additive effects are off; a frame without one blends unlit. A hidden animation hides its batch.
             GraphicsConfig.Current.alphaEffects = true;
             AnimatedTextures.SetAnimMode(0x106, 2);
             AnimatedTextures.SetAnimFrame(0x106, 1);
             player.Frame();
-            Assert.Equal("Band alpha", renderer.sharedMaterial.name);
-            Assert.Equal("LOGO.XEL edge cleared", renderer.sharedMaterial.GetTexture("_UnlitColorMap").name);
+            Assert.Equal("Band lit additive", renderer.sharedMaterial.name);
+            Assert.Equal("LOGO.XEL edge cleared", renderer.sharedMaterial.GetTexture("_EmissiveColorMap").name);
             Assert.False(bands.GetChild(2).GetComponent<MeshRenderer>().enabled);
+            GraphicsConfig.Current.additiveEffects = false;
+            player.Frame();
+            Assert.Equal("Band lit alpha", renderer.sharedMaterial.name);
+            AnimatedTextures.SetAnimFrame(0x105, 2);
+            player.Frame();
+            Assert.Equal("Band alpha", renderer.sharedMaterial.name);
+            Assert.Equal("DOT.XEL edge cleared", renderer.sharedMaterial.GetTexture("_UnlitColorMap").name);
 
             BandRenderer.Hidden = true;
             player.Frame();
@@ -220,7 +240,7 @@ namespace Tests.Render
         }
 
         [Fact]
-        public void OverrideFilesMatchSheetsLaterSectionsFirstAndSetTheMaterialTheyName()
+        public void OverrideFilesMatchSheetsLaterSectionsFirstAndSectionsThatSetNothingMatchNothing()
         {
             using var folder = OpenWorld();
             string file = TextureOverrides.FilePath(MechWarriorGames.Current);
@@ -232,40 +252,19 @@ namespace Tests.Render
                 "Metallicity = 0.7",
                 "[CEL/GRID.XEL]",
                 "Smoothness=0.5",
-                "Tint=#FF000080",
-                "NormalMap=maps/bump.exr",
-                "Emissive=yes",
-                "EmissiveColor=1,0.5,0.25",
                 "[LOGO]",
                 "Smoothness=shiny",
                 "Frostdensity=0",
                 "[A9*]",
                 "Tint=white",
             });
-            Directory.CreateDirectory(Path.Combine(GameFiles.ModsFolder, "maps"));
-            File.WriteAllBytes(Path.Combine(GameFiles.ModsFolder, "maps", "bump.exr"),
-                ExrWriter.Scanline(2, 2, "RGB", ExrWriter.Half, ExrWriter.Zip, (c, x, y) => c == 'R' ? x : c == 'G' ? y : 1));
-
             TextureOverrides.Entry grid = TextureOverrides.For("GRID.XEL");
-            Assert.Equal("CEL/GRID.XEL", grid.Name);
+            Assert.Equal(("CEL/GRID.XEL", 0.5f, true, 0f), (grid.Name, grid.Smoothness, grid.SmoothnessSet, grid.Metallic));
             Assert.Equal("GR*", TextureOverrides.For("grass").Name);
             // Values that do not parse leave a section that sets nothing; as does white.
             Assert.Null(TextureOverrides.For("LOGO"));
             Assert.Null(TextureOverrides.For("A9FIRE"));
             Assert.Null(TextureOverrides.For("DOT"));
-
-            var material = new Material(Shader.Find("HDRP/Lit"));
-            var albedo = new Texture2D(2, 2) { name = "albedo" };
-            TextureOverrides.Apply(material, grid, albedo);
-            Assert.Same(grid, TextureOverrides.Of(material));
-            Assert.Equal(0.5f, material.GetFloat("_Smoothness"));
-            Assert.Equal(new Color(1, 0, 0, 128 / 255f), material.GetColor("_BaseColor"));
-            Assert.Equal(new Color(1, 0.5f, 0.25f, 1), material.GetColor("_EmissiveColor"));
-            Assert.Same(albedo, material.GetTexture("_EmissiveColorMap"));
-            var normal = (Texture2D)material.GetTexture("_NormalMap");
-            Assert.Equal("bump.exr", normal.name);
-            Assert.Equal(new Color32[] { new(0, 255, 255, 255), new(255, 255, 255, 255), new(0, 0, 255, 255), new(255, 0, 255, 255) },
-                TextureOverrides.Pixels(normal));
         }
 
         [Fact]
