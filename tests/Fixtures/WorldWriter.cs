@@ -1,0 +1,43 @@
+using static Tests.Fixtures.MissionWriter;
+
+namespace Tests.Fixtures
+{
+    /// <summary>
+    /// The World scene's missions: a duel the shells launch under their own scenario names (the Trials' Cheddar, the
+    /// first cadet training scenario, Ghost Bear's Legacy's and Mercenaries' first missions), in the mission archive
+    /// beside the briefings the shells read.
+    /// </summary>
+    public static class WorldWriter
+    {
+        /// <summary>The scenario names the shells launch the duel under.</summary>
+        public static readonly string[] Names = { "CHEDSCN1", "TNW1SCN1" };
+
+        /// <summary>
+        /// A duel on flat ground: the player's Timber Wolf on nav Alpha facing the enemy's, 120 m off on nav Bravo,
+        /// and the player's one objective, to destroy it.
+        /// </summary>
+        public static byte[] Duel() => GameData.Bwd(
+            ("PALG", GameData.Shorts(Enumerable.Repeat((short)1, 20).ToArray())),
+            Incl(-1, "TESTMAP1"),
+            Star((0, 0, "wedge"), (1, 1, "wedge")),
+            Navp(1000, 0, 2000, 0, 0, "ALPHA"),
+            Navp(1000, 0, 14000, 180, 1, "BRAVO"),
+            Blkx(0, 0, 0, 0),
+            Blk(-100000, -1000, -100000, 200000, 20000, 200000),
+            Obj(1, -1, 5, 3),
+            Endb(),
+            Gps(0, true, 0, "TIMBRWLF", "TBR00STD", "Player", 1, 2, 3, 800, 1, 800, 2),
+            Gps(1, true, 2, "TIMBRWLF", "TBR00STD", "Enemy", 1, 2, 1, 600, 1, 600, 1),
+            Mtbl(0, -1, new Objective(1 << 1, 0x200, "Enemy", "Destroy the enemy")));
+
+        /// <summary>The mission archive with the duel under its own name and the shells' names, and the Trials'
+        /// briefing for Cheddar.</summary>
+        public static PrjWriter Archive()
+        {
+            PrjWriter prj = MissionWriter.Archive(Duel())
+                .Add("BWD", "CHEDBRF2.BWD", ShellData.Brf2("Cheddar", (100, new[] { "tbr00std" }), (4, 100, new[] { "tbr00std" })));
+            return prj.Table(14, new[] { (Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3), ("chedbrf2", 4) }
+                .Concat(Names.Select(n => (n, 1))).ToArray());
+        }
+    }
+}

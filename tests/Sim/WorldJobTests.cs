@@ -1,0 +1,94 @@
+using Tests.Fixtures;
+using Tests.Shell;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using static Tests.Shell.ShellStartTests;
+
+namespace Tests.Sim
+{
+    /// <summary>
+    /// The World scene's jobs from the Player's start: a mission launched from a shell, loaded by the World scene,
+    /// played through the Player's input lines until it ends, and the shell back at the screen that launched it.
+    /// </summary>
+    public class WorldJobTests
+    {
+        /// <summary>The classic shell's folder with the duel in its archive.</summary>
+        private static GameFolder Classic()
+        {
+            GameFolder folder = ClassicScreenTests.Folder();
+            WorldWriter.Archive().Write(Path.Combine(folder.Game, "MW2.PRJ"));
+            // Light mechs, each with a laser: a few hits destroy one.
+            folder.Write("MEK/TBR00STD.MEK", WeaponsWriter.Mek(2, 2, new WeaponsWriter.Weapon(23)));
+            return folder;
+        }
+
+        /// <summary>Frames until the World scene has loaded the mission and attached its mechs.</summary>
+        private static void Loaded(Player.Player p_player)
+        {
+            Assert.Equal("World", SceneManager.GetActiveScene().name);
+            for (int i = 0; i < 300 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) p_player.Frame();
+            Assert.Equal(2, Combat.Mechs.Count);
+        }
+
+        /// <summary>Frames until the mission is over and the scene <paramref name="p_scene"/> is up.</summary>
+        private static void Ended(Player.Player p_player, string p_scene)
+        {
+            for (int i = 0; i < 2000 && SceneManager.GetActiveScene().name == "World" && !p_player.Quit; i++) p_player.Frame();
+            Assert.Equal(p_scene, SceneManager.GetActiveScene().name);
+        }
+
+        /// <summary>Frames until the local mech has powered up.</summary>
+        private static MechPilot PoweredUp(Player.Player p_player)
+        {
+            for (int i = 0; i < 600 && Combat.LocalMech.PowerState != 2; i++) p_player.Frame();
+            Assert.Equal(2, Combat.LocalMech.PowerState);
+            return Combat.LocalMech;
+        }
+
+        [Fact]
+        public void TrialsMissionIsWalkedTargetedFoughtWonAndTheTrialsComeBack()
+        {
+            using var folder = Classic();
+            Player.Player player = AiJobTests.Boot(new string[0], () => Boot(2));
+            ClassicScreenTests.Shell.QuickTips = false;
+            ClassicScreenTests.Click(player, 320, 350);
+            ClassicScreenTests.Click(player, 300, 80);      // Cheddar
+            ClassicScreenTests.Click(player, 300, 400, 20); // LAUNCH
+            Loaded(player);
+            MechPilot pilot = PoweredUp(player), enemy = Combat.MechOf(1);
+
+            // Throttle up and turn: the mech walks off its nav point and turns.
+            int heading = pilot.HeadingFixed;
+            player.Apply("key W down");
+            player.Apply("key D down");
+            Run(player, 30);
+            player.Apply("key D up");
+            player.Apply("key W up");
+            Run(player, 30);
+            Assert.True(pilot.SpeedValue > 0);
+            Assert.True(Vector3.Distance(pilot.ObjectPosition, new Vector3(1000, 900, 2000)) > 100);
+            Assert.NotEqual(heading, pilot.HeadingFixed);
+
+            // The nearest enemy targeted, the laser fired: it recycles.
+            player.Apply("key E");
+            Run(player, 6);
+            Assert.Equal(0x201, pilot.Target.Id);
+            player.Apply("key Enter down");
+            Run(player, 6);
+            player.Apply("key Enter up");
+            Run(player, 6);
+            Assert.Equal(1, Combat.Career.TeamShotsFired);
+            Assert.Equal(0, pilot.Config.Weapons[0].State);
+
+            // No shot flies in the World scene (nothing registers the shots' shapes): the enemy is destroyed by the
+            // player outright; its objective done, the mission is won and the Trials' screen comes back.
+            enemy.KillMech(0);
+            Ended(player, "MainMenu");
+            Assert.Equal(1, Combat.World == null ? 1 : Combat.World.MissionOf(0).Objectives[0].Status);
+            Assert.Equal(2, BitConverter.ToInt32(SimHandoff.MissionResults, 16));
+            Run(player, 3);
+            Assert.Equal(9, ClassicScreenTests.Screen);
+        }
+    }
+}
