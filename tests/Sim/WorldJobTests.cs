@@ -90,5 +90,85 @@ namespace Tests.Sim
             Run(player, 3);
             Assert.Equal(9, ClassicScreenTests.Screen);
         }
+
+        /// <summary>The Trials' Cheddar launched from the shell and loaded.</summary>
+        private static Player.Player TrialsLaunched()
+        {
+            Player.Player player = AiJobTests.Boot(new string[0], () => Boot(2));
+            ClassicScreenTests.Shell.QuickTips = false;
+            ClassicScreenTests.Click(player, 320, 350);
+            ClassicScreenTests.Click(player, 300, 80);
+            ClassicScreenTests.Click(player, 300, 400, 20);
+            Loaded(player);
+            return player;
+        }
+
+        [Fact]
+        public void ACadetScenarioLoadsAndQuittingItGoesBackToTraining()
+        {
+            using var folder = Classic();
+            Player.Player player = AiJobTests.Boot(new string[0], () => ClassicScreenTests.ToClanHall("KERENSKY"));
+            ClassicScreenTests.Click(player, 210, 340);
+            ClassicScreenTests.Click(player, 540, 25, 15);
+            Assert.StartsWith("tnw1SCN1 ", ClassicScreenTests.Launched());
+            Loaded(player);
+
+            // The mission quit (as Ctrl-Q at its end quits it): the results written, training comes back.
+            MissionEnd.Quit();
+            Ended(player, "MainMenu");
+            Assert.NotNull(SimHandoff.MissionResults);
+            Run(player, 3);
+            Assert.Equal(13, ClassicScreenTests.Screen);
+        }
+
+        [Fact]
+        public void LosingTheMechEndsTheMissionAsLost()
+        {
+            using var folder = Classic();
+            Player.Player player = TrialsLaunched();
+            Combat.LocalMech.KillMech(1);
+            Ended(player, "MainMenu");
+            Assert.True(Debris.LocalMechLost);
+            Assert.False(MissionEnd.Resolved);
+            Assert.NotEqual(2, BitConverter.ToInt32(SimHandoff.MissionResults, 16));
+            Run(player, 3);
+            Assert.Equal(9, ClassicScreenTests.Screen);
+        }
+
+        [Fact]
+        public void ACommandLineRunPlaysTheMissionItNames()
+        {
+            using var folder = new GameFolder(WorldWriter.Archive());
+            string before = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder.Root;
+            try
+            {
+                var (code, errors) = RunPlayer(folder, "--scene", "World", "--frames", "2000", MissionWriter.Mission);
+                Assert.Equal(0, code);
+                Assert.DoesNotContain("Exception", errors);
+                // The mission named on the command line loaded and its cockpit's HUD came up.
+                Assert.Contains("HudPage", errors);
+            }
+            finally { Environment.CurrentDirectory = before; }
+        }
+
+        [Fact]
+        public void AMissionWhoseFilesAreMissingShowsItsErrorAndGoesBack()
+        {
+            using var folder = Classic();
+            MissionWriter.Archive().Write(Path.Combine(folder.Game, "MW2.PRJ"));
+            Player.Player player = null;
+            List<string> logged = Logged(() =>
+            {
+                player = AiJobTests.Boot(new string[0], () => Boot(2));
+                ClassicScreenTests.Shell.QuickTips = false;
+                ClassicScreenTests.Click(player, 320, 350);
+                ClassicScreenTests.Click(player, 300, 80);
+                ClassicScreenTests.Click(player, 300, 400, 20);
+                Run(player, 300);
+            });
+            Assert.DoesNotContain(logged, l => l.StartsWith("Exception"));
+            Assert.Contains(logged, l => l.Contains("chedscn1"));
+        }
     }
 }
