@@ -10,7 +10,7 @@ namespace Tests.Fixtures
     public static class WorldWriter
     {
         /// <summary>The scenario names the shells launch the duel under.</summary>
-        public static readonly string[] Names = { "CHEDSCN1", "TNW1SCN1" };
+        public static readonly string[] Names = { "CHEDSCN1", "TNW1SCN1", "CLAISCN1", "CON1SCN1" };
 
         /// <summary>
         /// A duel on flat ground: the player's Timber Wolf on nav Alpha facing the enemy's, 120 m off on nav Bravo,
@@ -30,14 +30,15 @@ namespace Tests.Fixtures
             Gps(1, true, 2, "TIMBRWLF", "TBR00STD", "Enemy", 1, 2, 1, 600, 1, 600, 1),
             Mtbl(0, -1, new Objective(1 << 1, 0x200, "Enemy", "Destroy the enemy")));
 
-        /// <summary>The mission archive with the duel under its own name and the shells' names, and the Trials'
-        /// briefing for Cheddar.</summary>
-        public static PrjWriter Archive()
+        /// <summary>The mission archive with the duel under its own name and the shells' names, the Trials' briefing
+        /// for Cheddar, and the shell's own BWDs given.</summary>
+        public static PrjWriter Archive(params (string name, byte[] data)[] p_bwds)
         {
-            PrjWriter prj = MissionWriter.Archive(Duel())
-                .Add("BWD", "CHEDBRF2.BWD", ShellData.Brf2("Cheddar", (100, new[] { "tbr00std" }), (4, 100, new[] { "tbr00std" })));
-            return prj.Table(14, new[] { (Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3), ("chedbrf2", 4) }
-                .Concat(Names.Select(n => (n, 1))).ToArray());
+            p_bwds = p_bwds.Prepend(("chedbrf2", ShellData.Brf2("Cheddar", (100, new[] { "tbr00std" }), (4, 100, new[] { "tbr00std" })))).ToArray();
+            PrjWriter prj = MissionWriter.Archive(Duel());
+            foreach (var (name, data) in p_bwds) prj.Add("BWD", name.ToUpperInvariant() + ".BWD", data);
+            return prj.Table(14, new[] { (Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3) }
+                .Concat(p_bwds.Select((b, i) => (b.name, i + 4))).Concat(Names.Select(n => (n, 1))).ToArray());
         }
     }
 }

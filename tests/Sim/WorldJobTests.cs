@@ -170,5 +170,26 @@ namespace Tests.Sim
             Assert.DoesNotContain(logged, l => l.StartsWith("Exception"));
             Assert.Contains(logged, l => l.Contains("chedscn1"));
         }
+
+        [Fact]
+        public void AGhostBearMissionFromTheMissionComputerIsWonAndTheDebriefMovesThePilotOn()
+        {
+            using var folder = new GameFolder(WorldWriter.Archive(("CLAIBRF1", ShellData.Brf1("Patrol.")),
+                ("CLAIDBFS", ShellData.Brf1("Valley cleared.")), ("NEWCBRF1", ShellData.Brf1("Next trial.")))).Gbl();
+            Player.Player player = AiJobTests.Boot(new string[0], () => GblShellTests.Roster(ShellData.GblPilot("ACE", 2)));
+            GblShellTests.Choose(player, 0);
+            GblShellTests.Click(player, 300, 300, 3);   // the mission computer
+            GblShellTests.Click(player, 600, 100, 3);   // LAUNCH
+            Assert.StartsWith("claiscn1 ", ClassicScreenTests.Launched());
+            Loaded(player);
+
+            Combat.MechOf(1).KillMech(0);
+            Ended(player, "MainMenu");
+            Run(player, 70);
+            Assert.True(GblShellTests.Shown("Valley cleared."));
+            GblShellTests.Click(player, 40, 180, 10);
+            Assert.True(GblShellTests.Shown("Next trial."));
+            Assert.Equal(3, BitConverter.ToInt32(File.ReadAllBytes(GameFiles.PilotRoster), 16));
+        }
     }
 }
