@@ -1,0 +1,195 @@
+using Tests.Fixtures;
+using Tests.Shell;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using static Tests.Shell.ShellStartTests;
+
+namespace Tests.Sim
+{
+    /// <summary>
+    /// The World scene's jobs from the Player's start: a mission launched from a shell, loaded by the World scene,
+    /// played through the Player's input lines until it ends, and the shell back at the screen that launched it.
+    /// </summary>
+    public class WorldJobTests
+    {
+        /// <summary>The classic shell's folder with the duel in its archive.</summary>
+        private static GameFolder Classic()
+        {
+            GameFolder folder = ClassicScreenTests.Folder();
+            WorldWriter.Archive().Write(Path.Combine(folder.Game, "MW2.PRJ"));
+            // Light mechs, each with a laser: a few hits destroy one.
+            folder.Write("MEK/TBR00STD.MEK", WeaponsWriter.Mek(2, 2, new WeaponsWriter.Weapon(23)));
+            return folder;
+        }
+
+        /// <summary>Frames until the World scene has loaded the mission and attached its mechs.</summary>
+        private static void Loaded(Player.Player p_player)
+        {
+            Assert.Equal("World", SceneManager.GetActiveScene().name);
+            for (int i = 0; i < 300 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) p_player.Frame();
+            Assert.Equal(2, Combat.Mechs.Count);
+        }
+
+        /// <summary>Frames until the mission is over and the scene <paramref name="p_scene"/> is up.</summary>
+        private static void Ended(Player.Player p_player, string p_scene)
+        {
+            for (int i = 0; i < 2000 && SceneManager.GetActiveScene().name == "World" && !p_player.Quit; i++) p_player.Frame();
+            Assert.Equal(p_scene, SceneManager.GetActiveScene().name);
+        }
+
+        /// <summary>Frames until the local mech has powered up.</summary>
+        private static MechPilot PoweredUp(Player.Player p_player)
+        {
+            for (int i = 0; i < 600 && Combat.LocalMech.PowerState != 2; i++) p_player.Frame();
+            Assert.Equal(2, Combat.LocalMech.PowerState);
+            return Combat.LocalMech;
+        }
+
+        [Fact]
+        public void TrialsMissionIsWalkedTargetedFoughtWonAndTheTrialsComeBack()
+        {
+            using var folder = Classic();
+            Player.Player player = AiJobTests.Boot(new string[0], () => Boot(2));
+            ClassicScreenTests.Shell.QuickTips = false;
+            ClassicScreenTests.Click(player, 320, 350);
+            ClassicScreenTests.Click(player, 300, 80);      // Cheddar
+            ClassicScreenTests.Click(player, 300, 400, 20); // LAUNCH
+            Loaded(player);
+            MechPilot pilot = PoweredUp(player), enemy = Combat.MechOf(1);
+
+            // Throttle up and turn: the mech walks off its nav point and turns.
+            int heading = pilot.HeadingFixed;
+            player.Apply("key W down");
+            player.Apply("key D down");
+            Run(player, 30);
+            player.Apply("key D up");
+            player.Apply("key W up");
+            Run(player, 30);
+            Assert.True(pilot.SpeedValue > 0);
+            Assert.True(Vector3.Distance(pilot.ObjectPosition, new Vector3(1000, 900, 2000)) > 100);
+            Assert.NotEqual(heading, pilot.HeadingFixed);
+
+            // The nearest enemy targeted, the laser fired: it recycles.
+            player.Apply("key E");
+            Run(player, 6);
+            Assert.Equal(0x201, pilot.Target.Id);
+            player.Apply("key Enter down");
+            Run(player, 6);
+            player.Apply("key Enter up");
+            Run(player, 6);
+            Assert.Equal(1, Combat.Career.TeamShotsFired);
+            Assert.Equal(0, pilot.Config.Weapons[0].State);
+
+            // No shot flies in the World scene (nothing registers the shots' shapes): the enemy is destroyed by the
+            // player outright; its objective done, the mission is won and the Trials' screen comes back.
+            enemy.KillMech(0);
+            Ended(player, "MainMenu");
+            Assert.Equal(1, Combat.World == null ? 1 : Combat.World.MissionOf(0).Objectives[0].Status);
+            Assert.Equal(2, BitConverter.ToInt32(SimHandoff.MissionResults, 16));
+            Run(player, 3);
+            Assert.Equal(9, ClassicScreenTests.Screen);
+        }
+
+        /// <summary>The Trials' Cheddar launched from the shell and loaded.</summary>
+        private static Player.Player TrialsLaunched()
+        {
+            Player.Player player = AiJobTests.Boot(new string[0], () => Boot(2));
+            ClassicScreenTests.Shell.QuickTips = false;
+            ClassicScreenTests.Click(player, 320, 350);
+            ClassicScreenTests.Click(player, 300, 80);
+            ClassicScreenTests.Click(player, 300, 400, 20);
+            Loaded(player);
+            return player;
+        }
+
+        [Fact]
+        public void ACadetScenarioLoadsAndQuittingItGoesBackToTraining()
+        {
+            using var folder = Classic();
+            Player.Player player = AiJobTests.Boot(new string[0], () => ClassicScreenTests.ToClanHall("KERENSKY"));
+            ClassicScreenTests.Click(player, 210, 340);
+            ClassicScreenTests.Click(player, 540, 25, 15);
+            Assert.StartsWith("tnw1SCN1 ", ClassicScreenTests.Launched());
+            Loaded(player);
+
+            // The mission quit (as Ctrl-Q at its end quits it): the results written, training comes back.
+            MissionEnd.Quit();
+            Ended(player, "MainMenu");
+            Assert.NotNull(SimHandoff.MissionResults);
+            Run(player, 3);
+            Assert.Equal(13, ClassicScreenTests.Screen);
+        }
+
+        [Fact]
+        public void LosingTheMechEndsTheMissionAsLost()
+        {
+            using var folder = Classic();
+            Player.Player player = TrialsLaunched();
+            Combat.LocalMech.KillMech(1);
+            Ended(player, "MainMenu");
+            Assert.True(Debris.LocalMechLost);
+            Assert.False(MissionEnd.Resolved);
+            Assert.NotEqual(2, BitConverter.ToInt32(SimHandoff.MissionResults, 16));
+            Run(player, 3);
+            Assert.Equal(9, ClassicScreenTests.Screen);
+        }
+
+        [Fact]
+        public void ACommandLineRunPlaysTheMissionItNames()
+        {
+            using var folder = new GameFolder(WorldWriter.Archive());
+            string before = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder.Root;
+            try
+            {
+                var (code, errors) = RunPlayer(folder, "--scene", "World", "--frames", "2000", MissionWriter.Mission);
+                Assert.Equal(0, code);
+                Assert.DoesNotContain("Exception", errors);
+                // The mission named on the command line loaded and its cockpit's HUD came up.
+                Assert.Contains("HudPage", errors);
+            }
+            finally { Environment.CurrentDirectory = before; }
+        }
+
+        [Fact]
+        public void AMissionWhoseFilesAreMissingShowsItsErrorAndGoesBack()
+        {
+            using var folder = Classic();
+            MissionWriter.Archive().Write(Path.Combine(folder.Game, "MW2.PRJ"));
+            Player.Player player = null;
+            List<string> logged = Logged(() =>
+            {
+                player = AiJobTests.Boot(new string[0], () => Boot(2));
+                ClassicScreenTests.Shell.QuickTips = false;
+                ClassicScreenTests.Click(player, 320, 350);
+                ClassicScreenTests.Click(player, 300, 80);
+                ClassicScreenTests.Click(player, 300, 400, 20);
+                Run(player, 300);
+            });
+            Assert.DoesNotContain(logged, l => l.StartsWith("Exception"));
+            Assert.Contains(logged, l => l.Contains("chedscn1"));
+        }
+
+        [Fact]
+        public void AGhostBearMissionFromTheMissionComputerIsWonAndTheDebriefMovesThePilotOn()
+        {
+            using var folder = new GameFolder(WorldWriter.Archive(("CLAIBRF1", ShellData.Brf1("Patrol.")),
+                ("CLAIDBFS", ShellData.Brf1("Valley cleared.")), ("NEWCBRF1", ShellData.Brf1("Next trial.")))).Gbl();
+            Player.Player player = AiJobTests.Boot(new string[0], () => GblShellTests.Roster(ShellData.GblPilot("ACE", 2)));
+            GblShellTests.Choose(player, 0);
+            GblShellTests.Click(player, 300, 300, 3);   // the mission computer
+            GblShellTests.Click(player, 600, 100, 3);   // LAUNCH
+            Assert.StartsWith("claiscn1 ", ClassicScreenTests.Launched());
+            Loaded(player);
+
+            Combat.MechOf(1).KillMech(0);
+            Ended(player, "MainMenu");
+            Run(player, 70);
+            Assert.True(GblShellTests.Shown("Valley cleared."));
+            GblShellTests.Click(player, 40, 180, 10);
+            Assert.True(GblShellTests.Shown("Next trial."));
+            Assert.Equal(3, BitConverter.ToInt32(File.ReadAllBytes(GameFiles.PilotRoster), 16));
+        }
+    }
+}
