@@ -6,15 +6,15 @@ using Xunit;
 namespace Tests.Net
 {
     /// <summary>Two players on this machine: a second Player process, with its own data folder and callsign, opens the
-    /// lobby from its main menu, connects, joins the game this test's Player hosts and readies; the host launches and
-    /// both load the match's World with both mechs.</summary>
+    /// lobby from its main menu, connects, joins the game this test's Player hosts and readies; the host launches,
+    /// both load the match's World with both mechs, and the joiner's throttle moves its mech in the host's world.</summary>
     public class TwoPlayersTests
     {
         /// <summary>The screen point of a shell pixel a few pixels into a control (the screen is 640x480).</summary>
         private static string At(int x, int y) => string.Format(CultureInfo.InvariantCulture, "{0} {1}", x + 4.5, 480 - (y + 4) - 0.5);
 
         [Fact]
-        public void TheSecondPlayerLoadsTheMatchsWorldAndTellsTheHost()
+        public void TheSecondPlayerLoadsTheMatchsWorldAndItsInputsReachTheHost()
         {
             int port = LobbyThread.FreePort();
             using var joinerFolder = new GameFolder(MissionWriter.Archive());
@@ -49,6 +49,8 @@ namespace Tests.Net
                     "60 click " + At(20, 8 + 16 + 8 + 4),
                     "63 click " + At(12 + 42 + 18, 8 + 16 * 2 + 8 * 10 + 4),
                     "120 click " + At(132, 8 + 16 + 8 + 4 + 8 * 10 + 4 + 16 * 2 + 3),
+                    // In the match, after the countdown: full throttle.
+                    "900 key W down",
                 });
                 var clock = Stopwatch.StartNew();
                 bool ready() => alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready) && alpha.LaunchBlocked() == null;
@@ -61,6 +63,13 @@ namespace Tests.Net
                     Pace(host, alpha);
                 Assert.True(alpha.InWorld.Contains(1), string.Join("|", said));
                 Assert.Equal(2, Combat.Mechs.Count(m => m != null));
+
+                // The joiner's throttle reaches the host: its mech walks off from where it stood.
+                int remote = Combat.World.Players.FindIndex(p => p.Name.Trim() == "BRAVO");
+                UnityEngine.Vector3Int stood = Combat.MechOf(remote).Position;
+                while (clock.Elapsed.TotalSeconds < 60 && (Combat.MechOf(remote).Position - stood).sqrMagnitude < 100 * 100)
+                    Pace(host, alpha);
+                Assert.True((Combat.MechOf(remote).Position - stood).sqrMagnitude >= 100 * 100);
             }
             finally
             {
