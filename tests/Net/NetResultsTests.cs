@@ -1,0 +1,71 @@
+using Tests.Fixtures;
+using UnityEngine;
+using Xunit;
+using static Tests.Shell.ShellStartTests;
+
+namespace Tests.Net
+{
+    /// <summary>The end of a match launched from the lobby screen: the shell comes back to its main menu, the parked
+    /// lobby opens again and shows the match's results.</summary>
+    public class NetResultsTests
+    {
+        [Fact]
+        public void TheMatchsEndBringsTheLobbyBackWithItsResults()
+        {
+            int port = LobbyThread.FreePort();
+            using var folder = new GameFolder(MissionWriter.Archive());
+            folder.Write("DATABASE.MW2", Tests.Fixtures.ShellData.MainMenu());
+            folder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
+            using var server = new LobbyServer.Server(port) { Log = _ => { } };
+            Assert.True(server.Start());
+            using var bravo = new LobbyThread();
+            Player.Player player = Boot(2);
+            PlayerPrefs.SetString("NetMek.Address", "127.0.0.1:" + port);
+            PlayerPrefs.SetString("NetMek.Callsign", "ALPHA");
+            void Frames(int count, Func<bool> until = null)
+            {
+                for (int i = 0; i < count && (until == null || !until()); i++)
+                {
+                    player.Frame();
+                    bravo.Do(bravo.Lobby.Poll);
+                }
+            }
+            NetLobby alpha = null;
+            try
+            {
+                // The lobby from the NETWORK button, connected; hosting and the room's settings as its panel sets them.
+                player.Apply(string.Format(System.Globalization.CultureInfo.InvariantCulture, "click {0} {1}", 614.5, 471.5));
+                Frames(6);
+                player.Apply(string.Format(System.Globalization.CultureInfo.InvariantCulture, "click {0} {1}", 16.5, 480 - 76.5));
+                Frames(600, () => (alpha = NetLobby.Current) != null && alpha.State == NetLobby.Phase.Lobby);
+                alpha.HostGame("Arena", 2, "", 0);
+                Assert.True(bravo.Do(() => bravo.Lobby.Connect("127.0.0.1:" + port, "BRAVO", 0)));
+                Frames(600, () => bravo.Lobby.Games.Count == 1);
+                bravo.Do(() => bravo.Lobby.JoinGame(bravo.Lobby.Games[0], ""));
+                Frames(600, () => alpha.Room.Count == 2 && alpha.Room.TrueForAll(p => p.State == NetProtocol.PeerState.Connected));
+                alpha.SetSettings("Net arena", "NETT", 100, "NETT", false);
+                bravo.Do(() => bravo.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std"));
+                Frames(600, () => bravo.Lobby.MapCode == "NETT" && alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Mech.Length > 0));
+                bravo.Do(() => bravo.Lobby.SetReady(true));
+                Frames(600, () => alpha.LaunchBlocked() == null && alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready));
+
+                // Launched: the lobby parks and the world loads; without the joiner's world the host starts after its wait.
+                Assert.True(alpha.StartMatch());
+                Assert.True(NetLobbyScreen.Parked);
+                Frames(4000, () => NetMatchDriver.Started);
+                Assert.True(NetMatchDriver.Started);
+
+                NetMatch.Return();
+                Frames(10, () => GameObject.Find("Dialog: MISSION RESULTS") != null);
+                Assert.True(NetLobbyScreen.Open);
+                Assert.NotNull(GameObject.Find("Dialog: MISSION RESULTS"));
+                Assert.Equal(NetLobby.Phase.Room, alpha.State);
+            }
+            finally
+            {
+                alpha?.Shutdown();
+                NetMatchTests.EndWorld();
+            }
+        }
+    }
+}
