@@ -16,6 +16,12 @@ public static class CockpitSound
     private static readonly Dictionary<int, List<CockpitBus.Voice>> s_playing =
         new Dictionary<int, List<CockpitBus.Voice>>();
 
+    [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
+    private static void ResetStatics()
+    {
+        s_playing.Clear();
+    }
+
     /// Plays sound `p_sound` at `p_volume` percent, panned `p_pan`, as the sim
     /// does: it pauses with the game, and a sound already playing
     /// `p_maxCount` times does not start again. Every voice of the bus is
