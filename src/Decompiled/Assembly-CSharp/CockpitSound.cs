@@ -12,9 +12,10 @@ public static class CockpitSound
         CockpitBus.Play(EffectSound.Clip(p_sound), p_volume / 100f * p_scale, (p_pan - 64) / 64f, false);
     }
 
-    /// The sim's copies of each sound still playing, by sound.
-    private static readonly Dictionary<int, List<CockpitBus.Voice>> s_playing =
-        new Dictionary<int, List<CockpitBus.Voice>>();
+    /// The sim's copies of each sound still playing, by sound, with the time
+    /// each clip has played through by.
+    private static readonly Dictionary<int, List<(CockpitBus.Voice voice, float ends)>> s_playing =
+        new Dictionary<int, List<(CockpitBus.Voice, float)>>();
 
     [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
     private static void ResetStatics()
@@ -28,13 +29,15 @@ public static class CockpitSound
     /// mixed, so the priority cuts none.
     public static void PlaySoundEffect(int p_sound, int p_volume, int p_pan, int p_maxCount, int p_priority)
     {
+        float now = UnityEngine.Time.unscaledTime;
         if (!s_playing.TryGetValue(p_sound, out var playing))
-            s_playing[p_sound] = playing = new List<CockpitBus.Voice>();
-        playing.RemoveAll(voice => !voice.IsPlaying);
+            s_playing[p_sound] = playing = new List<(CockpitBus.Voice, float)>();
+        playing.RemoveAll(copy => !copy.voice.IsPlaying || now >= copy.ends);
         if (playing.Count >= p_maxCount)
             return;
-        CockpitBus.Voice started = CockpitBus.Play(EffectSound.Clip(p_sound), p_volume / 100f, (p_pan - 64) / 64f);
+        UnityEngine.AudioClip clip = EffectSound.Clip(p_sound);
+        CockpitBus.Voice started = CockpitBus.Play(clip, p_volume / 100f, (p_pan - 64) / 64f);
         if (started != null)
-            playing.Add(started);
+            playing.Add((started, now + clip.length));
     }
 }
