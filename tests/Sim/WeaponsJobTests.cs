@@ -7,8 +7,11 @@ namespace Tests.Sim
 {
     /// <summary>The weapons' jobs on the fixture mission, its mechs carrying the loadout the test writes, stepped as
     /// SimLoop steps the simulation: firing, shots flying and hitting, damage, and the effects they leave.</summary>
-    public class WeaponsJobTests
+    public class WeaponsJobTests : IDisposable
     {
+        /// <summary>The steps the missions run by hand end with the test: the loop runs its own again.</summary>
+        public void Dispose() => SimLoop.Loading = false;
+
         /// <summary>The difficulty switches with heat tracking and splash damage on (MechConfig.LoadDifficulty's bytes).</summary>
         internal static readonly byte[] HeatAndSplash = { 0, 0, 1, 1, 1, 1 };
 

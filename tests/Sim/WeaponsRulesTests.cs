@@ -6,8 +6,11 @@ namespace Tests.Sim
 {
     /// <summary>The rules the weapons' jobs rest on: shots' flight, lifetime and impacts, the effects they leave, and the
     /// weapon definitions' figures per edition.</summary>
-    public class WeaponsRulesTests
+    public class WeaponsRulesTests : IDisposable
     {
+        /// <summary>The steps the missions run by hand end with the test: the loop runs its own again.</summary>
+        public void Dispose() => SimLoop.Loading = false;
+
         /// <summary>A fresh sim with one shot shape of <paramref name="p_shotType"/> and one effect shape of each
         /// <paramref name="p_effectTypes"/>.</summary>
         internal static Player.Player Start(int p_shotType, params int[] p_effectTypes)
