@@ -303,5 +303,17 @@ namespace Tests.Sim
 
             Assert.Equal((front - damage, rear - damage), (torso.Armor[0], torso.Armor[1]));
         }
+
+        [Fact]
+        public void ABuildsWeaponsAreNamedFromTheFullTableWhicheverGameRuns()
+        {
+            // The classic game knows only the Clan weapons; an Inner Sphere build from the lobby still reads by name.
+            MechWarriorGames.Current = MechWarriorGame.ThirtyFirstCentury;
+            Assert.Null(WeaponDef.Of(35).Name);
+            string text = NetCatalog.BuildText(WeaponsWriter.Mek(30, 20,
+                new WeaponsWriter.Weapon(23, 1, 4), new WeaponsWriter.Weapon(35, 2, 3, AmmoTons: 1)));
+            Assert.Contains("ER MLaser (C)<pos=55%>RA\n", text);
+            Assert.Contains("LRM 20 (IS)<pos=55%>LT<pos=75%>1 T (120)\n", text);
+        }
     }
 }
