@@ -13,7 +13,7 @@ namespace Tests.Net
 
         /// <summary>A net map beside the fixture mission, loose in the game folder: its stars come from the match's
         /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own.</summary>
-        private static byte[] NetScenario() => GameData.Bwd(
+        internal static byte[] NetScenario() => GameData.Bwd(
             Star((0, 1, "wedge"), (1, 1, "wedge")),
             Navp(1000, 0, 2000, 90, 0, "ALPHA"),
             Navp(50000, 0, 60000, 270, 1, "BRAVO"),
@@ -64,6 +64,14 @@ namespace Tests.Net
             Assert.True(NetMatch.Active);
             Assert.Equal("NETTSCN1", NetMatch.CmdLine);
             Until(() => bravo.Lobby.State == NetLobby.Phase.InMatch);
+        }
+
+        /// <summary>The World scene unloaded, as leaving it does: its objects destroyed, the match's clock and
+        /// lockstep ended with them, before the next test's mission.</summary>
+        internal static void EndWorld()
+        {
+            foreach (WorldScene scene in UnityEngine.Object.FindObjectsOfType<WorldScene>())
+                UnityEngine.Object.DestroyImmediate(scene.gameObject);
         }
 
         [Fact]
@@ -120,7 +128,11 @@ namespace Tests.Net
                     Assert.Equal((0, 0), (SoccerMatch.Goals(0), SoccerMatch.Goals(1)));
                     Assert.Equal(SoccerField.DefaultMinutes * 60 * 181, SoccerMatch.TicksLeft);
                 }
-                finally { alpha.Shutdown(); }
+                finally
+                {
+                    alpha.Shutdown();
+                    EndWorld();
+                }
             }
         }
     }
