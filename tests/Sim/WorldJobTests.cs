@@ -191,5 +191,43 @@ namespace Tests.Sim
             Assert.True(GblShellTests.Shown("Next trial."));
             Assert.Equal(3, BitConverter.ToInt32(File.ReadAllBytes(GameFiles.PilotRoster), 16));
         }
+
+        [Fact]
+        public void AnAcceptedMercenaryContractIsLaunchedWonAndItsResultsComeBack()
+        {
+            using var folder = new GameFolder(WorldWriter.Archive(
+                ("CAMP", MercsWriter.Campaign("", 100000, new[] { "CON1" }, new[] { "tbr00std" }, "")),
+                ("CON1", MercsWriter.Campaign("con1scn1", 200000, new string[0], new string[0], "GUARD THE DEPOT")),
+                ("CON1DBFS", MercsWriter.Briefing("THE DEPOT STANDS")))).Mercs();
+            Player.Player player = AiJobTests.Boot(new string[0], () => Boot(3));
+            Tests.Mercs.MercsCampaignTests.Register(player);
+            MercsGame game = MercsGame.Current;
+            ClassicScreenTests.Click(player, 120, 180);     // OFFICE, COMPUTER, CONTRACTS, ACCEPT
+            ClassicScreenTests.Click(player, 320, 200);
+            ClassicScreenTests.Click(player, 320, 147);
+            ClassicScreenTests.Click(player, 450, 450);
+            ClassicScreenTests.Click(player, 550, 450);     // the computer's EXIT, the office's, TAKE OFF
+            ClassicScreenTests.Click(player, 560, 450);
+            ClassicScreenTests.Click(player, 320, 375);
+            Assert.Equal("con1scn1", game.Scenario);
+            int funds = game.Funds;
+            // The player in the unit's mech, launched from the dock.
+            game.Pilots[0].Mech = game.Mechs[0].Id;
+            ShellMain.Instance.PostMessage(MercsShell.Message(MercsShell.LaunchSim), MercsShell.Message(MercsShell.Dock));
+            Run(player, 2);
+            Assert.Equal("con1scn1 -b=launch.scr", MercsHandoff.CmdLine);
+            Loaded(player);
+
+            Combat.MechOf(1).KillMech(0);
+            Ended(player, "MainMenu");
+            Run(player, 3);
+            // MercsHandoff.Read: the results taken, the debrief of a success up with the funds and the salvage to take.
+            Assert.Equal(MercsShell.Debrief, game.CurrentScreen);
+            Assert.Equal(2, game.Record.Results[16]);
+            Run(player, 60);
+            Assert.NotNull(ClassicScreenTests.Shown("THE DEPOT STANDS"));
+            Assert.NotNull(ClassicScreenTests.Shown("Funds: "));
+            Assert.NotNull(ClassicScreenTests.Shown("Plain button SALVAGE"));
+        }
     }
 }
