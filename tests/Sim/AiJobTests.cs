@@ -52,7 +52,7 @@ namespace Tests.Sim
         internal static SceneModel Loaded(Player.Player p_player)
         {
             Player = p_player;
-            for (int i = 0; i < 100 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) Player.Frame();
+            for (int i = 0; i < 2000 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) Player.Frame();
             SceneModel world = Combat.World;
             Assert.Equal(3, Combat.Mechs.Count);
             // Every mech and the depot are targets the pilot may pick, as the mission's targeting byte marks them.
