@@ -54,6 +54,7 @@ namespace Tests.Cockpit
             Assert.Equal(fuel, MechPilot.InfiniteJumpFuel);
             Assert.Equal(!lairdo, MechPilot.LairdoCheat);
             Assert.Equal(lairdo, Combat.Difficulty.HeatTracking);
+            MechPilot.LairdoCheat = lairdo;     // a static the next mission would start with
 
             // Dorcs starts the credits interlude.
             Enter(player, "dorcs");
