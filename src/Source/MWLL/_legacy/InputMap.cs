@@ -507,7 +507,8 @@ public static class InputMap {
       return;
     }
 
-    if (loaded && MissionEnd.Ended && Keyboard.current != null && Keyboard.current.spaceKey.wasPressedThisFrame)
+    if (loaded && MissionEnd.Ended && Keyboard.current != null && (Keyboard.current.spaceKey.wasPressedThisFrame
+        || (Keyboard.current.qKey.wasPressedThisFrame && Keyboard.current.ctrlKey.isPressed)))
       GameKeys.Run(79);
 
     if (!loaded || !KeysPerFrame) return;
