@@ -104,7 +104,7 @@ namespace Tests.Sim
         }
 
         [Fact]
-        public void ACadetScenarioLoadsAndQuittingItGoesBackToTraining()
+        public void ACadetScenarioIsWonAndCtrlQLeavesItForTraining()
         {
             using var folder = Classic();
             Player.Player player = AiJobTests.Boot(new string[0], () => ClassicScreenTests.ToClanHall("KERENSKY"));
@@ -113,10 +113,16 @@ namespace Tests.Sim
             Assert.StartsWith("tnw1SCN1 ", ClassicScreenTests.Launched());
             Loaded(player);
 
-            // The mission quit (as Ctrl-Q at its end quits it): the results written, training comes back.
-            MissionEnd.Quit();
-            Ended(player, "MainMenu");
-            Assert.NotNull(SimHandoff.MissionResults);
+            // The enemy destroyed, the mission is over: Ctrl-Q leaves at once, the results written.
+            Combat.MechOf(1).KillMech(0);
+            for (int i = 0; i < 300 && !MissionEnd.Ended; i++) player.Frame();
+            Assert.True(MissionEnd.Ended);
+            player.Apply("key LeftCtrl down");
+            player.Apply("key Q");
+            Run(player, 2);
+            player.Apply("key LeftCtrl up");
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.Equal(2, BitConverter.ToInt32(SimHandoff.MissionResults, 16));
             Run(player, 3);
             Assert.Equal(13, ClassicScreenTests.Screen);
         }
