@@ -27,7 +27,7 @@ namespace Tests.Sim
         private static void Loaded(Player.Player p_player)
         {
             Assert.Equal("World", SceneManager.GetActiveScene().name);
-            for (int i = 0; i < 300 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) p_player.Frame();
+            for (int i = 0; i < 2000 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) p_player.Frame();
             Assert.Equal(2, Combat.Mechs.Count);
         }
 
@@ -104,7 +104,7 @@ namespace Tests.Sim
         }
 
         [Fact]
-        public void ACadetScenarioLoadsAndQuittingItGoesBackToTraining()
+        public void ACadetScenarioIsWonAndCtrlQLeavesItForTraining()
         {
             using var folder = Classic();
             Player.Player player = AiJobTests.Boot(new string[0], () => ClassicScreenTests.ToClanHall("KERENSKY"));
@@ -113,10 +113,16 @@ namespace Tests.Sim
             Assert.StartsWith("tnw1SCN1 ", ClassicScreenTests.Launched());
             Loaded(player);
 
-            // The mission quit (as Ctrl-Q at its end quits it): the results written, training comes back.
-            MissionEnd.Quit();
-            Ended(player, "MainMenu");
-            Assert.NotNull(SimHandoff.MissionResults);
+            // The enemy destroyed, the mission is over: Ctrl-Q leaves at once, the results written.
+            Combat.MechOf(1).KillMech(0);
+            for (int i = 0; i < 300 && !MissionEnd.Ended; i++) player.Frame();
+            Assert.True(MissionEnd.Ended);
+            player.Apply("key LeftCtrl down");
+            player.Apply("key Q");
+            Run(player, 2);
+            player.Apply("key LeftCtrl up");
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.Equal(2, BitConverter.ToInt32(SimHandoff.MissionResults, 16));
             Run(player, 3);
             Assert.Equal(13, ClassicScreenTests.Screen);
         }
@@ -190,6 +196,44 @@ namespace Tests.Sim
             GblShellTests.Click(player, 40, 180, 10);
             Assert.True(GblShellTests.Shown("Next trial."));
             Assert.Equal(3, BitConverter.ToInt32(File.ReadAllBytes(GameFiles.PilotRoster), 16));
+        }
+
+        [Fact]
+        public void AnAcceptedMercenaryContractIsLaunchedWonAndItsResultsComeBack()
+        {
+            using var folder = new GameFolder(WorldWriter.Archive(
+                ("CAMP", MercsWriter.Campaign("", 100000, new[] { "CON1" }, new[] { "tbr00std" }, "")),
+                ("CON1", MercsWriter.Campaign("con1scn1", 200000, new string[0], new string[0], "GUARD THE DEPOT")),
+                ("CON1DBFS", MercsWriter.Briefing("THE DEPOT STANDS")))).Mercs();
+            Player.Player player = AiJobTests.Boot(new string[0], () => Boot(3));
+            Tests.Mercs.MercsCampaignTests.Register(player);
+            MercsGame game = MercsGame.Current;
+            ClassicScreenTests.Click(player, 120, 180);     // OFFICE, COMPUTER, CONTRACTS, ACCEPT
+            ClassicScreenTests.Click(player, 320, 200);
+            ClassicScreenTests.Click(player, 320, 147);
+            ClassicScreenTests.Click(player, 450, 450);
+            ClassicScreenTests.Click(player, 550, 450);     // the computer's EXIT, the office's, TAKE OFF
+            ClassicScreenTests.Click(player, 560, 450);
+            ClassicScreenTests.Click(player, 320, 375);
+            Assert.Equal("con1scn1", game.Scenario);
+            int funds = game.Funds;
+            // The player in the unit's mech, launched from the dock.
+            game.Pilots[0].Mech = game.Mechs[0].Id;
+            ShellMain.Instance.PostMessage(MercsShell.Message(MercsShell.LaunchSim), MercsShell.Message(MercsShell.Dock));
+            Run(player, 2);
+            Assert.Equal("con1scn1 -b=launch.scr", MercsHandoff.CmdLine);
+            Loaded(player);
+
+            Combat.MechOf(1).KillMech(0);
+            Ended(player, "MainMenu");
+            Run(player, 3);
+            // MercsHandoff.Read: the results taken, the debrief of a success up with the funds and the salvage to take.
+            Assert.Equal(MercsShell.Debrief, game.CurrentScreen);
+            Assert.Equal(2, game.Record.Results[16]);
+            Run(player, 60);
+            Assert.NotNull(ClassicScreenTests.Shown("THE DEPOT STANDS"));
+            Assert.NotNull(ClassicScreenTests.Shown("Funds: "));
+            Assert.NotNull(ClassicScreenTests.Shown("Plain button SALVAGE"));
         }
     }
 }
