@@ -6,8 +6,11 @@ namespace Tests.Sim
 {
     /// <summary>The rules the weapons' jobs rest on: shots' flight, lifetime and impacts, the effects they leave, and the
     /// weapon definitions' figures per edition.</summary>
-    public class WeaponsRulesTests
+    public class WeaponsRulesTests : IDisposable
     {
+        /// <summary>The steps the missions run by hand end with the test: the loop runs its own again.</summary>
+        public void Dispose() => SimLoop.Loading = false;
+
         /// <summary>A fresh sim with one shot shape of <paramref name="p_shotType"/> and one effect shape of each
         /// <paramref name="p_effectTypes"/>.</summary>
         internal static Player.Player Start(int p_shotType, params int[] p_effectTypes)
@@ -299,6 +302,18 @@ namespace Tests.Sim
             }
 
             Assert.Equal((front - damage, rear - damage), (torso.Armor[0], torso.Armor[1]));
+        }
+
+        [Fact]
+        public void ABuildsWeaponsAreNamedFromTheFullTableWhicheverGameRuns()
+        {
+            // The classic game knows only the Clan weapons; an Inner Sphere build from the lobby still reads by name.
+            MechWarriorGames.Current = MechWarriorGame.ThirtyFirstCentury;
+            Assert.Null(WeaponDef.Of(35).Name);
+            string text = NetCatalog.BuildText(WeaponsWriter.Mek(30, 20,
+                new WeaponsWriter.Weapon(23, 1, 4), new WeaponsWriter.Weapon(35, 2, 3, AmmoTons: 1)));
+            Assert.Contains("ER MLaser (C)<pos=55%>RA\n", text);
+            Assert.Contains("LRM 20 (IS)<pos=55%>LT<pos=75%>1 T (120)\n", text);
         }
     }
 }
