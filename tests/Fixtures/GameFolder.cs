@@ -23,6 +23,9 @@ namespace Tests.Fixtures
             prj.Write(Path.Combine(Game, "MW2.PRJ"));
             File.WriteAllText(Path.Combine(Data, "gamefolder.txt"), (chosen ?? Game) + "\n");
             Environment.SetEnvironmentVariable("MW2RT_DATA", Data);
+            // A fresh start plays the classic game until the shell chooses another: files written before the Player
+            // boots go in its folder (GameFiles.PersistentFolder), not in the folder of the game a previous test chose.
+            MechWarriorGames.Current = MechWarriorGame.ThirtyFirstCentury;
         }
 
         /// <summary>The archive most tests read: two 8-bit cels, two shapes, two sounds, the MEK TestMEK

@@ -11,12 +11,8 @@ namespace Tests.Sim
     /// The World scene's jobs from the Player's start: a mission launched from a shell, loaded by the World scene,
     /// played through the Player's input lines until it ends, and the shell back at the screen that launched it.
     /// </summary>
-    public class WorldJobTests : IDisposable
+    public class WorldJobTests
     {
-        /// <summary>The game chosen goes back to the classic one, as the next boot would have it: a test that writes its
-        /// files before it boots would otherwise write them in the last game's folder (GameFiles.PersistentFolder).</summary>
-        public void Dispose() => MechWarriorGames.Current = MechWarriorGame.ThirtyFirstCentury;
-
         /// <summary>The classic shell's folder with the duel in its archive.</summary>
         private static GameFolder Classic()
         {
