@@ -142,20 +142,23 @@ namespace Tests.Sim
         }
 
         [Fact]
-        public void ACommandLineRunPlaysTheMissionItNames()
+        public void ACommandLineRunPlaysTheMissionItNamesAndQuitsAtItsEnd()
         {
             using var folder = new GameFolder(WorldWriter.Archive());
+            // Powered up, the pilot self-destructs (Ctrl-D): the mech lost, the mission is over and the run ends.
+            string script = Path.Combine(folder.Root, "input.txt");
+            File.WriteAllLines(script, new[] { "1500 key LeftCtrl down", "1500 key D down", "1510 key D up", "1510 key LeftCtrl up" });
             string before = Environment.CurrentDirectory;
             Environment.CurrentDirectory = folder.Root;
             try
             {
-                var (code, errors) = RunPlayer(folder, "--scene", "World", "--frames", "2000", MissionWriter.Mission);
+                var (code, errors) = RunPlayer(folder, "--scene", "World", "--input", script, "--frames", "6000", MissionWriter.Mission);
                 Assert.Equal(0, code);
                 Assert.DoesNotContain("Exception", errors);
-                // The mission named on the command line loaded and its cockpit's HUD came up.
-                Assert.Contains("HudPage", errors);
             }
             finally { Environment.CurrentDirectory = before; }
+            // A command-line run leaves its career record in the working folder when the mission's end quits it.
+            Assert.True(File.Exists(Path.Combine(folder.Root, "MW2CAR.CFG")));
         }
 
         [Fact]
