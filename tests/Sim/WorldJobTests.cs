@@ -162,14 +162,13 @@ namespace Tests.Sim
         }
 
         [Fact]
-        public void AMissionWhoseFilesAreMissingShowsItsErrorAndGoesBack()
+        public void AMissionWhoseFilesAreMissingIsReportedWithoutACrash()
         {
             using var folder = Classic();
             MissionWriter.Archive().Write(Path.Combine(folder.Game, "MW2.PRJ"));
-            Player.Player player = null;
             List<string> logged = Logged(() =>
             {
-                player = AiJobTests.Boot(new string[0], () => Boot(2));
+                Player.Player player = AiJobTests.Boot(new string[0], () => Boot(2));
                 ClassicScreenTests.Shell.QuickTips = false;
                 ClassicScreenTests.Click(player, 320, 350);
                 ClassicScreenTests.Click(player, 300, 80);
@@ -177,7 +176,9 @@ namespace Tests.Sim
                 Run(player, 300);
             });
             Assert.DoesNotContain(logged, l => l.StartsWith("Exception"));
-            Assert.Contains(logged, l => l.Contains("chedscn1"));
+            SceneModel world = UnityEngine.Object.FindObjectOfType<SceneModel>();
+            Assert.Equal(new[] { "The mission chedscn1 isn't in the archive or the game folder." }, world.Problems);
+            Assert.Empty(Combat.Mechs);
         }
 
         [Fact]
