@@ -239,5 +239,23 @@ namespace Tests.Sim
             Assert.NotNull(ClassicScreenTests.Shown("Funds: "));
             Assert.NotNull(ClassicScreenTests.Shown("Plain button SALVAGE"));
         }
+
+        [Fact]
+        public void TheInMissionMenusAbortEjectsThePilotAndEndsTheMission()
+        {
+            using var folder = Classic();
+            Player.Player player = TrialsLaunched();
+            PoweredUp(player);
+            // Esc: the main menu; Abort Mission, then its Accept.
+            Tests.Cockpit.CockpitJobTests.Press(player, "Escape");
+            Run(player, 12);
+            Tests.Cockpit.CockpitJobTests.Press(player, "Enter");
+            Tests.Cockpit.CockpitJobTests.Press(player, "DownArrow");
+            Tests.Cockpit.CockpitJobTests.Press(player, "Enter");
+            Ended(player, "MainMenu");
+            Assert.True(Debris.LocalMechLost);
+            Run(player, 3);
+            Assert.Equal(9, ClassicScreenTests.Screen);
+        }
     }
 }
