@@ -142,31 +142,33 @@ namespace Tests.Sim
         }
 
         [Fact]
-        public void ACommandLineRunPlaysTheMissionItNames()
+        public void ACommandLineRunPlaysTheMissionItNamesAndQuitsAtItsEnd()
         {
             using var folder = new GameFolder(WorldWriter.Archive());
+            // Powered up, the pilot self-destructs (Ctrl-D): the mech lost, the mission is over and the run ends.
+            string script = Path.Combine(folder.Root, "input.txt");
+            File.WriteAllLines(script, new[] { "1500 key LeftCtrl down", "1500 key D down", "1510 key D up", "1510 key LeftCtrl up" });
             string before = Environment.CurrentDirectory;
             Environment.CurrentDirectory = folder.Root;
             try
             {
-                var (code, errors) = RunPlayer(folder, "--scene", "World", "--frames", "2000", MissionWriter.Mission);
+                var (code, errors) = RunPlayer(folder, "--scene", "World", "--input", script, "--frames", "6000", MissionWriter.Mission);
                 Assert.Equal(0, code);
                 Assert.DoesNotContain("Exception", errors);
-                // The mission named on the command line loaded and its cockpit's HUD came up.
-                Assert.Contains("HudPage", errors);
             }
             finally { Environment.CurrentDirectory = before; }
+            // A command-line run leaves its career record in the working folder when the mission's end quits it.
+            Assert.True(File.Exists(Path.Combine(folder.Root, "MW2CAR.CFG")));
         }
 
         [Fact]
-        public void AMissionWhoseFilesAreMissingShowsItsErrorAndGoesBack()
+        public void AMissionWhoseFilesAreMissingIsReportedWithoutACrash()
         {
             using var folder = Classic();
             MissionWriter.Archive().Write(Path.Combine(folder.Game, "MW2.PRJ"));
-            Player.Player player = null;
             List<string> logged = Logged(() =>
             {
-                player = AiJobTests.Boot(new string[0], () => Boot(2));
+                Player.Player player = AiJobTests.Boot(new string[0], () => Boot(2));
                 ClassicScreenTests.Shell.QuickTips = false;
                 ClassicScreenTests.Click(player, 320, 350);
                 ClassicScreenTests.Click(player, 300, 80);
@@ -174,7 +176,9 @@ namespace Tests.Sim
                 Run(player, 300);
             });
             Assert.DoesNotContain(logged, l => l.StartsWith("Exception"));
-            Assert.Contains(logged, l => l.Contains("chedscn1"));
+            SceneModel world = UnityEngine.Object.FindObjectOfType<SceneModel>();
+            Assert.Equal(new[] { "The mission chedscn1 isn't in the archive or the game folder." }, world.Problems);
+            Assert.Empty(Combat.Mechs);
         }
 
         [Fact]
@@ -234,6 +238,24 @@ namespace Tests.Sim
             Assert.NotNull(ClassicScreenTests.Shown("THE DEPOT STANDS"));
             Assert.NotNull(ClassicScreenTests.Shown("Funds: "));
             Assert.NotNull(ClassicScreenTests.Shown("Plain button SALVAGE"));
+        }
+
+        [Fact]
+        public void TheInMissionMenusAbortEjectsThePilotAndEndsTheMission()
+        {
+            using var folder = Classic();
+            Player.Player player = TrialsLaunched();
+            PoweredUp(player);
+            // Esc: the main menu; Abort Mission, then its Accept.
+            Tests.Cockpit.CockpitJobTests.Press(player, "Escape");
+            Run(player, 12);
+            Tests.Cockpit.CockpitJobTests.Press(player, "Enter");
+            Tests.Cockpit.CockpitJobTests.Press(player, "DownArrow");
+            Tests.Cockpit.CockpitJobTests.Press(player, "Enter");
+            Ended(player, "MainMenu");
+            Assert.True(Debris.LocalMechLost);
+            Run(player, 3);
+            Assert.Equal(9, ClassicScreenTests.Screen);
         }
     }
 }
