@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using Tests.Fixtures;
 using Tests.Shell;
@@ -21,19 +20,17 @@ namespace Tests.Cockpit
         /// run until loaded: the load waits on a thread-pool task, so the frames give it real time.</summary>
         internal static Player.Player World()
         {
-            File.WriteAllBytes(GameFiles.SimFile("mw2prm.cfg"),
-                GameData.Cat(new byte[576], Encoding.ASCII.GetBytes(MissionWriter.Mission), new byte[SimHandoff.Size - 576 - MissionWriter.Mission.Length]));
-            FieldInfo arguments = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
-            object real = arguments.GetValue(null);
-            arguments.SetValue(null, new[] { "Player" });
-            Player.Player player;
-            try { player = Tests.Data.ToolSceneTests.Boot("--scene", "World"); }
-            finally { arguments.SetValue(null, real); }
-            for (int i = 0; i < 2000 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++)
+            // Written once the Player has booted: where it goes follows the game and edition the boot starts on.
+            Player.Player player = Tests.Sim.AiJobTests.Boot(new string[0], () =>
             {
-                Thread.Sleep(1);
-                player.Frame();
-            }
+                Player.Player booted = global::Player.Player.Parse(new[] { "--scene", "World" });
+                booted.Boot();
+                File.WriteAllBytes(GameFiles.SimFile("mw2prm.cfg"),
+                    GameData.Cat(new byte[576], Encoding.ASCII.GetBytes(MissionWriter.Mission), new byte[SimHandoff.Size - 576 - MissionWriter.Mission.Length]));
+                booted.Frame();
+                return booted;
+            });
+            RunUntil(player, () => !SimLoop.Loading && Combat.Mechs.Count > 0);
             Run(player, 2);
             return player;
         }

@@ -31,6 +31,18 @@ namespace Tests.Shell
             for (int i = 0; i < frames; i++) player.Frame();
         }
 
+        /// <summary>Frames until <paramref name="done"/> holds, for a minute at most: a scene's load budgets wall-clock
+        /// time per frame and waits on thread-pool tasks, while the Player's frames take no time of their own.</summary>
+        internal static void RunUntil(Player.Player player, Func<bool> done)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (!done() && clock.Elapsed.TotalSeconds < 60)
+            {
+                Thread.Sleep(1);
+                player.Frame();
+            }
+        }
+
         /// <summary>The messages logged while it runs.</summary>
         internal static List<string> Logged(Action run)
         {

@@ -52,7 +52,7 @@ namespace Tests.Sim
         internal static SceneModel Loaded(Player.Player p_player)
         {
             Player = p_player;
-            for (int i = 0; i < 2000 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) Player.Frame();
+            Tests.Shell.ShellStartTests.RunUntil(Player, () => !SimLoop.Loading && Combat.Mechs.Count > 0);
             SceneModel world = Combat.World;
             Assert.Equal(3, Combat.Mechs.Count);
             return world;

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Tests.Fixtures;
 
 namespace Tests.Sim
@@ -16,27 +15,25 @@ namespace Tests.Sim
         public MechFlight(PrjWriter p_archive = null, byte[] p_mek = null, byte[] p_difficulty = null, bool p_powerUp = true)
         {
             Folder = new GameFolder(p_archive ?? MissionWriter.Archive());
-            if (p_mek != null)
+            // Written once the Player has booted: where they go follows the game and edition the boot starts on.
+            Player = AiJobTests.Boot(new[] { MissionWriter.Mission }, () =>
             {
-                Directory.CreateDirectory(GameFiles.MekFolder);
-                File.WriteAllBytes(Path.Combine(GameFiles.MekFolder, "TBR00STD.MEK"), p_mek);
-            }
-            if (p_difficulty != null)
-            {
-                File.WriteAllBytes(GameFiles.SimFile("mw2dif.cfg"), p_difficulty);
-            }
-            FieldInfo line = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
-            object before = line.GetValue(null);
-            line.SetValue(null, new[] { "Player", MissionWriter.Mission });
-            try
-            {
-                Player = Tests.Data.ToolSceneTests.Boot("--scene", "World");
-            }
-            finally
-            {
-                line.SetValue(null, before);
-            }
-            Until(() => Combat.LocalMech != null && !SimLoop.Loading, 600);
+                Player.Player booted = global::Player.Player.Parse(new[] { "--scene", "World" });
+                booted.Boot();
+                if (p_mek != null)
+                {
+                    Directory.CreateDirectory(GameFiles.MekFolder);
+                    File.WriteAllBytes(Path.Combine(GameFiles.MekFolder, "TBR00STD.MEK"), p_mek);
+                }
+                if (p_difficulty != null)
+                {
+                    File.WriteAllBytes(GameFiles.SimFile("mw2dif.cfg"), p_difficulty);
+                }
+                booted.Frame();
+                return booted;
+            });
+            Tests.Shell.ShellStartTests.RunUntil(Player, () => Combat.LocalMech != null && !SimLoop.Loading);
+            Until(() => Combat.LocalMech != null && !SimLoop.Loading, 0);
             if (p_powerUp)
             {
                 Until(() => Mech.PowerState == 2, 1200);

@@ -83,6 +83,7 @@ namespace Tests.Sim
                 Star((0, 0, "wedge")),
                 Navp(0, 0, 0, 0, 0, "HOME"),
                 Incl(-2, "userstar"))));
+            MissionJobTests.Boot("--scene", "WorldViewer");   // the sim folder follows the game the Player starts on
             File.WriteAllBytes(GameFiles.SimFile("userstar.bwd"), GameData.Bwd(
                 Gps(0, true, 0, "TIMBRWLF", "TBR00STD", "Loose", 1, 2)));
             SceneModel world = Build(folder, "LOOSSCN1");

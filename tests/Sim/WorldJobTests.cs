@@ -27,7 +27,7 @@ namespace Tests.Sim
         private static void Loaded(Player.Player p_player)
         {
             Assert.Equal("World", SceneManager.GetActiveScene().name);
-            for (int i = 0; i < 300 && (SimLoop.Loading || Combat.Mechs.Count == 0); i++) p_player.Frame();
+            RunUntil(p_player, () => !SimLoop.Loading && Combat.Mechs.Count > 0);
             Assert.Equal(2, Combat.Mechs.Count);
         }
 
