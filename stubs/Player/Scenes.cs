@@ -86,7 +86,8 @@ namespace Player
         }
 
         /// <summary>The legacy loaders' prefabs under Resources/Prefabs, once: MeshLoader (a part: ObjectParams
-        /// and UseMesh) and MechLoader (a mech's root: MechLoad, making its parts from MeshLoader).</summary>
+        /// and UseMesh) and MechLoader (a mech's root: MechLoad, making its parts from MeshLoader); the prototype's
+        /// explosion, whose art is not here, a blank object.</summary>
         private static void LegacyPrefabs()
         {
             if (Resources.Load<GameObject>("Prefabs/MechLoader") != null) return;
@@ -99,6 +100,7 @@ namespace Player
             typeof(MechLoad).GetField("prefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(load, mesh);
             Resources.Assets["Prefabs/MeshLoader"] = mesh;
             Resources.Assets["Prefabs/MechLoader"] = mech;
+            Resources.Assets["Prefabs/Effects/BigExplosionEffect"] = GameObject.Asset("BigExplosionEffect");
         }
 
         /// <summary>The main camera, tagged as Unity's scenes tag it.</summary>

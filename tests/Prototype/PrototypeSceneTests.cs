@@ -109,8 +109,9 @@ namespace Tests.Prototype
             Player.Player player = Boot(1, "--scene", "Briefing");
             Click(player, 560, 20);
             Run(player, 5);
-            // The depot destroyed: it leaves the tracker's registry, as its damage tracker takes it out.
-            GameObject.Find("SceneLoader").GetComponent<MissionTracker>().entityRegistry["tgt.bwd"].Remove(GameObject.Find("DEPOT"));
+            // The depot destroyed through its damage tracker: it leaves the tracker's registry.
+            GameObject depot = GameObject.Find("DEPOT");
+            depot.GetComponent<GameThingDamageTracker>().Damage(depot.GetComponent<GameThingParams>().Health + 1, depot.transform.position, depot.transform, null);
             Run(player, 3);
             Assert.Equal("Debriefing", SceneManager.GetActiveScene().name);
             Assert.Equal("WELL DONE <color=green>BEGIN</color>\n<color=green>DESTROY THE DEPOT</color>\n", Text.text.TrimEnd('\0'));
