@@ -118,6 +118,7 @@ public static class ControlBindings
         Game("satellite_view", GameKeys.SatelliteView, Key.F5), Game("ordinance_view", GameKeys.OrdinanceView, Key.F6),
         Game("next_player", GameKeys.NextPlayer, Key.F7), Game("previous_player", GameKeys.PreviousPlayer, Key.F7, ModShift),
         Game("own_player", GameKeys.OwnPlayer, Key.F8),
+        Game("systems_status", GameKeys.SystemsStatus, Key.F9), Game("command_computer", GameKeys.CommandComputer, Key.F10),
     };
 
     private static Action Axis(string p_id, string p_sink)

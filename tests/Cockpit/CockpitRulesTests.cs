@@ -50,8 +50,11 @@ namespace Tests.Cockpit
         {
             using var folder = new GameFolder(CockpitJobTests.Archive());
             Player.Player player = CockpitJobTests.World();
-            SimMenus.ToggleMenu(5);
+            player.Apply("key F9 down");
+            Run(player, 12);
+            player.Apply("key F9 up");
             Run(player, 2);
+            Assert.Equal(1, SimMenus.GetMenuSlotState(5));
             CockpitJobTests.Press(player, "Digit1", "Digit2");
             Assert.True(SystemSettings.InfraredOn);
             Assert.True(SystemSettings.EnhancedVisionOn);

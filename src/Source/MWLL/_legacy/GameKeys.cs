@@ -20,6 +20,10 @@ public static class GameKeys {
   public const int DropView = 12;
   public const int SatelliteView = 13;
   public const int AutoEject = 14;
+
+  //  The in-mission menus the keyboard opens: Systems Status and the Command Computer (SimMenus' ids 5 and 1).
+  public const int SystemsStatus = 15;
+  public const int CommandComputer = 16;
   public const int OrdinanceView = 19;
   public const int NextPlayer = 21;
   public const int PreviousPlayer = 22;
@@ -75,6 +79,9 @@ public static class GameKeys {
       case NextPlayer: CockpitCamera.CycleTrackedPlayer(true, false); break;
       case PreviousPlayer: CockpitCamera.CycleTrackedPlayer(false, false); break;
       case OwnPlayer: CockpitCamera.CycleTrackedPlayer(false, true); break;
+
+      case SystemsStatus: SimMenus.ToggleMenu(5); break;
+      case CommandComputer: SimMenus.ToggleMenu(1); break;
 
       case MissionOver:
         if (MissionEnd.Ended) MissionEnd.Quit();
