@@ -23,7 +23,7 @@ namespace Tests.Net
                     Assert.True(Lockstep.IsRecording);
                     for (int frame = 0; frame < 60; frame++) AiJobTests.Player.Frame();
                     Assert.True(Lockstep.StartSelfTest());
-                    for (int frame = 0; frame < 3000 && Lockstep.Current != Lockstep.Mode.Off; frame++) AiJobTests.Player.Frame();
+                    RunUntil(AiJobTests.Player, () => Lockstep.Current == Lockstep.Mode.Off);
                 });
 
                 Assert.Equal(Lockstep.Mode.Off, Lockstep.Current);

@@ -23,12 +23,7 @@ namespace Tests.Net
         /// <summary>Runs the Player's frames, the other lobby polled between them, until <paramref name="done"/>.</summary>
         private static void Until(Player.Player player, LobbyThread other, Func<bool> done)
         {
-            for (int frame = 0; frame < 600 && !done(); frame++)
-            {
-                player.Frame();
-                other.Do(other.Lobby.Poll);
-                Thread.Sleep(2);
-            }
+            RunUntil(player, done, () => other.Do(other.Lobby.Poll));
             Assert.True(done());
         }
 

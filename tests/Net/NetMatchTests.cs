@@ -117,11 +117,7 @@ namespace Tests.Net
                 try
                 {
                     Launch(server);
-                    for (int frame = 0; frame < 200 && Combat.Mechs.Count(m => m != null) < 2; frame++)
-                    {
-                        player.Frame();
-                        Poll();
-                    }
+                    Tests.Shell.ShellStartTests.RunUntil(player, () => Combat.Mechs.Count(m => m != null) >= 2, Poll);
                     Assert.Equal(2, Combat.Mechs.Count(m => m != null));
                     Assert.Equal("ALPHA", Combat.PlayerOf(Combat.LocalPlayerId).Name.Trim());
                     Assert.NotNull(UnityEngine.Object.FindObjectOfType<SoccerMatch>());

@@ -32,14 +32,16 @@ namespace Tests.Shell
         }
 
         /// <summary>Frames until <paramref name="done"/> holds, for a minute at most: a scene's load budgets wall-clock
-        /// time per frame and waits on thread-pool tasks, while the Player's frames take no time of their own.</summary>
-        internal static void RunUntil(Player.Player player, Func<bool> done)
+        /// time per frame and waits on thread-pool tasks, and the network on other threads, while the Player's frames
+        /// take no time of their own. <paramref name="between"/> runs after each frame.</summary>
+        internal static void RunUntil(Player.Player player, Func<bool> done, Action between = null)
         {
             Stopwatch clock = Stopwatch.StartNew();
             while (!done() && clock.Elapsed.TotalSeconds < 60)
             {
                 Thread.Sleep(1);
                 player.Frame();
+                between?.Invoke();
             }
         }
 
