@@ -145,14 +145,15 @@ namespace Tests.Sim
         public void ACommandLineRunPlaysTheMissionItNamesAndQuitsAtItsEnd()
         {
             using var folder = new GameFolder(WorldWriter.Archive());
-            // Powered up, the pilot self-destructs (Ctrl-D): the mech lost, the mission is over and the run ends.
+            // Powered up, the pilot self-destructs (Ctrl-D): the mech lost, the mission is over and the run ends. The
+            // frames keep to the wall clock, so the load (a thread-pool task, 8 ms a frame) is done long before frame 1500.
             string script = Path.Combine(folder.Root, "input.txt");
             File.WriteAllLines(script, new[] { "1500 key LeftCtrl down", "1500 key D down", "1510 key D up", "1510 key LeftCtrl up" });
             string before = Environment.CurrentDirectory;
             Environment.CurrentDirectory = folder.Root;
             try
             {
-                var (code, errors) = RunPlayer(folder, "--scene", "World", "--input", script, "--frames", "6000", MissionWriter.Mission);
+                var (code, errors) = RunPlayer(folder, "--scene", "World", "--realtime", "--input", script, "--frames", "6000", MissionWriter.Mission);
                 Assert.Equal(0, code);
                 Assert.DoesNotContain("Exception", errors);
             }
