@@ -861,6 +861,7 @@ public static class Effects
                                     }
 
                                     Combat.World?.DamageThingsInRadius(l_effect.Owner, l_effect.Position, l_damageRadius, l_info.DamageRateFx);
+                                    SoccerMatch.SplashBall(l_effect.Position, l_damageRadius, l_info.DamageRateFx);
                                 Debris.DamageChunksInRadius(l_effect.Position, l_damageRadius, l_info.DamageRateFx);
                             }
                         }
@@ -872,6 +873,7 @@ public static class Effects
                                     MechPilot.DamageMechsInRadius(l_effect.Owner, l_effect.Position, l_radius, 256);
 
                                 Combat.World?.DamageThingsInRadius(l_effect.Owner, l_effect.Position, l_radius, 256);
+                                SoccerMatch.SplashBall(l_effect.Position, l_radius, 256);
                                 Debris.DamageChunksInRadius(l_effect.Position, l_radius, 256L);
                             }
                         }
