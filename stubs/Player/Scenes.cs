@@ -87,7 +87,8 @@ namespace Player
 
         /// <summary>The legacy loaders' prefabs under Resources/Prefabs, once: MeshLoader (a part: ObjectParams
         /// and UseMesh) and MechLoader (a mech's root: MechLoad, making its parts from MeshLoader); the prototype's
-        /// explosion, whose art is not here, a blank object.</summary>
+        /// explosion, whose art is not here, a blank object; the soccer announcer's cues (Resources/Soccer), a second
+        /// of silence each.</summary>
         private static void LegacyPrefabs()
         {
             if (Resources.Load<GameObject>("Prefabs/MechLoader") != null) return;
@@ -101,6 +102,8 @@ namespace Player
             Resources.Assets["Prefabs/MeshLoader"] = mesh;
             Resources.Assets["Prefabs/MechLoader"] = mech;
             Resources.Assets["Prefabs/Effects/BigExplosionEffect"] = GameObject.Asset("BigExplosionEffect");
+            foreach (string cue in new[] { "GameBeginsIn", "1", "2", "3", "4", "5", "Begin", "Resetting", "TeamA_Scores", "TeamB_Scores" })
+                Resources.Assets["Soccer/" + cue] = AudioClip.Create(cue, 22050, 1, 22050, false);
         }
 
         /// <summary>The main camera, tagged as Unity's scenes tag it.</summary>

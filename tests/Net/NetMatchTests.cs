@@ -7,7 +7,7 @@ namespace Tests.Net
 {
     /// <summary>A network match launched from the lobby: the lobby's map read with a mech for each slot, built from
     /// the star files NetHandoff writes for the match; the joiner is a second lobby on a thread of its own.</summary>
-    public class NetMatchTests
+    public partial class NetMatchTests
     {
         private readonly int Port = LobbyThread.FreePort();
 
