@@ -479,6 +479,9 @@ public sealed class ShellMain : MonoBehaviour
             case ShellContextMenu.Audio:
                 AudioDialog.Open();
                 break;
+            case ShellContextMenu.MoviePlayback:
+                MovieDialog.Open();
+                break;
             case ShellContextMenu.QuickTips:
                 QuickTips = !QuickTips;
                 WindowMenu.SetChecked(id, QuickTips);
