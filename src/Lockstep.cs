@@ -211,6 +211,7 @@ public static class Lockstep
                 break;
 
             case Mode.Replay:
+                if (!Running) { SimClock.FollowSteps(); break; }   // its world isn't loaded yet (BeginReplay)
                 if (s_movie) { MovieFrame(ref k); break; }
 
                 s_replayClock.Restart();
@@ -454,6 +455,7 @@ public static class Lockstep
     {
         Current = Mode.Replay;
         Headless = s_pass == 2;            // the second pass runs with the render side off
+        Running = false;                   // the recorded world is still here until the scene changes
         s_replayIndex = 0;
         s_firstDiverged = -1;
         s_detailLogged = false;

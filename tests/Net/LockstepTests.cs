@@ -28,11 +28,12 @@ namespace Tests.Net
 
                 Assert.Equal(Lockstep.Mode.Off, Lockstep.Current);
                 Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "lockstep", "last.lsr")));
-                // Both passes ran and the self-test reported; the replay with the render side off comes to the
-                // recording's checksums at every step.
+                // Both passes ran and the self-test reported; each replay, with the render side on and off, comes to
+                // the recording's checksums at every step.
                 Assert.Contains(logged, line => line.Contains("Lockstep self-test: pass 1 (render side on)"));
+                Assert.Contains(logged, line => line.Contains("Lockstep self-test pass 1:") && line.Contains("no divergence"));
                 Assert.Contains(logged, line => line.Contains("Lockstep self-test pass 2:") && line.Contains("no divergence"));
-                Assert.Contains(logged, line => line.Contains("Lockstep self-test done: ") && line.Contains("pass 2: clean"));
+                Assert.Contains(logged, line => line.Contains("Lockstep self-test done: pass 1: clean; pass 2: clean"));
                 Assert.Single(Directory.GetFiles(Lockstep.MovieFolder, "*" + Lockstep.MovieExtension));
             }
             finally
