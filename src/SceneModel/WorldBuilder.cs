@@ -246,6 +246,7 @@ public static class WorldBuilder
         int heading = 0;
         Transform block = p_root;
         List<BwdRecord> objects = new List<BwdRecord>();
+        List<BwdRecord> booyows = new List<BwdRecord>();
         int slot = 0, lastTeam = -1;
         foreach (BwdRecord record in p_records)
         {
@@ -296,6 +297,10 @@ public static class WorldBuilder
                         Name = record.Text(32),
                     });
                     break;
+                case "BTHG":
+                case "XPLO":
+                    booyows.Add(record);
+                    break;
                 case "GPS":
                     int team = record.Data[record.Offset + 12];
                     slot = team == lastTeam ? slot + 1 : 0;
@@ -342,6 +347,7 @@ public static class WorldBuilder
             }
         }
         AddObjects(p_world, p_prj, objects, block, p_world.Blocks.Count - 1);
+        AddBooyows(p_world, p_prj, booyows);
         if (p_world.TeamSides.Count == 0)
         {
             // A world without stars: the player's team against every other.
@@ -398,6 +404,42 @@ public static class WorldBuilder
             if (wreck != null && wreck != thing.Object)
             {
                 wreck.gameObject.SetActive(false);
+            }
+        }
+    }
+
+    /// <summary>
+    /// BTHG and XPLO records, in file order (the shots' and the explosions' slot order): the shape of a shot
+    /// (BTHG: the object id at 8, the shot type at 10) or of an explosion (XPLO: the object id at 8, the
+    /// animation at 10, the effect type at 12), an OBJ built in the world. The layout is this project's own
+    /// reading: no code of the game reads these records. Their objects are no statics of the world: they
+    /// neither collide nor stand as ground; the shots and effects build their shapes from them.
+    /// </summary>
+    private static void AddBooyows(SceneModel p_world, PrjFile p_prj, List<BwdRecord> p_records)
+    {
+        bool is3Dfx = MWArchive.Instance.Version == MWArchive.ArchiveVersion.MW_3DFX;
+        Dictionary<int, SceneModel.StaticEntry> byId = new Dictionary<int, SceneModel.StaticEntry>();
+        foreach (SceneModel.StaticEntry entry in p_world.Statics)
+        {
+            byId.TryAdd(entry.Node.GetComponent<ObjectParams>().objID, entry);
+        }
+        foreach (BwdRecord record in p_records)
+        {
+            byId.TryGetValue(record.S16(8), out SceneModel.StaticEntry entry);
+            WtbShape shape = entry != null && entry.Resource > 0 && p_prj != null
+                ? WtbShape.Read(PrjCache.Resource(p_prj, "POLY", entry.Resource), is3Dfx) : null;
+            if (entry != null)
+            {
+                p_world.Statics.Remove(entry);
+                ShapeCollision.Disable(entry.Shape);
+            }
+            if (record.Tag == "BTHG")
+            {
+                Shots.AddBooyowThing(entry?.Node, shape, Vector3.one, Vector3.zero, record.S16(10));
+            }
+            else
+            {
+                Effects.AddXplode(entry?.Node, shape, Vector3.one, Vector3.zero, record.S16(10), record.S16(12));
             }
         }
     }

@@ -56,6 +56,20 @@ namespace Tests.Fixtures
             ("GT", GameData.Cat(GameData.Shorts((short)obj, (short)wreck, (short)team), new byte[10],
                 GameData.Shorts((short)health, 0), GameData.Ints(0), GameData.Text(name, 22), GameData.Text("", 22)));
 
+        /// <summary>A shot's shape (booyow thing): the object holding it and the shot type its slot serves; slots go in
+        /// record order.</summary>
+        public static (string tag, byte[] body) Bthg(int obj, int shotType) => ("BTHG", GameData.Shorts((short)obj, (short)shotType));
+
+        /// <summary>An explosion's shape: the object holding it, its animation (-1 for none) and its effect type.</summary>
+        public static (string tag, byte[] body) Xplo(int obj, int animation, int effectType) =>
+            ("XPLO", GameData.Shorts((short)obj, (short)animation, (short)effectType));
+
+        /// <summary>The shapes of shots and explosions of the given types: each an object of its own (from id 100, the
+        /// triangle, without collision) and its BTHG or XPLO record.</summary>
+        public static (string tag, byte[] body)[] Booyows(int[] shotTypes, int[] effectTypes) =>
+            shotTypes.SelectMany((t, i) => new[] { Obj(100 + i, -1, 4, 1), Bthg(100 + i, t) })
+                .Concat(effectTypes.SelectMany((t, i) => new[] { Obj(200 + i, -1, 4, 1), Xplo(200 + i, -1, t) })).ToArray();
+
         /// <summary>One objective of an MTBL: its action bits (BWDMtbl.Actions), its target's class (0x100 a nav, 0x200 a mech, 0x400 a thing, 0 any), the name of its target,
         /// its description, the mission second it must be done by (-1 for none), its priority and whether it is critical.</summary>
         public sealed record Objective(int Action, int Type, string Target, string Description, int Time = -1, int Priority = 1, bool Critical = true);

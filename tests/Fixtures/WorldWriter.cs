@@ -14,9 +14,10 @@ namespace Tests.Fixtures
 
         /// <summary>
         /// A duel on flat ground: the player's Timber Wolf on nav Alpha facing the enemy's, 120 m off on nav Bravo,
-        /// and the player's one objective, to destroy it.
+        /// and the player's one objective, to destroy it; the shapes of the lasers' shots (type 2), their impacts (2) and
+        /// a mech's wreck blast (13).
         /// </summary>
-        public static byte[] Duel() => GameData.Bwd(
+        public static byte[] Duel() => GameData.Bwd(new[] {
             ("PALG", GameData.Shorts(Enumerable.Repeat((short)1, 20).ToArray())),
             Incl(-1, "TESTMAP1"),
             Star((0, 0, "wedge"), (1, 1, "wedge")),
@@ -28,7 +29,8 @@ namespace Tests.Fixtures
             Endb(),
             Gps(0, true, 0, "TIMBRWLF", "TBR00STD", "Player", 1, 2, 3, 800, 1, 800, 2),
             Gps(1, true, 2, "TIMBRWLF", "TBR00STD", "Enemy", 1, 2, 1, 600, 1, 600, 1),
-            Mtbl(0, -1, new Objective(1 << 1, 0x200, "Enemy", "Destroy the enemy")));
+            Mtbl(0, -1, new Objective(1 << 1, 0x200, "Enemy", "Destroy the enemy")) }
+            .Concat(Booyows(new[] { 2 }, new[] { 2, 13 })).ToArray());
 
         /// <summary>The mission archive with the duel under its own name and the shells' names, the Trials' briefing
         /// for Cheddar, and the shell's own BWDs given.</summary>

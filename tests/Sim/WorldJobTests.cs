@@ -58,17 +58,28 @@ namespace Tests.Sim
             Loaded(player);
             MechPilot pilot = PoweredUp(player), enemy = Combat.MechOf(1);
 
-            // Throttle up and turn: the mech walks off its nav point and turns.
+            // Turned right and back to face the enemy, then throttled up and down: the mech walks off its nav point
+            // towards the enemy.
             int heading = pilot.HeadingFixed;
-            player.Apply("key W down");
             player.Apply("key D down");
             Run(player, 30);
             player.Apply("key D up");
-            player.Apply("key W up");
-            Run(player, 30);
-            Assert.True(pilot.SpeedValue > 0);
-            Assert.True(Vector3.Distance(pilot.ObjectPosition, new Vector3(1000, 900, 2000)) > 100);
+            Run(player, 10);
             Assert.NotEqual(heading, pilot.HeadingFixed);
+            player.Apply("key A down");
+            Run(player, 30);
+            player.Apply("key A up");
+            Run(player, 10);
+            player.Apply("key W down");
+            Run(player, 30);
+            player.Apply("key W up");
+            Run(player, 10);
+            Assert.True(pilot.SpeedValue > 0);
+            player.Apply("key S down");
+            Run(player, 30);
+            player.Apply("key S up");
+            Run(player, 30);
+            Assert.True(Vector3.Distance(pilot.ObjectPosition, new Vector3(1000, 900, 2000)) > 100);
 
             // The nearest enemy targeted, the laser fired: it recycles.
             player.Apply("key E");
@@ -81,9 +92,12 @@ namespace Tests.Sim
             Assert.Equal(1, Combat.Career.TeamShotsFired);
             Assert.Equal(0, pilot.Config.Weapons[0].State);
 
-            // No shot flies in the World scene (nothing registers the shots' shapes): the enemy is destroyed by the
-            // player outright; its objective done, the mission is won and the Trials' screen comes back.
-            enemy.KillMech(0);
+            // Fired again at each recycle, the laser's shots destroy the enemy: its objective done, the mission is won
+            // and the Trials' screen comes back.
+            int frame = 0;
+            RunUntil(player, () => (enemy.PlayerFlags & 2) != 0, () => { if (++frame % 12 == 0) player.Apply(frame % 24 == 0 ? "key Enter down" : "key Enter up"); });
+            Assert.True(Combat.Career.TeamHits > 0);
+            Assert.Equal(1, Combat.Career.Kills[0, 1]);
             Ended(player, "MainMenu");
             Assert.Equal(1, Combat.World == null ? 1 : Combat.World.MissionOf(0).Objectives[0].Status);
             Assert.Equal(2, BitConverter.ToInt32(SimHandoff.MissionResults, 16));

@@ -55,7 +55,6 @@ public static class Combat
             MechPilot.LairdoCheat = MechPilot.ZombieCheat = MechPilot.InfiniteJumpFuel = false;
         }
         Career = new CareerRecord();
-        Shots.FirstShots();
         MercsSalvageCapture.Reset();
         for (int p = 0; p < p_world.Players.Count; p++)
         {

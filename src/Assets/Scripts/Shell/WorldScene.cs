@@ -144,6 +144,9 @@ public sealed class WorldScene : MonoBehaviour
 
         yield return LoadSteps.Run(WorldBuilder.BuildSteps(mission, -1, textures,
             environment, p_world => world = p_world, status, playerFormation, otherFormation));
+        // The shots' and explosions' shapes the world's BTHG and XPLO records registered.
+        Shots.BuildPendingShapes();
+        Effects.BuildPendingShapes();
 
         status("Preparing mechs");
         yield return null;
