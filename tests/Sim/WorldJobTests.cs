@@ -253,6 +253,12 @@ namespace Tests.Sim
             Assert.NotNull(ClassicScreenTests.Shown("THE DEPOT STANDS"));
             Assert.NotNull(ClassicScreenTests.Shown("Funds: "));
             Assert.NotNull(ClassicScreenTests.Shown("Plain button SALVAGE"));
+            // The enemy's wreck waits to be salvaged; the unit's mech is taken back from the MEK its launch wrote (the
+            // simulation writes no damage into it: nothing comes back to repair).
+            Assert.Equal("TBR00", Assert.Single(game.DynamicSalvage).Mek);
+            Assert.Single(MercsSalvage.Load(game));
+            Assert.False(game.Mechs[0].Written);
+            Assert.False(File.Exists(Path.Combine(GameFiles.MekFolder, game.Mechs[0].File)));
         }
 
         [Fact]
