@@ -177,7 +177,7 @@ namespace Tests.Sim
         }
 
         [Fact]
-        public void AMissionWhoseFilesAreMissingIsReportedWithoutACrash()
+        public void AMissionWhoseFilesAreMissingShowsItsErrorAndLeavesWithoutACrash()
         {
             using var folder = Classic();
             MissionWriter.Archive().Write(Path.Combine(folder.Game, "MW2.PRJ"));
@@ -188,12 +188,14 @@ namespace Tests.Sim
                 ClassicScreenTests.Click(player, 320, 350);
                 ClassicScreenTests.Click(player, 300, 80);
                 ClassicScreenTests.Click(player, 300, 400, 20);
-                Run(player, 300);
+                Assert.Equal("World", SceneManager.GetActiveScene().name);
+                RunUntil(player, () => SceneManager.GetActiveScene().name != "World");
+                Run(player, 3);
             });
             Assert.DoesNotContain(logged, l => l.StartsWith("Exception"));
-            SceneModel world = UnityEngine.Object.FindObjectOfType<SceneModel>();
-            Assert.Equal(new[] { "The mission chedscn1 isn't in the archive or the game folder." }, world.Problems);
-            Assert.Empty(Combat.Mechs);
+            Assert.Contains("Error: WorldScene: The mission chedscn1 isn't in the archive or the game folder.", logged);
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.Equal(9, ClassicScreenTests.Screen);
         }
 
         [Fact]

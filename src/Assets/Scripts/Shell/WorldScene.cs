@@ -19,6 +19,9 @@ public sealed class WorldScene : MonoBehaviour
     [SerializeField]
     FreeCamera freeCamera;
 
+    /// <summary>How long a mission that can't be played shows its error before the scene goes back.</summary>
+    const float ErrorSeconds = 3f;
+
     SceneLoad textures;
     SceneModel world;
     string mission;
@@ -169,6 +172,27 @@ public sealed class WorldScene : MonoBehaviour
         if (!cockpit)
         {
             PlaceAtStart(world, freeCamera);
+        }
+        // A mission whose files are missing leaves no one to pilot: its first problem shows a while, then the
+        // scene goes back to the shell, or a command-line run quits.
+        if (!cockpit && world.Problems.Count > 0)
+        {
+            error = world.Problems[0];
+            Debug.LogError("WorldScene: " + error);
+            if (loading != null)
+            {
+                loading.Stop();
+            }
+            yield return new WaitForSeconds(ErrorSeconds);
+            if (SimCommandLine.Active)
+            {
+                Application.Quit();
+            }
+            else
+            {
+                ShellMain.ReturnFromSim();
+            }
+            yield break;
         }
         loaded = true;
         yield return null;
