@@ -12,8 +12,9 @@ namespace Tests.Net
         private readonly int Port = LobbyThread.FreePort();
 
         /// <summary>A net map beside the fixture mission, loose in the game folder: its stars come from the match's
-        /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own.</summary>
-        internal static byte[] NetScenario() => GameData.Bwd(
+        /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own; <paramref name="more"/> records after
+        /// them.</summary>
+        internal static byte[] NetScenario(params (string tag, byte[] body)[] more) => GameData.Bwd(new[] {
             Star((0, 1, "wedge"), (1, 1, "wedge")),
             Navp(1000, 0, 2000, 90, 0, "ALPHA"),
             Navp(50000, 0, 60000, 270, 1, "BRAVO"),
@@ -22,7 +23,7 @@ namespace Tests.Net
             Obj(1, -1, 5, 3),
             Endb(),
             Incl(-2, "en00star.bwd"),
-            Incl(-2, "en01star.bwd"));
+            Incl(-2, "en01star.bwd") }.Concat(more).ToArray());
 
         private NetLobby alpha;
         private LobbyThread bravo;

@@ -6,10 +6,10 @@ using static Tests.Shell.ShellStartTests;
 
 namespace Tests.Net
 {
-    /// <summary>A soccer match in play on the host: the announcer's countdown holds the mechs, the host's mech walks the
-    /// ball over a goal line, the goal is counted for the team that does not defend it, the field resets, and the
-    /// match ends on its clock with the scoring team the winner. Then the ball's rules: its fall, bounces, walls and
-    /// rest, and which crossings of a goal line score, the ball kicked by shots.</summary>
+    /// <summary>A soccer match in play on the host: the announcer's countdown holds the mechs, the host's laser and then
+    /// its mech push the ball over a goal line, the goal is counted for the team that does not defend it, the field
+    /// resets, and the match ends on its clock with the scoring team the winner. Then the ball's rules: its fall,
+    /// bounces, walls and rest, and which crossings of a goal line score, the ball kicked by shots.</summary>
     public partial class NetMatchTests
     {
         /// <summary>The ball where the host's world shows it, in the field's centimetres.</summary>
@@ -20,7 +20,7 @@ namespace Tests.Net
         private void Soccer(SoccerField field, Action<Player.Player> play)
         {
             using var folder = new GameFolder(MissionWriter.Archive());
-            folder.Write("NETTSCN1.BWD", NetScenario());
+            folder.Write("NETTSCN1.BWD", NetScenario(MissionWriter.Booyows(new[] { 2 }, new[] { 2, 13 })));   // lasers' shots
             Player.Player player = ToolSceneTests.Boot("--scene", "MWOVisualizer");
             field.Save("NETT");
             using var server = new LobbyServer.Server(Port) { Log = _ => { } };
@@ -70,29 +70,39 @@ namespace Tests.Net
         }
 
         [Fact]
-        public void AMechWalksTheBallOverTheGoalLineTheGoalCountsTheFieldResetsAndTheClockEndsTheMatch()
+        public void ShotsAndAMechPushTheBallOverTheGoalLineTheGoalCountsTheFieldResetsAndTheClockEndsTheMatch()
         {
-            // The ball on ALPHA's way (it spawns at x 50000 facing -x), a goal line across it that team B defends.
+            // A big ball on ALPHA's way (it spawns at x 50000 facing -x), a goal line beyond it that team B defends.
             Soccer(new SoccerField
             {
-                radius = 300f, spawnX = 47000f, spawnZ = 60000f,
-                goals = new[] { new SoccerField.Goal { line = 45500f, OnX = true, center = 60000f, defendingTeam = 1 } },
+                radius = 1000f, spawnX = 46000f, spawnZ = 60000f,
+                goals = new[] { new SoccerField.Goal { line = 44000f, OnX = true, center = 60000f, defendingTeam = 1 } },
             }, player =>
             {
                 MechPilot mech = Combat.MechOf(Combat.LocalPlayerId);
                 Assert.InRange(SoccerMatch.TicksLeft, 60 * 181 - 200, 60 * 181);
 
+                // The laser fired straight ahead: its shot kicks the ball off its spot.
+                int frame = 0;
+                RunUntil(player, () => Ball().x < 45800f,
+                    () => { Poll(); if (++frame % 12 == 0) player.Apply(frame % 24 == 0 ? "key Enter down" : "key Enter up"); });
+                player.Apply("key Enter up");
+                Assert.True(Ball().x < 45800f);
+                Assert.True(Combat.Career.TeamShotsFired > 0);
+                Assert.Equal(50000f, ((Vector3)mech.Position).x);
+
+                // The mech walks it the rest of the way.
                 player.Apply("key W down");
                 RunUntil(player, () => SoccerMatch.Goals(0) > 0, Poll);
                 Assert.Equal((1, 0), (SoccerMatch.Goals(0), SoccerMatch.Goals(1)));
                 player.Apply("key W up");
-                RunUntil(player, () => Ball().x < 45500f, Poll);   // as drawn, a tenth of a second behind
-                Assert.True(Ball().x < 45500f);
+                RunUntil(player, () => Ball().x < 44000f, Poll);   // as drawn, a tenth of a second behind
+                Assert.True(Ball().x < 44000f);
 
                 // The reset: the ball back on its spawn, the mech on its own.
-                RunUntil(player, () => Ball().x > 46000f, Poll);
+                RunUntil(player, () => Ball().x > 45000f, Poll);
                 RunUntil(player, () => !SoccerMatch.PowerLocked && ((Vector3)mech.Position).x > 49000f, Poll);
-                Assert.Equal(47000f, Ball().x, 1f);
+                Assert.Equal(46000f, Ball().x, 1f);
                 Assert.Equal(1, SoccerMatch.Goals(0));
 
                 RunUntil(player, () => MissionEnd.Resolved, Poll);
