@@ -25,33 +25,14 @@ namespace Tests.Net
             Player.Player host = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = new LobbyServer.Server(port) { Log = _ => { } };
             Assert.True(server.Start());
-            var alpha = new NetLobby();
+            var alpha = Host(port);
             var said = new List<string>();
             alpha.Status += said.Add;
             Process joiner = null;
             try
             {
-                Assert.True(alpha.Connect("127.0.0.1:" + port, "ALPHA", 0));
-                for (int i = 0; i < 2000 && alpha.State != NetLobby.Phase.Lobby; i++) { alpha.Poll(); Thread.Sleep(2); }
-                alpha.HostGame("Arena", 4, "", 0);
-                alpha.SetSettings("Net arena", "NETT", 100, "NETT", false);
-                alpha.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
-
-                // The joiner's settings: this server's address and its callsign. Its script clicks NETWORK, CONNECT, the
-                // game's row, JOIN and, in the room (free for all), its Ready box (the fixture's body font is 8 pixels
-                // high: the panel's lines are 16).
-                File.WriteAllLines(Path.Combine(joinerFolder.Data, "PlayerPrefs.txt"),
-                    new[] { "NetMek.Address=" + Uri.EscapeDataString("s:127.0.0.1:" + port), "NetMek.Callsign=" + Uri.EscapeDataString("s:BRAVO") });
-                joiner = Start(joinerFolder, new[]
-                {
-                    "3 click " + At(610, 4),
-                    "8 click " + At(12, 8 + 16 * 4),
-                    "60 click " + At(20, 8 + 16 + 8 + 4),
-                    "63 click " + At(12 + 42 + 18, 8 + 16 * 2 + 8 * 10 + 4),
-                    "120 click " + At(132, 8 + 16 + 8 + 4 + 8 * 10 + 4 + 16 * 2 + 3),
-                    // In the match, after the countdown: full throttle.
-                    "900 key W down",
-                });
+                // In the match, after the countdown: full throttle.
+                joiner = Join(joinerFolder, port, "900 key W down");
                 var clock = Stopwatch.StartNew();
                 bool ready() => alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready) && alpha.LaunchBlocked() == null;
                 while (clock.Elapsed.TotalSeconds < 30 && !ready()) Pace(host, alpha);
@@ -89,14 +70,47 @@ namespace Tests.Net
             Thread.Sleep(16);
         }
 
+        /// <summary>ALPHA, this thread's lobby, connected to the test's server and hosting the free-for-all NETT in a Timber
+        /// Wolf.</summary>
+        internal static NetLobby Host(int p_port)
+        {
+            var alpha = new NetLobby();
+            Assert.True(alpha.Connect("127.0.0.1:" + p_port, "ALPHA", 0));
+            for (int i = 0; i < 2000 && alpha.State != NetLobby.Phase.Lobby; i++) { alpha.Poll(); Thread.Sleep(2); }
+            alpha.HostGame("Arena", 4, "", 0);
+            alpha.SetSettings("Net arena", "NETT", 100, "NETT", false);
+            alpha.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
+            return alpha;
+        }
+
+        /// <summary>The second Player, BRAVO: its settings are this server's address and its callsign. Its script clicks
+        /// NETWORK, CONNECT, the game's row, JOIN and, in the room (free for all), its Ready box (the fixture's body font
+        /// is 8 pixels high: the panel's lines are 16), then <paramref name="p_then"/>; its microphone is the WAV file
+        /// <paramref name="p_mic"/>, if given.</summary>
+        internal static Process Join(GameFolder p_folder, int p_port, string p_then, string p_mic = null)
+        {
+            File.WriteAllLines(Path.Combine(p_folder.Data, "PlayerPrefs.txt"),
+                new[] { "NetMek.Address=" + Uri.EscapeDataString("s:127.0.0.1:" + p_port), "NetMek.Callsign=" + Uri.EscapeDataString("s:BRAVO") });
+            return Start(p_folder, new[]
+            {
+                "3 click " + At(610, 4),
+                "8 click " + At(12, 8 + 16 * 4),
+                "60 click " + At(20, 8 + 16 + 8 + 4),
+                "63 click " + At(12 + 42 + 18, 8 + 16 * 2 + 8 * 10 + 4),
+                "120 click " + At(132, 8 + 16 + 8 + 4 + 8 * 10 + 4 + 16 * 2 + 3),
+                p_then,
+            }, p_mic);
+        }
+
         /// <summary>The second Player: its own data folder, an input script, its frames kept to the wall clock.</summary>
-        private static Process Start(GameFolder p_folder, string[] p_script)
+        private static Process Start(GameFolder p_folder, string[] p_script, string p_mic)
         {
             string script = Path.Combine(p_folder.Root, "join.txt");
             File.WriteAllLines(script, p_script);
             var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (string arg in new[] { typeof(Player.Player).Assembly.Location, "--realtime", "--frames", "7200", "--input", script }) start.ArgumentList.Add(arg);
             start.Environment["MW2RT_DATA"] = p_folder.Data;
+            if (p_mic != null) start.Environment["MW2RT_MIC"] = p_mic;
             Process process = Process.Start(start);
             process.OutputDataReceived += (_, _) => { };
             process.ErrorDataReceived += (_, _) => { };
