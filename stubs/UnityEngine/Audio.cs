@@ -2,7 +2,7 @@
 // (Create, SetData, GetData, length), AudioSource keeps a play state that runs on the audio clock
 // (AudioSettings.dspTime, which follows the Player's unscaled time): a clip that does not loop stops by itself
 // once it has played through at clip.frequency * pitch. Nothing is mixed or heard, so OnAudioFilterRead is never
-// called. The Player has no microphone: Microphone.devices is empty and Start gives null.
+// called. The microphone is the WAV file MW2RT_MIC names (none without it).
 using System;
 using System.Collections.Generic;
 
@@ -302,19 +302,85 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The Player has no recording device.</summary>
+    /// <summary>The one recording device: the WAV file (16-bit PCM) the environment's MW2RT_MIC names, taken to one
+    /// channel and played over and over at the rate a recording asks for; without it there is no device. A recording
+    /// fills its clip as the Player's unscaled time runs, as a device fills it in real time.</summary>
     public static class Microphone
     {
-        public static string[] devices => new string[0];
+        private sealed class Recording { public AudioClip clip; public bool loop; public double start; public long written; public float[] file; public int fileRate; }
+
+        private static readonly Dictionary<string, Recording> s_Recordings = new Dictionary<string, Recording>();
+
+        private static string File => Environment.GetEnvironmentVariable("MW2RT_MIC");
+        private static string Device => string.IsNullOrEmpty(File) || !System.IO.File.Exists(File) ? null : System.IO.Path.GetFileName(File);
+        private static string Named(string deviceName) => string.IsNullOrEmpty(deviceName) ? Device : deviceName;
+
+        public static string[] devices => Device == null ? new string[0] : new[] { Device };
+
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
         {
-            Debug.LogError("Microphone.Start: no recording device");
-            return null;
+            string device = Named(deviceName);
+            if (device == null || device != Device)
+            {
+                Debug.LogError("Microphone.Start: no recording device " + deviceName);
+                return null;
+            }
+            var recording = new Recording { clip = AudioClip.Create(device, lengthSec * frequency, 1, frequency, false), loop = loop, start = Time.unscaledTimeAsDouble };
+            recording.file = Read(out recording.fileRate);
+            s_Recordings[device] = recording;
+            return recording.clip;
         }
-        public static void End(string deviceName) { }
-        public static bool IsRecording(string deviceName) => false;
-        public static int GetPosition(string deviceName) => 0;
+
+        public static void End(string deviceName) => s_Recordings.Remove(Named(deviceName) ?? "");
+        public static bool IsRecording(string deviceName) => s_Recordings.TryGetValue(Named(deviceName) ?? "", out Recording r) && (r.loop || r.written < r.clip.samples);
+
+        /// <summary>Where the device has written to in its clip, after writing what the time since the start brought.</summary>
+        public static int GetPosition(string deviceName)
+        {
+            if (!s_Recordings.TryGetValue(Named(deviceName) ?? "", out Recording r)) return 0;
+            int length = r.clip.samples, rate = r.clip.frequency;
+            long now = (long)((Time.unscaledTimeAsDouble - r.start) * rate);
+            if (!r.loop) now = Math.Min(now, length);
+            if (now > r.written)
+            {
+                float[] file = r.file;
+                long from = Math.Max(r.written, now - length);
+                var fresh = new float[now - from];
+                for (long i = 0; i < fresh.Length && file.Length > 0; i++) fresh[i] = file[(from + i) * r.fileRate / rate % file.Length];
+                if (fresh.Length > 0) r.clip.SetData(fresh, (int)(from % length));
+                r.written = now;
+            }
+            return r.loop ? (int)(r.written % length) : (int)r.written;
+        }
+
         public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq) { minFreq = 0; maxFreq = 0; }
+
+        /// <summary>The file's samples, its channels averaged, and its rate.</summary>
+        private static float[] Read(out int rate)
+        {
+            byte[] bytes = System.IO.File.ReadAllBytes(File);
+            int channels = 1, at = 12;
+            rate = 1;
+            while (at + 8 <= bytes.Length)
+            {
+                string id = System.Text.Encoding.ASCII.GetString(bytes, at, 4);
+                int size = Math.Min(BitConverter.ToInt32(bytes, at + 4), bytes.Length - at - 8);
+                if (id == "fmt ") { channels = Math.Max(1, (int)BitConverter.ToUInt16(bytes, at + 10)); rate = BitConverter.ToInt32(bytes, at + 12); }
+                if (id == "data")
+                {
+                    var samples = new float[size / 2 / channels];
+                    for (int i = 0; i < samples.Length * channels; i++) samples[i / channels] += BitConverter.ToInt16(bytes, at + 8 + i * 2) / 32768f / channels;
+                    return samples;
+                }
+                at += 8 + size + (size & 1);
+            }
+            return new float[0];
+        }
+
+#pragma warning disable CA2255
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Hook() => Engine.Resetting += s_Recordings.Clear;
+#pragma warning restore CA2255
     }
 }
 

@@ -147,8 +147,8 @@ public static class NetLobbyScreen {
 			if (room && voice.enabled && !VoiceConfig.UsesVivox(voice)) {
 				MekNetVoice.Start(lobby, voice);
 				MekNetVoice.Tick(voice);
-				bool team = InputMap.Get("voice_talk") != 0;
-				bool all = InputMap.Get("voice_broadcast") != 0;
+				bool team = Held("voice_talk");
+				bool all = Held("voice_broadcast");
 				bool talking = lobby.State == NetLobby.Phase.InMatch && (team || all);
 				if (talking != MekNetVoice.TransmittingNow) {
 					MekNetVoice.Transmit(talking, team && !all);
@@ -160,6 +160,17 @@ public static class NetLobbyScreen {
 
 		void OnApplicationQuit() {
 			s_lobby?.Shutdown();
+		}
+
+		/// Whether a voice key is held: the voice keys are bindings of their own, with no simulation input behind them.
+		static bool Held(string p_action) {
+			foreach (ControlBindings.Binding binding in ControlBindings.Current[p_action].slots) {
+				if (!binding.IsEmpty && ControlBindings.Resolve(binding.path) is UnityEngine.InputSystem.Controls.ButtonControl key
+					&& key.isPressed && (ControlBindings.ModsHeld() & binding.mods) == binding.mods) {
+					return true;
+				}
+			}
+			return false;
 		}
 	}
 
