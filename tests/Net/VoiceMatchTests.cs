@@ -1,11 +1,15 @@
 using System.Diagnostics;
+using Adrenak.UniVoice;
+using Adrenak.UniVoice.Filters;
+using Adrenak.UniVoice.Utils;
 using Tests.Fixtures;
 using Xunit;
 
 namespace Tests.Net
 {
     /// <summary>Voice in a network match: a second Player process, its microphone the WAV file MW2RT_MIC names, holds
-    /// its talk key in the match this test's lobby hosts; the host's voice hears it through Opus in its VoiceBus.</summary>
+    /// its talk key in the match this test's lobby hosts; the host's voice hears it through Opus in its VoiceBus. Then
+    /// who the host's voice server lets hear a talker: team talk only the talker's team, a destroyed player no one.</summary>
     public class VoiceMatchTests
     {
         private static float Peak(int samples)
@@ -69,6 +73,86 @@ namespace Tests.Net
                 alpha.Shutdown();
                 if (joiner != null && !joiner.HasExited) joiner.Kill();
                 joiner?.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void TeamTalkReachesOnlyTheTeamAndADestroyedPlayerIsMuted()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            folder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
+            Player.Player player = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
+            int port = LobbyThread.FreePort();
+            using var server = new LobbyServer.Server(port) { Log = _ => { } };
+            Assert.True(server.Start());
+            using var bravo = new LobbyThread();
+            NetLobby alpha = TwoPlayersTests.Host(port);
+            void Poll()
+            {
+                alpha.Poll();
+                bravo.Do(bravo.Lobby.Poll);
+                MekNetVoice.Start(alpha, VoiceConfig.Live);
+                MekNetVoice.Tick(VoiceConfig.Live);
+            }
+            try
+            {
+                // BRAVO joins the team match and readies; ALPHA's world starts (BRAVO's lobby loads none: the host stops
+                // waiting for it).
+                alpha.SetSettings("Net arena", "NETT", 100, "NETT", true);
+                bravo.Do(() =>
+                {
+                    bravo.Lobby.Connect("127.0.0.1:" + port, "BRAVO", 0);
+                    bravo.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
+                });
+                Tests.Shell.ShellStartTests.RunUntil(player, () => bravo.Lobby.Games.Count == 1, Poll);
+                bravo.Do(() => bravo.Lobby.JoinGame(bravo.Lobby.Games[0], ""));
+                Tests.Shell.ShellStartTests.RunUntil(player, () => bravo.Lobby.MapCode == "NETT" && alpha.Room.Count == 2, Poll);
+                bravo.Do(() => bravo.Lobby.SetReady(true));
+                Tests.Shell.ShellStartTests.RunUntil(player, () => alpha.LaunchBlocked() == null, Poll);
+                alpha.MatchStarted += () => NetMatch.Launch(alpha);
+                Assert.True(alpha.StartMatch());
+                Tests.Shell.ShellStartTests.RunUntil(player, () => NetMatchDriver.Started, Poll);
+                Assert.NotEqual(alpha.Match[0].Team, alpha.Match[1].Team);
+
+                // BRAVO talks as its voice client does: Opus frames to the host, then the end.
+                MekNetVoiceClient talker = bravo.Do(() => new MekNetVoiceClient(bravo.Lobby, null));
+                var encode = new ConcentusEncodeFilter((ConcentusFrequencies)MekNetVoice.EncodeRate, MekNetVoice.ResamplerQuality, MekNetVoice.Complexity, MekNetVoice.Bitrate, 46080);
+                float Talk(bool team)
+                {
+                    Peak(48000);
+                    bravo.Do(() =>
+                    {
+                        talker.Begin(team);
+                        for (int i = 0; i < 20; i++)
+                            talker.SendAudioFrame(encode.Run(new AudioFrame { frequency = 16000, channelCount = 1, samples = Bytes.FloatsToBytes(VoiceWriter.Tone(16000, 320)) }));
+                        talker.End();
+                    });
+                    float heard = 0f;
+                    var clock = Stopwatch.StartNew();
+                    while (clock.Elapsed.TotalSeconds < 1 && heard < 0.2f)
+                    {
+                        Poll();
+                        heard = Math.Max(heard, Peak(800));
+                    }
+                    return heard;
+                }
+
+                // Team talk does not reach the other team; talk to all does.
+                Assert.Equal(0f, Talk(true));
+                Assert.True(Talk(false) >= 0.2f);
+
+                // BRAVO's mech destroyed: its voice is muted.
+                int remote = Combat.World.Players.FindIndex(p => p.Name.Trim() == "BRAVO");
+                Combat.MechOf(remote).ForceSelfDestruct();
+                Tests.Shell.ShellStartTests.RunUntil(player, () => NetMatchDriver.SlotDestroyed(1), Poll);
+                Assert.True(NetMatchDriver.SlotDestroyed(1));
+                Assert.Equal(0f, Talk(false));
+            }
+            finally
+            {
+                MekNetVoice.Stop();
+                alpha.Shutdown();
+                NetMatchTests.EndWorld();
             }
         }
     }
