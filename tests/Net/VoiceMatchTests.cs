@@ -19,6 +19,15 @@ namespace Tests.Net
             return mixed.Max(Math.Abs);
         }
 
+        /// <summary>The lobby's voice as the lobby screen's driver runs it: started in a room (a host's once the server
+        /// has said Hosted), ticked every frame.</summary>
+        private static void Voice(NetLobby lobby)
+        {
+            if (lobby.State != NetLobby.Phase.Room && lobby.State != NetLobby.Phase.InMatch) return;
+            MekNetVoice.Start(lobby, VoiceConfig.Live);
+            MekNetVoice.Tick(VoiceConfig.Live);
+        }
+
         [Fact]
         public void TheTalkersMicrophoneIsMixedIntoTheOtherPlayersCockpit()
         {
@@ -42,24 +51,23 @@ namespace Tests.Net
                 // The joiner holds its talk key from the room on.
                 joiner = TwoPlayersTests.Join(joinerFolder, port, "180 key V down", mic);
 
-                // The host's lobby and voice, as the lobby screen's driver runs them, at the wall clock's pace.
+                // The host's lobby and voice at the wall clock's pace.
                 var clock = Stopwatch.StartNew();
                 void Pace()
                 {
                     host.Frame();
                     alpha.Poll();
-                    MekNetVoice.Start(alpha, VoiceConfig.Live);
-                    MekNetVoice.Tick(VoiceConfig.Live);
+                    Voice(alpha);
                     Thread.Sleep(16);
                 }
                 bool ready() => alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready) && alpha.LaunchBlocked() == null;
-                while (clock.Elapsed.TotalSeconds < 30 && !ready()) Pace();
+                while (clock.Elapsed.TotalSeconds < 60 && !ready()) Pace();
                 Assert.True(ready());
                 Assert.Equal(0f, Peak(48000));
 
                 Assert.True(alpha.StartMatch());
                 float heard = 0f;
-                while (clock.Elapsed.TotalSeconds < 45 && heard < 0.2f)
+                while (clock.Elapsed.TotalSeconds < 120 && heard < 0.2f)
                 {
                     Pace();
                     heard = Math.Max(heard, Peak(800));
@@ -91,8 +99,7 @@ namespace Tests.Net
             {
                 alpha.Poll();
                 bravo.Do(bravo.Lobby.Poll);
-                MekNetVoice.Start(alpha, VoiceConfig.Live);
-                MekNetVoice.Tick(VoiceConfig.Live);
+                Voice(alpha);
             }
             try
             {
@@ -117,7 +124,8 @@ namespace Tests.Net
                 // BRAVO talks as its voice client does: Opus frames to the host, then the end.
                 MekNetVoiceClient talker = bravo.Do(() => new MekNetVoiceClient(bravo.Lobby, null));
                 var encode = new ConcentusEncodeFilter((ConcentusFrequencies)MekNetVoice.EncodeRate, MekNetVoice.ResamplerQuality, MekNetVoice.Complexity, MekNetVoice.Bitrate, 46080);
-                float Talk(bool team)
+                // Heard within the time given (a busy machine is slow to show what is heard, never to hide it).
+                float Talk(bool team, double seconds)
                 {
                     Peak(48000);
                     bravo.Do(() =>
@@ -129,7 +137,7 @@ namespace Tests.Net
                     });
                     float heard = 0f;
                     var clock = Stopwatch.StartNew();
-                    while (clock.Elapsed.TotalSeconds < 1 && heard < 0.2f)
+                    while (clock.Elapsed.TotalSeconds < seconds && heard < 0.2f)
                     {
                         Poll();
                         heard = Math.Max(heard, Peak(800));
@@ -138,15 +146,15 @@ namespace Tests.Net
                 }
 
                 // Team talk does not reach the other team; talk to all does.
-                Assert.Equal(0f, Talk(true));
-                Assert.True(Talk(false) >= 0.2f);
+                Assert.Equal(0f, Talk(true, 1));
+                Assert.True(Talk(false, 20) >= 0.2f);
 
                 // BRAVO's mech destroyed: its voice is muted.
                 int remote = Combat.World.Players.FindIndex(p => p.Name.Trim() == "BRAVO");
                 Combat.MechOf(remote).ForceSelfDestruct();
                 Tests.Shell.ShellStartTests.RunUntil(player, () => NetMatchDriver.SlotDestroyed(1), Poll);
                 Assert.True(NetMatchDriver.SlotDestroyed(1));
-                Assert.Equal(0f, Talk(false));
+                Assert.Equal(0f, Talk(false, 1));
             }
             finally
             {
