@@ -33,6 +33,7 @@ namespace Player
             { "MeshPreview", () => Tool(typeof(MeshPreview), true, ("text", Text()), ("meshPrefab", Prefab("Mesh"))) },
             { "SoundAudition", () => Tool(typeof(SoundAudition), true, ("text", Text())) },
             { "TestMEK", () => Tool(typeof(TestMEK), true) },
+            { "RadioVoiceDemo", RadioVoice },
         };
 
         public static void Build(string name, int index)
@@ -101,6 +102,22 @@ namespace Player
             Resources.Assets["Prefabs/MeshLoader"] = mesh;
             Resources.Assets["Prefabs/MechLoader"] = mech;
             Resources.Assets["Prefabs/Effects/BigExplosionEffect"] = GameObject.Asset("BigExplosionEffect");
+        }
+
+        /// <summary>The radio voice demo, with the squelch samples it reads from the data folder's Resources/RadioVoice:
+        /// their art is not here, so each one missing stands in blank, a silent WAV of one sample.</summary>
+        private static void RadioVoice()
+        {
+            string folder = System.IO.Path.Combine(Application.dataPath, "Resources", "RadioVoice");
+            System.IO.Directory.CreateDirectory(folder);
+            var silent = new System.IO.MemoryStream();
+            var wav = new System.IO.BinaryWriter(silent);
+            wav.Write("RIFF"u8); wav.Write(38); wav.Write("WAVEfmt "u8); wav.Write(16);
+            wav.Write((short)1); wav.Write((short)1); wav.Write(22050); wav.Write(44100); wav.Write((short)2); wav.Write((short)16);
+            wav.Write("data"u8); wav.Write(2); wav.Write((short)0);
+            foreach (string name in new[] { "RadioClick.wav", "Squelch.wav" })
+                if (!System.IO.File.Exists(System.IO.Path.Combine(folder, name))) System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, name), silent.ToArray());
+            Tool(typeof(RadioVoiceDemo), false);
         }
 
         /// <summary>The main camera, tagged as Unity's scenes tag it.</summary>

@@ -1,8 +1,9 @@
 // Stand-in for Unity's audio module, written from the game's calls: AudioClip keeps its samples for real
 // (Create, SetData, GetData, length), AudioSource keeps a play state that runs on the audio clock
 // (AudioSettings.dspTime, which follows the Player's unscaled time): a clip that does not loop stops by itself
-// once it has played through at clip.frequency * pitch. Nothing is mixed or heard, so OnAudioFilterRead is never
-// called. The microphone is the WAV file MW2RT_MIC names (none without it).
+// once it has played through at clip.frequency * pitch. Nothing is mixed or heard: the listener's filters
+// (OnAudioFilterRead) get silent output blocks as the audio clock runs, the sources' filters none. The microphone is the
+// WAV file MW2RT_MIC names (none without it).
 using System;
 using System.Collections.Generic;
 
@@ -126,11 +127,36 @@ namespace UnityEngine
             }
         }
 
-        internal static void Reset() { s_Pause = false; s_Volume = 1f; }
+        internal static void Reset() { s_Pause = false; s_Volume = 1f; s_Filtered = 0; }
+
+        private static double s_Filtered;   // the audio clock's time the listener's filters have had the output up to
+
+        /// <summary>The filters on the listener's object (its behaviours' OnAudioFilterRead) get the output a block of
+        /// dspBufferSize frames at a time as the audio clock passes, as on Unity's audio thread. The sources' mix is
+        /// not computed, so each block comes to them silent.</summary>
+        private static void RunFilters()
+        {
+            AudioConfiguration config = AudioSettings.GetConfiguration();
+            double block = (double)config.dspBufferSize / config.sampleRate;
+            var filters = new List<(MonoBehaviour, System.Reflection.MethodInfo)>();
+            foreach (AudioListener listener in Object.FindObjectsOfType<AudioListener>())
+                foreach (MonoBehaviour behaviour in listener.GetComponents<MonoBehaviour>())
+                    if (behaviour.isActiveAndEnabled && behaviour.GetType().GetMethod("OnAudioFilterRead", System.Reflection.BindingFlags.Instance
+                        | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) is { } read)
+                        filters.Add((behaviour, read));
+            if (filters.Count == 0) s_Filtered = AudioSettings.dspTime;
+            for (; s_Filtered + block <= AudioSettings.dspTime; s_Filtered += block)
+                foreach (var (behaviour, read) in filters)
+                    read.Invoke(behaviour, new object[] { new float[config.dspBufferSize * 2], 2 });
+        }
 
 #pragma warning disable CA2255
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Hook() => Engine.Resetting += () => { Reset(); AudioSettings.ResetState(); };
+        internal static void Hook()
+        {
+            Engine.Resetting += () => { Reset(); AudioSettings.ResetState(); };
+            Engine.EndOfFrame += RunFilters;
+        }
 #pragma warning restore CA2255
     }
 

@@ -2,10 +2,9 @@
 // GUIUtility, Event, TextEditor, and the Cursor. Each frame, after LateUpdate, OnGUI runs once for every event the
 // Player's input makes that frame (mouse down and up, typed characters and key presses, key releases, drags,
 // scrolling; each after a Layout pass), then for Layout and Repaint, with Event.current set, as Unity does. Nothing
-// is drawn and nothing is laid out: layout calls give back what they were handed (a GUILayout button is never
-// pressed). A GUI.Button with its own rect is pressed by a click inside it (down and up in it), and a GUI.TextField
+// is drawn. A GUI.Button with its own rect is pressed by a click inside it (down and up in it), and a GUI.TextField
 // or TextArea takes typed characters and Backspace while it has the keyboard (clicked into, or given it by
-// FocusControl).
+// FocusControl). GUILayout places its controls in plain rows (see GUILayout), so they are clicked the same way.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -313,6 +312,7 @@ namespace UnityEngine
         {
             Event.current = e;
             BeginPass();
+            GUILayout.BeginPass(e);
             Engine.CallOnGUI();
             Event.current = null;
         }
@@ -339,37 +339,146 @@ namespace UnityEngine
         internal static void Hook()
         {
             Engine.GUIFrame = Frame;
-            Engine.Resetting += () => { Reset(); GUIUtility.Reset(); Cursor.Reset(); };
+            Engine.Resetting += () => { Reset(); GUIUtility.Reset(); Cursor.Reset(); GUILayout.Reset(); };
         }
 #pragma warning restore CA2255
     }
 
+    /// <summary>Automatic layout, as Unity's Layout pass measures and the pass after it places: controls stand in rows
+    /// of 20 pixels with 2 between, across their area (the screen, a BeginArea rect or a window); in a horizontal group
+    /// they stand side by side, a control with a Width option that wide and the others sharing what is left equally.
+    /// Buttons, toggles and toolbars are pressed by a click as GUI.Button is, text fields take typing as GUI.TextField
+    /// does; sliders are not dragged.</summary>
     public static class GUILayout
     {
+        private const float Row = 20f, Spacing = 2f;
+
+        private sealed class Group
+        {
+            public Rect rect;
+            public bool horizontal;
+            public float x, y;
+            public int index, flexible, count;
+            public float fixedWidth;
+        }
+
+        private static readonly Stack<Group> s_Groups = new Stack<Group>();
+        private static readonly List<Group> s_Measured = new List<Group>(), s_Measuring = new List<Group>();
+        private static int s_Horizontals;
+
+        /// <summary>Each pass starts at the screen's top left; a Layout pass measures the horizontal groups, and the passes
+        /// after it place by what it measured.</summary>
+        internal static void BeginPass(Event e)
+        {
+            if (e.type == EventType.Layout)
+            {
+                s_Measuring.Clear();
+            }
+            else if (s_Measuring.Count > 0)
+            {
+                s_Measured.Clear();
+                s_Measured.AddRange(s_Measuring);
+            }
+            s_Groups.Clear();
+            s_Horizontals = 0;
+        }
+
+        internal static void Reset()
+        {
+            s_Measured.Clear();
+            s_Measuring.Clear();
+            s_Groups.Clear();
+        }
+
+        private static Group Current => s_Groups.Count > 0 ? s_Groups.Peek() : Push(new Rect(0, 0, Screen.width, Screen.height), false);
+
+        private static Group Push(Rect rect, bool horizontal)
+        {
+            var group = new Group { rect = rect, horizontal = horizontal, x = rect.x, y = rect.y };
+            if (horizontal)
+            {
+                group.index = s_Horizontals++;
+                if (Event.current != null && Event.current.type == EventType.Layout) s_Measuring.Add(group);
+            }
+            s_Groups.Push(group);
+            return group;
+        }
+
+        /// <summary>The next control's rect in the group it stands in.</summary>
+        private static Rect Next(GUILayoutOption[] options)
+        {
+            Group group = Current;
+            float? width = null;
+            foreach (GUILayoutOption option in options ?? new GUILayoutOption[0])
+                if (option.m_Kind == "width") width = option.m_Value;
+            if (!group.horizontal)
+            {
+                var rect = new Rect(group.rect.x, group.y, width ?? group.rect.width, Row);
+                group.y += Row + Spacing;
+                return rect;
+            }
+            if (width == null) group.flexible++;
+            else group.fixedWidth += width.Value;
+            Group measured = group.index < s_Measured.Count ? s_Measured[group.index] : null;
+            float share = measured == null || measured.flexible == 0 ? Row
+                : (group.rect.width - measured.fixedWidth - Spacing * (measured.count - 1)) / measured.flexible;
+            var placed = new Rect(group.x, group.rect.y, width ?? share, Row);
+            group.x += placed.width + Spacing;
+            group.count++;
+            return placed;
+        }
+
         public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
 
-        public static void BeginArea(Rect screenRect) { }
-        public static void BeginArea(Rect screenRect, GUIStyle style) { }
-        public static void EndArea() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
+        public static void BeginArea(Rect screenRect) => Push(screenRect, false);
+        public static void BeginArea(Rect screenRect, GUIStyle style) => Push(screenRect, false);
+        public static void EndArea() { if (s_Groups.Count > 0) s_Groups.Pop(); }
+
+        public static void BeginHorizontal(params GUILayoutOption[] options)
+        {
+            Group parent = Current;
+            Push(new Rect(parent.rect.x, parent.y, parent.rect.width, Row), true);
+        }
+
+        public static void EndHorizontal()
+        {
+            if (s_Groups.Count > 0) s_Groups.Pop();
+            Current.y += Row + Spacing;
+        }
+
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
 
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => selected;
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-        public static string TextField(string text, params GUILayoutOption[] options) => text ?? "";
+        public static void Label(string text, params GUILayoutOption[] options) => Next(options);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Next(options);
+        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(Next(options), text);
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Button(Next(options), text) ? !value : value;
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, text, options);
 
-        /// <summary>Runs the window's function for its contents and gives the rect back.</summary>
+        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options)
+        {
+            Rect bar = Next(options);
+            float width = bar.width / Math.Max(texts.Length, 1);
+            for (int i = 0; i < texts.Length; i++)
+                if (GUI.Button(new Rect(bar.x + i * width, bar.y, width, bar.height), texts[i])) selected = i;
+            return selected;
+        }
+
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
+        {
+            Next(options);
+            return value;
+        }
+
+        public static string TextField(string text, params GUILayoutOption[] options) => GUI.TextField(Next(options), text);
+
+        /// <summary>Runs the window's function for its contents, laid out in the window's rect, and gives the rect back.</summary>
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
         {
+            Push(screenRect, false);
             func?.Invoke(id);
+            EndArea();
             return screenRect;
         }
     }
