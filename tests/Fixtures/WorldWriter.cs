@@ -17,7 +17,12 @@ namespace Tests.Fixtures
         /// and the player's one objective, to destroy it; the shapes of the lasers' shots (type 2), their impacts (2) and
         /// a mech's wreck blast (13).
         /// </summary>
-        public static byte[] Duel() => GameData.Bwd(new[] {
+        public static byte[] Duel() => GameData.Bwd(DuelRecords(Gps(0, true, 0, "TIMBRWLF", "TBR00STD", "Player", 1, 2, 3, 800, 1, 800, 2)));
+
+        /// <summary>The duel with the player's star from the star file the Mercenaries shell writes (userstar.bwd).</summary>
+        public static byte[] UserStarDuel() => GameData.Bwd(DuelRecords(Incl(-2, "USERSTAR")));
+
+        private static (string tag, byte[] body)[] DuelRecords((string tag, byte[] body) p_player) => new[] {
             ("PALG", GameData.Shorts(Enumerable.Repeat((short)1, 20).ToArray())),
             Incl(-1, "TESTMAP1"),
             Star((0, 0, "wedge"), (1, 1, "wedge")),
@@ -27,10 +32,10 @@ namespace Tests.Fixtures
             Blk(-100000, -1000, -100000, 200000, 20000, 200000),
             Obj(1, -1, 5, 3),
             Endb(),
-            Gps(0, true, 0, "TIMBRWLF", "TBR00STD", "Player", 1, 2, 3, 800, 1, 800, 2),
+            p_player,
             Gps(1, true, 2, "TIMBRWLF", "TBR00STD", "Enemy", 1, 2, 1, 600, 1, 600, 1),
             Mtbl(0, -1, new Objective(1 << 1, 0x200, "Enemy", "Destroy the enemy")) }
-            .Concat(Booyows(new[] { 2 }, new[] { 2, 13 })).ToArray());
+            .Concat(Booyows(new[] { 2 }, new[] { 2, 13 })).ToArray();
 
         /// <summary>The mission archive with the duel under its own name and the shells' names, the Trials' briefing
         /// for Cheddar, and the shell's own BWDs given.</summary>

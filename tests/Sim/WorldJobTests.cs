@@ -225,7 +225,7 @@ namespace Tests.Sim
             using var folder = new GameFolder(WorldWriter.Archive(
                 ("CAMP", MercsWriter.Campaign("", 100000, new[] { "CON1" }, new[] { "tbr00std" }, "")),
                 ("CON1", MercsWriter.Campaign("con1scn1", 200000, new string[0], new string[0], "GUARD THE DEPOT")),
-                ("CON1DBFS", MercsWriter.Briefing("THE DEPOT STANDS")))).Mercs();
+                ("CON1DBFS", MercsWriter.Briefing("THE DEPOT STANDS")), ("CON1SCN1", WorldWriter.UserStarDuel()))).Mercs();
             Player.Player player = AiJobTests.Boot(new string[0], () => Boot(3));
             Tests.Mercs.MercsCampaignTests.Register(player);
             MercsGame game = MercsGame.Current;
@@ -244,7 +244,10 @@ namespace Tests.Sim
             Run(player, 2);
             Assert.Equal("con1scn1 -b=launch.scr", MercsHandoff.CmdLine);
             Loaded(player);
+            int armor = game.Mechs[0].Variant.Armor[1].Front;
 
+            // A shot on the right torso's front armor, then the enemy down.
+            PoweredUp(player).ApplyDamage(1, 8 << 16, 2);
             Combat.MechOf(1).KillMech(0);
             Ended(player, "MainMenu");
             Run(player, 3);
@@ -255,11 +258,12 @@ namespace Tests.Sim
             Assert.NotNull(ClassicScreenTests.Shown("THE DEPOT STANDS"));
             Assert.NotNull(ClassicScreenTests.Shown("Funds: "));
             Assert.NotNull(ClassicScreenTests.Shown("Plain button SALVAGE"));
-            // The enemy's wreck waits to be salvaged; the unit's mech is taken back from the MEK its launch wrote (the
-            // simulation writes no damage into it: nothing comes back to repair).
+            // The enemy's wreck waits to be salvaged; the unit's mech is taken back from the MEK the mission end
+            // rewrote, its armor lower for the repairs.
             Assert.Equal("TBR00", Assert.Single(game.DynamicSalvage).Mek);
             Assert.Single(MercsSalvage.Load(game));
             Assert.False(game.Mechs[0].Written);
+            Assert.Equal(armor - 2, game.Mechs[0].Variant.Armor[1].Front);
             Assert.False(File.Exists(Path.Combine(GameFiles.MekFolder, game.Mechs[0].File)));
         }
 

@@ -56,6 +56,7 @@ public static class Combat
         }
         Career = new CareerRecord();
         MercsSalvageCapture.Reset();
+        MechConfig.SaveConfigsAtEnd = true;
         for (int p = 0; p < p_world.Players.Count; p++)
         {
             switch (p_world.PlayerSide(p))

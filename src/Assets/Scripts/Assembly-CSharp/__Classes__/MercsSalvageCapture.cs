@@ -80,4 +80,44 @@ public static class MercsSalvageCapture
         MercsSalvage.FromSim = new List<MercsSalvageRecord>(s_records);
         s_records.Clear();
     }
+
+    // Mission end: each mech of the player's star loaded from the mek folder has its armor and internals written back
+    // into its .mek, in the points ParseMercs scaled (the pilot's by the local level, a starmate's by its side's), for
+    // the shell's repairs (MercsDamage.Collect).
+    public static void WriteDamage()
+    {
+        SceneModel.Player local = Combat.PlayerOf(Combat.LocalPlayerId);
+        if (!MercsSim.Active || !MechConfig.SaveConfigsAtEnd || local == null)
+        {
+            return;
+        }
+
+        foreach (MechPilot mech in Combat.Mechs)
+        {
+            MechConfig config = mech.Config;
+            if (config == null || !config.FromFile || mech.Player.Team != local.Team)
+            {
+                continue;
+            }
+
+            int level = mech.IsLocal ? MechConfig.LocalArmorPerLevel : (Combat.Difficulty.EnemySkill == 2 ? 4 : 3);
+            MekVariant saved = MechLab.Variant;
+            MechLab.LoadMekFile(config.ConfigName);
+            if (!ReferenceEquals(MechLab.Variant, saved))
+            {
+                for (int section = 0; section < 8; section++)
+                {
+                    MechSection s = config.Sections[section];
+                    MekVariant.ArmorLocation armor = MechLab.Variant.Armor[section];
+                    armor.Front = s.Armor[0] / level >> 16;
+                    armor.Rear = s.Armor[1] / level >> 16;
+                    armor.Internal = s.Internal >> 16;
+                }
+
+                MechLab.SaveMekFile(config.ConfigName);
+            }
+
+            MechLab.Variant = saved;
+        }
+    }
 }

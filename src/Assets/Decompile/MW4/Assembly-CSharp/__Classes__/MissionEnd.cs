@@ -178,6 +178,7 @@ public static class MissionEnd
 
         Combat.World?.WriteMissionResult();
         MercsSalvageCapture.Write();
+        MercsSalvageCapture.WriteDamage();
 
         if (FledToWindows || SimCommandLine.Active)
         {
