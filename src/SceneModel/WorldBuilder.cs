@@ -178,7 +178,7 @@ public static class WorldBuilder
         p_status?.Invoke("Building mechs");
         foreach (SceneModel.Player player in world.Players)
         {
-            BuildMech(world, prj, player, root.transform,
+            BuildMech(world, AssetSource.Local.Prj, player, root.transform,   // mechs spawn from the running install
                 player.Team < world.TeamFactions.Count ? world.TeamFactions[player.Team] : -1);
             yield return null;
         }

@@ -114,6 +114,9 @@ public sealed class WorldScene : MonoBehaviour
                 NetMatch.Return();
                 yield break;
             }
+        }
+        if (lobby != null)   // also a map that came in before the loading screen was up
+        {
             NetMatch.MapReceived();
             AssetSource.UseMap(NetMatch.Map);
         }
