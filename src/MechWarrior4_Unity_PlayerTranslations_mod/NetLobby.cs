@@ -181,8 +181,8 @@ public sealed class NetLobby
         mapSourceSet = true;
     }
 
-    // null when the running install already has the map (or when it is the running game and no
-    // other copy opens); missing is set when another install was asked for and none opened
+    // null when the running install already has the map (or when it is the running game, no
+    // other copy opens and the map is loose in its folder); missing is set when none has it
     private static AssetSource ResolveMap(MechWarriorGame game, GameEdition edition, string code, out bool missing)
     {
         missing = false;
@@ -199,7 +199,7 @@ public sealed class NetLobby
                 if (net_source != null && NetMaps.HasScenario(net_source.Prj, code)) source = net_source;
             }
         }
-        if (running && source == null) return null;
+        if (running && source == null && SceneModel.ReadLooseBwd(code + "SCN1", AssetSource.Local) != null) return null;
         missing = source == null;
         return source;
     }

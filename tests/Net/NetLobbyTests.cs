@@ -159,7 +159,7 @@ namespace Tests.Net
         [Fact]
         public void LaunchGivesBothTheSameSlotsAndEachTeamItsOwnKey()
         {
-            using var folder = new GameFolder(GameFolder.Archive());
+            using var folder = new GameFolder(MissionWriter.Archive());
             ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = Server();
             using var alpha = new LobbyThread();

@@ -6,8 +6,9 @@ using Xunit;
 namespace Tests.Net
 {
     /// <summary>Two players on this machine: a second Player process, with its own data folder and callsign, opens the
-    /// lobby from its main menu, connects, joins the game this test's Player hosts and readies; the host launches,
-    /// both load the match's World with both mechs, and the joiner's throttle moves its mech in the host's world.</summary>
+    /// lobby from its main menu, connects, joins the game this test's Player hosts and readies; the host launches, the
+    /// joiner, whose archive lacks the map, gets it from the host in MapPack chunks peer to peer, both load the match's
+    /// World with both mechs, and the joiner's throttle moves its mech in the host's world.</summary>
     public class TwoPlayersTests
     {
         /// <summary>The screen point of a shell pixel a few pixels into a control (the screen is 640x480).</summary>
@@ -19,9 +20,8 @@ namespace Tests.Net
             int port = LobbyThread.FreePort();
             using var joinerFolder = new GameFolder(MissionWriter.Archive());
             joinerFolder.Write("DATABASE.MW2", ShellData.MainMenu());
-            joinerFolder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
-            using var hostFolder = new GameFolder(MissionWriter.Archive());
-            hostFolder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
+            using var hostFolder = new GameFolder(MissionWriter.Archive().Add("BWD", "NETTSCN1.BWD", NetMatchTests.NetScenario())
+                .Table(14, (MissionWriter.Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3), ("NETTSCN1", 4)));
             Player.Player host = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = new LobbyServer.Server(port) { Log = _ => { } };
             Assert.True(server.Start());
@@ -63,6 +63,8 @@ namespace Tests.Net
                     Pace(host, alpha);
                 Assert.True(alpha.InWorld.Contains(1), string.Join("|", said));
                 Assert.Equal(2, Combat.Mechs.Count(m => m != null));
+                Assert.Equal(new[] { 1 }, alpha.MapReceiving);
+                Assert.Contains(said, line => line.StartsWith("Sending the map to BRAVO"));
 
                 // The joiner's throttle reaches the host: its mech walks off from where it stood.
                 int remote = Combat.World.Players.FindIndex(p => p.Name.Trim() == "BRAVO");
