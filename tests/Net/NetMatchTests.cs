@@ -12,17 +12,19 @@ namespace Tests.Net
         private readonly int Port = LobbyThread.FreePort();
 
         /// <summary>A net map beside the fixture mission, loose in the game folder: its stars come from the match's
-        /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own.</summary>
-        internal static byte[] NetScenario() => GameData.Bwd(
+        /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own; they start 120 m apart, facing each
+        /// other, with the shapes of the lasers' shots (type 2), their impacts (2) and a mech's wreck blast (13).</summary>
+        internal static byte[] NetScenario() => GameData.Bwd(new[] {
             Star((0, 1, "wedge"), (1, 1, "wedge")),
-            Navp(1000, 0, 2000, 90, 0, "ALPHA"),
-            Navp(50000, 0, 60000, 270, 1, "BRAVO"),
+            Navp(1000, 0, 2000, 0, 0, "ALPHA"),
+            Navp(1000, 0, 14000, 180, 1, "BRAVO"),
             Blkx(0, 0, 0, 0),
             Blk(-100000, -1000, -100000, 200000, 20000, 200000),
             Obj(1, -1, 5, 3),
             Endb(),
             Incl(-2, "en00star.bwd"),
-            Incl(-2, "en01star.bwd"));
+            Incl(-2, "en01star.bwd") }
+            .Concat(Booyows(new[] { 2 }, new[] { 2, 13 })).ToArray());
 
         private NetLobby alpha;
         private LobbyThread bravo;

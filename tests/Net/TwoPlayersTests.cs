@@ -8,14 +8,15 @@ namespace Tests.Net
     /// <summary>Two players on this machine: a second Player process, with its own data folder and callsign, opens the
     /// lobby from its main menu, connects, joins the game this test's Player hosts and readies; the host launches, the
     /// joiner, whose archive lacks the map, gets it from the host in MapPack chunks peer to peer, both load the match's
-    /// World with both mechs, and the joiner's throttle moves its mech in the host's world.</summary>
+    /// World with both mechs, the joiner's throttle moves its mech in the host's world, and its laser's fire damages the
+    /// host's mech there.</summary>
     public class TwoPlayersTests
     {
         /// <summary>The screen point of a shell pixel a few pixels into a control (the screen is 640x480).</summary>
         private static string At(int x, int y) => string.Format(CultureInfo.InvariantCulture, "{0} {1}", x + 4.5, 480 - (y + 4) - 0.5);
 
         [Fact]
-        public void TheSecondPlayerLoadsTheMatchsWorldAndItsInputsReachTheHost()
+        public void TheSecondPlayerLoadsTheMatchsWorldAndItsInputsAndFireReachTheHost()
         {
             int port = LobbyThread.FreePort();
             using var joinerFolder = new GameFolder(MissionWriter.Archive());
@@ -49,9 +50,12 @@ namespace Tests.Net
                     "60 click " + At(20, 8 + 16 + 8 + 4),
                     "63 click " + At(12 + 42 + 18, 8 + 16 * 2 + 8 * 10 + 4),
                     "120 click " + At(132, 8 + 16 + 8 + 4 + 8 * 10 + 4 + 16 * 2 + 3),
-                    // In the match, after the countdown: full throttle.
+                    // In the match, after the countdown: full throttle; then the nearest enemy targeted and the laser
+                    // fired at each recycle.
                     "900 key W down",
-                });
+                    "960 key W up",
+                    "1000 key E",
+                }.Concat(Enumerable.Range(0, 20).Select(i => (1010 + i * 12) + " key Enter " + (i % 2 == 0 ? "down" : "up"))).ToArray());
                 var clock = Stopwatch.StartNew();
                 bool ready() => alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready) && alpha.LaunchBlocked() == null;
                 while (clock.Elapsed.TotalSeconds < 30 && !ready()) Pace(host, alpha);
@@ -67,11 +71,19 @@ namespace Tests.Net
                 Assert.Contains(said, line => line.StartsWith("Sending the map to BRAVO"));
 
                 // The joiner's throttle reaches the host: its mech walks off from where it stood.
+                MechPilot own = Combat.LocalMech;
+                int armour = own.Config.Sections.Sum(s => s.Armor[0] + s.Armor[1] + s.Internal);
                 int remote = Combat.World.Players.FindIndex(p => p.Name.Trim() == "BRAVO");
                 UnityEngine.Vector3Int stood = Combat.MechOf(remote).Position;
                 while (clock.Elapsed.TotalSeconds < 60 && (Combat.MechOf(remote).Position - stood).sqrMagnitude < 100 * 100)
                     Pace(host, alpha);
                 Assert.True((Combat.MechOf(remote).Position - stood).sqrMagnitude >= 100 * 100);
+
+                // The joiner's fire reaches the host: its laser's shots fly in the host's world and the host's mech takes
+                // their damage.
+                while (clock.Elapsed.TotalSeconds < 80 && Combat.Career.HitsTaken == 0) Pace(host, alpha);
+                Assert.True(Combat.Career.HitsTaken > 0);
+                Assert.True(own.Config.Sections.Sum(s => s.Armor[0] + s.Armor[1] + s.Internal) < armour);
             }
             finally
             {
