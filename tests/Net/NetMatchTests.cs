@@ -13,7 +13,8 @@ namespace Tests.Net
 
         /// <summary>A net map beside the fixture mission, loose in the game folder: its stars come from the match's
         /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own; they start 120 m apart, facing each
-        /// other, with the shapes of the lasers' shots (type 2), their impacts (2) and a mech's wreck blast (13).</summary>
+        /// other, with the shapes of the lasers' and Streaks' shots (types 2, 4), their impacts (2, 4) and a mech's wreck
+        /// blast (13).</summary>
         internal static byte[] NetScenario() => GameData.Bwd(new[] {
             Star((0, 1, "wedge"), (1, 1, "wedge")),
             Navp(1000, 0, 2000, 0, 0, "ALPHA"),
@@ -24,7 +25,7 @@ namespace Tests.Net
             Endb(),
             Incl(-2, "en00star.bwd"),
             Incl(-2, "en01star.bwd") }
-            .Concat(Booyows(new[] { 2 }, new[] { 2, 13 })).ToArray());
+            .Concat(Booyows(new[] { 2, 4 }, new[] { 2, 4, 13 })).ToArray());
 
         private NetLobby alpha;
         private LobbyThread bravo;

@@ -8,8 +8,8 @@ namespace Tests.Net
     /// <summary>Two players on this machine: a second Player process, with its own data folder and callsign, opens the
     /// lobby from its main menu, connects, joins the game this test's Player hosts and readies; the host launches, the
     /// joiner, whose archive lacks the map, gets it from the host in MapPack chunks peer to peer, both load the match's
-    /// World with both mechs, the joiner's throttle moves its mech in the host's world, and its laser's fire damages the
-    /// host's mech there.</summary>
+    /// World with both mechs, the joiner's throttle moves its mech in the host's world, and its mech (its own variant, a
+    /// Streak SRM) locks on and its fire damages the host's mech there.</summary>
     public class TwoPlayersTests
     {
         /// <summary>The screen point of a shell pixel a few pixels into a control (the screen is 640x480).</summary>
@@ -19,7 +19,8 @@ namespace Tests.Net
         public void TheSecondPlayerLoadsTheMatchsWorldAndItsInputsAndFireReachTheHost()
         {
             int port = LobbyThread.FreePort();
-            using var joinerFolder = new GameFolder(MissionWriter.Archive());
+            using var joinerFolder = new GameFolder(MissionWriter.Archive().Add("MEK", "TBR00STD.MEK", WeaponsWriter.Mek(30, 20, new WeaponsWriter.Weapon(9, AmmoTons: 1)))
+                .Table(6, ("TBR00STD", 2)));
             joinerFolder.Write("DATABASE.MW2", ShellData.MainMenu());
             using var hostFolder = new GameFolder(MissionWriter.Archive().Add("BWD", "NETTSCN1.BWD", NetMatchTests.NetScenario())
                 .Table(14, (MissionWriter.Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3), ("NETTSCN1", 4)));
@@ -50,8 +51,8 @@ namespace Tests.Net
                     "60 click " + At(20, 8 + 16 + 8 + 4),
                     "63 click " + At(12 + 42 + 18, 8 + 16 * 2 + 8 * 10 + 4),
                     "120 click " + At(132, 8 + 16 + 8 + 4 + 8 * 10 + 4 + 16 * 2 + 3),
-                    // In the match, after the countdown: full throttle; then the nearest enemy targeted and the laser
-                    // fired at each recycle.
+                    // In the match, after the countdown: full throttle; then the nearest enemy targeted (the Streak locks
+                    // on) and fired at each recycle.
                     "900 key W down",
                     "960 key W up",
                     "1000 key E",
@@ -75,13 +76,16 @@ namespace Tests.Net
                 int armour = own.Config.Sections.Sum(s => s.Armor[0] + s.Armor[1] + s.Internal);
                 int remote = Combat.World.Players.FindIndex(p => p.Name.Trim() == "BRAVO");
                 UnityEngine.Vector3Int stood = Combat.MechOf(remote).Position;
+                Assert.Equal(0, Combat.MechOf(remote).Flags & 64);
                 while (clock.Elapsed.TotalSeconds < 60 && (Combat.MechOf(remote).Position - stood).sqrMagnitude < 100 * 100)
                     Pace(host, alpha);
                 Assert.True((Combat.MechOf(remote).Position - stood).sqrMagnitude >= 100 * 100);
 
-                // The joiner's fire reaches the host: its laser's shots fly in the host's world and the host's mech takes
-                // their damage.
-                while (clock.Elapsed.TotalSeconds < 80 && Combat.Career.HitsTaken == 0) Pace(host, alpha);
+                // The joiner's lock and fire reach the host: its mech's lock shows there, its Streak's missiles fly in the
+                // host's world and the host's mech takes their damage.
+                bool locked = false;
+                while (clock.Elapsed.TotalSeconds < 80 && Combat.Career.HitsTaken == 0) { Pace(host, alpha); locked |= (Combat.MechOf(remote).Flags & 64) != 0; }
+                Assert.True(locked);
                 Assert.True(Combat.Career.HitsTaken > 0);
                 Assert.True(own.Config.Sections.Sum(s => s.Armor[0] + s.Armor[1] + s.Internal) < armour);
             }
