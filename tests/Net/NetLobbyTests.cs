@@ -185,6 +185,16 @@ namespace Tests.Net
             bravo.Do(() => bravo.Lobby.SetReady(true));
             LobbyThread.Until(() => Player(alpha, "BRAVO").Ready, alpha, bravo);
 
+            // A map this machine has nowhere (not in its archive, not loose in its folder) can't be launched.
+            alpha.Do(() => alpha.Lobby.SetSettings("Arena", "NONE", 100, "NONE", true));
+            bravo.Do(() => bravo.Lobby.SetReady(true));
+            LobbyThread.Until(() => bravo.Lobby.MapCode == "NONE" && Player(alpha, "BRAVO").Ready, alpha, bravo);
+            Assert.False(alpha.Do(alpha.Lobby.StartMatch));
+            Assert.Contains(alpha.Said, line => line.EndsWith("install of the map didn't open"));
+            alpha.Do(() => alpha.Lobby.SetSettings("Arena", "TEST", 100, "TEST", true));
+            bravo.Do(() => bravo.Lobby.SetReady(true));
+            LobbyThread.Until(() => bravo.Lobby.MapCode == "TEST" && Player(alpha, "BRAVO").Ready, alpha, bravo);
+
             Assert.True(alpha.Do(alpha.Lobby.StartMatch));
             LobbyThread.Until(() => started == 2 && bravo.Lobby.TeamSecret != null, alpha, bravo);
             Assert.Equal(NetLobby.Phase.InMatch, bravo.Lobby.State);
