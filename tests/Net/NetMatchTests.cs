@@ -7,25 +7,28 @@ namespace Tests.Net
 {
     /// <summary>A network match launched from the lobby: the lobby's map read with a mech for each slot, built from
     /// the star files NetHandoff writes for the match; the joiner is a second lobby on a thread of its own.</summary>
-    public class NetMatchTests
+    public partial class NetMatchTests
     {
         private readonly int Port = LobbyThread.FreePort();
 
         /// <summary>A net map beside the fixture mission, loose in the game folder: its stars come from the match's
-        /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own; they start 120 m apart, facing each
-        /// other, with the shapes of the lasers' and Streaks' shots (types 2, 4), their impacts (2, 4) and a mech's wreck
-        /// blast (13).</summary>
-        internal static byte[] NetScenario() => GameData.Bwd(new[] {
+        /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own; <paramref name="more"/> records after
+        /// them.</summary>
+        internal static byte[] NetScenario(params (string tag, byte[] body)[] more) =>
+            NetScenario(Navp(1000, 0, 2000, 90, 0, "ALPHA"), Navp(50000, 0, 60000, 270, 1, "BRAVO"), more);
+
+        /// <summary>The net map with the nav points of its stars 0 and 1 given.</summary>
+        internal static byte[] NetScenario((string tag, byte[] body) navA, (string tag, byte[] body) navB,
+            params (string tag, byte[] body)[] more) => GameData.Bwd(new[] {
             Star((0, 1, "wedge"), (1, 1, "wedge")),
-            Navp(1000, 0, 2000, 0, 0, "ALPHA"),
-            Navp(1000, 0, 14000, 180, 1, "BRAVO"),
+            navA,
+            navB,
             Blkx(0, 0, 0, 0),
             Blk(-100000, -1000, -100000, 200000, 20000, 200000),
             Obj(1, -1, 5, 3),
             Endb(),
             Incl(-2, "en00star.bwd"),
-            Incl(-2, "en01star.bwd") }
-            .Concat(Booyows(new[] { 2, 4 }, new[] { 2, 4, 13 })).ToArray());
+            Incl(-2, "en01star.bwd") }.Concat(more).ToArray());
 
         private NetLobby alpha;
         private LobbyThread bravo;
