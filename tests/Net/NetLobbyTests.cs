@@ -159,7 +159,7 @@ namespace Tests.Net
         [Fact]
         public void LaunchGivesBothTheSameSlotsAndEachTeamItsOwnKey()
         {
-            using var folder = new GameFolder(GameFolder.Archive());
+            using var folder = new GameFolder(MissionWriter.Archive());
             ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = Server();
             using var alpha = new LobbyThread();
@@ -184,6 +184,16 @@ namespace Tests.Net
             Assert.False(alpha.Do(alpha.Lobby.StartMatch));
             bravo.Do(() => bravo.Lobby.SetReady(true));
             LobbyThread.Until(() => Player(alpha, "BRAVO").Ready, alpha, bravo);
+
+            // A map this machine has nowhere (not in its archive, not loose in its folder) can't be launched.
+            alpha.Do(() => alpha.Lobby.SetSettings("Arena", "NONE", 100, "NONE", true));
+            bravo.Do(() => bravo.Lobby.SetReady(true));
+            LobbyThread.Until(() => bravo.Lobby.MapCode == "NONE" && Player(alpha, "BRAVO").Ready, alpha, bravo);
+            Assert.False(alpha.Do(alpha.Lobby.StartMatch));
+            Assert.Contains(alpha.Said, line => line.EndsWith("install of the map didn't open"));
+            alpha.Do(() => alpha.Lobby.SetSettings("Arena", "TEST", 100, "TEST", true));
+            bravo.Do(() => bravo.Lobby.SetReady(true));
+            LobbyThread.Until(() => bravo.Lobby.MapCode == "TEST" && Player(alpha, "BRAVO").Ready, alpha, bravo);
 
             Assert.True(alpha.Do(alpha.Lobby.StartMatch));
             LobbyThread.Until(() => started == 2 && bravo.Lobby.TeamSecret != null, alpha, bravo);

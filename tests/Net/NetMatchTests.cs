@@ -14,10 +14,15 @@ namespace Tests.Net
         /// <summary>A net map beside the fixture mission, loose in the game folder: its stars come from the match's
         /// star files, en00star.bwd and en01star.bwd, instead of mechs of its own; <paramref name="more"/> records after
         /// them.</summary>
-        internal static byte[] NetScenario(params (string tag, byte[] body)[] more) => GameData.Bwd(new[] {
+        internal static byte[] NetScenario(params (string tag, byte[] body)[] more) =>
+            NetScenario(Navp(1000, 0, 2000, 90, 0, "ALPHA"), Navp(50000, 0, 60000, 270, 1, "BRAVO"), more);
+
+        /// <summary>The net map with the nav points of its stars 0 and 1 given.</summary>
+        internal static byte[] NetScenario((string tag, byte[] body) navA, (string tag, byte[] body) navB,
+            params (string tag, byte[] body)[] more) => GameData.Bwd(new[] {
             Star((0, 1, "wedge"), (1, 1, "wedge")),
-            Navp(1000, 0, 2000, 90, 0, "ALPHA"),
-            Navp(50000, 0, 60000, 270, 1, "BRAVO"),
+            navA,
+            navB,
             Blkx(0, 0, 0, 0),
             Blk(-100000, -1000, -100000, 200000, 20000, 200000),
             Obj(1, -1, 5, 3),

@@ -6,22 +6,28 @@ using Xunit;
 namespace Tests.Net
 {
     /// <summary>Two players on this machine: a second Player process, with its own data folder and callsign, opens the
-    /// lobby from its main menu, connects, joins the game this test's Player hosts and readies; the host launches,
-    /// both load the match's World with both mechs, and the joiner's throttle moves its mech in the host's world.</summary>
+    /// lobby from its main menu, connects, joins the game this test's Player hosts and readies; the host launches, the
+    /// joiner, whose archive lacks the map, gets it from the host in MapPack chunks peer to peer, both load the match's
+    /// World with both mechs, the joiner's throttle moves its mech in the host's world, and its mech (its own variant, a
+    /// Streak SRM) locks on and its fire damages the host's mech there.</summary>
     public class TwoPlayersTests
     {
         /// <summary>The screen point of a shell pixel a few pixels into a control (the screen is 640x480).</summary>
         private static string At(int x, int y) => string.Format(CultureInfo.InvariantCulture, "{0} {1}", x + 4.5, 480 - (y + 4) - 0.5);
 
         [Fact]
-        public void TheSecondPlayerLoadsTheMatchsWorldAndItsInputsReachTheHost()
+        public void TheSecondPlayerLoadsTheMatchsWorldAndItsInputsAndFireReachTheHost()
         {
             int port = LobbyThread.FreePort();
-            using var joinerFolder = new GameFolder(MissionWriter.Archive());
+            using var joinerFolder = new GameFolder(MissionWriter.Archive().Add("MEK", "TBR00STD.MEK", WeaponsWriter.Mek(30, 20, new WeaponsWriter.Weapon(9, AmmoTons: 1)))
+                .Table(6, ("TBR00STD", 2)));
             joinerFolder.Write("DATABASE.MW2", ShellData.MainMenu());
-            joinerFolder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
-            using var hostFolder = new GameFolder(MissionWriter.Archive());
-            hostFolder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
+            // The map is in the host's archive only: the mechs 120 m apart, facing each other, with the lasers' and
+            // Streaks' shot, impact and wreck blast shapes.
+            byte[] map = NetMatchTests.NetScenario(MissionWriter.Navp(1000, 0, 2000, 0, 0, "ALPHA"), MissionWriter.Navp(1000, 0, 14000, 180, 1, "BRAVO"),
+                MissionWriter.Booyows(new[] { 2, 4 }, new[] { 2, 4, 13 }));
+            using var hostFolder = new GameFolder(MissionWriter.Archive().Add("BWD", "NETTSCN1.BWD", map)
+                .Table(14, (MissionWriter.Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3), ("NETTSCN1", 4)));
             Player.Player host = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = new LobbyServer.Server(port) { Log = _ => { } };
             Assert.True(server.Start());
@@ -31,8 +37,10 @@ namespace Tests.Net
             Process joiner = null;
             try
             {
-                // In the match, after the countdown: full throttle.
-                joiner = Join(joinerFolder, port, "900 key W down");
+                // In the match, after the countdown: full throttle; then the nearest enemy targeted (the Streak locks on)
+                // and fired at each recycle.
+                joiner = Join(joinerFolder, port, string.Join("\n", new[] { "900 key W down", "960 key W up", "1000 key E" }
+                    .Concat(Enumerable.Range(0, 20).Select(i => (1010 + i * 12) + " key Enter " + (i % 2 == 0 ? "down" : "up")))));
                 var clock = Stopwatch.StartNew();
                 bool ready() => alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready) && alpha.LaunchBlocked() == null;
                 while (clock.Elapsed.TotalSeconds < 30 && !ready()) Pace(host, alpha);
@@ -44,13 +52,26 @@ namespace Tests.Net
                     Pace(host, alpha);
                 Assert.True(alpha.InWorld.Contains(1), string.Join("|", said));
                 Assert.Equal(2, Combat.Mechs.Count(m => m != null));
+                Assert.Equal(new[] { 1 }, alpha.MapReceiving);
+                Assert.Contains(said, line => line.StartsWith("Sending the map to BRAVO"));
 
                 // The joiner's throttle reaches the host: its mech walks off from where it stood.
+                MechPilot own = Combat.LocalMech;
+                int armour = own.Config.Sections.Sum(s => s.Armor[0] + s.Armor[1] + s.Internal);
                 int remote = Combat.World.Players.FindIndex(p => p.Name.Trim() == "BRAVO");
                 UnityEngine.Vector3Int stood = Combat.MechOf(remote).Position;
+                Assert.Equal(0, Combat.MechOf(remote).Flags & 64);
                 while (clock.Elapsed.TotalSeconds < 60 && (Combat.MechOf(remote).Position - stood).sqrMagnitude < 100 * 100)
                     Pace(host, alpha);
                 Assert.True((Combat.MechOf(remote).Position - stood).sqrMagnitude >= 100 * 100);
+
+                // The joiner's lock and fire reach the host: its mech's lock shows there, its Streak's missiles fly in the
+                // host's world and the host's mech takes their damage.
+                bool locked = false;
+                while (clock.Elapsed.TotalSeconds < 80 && Combat.Career.HitsTaken == 0) { Pace(host, alpha); locked |= (Combat.MechOf(remote).Flags & 64) != 0; }
+                Assert.True(locked);
+                Assert.True(Combat.Career.HitsTaken > 0);
+                Assert.True(own.Config.Sections.Sum(s => s.Armor[0] + s.Armor[1] + s.Internal) < armour);
             }
             finally
             {
@@ -85,7 +106,7 @@ namespace Tests.Net
 
         /// <summary>The second Player, BRAVO: its settings are this server's address and its callsign. Its script clicks
         /// NETWORK, CONNECT, the game's row, JOIN and, in the room (free for all), its Ready box (the fixture's body font
-        /// is 8 pixels high: the panel's lines are 16), then <paramref name="p_then"/>; its microphone is the WAV file
+        /// is 8 pixels high: the panel's lines are 16), then <paramref name="p_then"/> (its lines); its microphone is the WAV file
         /// <paramref name="p_mic"/>, if given.</summary>
         internal static Process Join(GameFolder p_folder, int p_port, string p_then, string p_mic = null)
         {

@@ -41,6 +41,7 @@ namespace Tests.Net
             File.WriteAllText(Path.Combine(joinerFolder.Data, "Persistent", "Classic", "controls.json"),
                 "{\"actions\":[{\"id\":\"voice_talk\",\"slots\":[{\"path\":\"<Keyboard>/v\",\"mods\":0}]}]}");
             using var hostFolder = new GameFolder(MissionWriter.Archive());
+            hostFolder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());   // the host launches a map it has
             Player.Player host = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = new LobbyServer.Server(port) { Log = _ => { } };
             Assert.True(server.Start());
