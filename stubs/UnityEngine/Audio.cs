@@ -328,7 +328,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The one recording device: the WAV file (16-bit PCM) the environment's MW2RT_MIC names, taken to one
+    /// <summary>The one recording device: the WAV file the environment's MW2RT_MIC names, taken to one
     /// channel and played over and over at the rate a recording asks for; without it there is no device. A recording
     /// fills its clip as the Player's unscaled time runs, as a device fills it in real time.</summary>
     public static class Microphone
@@ -381,26 +381,19 @@ namespace UnityEngine
 
         public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq) { minFreq = 0; maxFreq = 0; }
 
-        /// <summary>The file's samples, its channels averaged, and its rate.</summary>
+        /// <summary>The file's samples, its channels averaged, and its rate; none from a file that is not a WAV.</summary>
         private static float[] Read(out int rate)
         {
-            byte[] bytes = System.IO.File.ReadAllBytes(File);
-            int channels = 1, at = 12;
             rate = 1;
-            while (at + 8 <= bytes.Length)
-            {
-                string id = System.Text.Encoding.ASCII.GetString(bytes, at, 4);
-                int size = Math.Min(BitConverter.ToInt32(bytes, at + 4), bytes.Length - at - 8);
-                if (id == "fmt ") { channels = Math.Max(1, (int)BitConverter.ToUInt16(bytes, at + 10)); rate = BitConverter.ToInt32(bytes, at + 12); }
-                if (id == "data")
-                {
-                    var samples = new float[size / 2 / channels];
-                    for (int i = 0; i < samples.Length * channels; i++) samples[i / channels] += BitConverter.ToInt16(bytes, at + 8 + i * 2) / 32768f / channels;
-                    return samples;
-                }
-                at += 8 + size + (size & 1);
-            }
-            return new float[0];
+            AudioClip wav;
+            try { wav = Networking.Wav.Decode(System.IO.File.ReadAllBytes(File), File); }
+            catch (FormatException) { return new float[0]; }
+            var interleaved = new float[wav.samples * wav.channels];
+            wav.GetData(interleaved, 0);
+            var samples = new float[wav.samples];
+            for (int i = 0; i < interleaved.Length; i++) samples[i / wav.channels] += interleaved[i] / wav.channels;
+            rate = wav.frequency;
+            return samples;
         }
 
 #pragma warning disable CA2255
