@@ -3,7 +3,6 @@
 // its scripts look up by name, and the "Manager" whose BaseBWD names the mission, kept across them. The scenes'
 // uGUI buttons are stood in for by SceneButton: a screen rectangle that runs the screen's button method on a click.
 using System;
-using System.Linq;
 using UnityEngine;
 
 namespace Player
@@ -86,8 +85,7 @@ namespace Player
             if (GameObject.Find("Manager") != null) return;
             GameObject manager = new GameObject("Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
-            string mission = Environment.GetCommandLineArgs().FirstOrDefault(a => a.StartsWith("-mission=", StringComparison.OrdinalIgnoreCase));
-            manager.AddComponent<BaseBWD>().baseBWD = mission != null ? mission.Substring(9).ToUpperInvariant() : FirstMission;
+            manager.AddComponent<BaseBWD>().baseBWD = Scenes.GameArgument("-mission=")?.ToUpperInvariant() ?? FirstMission;
         }
 
         /// <summary>A briefing or debriefing screen: its text on "Briefing (TMP)", set before it wakes, and its sound.</summary>

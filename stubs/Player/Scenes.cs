@@ -136,7 +136,7 @@ namespace Player
         private static void Sun() => new GameObject("Sun").AddComponent<Light>().type = LightType.Directional;
 
         /// <summary>The value of a game argument given as NAME=value, or null.</summary>
-        private static string GameArgument(string prefix) =>
+        internal static string GameArgument(string prefix) =>
             System.Environment.GetCommandLineArgs().FirstOrDefault(a => a.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))?.Substring(prefix.Length);
 
         private static TextMesh Text() => new GameObject("Text").AddComponent<TextMesh>();
