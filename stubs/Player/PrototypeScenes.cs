@@ -76,7 +76,7 @@ namespace Player
         }
 
         /// <summary>A [SerializeField] private field, as the scene sets it.</summary>
-        private static void Set(object target, string field, object value) =>
+        internal static void Set(object target, string field, object value) =>
             target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
 
         /// <summary>The "Manager" with BaseBWD, made once and kept across scenes: -mission=NAME names its mission.</summary>

@@ -99,7 +99,7 @@ namespace Player
             mesh.AddComponent<UseMesh>().mats = Enumerable.Range(0, 9).Select(i => new Material(Shader.Find("HDRP/Lit")) { name = "MeshLoader " + i }).ToArray();
             GameObject mech = GameObject.Asset("MechLoader");
             MechLoad load = mech.AddComponent<MechLoad>();
-            typeof(MechLoad).GetField("prefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(load, mesh);
+            PrototypeScenes.Set(load, "prefab", mesh);
             Resources.Assets["Prefabs/MeshLoader"] = mesh;
             Resources.Assets["Prefabs/MechLoader"] = mech;
             Resources.Assets["Prefabs/Effects/BigExplosionEffect"] = GameObject.Asset("BigExplosionEffect");
