@@ -503,7 +503,7 @@ public static class NetLobbyScreen {
 				return;
 			}
 			if (p_chassisStep != 0) {
-				chassisIndex = ((chassisIndex < 0 ? -1 : chassisIndex) + p_chassisStep + count) % count;
+				chassisIndex = (chassisIndex + p_chassisStep + count) % count;
 				variantIndex = 0;
 			}
 			NetCatalog.Chassis chassis = p_catalog.AllChassis[chassisIndex];
@@ -519,7 +519,7 @@ public static class NetLobbyScreen {
 		}
 
 		void StepMap(List<NetCatalog.Mission> p_maps, int p_step) {
-			mapIndex = ((mapIndex < 0 ? -1 : mapIndex) + p_step + p_maps.Count) % p_maps.Count;
+			mapIndex = (mapIndex + p_step + p_maps.Count) % p_maps.Count;
 			NetCatalog.Mission map = p_maps[mapIndex];
 			lobby.SetMapSource(map.Game, map.Edition);
 			lobby.SetSettings(NetCatalog.MapLabel(map.Name, map.Game, map.Edition), map.Id, lobby.TonnageLimit, map.Key, map.Team ?? lobby.TeamMode);
