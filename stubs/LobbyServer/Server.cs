@@ -274,7 +274,7 @@ namespace LobbyServer
             NetProtocol.Writer writer = new NetProtocol.Writer(NetProtocol.Msg.GameList).U16(games.Count);
             foreach (Game game in games)
                 writer.U32(game.Id).Str(game.Name).Str(game.Host.Callsign).U8(game.Players.Count).U8(game.MaxPlayers)
-                    .U8(game.Password.Length > 0 ? 1 : 0).U8(game.Region);
+                    .U8(game.Password.Length > 0 ? NetProtocol.GameLocked : 0).U8(game.Region);
             return writer;
         }
 
