@@ -12,6 +12,20 @@ public static class MercsStarFiles
     /// <summary>An enemy skill level (1-8) to write the enemy star at; -1 for none.</summary>
     public static int DifficultyOverride = -1;
 
+    // The five skill values of each level, as the star files give them (StarTemplates).
+    private static readonly short[,] Skills =
+    {
+        { 0, 0, 0, 0, 0 },
+        { 1, 850, 1, 850, 1 },
+        { 2, 700, 1, 700, 2 },
+        { 3, 650, 1, 650, 2 },
+        { 3, 550, 1, 550, 3 },
+        { 4, 450, 1, 450, 3 },
+        { 4, 350, 1, 350, 4 },
+        { 5, 300, 1, 300, 4 },
+        { 5, 250, 1, 250, 5 },
+    };
+
     [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
     private static void ResetStatics() => DifficultyOverride = -1;
 
@@ -23,7 +37,7 @@ public static class MercsStarFiles
     public static void WriteEnemy()
     {
         int level = DifficultyOverride >= 0 ? DifficultyOverride : MercsRandomMissions.Current.EnemySkill;
-        Write(StarState.EnemyStar, false, Math.Max(1, Math.Min(level, StarTemplates.DifficultySettings.GetLength(0) - 1)), "en01star.bwd");
+        Write(StarState.EnemyStar, false, Math.Max(1, Math.Min(level, Skills.GetLength(0) - 1)), "en01star.bwd");
     }
 
     private static void Write(CustomStar star, bool player, int level, string file)
@@ -36,8 +50,7 @@ public static class MercsStarFiles
             StarMech mech = star.Mechs[i];
             if (mech.Chassis < 0 || mech.Chassis >= MercsData.Chassis.Length) continue;
             writer.Gps(player && i == 0, mech.Pilot, mech.Pilot, MercsData.Chassis[mech.Chassis].File, i == 0, mech.Variant,
-                StarTemplates.DifficultySettings[level, 0], StarTemplates.DifficultySettings[level, 1], StarTemplates.DifficultySettings[level, 2],
-                StarTemplates.DifficultySettings[level, 3], StarTemplates.DifficultySettings[level, 4], 0, 0);
+                Skills[level, 0], Skills[level, 1], Skills[level, 2], Skills[level, 3], Skills[level, 4], 0, 0);
         }
         MercsRandomMissions.ShowError(writer.End(file));
     }
