@@ -578,7 +578,7 @@ public sealed class SceneModel : MonoBehaviour
         }
         thing.Flags |= ThingDestroyed;
         ShapeCollision.Disable(thing.Shape);
-        Transform wreck = FindObject(thing.AlternateId);
+        Transform wreck = FindStatic(thing.AlternateId)?.Node;
         if (wreck != null)
         {
             wreck.gameObject.SetActive(true);
@@ -622,7 +622,8 @@ public sealed class SceneModel : MonoBehaviour
         }
     }
 
-    private Transform FindObject(int p_objectId)
+    /// <summary>The static whose object has id p_objectId; null for none.</summary>
+    internal StaticEntry FindStatic(int p_objectId)
     {
         if (p_objectId < 0)
         {
@@ -633,7 +634,7 @@ public sealed class SceneModel : MonoBehaviour
             if (entry.Xform != null && entry.Node != null && entry.Node.TryGetComponent(out ObjectParams parameters)
                 && parameters.objID == p_objectId)
             {
-                return entry.Node;
+                return entry;
             }
         }
         return null;

@@ -374,33 +374,24 @@ public static class WorldBuilder
             }
         }
         PlacePlayers(p_world);
-        foreach (SceneModel.GameThing thing in p_world.GameThings)
+        for (int i = 0; i < p_world.GameThings.Count; i++)
         {
-            foreach (SceneModel.StaticEntry entry in p_world.Statics)
+            SceneModel.GameThing thing = p_world.GameThings[i];
+            SceneModel.StaticEntry entry = p_world.FindStatic(thing.ObjectId);
+            if (entry != null)
             {
-                if (entry.Node != null && entry.Node.GetComponent<ObjectParams>().objID == thing.ObjectId)
+                thing.Object = entry.Node;
+                thing.Shape = entry.Shape;
+                entry.Thing = i;
+                thing.Radius = entry.Shape != null ? entry.Shape.FxRadius : 0;
+                if (entry.Shape != null)
                 {
-                    thing.Object = entry.Node;
-                    thing.Shape = entry.Shape;
-                    entry.Thing = p_world.GameThings.IndexOf(thing);
-                    thing.Radius = entry.Shape != null ? entry.Shape.FxRadius : 0;
-                    if (entry.Shape != null)
-                    {
-                        // A game thing's shape: kind bit 512 and the thing's index, as shots and targeting read it.
-                        entry.Shape.Kind |= 1 << 9;
-                        entry.Shape.Owner = entry.Thing;
-                    }
-                    break;
+                    // A game thing's shape: kind bit 512 and the thing's index, as shots and targeting read it.
+                    entry.Shape.Kind |= 1 << 9;
+                    entry.Shape.Owner = entry.Thing;
                 }
             }
-            Transform wreck = null;
-            foreach (SceneModel.StaticEntry entry in p_world.Statics)
-            {
-                if (thing.AlternateId > 0 && entry.Node != null && entry.Node.GetComponent<ObjectParams>().objID == thing.AlternateId)
-                {
-                    wreck = entry.Node;
-                }
-            }
+            Transform wreck = thing.AlternateId > 0 ? p_world.FindStatic(thing.AlternateId)?.Node : null;
             if (wreck != null && wreck != thing.Object)
             {
                 wreck.gameObject.SetActive(false);
