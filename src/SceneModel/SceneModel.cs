@@ -973,7 +973,7 @@ public sealed class SceneModel : MonoBehaviour
         {
             return null;
         }
-        string name = p_name.IndexOf('.') < 0 ? p_name + ".BWD" : p_name;
+        string name = WorldBuilder.WithExtension(p_name);
         byte[] data = SimCommandLine.ReadStar(name) ?? NetHandoff.Read(name);
         if (data != null)
         {

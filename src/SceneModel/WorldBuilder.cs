@@ -75,7 +75,7 @@ public static class WorldBuilder
     }
 
     /// <summary>A BWD name as the archive lists it: with its extension.</summary>
-    private static string WithExtension(string p_name)
+    internal static string WithExtension(string p_name)
     {
         return p_name.IndexOf('.') < 0 ? p_name + ".BWD" : p_name;
     }
