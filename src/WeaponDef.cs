@@ -81,8 +81,6 @@ public struct WeaponDef
 		get { return SoundIds.Of(Sound); }
 	}
 
-	private const int TicksPerSecond = 181;
-
 	/// <summary>A hex of the table's ranges, in units.</summary>
 	private const int Hex = 3000;
 
@@ -392,12 +390,12 @@ public struct WeaponDef
 				break;
 		}
 
-		def.Speed = (int)(metresPerSecond * 100f / TicksPerSecond);
-		def.Recycle = (int)(recycleSeconds * TicksPerSecond);
+		def.Speed = (int)(metresPerSecond * 100f / SimClock.TicksPerSecond);
+		def.Recycle = (int)(recycleSeconds * SimClock.TicksPerSecond);
 		def.Interval = def.Volley > 1 ? 9 : 0;
 
 		// A shot lives long enough to cross the weapon's long range, or a second for one with none.
-		def.Lifetime = def.Speed > 0 && def.LongRange > 0 ? def.LongRange / def.Speed + 1 : TicksPerSecond;
+		def.Lifetime = def.Speed > 0 && def.LongRange > 0 ? def.LongRange / def.Speed + 1 : SimClock.TicksPerSecond;
 		return def;
 	}
 
