@@ -91,14 +91,13 @@ public struct WeaponDef
 	private const int InnerSphereAmsType = 62;
 
 	private static WeaponDef[] s_classic;
-	private static WeaponDef[] s_gbl;
-	private static WeaponDef[] s_titanium;
+	private static WeaponDef[] s_extended;
 	private static WeaponDef[] s_mercs;
 
 	[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
 	private static void ResetStatics()
 	{
-		s_classic = s_gbl = s_titanium = s_mercs = null;
+		s_classic = s_extended = s_mercs = null;
 	}
 
 	/// <summary>The installed game is Mercenaries.</summary>
@@ -129,7 +128,7 @@ public struct WeaponDef
 	/// a network match plays by.</summary>
 	public static WeaponDef[] Defs
 	{
-		get { return NativeTitanium || !Titanium ? LocalDefs : s_titanium ??= Build(Edition.Titanium); }
+		get { return NativeTitanium || !Titanium ? LocalDefs : Extended; }
 	}
 
 	/// <summary>The definitions of the installed game, whatever rules are in force.</summary>
@@ -142,24 +141,26 @@ public struct WeaponDef
 				return Catalog;
 			}
 
-			if (NativeTitanium)
+			if (NativeTitanium || MechWarriorGames.IsGhostBearsLegacy)
 			{
-				return s_titanium ??= Build(Edition.Titanium);
+				return Extended;
 			}
 
-			if (MechWarriorGames.IsGhostBearsLegacy)
-			{
-				return s_gbl ??= Build(Edition.Gbl);
-			}
-
-			return s_classic ??= Build(Edition.Classic);
+			return s_classic ??= Build(ClanTypes, false);
 		}
+	}
+
+	/// <summary>The Titanium and Ghost Bear's Legacy definitions: the Clan types, with the impacts their effect
+	/// tables add.</summary>
+	private static WeaponDef[] Extended
+	{
+		get { return s_extended ??= Build(ClanTypes, true); }
 	}
 
 	/// <summary>Every weapon type of the table, Inner Sphere ones too, whatever game is installed.</summary>
 	public static WeaponDef[] Catalog
 	{
-		get { return s_mercs ??= Build(Edition.Mercs); }
+		get { return s_mercs ??= Build(Kinds.Length, true); }
 	}
 
 	/// <summary>The definition a weapon type fires by; an empty one for a type the rules do not know.</summary>
@@ -184,14 +185,6 @@ public struct WeaponDef
 		return p_type >= 0 && p_type < p_defs.Length ? p_defs[p_type] : default;
 	}
 
-	private enum Edition
-	{
-		Classic,
-		Gbl,
-		Titanium,
-		Mercs
-	}
-
 	private enum Kind
 	{
 		SmallLaser, MediumLaser, LargeLaser, SmallPulse, MediumPulse, LargePulse, Ppc,
@@ -213,13 +206,12 @@ public struct WeaponDef
 		Kind.Narc, Kind.Ams, Kind.Inferno, Kind.Inferno, Kind.Arrow
 	};
 
-	private static WeaponDef[] Build(Edition p_edition)
+	private static WeaponDef[] Build(int p_count, bool p_extendedEffects)
 	{
-		int count = p_edition == Edition.Mercs ? Kinds.Length : ClanTypes;
-		WeaponDef[] defs = new WeaponDef[count];
-		for (int type = 0; type < count; type++)
+		WeaponDef[] defs = new WeaponDef[p_count];
+		for (int type = 0; type < p_count; type++)
 		{
-			defs[type] = Make(type, p_edition != Edition.Classic);
+			defs[type] = Make(type, p_extendedEffects);
 		}
 
 		return defs;
