@@ -240,16 +240,22 @@ public sealed class Cockpit
     // An outlined bar filled from the bottom by the fraction.
     private void Bar(Pane p_bar, float p_fraction, int p_color)
     {
-        Pane screen = Hud.Screen;
-        Hud.Line(screen, p_bar.X0, p_bar.Y0, p_bar.X1, p_bar.Y0, ReadoutColor);
-        Hud.Line(screen, p_bar.X1, p_bar.Y0, p_bar.X1, p_bar.Y1, ReadoutColor);
-        Hud.Line(screen, p_bar.X1, p_bar.Y1, p_bar.X0, p_bar.Y1, ReadoutColor);
-        Hud.Line(screen, p_bar.X0, p_bar.Y1, p_bar.X0, p_bar.Y0, ReadoutColor);
+        Outline(p_bar, ReadoutColor);
         int top = p_bar.Y1 - Mathf.RoundToInt(Mathf.Clamp01(p_fraction) * (p_bar.Height - 1));
         if (top < p_bar.Y1)
         {
             Hud.Wipe(new Pane(p_bar.X0 + 1, top, p_bar.X1 - 1, p_bar.Y1 - 1), p_color);
         }
+    }
+
+    // A box's four sides on the screen.
+    private void Outline(Pane p_box, int p_color)
+    {
+        Pane screen = Hud.Screen;
+        Hud.Line(screen, p_box.X0, p_box.Y0, p_box.X1, p_box.Y0, p_color);
+        Hud.Line(screen, p_box.X1, p_box.Y0, p_box.X1, p_box.Y1, p_color);
+        Hud.Line(screen, p_box.X1, p_box.Y1, p_box.X0, p_box.Y1, p_color);
+        Hud.Line(screen, p_box.X0, p_box.Y1, p_box.X0, p_box.Y0, p_color);
     }
 
     // One box per section, its fill what is left of its armour and structure.
@@ -337,11 +343,7 @@ public sealed class Cockpit
             if (ProjectWorldPoint(target.Position, out int x, out int y, out _))
             {
                 int s = p_w / 40;
-                Pane screen = Hud.Screen;
-                Hud.Line(screen, x - s, y - s, x + s, y - s, WarnColor);
-                Hud.Line(screen, x + s, y - s, x + s, y + s, WarnColor);
-                Hud.Line(screen, x + s, y + s, x - s, y + s, WarnColor);
-                Hud.Line(screen, x - s, y + s, x - s, y - s, WarnColor);
+                Outline(new Pane(x - s, y - s, x + s, y + s), WarnColor);
             }
         }
         TargetInfo route = Mech.Route;
