@@ -180,7 +180,8 @@ public struct WeaponDef
 		return p_type == AmsType || p_type == InnerSphereAmsType;
 	}
 
-	private static WeaponDef At(WeaponDef[] p_defs, int p_type)
+	/// <summary>A type's definition in a table; an empty one for a type the table does not hold.</summary>
+	internal static WeaponDef At(WeaponDef[] p_defs, int p_type)
 	{
 		return p_type >= 0 && p_type < p_defs.Length ? p_defs[p_type] : default;
 	}

@@ -5,7 +5,6 @@ public static class WeaponCatalog
   /// <summary>A weapon type's definition; an empty one for a type the table does not hold.</summary>
   public static WeaponDef Def(int type)
   {
-    WeaponDef[] all = WeaponDef.Catalog;
-    return type >= 0 && type < all.Length ? all[type] : default;
+    return WeaponDef.At(WeaponDef.Catalog, type);
   }
 }
