@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Xunit;
 
 namespace Tests.Fixtures
 {
@@ -44,6 +45,14 @@ namespace Tests.Fixtures
         {
             using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
             return ((System.Net.IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+
+        /// <summary>A lobby server on <paramref name="port"/>, started, its log kept quiet.</summary>
+        public static LobbyServer.Server Server(int port)
+        {
+            var server = new LobbyServer.Server(port) { Log = _ => { } };
+            Assert.True(server.Start(), server.Error);
+            return server;
         }
 
         /// <summary>Polls the lobbies until <paramref name="done"/> holds; fails after ten seconds.</summary>

@@ -7,18 +7,34 @@ namespace Tests.Net
     /// <summary>The network lobby's jobs between two NetLobby instances in this process (each on its own thread,
     /// so each its own MekNet endpoint) over the lobby server stand-in, with the Player started on a fixture game
     /// folder's archive (the lobby beeps with its sounds).</summary>
-    public class NetLobbyTests
+    public class NetLobbyTests : IDisposable
     {
         /// <summary>The test's lobby server, on a port of its own (a server started by hand on 3057, or another test
         /// run, is left alone).</summary>
         private readonly int Port = LobbyThread.FreePort();
         private string Address => "127.0.0.1:" + Port;
 
-        private LobbyServer.Server Server()
+        private GameFolder folder;
+        private LobbyServer.Server server;
+        private LobbyThread alpha, bravo;
+
+        /// <summary>The Player booted on a game folder holding <paramref name="archive"/>, the test's lobby server
+        /// started, and two lobbies, ALPHA's and another's, not yet connected.</summary>
+        private void Start(PrjWriter archive)
         {
-            var server = new LobbyServer.Server(Port) { Log = _ => { } };
-            Assert.True(server.Start(), server.Error);
-            return server;
+            folder = new GameFolder(archive);
+            ToolSceneTests.Boot("--scene", "MWOVisualizer");
+            server = LobbyThread.Server(Port);
+            alpha = new LobbyThread();
+            bravo = new LobbyThread();
+        }
+
+        public void Dispose()
+        {
+            bravo?.Dispose();
+            alpha?.Dispose();
+            server?.Dispose();
+            folder?.Dispose();
         }
 
         private void Connect(LobbyThread player, string callsign)
@@ -40,11 +56,7 @@ namespace Tests.Net
         [Fact]
         public void ConnectsListsGamesAndGoesOfflineWhenTheServerGoes()
         {
-            using var folder = new GameFolder(GameFolder.Archive());
-            ToolSceneTests.Boot("--scene", "MWOVisualizer");
-            using var server = Server();
-            using var alpha = new LobbyThread();
-            using var bravo = new LobbyThread();
+            Start(GameFolder.Archive());
             Connect(alpha, "ALPHA");
             Connect(bravo, "BRAVO");
             Assert.Equal(NetLobby.Phase.Lobby, alpha.Lobby.State);
@@ -66,25 +78,17 @@ namespace Tests.Net
         [InlineData("alpha", "!The callsign alpha is already in the lobby")]
         public void AWrongCallsignIsRefused(string callsign, string refusal)
         {
-            using var folder = new GameFolder(GameFolder.Archive());
-            ToolSceneTests.Boot("--scene", "MWOVisualizer");
-            using var server = Server();
-            using var alpha = new LobbyThread();
-            using var other = new LobbyThread();
+            Start(GameFolder.Archive());
             Connect(alpha, "ALPHA");
-            Connect(other, callsign);
-            LobbyThread.Until(() => other.Lobby.State == NetLobby.Phase.Offline, other);
-            Assert.Equal(refusal, other.Said[other.Said.Count - 1]);
+            Connect(bravo, callsign);
+            LobbyThread.Until(() => bravo.Lobby.State == NetLobby.Phase.Offline, bravo);
+            Assert.Equal(refusal, bravo.Said[bravo.Said.Count - 1]);
         }
 
         [Fact]
         public void HostsJoinsWithThePasswordChatsAndLeaves()
         {
-            using var folder = new GameFolder(GameFolder.Archive());
-            ToolSceneTests.Boot("--scene", "MWOVisualizer");
-            using var server = Server();
-            using var alpha = new LobbyThread();
-            using var bravo = new LobbyThread();
+            Start(GameFolder.Archive());
             Connect(alpha, "ALPHA");
             Connect(bravo, "BRAVO");
 
@@ -112,11 +116,7 @@ namespace Tests.Net
         [Fact]
         public void ChoicesAndTheHostsSettingsReachTheOtherSide()
         {
-            using var folder = new GameFolder(GameFolder.Archive());
-            ToolSceneTests.Boot("--scene", "MWOVisualizer");
-            using var server = Server();
-            using var alpha = new LobbyThread();
-            using var bravo = new LobbyThread();
+            Start(GameFolder.Archive());
             alpha.Do(() => alpha.Lobby.SetCatalog(new HashSet<string> { "TIMBER WOLF", "MAD DOG" }, new HashSet<string> { "EN00" }));
             bravo.Do(() => bravo.Lobby.SetCatalog(new HashSet<string> { "TIMBER WOLF", "SUMMONER" }, new HashSet<string> { "EN00" }));
             Connect(alpha, "ALPHA");
@@ -159,11 +159,7 @@ namespace Tests.Net
         [Fact]
         public void LaunchGivesBothTheSameSlotsAndEachTeamItsOwnKey()
         {
-            using var folder = new GameFolder(MissionWriter.Archive());
-            ToolSceneTests.Boot("--scene", "MWOVisualizer");
-            using var server = Server();
-            using var alpha = new LobbyThread();
-            using var bravo = new LobbyThread();
+            Start(MissionWriter.Archive());
             Connect(alpha, "ALPHA");
             Connect(bravo, "BRAVO");
             Meet(alpha, bravo, "", "");
