@@ -31,8 +31,7 @@ namespace Tests.Net
         public void TheCornerButtonOpensTheLobbyWhichConnectsWithTheTypedCallsignAndJoinsAGame()
         {
             using var folder = Folder();
-            using var server = new LobbyServer.Server(Port) { Log = _ => { } };
-            Assert.True(server.Start());
+            using var server = LobbyThread.Server(Port);
             using var bravo = new LobbyThread();
             Player.Player player = Boot(2);
             PlayerPrefs.SetString("NetMek.Address", "127.0.0.1:" + Port);

@@ -48,9 +48,8 @@ namespace Tests.Net
 
         /// <summary>ALPHA (this thread's lobby) hosts NETT in team mode, BRAVO joins; both in Timber Wolves, ready;
         /// ALPHA launches and its match starts: NetMatch.Launch, as the lobby screen does it.</summary>
-        private void Launch(LobbyServer.Server server)
+        private void Launch()
         {
-            Assert.True(server.Start());
             Assert.True(alpha.Connect("127.0.0.1:" + Port, "ALPHA", 0));
             Assert.True(bravo.Do(() => bravo.Lobby.Connect("127.0.0.1:" + Port, "BRAVO", 0)));
             Until(() => alpha.State == NetLobby.Phase.Lobby && bravo.Lobby.State == NetLobby.Phase.Lobby);
@@ -86,13 +85,13 @@ namespace Tests.Net
             using var folder = new GameFolder(MissionWriter.Archive());
             folder.Write("NETTSCN1.BWD", NetScenario());
             ToolSceneTests.Boot("--scene", "WorldViewer");
-            using var server = new LobbyServer.Server(Port) { Log = _ => { } };
+            using var server = LobbyThread.Server(Port);
             using (bravo = new LobbyThread())
             {
                 alpha = new NetLobby();
                 try
                 {
-                    Launch(server);
+                    Launch();
 
                     // The map read as the World scene reads it: its stars from the match's star files.
                     SceneModel world = null;
@@ -116,13 +115,13 @@ namespace Tests.Net
             folder.Write("NETTSCN1.BWD", NetScenario());
             Player.Player player = ToolSceneTests.Boot("--scene", "MWOVisualizer");
             new SoccerField { radius = 300f }.Save("NETT");
-            using var server = new LobbyServer.Server(Port) { Log = _ => { } };
+            using var server = LobbyThread.Server(Port);
             using (bravo = new LobbyThread())
             {
                 alpha = new NetLobby();
                 try
                 {
-                    Launch(server);
+                    Launch();
                     Tests.Shell.ShellStartTests.RunUntil(player, () => Combat.Mechs.Count(m => m != null) >= 2, Poll);
                     Assert.Equal(2, Combat.Mechs.Count(m => m != null));
                     Assert.Equal("ALPHA", Combat.PlayerOf(Combat.LocalPlayerId).Name.Trim());

@@ -16,8 +16,7 @@ namespace Tests.Net
             using var folder = new GameFolder(MissionWriter.Archive());
             folder.Write("DATABASE.MW2", Tests.Fixtures.ShellData.MainMenu());
             folder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
-            using var server = new LobbyServer.Server(port) { Log = _ => { } };
-            Assert.True(server.Start());
+            using var server = LobbyThread.Server(port);
             using var bravo = new LobbyThread();
             Player.Player player = Boot(2);
             PlayerPrefs.SetString("NetMek.Address", "127.0.0.1:" + port);

@@ -23,13 +23,13 @@ namespace Tests.Net
             folder.Write("NETTSCN1.BWD", NetScenario(MissionWriter.Booyows(new[] { 2 }, new[] { 2, 13 })));   // lasers' shots
             Player.Player player = ToolSceneTests.Boot("--scene", "MWOVisualizer");
             field.Save("NETT");
-            using var server = new LobbyServer.Server(Port) { Log = _ => { } };
+            using var server = LobbyThread.Server(Port);
             using (bravo = new LobbyThread())
             {
                 alpha = new NetLobby();
                 try
                 {
-                    Launch(server);
+                    Launch();
                     alpha.SetMatchRules(alpha.Regenerate, alpha.SpawnProtection, 1);
                     bravo.Do(() => bravo.Lobby.SendMatchEvent(new NetProtocol.Writer(NetProtocol.PeerMsg.InWorld).ToArray()));
                     RunUntil(player, () => NetMatchDriver.Started, Poll);

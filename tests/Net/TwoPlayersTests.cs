@@ -29,8 +29,7 @@ namespace Tests.Net
             using var hostFolder = new GameFolder(MissionWriter.Archive().Add("BWD", "NETTSCN1.BWD", map)
                 .Table(14, (MissionWriter.Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3), ("NETTSCN1", 4)));
             Player.Player host = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
-            using var server = new LobbyServer.Server(port) { Log = _ => { } };
-            Assert.True(server.Start());
+            using var server = LobbyThread.Server(port);
             var alpha = Host(port);
             var said = new List<string>();
             alpha.Status += said.Add;

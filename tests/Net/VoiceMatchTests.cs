@@ -43,8 +43,7 @@ namespace Tests.Net
             using var hostFolder = new GameFolder(MissionWriter.Archive());
             hostFolder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());   // the host launches a map it has
             Player.Player host = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
-            using var server = new LobbyServer.Server(port) { Log = _ => { } };
-            Assert.True(server.Start());
+            using var server = LobbyThread.Server(port);
             var alpha = TwoPlayersTests.Host(port);
             Process joiner = null;
             try
@@ -92,8 +91,7 @@ namespace Tests.Net
             folder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
             Player.Player player = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
             int port = LobbyThread.FreePort();
-            using var server = new LobbyServer.Server(port) { Log = _ => { } };
-            Assert.True(server.Start());
+            using var server = LobbyThread.Server(port);
             using var bravo = new LobbyThread();
             NetLobby alpha = TwoPlayersTests.Host(port);
             void Poll()
