@@ -41,9 +41,8 @@ namespace Tests.Net
                 joiner = Join(joinerFolder, port, string.Join("\n", new[] { "900 key W down", "960 key W up", "1000 key E" }
                     .Concat(Enumerable.Range(0, 20).Select(i => (1010 + i * 12) + " key Enter " + (i % 2 == 0 ? "down" : "up")))));
                 var clock = Stopwatch.StartNew();
-                bool ready() => alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready) && alpha.LaunchBlocked() == null;
-                while (clock.Elapsed.TotalSeconds < 30 && !ready()) Pace(host, alpha);
-                Assert.True(ready());
+                while (clock.Elapsed.TotalSeconds < 30 && !Ready(alpha)) Pace(host, alpha);
+                Assert.True(Ready(alpha));
 
                 alpha.MatchStarted += () => NetMatch.Launch(alpha);
                 Assert.True(alpha.StartMatch());
@@ -76,8 +75,7 @@ namespace Tests.Net
             {
                 alpha.Shutdown();
                 NetMatchTests.EndWorld();
-                if (joiner != null && !joiner.HasExited) joiner.Kill();
-                joiner?.WaitForExit();
+                Stop(joiner);
             }
         }
 
@@ -101,6 +99,16 @@ namespace Tests.Net
             alpha.SetSettings("Net arena", "NETT", 100, "NETT", false);
             alpha.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
             return alpha;
+        }
+
+        /// <summary>BRAVO is in the host's room, ready, and nothing keeps the host from launching.</summary>
+        internal static bool Ready(NetLobby p_host) => p_host.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready) && p_host.LaunchBlocked() == null;
+
+        /// <summary>The second Player ended, if it has not ended by itself.</summary>
+        internal static void Stop(Process p_joiner)
+        {
+            if (p_joiner != null && !p_joiner.HasExited) p_joiner.Kill();
+            p_joiner?.WaitForExit();
         }
 
         /// <summary>The second Player, BRAVO: its settings are this server's address and its callsign. Its script clicks

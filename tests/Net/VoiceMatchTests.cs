@@ -60,9 +60,8 @@ namespace Tests.Net
                     Voice(alpha);
                     Thread.Sleep(16);
                 }
-                bool ready() => alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready) && alpha.LaunchBlocked() == null;
-                while (clock.Elapsed.TotalSeconds < 60 && !ready()) Pace();
-                Assert.True(ready());
+                while (clock.Elapsed.TotalSeconds < 60 && !TwoPlayersTests.Ready(alpha)) Pace();
+                Assert.True(TwoPlayersTests.Ready(alpha));
                 Assert.Equal(0f, Peak(48000));
 
                 Assert.True(alpha.StartMatch());
@@ -79,8 +78,7 @@ namespace Tests.Net
             {
                 MekNetVoice.Stop();
                 alpha.Shutdown();
-                if (joiner != null && !joiner.HasExited) joiner.Kill();
-                joiner?.WaitForExit();
+                TwoPlayersTests.Stop(joiner);
             }
         }
 
