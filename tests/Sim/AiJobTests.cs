@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using Tests.Fixtures;
 using UnityEngine.SceneManagement;
@@ -34,19 +33,13 @@ namespace Tests.Sim
 
         /// <summary>Boots the Player with the simulation's command line as the game reads it, the test host's own
         /// arguments left out.</summary>
-        internal static Player.Player Boot(string[] p_commandLine, Func<Player.Player> p_boot)
-        {
-            FieldInfo line = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
-            object before = line.GetValue(null);
-            line.SetValue(null, new[] { "Player" }.Concat(p_commandLine).ToArray());
-            try
+        internal static Player.Player Boot(string[] p_commandLine, Func<Player.Player> p_boot) =>
+            MissionJobTests.WithCommandLine(p_commandLine, () =>
             {
                 Player.Player player = p_boot();
                 Assert.Equal(p_commandLine.Length > 0, SimCommandLine.Active);
                 return player;
-            }
-            finally { line.SetValue(null, before); }
-        }
+            });
 
         /// <summary>Frames until the World scene has loaded the mission and attached its three mechs.</summary>
         internal static SceneModel Loaded(Player.Player p_player)

@@ -10,12 +10,17 @@ namespace Tests.Sim
     public class MissionJobTests
     {
         /// <summary>Boots the Player with its game arguments on the process's command line, as the game reads them.</summary>
-        internal static Player.Player Boot(params string[] args)
+        internal static Player.Player Boot(params string[] args) =>
+            WithCommandLine(Player.Player.Parse(args).GameArguments, () => Tests.Data.ToolSceneTests.Boot(args));
+
+        /// <summary>Runs <paramref name="p_run"/> with <paramref name="p_arguments"/> on the process's command line, as the
+        /// game reads it, the test host's own arguments left out.</summary>
+        internal static T WithCommandLine<T>(IEnumerable<string> p_arguments, Func<T> p_run)
         {
             FieldInfo line = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
             object before = line.GetValue(null);
-            line.SetValue(null, new[] { "Player" }.Concat(Player.Player.Parse(args).GameArguments).ToArray());
-            try { return Tests.Data.ToolSceneTests.Boot(args); }
+            line.SetValue(null, new[] { "Player" }.Concat(p_arguments).ToArray());
+            try { return p_run(); }
             finally { line.SetValue(null, before); }
         }
 
