@@ -71,6 +71,32 @@ namespace Tests.Net
             Until(() => bravo.Lobby.State == NetLobby.Phase.InMatch);
         }
 
+        /// <summary>The Player booted on <paramref name="scene"/> over the fixture mission's folder with <paramref name="map"/>
+        /// as the net map NETT (played on <paramref name="field"/> if given); the match launched, then <paramref name="play"/>;
+        /// the lobbies and the World ended after.</summary>
+        private void Match(byte[] map, string scene, Action<Player.Player> play, SoccerField field = null)
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            folder.Write("NETTSCN1.BWD", map);
+            Player.Player player = ToolSceneTests.Boot("--scene", scene);
+            field?.Save("NETT");
+            using var server = LobbyThread.Server(Port);
+            using (bravo = new LobbyThread())
+            {
+                alpha = new NetLobby();
+                try
+                {
+                    Launch();
+                    play(player);
+                }
+                finally
+                {
+                    alpha.Shutdown();
+                    EndWorld();
+                }
+            }
+        }
+
         /// <summary>The World scene unloaded, as leaving it does: its objects destroyed, the match's clock and
         /// lockstep ended with them, before the next test's mission.</summary>
         internal static void EndWorld()
@@ -82,59 +108,33 @@ namespace Tests.Net
         [Fact]
         public void TheMatchsMapHasEachSlotsMechFromTheStarFiles()
         {
-            using var folder = new GameFolder(MissionWriter.Archive());
-            folder.Write("NETTSCN1.BWD", NetScenario());
-            ToolSceneTests.Boot("--scene", "WorldViewer");
-            using var server = LobbyThread.Server(Port);
-            using (bravo = new LobbyThread())
+            Match(NetScenario(), "WorldViewer", _ =>
             {
-                alpha = new NetLobby();
-                try
-                {
-                    Launch();
-
-                    // The map read as the World scene reads it: its stars from the match's star files.
-                    SceneModel world = null;
-                    LoadSteps.Drain(WorldBuilder.BuildSteps(NetMatch.CmdLine, -1, MechViewer.CreateLegacyHolders(), null,
-                        built => world = built, _ => { }, null, null));
-                    Assert.Empty(world.Problems);
-                    // Lobby team A is the second star (en01star.bwd), B the first; the host is local, the joiner remote.
-                    Assert.Equal(new[] { ("ALPHA", 1, 0, true), ("BRAVO", 0, 1, true) },
-                        world.Players.Select(p => (p.Name.Trim(), p.Team, p.Ai, p.Leader)).OrderBy(p => p.Item1).ToArray());
-                    Assert.All(world.Players, p => Assert.Equal(("TIMBRWLF.BWD", "TBR00STD"), (p.Chassis.ToUpperInvariant(), p.Config.ToUpperInvariant())));
-                    Assert.Equal("ALPHA", world.Players[NetMatch.LocalPlayerIndex(world)].Name.Trim());
-                }
-                finally { alpha.Shutdown(); }
-            }
+                // The map read as the World scene reads it: its stars from the match's star files.
+                SceneModel world = null;
+                LoadSteps.Drain(WorldBuilder.BuildSteps(NetMatch.CmdLine, -1, MechViewer.CreateLegacyHolders(), null,
+                    built => world = built, _ => { }, null, null));
+                Assert.Empty(world.Problems);
+                // Lobby team A is the second star (en01star.bwd), B the first; the host is local, the joiner remote.
+                Assert.Equal(new[] { ("ALPHA", 1, 0, true), ("BRAVO", 0, 1, true) },
+                    world.Players.Select(p => (p.Name.Trim(), p.Team, p.Ai, p.Leader)).OrderBy(p => p.Item1).ToArray());
+                Assert.All(world.Players, p => Assert.Equal(("TIMBRWLF.BWD", "TBR00STD"), (p.Chassis.ToUpperInvariant(), p.Config.ToUpperInvariant())));
+                Assert.Equal("ALPHA", world.Players[NetMatch.LocalPlayerIndex(world)].Name.Trim());
+            });
         }
 
         [Fact]
         public void OnASoccerMapTheHostsWorldPlaysASoccerMatchWithBothMechs()
         {
-            using var folder = new GameFolder(MissionWriter.Archive());
-            folder.Write("NETTSCN1.BWD", NetScenario());
-            Player.Player player = ToolSceneTests.Boot("--scene", "MWOVisualizer");
-            new SoccerField { radius = 300f }.Save("NETT");
-            using var server = LobbyThread.Server(Port);
-            using (bravo = new LobbyThread())
+            Match(NetScenario(), "MWOVisualizer", player =>
             {
-                alpha = new NetLobby();
-                try
-                {
-                    Launch();
-                    Tests.Shell.ShellStartTests.RunUntil(player, () => Combat.Mechs.Count(m => m != null) >= 2, Poll);
-                    Assert.Equal(2, Combat.Mechs.Count(m => m != null));
-                    Assert.Equal("ALPHA", Combat.PlayerOf(Combat.LocalPlayerId).Name.Trim());
-                    Assert.NotNull(UnityEngine.Object.FindObjectOfType<SoccerMatch>());
-                    Assert.Equal((0, 0), (SoccerMatch.Goals(0), SoccerMatch.Goals(1)));
-                    Assert.Equal(SoccerField.DefaultMinutes * 60 * 181, SoccerMatch.TicksLeft);
-                }
-                finally
-                {
-                    alpha.Shutdown();
-                    EndWorld();
-                }
-            }
+                Tests.Shell.ShellStartTests.RunUntil(player, () => Combat.Mechs.Count(m => m != null) >= 2, Poll);
+                Assert.Equal(2, Combat.Mechs.Count(m => m != null));
+                Assert.Equal("ALPHA", Combat.PlayerOf(Combat.LocalPlayerId).Name.Trim());
+                Assert.NotNull(UnityEngine.Object.FindObjectOfType<SoccerMatch>());
+                Assert.Equal((0, 0), (SoccerMatch.Goals(0), SoccerMatch.Goals(1)));
+                Assert.Equal(SoccerField.DefaultMinutes * 60 * 181, SoccerMatch.TicksLeft);
+            }, new SoccerField { radius = 300f });
         }
     }
 }

@@ -17,34 +17,17 @@ namespace Tests.Net
 
         /// <summary>The match launched on <paramref name="field"/> (BRAVO's world reported in), run past the countdown,
         /// then <paramref name="play"/>.</summary>
-        private void Soccer(SoccerField field, Action<Player.Player> play)
-        {
-            using var folder = new GameFolder(MissionWriter.Archive());
-            folder.Write("NETTSCN1.BWD", NetScenario(MissionWriter.Booyows(new[] { 2 }, new[] { 2, 13 })));   // lasers' shots
-            Player.Player player = ToolSceneTests.Boot("--scene", "MWOVisualizer");
-            field.Save("NETT");
-            using var server = LobbyThread.Server(Port);
-            using (bravo = new LobbyThread())
+        private void Soccer(SoccerField field, Action<Player.Player> play) =>
+            Match(NetScenario(MissionWriter.Booyows(new[] { 2 }, new[] { 2, 13 })), "MWOVisualizer", player =>   // lasers' shots
             {
-                alpha = new NetLobby();
-                try
-                {
-                    Launch();
-                    alpha.SetMatchRules(alpha.Regenerate, alpha.SpawnProtection, 1);
-                    bravo.Do(() => bravo.Lobby.SendMatchEvent(new NetProtocol.Writer(NetProtocol.PeerMsg.InWorld).ToArray()));
-                    RunUntil(player, () => NetMatchDriver.Started, Poll);
-                    // The countdown holds the mechs powered down, then lets them go.
-                    Assert.True(SoccerMatch.PowerLocked);
-                    RunUntil(player, () => !SoccerMatch.PowerLocked, Poll);
-                    play(player);
-                }
-                finally
-                {
-                    alpha.Shutdown();
-                    EndWorld();
-                }
-            }
-        }
+                alpha.SetMatchRules(alpha.Regenerate, alpha.SpawnProtection, 1);
+                bravo.Do(() => bravo.Lobby.SendMatchEvent(new NetProtocol.Writer(NetProtocol.PeerMsg.InWorld).ToArray()));
+                RunUntil(player, () => NetMatchDriver.Started, Poll);
+                // The countdown holds the mechs powered down, then lets them go.
+                Assert.True(SoccerMatch.PowerLocked);
+                RunUntil(player, () => !SoccerMatch.PowerLocked, Poll);
+                play(player);
+            }, field);
 
         /// <summary>Frames until the ball has stood still for half a second; where it was drawn on the way.</summary>
         private List<Vector3> Settle(Player.Player player)
