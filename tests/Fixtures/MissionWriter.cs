@@ -10,6 +10,9 @@ namespace Tests.Fixtures
     /// </summary>
     public static class MissionWriter
     {
+        /// <summary>The palette group: the archive's palette number (from 1) for each of the 20 lights.</summary>
+        public static (string tag, byte[] body) Palg(short palette) => ("PALG", GameData.Shorts(Enumerable.Repeat(palette, 20).ToArray()));
+
         public static (string tag, byte[] body) Star(params (int faction, int disposition, string formation)[] stars) =>
             ("STAR", GameData.Cat(stars.Select(s => GameData.Cat(GameData.Ints(s.faction, s.disposition), GameData.Text(s.formation, 16))).ToArray()));
 
@@ -51,10 +54,11 @@ namespace Tests.Fixtures
             ("OBJ", GameData.Cat(GameData.Shorts((short)id, (short)parent, (short)collision),
                 GameData.Ints(65536, 65536, 65536, 0, degrees * 65536, 0, x, y, z), GameData.Shorts(0), GameData.Ints(kind, poly)));
 
-        /// <summary>A game thing: its object, the wreck shown once it is destroyed, its star (-1 for none), its health and name.</summary>
-        public static (string tag, byte[] body) Gt(int obj, int wreck, int team, int health, string name) =>
+        /// <summary>A game thing: its object, the wreck shown once it is destroyed, its star (-1 for none), its health, name
+        /// and description.</summary>
+        public static (string tag, byte[] body) Gt(int obj, int wreck, int team, int health, string name, string description = "") =>
             ("GT", GameData.Cat(GameData.Shorts((short)obj, (short)wreck, (short)team), new byte[10],
-                GameData.Shorts((short)health, 0), GameData.Ints(0), GameData.Text(name, 22), GameData.Text("", 22)));
+                GameData.Shorts((short)health, 0), GameData.Ints(0), GameData.Text(name, 22), GameData.Text(description, 22)));
 
         /// <summary>A shot's shape (booyow thing): the object holding it and the shot type its slot serves; slots go in
         /// record order.</summary>
@@ -166,7 +170,7 @@ namespace Tests.Fixtures
         /// destroy the enemy.
         /// </summary>
         public static byte[] Scenario() => GameData.Bwd(
-            ("PALG", GameData.Shorts(Enumerable.Repeat((short)1, 20).ToArray())),
+            Palg(1),
             Incl(-1, "TESTMAP1"),
             Star((0, 0, "wedge"), (1, 1, "lineabreast")),
             Navp(1000, 0, 2000, 90, 0, "ALPHA"),

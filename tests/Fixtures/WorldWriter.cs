@@ -23,7 +23,7 @@ namespace Tests.Fixtures
         public static byte[] UserStarDuel() => GameData.Bwd(DuelRecords(Incl(-2, "USERSTAR")));
 
         private static (string tag, byte[] body)[] DuelRecords((string tag, byte[] body) p_player) => new[] {
-            ("PALG", GameData.Shorts(Enumerable.Repeat((short)1, 20).ToArray())),
+            Palg(1),
             Incl(-1, "TESTMAP1"),
             Star((0, 0, "wedge"), (1, 1, "wedge")),
             Navp(1000, 0, 2000, 0, 0, "ALPHA"),

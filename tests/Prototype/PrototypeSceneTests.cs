@@ -18,11 +18,11 @@ namespace Tests.Prototype
         internal static GameFolder Folder() => new GameFolder(new PrjWriter()
             .Add("CEL", "SKY.CEL", GameData.Cel555(1, 1, 0x7FFF))
             .Add("PAL", "DAY.PAL", GameData.Pal())
-            .Add("BWD", "PINKPAL1.BWD", PrototypeWriter.Palettes(1))
+            .Add("BWD", "PINKPAL1.BWD", GameData.Bwd(MissionWriter.Palg(1)))
             .Add("POLY", "DEPOT.WTB", GameData.Wtb("DEPOT", new int[0][], new (ushort, ushort[])[0]))
-            .Add("BWD", "TGT.BWD", GameData.Bwd(PrototypeWriter.Block(), PrototypeWriter.Object(1, -1, 1, 5000, 9000),
-                PrototypeWriter.Object(0, -1, 1, 5000, 9000), PrototypeWriter.Thing(0, 1, 100, "DEPOT", "FUEL DEPOT")))
-            .Add("BWD", "PINKSCN1.BWD", PrototypeWriter.Scenario(new[] { "PINKPAL1", "TGT" }, new[] { PrototypeWriter.Stars(1), PrototypeWriter.Group(0, 0, "", "") },
+            .Add("BWD", "TGT.BWD", GameData.Bwd(MissionWriter.Blk(0, 0, 0, 0, 0, 0), MissionWriter.Obj(1, -1, 0, 1, x: 5000, z: 9000),
+                MissionWriter.Obj(0, -1, 0, 1, x: 5000, z: 9000), MissionWriter.Gt(0, 1, 0, 100, "DEPOT", "FUEL DEPOT")))
+            .Add("BWD", "PINKSCN1.BWD", PrototypeWriter.Scenario(new[] { "PINKPAL1", "TGT" }, new[] { MissionWriter.Star((1, 0, "")), PrototypeWriter.Group(0, 0, "", "") },
                 (16, 79, "", "BEGIN"), (2, 77, "TGT", "DESTROY THE DEPOT")))
             .Add("BWD", "MARAUDER.BWD", GameData.Bwd())
             .Add("SNDS", "BET73.SFL", GameData.Sfl(GameFolder.Raw(8, 200)))
