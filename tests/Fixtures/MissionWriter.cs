@@ -233,5 +233,10 @@ namespace Tests.Fixtures
             .Table(6, ("TBR00STD", 1))
             .Table(8, ("GRID", 1))
             .Table(14, (Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3));
+
+        /// <summary>The archive with one more scenario.</summary>
+        public static PrjWriter With(string p_name, byte[] p_bwd) => Archive()
+            .Add("BWD", p_name + ".BWD", p_bwd)
+            .Table(14, (Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3), (p_name, 4));
     }
 }

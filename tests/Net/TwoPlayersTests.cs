@@ -26,8 +26,7 @@ namespace Tests.Net
             // Streaks' shot, impact and wreck blast shapes.
             byte[] map = NetMatchTests.NetScenario(MissionWriter.Navp(1000, 0, 2000, 0, 0, "ALPHA"), MissionWriter.Navp(1000, 0, 14000, 180, 1, "BRAVO"),
                 MissionWriter.Booyows(new[] { 2, 4 }, new[] { 2, 4, 13 }));
-            using var hostFolder = new GameFolder(MissionWriter.Archive().Add("BWD", "NETTSCN1.BWD", map)
-                .Table(14, (MissionWriter.Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3), ("NETTSCN1", 4)));
+            using var hostFolder = new GameFolder(MissionWriter.With("NETTSCN1", map));
             Player.Player host = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
             using var server = LobbyThread.Server(port);
             var alpha = Host(port);

@@ -23,11 +23,6 @@ namespace Tests.Sim
         /// <summary>The sim clock at a mission second.</summary>
         private static void At(int p_second) => SimClock.JumpTo(p_second * SimClock.TicksPerSecond + 17);
 
-        /// <summary>The fixture archive with one more scenario.</summary>
-        private static PrjWriter With(string p_name, byte[] p_bwd) => Archive()
-            .Add("BWD", p_name + ".BWD", p_bwd)
-            .Table(14, (Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3), (p_name, 4));
-
         [Fact]
         public void CommandLineGivesTheMissionItsFormationsAndItsBarrier()
         {
