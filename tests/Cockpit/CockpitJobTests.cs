@@ -11,11 +11,6 @@ namespace Tests.Cockpit
     /// wingman, an enemy 760 m off, the HUD driver on the local mech's camera, and the simulation running frame by frame.</summary>
     public class CockpitJobTests
     {
-        /// <summary>The mission's archive with the HUD's fonts for the two smaller page sizes.</summary>
-        internal static PrjWriter Archive() => MissionWriter.Archive()
-            .Add("FONT", "HUD320.FNT", ShellData.Font(8, 6))
-            .Add("FONT", "HUD640.FNT", ShellData.Font(12, 9));
-
         /// <summary>The World scene on the mission, launched as the shell leaves it (mw2prm.cfg) with no sim command line,
         /// run until loaded: the load waits on a thread-pool task, so the frames give it real time.</summary>
         internal static Player.Player World()
@@ -56,7 +51,7 @@ namespace Tests.Cockpit
         [Fact]
         public void TheWorldScenesHudDrawsTheMechsReadoutsAndTheEnemyOnTheRadar()
         {
-            using var folder = new GameFolder(Archive());
+            using var folder = new GameFolder(MissionWriter.WithHud());
             Player.Player player = World();
             HudPage hud = Hud();
             Assert.Equal((640, 480), (hud.Width, hud.Height));
@@ -74,7 +69,7 @@ namespace Tests.Cockpit
         [Fact]
         public void InTheWorldSceneEscOpensTheMainMenuWhichStopsTheSimulationAndItsPagesSetTheirValuesOnAccept()
         {
-            using var folder = new GameFolder(Archive());
+            using var folder = new GameFolder(MissionWriter.WithHud());
             Player.Player player = World();
             Run(player, 12);
             int clock = SimClock.Current;

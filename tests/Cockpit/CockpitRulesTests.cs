@@ -14,7 +14,7 @@ namespace Tests.Cockpit
         [Fact]
         public void TheHudSwitchHidesTheReadouts()
         {
-            using var folder = new GameFolder(CockpitJobTests.Archive());
+            using var folder = new GameFolder(MissionWriter.WithHud());
             Player.Player player = CockpitJobTests.World();
             Assert.NotEmpty(CockpitJobTests.Drawn());
             SystemSettings.Set(SystemSettings.SlotHud, 0);
@@ -26,7 +26,7 @@ namespace Tests.Cockpit
         [Fact]
         public void OneMenuOpensAtATimeAndEscGoesToAnOpenConsoleFirst()
         {
-            using var folder = new GameFolder(CockpitJobTests.Archive());
+            using var folder = new GameFolder(MissionWriter.WithHud());
             Player.Player player = CockpitJobTests.World();
             Assert.True(SimMenus.RequestMenu(5));
             Run(player, 1);
@@ -48,7 +48,7 @@ namespace Tests.Cockpit
         [Fact]
         public void TheSystemsStatusNumberKeysSwitchTheVisionModesAndAMissionStartsWithThemOff()
         {
-            using var folder = new GameFolder(CockpitJobTests.Archive());
+            using var folder = new GameFolder(MissionWriter.WithHud());
             Player.Player player = CockpitJobTests.World();
             player.Apply("key F9 down");
             Run(player, 12);
@@ -73,7 +73,7 @@ namespace Tests.Cockpit
         [Fact]
         public void TheViewsAskedForAndTheTrackViewOnceTheMechIsLost()
         {
-            using var folder = new GameFolder(CockpitJobTests.Archive());
+            using var folder = new GameFolder(MissionWriter.WithHud());
             Player.Player player = CockpitJobTests.World();
             CockpitCamera.SetViewMode(CockpitCamera.ViewSatellite);
             Assert.True(global::Cockpit.IsSatelliteView);

@@ -234,6 +234,12 @@ namespace Tests.Fixtures
             .Table(8, ("GRID", 1))
             .Table(14, (Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3));
 
+        /// <summary>The archive (with the scenario given, else the fixture's) and the HUD's fonts for the two smaller page
+        /// sizes: the cockpit draws its menus, and runs their items, with them.</summary>
+        public static PrjWriter WithHud(byte[] p_scenario = null) => Archive(p_scenario)
+            .Add("FONT", "HUD320.FNT", ShellData.Font(8, 6))
+            .Add("FONT", "HUD640.FNT", ShellData.Font(12, 9));
+
         /// <summary>The archive with one more scenario.</summary>
         public static PrjWriter With(string p_name, byte[] p_bwd) => Archive()
             .Add("BWD", p_name + ".BWD", p_bwd)

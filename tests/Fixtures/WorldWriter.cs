@@ -42,10 +42,7 @@ namespace Tests.Fixtures
         public static PrjWriter Archive(params (string name, byte[] data)[] p_bwds)
         {
             p_bwds = p_bwds.Prepend(("chedbrf2", ShellData.Brf2("Cheddar", (100, new[] { "tbr00std" }), (4, 100, new[] { "tbr00std" })))).ToArray();
-            // The HUD's fonts: the cockpit draws its menus, and runs their items, with them.
-            PrjWriter prj = MissionWriter.Archive(Duel())
-                .Add("FONT", "HUD320.FNT", ShellData.Font(8, 6))
-                .Add("FONT", "HUD640.FNT", ShellData.Font(12, 9));
+            PrjWriter prj = WithHud(Duel());
             foreach (var (name, data) in p_bwds) prj.Add("BWD", name.ToUpperInvariant() + ".BWD", data);
             return prj.Table(14, new[] { (Mission, 1), ("TIMBRWLF", 2), ("TESTMAP1", 3) }
                 .Concat(p_bwds.Select((b, i) => (b.name, i + 4))).Concat(Names.Select(n => (n, 1))).ToArray());
