@@ -1,4 +1,3 @@
-using System.Text;
 using Tests.Fixtures;
 using Tests.Shell;
 using UnityEngine;
@@ -15,16 +14,7 @@ namespace Tests.Cockpit
         /// run until loaded: the load waits on a thread-pool task, so the frames give it real time.</summary>
         internal static Player.Player World()
         {
-            // Written once the Player has booted: where it goes follows the game and edition the boot starts on.
-            Player.Player player = Tests.Sim.AiJobTests.Boot(new string[0], () =>
-            {
-                Player.Player booted = global::Player.Player.Parse(new[] { "--scene", "World" });
-                booted.Boot();
-                File.WriteAllBytes(GameFiles.SimFile("mw2prm.cfg"),
-                    GameData.Cat(new byte[576], Encoding.ASCII.GetBytes(MissionWriter.Mission), new byte[SimHandoff.Size - 576 - MissionWriter.Mission.Length]));
-                booted.Frame();
-                return booted;
-            });
+            Player.Player player = Tests.Sim.AiJobTests.Launched(MissionWriter.Mission);
             RunUntil(player, () => !SimLoop.Loading && Combat.Mechs.Count > 0);
             Run(player, 2);
             return player;

@@ -18,18 +18,21 @@ namespace Tests.Sim
 
         /// <summary>The World scene with the mission, launched as the shell leaves it (mw2prm.cfg), or run from the
         /// command line when it names the mission; loaded, the local pilot in mech 0.</summary>
-        internal static SceneModel Mission(params string[] commandLine)
+        internal static SceneModel Mission(params string[] commandLine) =>
+            Loaded(Launched(MissionWriter.Mission + " -b=launch.scr", commandLine));
+
+        /// <summary>The Player booted on the World scene with <paramref name="p_commandLine"/> as the simulation's, and the
+        /// shell's mw2prm.cfg launching <paramref name="p_launch"/> (written once the Player has booted: where it goes
+        /// follows the game and edition the boot starts on); a frame run.</summary>
+        internal static Player.Player Launched(string p_launch, params string[] p_commandLine) => Boot(p_commandLine, () =>
         {
-            return Loaded(Boot(commandLine, () =>
-            {
-                Player.Player player = global::Player.Player.Parse(new[] { "--scene", "World" });
-                player.Boot();
-                File.WriteAllBytes(GameFiles.SimFile("mw2prm.cfg"), GameData.Cat(new byte[576],
-                    Encoding.ASCII.GetBytes(MissionWriter.Mission + " -b=launch.scr"), new byte[836 - 576 - 22]));
-                player.Frame();
-                return player;
-            }));
-        }
+            Player.Player player = global::Player.Player.Parse(new[] { "--scene", "World" });
+            player.Boot();
+            File.WriteAllBytes(GameFiles.SimFile("mw2prm.cfg"), GameData.Cat(new byte[576],
+                Encoding.ASCII.GetBytes(p_launch), new byte[SimHandoff.Size - 576 - p_launch.Length]));
+            player.Frame();
+            return player;
+        });
 
         /// <summary>Boots the Player with the simulation's command line as the game reads it, the test host's own
         /// arguments left out.</summary>
