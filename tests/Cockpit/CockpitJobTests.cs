@@ -1,4 +1,3 @@
-using System.Text;
 using Tests.Fixtures;
 using Tests.Shell;
 using UnityEngine;
@@ -11,25 +10,11 @@ namespace Tests.Cockpit
     /// wingman, an enemy 760 m off, the HUD driver on the local mech's camera, and the simulation running frame by frame.</summary>
     public class CockpitJobTests
     {
-        /// <summary>The mission's archive with the HUD's fonts for the two smaller page sizes.</summary>
-        internal static PrjWriter Archive() => MissionWriter.Archive()
-            .Add("FONT", "HUD320.FNT", ShellData.Font(8, 6))
-            .Add("FONT", "HUD640.FNT", ShellData.Font(12, 9));
-
         /// <summary>The World scene on the mission, launched as the shell leaves it (mw2prm.cfg) with no sim command line,
         /// run until loaded: the load waits on a thread-pool task, so the frames give it real time.</summary>
         internal static Player.Player World()
         {
-            // Written once the Player has booted: where it goes follows the game and edition the boot starts on.
-            Player.Player player = Tests.Sim.AiJobTests.Boot(new string[0], () =>
-            {
-                Player.Player booted = global::Player.Player.Parse(new[] { "--scene", "World" });
-                booted.Boot();
-                File.WriteAllBytes(GameFiles.SimFile("mw2prm.cfg"),
-                    GameData.Cat(new byte[576], Encoding.ASCII.GetBytes(MissionWriter.Mission), new byte[SimHandoff.Size - 576 - MissionWriter.Mission.Length]));
-                booted.Frame();
-                return booted;
-            });
+            Player.Player player = Tests.Sim.AiJobTests.Launched(MissionWriter.Mission);
             RunUntil(player, () => !SimLoop.Loading && Combat.Mechs.Count > 0);
             Run(player, 2);
             return player;
@@ -56,7 +41,7 @@ namespace Tests.Cockpit
         [Fact]
         public void TheWorldScenesHudDrawsTheMechsReadoutsAndTheEnemyOnTheRadar()
         {
-            using var folder = new GameFolder(Archive());
+            using var folder = new GameFolder(MissionWriter.WithHud());
             Player.Player player = World();
             HudPage hud = Hud();
             Assert.Equal((640, 480), (hud.Width, hud.Height));
@@ -74,7 +59,7 @@ namespace Tests.Cockpit
         [Fact]
         public void InTheWorldSceneEscOpensTheMainMenuWhichStopsTheSimulationAndItsPagesSetTheirValuesOnAccept()
         {
-            using var folder = new GameFolder(Archive());
+            using var folder = new GameFolder(MissionWriter.WithHud());
             Player.Player player = World();
             Run(player, 12);
             int clock = SimClock.Current;

@@ -43,8 +43,7 @@ namespace Tests.Net
             using var hostFolder = new GameFolder(MissionWriter.Archive());
             hostFolder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());   // the host launches a map it has
             Player.Player host = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
-            using var server = new LobbyServer.Server(port) { Log = _ => { } };
-            Assert.True(server.Start());
+            using var server = LobbyThread.Server(port);
             var alpha = TwoPlayersTests.Host(port);
             Process joiner = null;
             try
@@ -61,9 +60,8 @@ namespace Tests.Net
                     Voice(alpha);
                     Thread.Sleep(16);
                 }
-                bool ready() => alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready) && alpha.LaunchBlocked() == null;
-                while (clock.Elapsed.TotalSeconds < 60 && !ready()) Pace();
-                Assert.True(ready());
+                while (clock.Elapsed.TotalSeconds < 60 && !TwoPlayersTests.Ready(alpha)) Pace();
+                Assert.True(TwoPlayersTests.Ready(alpha));
                 Assert.Equal(0f, Peak(48000));
 
                 Assert.True(alpha.StartMatch());
@@ -80,8 +78,7 @@ namespace Tests.Net
             {
                 MekNetVoice.Stop();
                 alpha.Shutdown();
-                if (joiner != null && !joiner.HasExited) joiner.Kill();
-                joiner?.WaitForExit();
+                TwoPlayersTests.Stop(joiner);
             }
         }
 
@@ -92,8 +89,7 @@ namespace Tests.Net
             folder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
             Player.Player player = Tests.Data.ToolSceneTests.Boot("--scene", "MWOVisualizer");
             int port = LobbyThread.FreePort();
-            using var server = new LobbyServer.Server(port) { Log = _ => { } };
-            Assert.True(server.Start());
+            using var server = LobbyThread.Server(port);
             using var bravo = new LobbyThread();
             NetLobby alpha = TwoPlayersTests.Host(port);
             void Poll()
