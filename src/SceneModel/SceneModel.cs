@@ -863,7 +863,7 @@ public sealed class SceneModel : MonoBehaviour
     /// <summary>
     /// The mission's results for the debriefing, into <see cref="SimHandoff.MissionResults"/>: the
     /// objective count at 4 and the outcome at 16 (2 for success), then per objective of the local
-    /// star 52 bytes: its status (1 done, 0 failed, -1 open) at 0, its priority at 4, its target count
+    /// star 52 bytes: its status (1 done, 0 failed or not done by the end) at 0, its priority at 4, its target count
     /// at 8, the mission second it was settled at (-1 while open) at 12, and its description at 20.
     /// </summary>
     public void WriteMissionResult()
@@ -879,7 +879,7 @@ public sealed class SceneModel : MonoBehaviour
         {
             MissionObjective objective = mission.Objectives[i];
             int at = 20 + i * ObjectiveSize;
-            int status = objective.Status == 1 ? 1 : objective.Status == -1 ? 0 : -1;
+            int status = objective.Status == 1 ? 1 : 0;
             BitConverter.GetBytes(status).CopyTo(data, at);
             BitConverter.GetBytes(objective.Priority).CopyTo(data, at + 4);
             BitConverter.GetBytes(objective.TargetCount).CopyTo(data, at + 8);

@@ -27,7 +27,7 @@ namespace Tests.Sim
             (int status, int priority, int time, string name) = game.Record.Objective(0);
             Assert.Equal((1, 1, "Destroy the enemy"), (status, priority, name));
             Assert.InRange(time, 0, 2);
-            Assert.Equal((-1, -1, "Destroy the depot"), (game.Record.Objective(1).Status, game.Record.Objective(1).Limit, game.Record.Objective(1).Name));
+            Assert.Equal((0, -1, "Destroy the depot"), (game.Record.Objective(1).Status, game.Record.Objective(1).Limit, game.Record.Objective(1).Name));
             // The enemy the pilot destroyed is the salvage, its levels rolled.
             MercsSalvageRecord wreck = Assert.Single(game.DynamicSalvage);
             Assert.Equal("TBR00", wreck.Mek);

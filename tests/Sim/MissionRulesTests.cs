@@ -239,7 +239,8 @@ namespace Tests.Sim
             Assert.Equal(2, record.Outcome);
             Assert.Equal((1, 1, 3, "Reach nav Charlie"), record.Objective(0));
             Assert.Equal((1, 1, 3, "Destroy the enemy"), record.Objective(1));
-            Assert.Equal((-1, 2, -1, "Destroy the depot"), record.Objective(2));
+            // Not done by the end: failed, as the debriefing reads it.
+            Assert.Equal((0, 2, -1, "Destroy the depot"), record.Objective(2));
         }
 
         [Fact]
