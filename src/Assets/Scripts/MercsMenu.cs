@@ -93,7 +93,7 @@ public static class MercsMenu
     public const int MoviePlayback = 40086;
     public const int SaveLoad = 40087;
     public const int MercLords = 40089;
-    public const int FirstCircuit = 40090;
+    public const int FirstCircuit = 40088;
 }
 
 /// <summary>

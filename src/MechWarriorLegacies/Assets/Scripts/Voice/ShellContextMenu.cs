@@ -165,7 +165,7 @@ public sealed class ShellContextMenu : MonoBehaviour
         var help = Add(root, "&Help", true);
         Add(help, "&Technical Help", TechnicalHelp, true);
         AddSeparator(help);
-        Add(help, "The &First Circuit", Graphics, true);
+        Add(help, "The &First Circuit", MercsMenu.FirstCircuit, true);
     }
 
     // The voice settings: on/off, the radio filter, the microphone, and the settings dialog.
