@@ -86,6 +86,8 @@ public sealed class ShellFullscreenVideo : IShellScreen
 		shell.PostMessage(message == ShellMessage.ScreenFrame ? videoMessage
 		    : message, videoWParam);
 		videoWParam = videoMessage = ShellMessage.ScreenFrame;
+		// The window's game commands, turned off by Play, come back as the shell's start gives them.
+		if (DrawFmv) shell.WindowMenu?.SetShellEnabled(true, shell.QuickTips);
 		DrawFmv = false;
 	}
 }
