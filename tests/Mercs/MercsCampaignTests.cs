@@ -5,7 +5,7 @@ using static Tests.Shell.ShellStartTests;
 
 namespace Tests.Mercs
 {
-    /// <summary>A mercenary career clicked through from Mercenaries' main menu on a fixture folder.</summary>
+    /// <summary>A mercenary career, and instant action, clicked through from Mercenaries' main menu on a fixture folder.</summary>
     public class MercsCampaignTests
     {
         /// <summary>A Mercenaries folder whose campaign (CAMP) gives the unit two Timber Wolves and offers one contract,
@@ -86,6 +86,32 @@ namespace Tests.Mercs
 
             Assert.Equal("con1scn1 -b=launch.scr", Launched());
             Assert.Equal("ACE", SimHandoff.PlayerStar.Mechs[0].Pilot);
+        }
+
+        [Fact]
+        public void InstantActionKeepsThePlayersNameAndTheCallsignsTheGeneratorGaveTheEnemy()
+        {
+            using var folder = Folder();
+            // The generator's objective pieces; it writes the enemy's star, then misses the rest of its templates.
+            foreach (string piece in new[] { "airport", "base1", "basea", "chemplnt", "drpshp1", "drpshp2", "drpshp3", "drpshp4", "drpshp5",
+                "fieldhq", "firebase", "grdtower", "greek1", "hpg1", "indplnt2", "minerig", "nukeplnt", "office", "office1", "process1",
+                "pumpstn3", "rdrarea1", "resextr", "smstk", "trainctr", "urbnspcl" })
+                folder.Write("RMG/" + piece + ".BWD", GameData.Bwd());
+            Player.Player player = Boot(3);
+            Click(player, 320, 257);            // INSTANT ACTION
+            player.Apply("key Enter");          // Ok to the generator's error
+            Run(player, 2);
+            Click(player, 475, 220);            // the player's mech: none, then the last chassis
+            Click(player, 475, 220);
+
+            Func<string, List<BwdRecord>> mechs = file =>
+                BwdStream.Read(File.ReadAllBytes(GameFiles.SimFile(file))).FindAll(r => r.Tag == "GPS");
+            Assert.Equal("MechWarrior", Assert.Single(mechs("userstar.bwd")).Text(54));
+            // The enemy commander, the generator's last mech, and the faction's callsigns.
+            MercsRandomMissions.Config rmg = MercsRandomMissions.Current;
+            BwdRecord last = mechs("en01star.bwd").Last();
+            Assert.Equal((rmg.Callsign, rmg.Pilot), (last.Text(54), last.Text(75)));
+            Assert.All(mechs("en01star.bwd"), m => Assert.StartsWith(rmg.Callsign.Split(' ')[0] + " ", m.Text(54)));
         }
     }
 }

@@ -55,13 +55,35 @@ namespace Tests.Mercs
         }
 
         [Fact]
-        public void FirstCircuitScrollsItsCredits()
+        public void GraphicsOpensItsDialogAndTheFirstCircuitScrollsItsCredits()
         {
             using var folder = Tests.Shell.ShellStartTests.Folder().Mercs();
             Player.Player player = Boot(3);
+            Choose(player, "O", "G", "Enter");  // G lights Graphics first, then Gameplay
+            Run(player, 10);
+            Assert.Equal(1, ShellDialog.OpenCount);
+            Assert.Null(Shown("PRILETIA presents"));
+            player.Apply("key C");
+            Run(player, 2);
+
             Choose(player, "H", "F");
             Run(player, 10);
+            Assert.Equal(0, ShellDialog.OpenCount);
             Assert.NotNull(Shown("PRILETIA presents"));
+        }
+
+        [Fact]
+        public void TheGameItemsAreBackOnceTheLandingMovieAfterRegistrationEnds()
+        {
+            using var folder = MercsCampaignTests.Folder();
+            folder.Write("SMK/mland.smk", Tests.Fixtures.ShellData.Smk(8, 8, 3, 50));
+            Player.Player player = Boot(3);
+            MercsCampaignTests.Register(player);
+            Assert.True(ShellFullscreenVideo.DrawFmv);
+            Run(player, 20);
+            Assert.False(ShellFullscreenVideo.DrawFmv);
+            Choose(player, "M", "M");
+            Assert.NotNull(Shown("Grayson Death Carlyle"));
         }
 
         [Fact]

@@ -113,7 +113,7 @@ public sealed class MercsInstantAction : MercsScreen {
     private static void ClearMech(int star, int slot) {
         var custom = StarState.GetStar(star);
         if (slot >= 0 && slot < custom.Mechs.Length)
-            custom.Mechs[slot] = new StarMech(NoMech, "", "");
+            custom.Mechs[slot] = new StarMech(NoMech, "", custom.Mechs[slot].Pilot);
         Recount(custom);
     }
     private static void Recount(CustomStar star) {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 /// <summary>
 /// The star files of the Mercenaries games: the player's star (userstar.bwd) and the first enemy star
@@ -42,14 +43,18 @@ public static class MercsStarFiles
 
     private static void Write(CustomStar star, bool player, int level, string file)
     {
+        // The enemy's mechs keep the callsigns and pilots the file gives them, in its order: the generator's.
+        List<BwdRecord> named = BwdStream.Read(player ? null : SceneModel.ReadLooseBwd(file)).FindAll(r => r.Tag == "GPS");
         MercsBwdWriter writer = new MercsBwdWriter();
         writer.Begin();
         MercsBwdWriter.Group = player ? 0 : 1;
-        for (int i = 0; i < star.Count && i < star.Mechs.Length; i++)
+        for (int i = 0, n = 0; i < star.Count && i < star.Mechs.Length; i++)
         {
             StarMech mech = star.Mechs[i];
             if (mech.Chassis < 0 || mech.Chassis >= MercsData.Chassis.Length) continue;
-            writer.Gps(player && i == 0, mech.Pilot, mech.Pilot, MercsData.Chassis[mech.Chassis].File, i == 0, mech.Variant,
+            BwdRecord? name = n < named.Count ? named[n++] : null;
+            writer.Gps(player && i == 0, name?.Text(54) ?? mech.Pilot, name?.Text(75) ?? mech.Pilot,
+                MercsData.Chassis[mech.Chassis].File, i == 0, mech.Variant,
                 Skills[level, 0], Skills[level, 1], Skills[level, 2], Skills[level, 3], Skills[level, 4], 0, 0);
         }
         MercsRandomMissions.ShowError(writer.End(file));
