@@ -629,6 +629,8 @@ public static class WorldBuilder
                 mesh.transform.SetParent(node.transform, false);
                 mesh.AddComponent<MeshFilter>().sharedMesh = ShapeMesh.Build(p_prj, shape, 0, materials, out Material[] used);
                 mesh.AddComponent<MeshRenderer>().sharedMaterials = used;
+                // The collider the world viewer's picking and the physics hit tests meet, as UseMesh gives its shapes.
+                mesh.AddComponent<MeshCollider>().sharedMesh = mesh.GetComponent<MeshFilter>().sharedMesh;
                 entry.Mesh = mesh.transform;
                 entry.Shape = ShapeCollision.Add(new CollisionShape(node.transform, shape, false)
                 {

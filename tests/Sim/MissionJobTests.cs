@@ -42,6 +42,23 @@ namespace Tests.Sim
         }
 
         [Fact]
+        public void WorldViewerNamesTheObjectUnderAClick()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            Player.Player player = Boot("--scene", "WorldViewer", "-world=" + MissionWriter.Mission);
+            SceneModel.StaticEntry depot = UnityEngine.Object.FindObjectOfType<SceneModel>().Statics.First(s => s.Mesh.name == "DEPOT");
+            UnityEngine.Object.FindObjectOfType<FreeCamera>().Place(new Vector3(100, 10, 60), 0f, 0f);
+
+            // The depot is 40 m ahead, past the ground it stands on: the click names it, its shape and its record.
+            Vector3 spot = Camera.main.WorldToScreenPoint(depot.Mesh.position + Vector3.up * 10);
+            player.Apply(FormattableString.Invariant($"click {spot.x} {spot.y}"));
+            player.Frame();
+            string shown = (string)typeof(WorldViewer).GetField("hoverText", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(UnityEngine.Object.FindObjectOfType<WorldViewer>());
+            Assert.StartsWith("DEPOT.WTB  DEPOT  POLY " + depot.Resource + "\nkind 0  shape kind 0x50  block 0  parent -1  thing 0", shown);
+        }
+
+        [Fact]
         public void MechViewerSpawnsTheAnimatedMechAndDumpsItsMaterials()
         {
             using var folder = new GameFolder(MissionWriter.Archive());
