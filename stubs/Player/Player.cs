@@ -135,7 +135,13 @@ namespace Player
                     else InputState.Press(key);
                     break;
                 case "move": InputState.Move(F(w[1]), F(w[2])); break;
-                case "click": InputState.Click(F(w[1]), F(w[2]), w.Length > 3 && w[3] == "right" ? 1 : 0); break;
+                case "click":
+                    int button = w.Contains("right") ? 1 : 0;
+                    InputState.Move(F(w[1]), F(w[2]));
+                    if (w.Contains("down")) InputState.ButtonDown(button);
+                    else if (w.Contains("up")) InputState.ButtonUp(button);
+                    else InputState.Click(F(w[1]), F(w[2]), button);
+                    break;
                 case "type": InputState.Type(line.Substring(line.IndexOf("type", StringComparison.Ordinal) + 5)); break;
                 case "shot": Screenshot.Write(line.Substring(line.IndexOf("shot", StringComparison.Ordinal) + 5).Trim()); break;
                 case "quit": Application.Quit(); break;

@@ -29,10 +29,10 @@ namespace Player
             SceneButton.Add("LAUNCH", new RectInt(500, 10, 120, 30), screen.LaunchButton);
         }
 
-        /// <summary>The mission: SceneLoad, MissionTracker and TargetManager on "SceneLoader", with the objects SceneLoad
-        /// declares (its nav mesh surface, prefabs, ground and escape menu) and those the mission's scripts look up
-        /// by name or tag (the target camera and texts, the reticle, the main camera). They wake together, as a
-        /// scene's objects do, under one root.</summary>
+        /// <summary>The mission: SceneLoad, MissionTracker and TargetManager on "SceneLoader" (tagged as UseMesh finds it),
+        /// with the objects SceneLoad declares (its nav mesh surface, prefabs, ground and escape menu) and those the
+        /// mission's scripts look up by name or tag (the target camera and texts, the reticle, the main camera). They
+        /// wake together, as a scene's objects do, under one root.</summary>
         public static void Mission()
         {
             Manager();
@@ -47,9 +47,12 @@ namespace Player
             Child("ReticleCorner", scene, typeof(TargetCornerReticleDrawer)).tag = "Target Box";
 
             GameObject loader = Child("SceneLoader", scene, typeof(AudioSource));
+            loader.tag = "SceneManager";
             SceneLoad load = loader.AddComponent<SceneLoad>();
             load.navMeshSurface = loader.AddComponent<UnityEngine.AI.NavMeshSurface>();
-            GameObject part = Child("Object", prefabs, typeof(ObjectParams));
+            // A world object or a mech's part: the legacy loaders' MeshLoader, whose UseMesh gives it its shape and
+            // the shape to its MeshCollider, which the target search and the weapons' shots meet.
+            GameObject part = Resources.Load<GameObject>("Prefabs/MeshLoader");
             Set(load, "prefab", part);
             Set(load, "rootPrefab", Child("Root", prefabs, typeof(ObjectParams)));
             load.groundPrefab = Child("Ground", prefabs);

@@ -48,11 +48,11 @@ namespace Tests.Fixtures
         public static (string tag, byte[] body) Endb() => ("ENDB", new byte[0]);
 
         /// <summary>An object: its id and parent, collision type (0 box, 2 faces, 4 none, 5 terrain, 6 sphere), its POLY
-        /// resource, kind flags, place in units and heading in degrees.</summary>
+        /// resource, kind flags, place in units, heading in degrees and scale.</summary>
         public static (string tag, byte[] body) Obj(int id, int parent, int collision, int poly, int kind = 0,
-            int x = 0, int y = 0, int z = 0, int degrees = 0) =>
+            int x = 0, int y = 0, int z = 0, int degrees = 0, int scale = 65536) =>
             ("OBJ", GameData.Cat(GameData.Shorts((short)id, (short)parent, (short)collision),
-                GameData.Ints(65536, 65536, 65536, 0, degrees * 65536, 0, x, y, z), GameData.Shorts(0), GameData.Ints(kind, poly)));
+                GameData.Ints(scale, scale, scale, 0, degrees * 65536, 0, x, y, z), GameData.Shorts(0), GameData.Ints(kind, poly)));
 
         /// <summary>A game thing: its object, the wreck shown once it is destroyed, its star (-1 for none), its health, name
         /// and description.</summary>
