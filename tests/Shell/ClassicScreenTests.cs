@@ -19,7 +19,9 @@ namespace Tests.Shell
                 ("chedbrf2", ShellData.Brf2("Cheddar", (100, new[] { "tbr00std", "mdg00std", "frm00std" }), (6, 100, new[] { "drw00std", "ktf00std" }))),
                 ("yellbrf2", ShellData.Brf2("Pyre Light", (100, new[] { "tbr00std" }), (4, 100, new[] { "jnr00std" }))),
                 ("sablbrf2", ShellData.Brf2("Sable Flame", (100, new[] { "mdg00std" }), (4, 100, new[] { "jnr00std" }))),
+                ("oranbrf2", ShellData.Brf2("Flame Tongue", (100, new[] { "tbr00std" }), (4, 100, new[] { "jnr00std" }))),
                 ("YELLBRF1", ShellData.Brf1("PYRE LIGHT\\nBurn the depot.\\n\\sSITUATION REPORT")),
+                ("ORANBRF1", ShellData.Brf1("FLAME TONGUE")),
                 ("SABLBRF1", ShellData.Brf1("SABLE FLAME")),
             };
             PrjWriter prj = GameFolder.Archive();
@@ -290,14 +292,54 @@ namespace Tests.Shell
             Assert.Null(Shown("PYRE LIGHT"));
             Click(player, 160, 462, 30);        // its EXIT: the briefing again
             Assert.NotNull(Shown("PYRE LIGHT"));
-            List<string> logged = Logged(() => Click(player, 590, 462)); // SKIP, FERRARI's: no debriefing yet
-            Assert.Contains("Log: ShellMain: Debrief isn't ported yet; back to Briefing", logged);
-            Assert.Equal(16, Screen);
             Click(player, 480, 462);            // ABORT
             Assert.Equal(14, Screen);
             Click(player, 270, 200, 15);
+            Click(player, 590, 462);            // SKIP, FERRARI's: the debrief passes the mission, the ready room has the next
+            Assert.Equal(14, Screen);
+            Assert.Equal(("oranSCN1", "Flame Tongue"), (Shell.Scenario, StarState.MissionName));
+            Click(player, 270, 200, 15);
             Click(player, 320, 462);            // LAUNCH
-            Assert.Equal("yellSCN1 -b=launch.scr -of=echelonl", Launched());
+            Assert.Equal("oranSCN1 -b=launch.scr -of=echelonl", Launched());
+        }
+
+        /// <summary>The ready room's MISSION BRIEFING, then its LAUNCH: the mission flown with the outcome (2 a success)
+        /// and the shell back; the hand-off's command line.</summary>
+        private static string Flown(Player.Player player, int outcome)
+        {
+            Click(player, 50, 330);
+            Click(player, 270, 200, 15);
+            return GblShellTests.Fly(player, 320, 462, outcome, 1);
+        }
+
+        [Fact]
+        public void AWonMissionTakesThePilotToTheNextWhoseBriefingTheReadyRoomGivesAndTheRosterKeeps()
+        {
+            using var folder = Folder();
+            Player.Player player = ToClanHall("EMBERFANG");
+            Assert.StartsWith("yellSCN1 ", Flown(player, 2));
+            Assert.Equal(14, Screen);
+            Assert.Equal(("oranSCN1", "Flame Tongue"), (Shell.Scenario, StarState.MissionName));
+            Click(player, 270, 200, 15);
+            Assert.NotNull(Shown("FLAME TONGUE"));
+
+            player = Boot(2);
+            Click(player, 530, 300);
+            Click(player, 10, 10);
+            Assert.Equal(1, PilotRoster.CurrentPilot.Mission);
+            Assert.NotNull(Shown("Flame Tongue"));
+        }
+
+        [Fact]
+        public void ALostMissionLeavesThePilotOnIt()
+        {
+            using var folder = Folder();
+            Player.Player player = ToClanHall("EMBERFANG");
+            byte[] roster = File.ReadAllBytes(GameFiles.PilotRoster);
+            Flown(player, 1);
+            Assert.Equal(14, Screen);
+            Assert.Equal(("yellSCN1", 0), (Shell.Scenario, PilotRoster.CurrentPilot.Mission));
+            Assert.Equal(roster, File.ReadAllBytes(GameFiles.PilotRoster));
         }
     }
 }

@@ -32,6 +32,9 @@ public static class SimHandoff
     public static byte[] CareerRecord;
     public static byte[] MissionResults;
 
+    /// <summary>Whether the results say the mission was won: its outcome at 16, 2 a success.</summary>
+    public static bool MissionWon => MissionResults != null && MissionResults.Length >= 20 && BitConverter.ToInt32(MissionResults, 16) == 2;
+
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
     static void ResetStatics()
     {

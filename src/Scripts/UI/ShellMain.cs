@@ -70,6 +70,7 @@ public sealed class ShellMain : MonoBehaviour
             { ShellMessage.MechBay, (shell, from) => shell.Register(MechBayScreen.Draw(shell, shell.SelectedCampaign, from)) },
             { ShellMessage.StarConfig, (shell, from) => shell.Register(StarConfigScreen.Draw(shell, shell.SelectedCampaign)) },
             { ShellMessage.LaunchSim, (shell, from) => shell.LaunchSim(from) },
+            { ShellMessage.Debrief, (shell, from) => Debrief(shell, from) },
         };
 
     /// <summary>The window menu's items that MercsMenu.Command runs in Mercenaries.</summary>
@@ -176,14 +177,31 @@ public sealed class ShellMain : MonoBehaviour
     /// </summary>
     public void LaunchSim(ShellMessage from)
     {
-        launchedFrom = from;
+        // A campaign's mission comes back through its debrief; its results are the mission's own to write.
+        launchedFrom = from == ShellMessage.Briefing ? ShellMessage.Debrief : from;
+        SimHandoff.MissionResults = null;
         launchedCampaign = SelectedCampaign;
         launchedScenario = Scenario;
         SimHandoff.CmdLine = Scenario + " -b=launch.scr";
         StarState.SaveStars();
         StarState.WriteStarFiles();
-        SimHandoff.Write(from);
+        SimHandoff.Write(launchedFrom);
         SceneManager.LoadScene("World");
+    }
+
+    /// <summary>The classic campaign's debrief: a mission won, by the sim's results, or skipped from the briefing
+    /// takes the current pilot to the next mission, kept in the roster file; then the ready room, with the pilot's
+    /// mission.</summary>
+    private static void Debrief(ShellMain shell, ShellMessage from)
+    {
+        PilotRecord pilot = PilotRoster.CurrentPilot;
+        bool won = from == ShellMessage.Briefing || SimHandoff.MissionWon;
+        if (won && pilot != null && pilot.Mission + 1 < PilotRoster.CampaignMissions[shell.SelectedCampaign].Length)
+        {
+            pilot.Mission++;
+            PilotRoster.Save();
+        }
+        shell.PostMessage(ShellMessage.ReadyRoom, ShellMessage.Debrief);
     }
 
     /// <summary>The simulation is over: the shell again, at the screen the launch came from (Ghost Bear's Legacy's

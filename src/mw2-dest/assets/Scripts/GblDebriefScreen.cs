@@ -21,10 +21,6 @@ public sealed class GblDebriefScreen : IShellScreen
 	private const int PageSlot = 7;
 	private const int ExitSlot = 6;
 
-	/// <summary>The sim's mission result: its outcome at 16 of the results, 2 a success.</summary>
-	private const int OutcomeAt = 16;
-	private const int Success = 2;
-
 	/// <summary>The first of the Bloodright trials: a pilot who failed a mission is done once past the ones before.</summary>
 	private const int BloodrightTrials = 17;
 
@@ -67,8 +63,7 @@ public sealed class GblDebriefScreen : IShellScreen
 		debriefed = null;
 		GblPilot pilot = GblPilots.Current;
 		int index = pilot != null ? pilot.Mission : -1;
-		byte[] results = SimHandoff.MissionResults;
-		won = results != null && results.Length >= OutcomeAt + 4 && BitConverter.ToInt32(results, OutcomeAt) == Success;
+		won = SimHandoff.MissionWon;
 		if (won && !fromSimulator && GblShell.IsTrial(index) && Kills() == 0 && !GblShell.TrialWonWithoutKills(index))
 			won = false;
 		if (fromSimulator)
