@@ -1,7 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
 
 /// <summary>
-/// The game's switches the shell and the simulation read.
+/// The game's switches the shell and the simulation read, set in the Gameplay dialog and saved to
+/// <c>gameplay.json</c> beside graphics.json.
 /// </summary>
 public static class GameplayOptions
 {
@@ -34,4 +38,62 @@ public static class GameplayOptions
 
     /// <summary>Every lockstep session is kept as a movie under GameRecordings.</summary>
     public static bool RecordMovies;
+
+    /// <summary>The switches as gameplay.json holds them.</summary>
+    [Serializable]
+    private sealed class Settings
+    {
+        public bool moonBunnyEdition;
+        public bool autoWeaponGroups;
+        public bool unityPhysicsHitDetection;
+        public bool verifyDeterminism;
+        public bool recordMovies;
+    }
+
+    public static string FilePath => GameFiles.SimFile("gameplay.json");
+
+    /// <summary>Takes the switches from the file, where there is one: at the start, and again once the shell has
+    /// chosen the game whose folder holds it.</summary>
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+    public static void Load()
+    {
+        try
+        {
+            if (!File.Exists(FilePath))
+            {
+                return;
+            }
+            Settings settings = JsonUtility.FromJson<Settings>(File.ReadAllText(FilePath));
+            MoonBunnyEdition = settings.moonBunnyEdition;
+            AutoWeaponGroups = settings.autoWeaponGroups;
+            UnityPhysicsHitDetection = settings.unityPhysicsHitDetection;
+            VerifyDeterminism = settings.verifyDeterminism;
+            RecordMovies = settings.recordMovies;
+        }
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException)
+        {
+            Debug.LogWarning("GameplayOptions: " + FilePath + " could not be read: " + e.Message);
+        }
+    }
+
+    /// <summary>Writes the switches to the file.</summary>
+    public static void Save()
+    {
+        Settings settings = new Settings
+        {
+            moonBunnyEdition = MoonBunnyEdition,
+            autoWeaponGroups = AutoWeaponGroups,
+            unityPhysicsHitDetection = UnityPhysicsHitDetection,
+            verifyDeterminism = VerifyDeterminism,
+            recordMovies = RecordMovies,
+        };
+        try
+        {
+            File.WriteAllText(FilePath, JsonUtility.ToJson(settings, true));
+        }
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+        {
+            Debug.LogWarning("GameplayOptions: " + FilePath + " could not be written: " + e.Message);
+        }
+    }
 }

@@ -11,7 +11,7 @@ namespace Tests.Net
     public class LockstepTests
     {
         [Fact]
-        public void ARecordedMissionIsReplayedToItsChecksumsReportedAndKeptAsAMovie()
+        public void AMissionsEndReplaysItsRecordingToItsChecksumsReportsKeepsItAsAMovieAndGoesBackToTheShell()
         {
             using var folder = new GameFolder(MissionWriter.Archive());
             GameplayOptions.VerifyDeterminism = GameplayOptions.RecordMovies = true;
@@ -22,8 +22,10 @@ namespace Tests.Net
                     AiJobTests.Mission();
                     Assert.True(Lockstep.IsRecording);
                     for (int frame = 0; frame < 60; frame++) AiJobTests.Player.Frame();
-                    Assert.True(Lockstep.StartSelfTest());
+                    MissionEnd.Quit();      // the mission's end: its results, then the self-test
+                    Assert.Equal(Lockstep.Mode.Replay, Lockstep.Current);
                     RunUntil(AiJobTests.Player, () => Lockstep.Current == Lockstep.Mode.Off);
+                    Run(AiJobTests.Player, 1);
                 });
 
                 Assert.Equal(Lockstep.Mode.Off, Lockstep.Current);
@@ -35,6 +37,7 @@ namespace Tests.Net
                 Assert.Contains(logged, line => line.Contains("Lockstep self-test pass 2:") && line.Contains("no divergence"));
                 Assert.Contains(logged, line => line.Contains("Lockstep self-test done: pass 1: clean; pass 2: clean"));
                 Assert.Single(Directory.GetFiles(Lockstep.MovieFolder, "*" + Lockstep.MovieExtension));
+                Assert.Equal("MainMenu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
             }
             finally
             {

@@ -126,6 +126,8 @@ public sealed class ShellMain : MonoBehaviour
             Application.Quit();
             return;
         }
+        // The gameplay switches of the game chosen.
+        GameplayOptions.Load();
         Database = new MW2Database(GameFiles.Database);
         if (MWArchive.Instance.Prj == null)
         {
@@ -496,6 +498,9 @@ public sealed class ShellMain : MonoBehaviour
                 break;
             case ShellContextMenu.Audio:
                 AudioDialog.Open();
+                break;
+            case ShellContextMenu.Gameplay:
+                GameplayDialog.Open();
                 break;
             case ShellContextMenu.MoviePlayback:
                 MovieDialog.Open();
