@@ -95,8 +95,11 @@ namespace Player
             if (Resources.Load<GameObject>("Prefabs/MechLoader") != null) return;
             GameObject mesh = GameObject.Asset("MeshLoader");
             mesh.AddComponent<ObjectParams>();
-            // The part's template materials, blank HDRP/Lit ones: UseMesh copies them for the faces it textures.
-            mesh.AddComponent<UseMesh>().mats = Enumerable.Range(0, 9).Select(i => new Material(Shader.Find("HDRP/Lit")) { name = "MeshLoader " + i }).ToArray();
+            // The part's template materials, blank HDRP/Lit ones: UseMesh copies them for the faces it textures, the first
+            // face group's too (loadTexture) rather than take the renderer's.
+            UseMesh part = mesh.AddComponent<UseMesh>();
+            part.mats = Enumerable.Range(0, 9).Select(i => new Material(Shader.Find("HDRP/Lit")) { name = "MeshLoader " + i }).ToArray();
+            part.loadTexture = true;
             GameObject mech = GameObject.Asset("MechLoader");
             MechLoad load = mech.AddComponent<MechLoad>();
             PrototypeScenes.Set(load, "prefab", mesh);
