@@ -58,13 +58,13 @@ namespace Tests.Render
             // it see-through (material 0x70), and a beam of animation 5 from vertex 0 (U 0, V 0) to vertex 3 (U 0, V 64).
             byte[] torso = GameData.Wtb("TB1TORSO",
                 new[] { new[] { -300, 0, -200 }, new[] { 300, 0, -200 }, new[] { 300, 300, -200 }, new[] { -300, 300, -200 }, new[] { 0, 150, -250 } },
-                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2, 3 }), ((ushort)0x0550, new ushort[] { 0, 1, 4 }), ((ushort)0x0570, new ushort[] { 2, 3, 4 }),
+                new[] { ((ushort)0x1001, new ushort[] { 0, 1, 2, 3 }), ((ushort)0x5005, new ushort[] { 0, 1, 4 }), ((ushort)0x7005, new ushort[] { 2, 3, 4 }),
                         ((ushort)0x3050, new ushort[] { 0, 3, 1 }) });
             BitConverter.GetBytes((short)64).CopyTo(torso, 32 + 16 * 3 + 14);
             BitConverter.GetBytes((short)64).CopyTo(torso, 32 + 16 * 1 + 12);
             // The eye with a pane of the windshield material (78).
             byte[] eye = GameData.Wtb("TB1EYE", new[] { new[] { -50, 0, 50 }, new[] { 50, 0, 50 }, new[] { 50, 50, 50 }, new[] { -50, 50, 50 } },
-                new[] { ((ushort)0x0110, new ushort[] { 0, 1, 2 }), ((ushort)0x014E, new ushort[] { 0, 2, 3 }) });
+                new[] { ((ushort)0x1001, new ushort[] { 0, 1, 2 }), ((ushort)0x4E01, new ushort[] { 0, 2, 3 }) });
             PrjWriter archive = RenderRulesTests.WithTestWorld(new PrjWriter()
                 .Add("BWD", "TESTSCN1.BWD", GameData.Bwd(MissionWriter.Incl(2, "TESTPAL1"), MissionWriter.Incl(3, "TESTMAP1"))))
                 .Add("BWD", MissionWriter.Chassis, Append(MissionWriter.ChassisBwd(), MissionWriter.Anim(1, "TBRANIM"), MissionWriter.ReelTask(1, 1, 1, 0)))

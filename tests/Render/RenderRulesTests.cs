@@ -94,6 +94,20 @@ namespace Tests.Render
         private static (FaceColors.Kind, Color32) Flat(FaceColors.Resolved p_resolved) => (p_resolved.Kind, p_resolved.Color);
 
         [Fact]
+        public void AMechPartReadsAFaceWordAsTheWorldDoes()
+        {
+            // 0x0120 is palette entry 0x12 to the world; 0x5005 the texture of animation 0x105.
+            using var folder = OpenWorld(out _, ("POLY", "PANEL.WTB", GameData.Wtb("PANEL", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 }, new[] { 100, 100, 0 } },
+                new[] { ((ushort)0x0120, new ushort[] { 0, 1, 2 }), ((ushort)0x5005, new ushort[] { 1, 3, 2 }) })));
+            MWMeshFile.MWMeshObject[] groups = MWArchive.Instance.Load<MWMeshFile>("POLY/PANEL.WTB").Meshes;
+
+            Assert.True(ColorFaceRules.Software.TryResolve(groups[0].materialID, groups[0].textureID, false, default, out ColorFace colour));
+            Assert.Equal(0x12, colour.Entry);
+            // Texture 5 in material 0x50, a textured one.
+            Assert.Equal((5, 0x50), (groups[1].textureID, groups[1].materialID));
+        }
+
+        [Fact]
         public void AnimationsStepEveryDelayLoopHoldOrPlayOnce()
         {
             using var folder = OpenWorld();

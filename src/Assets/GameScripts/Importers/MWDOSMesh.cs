@@ -42,7 +42,9 @@ namespace MWImporter
                     indices[j] = (short)face.Indices[j];
                 polygons[i] = new MWMeshFile.MWPolygon
                 {
-                    textureID = face.Id,
+                    // The face word's bytes swapped: MWMeshFile takes the texture from the high byte and the
+                    // material from the low one, as LegacyMeshGroups keys a face.
+                    textureID = (ushort)((face.Id & 255) << 8 | face.Id >> 8),
                     indices = indices,
                     hasColor = face.Bytes != null,
                     color = face.Bytes != null ? new Color32(face.Bytes[0], face.Bytes[1], face.Bytes[2], 255) : default(Color32),
