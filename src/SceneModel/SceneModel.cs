@@ -918,7 +918,7 @@ public sealed class SceneModel : MonoBehaviour
     public static void Create(PrjFile p_prj, int p_bwd, GameObject p_root)
     {
         SceneModel model = p_root.GetComponent<SceneModel>() ?? p_root.AddComponent<SceneModel>();
-        WorldBuilder.AddObjects(model, p_prj, BwdStream.Read(p_prj, p_bwd), p_root.transform, -1);
+        WorldBuilder.AddObjects(model, p_prj, BwdStream.Read(p_prj, p_bwd).FindAll(r => r.Tag == "OBJ"), p_root.transform, -1);
     }
 
     /// <summary>The scene BWDs a world's tree holds: those with objects and no scenario of their own, by name.</summary>

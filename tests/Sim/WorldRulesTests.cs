@@ -4,7 +4,8 @@ using static Tests.Fixtures.MissionWriter;
 
 namespace Tests.Sim
 {
-    /// <summary>The rules the World scene's jobs rest on: the shots' and explosions' shapes the world's records name.</summary>
+    /// <summary>The rules the World scene's jobs rest on: the shots' and explosions' shapes the world's records name, the objects
+    /// of a scene BWD.</summary>
     public class WorldRulesTests
     {
         /// <summary>BTHG and XPLO records give the slots, in record order, the shapes of the objects they name (two slots
@@ -30,6 +31,21 @@ namespace Tests.Sim
             Assert.Equal(0, Shots.FindFree(2));
             Assert.Equal(13, Effects.g_effects[0].Type);
             Assert.NotNull(Effects.g_effects[0].Object);
+        }
+
+        /// <summary>A scene BWD, as the mech viewer shows one, builds its OBJ records as objects and no other record.</summary>
+        [Fact]
+        public void ASceneBuildsItsObjRecordsAsObjectsAndNothingElse()
+        {
+            using var folder = new GameFolder(Archive());
+            MissionJobTests.Boot("--scene", "WorldViewer");
+            var root = new UnityEngine.GameObject("scene");
+            // The chassis: three OBJ records among THNG, EYEO, POFO, OBJL, GP, MGDF, ANIM and TSK ones.
+            SceneModel.Create(MWImporter.MWArchive.Instance.Prj, 2, root);
+
+            SceneModel scene = root.GetComponent<SceneModel>();
+            Assert.Equal(new[] { 1, 2, 3 }, scene.Statics.Select(e => e.Node.GetComponent<ObjectParams>().objID));
+            Assert.Empty(scene.Problems);
         }
     }
 }
