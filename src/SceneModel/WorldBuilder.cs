@@ -627,8 +627,16 @@ public static class WorldBuilder
             {
                 GameObject mesh = new GameObject(shape.Name);
                 mesh.transform.SetParent(node.transform, false);
-                mesh.AddComponent<MeshFilter>().sharedMesh = ShapeMesh.Build(p_prj, shape, 0, materials, out Material[] used);
+                // Sprites and beams are drawn as bands, and textured faces take their cels' overrides, as a mech part's do.
+                ShapeBands bands = ShapeBands.Attach(mesh.transform, shape);
+                mesh.AddComponent<MeshFilter>().sharedMesh = ShapeMesh.Build(p_prj, bands != null ? bands.CutOut(shape) : shape, 0, materials, out Material[] used);
                 mesh.AddComponent<MeshRenderer>().sharedMaterials = used;
+                foreach (Material face in used)
+                {
+                    Texture2D frame = face.GetTexture("_BaseColorMap") as Texture2D;
+                    if (face.name != "Colors" && frame != null && TextureOverrides.Of(face) == null)
+                        TextureOverrides.Apply(face, TextureOverrides.For(frame.name), frame);
+                }
                 entry.Mesh = mesh.transform;
                 entry.Shape = ShapeCollision.Add(new CollisionShape(node.transform, shape, false)
                 {

@@ -148,12 +148,13 @@ namespace Tests.Render
         }
 
         [Fact]
-        public void WorldViewerBuildsAWorldObjectsShapeWithItsColourStripAndAnimationFrame()
+        public void WorldViewerBuildsAWorldObjectsShapeWithItsColourStripAnimationFrameBandAndOverride()
         {
-            // A world of one rock: a palette-coloured face and a face of animation 0x105, its textures from the
-            // palette and map files the scenario includes.
+            // A world of one rock: a palette-coloured face, a face of animation 0x105 and a beam of animation 5 from
+            // vertex 1 (U 0, V 0) to vertex 2 (U 0, V 64), its textures from the palette and map files the scenario includes.
             byte[] rock = GameData.Wtb("ROCK", new[] { new[] { 0, 0, 0 }, new[] { 100, 0, 0 }, new[] { 0, 100, 0 }, new[] { 100, 100, 0 } },
-                new[] { ((ushort)0x0120, new ushort[] { 0, 1, 2 }), ((ushort)0x5005, new ushort[] { 1, 3, 2 }) });
+                new[] { ((ushort)0x0120, new ushort[] { 0, 1, 2 }), ((ushort)0x5005, new ushort[] { 1, 3, 2 }), ((ushort)0x3050, new ushort[] { 0, 1, 2 }) });
+            BitConverter.GetBytes((short)64).CopyTo(rock, 32 + 16 * 2 + 14);
             PrjWriter archive = RenderRulesTests.WithTestWorld(new PrjWriter()
                 .Add("BWD", "ROCKSCN1.BWD", GameData.Bwd(MissionWriter.Incl(2, "TESTPAL1"), MissionWriter.Incl(3, "TESTMAP1"),
                     MissionWriter.Blkx(0, 0, 0, 0), MissionWriter.Blk(-100000, -1000, -100000, 200000, 20000, 200000),
@@ -162,6 +163,10 @@ namespace Tests.Render
                 .Table(1, ("ROCK", 1))
                 .Table(14, ("ROCKSCN1", 1), ("TESTPAL1", 2), ("TESTMAP1", 3));
             using var folder = new GameFolder(archive);
+            // A texture override tinting the GRID sheet.
+            string overrides = TextureOverrides.FilePath(MechWarriorGame.ThirtyFirstCentury);
+            Directory.CreateDirectory(Path.GetDirectoryName(overrides));
+            File.WriteAllLines(overrides, new[] { "[GRID]", "Tint=#FF000080" });
             Tests.Sim.MissionJobTests.Boot("--scene", "WorldViewer", "-world=ROCKSCN1");
 
             SceneModel world = UnityEngine.Object.FindObjectOfType<SceneModel>();
@@ -173,8 +178,11 @@ namespace Tests.Render
             Assert.Equal(new[] { "Colors", "Anim 105" }, materials.Select(m => m.name));
             Assert.Equal((1, 1), (materials[0].GetTexture("_BaseColorMap").width, materials[0].GetTexture("_BaseColorMap").height));
             Assert.Equal("GRID.XEL", materials[1].GetTexture("_BaseColorMap").name);
+            Assert.Equal(new Color(1, 0, 0, 128 / 255f), materials[1].GetColor("_BaseColor"));
             // U and V are measured in the frame's texels.
             Assert.Equal(new Vector2(0, 1), mesh.uv[3]);
+            // The beam is drawn as a band, not in the mesh.
+            Assert.Equal(5, shape.GetComponent<ShapeBands>().Bands.Single().Animation);
         }
 
         [Fact]

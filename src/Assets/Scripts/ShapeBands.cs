@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using MWImporter;
 using MWImporter.BWD;
 using UnityEngine;
@@ -147,6 +148,16 @@ public sealed class ShapeBands : MonoBehaviour, IBandSource
                 p_flip = true;
         }
         return hasStart && hasEnd;
+    }
+
+    //! The shape without the faces drawn as bands, for a mesh built from the shape rather than from its groups: nothing is left to hide
+    public WtbShape CutOut(WtbShape p_shape)
+    {
+        int[] groups = LegacyMeshGroups.FaceGroups(p_shape, out _);
+        WtbShape result = new WtbShape { Name = p_shape.Name, Flags = p_shape.Flags, Vertices = p_shape.Vertices,
+            Faces = p_shape.Faces.Where((f, i) => !hiddenGroups.Contains(groups[i])).ToArray() };
+        hiddenGroups.Clear();
+        return result;
     }
 
     //! Empty the hidden groups on a copy of the mesh. Called from LateUpdate() until built.
