@@ -53,12 +53,12 @@ public class SoundAudition : MonoBehaviour
         }
         if (soundIndex < 0)
         {
-            soundIndex = audioClips.Length + soundIndex;
+            soundIndex = audioClips.Length + soundIndex % audioClips.Length;
             needUpdate = true;
         }
         if (soundIndex >= audioClips.Length)
         {
-            soundIndex -= audioClips.Length;
+            soundIndex %= audioClips.Length;
             needUpdate = true;
         }
         text.text = "Sound File: " + audioClips[soundIndex].name;

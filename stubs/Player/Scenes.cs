@@ -30,7 +30,7 @@ namespace Player
             // The tool scenes: each MonoBehaviour with the references it declares; MWOVisualizer opens
             // the archive for the tools that read it without opening it.
             { "TextureViewer", () => Tool(typeof(TextureViewer), false, ("quad", Quad()), ("text", Text())) },
-            { "MeshPreview", () => Tool(typeof(MeshPreview), true, ("text", Text()), ("meshPrefab", Prefab("Mesh"))) },
+            { "MeshPreview", MeshPreview },
             { "SoundAudition", () => Tool(typeof(SoundAudition), true, ("text", Text())) },
             { "TestMEK", () => Tool(typeof(TestMEK), true) },
             { "RadioVoiceDemo", RadioVoice },
@@ -84,6 +84,17 @@ namespace Player
             GameObject camera = MainCamera();
             camera.AddComponent<CockpitCamera>();
             Tool(typeof(WorldScene), false, ("environment", Environment()), ("freeCamera", camera.AddComponent<FreeCamera>()));
+        }
+
+        /// <summary>The mesh preview: its meshes are MeshLoader parts (UseMesh loads each POLY by the object's name), with
+        /// the scene manager's textures and palettes the archive's first world's, as the mech viewer loads them.</summary>
+        private static void MeshPreview()
+        {
+            SceneLoad textures = MechViewer.CreateLegacyHolders();
+            Tool(typeof(MeshPreview), true, ("text", Text()), ("meshPrefab", Resources.Load<GameObject>("Prefabs/MeshLoader")));
+            MWImporter.PrjFile prj = MWImporter.MWArchive.Instance.Prj;
+            foreach (KeyValuePair<string, int> world in SceneModel.ListScenarios(prj).Take(1))
+                MechViewer.LoadScenarioTextures(prj, BwdStream.Includes(prj, world.Value), world.Key.Substring(0, 4), textures);
         }
 
         /// <summary>The legacy loaders' prefabs under Resources/Prefabs, once: MeshLoader (a part: ObjectParams
@@ -150,9 +161,6 @@ namespace Player
             quad.sharedMaterial = new Material(Shader.Find("Unlit/Texture"));
             return quad;
         }
-
-        /// <summary>A prefab with no components of its own: a plain GameObject.</summary>
-        private static GameObject Prefab(string name) => new GameObject(name);
 
         /// <summary>A tool scene: the MonoBehaviour on a fresh GameObject named after it.</summary>
         public static MonoBehaviour Host(Type type)

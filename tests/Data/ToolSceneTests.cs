@@ -22,11 +22,13 @@ namespace Tests.Data
         [Fact]
         public void TextureViewerShowsTheArchivesCelsAndArrowKeysPage()
         {
-            using var folder = new GameFolder(GameFolder.Archive());
+            using var folder = new GameFolder(GameFolder.Archive().Add("CEL", "DOT.XEL", GameData.Xel(1, 1, 9)));
             Player.Player player = Boot("--scene", "TextureViewer");
             TextMesh text = Find<TextMesh>();
             Assert.Equal("GRID.XEL\n0", text.text);
             Assert.Equal("GRID.XEL", Find<MeshRenderer>().material.mainTexture.name);
+            // The 8-bit cel through the archive's palette: entry 4 is (4, 2, 1) of 63.
+            Assert.Contains(new Color32(16, 8, 4, 255), ((Texture2D)Find<MeshRenderer>().material.mainTexture).GetPixels32());
 
             player.Apply("key RightArrow");
             player.Frame();
@@ -42,6 +44,14 @@ namespace Tests.Data
             Color32[] texels = ((Texture2D)Find<MeshRenderer>().material.mainTexture).GetPixels32();
             Assert.Equal(new Color32(0, 65, 0, 255), texels[4]);
             Assert.Equal(new Color32(0, 0, 0, 255), texels[0]);
+
+            // Down and up page by ten, round the three cels as the arrows go round them.
+            player.Apply("key DownArrow");
+            player.Frame();
+            Assert.Equal("LOGO.XEL (555)\n1", text.text);
+            player.Apply("key UpArrow");
+            player.Frame();
+            Assert.Equal("GRID.XEL (555)\n0", text.text);
         }
 
         [Fact]
@@ -67,7 +77,7 @@ namespace Tests.Data
         [Fact]
         public void MeshPreviewStepsThroughThePolyMeshes()
         {
-            using var folder = new GameFolder(GameFolder.Archive());
+            using var folder = new GameFolder(MissionWriter.Archive());
             Player.Player player = Boot("--scene", "MeshPreview");
             TextMesh text = Find<TextMesh>();
             Assert.Equal("Mesh File: TRI.WTB\n Index: 0", text.text);
@@ -76,7 +86,11 @@ namespace Tests.Data
             player.Frame();
             player.Frame();
             Assert.Equal("Mesh File: QUAD.WTB\n Index: 1", text.text);
-            Assert.NotNull(GameObject.Find("QUAD.WTB"));
+            // The shape shown is built from its POLY, its face coloured from the world's palette.
+            UseMesh shown = Find<UseMesh>();
+            Assert.StartsWith("QUAD ", shown.name);
+            Assert.Equal(4, shown.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+            Assert.NotNull(shown.GetComponent<MeshRenderer>().sharedMaterials.Single().GetTexture("_BaseColorMap"));
             player.Apply("key PageUp");
             player.Frame();
             Assert.Equal("Mesh File: TRI.WTB\n Index: 0", text.text);
@@ -85,10 +99,10 @@ namespace Tests.Data
         [Fact]
         public void SoundAuditionDecodesTheSoundsAndPlaysOne()
         {
-            using var folder = new GameFolder(GameFolder.Archive());
+            using var folder = new GameFolder(GameFolder.Archive().Add("SNDS", "TICK.SFL", GameData.Sfl(GameFolder.Raw(8, 50))));
             Player.Player player = Boot("--scene", "SoundAudition");
             SoundAudition audition = Find<SoundAudition>();
-            Assert.Equal(new[] { 16, 8 }, audition.audioClips.Select(c => c.samples));
+            Assert.Equal(new[] { 16, 8, 8 }, audition.audioClips.Select(c => c.samples));
 
             player.Apply("key RightArrow");
             player.Frame();
@@ -98,6 +112,14 @@ namespace Tests.Data
             AudioSource source = audition.GetComponent<AudioSource>();
             Assert.True(source.isPlaying);
             Assert.Equal("HUM.SFL", source.clip.name);
+
+            // PageDown and PageUp step ten, round the three sounds as the arrows go round them.
+            player.Apply("key PageDown");
+            player.Frame();
+            Assert.Equal("Sound File: TICK.SFL\n Index: 2", Find<TextMesh>().text);
+            player.Apply("key PageUp");
+            player.Frame();
+            Assert.Equal("Sound File: HUM.SFL\n Index: 1", Find<TextMesh>().text);
         }
 
         [Fact]

@@ -56,6 +56,8 @@ public class TextureViewer : MonoBehaviour
 	void Awake()
 		{
 		MWArchive.Instance.Open(GameFiles.Prj);
+		// The archive's palette, which the 8-bit cels are drawn through.
+		MissionData.pal = MWArchive.Instance.Load<MWColFile>("PAL", 1)?.colors;
 
 		matArray = new Dictionary<int, Material>();
 
@@ -107,10 +109,10 @@ public class TextureViewer : MonoBehaviour
 			}
 
 		if(fileIndex < 0)
-			fileIndex = files.Length + fileIndex;
+			fileIndex = files.Length + fileIndex % files.Length;
 
 		if(fileIndex >= files.Length)
-			fileIndex -= files.Length;
+			fileIndex %= files.Length;
 
 		if(needLoad)
 			{
