@@ -119,7 +119,8 @@ namespace Tests.Data
             MWMeshFile quad = MWArchive.Instance.Load<MWMeshFile>("POLY/QUAD.WTB");
             Assert.False(quad.CardLayout);
             MWMeshFile.MWMeshObject part = Assert.Single(quad.Meshes);
-            Assert.Equal((1, 0x10), (part.textureID, part.materialID));
+            // Its face word 0x0110: material 0x01 (the high byte), texture 0x10.
+            Assert.Equal((0x10, 0x01), (part.textureID, part.materialID));
             Assert.Equal(4, part.mesh.vertexCount);
             Assert.Equal(6, part.mesh.GetTriangles(0).Length);
             Assert.Equal(new Vector3(1, 1, 0), part.mesh.vertices.Aggregate((a, b) => Vector3.Max(a, b)));
