@@ -21,8 +21,8 @@ namespace Player
             { "World", World },
             // The viewers read the archive themselves; they look at the world through the main camera.
             { "MechViewer", () => { Sun(); MainCamera(); Tool(typeof(MechViewer), false); } },
-            { "WorldViewer", () => { Sun(); Tool(typeof(WorldViewer), false, ("environment", Environment()),
-                ("freeCamera", MainCamera().AddComponent<FreeCamera>()), ("autoLoad", GameArgument("-world="))); } },
+            { "WorldViewer", () => Tool(typeof(WorldViewer), false, ("environment", Environment()),
+                ("freeCamera", MainCamera().AddComponent<FreeCamera>()), ("autoLoad", GameArgument("-world="))) },
             // The prototype's numbered scenes (PrototypeScenes).
             { "Briefing", PrototypeScenes.Briefing },
             { "Mission", PrototypeScenes.Mission },
@@ -145,9 +145,15 @@ namespace Player
             return camera;
         }
 
-        private static WorldEnvironment Environment() => new GameObject("Environment").AddComponent<WorldEnvironment>();
+        /// <summary>The world's environment as the game builds one at run time: its sky volume and its sun.</summary>
+        private static WorldEnvironment Environment() => WorldEnvironment.CreateRuntime(Sun(), 10f);
 
-        private static void Sun() => new GameObject("Sun").AddComponent<Light>().type = LightType.Directional;
+        private static Light Sun()
+        {
+            Light sun = new GameObject("Sun").AddComponent<Light>();
+            sun.type = LightType.Directional;
+            return sun;
+        }
 
         /// <summary>The value of a game argument given as NAME=value, or null.</summary>
         internal static string GameArgument(string prefix) =>
