@@ -100,7 +100,7 @@ namespace Player
         /// <summary>The legacy loaders' prefabs under Resources/Prefabs, once: MeshLoader (a part: ObjectParams
         /// and UseMesh) and MechLoader (a mech's root: MechLoad, making its parts from MeshLoader); the prototype's
         /// explosion, whose art is not here, a blank object; the soccer announcer's cues (Resources/Soccer), a second
-        /// of silence each.</summary>
+        /// of silence each; the skies' and the caustics' shaders (Resources/Shaders), blank.</summary>
         private static void LegacyPrefabs()
         {
             if (Resources.Load<GameObject>("Prefabs/MechLoader") != null) return;
@@ -119,6 +119,9 @@ namespace Player
             Resources.Assets["Prefabs/Effects/BigExplosionEffect"] = GameObject.Asset("BigExplosionEffect");
             foreach (string cue in new[] { "GameBeginsIn", "1", "2", "3", "4", "5", "Begin", "Resetting", "TeamA_Scores", "TeamB_Scores" })
                 Resources.Assets["Soccer/" + cue] = AudioClip.Create(cue, 22050, 1, 22050, false);
+            // The skies' compute shaders (their one kernel) and the underwater caustics' shaders, blank placeholders.
+            foreach (string sky in new[] { "PvrSky", "MatroxSky" }) Resources.Assets["Shaders/" + sky] = new ComputeShader("Compose") { name = sky };
+            foreach (string shader in new[] { "UnderwaterCaustics", "WaterWaves" }) Resources.Assets["Shaders/" + shader] = Shader.Find(shader);
         }
 
         /// <summary>The radio voice demo, with the squelch samples it reads from the data folder's Resources/RadioVoice:

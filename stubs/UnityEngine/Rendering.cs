@@ -1,7 +1,7 @@
 // Stand-in for Unity's cameras, lights and drawing calls, written from the game's calls: Camera (its matrices
 // and the world/viewport/screen conversions worked out for real from the transform and projection), Light,
 // LayerMask, Graphics (Blit and CopyTexture move pixels; nothing else draws), GL, CommandBuffer, compute
-// shaders and buffers, the render pipeline hooks, RenderSettings, QualitySettings, SystemInfo (a machine with no
+// shaders and buffers, the render pipeline hooks, RenderSettings, QualitySettings, SystemInfo (compute support, no
 // GPU), HDROutputSettings, Gizmos, AnimationCurve (evaluated as Unity does) and ColorUtility.
 using System;
 using System.Collections.Generic;
@@ -282,10 +282,11 @@ namespace UnityEngine
         public static int vSyncCount { get; set; } = 1;
     }
 
-    /// <summary>What the machine reports: the stand-in has no graphics device, so no compute shaders.</summary>
+    /// <summary>What the machine reports: compute shaders are supported, so the game's code around them runs; their
+    /// dispatches draw nothing (ComputeShader).</summary>
     public static class SystemInfo
     {
-        public static bool supportsComputeShaders => false;
+        public static bool supportsComputeShaders => true;
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
     }
 
@@ -412,7 +413,10 @@ namespace UnityEngine
     /// <summary>A compute shader: it keeps its kernels' names; nothing runs (the stand-in has no GPU).</summary>
     public sealed class ComputeShader : Object
     {
-        private readonly List<string> m_Kernels = new List<string>();
+        private readonly List<string> m_Kernels;
+
+        /// <summary>A compute shader asset with these kernels (the Player's placeholders: the sources are not here).</summary>
+        internal ComputeShader(params string[] kernels) { m_Kernels = new List<string>(kernels); }
 
         public bool HasKernel(string name) => m_Kernels.Contains(name);
         public int FindKernel(string name)

@@ -186,6 +186,20 @@ namespace Tests.Render
         }
 
         [Fact]
+        public void ThePowerVrSkyOfTheWorldSceneTakesItsFogFromTheMissionsSkyParameterLine()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            File.WriteAllText(Path.Combine(folder.Data, "gamefolder.txt"), "last=PowerVR\r\n[PowerVR]\r\npath=" + folder.Game + "\r\n");
+            // Another mission's line, then the TEST mission's.
+            File.WriteAllText(Path.Combine(folder.Game, "SKYGND.PAR"), "mission=AMY_ tile_sky=8 fog=0.0001\r\nmission=TEST tile_sky=6 fog=0.0025\r\n");
+            Tests.Sim.AiJobTests.Mission();
+
+            Assert.Equal(GameEdition.PowerVR, GameFiles.Edition);
+            Assert.True(WorldEnvironment.Current.FogHasSkyDensity);
+            Assert.Equal(0.0025f, WorldEnvironment.Current.BaseSkyFogDensity);
+        }
+
+        [Fact]
         public void ShapeMeshBuildsASubmeshPerAnimationAndAPaletteStripForColours()
         {
             using var folder = RenderRulesTests.OpenWorld();
