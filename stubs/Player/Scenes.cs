@@ -21,8 +21,8 @@ namespace Player
             { "World", World },
             // The viewers read the archive themselves; they look at the world through the main camera.
             { "MechViewer", () => { Sun(); MainCamera(); Tool(typeof(MechViewer), false); } },
-            { "WorldViewer", () => { Sun(); Tool(typeof(WorldViewer), false, ("environment", Environment()),
-                ("freeCamera", MainCamera().AddComponent<FreeCamera>()), ("autoLoad", GameArgument("-world="))); } },
+            { "WorldViewer", () => Tool(typeof(WorldViewer), false, ("environment", Environment()),
+                ("freeCamera", MainCamera().AddComponent<FreeCamera>()), ("autoLoad", GameArgument("-world="))) },
             // The prototype's numbered scenes (PrototypeScenes).
             { "Briefing", PrototypeScenes.Briefing },
             { "Mission", PrototypeScenes.Mission },
@@ -30,7 +30,7 @@ namespace Player
             // The tool scenes: each MonoBehaviour with the references it declares; MWOVisualizer opens
             // the archive for the tools that read it without opening it.
             { "TextureViewer", () => Tool(typeof(TextureViewer), false, ("quad", Quad()), ("text", Text())) },
-            { "MeshPreview", () => Tool(typeof(MeshPreview), true, ("text", Text()), ("meshPrefab", Prefab("Mesh"))) },
+            { "MeshPreview", MeshPreview },
             { "SoundAudition", () => Tool(typeof(SoundAudition), true, ("text", Text())) },
             { "TestMEK", () => Tool(typeof(TestMEK), true) },
             { "RadioVoiceDemo", RadioVoice },
@@ -86,17 +86,31 @@ namespace Player
             Tool(typeof(WorldScene), false, ("environment", Environment()), ("freeCamera", camera.AddComponent<FreeCamera>()));
         }
 
+        /// <summary>The mesh preview: its meshes are MeshLoader parts (UseMesh loads each POLY by the object's name), with
+        /// the scene manager's textures and palettes the archive's first world's, as the mech viewer loads them.</summary>
+        private static void MeshPreview()
+        {
+            SceneLoad textures = MechViewer.CreateLegacyHolders();
+            Tool(typeof(MeshPreview), true, ("text", Text()), ("meshPrefab", Resources.Load<GameObject>("Prefabs/MeshLoader")));
+            MWImporter.PrjFile prj = MWImporter.MWArchive.Instance.Prj;
+            foreach (KeyValuePair<string, int> world in SceneModel.ListScenarios(prj).Take(1))
+                MechViewer.LoadScenarioTextures(prj, BwdStream.Includes(prj, world.Value), world.Key.Substring(0, 4), textures);
+        }
+
         /// <summary>The legacy loaders' prefabs under Resources/Prefabs, once: MeshLoader (a part: ObjectParams
         /// and UseMesh) and MechLoader (a mech's root: MechLoad, making its parts from MeshLoader); the prototype's
         /// explosion, whose art is not here, a blank object; the soccer announcer's cues (Resources/Soccer), a second
-        /// of silence each.</summary>
+        /// of silence each; the skies' and the caustics' shaders (Resources/Shaders), blank.</summary>
         private static void LegacyPrefabs()
         {
             if (Resources.Load<GameObject>("Prefabs/MechLoader") != null) return;
             GameObject mesh = GameObject.Asset("MeshLoader");
             mesh.AddComponent<ObjectParams>();
-            // The part's template materials, blank HDRP/Lit ones: UseMesh copies them for the faces it textures.
-            mesh.AddComponent<UseMesh>().mats = Enumerable.Range(0, 9).Select(i => new Material(Shader.Find("HDRP/Lit")) { name = "MeshLoader " + i }).ToArray();
+            // The part's template materials, blank HDRP/Lit ones: UseMesh copies them for the faces it textures, the first
+            // face group's too (loadTexture) rather than take the renderer's.
+            UseMesh part = mesh.AddComponent<UseMesh>();
+            part.mats = Enumerable.Range(0, 9).Select(i => new Material(Shader.Find("HDRP/Lit")) { name = "MeshLoader " + i }).ToArray();
+            part.loadTexture = true;
             GameObject mech = GameObject.Asset("MechLoader");
             MechLoad load = mech.AddComponent<MechLoad>();
             PrototypeScenes.Set(load, "prefab", mesh);
@@ -105,6 +119,9 @@ namespace Player
             Resources.Assets["Prefabs/Effects/BigExplosionEffect"] = GameObject.Asset("BigExplosionEffect");
             foreach (string cue in new[] { "GameBeginsIn", "1", "2", "3", "4", "5", "Begin", "Resetting", "TeamA_Scores", "TeamB_Scores" })
                 Resources.Assets["Soccer/" + cue] = AudioClip.Create(cue, 22050, 1, 22050, false);
+            // The skies' compute shaders (their one kernel) and the underwater caustics' shaders, blank placeholders.
+            foreach (string sky in new[] { "PvrSky", "MatroxSky" }) Resources.Assets["Shaders/" + sky] = new ComputeShader("Compose") { name = sky };
+            foreach (string shader in new[] { "UnderwaterCaustics", "WaterWaves" }) Resources.Assets["Shaders/" + shader] = Shader.Find(shader);
         }
 
         /// <summary>The radio voice demo, with the squelch samples it reads from the data folder's Resources/RadioVoice:
@@ -131,9 +148,15 @@ namespace Player
             return camera;
         }
 
-        private static WorldEnvironment Environment() => new GameObject("Environment").AddComponent<WorldEnvironment>();
+        /// <summary>The world's environment as the game builds one at run time: its sky volume and its sun.</summary>
+        private static WorldEnvironment Environment() => WorldEnvironment.CreateRuntime(Sun(), 10f);
 
-        private static void Sun() => new GameObject("Sun").AddComponent<Light>().type = LightType.Directional;
+        private static Light Sun()
+        {
+            Light sun = new GameObject("Sun").AddComponent<Light>();
+            sun.type = LightType.Directional;
+            return sun;
+        }
 
         /// <summary>The value of a game argument given as NAME=value, or null.</summary>
         internal static string GameArgument(string prefix) =>
@@ -147,9 +170,6 @@ namespace Player
             quad.sharedMaterial = new Material(Shader.Find("Unlit/Texture"));
             return quad;
         }
-
-        /// <summary>A prefab with no components of its own: a plain GameObject.</summary>
-        private static GameObject Prefab(string name) => new GameObject(name);
 
         /// <summary>A tool scene: the MonoBehaviour on a fresh GameObject named after it.</summary>
         public static MonoBehaviour Host(Type type)
