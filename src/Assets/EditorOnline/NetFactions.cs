@@ -7,7 +7,7 @@ using UnityEngine.Networking;
 /// <summary>Faction emblems, which do not ship with the game: they are downloaded once,
 /// on first need, and kept in a local cache. Until its file is here a faction has no
 /// emblem.</summary>
-public static partial class NetFactions
+public static class NetFactions
 {
   private const string DownloadUrl = "https://emblems.example/mekengine/factions";
 
@@ -56,6 +56,9 @@ public static partial class NetFactions
     catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
     { Debug.LogWarning("NetFactions: could not clear " + CacheFolder + ": " + e.Message); }
   }
+
+  /// <summary>Forgets the emblems held in memory for a new session.</summary>
+  public static void Use(NetCatalog catalog) { pictures.Clear(); }
 
   /// <summary>The decal a faction has, downloading it on first need. Null while it
   /// is not here yet.</summary>
