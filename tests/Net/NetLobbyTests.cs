@@ -132,6 +132,17 @@ namespace Tests.Net
             LobbyThread.Until(() => Player(alpha, "BRAVO").Mech == "Timber Wolf - TBR00STD" && !Player(alpha, "BRAVO").Unshared, alpha, bravo);
             Assert.Equal(75, Player(alpha, "BRAVO").Tons);
 
+            // A faction, and its logo from the emblem the user put in the cache.
+            int falcon = Array.FindIndex(Factions.All, f => f.Name == "Clan Jade Falcon");
+            var emblem = new UnityEngine.Texture2D(2, 1);
+            emblem.SetPixels32(new[] { new UnityEngine.Color32(0, 160, 0, 255), new UnityEngine.Color32(255, 255, 255, 255) });
+            string cache = Directory.CreateDirectory(Path.Combine(UnityEngine.Application.persistentDataPath, "Factions")).FullName;
+            File.WriteAllBytes(Path.Combine(cache, "jadefalcon.png"), UnityEngine.ImageConversion.EncodeToPNG(emblem));
+            bravo.Do(() => { bravo.Lobby.SetFaction(falcon); bravo.Lobby.SetLogo(NetFactions.Logo(falcon)); });
+            LobbyThread.Until(() => Player(alpha, "BRAVO").Faction == falcon && alpha.Lobby.LogoOf("BRAVO") != null, alpha, bravo);
+            Assert.Equal("Jade Falcon", NetProtocol.FactionShortName(Player(alpha, "BRAVO").Faction));
+            Assert.Equal((2, 1), (alpha.Lobby.LogoOf("BRAVO").Width, alpha.Lobby.LogoOf("BRAVO").Height));
+
             // The host's map and rules.
             alpha.Do(() =>
             {
