@@ -217,7 +217,10 @@ public static class NetLobbyScreen {
 			lobby.Changed += Changed;
 			lobby.Status += Said;
 			lobby.Chat += Chatted;
-			Catalog();
+			// The mech the lobby holds (back from a match), else none yet.
+			List<NetCatalog.Chassis> all = Catalog().AllChassis;
+			chassisIndex = all.FindIndex(c => c.Key == lobby.MechKey);
+			variantIndex = chassisIndex < 0 ? 0 : Math.Max(0, all[chassisIndex].Variants.FindIndex(v => v.Label == lobby.MechVariant));
 		}
 
 		void OnDestroy() {
