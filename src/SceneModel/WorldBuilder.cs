@@ -67,10 +67,16 @@ public static class WorldBuilder
         return 0;
     }
 
-    /// <summary>The BWD resources of a mission's tree in the PRJ, root first; empty when the PRJ lacks it.</summary>
+    /// <summary>The BWD resources of a mission's tree in the PRJ, root first; a mission loose in the folders joins
+    /// the PRJ as a loose resource; empty when neither has it.</summary>
     public static List<int> Tree(PrjFile p_prj, string p_mission, MechWarriorGame p_game)
     {
         int root = p_prj != null ? PrjCache.FindResourceIdByName(p_prj, 14, Stem(p_mission)) : -1;
+        byte[] loose = root < 0 && p_prj != null ? SceneModel.ReadLooseBwd(Stem(p_mission), AssetSource.Of(p_prj)) : null;
+        if (loose != null)
+        {
+            root = p_prj.AddLooseResource("BWD", WithExtension(Stem(p_mission)), loose);
+        }
         return root < 0 ? new List<int>() : BwdStream.Includes(p_prj, root);
     }
 

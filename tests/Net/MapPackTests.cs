@@ -5,13 +5,14 @@ using Xunit;
 namespace Tests.Net
 {
     /// <summary>The map a host ships to a joiner that lacks it: MapPack cuts the host's archive down to what the
-    /// mission's BWD trees reach and reads it back as an archive of its own.</summary>
+    /// mission's BWD trees reach, with a mission loose in its folder, and reads it back as an archive of its own.</summary>
     public class MapPackTests
     {
         [Fact]
         public void APackHoldsTheMissionsTreeAndReadsBackAsAnArchive()
         {
             using var folder = new GameFolder(MissionWriter.Archive());
+            folder.Write("LOOSSCN1.BWD", NetMatchTests.NetScenario());
             ToolSceneTests.Boot("--scene", "WorldViewer");
             AssetSource local = AssetSource.Local;
             Assert.NotNull(local);
@@ -30,6 +31,11 @@ namespace Tests.Net
             Assert.Null(read.Prj.ReadPrjResource("POLY", PrjCache.FindResourceIdByName(local.Prj, 1, "TRI")));
 
             Assert.Null(MapPack.Read(new byte[] { 1, 2, 3 }));
+
+            // A map loose in the host's folder goes as its loose file, and the joiner's world reads it from there.
+            AssetSource loose = MapPack.Read(MapPack.Build(local, "LOOS"));
+            Assert.Equal(NetMatchTests.NetScenario(), SceneModel.ReadLooseBwd("LOOSSCN1", loose));
+            Assert.NotNull(loose.Prj.ReadPrjResource("POLY", PrjCache.FindResourceIdByName(loose.Prj, 1, "GROUND")));
         }
     }
 }
