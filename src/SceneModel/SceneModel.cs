@@ -780,6 +780,12 @@ public sealed class SceneModel : MonoBehaviour
             resolved = true;
             Outcome = outcome;
             MissionEnd.Resolve();
+            if (outcome == OutcomeSuccess && NetMatch.Active && !NetMatchDriver.Spectator)
+            {
+                // The local pilot's success, on this screen and every other.
+                Combat.Career.Winner = Combat.LocalPlayerId;
+                NetMatchDriver.SendSuccessMsg();
+            }
         }
     }
 

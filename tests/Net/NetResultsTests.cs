@@ -6,16 +6,18 @@ using static Tests.Shell.ShellStartTests;
 namespace Tests.Net
 {
     /// <summary>The end of a match launched from the lobby screen: the shell comes back to its main menu, the parked
-    /// lobby opens again and shows the match's results.</summary>
+    /// lobby opens again, with the mech its player had, and shows the match's results.</summary>
     public class NetResultsTests
     {
         [Fact]
         public void TheMatchsEndBringsTheLobbyBackWithItsResults()
         {
             int port = LobbyThread.FreePort();
-            using var folder = new GameFolder(MissionWriter.Archive());
+            // Two chassis, the Mad Dog first; the map's objective for ALPHA's star: hold out two seconds.
+            using var folder = new GameFolder(MissionWriter.Archive().Add("MEK", "MDG00STD.MEK", GameData.Mek(60, new[] { 9, 20, 30, 20, 15, 15, 20, 20 }, new[] { (2300, 1) }, "Mad Dog"))
+                .Table(6, ("TBR00STD", 1), ("MDG00STD", 2)));
             folder.Write("DATABASE.MW2", Tests.Fixtures.ShellData.MainMenu());
-            folder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario());
+            folder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario(MissionWriter.Mtbl(0, -1, new MissionWriter.Objective(SceneModel.ActionDefend, 0, "", "Hold out", Time: 2))));
             using var server = LobbyThread.Server(port);
             using var bravo = new LobbyThread();
             Player.Player player = Boot(2);
@@ -43,22 +45,33 @@ namespace Tests.Net
                 bravo.Do(() => bravo.Lobby.JoinGame(bravo.Lobby.Games[0], ""));
                 Frames(600, () => alpha.Room.Count == 2 && alpha.Room.TrueForAll(p => p.State == NetProtocol.PeerState.Connected));
                 alpha.SetSettings("Net arena", "NETT", 100, "NETT", false);
+                Assert.Equal("MAD DOG", alpha.MechKey);
+                alpha.SetMech("Timber Wolf", "STD0", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
                 bravo.Do(() => bravo.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std"));
                 Frames(600, () => bravo.Lobby.MapCode == "NETT" && alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Mech.Length > 0));
                 bravo.Do(() => bravo.Lobby.SetReady(true));
                 Frames(600, () => alpha.LaunchBlocked() == null && alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Ready));
 
                 // Launched: the lobby parks and the world loads; without the joiner's world the host starts after its wait.
+                bool told = false;
+                bravo.Do(() => bravo.Lobby.MatchEvent += (_, message) => told |= message[0] == (byte)NetProtocol.PeerMsg.Success);
                 Assert.True(alpha.StartMatch());
                 Assert.True(NetLobbyScreen.Parked);
                 Frames(4000, () => NetMatchDriver.Started);
                 Assert.True(NetMatchDriver.Started);
+
+                // ALPHA's star holds out: its success reaches the other side and makes the results' line.
+                Frames(600, () => told);
+                Assert.True(told);
+                Assert.Equal("\"ALPHA\"", NetResults.Capture(alpha.Match, false).Winner);
 
                 NetMatch.Return();
                 Frames(10, () => GameObject.Find("Dialog: MISSION RESULTS") != null);
                 Assert.True(NetLobbyScreen.Open);
                 Assert.NotNull(GameObject.Find("Dialog: MISSION RESULTS"));
                 Assert.Equal(NetLobby.Phase.Room, alpha.State);
+                Frames(2);   // the panel drawn
+                Assert.Equal(("TIMBER WOLF", "STD0"), (alpha.MechKey, alpha.MechVariant));
             }
             finally
             {
