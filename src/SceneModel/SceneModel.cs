@@ -328,7 +328,7 @@ public sealed class SceneModel : MonoBehaviour
     /// <summary>For a net match: each team is friendly to the local player's team and hostile to the rest.</summary>
     public void SideTeamsByLocalStar()
     {
-        Player local = Combat.PlayerOf(Combat.LocalPlayerId);
+        Player local = Players.Find(p => p.Index == Combat.LocalPlayerId);   // before Combat has this world
         LocalStar = local != null ? local.Team : 0;
         int teams = TeamSides.Count;
         foreach (Player player in Players)
@@ -780,9 +780,9 @@ public sealed class SceneModel : MonoBehaviour
             resolved = true;
             Outcome = outcome;
             MissionEnd.Resolve();
-            if (outcome == OutcomeSuccess && NetMatch.Active && !NetMatchDriver.Spectator)
+            if (outcome == OutcomeSuccess && NetMatch.Active && !NetMatchDriver.Spectator && Combat.Career.Winner < 0)
             {
-                // The local pilot's success, on this screen and every other.
+                // The local pilot's success, unless another won first: on this screen and every other.
                 Combat.Career.Winner = Combat.LocalPlayerId;
                 NetMatchDriver.SendSuccessMsg();
             }

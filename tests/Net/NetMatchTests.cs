@@ -120,6 +120,10 @@ namespace Tests.Net
                     world.Players.Select(p => (p.Name.Trim(), p.Team, p.Ai, p.Leader)).OrderBy(p => p.Item1).ToArray());
                 Assert.All(world.Players, p => Assert.Equal(("TIMBRWLF.BWD", "TBR00STD"), (p.Chassis.ToUpperInvariant(), p.Config.ToUpperInvariant())));
                 Assert.Equal("ALPHA", world.Players[NetMatch.LocalPlayerIndex(world)].Name.Trim());
+                // Its star is the local one, sided as WorldScene does it, before Combat has the world.
+                Combat.LocalPlayerId = NetMatch.LocalPlayerIndex(world);
+                world.SideTeamsByLocalStar();
+                Assert.Equal((1, 0, 1), (world.LocalStar, world.TeamSides[1], world.TeamSides[0]));
             });
         }
 
