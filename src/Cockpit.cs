@@ -23,6 +23,9 @@ public sealed class Cockpit
     private const int HeatWarning = 65;
     private const int HeatMax = 100;
 
+    // Target.Id's mark of a target that targeting has given up.
+    private const int InvalidTarget = 0x1000;
+
     // Throttle: 0x400 stands still, the full axis is 1082 above it.
     private const int ThrottleRest = 0x400;
     private const float ThrottleFull = 1082f;
@@ -210,8 +213,7 @@ public sealed class Cockpit
         Pane throttleBar = new Pane(w - w / 32 - w / 64, h / 4, w - w / 32, h * 3 / 4);
         Bar(throttleBar, Mathf.Abs(throttle), throttle < 0f ? WarnColor : ReadoutColor);
         MechConfig config = Mech.Config;
-        int kph = config != null && config.TopSpeed != 0 ? (int)((long)Mech.SpeedValue * config.Kph / config.TopSpeed) : 0;
-        Text(font, throttleBar.X0 - w / 16, h * 3 / 4 + 4, kph + " KPH");
+        Text(font, throttleBar.X0 - w / 16, h * 3 / 4 + 4, SpeedKph + " KPH");
 
         // Heading along the top.
         int heading = ((Mech.HeadingFixed >> 16) % 360 + 360) % 360;
@@ -229,6 +231,16 @@ public sealed class Cockpit
             {
                 Hud.Shape(screen, paused, 0, w / 2, h / 2);
             }
+        }
+    }
+
+    /// <summary>The speed readout: the mech's speed in kph, its top speed being the MEK's at the throttle's full span.</summary>
+    public int SpeedKph
+    {
+        get
+        {
+            MechConfig config = Mech != null ? Mech.Config : null;
+            return config != null && config.TopSpeed != 0 ? (int)((long)Mech.SpeedValue * config.Kph / (config.TopSpeed * ThrottleFull)) : 0;
         }
     }
 
@@ -337,7 +349,7 @@ public sealed class Cockpit
     private void DrawTarget(VfxFont p_font, int p_w, int p_h)
     {
         TargetInfo target = Mech.Target;
-        if (target != null && target.Id >= 0)
+        if (target != null && target.Id >= 0 && (target.Id & InvalidTarget) == 0)
         {
             Text(p_font, p_w / 32, p_h / 8, "TARGET " + Metres(target.Position) + "m");
             if (ProjectWorldPoint(target.Position, out int x, out int y, out _))

@@ -151,8 +151,8 @@ public sealed class SceneModel : MonoBehaviour
         public bool HorizonBand;
         public int HorizonBandHeight;
         public int HorizonIndex = -1;
-        /// <summary>What a jump jet's climb is divided by for its drag.</summary>
-        public int JumpJetDrag = 4;
+        /// <summary>What a jump jet's climb is divided by for its drag (16.16).</summary>
+        public int JumpJetDrag = 4 << 16;
         /// <summary>The slope (16.16 sine) beyond which a mech on the ground slides.</summary>
         public int SlideSlope = 0x8000;
         /// <summary>Damaged parts are drawn brighter rather than darker (Titanium).</summary>

@@ -41,12 +41,13 @@ namespace Tests.Fixtures
             return s.ToArray();
         }
 
-        /// <summary>A MEK: six counts, eight 40-byte sections, weapons and ammo, a 50-byte description.</summary>
+        /// <summary>A MEK: six counts (tons, 23 kph, no jump jets, ten heat sinks, weapons, ammo), eight 40-byte sections,
+        /// weapons and ammo, a 50-byte description.</summary>
         public static byte[] Mek(int weight, int[] frontArmor, (int raw, int group)[] weapons, string description)
         {
             var s = new MemoryStream();
             var w = new BinaryWriter(s);
-            w.Write(weight); w.Write(2); w.Write(0); w.Write(10); w.Write(weapons.Length); w.Write(0);
+            w.Write(weight); w.Write(23); w.Write(0); w.Write(10); w.Write(weapons.Length); w.Write(0);
             for (int i = 0; i < 8; i++)
             {
                 w.Write(frontArmor[i]); w.Write(frontArmor[i] / 2); w.Write(frontArmor[i] / 3);

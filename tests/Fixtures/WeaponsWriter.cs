@@ -12,7 +12,7 @@ namespace Tests.Fixtures
         /// it, and its tons of ammunition.</summary>
         public sealed record Weapon(int Type, int Hardpoint = 1, int Location = 4, int AmmoTons = 0);
 
-        /// <summary>A 75-ton MEK carrying <paramref name="p_weapons"/>; every location has <paramref name="p_armor"/>
+        /// <summary>A 75-ton, 57 kph MEK carrying <paramref name="p_weapons"/>; every location has <paramref name="p_armor"/>
         /// front armour, a third of it behind and <paramref name="p_internal"/> internal structure, and as many critical
         /// slots as it holds items.</summary>
         public static byte[] Mek(int p_armor, int p_internal, params Weapon[] p_weapons)
@@ -35,7 +35,7 @@ namespace Tests.Fixtures
             }
 
             var locations = Enumerable.Range(0, 8).Select(l => (p_armor, p_armor / 3, p_internal, slots[l].ToArray(), 0)).ToArray();
-            return GameData.Mek(new[] { 75, 5, 0, 10 }, locations, weapons.ToArray(), ammo.ToArray(), "Test loadout", 0, 0, 0, 0, 0);
+            return GameData.Mek(new[] { 75, 57, 0, 10 }, locations, weapons.ToArray(), ammo.ToArray(), "Test loadout", 0, 0, 0, 0, 0);
         }
     }
 }

@@ -81,15 +81,13 @@ namespace Tests.Sim
         [Fact]
         public void TheJumpJetsLiftTheMechBurnFuelAndHeatItAndItsSinksCoolItAfter()
         {
-            using var flight = new MechFlight(p_mek: MechFlight.Mek(5, 5, 10), p_difficulty: MechFlight.Difficulty());
+            // An 86 kph MEK (5.3 walking MP) with five jump jets.
+            using var flight = new MechFlight(p_mek: MechFlight.Mek(86, 5, 10), p_difficulty: MechFlight.Difficulty());
             MechPilot mech = flight.Mech;
             Assert.Equal(1810, mech.JumpFuel);
-            // The drag on a climb, as a 16.16 divisor: the world's default of 4 brakes a jet's climb so hard that
-            // the mech falls back at a speed that breaks its legs.
-            Combat.World.Settings.JumpJetDrag = 0x10000;
 
-            flight.Steps(20, "key J down");
-            Assert.Equal(1810 - 20 * 18, mech.JumpFuel);
+            flight.Steps(10, "key J down");
+            Assert.Equal(1810 - 10 * 18, mech.JumpFuel);
             Assert.True(mech.Position.y > 0);
             int heat = mech.Heat;
             Assert.True(heat > 0);
@@ -98,7 +96,7 @@ namespace Tests.Sim
             Assert.True(mech.Heat < heat);
             flight.Until(() => mech.Position.y == 0, 1200);
             Assert.Equal(2, mech.PowerState);
-            Assert.True(mech.JumpFuel > 1810 - 20 * 18);
+            Assert.True(mech.JumpFuel > 1810 - 10 * 18);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using Tests.Fixtures;
+using UnityEngine;
 using Xunit;
 
 namespace Tests.Sim
@@ -21,29 +22,24 @@ namespace Tests.Sim
             }.Concat(p_records).ToArray()));
 
         [Fact]
-        public void FullThrottleRunsAtTheEnginesSpeedAndBackingOffSlowsTheMech()
+        public void FullThrottleWalksTheMeksTopSpeedWhichTheHudReadsAndBackingOffSlowsTheMech()
         {
-            int slow, fast;
-            using (var flight = new MechFlight(p_mek: MechFlight.Mek(4, 0, 10)))
-            {
-                flight.Steps(60, "key W down");
-                // The throttle sink's full 1082 over idle (1024).
-                Assert.InRange(flight.Mech.Throttle, 2100, 2106);
-                slow = flight.Mech.SpeedValue;
-            }
-            using (var flight = new MechFlight(p_mek: MechFlight.Mek(8, 0, 10)))
-            {
-                flight.Steps(60, "key W down");
-                fast = flight.Mech.SpeedValue;
-                // Speed is the engine's top speed for each step of throttle over idle, at 1 g.
-                int top = MechConfig.Parse(MechFlight.Mek(8, 0, 10), true, 0, 0).TopSpeed * 1082;
-                Assert.InRange(fast, top - top / 20, top + top / 20);
+            using var flight = new MechFlight(p_mek: MechFlight.Mek(86, 0, 10));
+            MechPilot mech = flight.Mech;
+            flight.Steps(60, "key W down");
+            // The throttle sink's full 1082 over idle (1024).
+            Assert.InRange(mech.Throttle, 2100, 2106);
+            // The MEK's 86 kph, a little less at the mission's gravity: 23.7 m/s, some 23.5 m in 10 steps (180 ticks),
+            // and the HUD reads it.
+            Vector3Int at = mech.Position;
+            flight.Steps(10);
+            Assert.InRange(Vector3.Distance(mech.Position, at), 2300, 2400);
+            Assert.Equal(85, global::Cockpit.Current.SpeedKph);
 
-                flight.Steps(60, "key W up", "key S down");
-                Assert.True(flight.Mech.Throttle < 1024);
-                Assert.True(flight.Mech.SpeedValue < fast);
-            }
-            Assert.Equal(2.0, (double)fast / slow, 2);
+            int fast = mech.SpeedValue;
+            flight.Steps(60, "key W up", "key S down");
+            Assert.True(mech.Throttle < 1024);
+            Assert.True(mech.SpeedValue < fast);
         }
 
         [Fact]
@@ -88,7 +84,7 @@ namespace Tests.Sim
         public void AMechWalkingIntoABuildingOrAnotherMechIsStoppedAtItsSideAndKnocksAWreckOver()
         {
             using (var flight = new MechFlight(Ahead(MissionWriter.Obj(2, -1, 0, 4, 0, 4000, 0, 2000), MissionWriter.Endb()),
-                MechFlight.Mek(40, 0, 10), MechFlight.Difficulty(p_collisionDamage: false)))
+                MechFlight.Mek(86, 0, 10), MechFlight.Difficulty(p_collisionDamage: false)))
             {
                 flight.Steps(80, "key W down");
                 // The depot's face is at x 3000.
@@ -96,7 +92,7 @@ namespace Tests.Sim
                 Assert.NotEqual(0, flight.Mech.CollisionTicks);
             }
             using (var flight = new MechFlight(Ahead(MissionWriter.Endb(), MissionWriter.Gps(1, true, 1, "TIMBRWLF", "TBR00STD", "Other", 1, 2)),
-                MechFlight.Mek(40, 0, 10), MechFlight.Difficulty(p_collisionDamage: false)))
+                MechFlight.Mek(86, 0, 10), MechFlight.Difficulty(p_collisionDamage: false)))
             {
                 MechPilot other = Combat.MechOf(1);
                 Assert.Equal(4000, other.Position.x);
@@ -116,8 +112,7 @@ namespace Tests.Sim
         [Fact]
         public void TheCheatsTakeEffectWhereTheSimulationReadsThem()
         {
-            using var flight = new MechFlight(p_mek: MechFlight.Mek(5, 5, 10), p_difficulty: MechFlight.Difficulty());
-            Combat.World.Settings.JumpJetDrag = 0x10000;
+            using var flight = new MechFlight(p_mek: MechFlight.Mek(86, 5, 10), p_difficulty: MechFlight.Difficulty());
             // The codes flip switches that outlive a mission: they start off here.
             MechPilot.InfiniteJumpFuel = MechPilot.LairdoCheat = MechPilot.ZombieCheat = false;
             try

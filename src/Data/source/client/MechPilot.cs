@@ -1145,7 +1145,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
                     int xExtent = position.x - num2;
                     int yExtent = position.y - num3;
                     int zExtent = position.z - num4;
-                    int r = FixedDiv16((long)topSpeed * (long)SimClock.Delta, 6913688L);
+                    int r = FixedDiv16((long)topSpeed * (long)SimClock.Delta, MechConfig.KphSpeed);
 
                     if (IsWithinRadius(xExtent, yExtent, zExtent, r))
                     {

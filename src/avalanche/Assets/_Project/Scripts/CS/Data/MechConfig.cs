@@ -24,6 +24,12 @@ public sealed class MechConfig
 
 	public const ushort DamperRemovedFlag = 0x4000;
 
+	// A MEK's speed is in kph. The simulation's speed for each of the throttle's 1082 steps: a tick's way at
+	// 1 kph in universe units (cm, 16.16) over 1082. The jump jets' thrust is per walking MP, which the mech
+	// lab writes as 16.2 kph (162 tenths).
+	public const long KphSpeed = 609188L;
+	private const int WalkingKph = 162;
+
 	private static bool DamperRemovedIn(byte[] p_data)
 	{
 		return p_data != null && p_data.Length >= 64
@@ -378,7 +384,7 @@ public sealed class MechConfig
 		}
 		int kph = BitConverter.ToInt32(data, 4);
 		mechConfig.Kph = kph;
-		mechConfig.TopSpeed = (int)(((long)kph * 6913688L) >> 16);
+		mechConfig.TopSpeed = (int)(((long)kph * KphSpeed) >> 16);
 		mechConfig.Tons = BitConverter.ToInt32(data, 0);
 		mechConfig.WeaponCount = weaponCount;
 		mechConfig.AmmoBinCount = binCount;
@@ -456,7 +462,7 @@ public sealed class MechConfig
 		{
 			mechConfig.JumpFuel = 1810;
 			mechConfig.JumpJets = jets;
-			int ratio = ((kph != 0) ? ((int)(((long)jets << 16) / kph)) : 0);
+			int ratio = ((kph != 0) ? ((int)(((long)jets * WalkingKph << 16) / (kph * 10L))) : 0);
 			mechConfig.JumpThrust = (int)(7760L * ratio >> 16);
 		}
 		return mechConfig;
@@ -649,7 +655,7 @@ public sealed class MechConfig
 		}
 		int kph = BitConverter.ToInt32(data, 4);
 		mechConfig.Kph = kph;
-		mechConfig.TopSpeed = (int)(((long)kph * 6913688L) >> 16);
+		mechConfig.TopSpeed = (int)(((long)kph * KphSpeed) >> 16);
 		mechConfig.Tons = BitConverter.ToInt32(data, 0);
 		mechConfig.WeaponCount = weaponCount;
 		double coolingScale = 1.0;
@@ -730,7 +736,7 @@ public sealed class MechConfig
 		{
 			mechConfig.JumpFuel = 1810;
 			mechConfig.JumpJets = jets;
-			mechConfig.JumpThrust = (int)(0.1184f * ((float)jets / (float)kph) * 65536f);
+			mechConfig.JumpThrust = (int)(0.1184f * ((float)jets * WalkingKph / (kph * 10f)) * 65536f);
 		}
 		return mechConfig;
 	}
@@ -968,7 +974,7 @@ public sealed class MechConfig
 		}
 		int kph = BitConverter.ToInt32(data, 4);
 		mechConfig.Kph = kph;
-		mechConfig.TopSpeed = (int)(((long)kph * 6913688L) >> 16);
+		mechConfig.TopSpeed = (int)(((long)kph * KphSpeed) >> 16);
 		mechConfig.Tons = BitConverter.ToInt32(data, 0);
 		mechConfig.WeaponCount = weaponCount;
 		int coolingScale = 50;
@@ -1044,7 +1050,7 @@ public sealed class MechConfig
 		{
 			mechConfig.JumpFuel = 1810;
 			mechConfig.JumpJets = jets;
-			int ratio = ((kph != 0) ? ((int)(((long)jets << 16) / kph)) : 0);
+			int ratio = ((kph != 0) ? ((int)(((long)jets * WalkingKph << 16) / (kph * 10L))) : 0);
 			mechConfig.JumpThrust = (int)(7760L * ratio >> 16);
 		}
 		return mechConfig;
