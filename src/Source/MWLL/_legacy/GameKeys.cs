@@ -29,6 +29,9 @@ public static class GameKeys {
   public const int PreviousPlayer = 22;
   public const int OwnPlayer = 23;
 
+  //  Shift and a group key put the selected weapon in that group: the first group's key, then one a group.
+  public const int WeaponGroup = 24;
+
   //  Space once the mission is over.
   public const int MissionOver = 79;
 
@@ -61,6 +64,7 @@ public static class GameKeys {
       case FeetToTorso: PilotCommands.Issue(PilotCommand.FeetToTorso, 0); break;
       case Ams: PilotCommands.Issue(PilotCommand.ToggleAms, 0); break;
       case AutoEject: PilotCommands.SetAutoEject(!Combat.AutoEject); break;
+      case >= WeaponGroup and < WeaponGroup + 5: PilotCommands.Issue(PilotCommand.SetWeaponGroup, p_action - WeaponGroup); break;
 
       case CockpitView: SetView(CockpitCamera.ViewCockpit); break;
       case TrackView: SetView(CockpitCamera.ViewTrack); break;
