@@ -29,7 +29,7 @@ public sealed class CockpitDriver : MonoBehaviour
         AssetSource source = AssetSource.World;
         if (source != null && source.Prj != null && !string.IsNullOrEmpty(Lockstep.RecordMission))
         {
-            HudArt.LoadPalette(source.Prj, WorldBuilder.Tree(source.Prj, Lockstep.RecordMission + "SCN1", source.Game), PaletteSlot);
+            HudArt.LoadPalette(source.Prj, WorldBuilder.Tree(source.Prj, Lockstep.RecordMission, source.Game), PaletteSlot);
         }
         TimedOverlays.Reset();
         Dorcs.Reset();

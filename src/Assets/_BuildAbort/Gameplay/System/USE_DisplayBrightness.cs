@@ -60,7 +60,7 @@ public static class DisplayBrightness
 
     public static void PreviewFraction(int p_arg, int p_value)
     {
-        int fraction = Fixed.Mul16(p_value, 15);
+        int fraction = (int)((p_value * 15L + 0x8000) >> 16);
         if (fraction == Setting)
             return;
 
@@ -70,7 +70,7 @@ public static class DisplayBrightness
 
     public static void SetFraction(int p_arg, int p_value)
     {
-        Level = Setting = Fixed.Mul16(p_value, 15);
+        Level = Setting = (int)((p_value * 15L + 0x8000) >> 16);   // rounded back to the step GetFraction gave
         SoundConfig.Saved.DisplayBrightness = Level;
         Show(Level);
     }
