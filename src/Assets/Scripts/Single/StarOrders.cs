@@ -244,10 +244,11 @@ public static class StarOrders
         return -1;
     }
 
-    /// <summary>How many mechs the local star has, the destroyed ones too.</summary>
+    /// <summary>How many mechs the local star has, the destroyed ones too: the mission's players of the star, there
+    /// before the mechs are (the command menus are built first).</summary>
     public static int GetLocalStarSize()
     {
-        return GetTeamMembers(Combat.World.LocalStar, true).Count;
+        return Combat.World.Players.FindAll(p => p.Team == Combat.World.LocalStar).Count;
     }
 
     private static bool Living(MechPilot p_mech)
