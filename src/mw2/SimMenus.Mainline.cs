@@ -1500,7 +1500,7 @@ public static partial class SimMenus
             {
                 model.Settings.HostileAtmosphere = false;
             }
-            Combat.LocalMech?.EjectPlayer(true);
+            PilotCommands.Issue(PilotCommand.Eject, 0);
             if (model != null)
             {
                 model.Settings.HostileAtmosphere = hostile;
@@ -1544,7 +1544,7 @@ public static partial class SimMenus
         {
             MissionEnd.FledToWindows = true;
             Combat.Difficulty.Invulnerable = false;
-            Combat.LocalMech?.EjectPlayer(false);
+            PilotCommands.Issue(PilotCommand.Eject, 0);
             FreeMenus();
         }
     }
