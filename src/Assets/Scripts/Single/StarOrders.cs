@@ -234,21 +234,20 @@ public static class StarOrders
     /// <summary>The player in a slot of the local star; -1 when the slot is empty.</summary>
     public static int FindStarSlotPlayer(int p_slot)
     {
-        foreach (MechPilot mech in GetTeamMembers(Combat.World.LocalStar, true))
-        {
-            if (mech.Player.Slot == p_slot)
-            {
-                return mech.Player.Index;
-            }
-        }
-        return -1;
+        SceneModel.Player player = LocalStar().Find(p => p.Slot == p_slot);
+        return player != null ? player.Index : -1;
     }
 
-    /// <summary>How many mechs the local star has, the destroyed ones too: the mission's players of the star, there
-    /// before the mechs are (the command menus are built first).</summary>
+    /// <summary>How many mechs the local star has, the destroyed ones too.</summary>
     public static int GetLocalStarSize()
     {
-        return Combat.World.Players.FindAll(p => p.Team == Combat.World.LocalStar).Count;
+        return LocalStar().Count;
+    }
+
+    /// <summary>The mission's players of the local star: there before the mechs are, when the command menus are built.</summary>
+    private static List<SceneModel.Player> LocalStar()
+    {
+        return Combat.World.Players.FindAll(p => p.Team == Combat.World.LocalStar);
     }
 
     private static bool Living(MechPilot p_mech)
