@@ -57,6 +57,45 @@ namespace Tests.Cockpit
         }
 
         [Fact]
+        public void TheBrightnessDialogAcceptedUnchangedKeepsTheLevelAndTheHudsPaletteFollowsIt()
+        {
+            using var folder = new GameFolder(MissionWriter.WithHud());
+            Player.Player player = World();
+            // The HUD's colour 12 at a level: the mission's palette (PAL 1) has it at 12, 6, 3 in six bits.
+            Color32 Twelve(int level) => VfxImage.Vga(DisplayBrightness.Gamma(level, 12), DisplayBrightness.Gamma(level, 6), DisplayBrightness.Gamma(level, 3));
+            Assert.Equal(Twelve(9), HudArt.Palette[12]);
+            for (int i = 0; i < 3; i++)
+            {
+                // Esc, Monitor Brightness, its Accept, and the main menu closed.
+                player.Apply("key Escape");
+                Run(player, 12);
+                Press(player, "DownArrow", "Enter", "DownArrow", "Enter", "Escape");
+                Assert.Equal((9, 9), (DisplayBrightness.Level, SoundConfig.Saved.DisplayBrightness));
+            }
+            Assert.Equal(Twelve(9), HudArt.Palette[12]);
+
+            // The slider at its top: the HUD at level 15.
+            int nine = DisplayBrightness.GetFraction(0);
+            DisplayBrightness.SetFraction(0, 1 << 16);
+            Assert.Equal(Twelve(15), HudArt.Palette[12]);
+            DisplayBrightness.SetFraction(0, nine);
+        }
+
+        [Fact]
+        public void TheCommandComputerListsTheStarsPointsAndOrdersPointTwosWingmanIntoFormation()
+        {
+            using var folder = new GameFolder(MissionWriter.WithHud());
+            Player.Player player = World();
+            MechPilot wingman = Combat.MechOf(Tests.Sim.AiJobTests.Wingman);
+            Assert.NotEqual(MechPilot.AiFollow, wingman.AiState);
+            // F10, then the second row, Command Point 2, and its Join Formation (the third order).
+            player.Apply("key F10");
+            Run(player, 12);
+            Press(player, "Digit2", "Digit3");
+            Assert.Equal((MechPilot.AiFollow, Tests.Sim.AiJobTests.Pilot | 0x200), (wingman.AiState, wingman.AiGoal));
+        }
+
+        [Fact]
         public void InTheWorldSceneEscOpensTheMainMenuWhichStopsTheSimulationAndItsPagesSetTheirValuesOnAccept()
         {
             using var folder = new GameFolder(MissionWriter.WithHud());

@@ -24,6 +24,23 @@ namespace Tests.Cockpit
         }
 
         [Fact]
+        public void TheTargetsReadoutGoesOnceTargetingHasGivenTheTargetUp()
+        {
+            using var folder = new GameFolder(MissionWriter.WithHud());
+            Player.Player player = CockpitJobTests.World();
+            MechPilot mech = Combat.LocalMech;
+            Run(player, 1);
+            int untargeted = CockpitJobTests.Drawn().Count;
+            Targeting.TargetNearestEnemy(mech);
+            Run(player, 1);
+            Assert.True(CockpitJobTests.Drawn().Count > untargeted);
+            // Targeting's mark of a target it has given up (0x1000 in the id): the HUD draws no range for it.
+            mech.Target.Id |= 0x1000;
+            Run(player, 1);
+            Assert.Equal(untargeted, CockpitJobTests.Drawn().Count);
+        }
+
+        [Fact]
         public void OneMenuOpensAtATimeAndEscGoesToAnOpenConsoleFirst()
         {
             using var folder = new GameFolder(MissionWriter.WithHud());

@@ -13,39 +13,79 @@ namespace Tests.Net
     {
         private static Vector3[] Mechs() => Combat.Mechs.Select(m => (Vector3)m.Position).ToArray();
 
-        [Fact]
-        public void AMovieRecordedInAMissionPlaysBackFromTheMoviePlaybackDialogToTheSameEnd()
+        /// <summary>The fixture mission recorded as a movie while <paramref name="p_play"/> plays it, and left; the steps
+        /// it ran.</summary>
+        private static int Record(Action<Player.Player> p_play)
         {
-            using var folder = new GameFolder(MissionWriter.Archive());
-            folder.Write("DATABASE.MW2", ShellData.MainMenu());
             GameplayOptions.RecordMovies = true;
-            int steps;
-            Vector3[] recorded;
             try
             {
                 AiJobTests.Mission();
-                AiJobTests.Player.Apply("key W down");   // the pilot's throttle, kept in the recording
-                for (int frame = 0; frame < 900; frame++) AiJobTests.Player.Frame();
-                (steps, recorded) = (Lockstep.NextStep, Mechs());
+                p_play(AiJobTests.Player);
+                int steps = Lockstep.NextStep;
                 NetMatchTests.EndWorld();   // leaving the World scene ends the session, which keeps its movie
+                return steps;
             }
             finally
             {
                 GameplayOptions.RecordMovies = false;
             }
-            Assert.Single(Directory.GetFiles(Lockstep.MovieFolder, "*" + Lockstep.MovieExtension));
+        }
 
+        /// <summary>The movie played back from the Movie Playback dialog's first row until it has run <paramref name="p_steps"/>
+        /// steps.</summary>
+        private static Player.Player PlayBack(int p_steps)
+        {
+            Assert.Single(Directory.GetFiles(Lockstep.MovieFolder, "*" + Lockstep.MovieExtension));
             Player.Player player = Boot(2);
             Choose(player, "O", "M");
             Tests.Shell.ClassicScreenTests.Click(player, 250, 105);        // the first row: the recorded mission
-            RunUntil(player, () => Lockstep.Movie && !SimLoop.Loading && Combat.Mechs.Count > 0 && Lockstep.NextStep >= steps);
+            RunUntil(player, () => Lockstep.Movie && !SimLoop.Loading && Combat.Mechs.Count > 0 && Lockstep.NextStep >= p_steps);
             Assert.True(Lockstep.Movie);
-            Assert.Equal(steps, Lockstep.NextStep);
+            Assert.Equal(p_steps, Lockstep.NextStep);
+            return player;
+        }
+
+        [Fact]
+        public void AMovieRecordedInAMissionPlaysBackFromTheMoviePlaybackDialogToTheSameEnd()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            folder.Write("DATABASE.MW2", ShellData.MainMenu());
+            Vector3[] recorded = null;
+            int steps = Record(player =>
+            {
+                player.Apply("key W down");   // the pilot's throttle, kept in the recording
+                for (int frame = 0; frame < 900; frame++) player.Frame();
+                recorded = Mechs();
+            });
+
+            Player.Player player = PlayBack(steps);
             Assert.Equal(recorded, Mechs());
 
             player.Apply("key Escape");
             RunUntil(player, () => ShellMain.Instance != null);
             Assert.Equal(Lockstep.Mode.Off, Lockstep.Current);
+        }
+
+        [Fact]
+        public void AnAbortFromTheMissionsMenuEjectsThePilotInThePlaybackToo()
+        {
+            using var folder = new GameFolder(MissionWriter.WithHud());
+            folder.Write("DATABASE.MW2", ShellData.MainMenu());
+            int steps = Record(player =>
+            {
+                RunUntil(player, () => Combat.LocalMech.PowerState == 2);
+                // Esc: the main menu; Abort Mission, then its Accept.
+                Tests.Cockpit.CockpitJobTests.Press(player, "Escape");
+                Run(player, 12);
+                Tests.Cockpit.CockpitJobTests.Press(player, "Enter", "DownArrow", "Enter");
+                RunUntil(player, () => Combat.LocalMech.PowerState == 5);
+                Assert.Equal(5, Combat.LocalMech.PowerState);
+            });
+
+            // The movie's pilot ejects at the step the recording's did.
+            PlayBack(steps);
+            Assert.Equal(5, Combat.LocalMech.PowerState);
         }
     }
 }

@@ -123,6 +123,27 @@ namespace Tests.Sim
             Assert.True(lrm.Ammo < 220);
         }
 
+        [Fact]
+        public void ShiftAndAGroupKeyPutTheSelectedWeaponInThatGroupWhoseKeyThenFiresIt()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            (Player.Player player, SceneModel world) = Mission(folder, Mek(30, 20, new Weapon(23, 1, 4), new Weapon(23, 1, 4)), new[] { 2, 3 });
+            MechPilot mech = Combat.LocalMech;
+            Assert.Equal((0, 0), (mech.Config.Weapons[0].Group, mech.Config.Weapons[1].Group));
+            // The second laser selected, Shift-2 puts it in group 2, whose key fires it alone.
+            Step(player, "key Backspace down");
+            Step(player, "key Backspace up");
+            Assert.Equal(1, mech.SelectedWeapon);
+            Step(player, "key LeftShift down", "key Digit2");
+            Step(player, "key LeftShift up");
+            Assert.Equal((0, 1), (mech.Config.Weapons[0].Group, mech.Config.Weapons[1].Group));
+            Assert.Empty(InFlight(0, 23));
+            Step(player, "key Digit2 down");
+            Assert.Single(InFlight(0, 23));
+            Step(player, "key Digit2 up");
+            Assert.Equal((1, 0), (mech.Config.Weapons[0].State, mech.Config.Weapons[1].State));
+        }
+
         /// <summary>Armour and internal structure left on all of a mech's sections.</summary>
         internal static int Structure(MechPilot p_mech) => p_mech.Config.Sections.Sum(x => x.Armor[0] + x.Armor[1] + x.Internal);
 
