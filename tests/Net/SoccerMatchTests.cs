@@ -55,11 +55,12 @@ namespace Tests.Net
         [Fact]
         public void ShotsAndAMechPushTheBallOverTheGoalLineTheGoalCountsTheFieldResetsAndTheClockEndsTheMatch()
         {
-            // A big ball on ALPHA's way (it spawns at x 50000 facing -x), a goal line beyond it that team B defends.
+            // A big ball on ALPHA's way (it spawns at x 50000 facing -x), a goal line beyond it that team B defends, its
+            // crossbar over the ball as the mech's push bobs it.
             Soccer(new SoccerField
             {
                 radius = 1000f, spawnX = 46000f, spawnZ = 60000f,
-                goals = new[] { new SoccerField.Goal { line = 44000f, OnX = true, center = 60000f, defendingTeam = 1 } },
+                goals = new[] { new SoccerField.Goal { line = 44000f, OnX = true, center = 60000f, defendingTeam = 1, Crossbar = 2000f } },
             }, player =>
             {
                 MechPilot mech = Combat.MechOf(Combat.LocalPlayerId);
