@@ -41,9 +41,9 @@ namespace Tests.Fixtures
             return s.ToArray();
         }
 
-        /// <summary>A MEK: six counts (tons, speed in kph, ...), eight 40-byte sections, weapons and ammo, a 50-byte
-        /// description.</summary>
-        public static byte[] Mek(int weight, int[] frontArmor, (int raw, int group)[] weapons, string description, int kph = 2)
+        /// <summary>A MEK: six counts (tons, speed in kph, no jump jets, ten heat sinks, weapons, ammo), eight 40-byte
+        /// sections, weapons and ammo, a 50-byte description.</summary>
+        public static byte[] Mek(int weight, int[] frontArmor, (int raw, int group)[] weapons, string description, int kph = 23)
         {
             var s = new MemoryStream();
             var w = new BinaryWriter(s);
