@@ -52,8 +52,8 @@ public static class SimHandoff
         byte[] data = new byte[Size];
         BitConverter.GetBytes((int)message).CopyTo(data, 0);
         BitConverter.GetBytes(PlayerStarSelected ? 1 : 0).CopyTo(data, 12);
-        WriteStar(data, StarAt, PlayerStar);
-        WriteStar(data, StarAt + StarSize, EnemyStar);
+        MercsHandoff.WriteStar(data, StarAt, PlayerStar);
+        MercsHandoff.WriteStar(data, StarAt + StarSize, EnemyStar);
         byte[] line = Encoding.ASCII.GetBytes(CmdLine ?? "");
         Array.Copy(line, 0, data, CmdLineAt, Math.Min(line.Length, 259));
         string file = GameFiles.SimFile(FileName);
@@ -76,28 +76,6 @@ public static class SimHandoff
         EnemyStar = ReadStar(data, StarAt + StarSize);
         CmdLine = Text(data, CmdLineAt, Size - CmdLineAt);
         return true;
-    }
-
-    private static void WriteStar(byte[] data, int at, CustomStar star)
-    {
-        int[] head = { star.Formation, star.Selected, star.Size, star.Count, star.Tonnage };
-        for (int i = 0; i < head.Length; i++)
-        {
-            BitConverter.GetBytes(head[i]).CopyTo(data, at + i * 4);
-        }
-        for (int i = 0; i < 4; i++)
-        {
-            int m = at + 20 + i * 64;
-            bool has = star.Mechs != null && i < star.Mechs.Length;
-            BitConverter.GetBytes(has ? star.Mechs[i].Chassis : -1).CopyTo(data, m);
-            if (has)
-            {
-                byte[] variant = Encoding.ASCII.GetBytes(star.Mechs[i].Variant ?? "");
-                byte[] pilot = Encoding.ASCII.GetBytes(star.Mechs[i].Pilot ?? "");
-                Array.Copy(variant, 0, data, m + 4, Math.Min(variant.Length, 15));
-                Array.Copy(pilot, 0, data, m + 20, Math.Min(pilot.Length, 21));
-            }
-        }
     }
 
     /// <summary>A star of the file: the shell's stars hold three mechs.</summary>

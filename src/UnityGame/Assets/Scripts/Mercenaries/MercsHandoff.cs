@@ -85,7 +85,7 @@ public static class MercsHandoff
         return data;
     }
 
-    private static void WriteStar(byte[] data, int at, CustomStar star)
+    internal static void WriteStar(byte[] data, int at, CustomStar star)
     {
         BitConverter.GetBytes(star.Formation).CopyTo(data, at + 0);
         BitConverter.GetBytes(star.Selected).CopyTo(data, at + 4);
