@@ -298,7 +298,7 @@ public static class StarTemplates
     const int GpsNodeSize = 92;
     const int GpsNodeWritten = 90;
 
-    static readonly short[,] DifficultySettings =
+    internal static readonly short[,] DifficultySettings =
     {
         { 0, 0, 0, 0, 0 },
         { 1, 850, 1, 850, 1 },

@@ -13,20 +13,6 @@ public static class MercsStarFiles
     /// <summary>An enemy skill level (1-8) to write the enemy star at; -1 for none.</summary>
     public static int DifficultyOverride = -1;
 
-    // The five skill values of each level, as the star files give them (StarTemplates).
-    private static readonly short[,] Skills =
-    {
-        { 0, 0, 0, 0, 0 },
-        { 1, 850, 1, 850, 1 },
-        { 2, 700, 1, 700, 2 },
-        { 3, 650, 1, 650, 2 },
-        { 3, 550, 1, 550, 3 },
-        { 4, 450, 1, 450, 3 },
-        { 4, 350, 1, 350, 4 },
-        { 5, 300, 1, 300, 4 },
-        { 5, 250, 1, 250, 5 },
-    };
-
     [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
     private static void ResetStatics() => DifficultyOverride = -1;
 
@@ -38,13 +24,15 @@ public static class MercsStarFiles
     public static void WriteEnemy()
     {
         int level = DifficultyOverride >= 0 ? DifficultyOverride : MercsRandomMissions.Current.EnemySkill;
-        Write(StarState.EnemyStar, false, Math.Max(1, Math.Min(level, Skills.GetLength(0) - 1)), "en01star.bwd");
+        Write(StarState.EnemyStar, false, Math.Max(1, Math.Min(level, StarTemplates.DifficultySettings.GetLength(0) - 1)), "en01star.bwd");
     }
 
     private static void Write(CustomStar star, bool player, int level, string file)
     {
         // The enemy's mechs keep the callsigns and pilots the file gives them, in its order: the generator's.
         List<BwdRecord> named = BwdStream.Read(player ? null : SceneModel.ReadLooseBwd(file)).FindAll(r => r.Tag == "GPS");
+        // The five skill values of each level, as the star files give them.
+        short[,] skills = StarTemplates.DifficultySettings;
         MercsBwdWriter writer = new MercsBwdWriter();
         writer.Begin();
         MercsBwdWriter.Group = player ? 0 : 1;
@@ -55,7 +43,7 @@ public static class MercsStarFiles
             BwdRecord? name = n < named.Count ? named[n++] : null;
             writer.Gps(player && i == 0, name?.Text(54) ?? mech.Pilot, name?.Text(75) ?? mech.Pilot,
                 MercsData.Chassis[mech.Chassis].File, i == 0, mech.Variant,
-                Skills[level, 0], Skills[level, 1], Skills[level, 2], Skills[level, 3], Skills[level, 4], 0, 0);
+                skills[level, 0], skills[level, 1], skills[level, 2], skills[level, 3], skills[level, 4], 0, 0);
         }
         MercsRandomMissions.ShowError(writer.End(file));
     }
