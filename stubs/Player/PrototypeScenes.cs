@@ -1,3 +1,4 @@
+// Part of the stand-in for Unity's player: the prototype's scenes, which Unity builds in the editor.
 // The Player's table entries for the older GameObject prototype's numbered scenes, since the scenes themselves are
 // not in the repository: the briefing (build index 4), the mission (2) and the debriefing (5), each with the objects
 // its scripts look up by name, and the "Manager" whose BaseBWD names the mission, kept across them. The scenes'

@@ -1,3 +1,4 @@
+// Part of the stand-in for Unity's player: its scenes, which Unity builds in the editor.
 // The Player's scene table: what each scene the game loads contains, since the scenes themselves are not in
 // the repository. "--scene TypeName" instead hosts one MonoBehaviour of the game on a fresh GameObject.
 using System;

@@ -1,3 +1,4 @@
+// Part of the stand-in for Unity's player: its screen, as a picture.
 // What the Player's "shot" writes: a PNG of what the UI shows, at the screen's size. Each active, enabled
 // RawImage and Image under an enabled Canvas is drawn at its RectTransform's rect on the screen: its texture (the
 // RawImage's uvRect of it; white for an Image, which the game gives no sprite, or a RawImage with no texture),
