@@ -69,12 +69,19 @@ namespace Tests.Net
                 recorded = Mechs();
             });
 
-            Player.Player player = PlayBack(steps);
-            Assert.Equal(recorded, Mechs());
+            try
+            {
+                Player.Player player = PlayBack(steps);
+                Assert.Equal(recorded, Mechs());
 
-            player.Apply("key Escape");
-            RunUntil(player, () => ShellMain.Instance != null);
-            Assert.Equal(Lockstep.Mode.Off, Lockstep.Current);
+                player.Apply("key Escape");
+                RunUntil(player, () => ShellMain.Instance != null);
+                Assert.Equal(Lockstep.Mode.Off, Lockstep.Current);
+            }
+            finally
+            {
+                GameplayOptions.RecordMovies = false;   // the shell's start read it back from gameplay.json
+            }
         }
 
         [Fact]
