@@ -28,7 +28,6 @@ namespace Smacker
         /// <summary>The length of one frame in seconds: the header's rate is milliseconds when positive, tens of
         /// microseconds when negative, and 0 means 10 frames a second.</summary>
         public double FrameDuration { get; private set; }
-        public double FrameRate => 1.0 / FrameDuration;
 
         /// <summary>The height shown: interlaced and doubled movies are drawn at twice their stored height.</summary>
         public int DisplayHeight => (Flags & (FlagYInterlaced | FlagYDoubled)) != 0 ? Height * 2 : Height;

@@ -25,16 +25,10 @@ namespace Adrenak.UniVoice
     [Serializable]
     public class VoiceSettings
     {
-        public bool muteAll;
-        public bool deafenAll;
     }
 
     public interface IAudioClient<T> : IDisposable
     {
-        T ID { get; }
-        List<T> PeerIDs { get; }
-        VoiceSettings YourVoiceSettings { get; }
-
         event Action<T, List<T>> OnJoined;
         event Action OnLeft;
         event Action<T> OnPeerJoined;
@@ -42,18 +36,10 @@ namespace Adrenak.UniVoice
         event Action<T, AudioFrame> OnReceivedPeerAudioFrame;
 
         void SendAudioFrame(AudioFrame frame);
-        void SubmitVoiceSettings();
-        void UpdateVoiceSettings(Action<VoiceSettings> modification);
     }
 
     public interface IAudioServer<T> : IDisposable
     {
-        event Action OnServerStart;
-        event Action OnServerStop;
-        event Action OnClientVoiceSettingsUpdated;
-
-        List<T> ClientIDs { get; }
-        Dictionary<T, VoiceSettings> ClientVoiceSettings { get; }
     }
 
     public interface IAudioInput : IDisposable
@@ -140,11 +126,6 @@ namespace Adrenak.UniVoice
             Func<IAudioFilter> maker = () => construct();
             m_OutputFilterMakers.Add(maker);
             foreach (List<IAudioFilter> filters in m_PeerOutputFilters.Values) filters.Add(maker());
-        }
-
-        public void RemoveOutputFilter<TFilter>() where TFilter : IAudioFilter
-        {
-            foreach (List<IAudioFilter> filters in m_PeerOutputFilters.Values) filters.RemoveAll(f => f is TFilter);
         }
 
         private void OnInputFrame(AudioFrame frame)

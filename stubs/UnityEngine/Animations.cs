@@ -19,13 +19,6 @@ namespace UnityEngine.Animations
         public float weight { get; set; } = 1f;
         public bool constraintActive { get; set; }
         public bool locked { get; set; }
-        public int sourceCount => m_Sources.Count;
-
-        public void GetSources(List<ConstraintSource> sources)
-        {
-            sources.Clear();
-            sources.AddRange(m_Sources);
-        }
 
         public void SetSources(List<ConstraintSource> sources)
         {

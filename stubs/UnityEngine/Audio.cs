@@ -34,8 +34,6 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             Create(name, lengthSamples, channels, frequency, stream, null, null);
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) =>
-            Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream,
             PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
@@ -406,5 +404,4 @@ namespace UnityEngine
 namespace UnityEngine.Audio
 {
     public class AudioMixer : Object { }
-    public class AudioMixerGroup : Object { }
 }

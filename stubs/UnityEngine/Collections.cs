@@ -23,16 +23,6 @@ namespace Unity.Collections
             m_Allocator = allocator;
         }
 
-        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator)
-        {
-            Array.Copy(array, m_Buffer, array.Length);
-        }
-
-        public NativeArray(NativeArray<T> array, Allocator allocator) : this(array.Length, allocator)
-        {
-            Array.Copy(array.m_Buffer, m_Buffer, array.Length);
-        }
-
         /// <summary>A view over memory that belongs to something else (a texture's pixels): writes go there, and it is
         /// not to be disposed, as with Unity's arrays over engine memory.</summary>
         internal NativeArray(T[] existing)
@@ -59,29 +49,11 @@ namespace Unity.Collections
             m_Buffer = null;
         }
 
-        public void CopyFrom(T[] array)
-        {
-            if (array.Length != Length) throw new ArgumentException("source and destination length must be the same");
-            Array.Copy(array, Buffer, array.Length);
-        }
-
-        public void CopyFrom(NativeArray<T> array) => CopyFrom(array.Buffer);
-
-        public void CopyTo(T[] array)
-        {
-            if (array.Length != Length) throw new ArgumentException("source and destination length must be the same");
-            Array.Copy(Buffer, array, array.Length);
-        }
-
-        public T[] ToArray() => (T[])Buffer.Clone();
-
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Buffer).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public bool Equals(NativeArray<T> other) => ReferenceEquals(m_Buffer, other.m_Buffer);
         public override bool Equals(object obj) => obj is NativeArray<T> other && Equals(other);
         public override int GetHashCode() => m_Buffer == null ? 0 : m_Buffer.GetHashCode();
-        public static bool operator ==(NativeArray<T> left, NativeArray<T> right) => left.Equals(right);
-        public static bool operator !=(NativeArray<T> left, NativeArray<T> right) => !left.Equals(right);
     }
 }

@@ -29,7 +29,6 @@ namespace UnityEngine.Rendering
 
         public void Release() { }
 
-        public static implicit operator RenderTexture(RTHandle handle) => handle?.rt;
         public static implicit operator Texture(RTHandle handle) => handle?.rt;
     }
 
@@ -97,7 +96,6 @@ namespace UnityEngine.Rendering.HighDefinition
     /// <summary>What a pass draws with, handed to Execute.</summary>
     public struct CustomPassContext
     {
-        public readonly ScriptableRenderContext renderContext;
         public readonly CommandBuffer cmd;
         public readonly HDCamera hdCamera;
         public readonly RTHandle cameraColorBuffer;
@@ -116,7 +114,6 @@ namespace UnityEngine.Rendering.HighDefinition
         }
 
         public string name { get; set; } = "Custom Pass";
-        public bool enabled = true;
         public TargetBuffer targetColorBuffer;
         public TargetBuffer targetDepthBuffer;
         public ClearFlag clearFlags;
@@ -134,8 +131,6 @@ namespace UnityEngine.Rendering.HighDefinition
         public LayerMask layerMask = 1;
         public RenderQueueType renderQueueType = RenderQueueType.AllOpaque;
         public OverrideMaterialMode overrideMode = OverrideMaterialMode.Material;
-        public Material overrideMaterial;
-        public string overrideMaterialPassName = "Forward";
         public Shader overrideShader;
         public string overrideShaderPassName = "Forward";
         public bool overrideDepthState;
@@ -146,8 +141,6 @@ namespace UnityEngine.Rendering.HighDefinition
     public class CustomPassVolume : MonoBehaviour
     {
         public bool isGlobal = true;
-        public float fadeRadius;
-        public float priority;
         public Camera targetCamera;
         public CustomPassInjectionPoint injectionPoint = CustomPassInjectionPoint.BeforeTransparent;
         public List<CustomPass> customPasses = new List<CustomPass>();

@@ -28,8 +28,6 @@ namespace UnityEngine
         internal static bool QuitRequested;
         internal static int ExitCode;
 
-        internal static IReadOnlyList<GameObject> Roots => s_Roots;
-
         /// <summary>Forgets every object and every static the stand-in keeps (a fresh start of the player).</summary>
         internal static void Reset()
         {
@@ -52,7 +50,6 @@ namespace UnityEngine
         internal static void Register(GameObject go) => s_Roots.Add(go);
         internal static void RootRemoved(GameObject go) => s_Roots.Remove(go);
         internal static void RootAdded(GameObject go) { if (!s_Roots.Contains(go)) s_Roots.Add(go); }
-        internal static int RootIndex(GameObject go) => s_Roots.IndexOf(go);
 
         private static bool InScene(GameObject go) => !go.m_Destroyed && !go.transform.root.gameObject.m_IsAsset;
 
@@ -324,43 +321,10 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_Coroutines.Where(c => c.m_Owner == owner && c.m_Routine == routine).ToArray()) { co.m_Done = true; s_Coroutines.Remove(co); }
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.m_Done = true;
-            s_Coroutines.Remove(routine);
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine co in s_Coroutines.Where(c => c.m_Owner == owner).ToArray()) { co.m_Done = true; s_Coroutines.Remove(co); }
         }
-
-        internal static IEnumerator InvokeLater(MonoBehaviour mb, string name, float delay, float repeat)
-        {
-            yield return new WaitForSeconds(delay);
-            do
-            {
-                Send(mb, name, null);
-                if (repeat < 0) yield break;
-                yield return new WaitForSeconds(repeat);
-            } while (true);
-        }
-
-        internal static void StopInvokes(MonoBehaviour mb, string name)
-        {
-            foreach (Coroutine co in s_Coroutines.Where(c => c.m_Owner == mb && c.m_Routine.GetType().Name.Contains("InvokeLater")).ToArray())
-            {
-                co.m_Done = true; s_Coroutines.Remove(co);
-            }
-        }
-
-        internal static bool IsInvoking(MonoBehaviour mb, string name) => s_Coroutines.Any(c => c.m_Owner == mb && c.m_Routine.GetType().Name.Contains("InvokeLater"));
 
         /// <summary>True while the coroutine must wait for what it last yielded.</summary>
         private static bool Waiting(Coroutine co, bool endOfFrame, bool fixedStep)

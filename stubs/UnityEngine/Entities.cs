@@ -52,7 +52,6 @@ namespace Unity.Entities
 
         internal DynamicBuffer(List<T> list) { m_List = list; }
 
-        public bool IsCreated => m_List != null;
         public int Length
         {
             get => m_List.Count;
@@ -62,7 +61,6 @@ namespace Unity.Entities
                 while (m_List.Count < value) m_List.Add(default);
             }
         }
-        public int Capacity => m_List.Capacity;
 
         public T this[int index]
         {
@@ -75,11 +73,6 @@ namespace Unity.Entities
             m_List.Add(elem);
             return m_List.Count - 1;
         }
-
-        public void Insert(int index, T elem) => m_List.Insert(index, elem);
-        public void RemoveAt(int index) => m_List.RemoveAt(index);
-        public void Clear() => m_List.Clear();
-        public NativeArray<T> ToNativeArray(Allocator allocator) => new NativeArray<T>(m_List.ToArray(), allocator);
 
         public IEnumerator<T> GetEnumerator() => m_List.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -181,14 +174,6 @@ namespace Unity.Entities
             if (!Exists(e)) throw new ArgumentException($"The entity {e} does not exist.");
             return m_Slots[e.Index];
         }
-
-        public void Destroy(Entity e)
-        {
-            Slot slot = Get(e);
-            slot.Components.Clear();
-            slot.Alive = false;
-            m_Free.Push(e.Index);
-        }
     }
 
     public struct EntityManager : IEquatable<EntityManager>
@@ -197,27 +182,11 @@ namespace Unity.Entities
 
         internal EntityManager(EntityStore store) { m_Store = store; }
 
-        public World World => m_Store.m_World;
-
         public Entity CreateEntity() => m_Store.Create();
 
         public bool Exists(Entity entity) => m_Store.Exists(entity);
 
-        /// <summary>Destroys the entity, and with it every entity of its linked group.</summary>
-        public void DestroyEntity(Entity entity)
-        {
-            EntityStore.Slot slot = m_Store.Get(entity);
-            if (slot.Components.TryGetValue(typeof(LinkedEntityGroup), out object group))
-            {
-                foreach (LinkedEntityGroup linked in ((List<LinkedEntityGroup>)group).ToArray())
-                    if (linked.Value != entity && m_Store.Exists(linked.Value)) m_Store.Destroy(linked.Value);
-            }
-            m_Store.Destroy(entity);
-        }
-
         public bool HasComponent<T>(Entity entity) => m_Store.Get(entity).Components.ContainsKey(typeof(T));
-
-        public bool HasBuffer<T>(Entity entity) where T : struct, IBufferElementData => HasComponent<T>(entity);
 
         /// <summary>Adds the component with its default value (an empty buffer for a buffer element type).</summary>
         public bool AddComponent<T>(Entity entity) where T : struct
@@ -266,8 +235,6 @@ namespace Unity.Entities
                 throw new ArgumentException($"A component with type:{typeof(T).Name} has not been added to the entity.");
             return new DynamicBuffer<T>((List<T>)list);
         }
-
-        public bool IsEnabled(Entity entity) => !HasComponent<Disabled>(entity);
 
         /// <summary>Enables or disables the entity and every entity of its linked group.</summary>
         public void SetEnabled(Entity entity, bool enabled)
@@ -327,8 +294,6 @@ namespace Unity.Entities
         public bool Equals(EntityManager other) => ReferenceEquals(m_Store, other.m_Store);
         public override bool Equals(object obj) => obj is EntityManager other && Equals(other);
         public override int GetHashCode() => m_Store == null ? 0 : m_Store.GetHashCode();
-        public static bool operator ==(EntityManager lhs, EntityManager rhs) => lhs.Equals(rhs);
-        public static bool operator !=(EntityManager lhs, EntityManager rhs) => !lhs.Equals(rhs);
     }
 }
 
@@ -340,18 +305,8 @@ namespace Unity.Transforms
         public float Scale;
         public quaternion Rotation;
 
-        public static readonly LocalTransform Identity = new LocalTransform { Scale = 1f, Rotation = quaternion.identity };
-
-        public static LocalTransform FromPosition(float3 position) =>
-            new LocalTransform { Position = position, Scale = 1f, Rotation = quaternion.identity };
-
         public static LocalTransform FromPositionRotation(float3 position, quaternion rotation) =>
             new LocalTransform { Position = position, Scale = 1f, Rotation = rotation };
-
-        public static LocalTransform FromPositionRotationScale(float3 position, quaternion rotation, float scale) =>
-            new LocalTransform { Position = position, Scale = scale, Rotation = rotation };
-
-        public float4x4 ToMatrix() => float4x4.TRS(Position, Rotation, new float3(Scale));
 
         public override string ToString() => $"PositionRotationScale(({Position.x}, {Position.y}, {Position.z}), ({Rotation.value.x}, {Rotation.value.y}, {Rotation.value.z}, {Rotation.value.w}), {Scale})";
     }

@@ -1,5 +1,5 @@
 // Stand-in for the Scriptable Render Pipeline's volume framework and HDRP's volume components, written from the
-// game's calls: Volume, VolumeProfile (Add, TryGet, Has, Remove), VolumeComponent and the parameter classes, and
+// game's calls: Volume, VolumeProfile (Add, TryGet, Has), VolumeComponent and the parameter classes, and
 // the sky, fog, shadow, lighting and post-processing overrides the game sets. Plain: each keeps what is set, with
 // HDRP's defaults until then, and nothing is drawn. Volume.profile hands out the volume's own copy of the shared
 // profile, as Unity does.
@@ -35,7 +35,6 @@ namespace UnityEngine.Rendering
             value = x;
         }
 
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
         public override string ToString() => $"{value} ({overrideState})";
     }
 
@@ -91,7 +90,6 @@ namespace UnityEngine.Rendering
     public class ColorParameter : VolumeParameter<Color>
     {
         public bool hdr, showAlpha = true, showEyeDropper = true;
-        public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
         public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState)
         {
             this.hdr = hdr;
@@ -103,11 +101,6 @@ namespace UnityEngine.Rendering
     public class LayerMaskParameter : VolumeParameter<LayerMask>
     {
         public LayerMaskParameter(LayerMask value, bool overrideState = false) : base(value, overrideState) { }
-    }
-
-    public class TextureParameter : VolumeParameter<Texture>
-    {
-        public TextureParameter(Texture value, bool overrideState = false) : base(value, overrideState) { }
     }
 
     public class CubemapParameter : VolumeParameter<Texture>
@@ -145,7 +138,6 @@ namespace UnityEngine.Rendering
         private ReadOnlyCollection<VolumeParameter> m_Parameters;
 
         public bool active { get; set; } = true;
-        public string displayName { get; protected set; } = "";
 
         public ReadOnlyCollection<VolumeParameter> parameters => m_Parameters ??= new ReadOnlyCollection<VolumeParameter>(CollectParameters());
 
@@ -197,17 +189,6 @@ namespace UnityEngine.Rendering
             return component;
         }
 
-        public void Remove<T>() where T : VolumeComponent => Remove(typeof(T));
-
-        public void Remove(Type type)
-        {
-            int index = components.FindIndex(c => c.GetType() == type);
-            if (index < 0) return;
-            components.RemoveAt(index);
-            isDirty = true;
-        }
-
-        public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
         public bool Has(Type type) => components.Exists(c => c.GetType() == type);
 
         public bool TryGet<T>(out T component) where T : VolumeComponent => TryGet(typeof(T), out component);
@@ -241,7 +222,6 @@ namespace UnityEngine.Rendering
 
         public bool isGlobal = true;
         public float priority;
-        public float blendDistance;
         public float weight = 1f;
         public VolumeProfile sharedProfile;
 
@@ -258,8 +238,6 @@ namespace UnityEngine.Rendering
             }
             set => m_InternalProfile = value;
         }
-
-        public bool HasInstantiatedProfile() => m_InternalProfile != null;
     }
 }
 
@@ -322,14 +300,11 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public abstract class SkySettings : VolumeComponent
     {
-        public ClampedFloatParameter rotation = new ClampedFloatParameter(0f, 0f, 360f);
         public SkyIntensityParameter skyIntensityMode = new SkyIntensityParameter(SkyIntensityMode.Exposure);
-        public FloatParameter exposure = new FloatParameter(0f);
         public MinFloatParameter multiplier = new MinFloatParameter(1f, 0f);
         public MinFloatParameter upperHemisphereLuxValue = new MinFloatParameter(1f, 0f);
         public FloatParameter desiredLuxValue = new FloatParameter(20000f);
         public EnvUpdateParameter updateMode = new EnvUpdateParameter(EnvironmentUpdateMode.OnChanged);
-        public MinFloatParameter updatePeriod = new MinFloatParameter(0f, 0f);
     }
 
     public sealed class HDRISky : SkySettings
@@ -342,11 +317,8 @@ namespace UnityEngine.Rendering.HighDefinition
         public BoolParameter enabled = new BoolParameter(false);
         public FogColorParameter colorMode = new FogColorParameter(FogColorMode.SkyColor);
         public ColorParameter color = new ColorParameter(Color.grey, true, false, true);
-        public ColorParameter tint = new ColorParameter(Color.white, true, false, true);
         public MinFloatParameter maxFogDistance = new MinFloatParameter(5000f, 0f);
         public ClampedFloatParameter mipFogMaxMip = new ClampedFloatParameter(0.5f, 0f, 1f);
-        public MinFloatParameter mipFogNear = new MinFloatParameter(0f, 0f);
-        public MinFloatParameter mipFogFar = new MinFloatParameter(1000f, 0f);
         public FloatParameter baseHeight = new FloatParameter(0f);
         public FloatParameter maximumHeight = new FloatParameter(50f);
         public MinFloatParameter meanFreePath = new MinFloatParameter(400f, 1f);
@@ -355,7 +327,6 @@ namespace UnityEngine.Rendering.HighDefinition
     public sealed class IndirectLightingController : VolumeComponent
     {
         public MinFloatParameter indirectDiffuseLightingMultiplier = new MinFloatParameter(1f, 0f);
-        public MinFloatParameter reflectionLightingMultiplier = new MinFloatParameter(1f, 0f);
     }
 
     public sealed class HDShadowSettings : VolumeComponent
@@ -388,7 +359,6 @@ namespace UnityEngine.Rendering.HighDefinition
     public sealed class ScreenSpaceAmbientOcclusion : VolumeComponent
     {
         public BoolParameter rayTracing = new BoolParameter(false);
-        public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 4f);
     }
 
     public sealed class ContactShadows : VolumeComponent
@@ -403,7 +373,6 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public sealed class Bloom : VolumeComponent
     {
-        public ClampedFloatParameter threshold = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
     }
 
@@ -416,10 +385,7 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public sealed class ColorAdjustments : VolumeComponent
     {
-        public FloatParameter postExposure = new FloatParameter(0f);
-        public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
         public ColorParameter colorFilter = new ColorParameter(Color.white, true, false, true);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 

@@ -18,7 +18,6 @@ namespace UnityEngine
         public GraphicsFormat graphicsFormat { get; private set; }
         public float paperWhiteNits { get; set; }
         public int maxToneMapLuminance { get; private set; }
-        public int minToneMapLuminance { get; private set; }
 
         /// <summary>Takes the request only where the display is available, as Unity does.</summary>
         public void RequestHDRModeChange(bool enabled)
@@ -53,7 +52,6 @@ namespace UnityEngine.Rendering
     [Serializable]
     public sealed class LensFlareDataElementSRP
     {
-        public bool visible = true;
         public SRPLensFlareType flareType = SRPLensFlareType.Circle;
         public Color tint = Color.white;
         public bool modulateByLightColor = true;

@@ -219,8 +219,6 @@ namespace UnityEngine
         }
 
         public static string TextField(Rect position, string text) => EditText(position, text, false);
-        public static string TextField(Rect position, string text, GUIStyle style) => EditText(position, text, false);
-        public static string TextArea(Rect position, string text) => EditText(position, text, true);
         public static string TextArea(Rect position, string text, GUIStyle style) => EditText(position, text, true);
 
         /// <summary>A click inside gives the field the keyboard; with it, typed characters are added at the end and
@@ -431,7 +429,6 @@ namespace UnityEngine
         public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
 
-        public static void BeginArea(Rect screenRect) => Push(screenRect, false);
         public static void BeginArea(Rect screenRect, GUIStyle style) => Push(screenRect, false);
         public static void EndArea() { if (s_Groups.Count > 0) s_Groups.Pop(); }
 

@@ -134,16 +134,10 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { int b = Button(key); return b >= 0 ? InputState.Buttons[b] : InputState.Held.Contains(ToKey(key)); }
         public static bool GetKeyDown(KeyCode key) { int b = Button(key); return b >= 0 ? InputState.ButtonsDown[b] : InputState.Down.Contains(ToKey(key)); }
-        public static bool GetKeyUp(KeyCode key) { int b = Button(key); return b >= 0 ? InputState.ButtonsUp[b] : InputState.Up.Contains(ToKey(key)); }
         public static bool GetMouseButton(int button) => InputState.Buttons[button];
         public static bool GetMouseButtonDown(int button) => InputState.ButtonsDown[button];
         public static bool GetMouseButtonUp(int button) => InputState.ButtonsUp[button];
         public static Vector3 mousePosition => InputState.MousePosition;
-        public static Vector2 mouseScrollDelta => InputState.Scroll;
-        public static string inputString => InputState.Typed;
-        public static bool anyKey => InputState.Held.Count > 0 || InputState.Buttons.Any(b => b);
-        public static bool anyKeyDown => InputState.Down.Count > 0 || InputState.ButtonsDown.Any(b => b);
-        public static bool mousePresent => true;
         public static float GetAxis(string axisName)
         {
             switch (axisName)
@@ -156,8 +150,6 @@ namespace UnityEngine
             }
             return 0f;
         }
-        public static float GetAxisRaw(string axisName) => Mathf.Sign(GetAxis(axisName)) * (GetAxis(axisName) != 0 ? 1f : 0f);
-        public static string[] GetJoystickNames() => new string[0];
     }
 }
 
@@ -181,8 +173,6 @@ namespace UnityEngine.InputSystem
         public string name { get; internal set; } = "";
         public string displayName => name;
         public InputDevice device { get; internal set; }
-        public string path => "/" + device?.name + "/" + name;
-        public virtual object ReadValueAsObject() => null;
         /// <summary>The controls under this one (a device's own controls); none unless a device lists them.</summary>
         public IReadOnlyList<InputControl> children => m_Children;
         internal readonly List<InputControl> m_Children = new List<InputControl>();
@@ -200,26 +190,17 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-        public override object ReadValueAsObject() => ReadValue();
-        public TValue value => ReadValue();
     }
 
     public class InputDevice : InputControl
     {
         public bool added => true;
-        public int deviceId { get; } = s_Next++;
-        private static int s_Next = 1;
-        public double lastUpdateTime => Time.realtimeSinceStartupAsDouble;
         public InputDeviceDescription description { get; internal set; }
-        public void MakeCurrent() { }
     }
 
     public struct InputDeviceDescription
     {
         public string product { get; set; }
-        public string manufacturer { get; set; }
-        public string deviceClass { get; set; }
-        public string interfaceName { get; set; }
     }
 
     public class Keyboard : InputDevice
@@ -258,56 +239,29 @@ namespace UnityEngine.InputSystem
         public KeyControl spaceKey => m_Keys[Key.Space];
         public KeyControl enterKey => m_Keys[Key.Enter];
         public KeyControl numpadEnterKey => m_Keys[Key.NumpadEnter];
-        public KeyControl tabKey => m_Keys[Key.Tab];
         public KeyControl escapeKey => m_Keys[Key.Escape];
         public KeyControl backspaceKey => m_Keys[Key.Backspace];
-        public KeyControl deleteKey => m_Keys[Key.Delete];
-        public KeyControl insertKey => m_Keys[Key.Insert];
-        public KeyControl homeKey => m_Keys[Key.Home];
-        public KeyControl endKey => m_Keys[Key.End];
-        public KeyControl pageUpKey => m_Keys[Key.PageUp];
-        public KeyControl pageDownKey => m_Keys[Key.PageDown];
         public KeyControl upArrowKey => m_Keys[Key.UpArrow];
         public KeyControl downArrowKey => m_Keys[Key.DownArrow];
         public KeyControl leftArrowKey => m_Keys[Key.LeftArrow];
         public KeyControl rightArrowKey => m_Keys[Key.RightArrow];
         public KeyControl leftShiftKey => m_Keys[Key.LeftShift];
         public KeyControl rightShiftKey => m_Keys[Key.RightShift];
-        public KeyControl leftCtrlKey => m_Keys[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => m_Keys[Key.RightCtrl];
         public KeyControl leftAltKey => m_Keys[Key.LeftAlt];
         public KeyControl rightAltKey => m_Keys[Key.RightAlt];
         public KeyControl backquoteKey => m_Keys[Key.Backquote];
-        public KeyControl pauseKey => m_Keys[Key.Pause];
-        public KeyControl printScreenKey => m_Keys[Key.PrintScreen];
-        public KeyControl minusKey => m_Keys[Key.Minus];
-        public KeyControl equalsKey => m_Keys[Key.Equals];
-        public KeyControl numpadPlusKey => m_Keys[Key.NumpadPlus];
-        public KeyControl numpadMinusKey => m_Keys[Key.NumpadMinus];
-        public KeyControl aKey => m_Keys[Key.A]; public KeyControl bKey => m_Keys[Key.B]; public KeyControl cKey => m_Keys[Key.C];
+        public KeyControl aKey => m_Keys[Key.A];
         public KeyControl dKey => m_Keys[Key.D]; public KeyControl eKey => m_Keys[Key.E]; public KeyControl fKey => m_Keys[Key.F];
-        public KeyControl gKey => m_Keys[Key.G]; public KeyControl hKey => m_Keys[Key.H]; public KeyControl iKey => m_Keys[Key.I];
-        public KeyControl jKey => m_Keys[Key.J]; public KeyControl kKey => m_Keys[Key.K]; public KeyControl lKey => m_Keys[Key.L];
-        public KeyControl mKey => m_Keys[Key.M]; public KeyControl nKey => m_Keys[Key.N]; public KeyControl oKey => m_Keys[Key.O];
-        public KeyControl pKey => m_Keys[Key.P]; public KeyControl qKey => m_Keys[Key.Q]; public KeyControl rKey => m_Keys[Key.R];
-        public KeyControl sKey => m_Keys[Key.S]; public KeyControl tKey => m_Keys[Key.T]; public KeyControl uKey => m_Keys[Key.U];
-        public KeyControl vKey => m_Keys[Key.V]; public KeyControl wKey => m_Keys[Key.W]; public KeyControl xKey => m_Keys[Key.X];
-        public KeyControl yKey => m_Keys[Key.Y]; public KeyControl zKey => m_Keys[Key.Z];
-        public KeyControl digit0Key => m_Keys[Key.Digit0]; public KeyControl digit1Key => m_Keys[Key.Digit1]; public KeyControl digit2Key => m_Keys[Key.Digit2];
-        public KeyControl digit3Key => m_Keys[Key.Digit3]; public KeyControl digit4Key => m_Keys[Key.Digit4]; public KeyControl digit5Key => m_Keys[Key.Digit5];
-        public KeyControl digit6Key => m_Keys[Key.Digit6]; public KeyControl digit7Key => m_Keys[Key.Digit7]; public KeyControl digit8Key => m_Keys[Key.Digit8];
-        public KeyControl digit9Key => m_Keys[Key.Digit9];
-        public KeyControl f1Key => m_Keys[Key.F1]; public KeyControl f2Key => m_Keys[Key.F2]; public KeyControl f3Key => m_Keys[Key.F3];
-        public KeyControl f4Key => m_Keys[Key.F4]; public KeyControl f5Key => m_Keys[Key.F5]; public KeyControl f6Key => m_Keys[Key.F6];
-        public KeyControl f7Key => m_Keys[Key.F7]; public KeyControl f8Key => m_Keys[Key.F8]; public KeyControl f9Key => m_Keys[Key.F9];
-        public KeyControl f10Key => m_Keys[Key.F10]; public KeyControl f11Key => m_Keys[Key.F11]; public KeyControl f12Key => m_Keys[Key.F12];
+        public KeyControl qKey => m_Keys[Key.Q];
+        public KeyControl sKey => m_Keys[Key.S]; public KeyControl tKey => m_Keys[Key.T];
+        public KeyControl vKey => m_Keys[Key.V]; public KeyControl wKey => m_Keys[Key.W];
+        public KeyControl f10Key => m_Keys[Key.F10];
     }
 
     public class Pointer : InputDevice
     {
         public Vector2Control position { get; } = new Vector2Control { name = "position", m_Read = () => InputState.MousePosition };
         public Vector2Control delta { get; } = new Vector2Control { name = "delta", m_Read = () => InputState.MouseDelta };
-        public ButtonControl press { get; } = new ButtonControl { name = "press", m_Held = () => InputState.Buttons[0], m_Down = () => InputState.ButtonsDown[0], m_Up = () => InputState.ButtonsUp[0] };
     }
 
     public class Mouse : Pointer
@@ -329,26 +283,9 @@ namespace UnityEngine.InputSystem
         public void WarpCursorPosition(Vector2 position) => InputState.Move(position.x, position.y);
     }
 
-    /// <summary>No gamepad is attached to the Player: current is null and all is empty.</summary>
+    /// <summary>No gamepad is attached to the Player.</summary>
     public class Gamepad : InputDevice
     {
-        public static Gamepad current => null;
-        public static IReadOnlyList<Gamepad> all => new Gamepad[0];
-        public StickControl leftStick { get; } = new StickControl();
-        public StickControl rightStick { get; } = new StickControl();
-        public DpadControl dpad { get; } = new DpadControl();
-        public ButtonControl buttonSouth { get; } = new ButtonControl();
-        public ButtonControl buttonNorth { get; } = new ButtonControl();
-        public ButtonControl buttonEast { get; } = new ButtonControl();
-        public ButtonControl buttonWest { get; } = new ButtonControl();
-        public ButtonControl startButton { get; } = new ButtonControl();
-        public ButtonControl selectButton { get; } = new ButtonControl();
-        public ButtonControl leftShoulder { get; } = new ButtonControl();
-        public ButtonControl rightShoulder { get; } = new ButtonControl();
-        public ButtonControl leftTrigger { get; } = new ButtonControl();
-        public ButtonControl rightTrigger { get; } = new ButtonControl();
-        public ButtonControl leftStickButton { get; } = new ButtonControl();
-        public ButtonControl rightStickButton { get; } = new ButtonControl();
     }
 
     /// <summary>No joystick is attached to the Player either.</summary>
@@ -360,10 +297,7 @@ namespace UnityEngine.InputSystem
     public static class InputSystem
     {
         public static IReadOnlyList<InputDevice> devices => new InputDevice[] { Keyboard.current, Mouse.current };
-        public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
     }
-
-    public enum InputDeviceChange { Added, Removed, Disconnected, Reconnected, Enabled, Disabled, UsageChanged, ConfigurationChanged, SoftReset, HardReset }
 }
 
 namespace UnityEngine.InputSystem.Controls
@@ -400,17 +334,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal Func<Vector2> m_Read = () => Vector2.zero;
         public override Vector2 ReadValue() => m_Read();
-        public AxisControl x => new AxisControl { m_Read = () => m_Read().x };
-        public AxisControl y => new AxisControl { m_Read = () => m_Read().y };
-    }
-
-    public class StickControl : Vector2Control { }
-    public class DpadControl : Vector2Control
-    {
-        public ButtonControl up { get; } = new ButtonControl();
-        public ButtonControl down { get; } = new ButtonControl();
-        public ButtonControl left { get; } = new ButtonControl();
-        public ButtonControl right { get; } = new ButtonControl();
     }
 }
 

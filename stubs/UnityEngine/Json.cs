@@ -20,8 +20,6 @@ namespace UnityEngine
         /// <summary>Unity stops following nested classes past this depth.</summary>
         private const int MaxDepth = 10;
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null) return "";

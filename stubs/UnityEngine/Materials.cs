@@ -26,7 +26,6 @@ namespace UnityEngine
         }
 
         internal static float ToFloat(object v) => v is float f ? f : v is int i ? i : 0f;
-        internal static int ToInt(object v) => v is int i ? i : v is float f ? (int)f : 0;
         internal static Vector4 ToVector(object v) => v is Vector4 x ? x : default;
     }
 
@@ -58,7 +57,6 @@ namespace UnityEngine
         }
 
         public int renderQueue => m_RenderQueue;
-        internal void SetQueue(int queue) => m_RenderQueue = queue;
 
         public int FindPropertyIndex(string propertyName)
         {
@@ -106,10 +104,7 @@ namespace UnityEngine
         public static void SetGlobalFloat(int nameID, float value) => s_Globals.Set(nameID, value);
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static float GetGlobalFloat(int nameID) => s_Globals.TryGet(nameID, out object v) ? PropertyBag.ToFloat(v) : 0f;
-        public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals.Set(nameID, value);
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => s_Globals.TryGet(nameID, out object v) ? PropertyBag.ToVector(v) : default;
 
     }
 
@@ -229,11 +224,8 @@ namespace UnityEngine
             set { m_Keywords.Clear(); if (value != null) foreach (string k in value) if (!string.IsNullOrEmpty(k)) m_Keywords.Add(k); }
         }
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         public void SetShaderPassEnabled(string passName, bool enabled) => m_Passes[passName] = enabled;
-        public bool GetShaderPassEnabled(string passName) => !m_Passes.TryGetValue(passName, out bool on) || on;
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
@@ -268,43 +260,17 @@ namespace UnityEngine
             if (m_Shader != null && m_Shader.FindPropertyIndex(Shader.IdToName(nameID)) >= 0) return true;
             return m_Shader != null && !m_Shader.m_Known && m_Bag.Has(nameID);
         }
-        private bool HasKind(int nameID, params ShaderPropertyKind[] kinds)
-        {
-            if (m_Shader == null) return false;
-            int i = m_Shader.FindPropertyIndex(Shader.IdToName(nameID));
-            return i >= 0 && kinds.Contains(m_Shader.m_Properties[i].kind);
-        }
-        public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
-        public bool HasFloat(int nameID) => HasKind(nameID, ShaderPropertyKind.Float);
-        public bool HasInt(string name) => HasFloat(name);
-        public bool HasInt(int nameID) => HasFloat(nameID);
-        public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
-        public bool HasColor(int nameID) => HasKind(nameID, ShaderPropertyKind.Color, ShaderPropertyKind.Vector);
-        public bool HasVector(string name) => HasVector(Shader.PropertyToID(name));
-        public bool HasVector(int nameID) => HasKind(nameID, ShaderPropertyKind.Color, ShaderPropertyKind.Vector);
-        public bool HasTexture(string name) => HasTexture(Shader.PropertyToID(name));
-        public bool HasTexture(int nameID) => HasKind(nameID, ShaderPropertyKind.Texture);
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => Put(nameID, ShaderPropertyKind.Float, value);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => Value(nameID, out object v) ? PropertyBag.ToFloat(v) : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => Put(nameID, ShaderPropertyKind.Color, (Vector4)value);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => Value(nameID, out object v) ? PropertyBag.ToVector(v) : default(Vector4);
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => Put(nameID, ShaderPropertyKind.Vector, value);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => Value(nameID, out object v) ? PropertyBag.ToVector(v) : default;
-        public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => m_Bag.Set(nameID, value);
-        public Matrix4x4 GetMatrix(string name) => GetMatrix(Shader.PropertyToID(name));
-        public Matrix4x4 GetMatrix(int nameID) => m_Bag.TryGet(nameID, out object v) && v is Matrix4x4 m ? m : default;
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Put(nameID, ShaderPropertyKind.Texture, value);
@@ -322,10 +288,7 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
         public Vector2 GetTextureOffset(int nameID) { Vector4 st = St(nameID); return new Vector2(st.z, st.w); }
 
-        public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
         public void SetVectorArray(int nameID, Vector4[] values) => m_Bag.Set(nameID, values?.Clone());
-        public void SetVectorArray(string name, List<Vector4> values) => SetVectorArray(name, values?.ToArray());
-        public void SetVectorArray(int nameID, List<Vector4> values) => SetVectorArray(nameID, values?.ToArray());
     }
 
 
@@ -335,36 +298,9 @@ namespace UnityEngine
 
         public bool isEmpty => m_Bag.m_Values.Count == 0;
         public void Clear() => m_Bag.Clear();
-        public bool HasProperty(string name) => m_Bag.Has(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => m_Bag.Has(nameID);
 
-        public void SetFloat(string name, float value) => m_Bag.Set(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => m_Bag.Set(nameID, value);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => m_Bag.TryGet(nameID, out object v) ? PropertyBag.ToFloat(v) : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
         public void SetColor(string name, Color value) => m_Bag.Set(Shader.PropertyToID(name), (Vector4)value);
         public void SetColor(int nameID, Color value) => m_Bag.Set(nameID, (Vector4)value);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => m_Bag.TryGet(nameID, out object v) ? PropertyBag.ToVector(v) : default(Vector4);
-        public void SetVector(string name, Vector4 value) => m_Bag.Set(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => m_Bag.Set(nameID, value);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => m_Bag.TryGet(nameID, out object v) ? PropertyBag.ToVector(v) : default;
-        public void SetMatrix(string name, Matrix4x4 value) => m_Bag.Set(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => m_Bag.Set(nameID, value);
-        public Matrix4x4 GetMatrix(string name) => GetMatrix(Shader.PropertyToID(name));
-        public Matrix4x4 GetMatrix(int nameID) => m_Bag.TryGet(nameID, out object v) && v is Matrix4x4 m ? m : default;
-        public void SetTexture(string name, Texture value) => m_Bag.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Bag.Set(nameID, value);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => m_Bag.TryGet(nameID, out object v) ? v as Texture : null;
-        public void SetVectorArray(string name, Vector4[] values) => m_Bag.Set(Shader.PropertyToID(name), values?.Clone());
-        public void SetVectorArray(int nameID, Vector4[] values) => m_Bag.Set(nameID, values?.Clone());
-        public void SetVectorArray(string name, List<Vector4> values) => SetVectorArray(name, values?.ToArray());
-        public void SetVectorArray(int nameID, List<Vector4> values) => SetVectorArray(nameID, values?.ToArray());
     }
 }

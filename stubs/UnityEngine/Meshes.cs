@@ -30,7 +30,6 @@ namespace UnityEngine
         private List<SubMesh> m_SubMeshes = new List<SubMesh> { new SubMesh() };
         private IndexFormat m_IndexFormat = IndexFormat.UInt16;
         private Bounds m_Bounds;
-        private bool m_Readable = true;
 
         public Mesh() { name = ""; }
 
@@ -48,7 +47,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get => m_IndexFormat; set => m_IndexFormat = value; }
         public int vertexCount => m_Vertices.Length;
-        public bool isReadable => m_Readable;
         public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
 
         public int subMeshCount
@@ -88,7 +86,6 @@ namespace UnityEngine
         }
 
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => PutVertices(value == null ? new Vector3[0] : (Vector3[])value.Clone()); }
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetVertices(List<Vector3> inVertices) => PutVertices(inVertices.ToArray());
 
         public Vector3[] normals
@@ -96,31 +93,7 @@ namespace UnityEngine
             get => m_Normals == null ? new Vector3[0] : (Vector3[])m_Normals.Clone();
             set { if (value == null || value.Length == 0) m_Normals = null; else if (Fits(value.Length, "normals")) m_Normals = (Vector3[])value.Clone(); }
         }
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-
-        public Vector4[] tangents
-        {
-            get => m_Tangents == null ? new Vector4[0] : (Vector4[])m_Tangents.Clone();
-            set { if (value == null || value.Length == 0) m_Tangents = null; else if (Fits(value.Length, "tangents")) m_Tangents = (Vector4[])value.Clone(); }
-        }
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
-
-        public Color[] colors
-        {
-            get => m_Colors == null ? new Color[0] : (Color[])m_Colors.Clone();
-            set { if (value == null || value.Length == 0) m_Colors = null; else if (Fits(value.Length, "colors")) m_Colors = (Color[])value.Clone(); }
-        }
-        public Color32[] colors32
-        {
-            get => m_Colors == null ? new Color32[0] : m_Colors.Select(c => (Color32)c).ToArray();
-            set => colors = value?.Select(c => (Color)c).ToArray();
-        }
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
 
         private void PutUvs(int channel, Vector4[] uvs)
         {
@@ -131,22 +104,8 @@ namespace UnityEngine
         private Vector2[] Uv2(int channel) => m_Uvs[channel] == null ? new Vector2[0] : m_Uvs[channel].Select(v => new Vector2(v.x, v.y)).ToArray();
 
         public Vector2[] uv { get => Uv2(0); set => PutUvs(0, value?.Select(v => (Vector4)v).ToArray()); }
-        public Vector2[] uv2 { get => Uv2(1); set => PutUvs(1, value?.Select(v => (Vector4)v).ToArray()); }
-        public Vector2[] uv3 { get => Uv2(2); set => PutUvs(2, value?.Select(v => (Vector4)v).ToArray()); }
-        public Vector2[] uv4 { get => Uv2(3); set => PutUvs(3, value?.Select(v => (Vector4)v).ToArray()); }
-        public Vector2[] uv5 { get => Uv2(4); set => PutUvs(4, value?.Select(v => (Vector4)v).ToArray()); }
-        public Vector2[] uv6 { get => Uv2(5); set => PutUvs(5, value?.Select(v => (Vector4)v).ToArray()); }
-        public Vector2[] uv7 { get => Uv2(6); set => PutUvs(6, value?.Select(v => (Vector4)v).ToArray()); }
-        public Vector2[] uv8 { get => Uv2(7); set => PutUvs(7, value?.Select(v => (Vector4)v).ToArray()); }
-        public void SetUVs(int channel, Vector2[] uvs) => PutUvs(channel, uvs?.Select(v => (Vector4)v).ToArray());
         public void SetUVs(int channel, List<Vector2> uvs) => PutUvs(channel, uvs?.Select(v => (Vector4)v).ToArray());
-        public void SetUVs(int channel, Vector3[] uvs) => PutUvs(channel, uvs?.Select(v => (Vector4)v).ToArray());
-        public void SetUVs(int channel, List<Vector3> uvs) => PutUvs(channel, uvs?.Select(v => (Vector4)v).ToArray());
-        public void SetUVs(int channel, Vector4[] uvs) => PutUvs(channel, (Vector4[])uvs?.Clone());
-        public void SetUVs(int channel, List<Vector4> uvs) => PutUvs(channel, uvs?.ToArray());
         public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); if (m_Uvs[channel] != null) uvs.AddRange(m_Uvs[channel].Select(v => new Vector2(v.x, v.y))); }
-        public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); if (m_Uvs[channel] != null) uvs.AddRange(m_Uvs[channel].Select(v => (Vector3)v)); }
-        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (m_Uvs[channel] != null) uvs.AddRange(m_Uvs[channel]); }
 
         // ---- indices -------------------------------------------------------------------------------------
 
@@ -198,8 +157,6 @@ namespace UnityEngine
             m_SubMeshes[submesh] = new SubMesh { indices = (int[])t.Clone(), topology = topology, baseVertex = baseVertex };
             if (calculateBounds) RecalculateBounds();
         }
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
-            SetIndices(indices?.ToArray(), topology, submesh, calculateBounds, baseVertex);
 
         public int[] GetTriangles(int submesh) => GetTriangles(submesh, true);
         public int[] GetTriangles(int submesh, bool applyBaseVertex)
@@ -209,15 +166,6 @@ namespace UnityEngine
             if (s.topology != MeshTopology.Triangles) return new int[0];
             return s.indices.Select(i => applyBaseVertex ? i + s.baseVertex : i).ToArray();
         }
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-        public int[] GetIndices(int submesh) => GetIndices(submesh, true);
-        public int[] GetIndices(int submesh, bool applyBaseVertex)
-        {
-            if (!CheckSubMesh(submesh, "getting indices")) return new int[0];
-            SubMesh s = m_SubMeshes[submesh];
-            return s.indices.Select(i => applyBaseVertex ? i + s.baseVertex : i).ToArray();
-        }
-        public void GetIndices(List<int> indices, int submesh) { indices.Clear(); indices.AddRange(GetIndices(submesh)); }
 
         // ---- whole mesh ----------------------------------------------------------------------------------
 
@@ -239,19 +187,6 @@ namespace UnityEngine
             Vector3 min = m_Vertices[0], max = m_Vertices[0];
             foreach (Vector3 v in m_Vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             m_Bounds = new Bounds((min + max) * 0.5f, max - min);
-        }
-
-        /// <summary>Each vertex's normal: the area-weighted sum of its triangles' normals, normalised.</summary>
-        public void RecalculateNormals()
-        {
-            Vector3[] n = new Vector3[m_Vertices.Length];
-            foreach (var (a, b, c) in Triangles())
-            {
-                Vector3 face = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                n[a] += face; n[b] += face; n[c] += face;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_Normals = n;
         }
 
         /// <summary>Tangents from the normals and the first UV channel: per-triangle UV directions summed per vertex,
@@ -304,7 +239,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) m_Readable = false; }
     }
 
     public sealed class MeshFilter : Component
@@ -346,11 +280,8 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
         public RayTracingMode rayTracingMode { get; set; } = RayTracingMode.DynamicTransform;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         internal override void OnCloned(Component original)
         {
@@ -388,16 +319,6 @@ namespace UnityEngine
             set => sharedMaterial = value;
         }
 
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_Materials.Length; i++) Instance(i);
-                return (Material[])m_Materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
@@ -407,7 +328,6 @@ namespace UnityEngine
             bag.CopyFrom(properties.m_Bag);
             m_Blocks[materialIndex] = bag;
         }
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => GetPropertyBlock(dest, -1);
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
         {
             dest.Clear();
@@ -483,11 +403,6 @@ namespace UnityEngine
         {
             if (index < 0 || index >= m_Positions.Length) { Debug.LogError("LineRenderer.SetPosition index out of bounds!"); return; }
             m_Positions[index] = position;
-        }
-        public Vector3 GetPosition(int index)
-        {
-            if (index < 0 || index >= m_Positions.Length) { Debug.LogError("LineRenderer.GetPosition index out of bounds!"); return Vector3.zero; }
-            return m_Positions[index];
         }
         public void SetPositions(Vector3[] positions)
         {

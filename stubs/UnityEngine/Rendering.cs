@@ -15,7 +15,6 @@ namespace UnityEngine
 {
     [Flags]
     public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public sealed class Camera : Behaviour
     {
@@ -30,8 +29,6 @@ namespace UnityEngine
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public int cullingMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
         public CameraType cameraType { get; set; } = CameraType.Game;
@@ -48,9 +45,7 @@ namespace UnityEngine
 
         /// <summary>The first enabled camera tagged MainCamera, as in Unity.</summary>
         public static Camera main => Engine.FindObjects(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
-        public static Camera[] allCameras => Engine.FindObjects(typeof(Camera), false).Cast<Camera>().ToArray();
 
-        public void Render() { }
         internal override void OnCloned(Component original) { m_LayerCullDistances = (float[])m_LayerCullDistances.Clone(); }
 
         // ---- viewport ------------------------------------------------------------------------------------
@@ -184,8 +179,6 @@ namespace UnityEngine
             s_Names[0] = "Default"; s_Names[1] = "TransparentFX"; s_Names[2] = "Ignore Raycast"; s_Names[4] = "Water"; s_Names[5] = "UI";
         }
 
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
 
@@ -228,15 +221,6 @@ namespace UnityEngine
                 for (int x = 0; x < w; x++)
                     dest.Store(0, x, y, source.Sample(0, (x + 0.5f) / w, (y + 0.5f) / h, lod));
             dest.Touched();
-        }
-
-        /// <summary>Copies every slice of src's GPU copy into dst's as stored; the two must be the same size.</summary>
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            if (!SameSize(src, dst)) return;
-            TexturePixels from = src.Gpu, to = dst.Gpu;
-            for (int s = 0; s < Math.Min(from.slices, to.slices); s++) from.CopySlice(s, to, s);
-            dst.Touched();
         }
 
         /// <summary>Copies one slice (cube face or array layer) of src's GPU copy into one of dst's as stored; mip 0 only.</summary>
@@ -293,7 +277,6 @@ namespace UnityEngine
     public static class Gizmos
     {
         public static Color color { get; set; } = Color.white;
-        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void DrawLine(Vector3 from, Vector3 to) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
     }
@@ -376,7 +359,6 @@ namespace UnityEngine
             set => m_Keys = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToArray();
         }
         public int length => m_Keys.Length;
-        public Keyframe this[int index] => m_Keys[index];
 
         public float Evaluate(float time)
         {
@@ -427,15 +409,10 @@ namespace UnityEngine
         }
         public bool IsSupported(int kernelIndex) => SystemInfo.supportsComputeShaders;
         public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) { }
-        public void SetBuffer(int kernelIndex, int nameID, ComputeBuffer buffer) { }
         public void SetTexture(int kernelIndex, string name, Texture texture) { }
-        public void SetTexture(int kernelIndex, int nameID, Texture texture) { }
         public void SetFloat(string name, float val) { }
-        public void SetFloat(int nameID, float val) { }
         public void SetInt(string name, int val) { }
-        public void SetInt(int nameID, int val) { }
         public void SetVector(string name, Vector4 val) { }
-        public void SetVector(int nameID, Vector4 val) { }
         public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
     }
 
@@ -453,12 +430,10 @@ namespace UnityEngine
 
         public int count { get; }
         public int stride { get; }
-        public bool IsValid() => m_Data != null;
         public void Release() { m_Data = null; }
         public void Dispose() => Release();
 
         public void SetData(Array data) => SetData(data, 0, 0, data.Length);
-        public void SetData<T>(List<T> data) where T : struct => SetData(data.ToArray());
         public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
         {
             if (m_Data == null) throw new InvalidOperationException("ComputeBuffer has been released");
@@ -466,17 +441,6 @@ namespace UnityEngine
             int bytes = Math.Min(count * size, m_Data.Length - computeBufferStartIndex * stride);
             GCHandle h = GCHandle.Alloc(data, GCHandleType.Pinned);
             try { Marshal.Copy(h.AddrOfPinnedObject() + managedBufferStartIndex * size, m_Data, computeBufferStartIndex * stride, Math.Max(bytes, 0)); }
-            finally { h.Free(); }
-        }
-
-        public void GetData(Array data) => GetData(data, 0, 0, data.Length);
-        public void GetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
-        {
-            if (m_Data == null) throw new InvalidOperationException("ComputeBuffer has been released");
-            int size = Marshal.SizeOf(data.GetType().GetElementType());
-            int bytes = Math.Min(count * size, m_Data.Length - computeBufferStartIndex * stride);
-            GCHandle h = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try { Marshal.Copy(m_Data, computeBufferStartIndex * stride, h.AddrOfPinnedObject() + managedBufferStartIndex * size, Math.Max(bytes, 0)); }
             finally { h.Free(); }
         }
     }
@@ -502,26 +466,17 @@ namespace UnityEngine.Rendering
         internal int m_NameID;
         internal Texture m_Texture;
 
-        public RenderTargetIdentifier(BuiltinRenderTextureType type) : this() { m_Type = type; m_NameID = -1; }
-        public RenderTargetIdentifier(int nameID) : this() { m_Type = BuiltinRenderTextureType.PropertyName; m_NameID = nameID; }
-        public RenderTargetIdentifier(string name) : this(Shader.PropertyToID(name)) { }
         public RenderTargetIdentifier(Texture tex) : this()
         {
             m_Type = tex is RenderTexture ? BuiltinRenderTextureType.RenderTexture : BuiltinRenderTextureType.BindableTexture;
             m_NameID = -1; m_Texture = tex;
         }
 
-        public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
-        public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
-        public static implicit operator RenderTargetIdentifier(string name) => new RenderTargetIdentifier(name);
-        public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
         public static implicit operator RenderTargetIdentifier(RenderTexture tex) => new RenderTargetIdentifier(tex);
 
         public bool Equals(RenderTargetIdentifier o) => m_Type == o.m_Type && m_NameID == o.m_NameID && ReferenceEquals(m_Texture, o.m_Texture);
         public override bool Equals(object o) => o is RenderTargetIdentifier r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(m_Type, m_NameID, m_Texture);
-        public static bool operator ==(RenderTargetIdentifier a, RenderTargetIdentifier b) => a.Equals(b);
-        public static bool operator !=(RenderTargetIdentifier a, RenderTargetIdentifier b) => !a.Equals(b);
     }
 
     /// <summary>A list of rendering commands; recorded and executed as nothing, since nothing is drawn.</summary>

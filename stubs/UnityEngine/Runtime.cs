@@ -21,7 +21,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)] public sealed class NonReorderableAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
@@ -31,20 +30,11 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public class MinAttribute : Attribute { public readonly float min; public MinAttribute(float min) { this.min = min; } }
     [AttributeUsage(AttributeTargets.Field)]
-    public class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public class ColorUsageAttribute : Attribute { public ColorUsageAttribute(bool showAlpha) { } public ColorUsageAttribute(bool showAlpha, bool hdr) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
+    public class ColorUsageAttribute : Attribute { public ColorUsageAttribute(bool showAlpha, bool hdr) { } }
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menuName) { } public AddComponentMenu(string menuName, int order) { } }
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class CreateAssetMenuAttribute : Attribute { public string fileName { get; set; } public string menuName { get; set; } public int order { get; set; } }
+    public sealed class CreateAssetMenuAttribute : Attribute { public string fileName { get; set; } public string menuName { get; set; } }
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public sealed class ContextMenu : Attribute { public ContextMenu(string itemName) { } public ContextMenu(string itemName, bool isValidateFunction) { } }
+    public sealed class ContextMenu : Attribute { public ContextMenu(string itemName) { } }
     [AttributeUsage(AttributeTargets.Class)]
     public class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { this.order = order; } public int order { get; } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -52,8 +42,6 @@ namespace UnityEngine
     {
         internal readonly Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
 
     public static class Time
@@ -65,21 +53,15 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float fixedTime { get; internal set; }
         public static float time => (float)s_Time;
         public static double timeAsDouble => s_Time;
         public static float unscaledTime => (float)s_Unscaled;
         public static double unscaledTimeAsDouble => s_Unscaled;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelStart);
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
         public static int frameCount { get; private set; }
         public static bool inFixedTimeStep { get; internal set; }
-        public static int captureFramerate { get; set; }
         private static double s_LevelStart;
 
         internal static void ResetClock()
@@ -104,27 +86,11 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
-        public static ILogger unityLogger { get; } = new Logger();
-
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void Break() { }
 
         internal static void Write(LogType type, object message)
         {
@@ -135,22 +101,11 @@ namespace UnityEngine
         }
     }
 
-    public interface ILogger { bool logEnabled { get; set; } void Log(LogType logType, object message); }
-    internal sealed class Logger : ILogger
-    {
-        public bool logEnabled { get; set; } = true;
-        public void Log(LogType logType, object message) { if (logEnabled) Debug.Write(logType, message); }
-    }
-
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
-    public enum SystemLanguage { English = 10, Unknown = 42 }
-
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         public static event Action quitting;
-        public static event Action<bool> focusChanged;
 
         /// <summary>The Player's data folder: MW2RT_DATA, else MW2RT_Data beside the Player.</summary>
         internal static string Root
@@ -173,21 +128,10 @@ namespace UnityEngine
         public static string dataPath => Folder("Data");
         public static string persistentDataPath => Folder("Persistent");
         public static string streamingAssetsPath => Folder("Data", "StreamingAssets");
-        public static string temporaryCachePath => Folder("Temp");
-        public static string consoleLogPath => Path.Combine(Root, "Player.log");
-        public static bool isPlaying => true;
         public static bool isEditor => false;
         public static bool isFocused => true;
-        public static bool isBatchMode => true;
-        public static bool runInBackground { get; set; }
-        public static bool isMobilePlatform => false;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static string version => "1.0";
-        public static string unityVersion => "6000.0.0f1";
         public static string productName => "MW2RT";
-        public static string companyName => "MW2RT";
-        public static string identifier => "com.mw2rt.game";
         public static int targetFrameRate { get; set; } = -1;
 
         public static void Quit() => Quit(0);
@@ -199,10 +143,7 @@ namespace UnityEngine
             quitting?.Invoke();
         }
 
-        public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
-
         internal static void RaiseLog(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
-        internal static void RaiseFocus(bool focus) => focusChanged?.Invoke(focus);
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
@@ -212,7 +153,6 @@ namespace UnityEngine
         public int width { get; set; }
         public int height { get; set; }
         public RefreshRate refreshRateRatio { get; set; }
-        [Obsolete] public int refreshRate { get => (int)refreshRateRatio.value; set => refreshRateRatio = new RefreshRate { numerator = (uint)value, denominator = 1 }; }
         public override string ToString() => $"{width} x {height} @ {refreshRateRatio.value}Hz";
     }
 
@@ -224,7 +164,6 @@ namespace UnityEngine
 
     public struct DisplayInfo
     {
-        public ulong handle;
         public int width, height;
         public RefreshRate refreshRate;
         public RectInt workArea;
@@ -242,8 +181,6 @@ namespace UnityEngine
         public static Resolution[] resolutions => new[] { currentResolution };
         public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
-        public static void SetResolution(int w, int h, FullScreenMode mode, RefreshRate rate) => SetResolution(w, h, mode);
-        public static Rect safeArea => new Rect(0, 0, width, height);
         public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { width = width, height = height, refreshRate = currentResolution.refreshRateRatio, workArea = new RectInt(0, 0, width, height), name = "Player" };
     }
 
@@ -273,17 +210,11 @@ namespace UnityEngine
 
         private static void Set(string key, string value) { Values[key] = value; Save(); }
         public static void SetInt(string key, int value) => Set(key, "i:" + value.ToString(CultureInfo.InvariantCulture));
-        public static void SetFloat(string key, float value) => Set(key, "f:" + value.ToString("R", CultureInfo.InvariantCulture));
         public static void SetString(string key, string value) => Set(key, "s:" + value);
         public static int GetInt(string key, int defaultValue = 0) =>
             Values.TryGetValue(key, out string v) && v.StartsWith("i:") && int.TryParse(v.Substring(2), NumberStyles.Integer, CultureInfo.InvariantCulture, out int r) ? r : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) =>
-            Values.TryGetValue(key, out string v) && v.StartsWith("f:") && float.TryParse(v.Substring(2), NumberStyles.Float, CultureInfo.InvariantCulture, out float r) ? r : defaultValue;
         public static string GetString(string key, string defaultValue = "") =>
             Values.TryGetValue(key, out string v) && v.StartsWith("s:") ? v.Substring(2) : defaultValue;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) { if (Values.Remove(key)) Save(); }
-        public static void DeleteAll() { Values.Clear(); Save(); }
         public static void Save()
         {
             Directory.CreateDirectory(Application.Root);
@@ -298,8 +229,6 @@ namespace UnityEngine
         public TextAsset(string text) { m_Bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { m_Bytes = bytes; }
         public string text => System.Text.Encoding.UTF8.GetString(m_Bytes);
-        public byte[] bytes => m_Bytes;
-        public long dataSize => m_Bytes.Length;
         public override string ToString() => text;
     }
 
@@ -329,11 +258,6 @@ namespace UnityEngine
             return null;
         }
         public static T[] LoadAll<T>(string path) where T : Object => new T[0];
-        public static Object[] LoadAll(string path) => new Object[0];
-        public static Object[] LoadAll(string path, Type type) => new Object[0];
-        public static void UnloadAsset(Object asset) { }
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.FindObjects(typeof(T), true).Cast<T>().ToArray();
     }
 }
 
@@ -347,13 +271,7 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { m_Handle = handle; }
         public string name => SceneManager.NameOf(m_Handle);
         public int buildIndex => SceneManager.IndexOf(m_Handle);
-        public bool isLoaded => m_Handle == SceneManager.ActiveHandle;
         public bool IsValid() => m_Handle != 0;
-        public int handle => m_Handle;
-        public int rootCount => GetRootGameObjects().Length;
-        public GameObject[] GetRootGameObjects() => Engine.Roots.Where(g => !g.m_IsAsset && !g.m_DontDestroy && !g.m_Destroyed).ToArray();
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public override bool Equals(object o) => o is Scene s && s.m_Handle == m_Handle;
         public override int GetHashCode() => m_Handle;
     }
@@ -368,9 +286,6 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
-
-        public static int sceneCount => 1;
-        public static int sceneCountInBuildSettings => BuildScenes.Length;
 
         internal static string NameOf(int handle) => handle > 0 && handle < s_Loaded.Count ? s_Loaded[handle].name : "";
         internal static int IndexOf(int handle) => handle > 0 && handle < s_Loaded.Count ? s_Loaded[handle].index : -1;
@@ -409,33 +324,10 @@ namespace UnityEngine.SceneManagement
         }
 
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
-        public static Scene GetSceneAt(int index) => GetActiveScene();
-        public static Scene GetSceneByName(string name) => NameOf(ActiveHandle) == name ? GetActiveScene() : default;
-        public static bool SetActiveScene(Scene scene) => scene == GetActiveScene();
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) { Engine.PendingScene = sceneName; Engine.PendingSceneIndex = -1; }
         public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) { Engine.PendingScene = null; Engine.PendingSceneIndex = sceneBuildIndex; }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            LoadScene(sceneName, mode);
-            return Pending();
-        }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            LoadScene(sceneBuildIndex, mode);
-            return Pending();
-        }
-
-        private static AsyncOperation Pending()
-        {
-            var op = new AsyncOperation();
-            Action<Scene, LoadSceneMode> done = null;
-            done = (s, m) => { sceneLoaded -= done; op.Complete(); };
-            sceneLoaded += done;
-            return op;
-        }
     }
 }

@@ -37,7 +37,6 @@ namespace UnityEngine
     {
         public UnityException() { }
         public UnityException(string message) : base(message) { }
-        public UnityException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     /// <summary>A texture's pixels: slices (cube faces, array layers) of width x height, rows bottom-up. 8-bit
@@ -187,9 +186,6 @@ namespace UnityEngine
             if (!m_Readable)
                 throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts. You can make the texture readable in the Texture Import Settings.");
         }
-
-        /// <summary>The GPU copy of slice 0 as stored (sRGB-encoded for sRGB textures), for what shows it on screen.</summary>
-        internal Color32[] GpuPixels32() => Gpu.GetAll32(0);
 
         internal static int Wrap(int i, int size, TextureWrapMode mode)
         {
@@ -381,8 +377,6 @@ namespace UnityEngine
         private TextureDimension m_Dimension = TextureDimension.Tex2D;
         private int m_VolumeDepth = 1;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             m_Width = width; m_Height = height; this.depth = depth;
@@ -401,7 +395,6 @@ namespace UnityEngine
         public override TextureDimension dimension { get => m_Dimension; set { m_Dimension = value; Release(); } }
         public int volumeDepth { get => m_VolumeDepth; set { m_VolumeDepth = value; Release(); } }
         public int depth { get; set; }
-        public RenderTextureFormat format { get => m_Format; set { m_Format = value; m_Srgb = m_ReadWrite != RenderTextureReadWrite.Linear && !IsHdr(value); Release(); } }
         public bool enableRandomWrite { get; set; }
         /// <summary>Mips are only sampled where the render texture has them.</summary>
         public bool useMipMap { get => m_MipCount > 1; set => m_MipCount = value ? MipCount(m_Width, m_Height) : 1; }
@@ -460,7 +453,6 @@ namespace UnityEngine
             Upload();
         }
 
-        public TextureFormat format => m_Format;
         public override TextureDimension dimension { get => TextureDimension.Cube; set => throw new NotSupportedException("Cubemap.dimension can't be set"); }
 
         private static int Face(CubemapFace face)
@@ -469,8 +461,6 @@ namespace UnityEngine
             return (int)face;
         }
 
-        public Color GetPixel(CubemapFace face, int x, int y) { CheckReadable(); return Texel(Face(face), x, y); }
-        public Color[] GetPixels(CubemapFace face) { CheckReadable(); return m_Pixels.GetAll(Face(face)); }
         public void SetPixels(Color[] colors, CubemapFace face)
         {
             CheckReadable();

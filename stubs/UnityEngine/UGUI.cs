@@ -56,8 +56,6 @@ namespace UnityEngine
     public struct UIVertex
     {
         public Vector3 position;
-        public Vector3 normal;
-        public Vector4 tangent;
         public Color32 color;
         public Vector4 uv0;
         public Vector4 uv1;
@@ -130,7 +128,6 @@ namespace UnityEngine.UI
         internal bool m_VerticesDirty = true, m_MaterialDirty = true;
         public virtual void SetVerticesDirty() => m_VerticesDirty = true;
         public virtual void SetMaterialDirty() => m_MaterialDirty = true;
-        public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); }
 
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
     }

@@ -8,16 +8,12 @@ namespace UnityEngine
 {
     public sealed class RectTransform : Transform
     {
-        public enum Edge { Left, Right, Top, Bottom }
-        public enum Axis { Horizontal, Vertical }
-
         private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f);
         private Vector2 m_AnchoredPosition, m_SizeDelta = new Vector2(100, 100), m_Pivot = new Vector2(0.5f, 0.5f);
 
         public Vector2 anchorMin { get { DriveByCanvas(); return m_AnchorMin; } set => m_AnchorMin = value; }
         public Vector2 anchorMax { get { DriveByCanvas(); return m_AnchorMax; } set => m_AnchorMax = value; }
         public Vector2 anchoredPosition { get { DriveByCanvas(); return m_AnchoredPosition; } set => m_AnchoredPosition = value; }
-        public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPosition.z); set => m_AnchoredPosition = value; }
         public Vector2 sizeDelta { get { DriveByCanvas(); return m_SizeDelta; } set => m_SizeDelta = value; }
         public Vector2 pivot { get { DriveByCanvas(); return m_Pivot; } set => m_Pivot = value; }
 
@@ -111,40 +107,12 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            Vector2 sd = m_SizeDelta;
-            sd[i] = size - ParentRect.size[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
-            m_SizeDelta = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float a = end ? 1 : 0;
-            Vector2 min = m_AnchorMin, max = m_AnchorMax, sd = m_SizeDelta, ap = m_AnchoredPosition;
-            min[axis] = a; max[axis] = a; sd[axis] = size;
-            ap[axis] = end ? -inset - size * (1 - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            m_AnchorMin = min; m_AnchorMax = max; m_SizeDelta = sd; m_AnchoredPosition = ap;
-        }
-
         public void GetWorldCorners(Vector3[] corners)
         {
             Rect r = WorldRect();
             corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax);
             corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
         }
-
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax);
-            corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
-        }
-
-        public void ForceUpdateRectTransforms() { }
 
         internal override void CopyFrom(Transform other)
         {
@@ -154,16 +122,6 @@ namespace UnityEngine
                 m_AnchorMin = r.m_AnchorMin; m_AnchorMax = r.m_AnchorMax; m_AnchoredPosition = r.m_AnchoredPosition;
                 m_SizeDelta = r.m_SizeDelta; m_Pivot = r.m_Pivot;
             }
-        }
-    }
-
-    public static class RectTransformUtility
-    {
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => rect.WorldRect().Contains(screenPoint);
-        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, object cam, out Vector2 localPoint)
-        {
-            localPoint = rect.FromScreen(screenPoint);
-            return true;
         }
     }
 }

@@ -9,7 +9,5 @@ namespace UnityEngine.VFX
         private readonly Dictionary<string, Vector3> m_Vector3s = new Dictionary<string, Vector3>();
 
         public void SetVector3(string name, Vector3 v) => m_Vector3s[name] = v;
-        public Vector3 GetVector3(string name) => m_Vector3s.TryGetValue(name, out Vector3 v) ? v : Vector3.zero;
-        public bool HasVector3(string name) => m_Vector3s.ContainsKey(name);
     }
 }
