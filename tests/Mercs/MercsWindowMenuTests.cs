@@ -73,6 +73,21 @@ namespace Tests.Mercs
         }
 
         [Fact]
+        public void AGraphicsSettingOkdIsInForceAtTheNextStart()
+        {
+            using var folder = Tests.Shell.ShellStartTests.Folder().Mercs();
+            Player.Player player = Boot(3);
+            Choose(player, "O", "G", "Enter");  // G lights Graphics first, then Gameplay
+            player.Apply("key F");              // Fog
+            Run(player, 1);
+            player.Apply("key Enter");
+            Run(player, 2);
+
+            Boot(3);
+            Assert.False(GraphicsConfig.Current.fog);
+        }
+
+        [Fact]
         public void TheGameItemsAreBackOnceTheLandingMovieAfterRegistrationEnds()
         {
             using var folder = MercsCampaignTests.Folder();

@@ -117,15 +117,16 @@ public sealed class ShellMain : MonoBehaviour
     {
         Instance = this;
         View = GetComponent<ShellView>();
+        // The game is chosen before the scene's load callbacks, which read its folder (graphics.json, gameplay.json).
+        if (!ChooseGame(Environment.GetCommandLineArgs()))
+        {
+            Application.Quit();
+            enabled = false;
+        }
     }
 
     private void Start()
     {
-        if (!ChooseGame(Environment.GetCommandLineArgs()))
-        {
-            Application.Quit();
-            return;
-        }
         // The gameplay switches of the game chosen.
         GameplayOptions.Load();
         Database = new MW2Database(GameFiles.Database);
