@@ -168,9 +168,21 @@ namespace Tests.Prototype
             player.Apply("key Enter");
             player.Apply("key T");
             Run(player, 125);
-            // The click fires it at the depot, fifteen missiles of its row's 1; the laser's shot, straight ahead, misses.
+            // The click fires it at the depot, fifteen missiles of its row's 1.
             Click(player, 560, 20);
             Assert.Equal(5f, depot.Health);
+        }
+
+        [Fact]
+        public void AClickFiresTheSelectedWeaponOnly()
+        {
+            using var folder = Folder();
+            Player.Player player = Launch();
+            Hold(player, "D", 20);              // turned to the depot
+            Hold(player, "Enter", 1);           // the LRM 15 selected, not locked
+            Click(player, 560, 20);
+            // Its volley alone goes straight ahead at the depot, 15 of its 20; the laser's 7 as well would fell it.
+            Assert.Equal(5f, GameObject.Find("DEPOT").GetComponent<GameThingParams>().Health);
         }
 
         [Fact]

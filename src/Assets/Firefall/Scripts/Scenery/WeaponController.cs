@@ -1,8 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// Fires and stops a mech's weapons by group for what drives them (PlayerWeapons, from the mouse): group N is the
-/// Nth weapon the mech's WeaponManager holds, as its MEK lists them.
+/// Fires and stops a mech's weapons by group for what drives them (PlayerWeapons, from the mouse): the mech's
+/// WeaponManager has no groups, so a group is its selected weapon.
 /// </summary>
 public class WeaponController : MonoBehaviour
 {
@@ -19,7 +19,7 @@ public class WeaponController : MonoBehaviour
     private void SetFiring(int p_group, bool p_firing)
     {
         WeaponManager weapons = GetComponent<WeaponManager>();
-        if (weapons != null && p_group >= 0 && p_group < weapons.weapons.Length)
-            weapons.weapons[p_group].firing = p_firing;
+        if (weapons != null && weapons.weapons.Length > 0)
+            weapons.weapons[weapons.weaponIndex].firing = p_firing;
     }
 }
