@@ -88,30 +88,63 @@ namespace Tests.Mercs
             Assert.Equal("ACE", SimHandoff.PlayerStar.Mechs[0].Pilot);
         }
 
-        [Fact]
-        public void InstantActionKeepsThePlayersNameAndTheCallsignsTheGeneratorGaveTheEnemy()
+        /// <summary>Folder() with the generator's objective pieces; it writes the enemy's star, then misses the rest of its
+        /// templates.</summary>
+        private static GameFolder InstantFolder()
         {
-            using var folder = Folder();
-            // The generator's objective pieces; it writes the enemy's star, then misses the rest of its templates.
+            GameFolder folder = Folder();
             foreach (string piece in new[] { "airport", "base1", "basea", "chemplnt", "drpshp1", "drpshp2", "drpshp3", "drpshp4", "drpshp5",
                 "fieldhq", "firebase", "grdtower", "greek1", "hpg1", "indplnt2", "minerig", "nukeplnt", "office", "office1", "process1",
                 "pumpstn3", "rdrarea1", "resextr", "smstk", "trainctr", "urbnspcl" })
                 folder.Write("RMG/" + piece + ".BWD", GameData.Bwd());
-            Player.Player player = Boot(3);
-            Click(player, 320, 257);            // INSTANT ACTION
-            player.Apply("key Enter");          // Ok to the generator's error
+            return folder;
+        }
+
+        /// <summary>INSTANT ACTION from the main menu, and Ok to the generator's error.</summary>
+        private static void InstantAction(Player.Player player)
+        {
+            Click(player, 320, 257);
+            player.Apply("key Enter");
             Run(player, 2);
+        }
+
+        private static List<BwdRecord> Mechs(string file) =>
+            BwdStream.Read(File.ReadAllBytes(GameFiles.SimFile(file))).FindAll(r => r.Tag == "GPS");
+
+        [Fact]
+        public void InstantActionKeepsThePlayersNameAndTheCallsignsTheGeneratorGaveTheEnemy()
+        {
+            using var folder = InstantFolder();
+            Player.Player player = Boot(3);
+            InstantAction(player);
             Click(player, 475, 220);            // the player's mech: none, then the last chassis
             Click(player, 475, 220);
 
-            Func<string, List<BwdRecord>> mechs = file =>
-                BwdStream.Read(File.ReadAllBytes(GameFiles.SimFile(file))).FindAll(r => r.Tag == "GPS");
-            Assert.Equal("MechWarrior", Assert.Single(mechs("userstar.bwd")).Text(54));
+            Assert.Equal("MechWarrior", Assert.Single(Mechs("userstar.bwd")).Text(54));
             // The enemy commander, the generator's last mech, and the faction's callsigns.
             MercsRandomMissions.Config rmg = MercsRandomMissions.Current;
-            BwdRecord last = mechs("en01star.bwd").Last();
+            BwdRecord last = Mechs("en01star.bwd").Last();
             Assert.Equal((rmg.Callsign, rmg.Pilot), (last.Text(54), last.Text(75)));
-            Assert.All(mechs("en01star.bwd"), m => Assert.StartsWith(rmg.Callsign.Split(' ')[0] + " ", m.Text(54)));
+            Assert.All(Mechs("en01star.bwd"), m => Assert.StartsWith(rmg.Callsign.Split(' ')[0] + " ", m.Text(54)));
+        }
+
+        [Fact]
+        public void InstantActionAgainWithMoreEnemiesGivesEachTheGeneratorsCallsign()
+        {
+            using var folder = InstantFolder();
+            Player.Player player = Boot(3);
+            // Points 4 and 5: the next chassis (no mech), or the one before (a random mech).
+            Action<int> points = x => { foreach (int row in new[] { 320, 364 }) { Click(player, 100, row); Click(player, x, 220); } };
+            InstantAction(player);
+            points(570);
+            // EXIT, and instant action again until the generator gives the enemy more than one mech, all sent.
+            MercsRandomMissions.Config rmg = MercsRandomMissions.Current;
+            Action again = () => { Click(player, 550, 450); InstantAction(player); };
+            again();
+            RunUntil(player, () => rmg.EnemyMek(1) != "", again);
+            points(475);
+            Assert.True(Mechs("en01star.bwd").Count > 1);
+            Assert.All(Mechs("en01star.bwd"), m => Assert.StartsWith(rmg.Callsign.Split(' ')[0] + " ", m.Text(54)));
         }
     }
 }

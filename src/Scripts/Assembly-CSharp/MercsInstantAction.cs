@@ -66,6 +66,7 @@ public sealed class MercsInstantAction : MercsScreen {
         rmg.Date = -1;
         rmg.SuccessPay = 0;
         MercsRandomMissions.ShowError(MercsRandomMissions.Generate(rmg));
+        MercsStarFiles.KeepGenerated();
         MercsRandomMissions.PrepareWorld("RAN0");
         StarState.SelectStar(0, -1, 3, 0, -1);
         StarState.SelectStar(1, -1, 3, 0, -1);

@@ -13,8 +13,18 @@ public static class MercsStarFiles
     /// <summary>An enemy skill level (1-8) to write the enemy star at; -1 for none.</summary>
     public static int DifficultyOverride = -1;
 
+    /// <summary>The enemy's mechs as the random mission generator last wrote them: their callsigns and pilots.</summary>
+    private static List<BwdRecord> generated = new List<BwdRecord>();
+
     [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
     private static void ResetStatics() => DifficultyOverride = -1;
+
+    /// <summary>Keeps the enemy's mechs of the star the random mission generator has just written, before the star
+    /// files rewrite it.</summary>
+    public static void KeepGenerated()
+    {
+        generated = BwdStream.Read(SceneModel.ReadLooseBwd("en01star.bwd")).FindAll(r => r.Tag == "GPS");
+    }
 
     public static void WritePlayer()
     {
@@ -29,8 +39,8 @@ public static class MercsStarFiles
 
     private static void Write(CustomStar star, bool player, int level, string file)
     {
-        // The enemy's mechs keep the callsigns and pilots the file gives them, in its order: the generator's.
-        List<BwdRecord> named = BwdStream.Read(player ? null : SceneModel.ReadLooseBwd(file)).FindAll(r => r.Tag == "GPS");
+        // The enemy's mechs keep the callsigns and pilots the generator gave them, in its order.
+        List<BwdRecord> named = player ? new List<BwdRecord>() : generated;
         // The five skill values of each level, as the star files give them.
         short[,] skills = StarTemplates.DifficultySettings;
         MercsBwdWriter writer = new MercsBwdWriter();
