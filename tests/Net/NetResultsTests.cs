@@ -6,16 +6,17 @@ using static Tests.Shell.ShellStartTests;
 namespace Tests.Net
 {
     /// <summary>The end of a match launched from the lobby screen: the shell comes back to its main menu, the parked
-    /// lobby opens again, with the mech its player had, and shows the match's results.</summary>
+    /// lobby opens again, with the mech its player had, its faction and map stepping on from the ones it had, and shows
+    /// the match's results.</summary>
     public class NetResultsTests
     {
         [Fact]
         public void TheMatchsEndBringsTheLobbyBackWithItsResults()
         {
             int port = LobbyThread.FreePort();
-            // Two chassis, the Mad Dog first; the map's objective for ALPHA's star: hold out two seconds.
+            // Two chassis, the Mad Dog first; two maps, NETT first; the map's objective for ALPHA's star: hold out two seconds.
             using var folder = new GameFolder(MissionWriter.Archive().Add("MEK", "MDG00STD.MEK", GameData.Mek(60, new[] { 9, 20, 30, 20, 15, 15, 20, 20 }, new[] { (2300, 1) }, "Mad Dog"))
-                .Table(6, ("TBR00STD", 1), ("MDG00STD", 2)));
+                .Table(6, ("TBR00STD", 1), ("MDG00STD", 2)).Add("NTXT", "MISSIONT", System.Text.Encoding.ASCII.GetBytes("NETT\nNETU")).Table(16, ("MISSIONT", 1)));
             folder.Write("DATABASE.MW2", Tests.Fixtures.ShellData.MainMenu());
             folder.Write("NETTSCN1.BWD", NetMatchTests.NetScenario(MissionWriter.Mtbl(0, -1, new MissionWriter.Objective(SceneModel.ActionDefend, 0, "", "Hold out", Time: 2))));
             using var server = LobbyThread.Server(port);
@@ -31,6 +32,13 @@ namespace Tests.Net
                     bravo.Do(bravo.Lobby.Poll);
                 }
             }
+            // A click on the > of the panel's Faction or Map row (the fixture's font: rows of 16 pixels).
+            void Next(double y)
+            {
+                player.Apply(string.Format(System.Globalization.CultureInfo.InvariantCulture, "click {0} {1}", 150.5, y));
+                Frames(2);
+            }
+            const double Faction = 339.5, Map = 307.5;
             NetLobby alpha = null;
             try
             {
@@ -47,6 +55,8 @@ namespace Tests.Net
                 alpha.SetSettings("Net arena", "NETT", 100, "NETT", false);
                 Assert.Equal("MAD DOG", alpha.MechKey);
                 alpha.SetMech("Timber Wolf", "STD0", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std");
+                Next(Faction); Next(Faction); Next(Faction);
+                Assert.Equal("Free Rasalhague Republic", NetProtocol.FactionName(alpha.Faction));
                 bravo.Do(() => bravo.Lobby.SetMech("Timber Wolf", "TBR00STD", 75, NetProtocol.NoFaction, "TIMBER WOLF", "tbr00std"));
                 Frames(600, () => bravo.Lobby.MapCode == "NETT" && alpha.Room.Exists(p => p.Callsign == "BRAVO" && p.Mech.Length > 0));
                 bravo.Do(() => bravo.Lobby.SetReady(true));
@@ -72,6 +82,10 @@ namespace Tests.Net
                 Assert.Equal(NetLobby.Phase.Room, alpha.State);
                 Frames(2);   // the panel drawn
                 Assert.Equal(("TIMBER WOLF", "STD0"), (alpha.MechKey, alpha.MechVariant));
+                player.Apply("key Enter");   // the results' OK
+                Frames(2);
+                Next(Faction); Next(Map);
+                Assert.Equal(("Clan Wolf", "NETU"), (NetProtocol.FactionName(alpha.Faction), alpha.MapKey));
             }
             finally
             {

@@ -217,10 +217,12 @@ public static class NetLobbyScreen {
 			lobby.Changed += Changed;
 			lobby.Status += Said;
 			lobby.Chat += Chatted;
-			// The mech the lobby holds (back from a match), else none yet.
+			// The mech, faction and map the lobby holds (back from a match), else none yet.
 			List<NetCatalog.Chassis> all = Catalog().AllChassis;
 			chassisIndex = all.FindIndex(c => c.Key == lobby.MechKey);
 			variantIndex = chassisIndex < 0 ? 0 : Math.Max(0, all[chassisIndex].Variants.FindIndex(v => v.Label == lobby.MechVariant));
+			factionIndex = Array.IndexOf(NetFactions.Selectable, lobby.Faction);
+			mapIndex = Catalog().Missions.FindIndex(m => m.Key == lobby.MapKey);
 		}
 
 		void OnDestroy() {
@@ -516,8 +518,9 @@ public static class NetLobbyScreen {
 			lobby.SetMech(chassis.Name, variant.Label, chassis.Tons, lobby.Faction, chassis.Key, variant.File);
 		}
 
+		/// From none, > takes the first faction and < the last.
 		void StepFaction(int[] p_factions, int p_step) {
-			factionIndex = (Math.Max(factionIndex, 0) + p_step + p_factions.Length) % p_factions.Length;
+			factionIndex = (Math.Max(factionIndex, p_step < 0 ? 0 : -1) + p_step + p_factions.Length) % p_factions.Length;
 			lobby.SetFaction(p_factions[factionIndex]);
 		}
 
