@@ -1544,7 +1544,7 @@ public static partial class SimMenus
         {
             MissionEnd.FledToWindows = true;
             Combat.Difficulty.Invulnerable = false;
-            PilotCommands.Issue(PilotCommand.Eject, 0);
+            Combat.LocalMech?.EjectPlayer(false);
             FreeMenus();
         }
     }

@@ -117,6 +117,18 @@ namespace Tests.Sim
             return player;
         }
 
+        /// <summary>The Trials' mission launched, its pilot powered up, Esc's main menu open and <paramref name="p_keys"/>
+        /// pressed in it.</summary>
+        private static Player.Player InMenu(params string[] p_keys)
+        {
+            Player.Player player = TrialsLaunched();
+            PoweredUp(player);
+            Tests.Cockpit.CockpitJobTests.Press(player, "Escape");
+            Run(player, 12);
+            Tests.Cockpit.CockpitJobTests.Press(player, p_keys);
+            return player;
+        }
+
         [Fact]
         public void ACadetScenarioIsWonAndCtrlQLeavesItForTraining()
         {
@@ -271,18 +283,24 @@ namespace Tests.Sim
         public void TheInMissionMenusAbortEjectsThePilotAndEndsTheMission()
         {
             using var folder = Classic();
-            Player.Player player = TrialsLaunched();
-            PoweredUp(player);
-            // Esc: the main menu; Abort Mission, then its Accept.
-            Tests.Cockpit.CockpitJobTests.Press(player, "Escape");
-            Run(player, 12);
-            Tests.Cockpit.CockpitJobTests.Press(player, "Enter");
-            Tests.Cockpit.CockpitJobTests.Press(player, "DownArrow");
-            Tests.Cockpit.CockpitJobTests.Press(player, "Enter");
+            // Abort Mission, then its Accept.
+            Player.Player player = InMenu("Enter", "DownArrow", "Enter");
             Ended(player, "MainMenu");
             Assert.True(Debris.LocalMechLost);
             Run(player, 3);
             Assert.Equal(9, ClassicScreenTests.Screen);
+        }
+
+        [Fact]
+        public void FleeToWindowsDestroysTheMechWithoutAnEjectAndEndsTheProgram()
+        {
+            using var folder = Classic();
+            // Flee to Windows, the fifth item, then its Accept.
+            Player.Player player = InMenu("Digit5", "DownArrow", "Enter");
+            Ended(player, "World");
+            Assert.True(player.Quit && Debris.LocalMechLost);
+            // The career record kept: the mission's outcome, not 2 (ejected).
+            Assert.Equal(1, File.ReadAllBytes(GameFiles.SimFile("MW2CAR.CFG"))[29]);
         }
     }
 }
