@@ -481,7 +481,7 @@ public static class Lockstep
     // left after.
     private static void CompareReplay(int p_step, ulong[] p_groups)
     {
-        if (Current != Mode.Replay || s_replay == null) return;
+        if (Current != Mode.Replay || s_replay == null || !Running) return;
         s_replayIndex++;
         if (p_step < 0 || p_step >= s_replay.Groups.Count) return;
 

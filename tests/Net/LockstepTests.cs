@@ -44,5 +44,33 @@ namespace Tests.Net
                 GameplayOptions.VerifyDeterminism = GameplayOptions.RecordMovies = false;
             }
         }
+
+        [Fact]
+        public void ASelfTestStartedByTheMissionsEndReplaysFromTheRecordingsFirstStep()
+        {
+            using var folder = new GameFolder(MissionWriter.WithHud());
+            GameplayOptions.VerifyDeterminism = true;
+            try
+            {
+                List<string> logged = Logged(() =>
+                {
+                    AiJobTests.Mission();
+                    Player.Player player = AiJobTests.Player;
+                    RunUntil(player, () => Combat.LocalMech.PowerState == 2);
+                    // Esc: the main menu; Abort Mission and its Accept eject the pilot, and the mission's end, inside a
+                    // step, starts the self-test.
+                    Tests.Cockpit.CockpitJobTests.Press(player, "Escape");
+                    Run(player, 12);
+                    Tests.Cockpit.CockpitJobTests.Press(player, "Enter", "DownArrow", "Enter");
+                    RunUntil(player, () => Lockstep.Current == Lockstep.Mode.Replay);
+                    RunUntil(player, () => Lockstep.Current == Lockstep.Mode.Off);
+                });
+                Assert.Contains(logged, line => line.Contains("Lockstep self-test done: pass 1: clean; pass 2: clean"));
+            }
+            finally
+            {
+                GameplayOptions.VerifyDeterminism = false;
+            }
+        }
     }
 }
