@@ -129,7 +129,7 @@ namespace Tests.Mercs
         }
 
         [Fact]
-        public void InstantActionAgainWithMoreEnemiesGivesEachTheGeneratorsCallsign()
+        public void InstantActionAgainWithMoreEnemiesGivesEachTheGeneratorsCallsignAndWithFewerLeavesNoneOfTheLast()
         {
             using var folder = InstantFolder();
             Player.Player player = Boot(3);
@@ -145,6 +145,13 @@ namespace Tests.Mercs
             points(475);
             Assert.True(Mechs("en01star.bwd").Count > 1);
             Assert.All(Mechs("en01star.bwd"), m => Assert.StartsWith(rmg.Callsign.Split(' ')[0] + " ", m.Text(54)));
+
+            // MISSION, whose EXIT keeps the settings saved, until the generator gives one mech: none of the last
+            // generation's is left for the random points.
+            Action mission = () => { Click(player, 250, 450); Click(player, 550, 450); };
+            mission();
+            RunUntil(player, () => rmg.EnemyMek(1) == "", mission);
+            Assert.StartsWith(rmg.Callsign.Split(' ')[0] + " ", Assert.Single(Mechs("en01star.bwd")).Text(54));
         }
     }
 }

@@ -341,5 +341,33 @@ namespace Tests.Shell
             Assert.Equal(("yellSCN1", 0), (Shell.Scenario, PilotRoster.CurrentPilot.Mission));
             Assert.Equal(roster, File.ReadAllBytes(GameFiles.PilotRoster));
         }
+
+        [Fact]
+        public void TheLastMissionWonEndsOnTheEndingMovieThenTheMainMenuAsTheClanHallsReadyRoomDoesAfter()
+        {
+            using var folder = Folder();
+            folder.Write("SMK/mend.smk", ShellData.Smk(8, 8, 100, 100));
+            Player.Player player = ToClanHall("EMBERFANG");
+            PilotRoster.CurrentPilot.Mission = 15;
+            Assert.StartsWith("irenSCN1 ", Flown(player, 2));
+            Assert.Equal(16, PilotRoster.CurrentPilot.Mission);
+            Assert.True(ShellVideo.IsPlaying(0));
+            Click(player, 10, 10);
+            Assert.Equal(8, Screen);
+
+            // The retired pilot's READY ROOM: the dialog, then the ending again and the main menu.
+            Shell.QuickTips = Shell.ShowDialogs = false;
+            Click(player, 530, 300);
+            Click(player, 10, 10);
+            Click(player, 343, 462);
+            Assert.Equal(11, Screen);
+            Click(player, 50, 330);
+            Assert.Equal(1, ShellDialog.OpenCount);
+            player.Apply("key Enter");
+            Run(player, 3);
+            Assert.True(ShellVideo.IsPlaying(0));
+            Click(player, 10, 10);
+            Assert.Equal(8, Screen);
+        }
     }
 }

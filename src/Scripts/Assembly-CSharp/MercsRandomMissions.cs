@@ -669,6 +669,8 @@ public static class MercsRandomMissions
         for (int star = 1; star <= stars; ++star)
         {
             var used = new[] { -1, -1, -1 };
+            // the first star's mechs that this generation doesn't make leave no entry of the last
+            if (star == 1) for (int i = 0; i < used.Length; ++i) config.SetEnemyMek(i, "");
             skill = Math.Max(1, Math.Min(skill, SkillLevels));
             writer.Begin();
             var units = (Rand(0, type == 1 ? 19 : 29) / 10 + 1);

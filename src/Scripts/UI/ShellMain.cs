@@ -71,6 +71,8 @@ public sealed class ShellMain : MonoBehaviour
             { ShellMessage.StarConfig, (shell, from) => shell.Register(StarConfigScreen.Draw(shell, shell.SelectedCampaign)) },
             { ShellMessage.LaunchSim, (shell, from) => shell.LaunchSim(from) },
             { ShellMessage.Debrief, (shell, from) => Debrief(shell, from) },
+            // The ending movie (the code names none; Ghost Bear's Legacy and Mercenaries play mend), then the main menu.
+            { ShellMessage.EndingVideo, (shell, from) => ShellFullscreenVideo.Play(shell, "mend", ShellMessage.MainMenu, ShellMessage.EndingVideo) },
         };
 
     /// <summary>The window menu's items that MercsMenu.Command runs in Mercenaries.</summary>
@@ -194,7 +196,7 @@ public sealed class ShellMain : MonoBehaviour
 
     /// <summary>The classic campaign's debrief: a mission won, by the sim's results, or skipped from the briefing
     /// takes the current pilot to the next mission, kept in the roster file; then the ready room, with the pilot's
-    /// mission.</summary>
+    /// mission, or the ending for a pilot moved past the last one.</summary>
     private static void Debrief(ShellMain shell, ShellMessage from)
     {
         PilotRecord pilot = PilotRoster.CurrentPilot;
@@ -204,7 +206,8 @@ public sealed class ShellMain : MonoBehaviour
             pilot.Mission++;
             PilotRoster.Save();
         }
-        shell.PostMessage(ShellMessage.ReadyRoom, ShellMessage.Debrief);
+        bool ended = pilot != null && PilotRoster.CampaignMissions[shell.SelectedCampaign][pilot.Mission].Scenario == null;
+        shell.PostMessage(ended ? ShellMessage.EndingVideo : ShellMessage.ReadyRoom, ShellMessage.Debrief);
     }
 
     /// <summary>The simulation is over: the shell again, at the screen the launch came from (Ghost Bear's Legacy's
