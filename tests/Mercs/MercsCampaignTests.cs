@@ -148,7 +148,7 @@ namespace Tests.Mercs
 
             // MISSION, whose EXIT keeps the settings saved, until the generator gives one mech: none of the last
             // generation's is left for the random points.
-            Action mission = () => { Click(player, 250, 450); Click(player, 550, 450); };
+            Action mission = () => { Click(player, 250, 450); Click(player, 550, 450); player.Apply("key Enter"); Run(player, 2); };
             mission();
             RunUntil(player, () => rmg.EnemyMek(1) == "", mission);
             Assert.StartsWith(rmg.Callsign.Split(' ')[0] + " ", Assert.Single(Mechs("en01star.bwd")).Text(54));

@@ -73,13 +73,13 @@ namespace Tests.Shell
             Player.Player player = Boot(2);
             ShellMain shell = ShellMain.Instance;
             Assert.True(ShellMain.IsPorted(ShellMessage.MainMenu));
-            Assert.False(ShellMain.IsPorted(ShellMessage.EndingVideo));
+            Assert.False(ShellMain.IsPorted(ShellMessage.ReaderBack));
 
-            shell.PostMessage(ShellMessage.EndingVideo, ShellMessage.ReaderExit);
+            shell.PostMessage(ShellMessage.ReaderBack, ShellMessage.ReaderExit);
             shell.PostMessage(ShellMessage.ScreenFrame, ShellMessage.None);
-            shell.PostMessage(ShellMessage.ReaderExit, ShellMessage.EndingVideo);
+            shell.PostMessage(ShellMessage.ReaderExit, ShellMessage.ReaderBack);
             List<string> logged = Logged(() => Run(player, 1));
-            Assert.Equal(new[] { "Log: ShellMain: EndingVideo isn't ported yet; back to ReaderExit", "Log: ShellMain: ReaderExit isn't ported yet; back to EndingVideo" },
+            Assert.Equal(new[] { "Log: ShellMain: ReaderBack isn't ported yet; back to ReaderExit", "Log: ShellMain: ReaderExit isn't ported yet; back to ReaderBack" },
                 logged.Where(l => l.Contains("ShellMain")));
             // Neither comes from a screen the shell has: both go to the main menu, on the next frame.
             Assert.Single(UnityEngine.Object.FindObjectsOfType<ShellImage>(), i => i.name == "Net lobby button");
