@@ -68,5 +68,39 @@ namespace Tests.Net
             Until(player, bravo, () => bravo.Lobby.Room.Count == 2 && alpha.State == NetLobby.Phase.Room);
             Assert.Equal(new[] { "BRAVO", "ALPHA" }, alpha.Room.ConvertAll(p => p.Callsign));
         }
+
+        [Fact]
+        public void ATickedFactionLogoFollowsTheFactionAsItStepsTakingEachEmblemAsItIsDownloaded()
+        {
+            using var folder = Folder();
+            using var server = LobbyThread.Server(Port);
+            Player.Player player = Boot(2);
+            NetFactionsTests.EmblemServer(folder, ("fedcom", 2), ("draconis", 3));
+            PlayerPrefs.SetString("NetMek.Address", "127.0.0.1:" + Port);
+            PlayerPrefs.SetString("NetMek.Callsign", "ALPHA");
+            int line = ShellMain.Instance.BodyFont.Height + 8;
+            Click(player, ShellView.Width - 30, 4);
+            Click(player, 12, 8 + line * 4);
+            RunUntil(player, () => NetLobby.Current != null && NetLobby.Current.State == NetLobby.Phase.Lobby);
+            NetLobby alpha = NetLobby.Current;
+            alpha.HostGame("Arena", 2, "", 0);
+            RunUntil(player, () => alpha.State == NetLobby.Phase.Room);
+            Run(player, 2);
+
+            // The room's Faction row: > takes the first faction; the logo ticked, its emblem arrives.
+            VfxFont font = ShellMain.Instance.BodyFont;
+            int faction = 8 + line + font.Height + 4 + NetProtocol.MaxSlots * (font.Height + 2) + 4 + line, next = 12 + 110 + ShellChrome.Width(font, "<") + 18;
+            Click(player, next, faction);
+            Assert.Equal("Federated Commonwealth", NetProtocol.FactionName(alpha.Faction));
+            Click(player, 12 + 320, faction + 3);
+            RunUntil(player, () => alpha.Logo != null);
+            Assert.Equal(2, alpha.Logo.Width);
+
+            // The next faction: the logo becomes its emblem.
+            Click(player, next, faction);
+            Assert.Equal("Draconis Combine", NetProtocol.FactionName(alpha.Faction));
+            RunUntil(player, () => alpha.Logo != null && alpha.Logo.Width == 3);
+            Assert.Equal(3, alpha.Logo.Width);
+        }
     }
 }

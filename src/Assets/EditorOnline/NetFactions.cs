@@ -10,6 +10,8 @@ using UnityEngine.Networking;
 public static class NetFactions
 {
   private const string DownloadUrl = "https://emblems.example/mekengine/factions";
+  /// <summary>The emblem server's address is a setting, as the lobby server's is: the address above unless changed.</summary>
+  private const string EmblemsKey = "NetMek.Emblems";
 
   /// <summary>The indices of the factions that have an emblem.</summary>
   public static readonly int[] Selectable = FindSelectable();
@@ -88,7 +90,8 @@ public static class NetFactions
   {
     if (!downloading.Add(faction)) return;
     string emblem = Factions.All[faction].Emblem;
-    UnityWebRequest request = UnityWebRequest.Get(DownloadUrl + "/" + emblem + ".png");
+    string url = PlayerPrefs.GetString(EmblemsKey, DownloadUrl);
+    UnityWebRequest request = UnityWebRequest.Get(url + "/" + emblem + ".png");
     request.SendWebRequest().completed += _ =>
     {
       byte[] data = request.result == UnityWebRequest.Result.Success ? request.downloadHandler.data : null;
@@ -96,7 +99,7 @@ public static class NetFactions
       Picture picture = data != null ? FromPng(data) : null;
       if (picture == null)
       {
-        Debug.LogWarning("NetFactions: no " + emblem + ".png for " + Factions.All[faction].Name + " on " + DownloadUrl);
+        Debug.LogWarning("NetFactions: no " + emblem + ".png for " + Factions.All[faction].Name + " on " + url);
         return;
       }
       try

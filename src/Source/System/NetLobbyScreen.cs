@@ -202,6 +202,8 @@ public static class NetLobbyScreen {
 		int variantIndex;
 		int mapIndex = -1;
 		int factionIndex = -1;
+		/// The faction logo asked for: an emblem still downloading is taken when it arrives.
+		bool logoAsked;
 		bool editing;
 		bool dirty = true;
 		float lastDrawn;
@@ -217,6 +219,7 @@ public static class NetLobbyScreen {
 			lobby.Changed += Changed;
 			lobby.Status += Said;
 			lobby.Chat += Chatted;
+			NetFactions.Downloaded += Arrived;
 			// The mech, faction and map the lobby holds (back from a match), else none yet.
 			List<NetCatalog.Chassis> all = Catalog().AllChassis;
 			chassisIndex = all.FindIndex(c => c.Key == lobby.MechKey);
@@ -231,6 +234,7 @@ public static class NetLobbyScreen {
 				lobby.Status -= Said;
 				lobby.Chat -= Chatted;
 			}
+			NetFactions.Downloaded -= Arrived;
 		}
 
 		void Changed() {
@@ -248,6 +252,13 @@ public static class NetLobbyScreen {
 				chat.RemoveAt(0);
 			}
 			dirty = true;
+		}
+
+		void Arrived(int p_faction) {
+			if (logoAsked && p_faction == lobby.Faction) {
+				lobby.SetLogo(NetFactions.Logo(p_faction));
+				dirty = true;
+			}
 		}
 
 		void Update() {
@@ -442,7 +453,7 @@ public static class NetLobbyScreen {
 			p_y += LineHeight;
 			int[] factions = NetFactions.Selectable;
 			Choice(Left, p_y, "Faction", NetProtocol.FactionName(lobby.Faction), step => StepFaction(factions, step), factions.Length > 0);
-			Check(Left + 320, p_y + 3, "Faction logo", lobby.Logo != null, on => lobby.SetLogo(on ? NetFactions.Logo(lobby.Faction) : null), lobby.Faction != NetProtocol.NoFaction);
+			Check(Left + 320, p_y + 3, "Faction logo", lobby.Logo != null, TakeLogo, lobby.Faction != NetProtocol.NoFaction);
 			p_y += LineHeight;
 			int x = Left;
 			if (lobby.TeamMode) {
@@ -522,6 +533,15 @@ public static class NetLobbyScreen {
 		void StepFaction(int[] p_factions, int p_step) {
 			factionIndex = (Math.Max(factionIndex, p_step < 0 ? 0 : -1) + p_step + p_factions.Length) % p_factions.Length;
 			lobby.SetFaction(p_factions[factionIndex]);
+			if (lobby.Logo != null || logoAsked) {
+				TakeLogo(true);
+			}
+		}
+
+		/// The faction's emblem as the logo, or none; one not here yet is asked for.
+		void TakeLogo(bool p_on) {
+			logoAsked = p_on;
+			lobby.SetLogo(p_on ? NetFactions.Logo(lobby.Faction) : null);
 		}
 
 		void StepMap(List<NetCatalog.Mission> p_maps, int p_step) {
