@@ -92,7 +92,7 @@ namespace Tests.Net
             int faction = 8 + line + font.Height + 4 + NetProtocol.MaxSlots * (font.Height + 2) + 4 + line, next = 12 + 110 + ShellChrome.Width(font, "<") + 18;
             Click(player, next, faction);
             Assert.Equal("Federated Commonwealth", NetProtocol.FactionName(alpha.Faction));
-            Click(player, 12 + 320, faction + 3);
+            Click(player, 12 + 360, faction + 3);
             RunUntil(player, () => alpha.Logo != null);
             Assert.Equal(2, alpha.Logo.Width);
 

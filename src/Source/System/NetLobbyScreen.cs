@@ -453,7 +453,7 @@ public static class NetLobbyScreen {
 			p_y += LineHeight;
 			int[] factions = NetFactions.Selectable;
 			Choice(Left, p_y, "Faction", NetProtocol.FactionName(lobby.Faction), step => StepFaction(factions, step), factions.Length > 0);
-			Check(Left + 320, p_y + 3, "Faction logo", lobby.Logo != null, TakeLogo, lobby.Faction != NetProtocol.NoFaction);
+			Check(Left + 360, p_y + 3, "Faction logo", lobby.Logo != null, TakeLogo, lobby.Faction != NetProtocol.NoFaction);
 			p_y += LineHeight;
 			int x = Left;
 			if (lobby.TeamMode) {
