@@ -15,6 +15,7 @@ namespace Tests.Sim
             player.Boot();
             SimClock.Restart();
             InputMap.Load();
+            Debris.LocalMechLost = false;   // as WorldScene starts a mission: a mech lost in an earlier one leaves the views
             return player;
         }
 
