@@ -21,7 +21,7 @@ public class Gridify : MonoBehaviour
             {
                 GameObject plane = Instantiate(groundPlane, transform);
                 plane.layer = gameObject.layer;
-                plane.transform.position = transform.position + new Vector3(-25000 + 1000 * i, transform.position.y, -25000 + 1000 * e);
+                plane.transform.position = transform.position + new Vector3(-25000 + 1000 * i, 0, -25000 + 1000 * e);
                 MeshRenderer renderer = plane.GetComponent<MeshRenderer>();
                 mat.SetTexture("_BumpMap", sl.textures[0][MWImporter.BWD.BWDTextureContainer.FaceSlot(8)].Frames[0].TextureReference.normal);
                 mat.EnableKeyword("_NORMALMAP");
