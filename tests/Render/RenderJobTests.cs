@@ -200,6 +200,17 @@ namespace Tests.Render
         }
 
         [Fact]
+        public void APowerVrSkyKeepsItsDefaultFogWhereNoSkyParameterLineNamesTheMission()
+        {
+            using var folder = new GameFolder(MissionWriter.Archive());
+            File.WriteAllText(Path.Combine(folder.Data, "gamefolder.txt"), "last=PowerVR\r\n[PowerVR]\r\npath=" + folder.Game + "\r\n");
+            File.WriteAllText(Path.Combine(folder.Game, "SKYGND.PAR"), "mission=AMY_ tile_sky=8 fog=0.0001\r\n");
+            Tests.Sim.AiJobTests.Mission();
+
+            Assert.Equal(0f, WorldEnvironment.Current.BaseSkyFogDensity);
+        }
+
+        [Fact]
         public void ShapeMeshBuildsASubmeshPerAnimationAndAPaletteStripForColours()
         {
             using var folder = RenderRulesTests.OpenWorld();

@@ -80,6 +80,7 @@ public sealed class MatroxSky
         foreach (var line in lines)
         {
             string mission = null;
+            float lineSky = tileSky, lineGround = tileGround, lineRate = animRate;
 
             // Whitespace-separated key=value fields.
             foreach (var field in line.Split(new[] { ' ', '\t' },
@@ -94,9 +95,9 @@ public sealed class MatroxSky
                 switch (key)
                 {
                     case "mission":     mission = value.Length <= 4 ? value : value.Substring(0, 4); break;
-                    case "tile_sky":    tileSky = number; break;
-                    case "tile_ground": tileGround = number; break;
-                    case "anim_rate":   animRate = number; break;
+                    case "tile_sky":    lineSky = number; break;
+                    case "tile_ground": lineGround = number; break;
+                    case "anim_rate":   lineRate = number; break;
                 }
             }
 
@@ -104,7 +105,10 @@ public sealed class MatroxSky
             if (mission != null && !string.IsNullOrEmpty(prefix)
                 && prefix.Length >= 4 && string.Compare(prefix, 0, mission, 0, 4,
                     System.StringComparison.OrdinalIgnoreCase) == 0)
+            {
+                tileSky = lineSky; tileGround = lineGround; animRate = lineRate;
                 return;
+            }
         }
 
         if (!glide) return;

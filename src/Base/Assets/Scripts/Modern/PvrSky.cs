@@ -153,6 +153,7 @@ public sealed class PvrSky
         foreach (string l_line in l_lines)
         {
             string l_mission = null;
+            float l_tileSky = p_tileSky, l_tileGround = p_tileGround, l_animRate = p_animRate, l_fog = p_fog;
 
             foreach (string l_token in l_line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -173,22 +174,26 @@ public sealed class PvrSky
                         l_mission = l_value.Length > 4 ? l_value.Substring(0, 4) : l_value;
                         break;
                     case "tile_sky":
-                        p_tileSky = l_number;
+                        l_tileSky = l_number;
                         break;
                     case "tile_ground":
-                        p_tileGround = l_number;
+                        l_tileGround = l_number;
                         break;
                     case "anim_rate":
-                        p_animRate = l_number;
+                        l_animRate = l_number;
                         break;
                     case "fog":
-                        p_fog = l_number;
+                        l_fog = l_number;
                         break;
                 }
             }
 
             if (l_mission != null && !string.IsNullOrEmpty(p_prefix) && p_prefix.Length >= 4 && string.Compare(p_prefix, 0, l_mission, 0, 4, StringComparison.OrdinalIgnoreCase) == 0)
             {
+                p_tileSky = l_tileSky;
+                p_tileGround = l_tileGround;
+                p_animRate = l_animRate;
+                p_fog = l_fog;
                 break;
             }
         }
