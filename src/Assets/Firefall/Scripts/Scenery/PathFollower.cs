@@ -135,7 +135,7 @@ public class PathFollower : MonoBehaviour
             }
             else
             {
-                transform.localPosition = Vector3.Lerp(transform.localPosition, nextPosition, portion);
+                transform.localPosition = Vector3.Lerp(pos, nextPosition, portion);
                 transform.localRotation = Quaternion.Lerp(Quaternion.Euler(rot.eulerAngles), Quaternion.Euler(nextEuler), portion);
             }
             nextRotation = nodes[index].euler;
@@ -154,7 +154,7 @@ public class PathFollower : MonoBehaviour
                         case 1:
                             index = 0;
                             transform.localPosition = nextPosition;
-                            transform.rotation = Quaternion.Euler(nextEuler);
+                            transform.localRotation = Quaternion.Euler(nextEuler);
                             pos = transform.localPosition;
                             rot = transform.localRotation;
                             nextEuler = nodes[0].euler;
@@ -196,7 +196,7 @@ public class PathFollower : MonoBehaviour
                         }
 
                         transform.localPosition = nextPosition;
-                        transform.rotation = Quaternion.Euler(nextEuler);
+                        transform.localRotation = Quaternion.Euler(nextEuler);
                         pos = transform.localPosition;
                         rot = transform.localRotation;
                         nextEuler = nodes[nextIndex].euler;
