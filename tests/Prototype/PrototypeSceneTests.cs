@@ -174,6 +174,24 @@ namespace Tests.Prototype
         }
 
         [Fact]
+        public void ATargetPickedAgainMustBeLockedAgain()
+        {
+            using var folder = Folder();
+            Player.Player player = Launch();
+            GameThingParams depot = GameObject.Find("DEPOT").GetComponent<GameThingParams>();
+
+            // Locked on the depot as above; T twice drops it and picks it again, so the volley at once flies unlocked, past it.
+            Hold(player, "D", 14);
+            player.Apply("key Enter");
+            player.Apply("key T");
+            Run(player, 125);
+            Hold(player, "T", 1);
+            Hold(player, "T", 1);
+            Click(player, 560, 20);
+            Assert.Equal(20f, depot.Health);
+        }
+
+        [Fact]
         public void AClickFiresTheSelectedWeaponOnly()
         {
             using var folder = Folder();

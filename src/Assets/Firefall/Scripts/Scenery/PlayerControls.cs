@@ -174,6 +174,7 @@ public class PlayerControls : MonoBehaviour
             {
                 if (entity.transform == null)
                 {
+                    index++;
                     continue;
                 }
                 distance = Vector3.Distance(transform.position, entity.transform.position);
@@ -373,8 +374,9 @@ public class PlayerControls : MonoBehaviour
     {
         uiBeepSounds.clip = targetChangeSound;
         uiBeepSounds.Play();
+        locked = false; lockTime = 0f;
         Color color;
-        if (index >= 0 && target != null)
+        if (index >= 0 && index < tm.entities.Count)
         {
             target = tm.entities[index].transform;
             weapons.target = target;
@@ -413,6 +415,7 @@ public class PlayerControls : MonoBehaviour
     {
         uiBeepSounds.clip = targetChangeSound;
         uiBeepSounds.Play();
+        locked = false; lockTime = 0f;
         target = missionTracker.navPointRegistry[i].transform;
         weapons.target = target;
         targetBox.target = target;
@@ -426,10 +429,11 @@ public class PlayerControls : MonoBehaviour
     {
         uiBeepSounds.clip = targetChangeSound;
         uiBeepSounds.Play();
+        locked = false; lockTime = 0f;
         int i = 0;
         for (i = 0; i < tm.entities.Count; i++)
         {
-            if (tm.entities[i].transform == t || tm.entities[i].transform.parent == t|| tm.entities[i].transform.root == t)
+            if (tm.entities[i].transform != null && (tm.entities[i].transform == t || tm.entities[i].transform.parent == t|| tm.entities[i].transform.root == t))
             {
                 break;
             }
