@@ -141,7 +141,7 @@ public struct CollisionRay
     public void ClipToGround(long p_y)
     {
         if (this.Dy == 0) return;
-        SetLength(Fixed16.Div(Fixed16.Mul(p_y - this.Y0, this.Length), this.Dy));
+        SetLength(Fixed16.Div(Fixed16.Mul(p_y - this.Y0, GetLength()), this.Dy));
     }
 
     /// <summary>The parameter interval over which origin plus t times delta lies within
