@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -147,6 +148,8 @@ namespace UnityEngine
         public virtual int height { get => m_Height; set => throw new NotSupportedException("Texture.height can't be set on " + GetType().Name); }
         public virtual TextureDimension dimension { get => TextureDimension.Tex2D; set => throw new NotSupportedException("Texture.dimension can't be set on " + GetType().Name); }
         public virtual bool isReadable => m_Readable;
+        /// <summary>The GPU copy's format as far as the stand-in keeps it: sRGB-encoded or not.</summary>
+        public GraphicsFormat graphicsFormat => m_Srgb ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm;
         public int mipmapCount => m_MipCount;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
@@ -653,5 +656,10 @@ namespace UnityEngine.Experimental.Rendering
     {
         None = 0, R8G8B8A8_SRGB = 4, R8G8B8A8_UNorm = 8, R16_SFloat = 45, R16G16_SFloat = 46, R16G16B16_SFloat = 47,
         R16G16B16A16_SFloat = 48, R32_SFloat = 49, R32G32_SFloat = 50, R32G32B32_SFloat = 51, R32G32B32A32_SFloat = 52
+    }
+
+    public static class GraphicsFormatUtility
+    {
+        public static bool IsSRGBFormat(GraphicsFormat format) => format == GraphicsFormat.R8G8B8A8_SRGB;
     }
 }

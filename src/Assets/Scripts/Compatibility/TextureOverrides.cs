@@ -5,6 +5,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using UnityEngine;
+using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 
 /// <summary>
@@ -642,11 +643,13 @@ public static class TextureOverrides
     public static Color32[] Pixels(Texture2D p_texture)
     {
         if (p_texture.isReadable) return p_texture.GetPixels32();
-        var temp = RenderTexture.GetTemporary(p_texture.width, p_texture.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+        var linear = !GraphicsFormatUtility.IsSRGBFormat(p_texture.graphicsFormat);
+        var temp = RenderTexture.GetTemporary(p_texture.width, p_texture.height, 0, RenderTextureFormat.ARGB32,
+            linear ? RenderTextureReadWrite.Linear : RenderTextureReadWrite.sRGB);
         var previous = RenderTexture.active;
         Graphics.Blit(p_texture, temp);
         RenderTexture.active = temp;
-        var copy = new Texture2D(p_texture.width, p_texture.height, TextureFormat.RGBA32, false);
+        var copy = new Texture2D(p_texture.width, p_texture.height, TextureFormat.RGBA32, false, linear);
         copy.ReadPixels(new Rect(0, 0, p_texture.width, p_texture.height), 0, 0);
         copy.Apply();
         RenderTexture.active = previous;
