@@ -145,6 +145,18 @@ namespace Tests.Sim
         }
 
         [Fact]
+        public void ASceneryRayStopsAtTheNearerOfTwoShapes()
+        {
+            // A wall far down the ray, whose bounding sphere reaches nearer than the depot in front of it.
+            using var folder = new GameFolder(With("WALLSCN1", GameData.Bwd(Blkx(0, 0, 0, 0), Blk(-100000, -1000, -100000, 200000, 20000, 200000),
+                Obj(1, -1, 0, 8, 0, 20000, 0, 0), Obj(2, -1, 0, 4, 0, 5000, 0, 0), Endb())).Add("POLY", "WALL.WTB", Box("WALL", 10000, 20000, 10000)));
+            Build(folder, "WALLSCN1");
+            CollisionRay ray = CollisionRay.FromSegment(FixVec.FromUnits(0, 1000, 0), FixVec.FromUnits(40000, 1000, 0));
+            Assert.True(ShapeCollision.TestSceneryCollision(ref ray, out _));
+            Assert.InRange(ray.End.X >> 16, 3990, 4010);
+        }
+
+        [Fact]
         public void TheGroundsHeightIsReadUnderAPoint()
         {
             using var folder = new GameFolder(With("HILLSCN1", GameData.Bwd(

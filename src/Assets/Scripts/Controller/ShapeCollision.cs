@@ -234,7 +234,7 @@ public static class ShapeCollision
 				if (num2 < num)
 				{
 					CollisionRay p_ray3 = p_ray;
-					if (TestShapeRay(collisionShape2, ref p_ray3, num2))
+					if (TestShapeRay(collisionShape2, ref p_ray3, num2) && p_ray3.GetLength() < num)
 					{
 						num = p_ray3.GetLength();
 						p_ray2 = p_ray3;
