@@ -184,6 +184,7 @@ public sealed class CadetTrainingScreen : IShellScreen
         trainingTipsShown = false;
         trainerTake = 0;
         trainerIdleCountdown = -1;
+        trainingExitVideo = -1;
         trainingButtonsShown = false;
         shell.Unregister(this);
         shell.PostMessage(message, ShellMessage.CadetTraining);
