@@ -40,7 +40,7 @@ public static class EngineNote
 
         p_pitch <<= 2;
         p_pitch += 8192;
-        MidiOut.Send(s_lockedChannel | 0xE0, (int) p_pitch & 0x7F, ((int) p_pitch & 0x3F00) >> 8);
+        MidiOut.Send(s_lockedChannel | 0xE0, (int) p_pitch & 0x7F, ((int) p_pitch & 0x3F80) >> 7);
         MidiOut.Send(s_lockedChannel | 0xB0, 7, EffectsVolume);
     }
 
