@@ -14,9 +14,9 @@ namespace Tests.Prototype
     {
         /// <summary>The archive with PINK's briefing, its mission (its map; TGT's block: a depot 10 m wide and 20 m high, a
         /// game thing of health 20 with its rubble, each of scale 1, the factor SceneLoad takes it for; the player's group in a Marauder of STM00STD.MEK, 81 kph, an ER
-        /// medium laser and an LRM 15; objective 0 its start, objective 1 to destroy TGT), its debriefings, and GREE's briefing (the
+        /// medium laser and an LRM 15; objective 0 its start, objective 1 to destroy TGT, or the action given), its debriefings, and GREE's briefing (the
         /// next Clan Jade Falcon mission). Its cel is a 16-bit one, as the accelerated editions' are.</summary>
-        internal static GameFolder Folder() => new GameFolder(new PrjWriter()
+        internal static GameFolder Folder(int objective = 2) => new GameFolder(new PrjWriter()
             .Add("CEL", "SKY.CEL", GameData.Cel555(1, 1, 0x7FFF))
             .Add("PAL", "DAY.PAL", GameData.Pal())
             .Add("BWD", "PINKPAL1.BWD", GameData.Bwd(MissionWriter.Palg(1)))
@@ -25,7 +25,7 @@ namespace Tests.Prototype
             .Add("BWD", "TGT.BWD", GameData.Bwd(MissionWriter.Blk(0, 0, 0, 0, 0, 0), MissionWriter.Obj(1, -1, 0, 1, x: 5000, z: 9000, scale: 1),
                 MissionWriter.Obj(0, -1, 0, 1, x: 5000, z: 9000, scale: 1), MissionWriter.Gt(0, 1, 0, 20, "DEPOT", "FUEL DEPOT")))
             .Add("BWD", "PINKSCN1.BWD", PrototypeWriter.Scenario(new[] { "PINKPAL1", "PINKMAP1", "TGT" }, new[] { MissionWriter.Star((1, 0, "")), PrototypeWriter.Group(0, 0, "", "") },
-                (16, 79, "", "BEGIN"), (2, 77, "TGT", "DESTROY THE DEPOT")))
+                (16, 79, "", "BEGIN"), (objective, 77, "TGT", "DESTROY THE DEPOT")))
             .Add("BWD", "MARAUDER.BWD", GameData.Bwd())
             .Add("SNDS", "BET73.SFL", GameData.Sfl(GameFolder.Raw(8, 200)))
             .Add("SNDS", "MECXLOCK.SFL", GameData.Sfl(GameFolder.Raw(8, 200)))
@@ -219,6 +219,18 @@ namespace Tests.Prototype
             Assert.Equal("Briefing", SceneManager.GetActiveScene().name);
             Assert.Equal("GREE", GameObject.Find("Manager").GetComponent<BaseBWD>().baseBWD);
             Assert.Equal("GREE ORDERS", Text.text.TrimEnd('\0'));
+        }
+
+        [Fact]
+        public void ADefendObjectiveFailsWhenItsTargetFalls()
+        {
+            using var folder = Folder(4);       // objective 1 defends TGT
+            Player.Player player = Launch();
+            GameObject depot = GameObject.Find("DEPOT");
+            depot.GetComponent<GameThingDamageTracker>().Damage(depot.GetComponent<GameThingParams>().Health + 1, depot.transform.position, depot.transform, null);
+            Run(player, 3);
+            Assert.Equal("Debriefing", SceneManager.GetActiveScene().name);
+            Assert.StartsWith("FAILED", Text.text);
         }
     }
 }

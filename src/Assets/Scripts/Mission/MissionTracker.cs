@@ -196,7 +196,7 @@ public class MissionTracker : MonoBehaviour
                         color = "white";
                         if (GetObjectiveActive(objective))
                         {
-                            if (entityRegistry.ContainsKey(objective.TargetBwdName))
+                            if (entityRegistry.ContainsKey(objective.TargetBwdName) && entityRegistry[objective.TargetBwdName].Count > 0)
                             {
                                 if (timeElapsed >= objective.Time)
                                 {
@@ -374,7 +374,7 @@ public class MissionTracker : MonoBehaviour
                             {
                                 Debug.Log($"Mission {j}, Objective {i} completed");
                                 objective.condition = (int)RecordResult.Completed;
-                                mtbls[0].Objectives[objective.TargetNumber].condition = (int)RecordResult.Failed;
+                                mtbls[0].Objectives[objective.TargetNumber].condition = (int)RecordResult.Completed;
                                 PlaySound(importedObjectives.SuccessAudioName);
                             }
                         }
