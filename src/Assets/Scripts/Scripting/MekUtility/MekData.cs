@@ -48,11 +48,11 @@ public sealed class MekVariant
     public int ArmorMass;
     public int ArmorFactor;
     public int ArmorAllocated;
-    public readonly ArmorLocation[] Armor = new ArmorLocation[8];
+    public ArmorLocation[] Armor = new ArmorLocation[8];
 
     // weapons
     public int WeaponMass;
-    public readonly int[] Ammo = new int[25];
+    public int[] Ammo = new int[25];
     public int AmmoMass;
     public int EquipmentMass;
     public int CaseMass;
@@ -63,7 +63,7 @@ public sealed class MekVariant
     public int RunningSpeed;
     public int JumpJets;
 
-    public readonly int[] Weapons = new int[14];
+    public int[] Weapons = new int[14];
     public int SelectedWeapon;
     public int SelectedLocation;
     public int UnassignedCount;
@@ -72,7 +72,7 @@ public sealed class MekVariant
     public int Masc;
 
     // 8 locations, 12 crits each
-    public readonly int[,] Criticals = new int[8, 12];
+    public int[,] Criticals = new int[8, 12];
     public int RightLowerArm;
     public int RightHand;
     public int LeftLowerArm;
@@ -87,7 +87,7 @@ public sealed class MekVariant
         public int Criticals;
     }
 
-    public readonly Item[] Unassigned = new Item[78];
+    public Item[] Unassigned = new Item[78];
 
     public MekVariant()
     {
@@ -103,10 +103,11 @@ public sealed class MekVariant
     {
         MekVariant copy = (MekVariant)this.MemberwiseClone();
 
-        Array.Copy(this.Ammo, copy.Ammo, this.Ammo.Length);
-        Array.Copy(this.Weapons, copy.Weapons, this.Weapons.Length);
-        Array.Copy(this.Criticals, copy.Criticals, this.Criticals.Length);
-        Array.Copy(this.Unassigned, copy.Unassigned, this.Unassigned.Length);
+        copy.Ammo = (int[])this.Ammo.Clone();
+        copy.Weapons = (int[])this.Weapons.Clone();
+        copy.Criticals = (int[,])this.Criticals.Clone();
+        copy.Unassigned = (Item[])this.Unassigned.Clone();
+        copy.Armor = new ArmorLocation[this.Armor.Length];
 
         for (int i = 0; i < this.Armor.Length; ++i)
         {
