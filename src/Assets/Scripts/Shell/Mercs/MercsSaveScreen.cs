@@ -16,6 +16,7 @@ public static class MercsSaveGame
     {
         var previousScreen = game.PreviousScreen;
         var currentScreen = game.CurrentScreen;
+        var inProgress = game.InProgress;
         game.CurrentScreen = previousScreen;
         game.InProgress = false;
         try
@@ -29,7 +30,7 @@ public static class MercsSaveGame
             File.WriteAllBytes(Path(slot), directBytes.ToArray());
             return true;
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return false; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { game.InProgress = inProgress; return false; }
         finally
         {
             game.CurrentScreen = currentScreen;
@@ -71,7 +72,7 @@ public static class MercsSaveGame
             ReadObject(reader, game);
             return game;
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or InvalidCastException) { return null; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or InvalidCastException or FormatException or MissingMemberException or OutOfMemoryException) { return null; }
     }
 
     static IEnumerable<FieldInfo> Fields(Type type) { foreach (var f in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)) yield return f; }
