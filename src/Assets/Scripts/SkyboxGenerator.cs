@@ -31,6 +31,13 @@ public class SkyboxGenerator : MonoBehaviour
 
     public float _HDRMultiplier = 1f;
 
+    private Texture2D ownTex;
+
+    private void OnDestroy()
+    {
+        if (ownTex != null) Destroy(ownTex);
+    }
+
     private void Update()
     {
         int x = 0;
@@ -41,7 +48,8 @@ public class SkyboxGenerator : MonoBehaviour
         MWColFile col = palg[palID];
         MissionData.palette = palg[palID].FullName;
 
-        tex = new Texture2D(1, TEXTURE_SIZE * 3);
+        if (ownTex == null) ownTex = new Texture2D(1, TEXTURE_SIZE * 3);
+        tex = ownTex;
         Texture2D tempTex = new Texture2D(1, size);
         Texture2D texBlend = new Texture2D(1, size);
 
@@ -74,6 +82,9 @@ public class SkyboxGenerator : MonoBehaviour
         RenderSettings.ambientSkyColor = Color.Lerp(Color.Lerp(col.colors[belowIndex], col.colors[startIndex + numGrads - 15] * _HDRMultiplier, 0.5f), Color.white, ambientBrightness);
         RenderSettings.ambientGroundColor = Color.Lerp(Color.Lerp(Color.black, col.colors[t], 0.25f), Color.white, ambientBrightness);
         light.color = Color.Lerp(Color.Lerp(RenderSettings.ambientEquatorColor, RenderSettings.ambientSkyColor, 0.5f), Color.white, whiteness);
+
+        Destroy(tempTex);
+        Destroy(texBlend);
 
         sky.SetTexture("_MainTex", tex);
     }
