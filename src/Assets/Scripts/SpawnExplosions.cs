@@ -11,7 +11,7 @@ public class SpawnExplosions : MonoBehaviour
 
     private void Start()
     {
-        Instantiate(explosions[Mathf.RoundToInt(Random.Range(0, explosions.Length - 1))], this.transform.position, this.transform.rotation);
+        Instantiate(explosions[Mathf.RoundToInt(Random.Range(0, explosions.Length))], this.transform.position, this.transform.rotation);
     }
 
     private void Update()
@@ -22,7 +22,7 @@ public class SpawnExplosions : MonoBehaviour
         {
             time -= delayBetweenExplosions;
             count += 1;
-            Instantiate(explosions[Mathf.RoundToInt(Random.Range(0, explosions.Length - 1))], this.transform.position, this.transform.rotation);
+            Instantiate(explosions[Mathf.RoundToInt(Random.Range(0, explosions.Length))], this.transform.position, this.transform.rotation);
         }
     }
 }
