@@ -55,6 +55,7 @@ public sealed class ShellAudioSequence : IShellSong, IDisposable
     public void Stop()
     {
         if (player == null) return;
+        player.wanted = false;
         player.Pause();
     }
 
@@ -65,6 +66,7 @@ public sealed class ShellAudioSequence : IShellSong, IDisposable
     public void Resume()
     {
         if (player == null) return;
+        player.wanted = true;
         if (!player.Unpause()) Start();
     }
 
