@@ -267,6 +267,8 @@ public sealed class ReadyRoomScreen : IShellScreen
         readyRoomSound?.Dispose();
         readyRoomSound = null;
         tipsShown = false;
+        exitVideo = -1;
+        exitMessage = ShellMessage.ScreenFrame;
         shell.Unregister(this);
         shell.PostMessage(message, ShellMessage.ReadyRoom);
     }
