@@ -385,6 +385,8 @@ public static class Targeting
     {
         if (mech == null) return;
 
+        mech.ReticleTargeting = true;
+
         int id = -1;
         bool auto = mech.Autopilot == 1;
         int was = mech.Target.Id;

@@ -125,6 +125,10 @@ namespace Tests.Sim
             Assert.Equal(0x202, pilot.Target.Id);
             Targeting.CycleFriendlyTarget(pilot, 1);
             Assert.Equal(0x201, pilot.Target.Id);
+            // The depot, which no key cycles to, under the reticle: targeted at the first try.
+            pilot.PilotAimedShape = world.ThingShape(0);
+            Targeting.TargetAtReticle(pilot);
+            Assert.Equal(0x400, pilot.Target.Id);
             // The enemy under the reticle.
             pilot.PilotAimedShape = Combat.MechOf(Enemy).RootShape;
             Targeting.TargetAtReticle(pilot);
