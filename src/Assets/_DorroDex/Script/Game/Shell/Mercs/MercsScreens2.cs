@@ -331,7 +331,7 @@ public sealed class MercsDutyRoster : MercsScreen
         {
             int top = (rowFont.Height * row) + (title?.Height ?? 10) + ListTop;
 
-            if (y >= top && y < top + rowHeight)
+            if (y >= top && y < top + rowFont.Height)
             {
                 return row;
             }
