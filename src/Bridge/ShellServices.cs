@@ -175,7 +175,8 @@ public sealed class ShellPage : IDisposable
 
             if (text[i] != '\\')
             {
-                word = "";
+                pos = i;
+                word = new string(' ', SkipSpaces(text, ref pos, end));
                 return Token.Word;
             }
 
@@ -288,7 +289,8 @@ public sealed class ShellPage : IDisposable
         large = false;
         if (line.Length == 0)
         {
-            return 0;
+            line = word ?? "";
+            return word == null ? 0 : font.TextWidth(word);
         }
 
         if (wasLarge && LargeFont != null)
@@ -494,7 +496,7 @@ public sealed class ShellPage : IDisposable
         }
 
         Link region = wrapped
-            ? new Link(left, top, left + wordWidth, top + lineHeight, link)
+            ? new Link(left, font.Height + top, left + wordWidth, font.Height + top + lineHeight, link)
             : new Link(left + lineWidth - wordWidth, font.Height + top, left + lineWidth, font.Height + top + lineHeight, link);
         Links.Add(region);
         link = -1;

@@ -108,5 +108,16 @@ namespace Tests.Shell
             pages[1].Show();
             Assert.NotNull(GameObject.Find("THREE"));
         }
+
+        [Fact]
+        public void AWordTooWideForThePageStartsItsLineRatherThanBeingLost()
+        {
+            using var folder = Folder();
+            Boot(2);
+            var pages = new List<ShellPage>();
+            TextPages.LayoutTextPages("TOOLONGWORD TWO", pages, new VfxFont(ShellData.Font(8, 6)), null, 10, 10, 40, 100, null);
+            pages[0].Show();
+            Assert.NotNull(GameObject.Find("TOOLONGWORD TWO"));
+        }
     }
 }
