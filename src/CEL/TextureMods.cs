@@ -52,12 +52,12 @@ public static class TextureMods
         }
     }
 
-    /// <summary>Sets <paramref name="p_texture" />'s filtering to trilinear, unless it is a replacement.</summary>
+    /// <summary>Sets <paramref name="p_texture" />'s filtering to point, unless it is a replacement.</summary>
     public static void Blocky(Texture p_texture)
     {
         if (p_texture != null && !IsReplacement(p_texture))
         {
-            p_texture.filterMode = FilterMode.Trilinear;
+            p_texture.filterMode = FilterMode.Point;
         }
     }
 
