@@ -15,6 +15,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         {
             stackStates[stackCount] = p_state;
             stackTargets[stackCount] = (ushort)p_target;
+            stackCount++;
         }
     }
 
@@ -218,7 +219,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
     public void ReleaseAnchorNav()
     {
-        if (Nav != 0)
+        if ((Nav & 4096) != 0)
         {
             return;
         }
@@ -1147,12 +1148,12 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
                     int zExtent = position.z - num4;
                     int r = FixedDiv16((long)topSpeed * (long)SimClock.Delta, MechConfig.KphSpeed);
 
-                    if (IsWithinRadius(xExtent, yExtent, zExtent, r))
+                    if (!IsWithinRadius(xExtent, yExtent, zExtent, r))
                     {
                         NormalizeVectorGuarded(ref xExtent, ref yExtent, ref zExtent);
-                        xExtent = FixedMul16(xExtent, r);
-                        yExtent = FixedMul16(yExtent, r);
-                        zExtent = FixedMul16(zExtent, r);
+                        xExtent = num2 + FixedMul16(xExtent, r);
+                        yExtent = num3 + FixedMul16(yExtent, r);
+                        zExtent = num4 + FixedMul16(zExtent, r);
                     }
                     else
                     {
