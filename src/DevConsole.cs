@@ -42,6 +42,11 @@ public sealed class DevConsole : MonoBehaviour
 			return;
 		}
 
+		if (s_closing && !keyboard.escapeKey.isPressed && !keyboard.backquoteKey.isPressed)
+		{
+			s_closing = false;
+		}
+
 		if (keyboard.backquoteKey.wasPressedThisFrame)
 		{
 			if (Open)

@@ -124,5 +124,17 @@ namespace Tests.Cockpit
             Assert.False(SimMenus.Paused);
             Assert.True(SimClock.Current > clock);
         }
+
+        [Fact]
+        public void EscStillOpensTheMainMenuOnceTheConsoleHasBeenOpenedAndClosed()
+        {
+            using var folder = new GameFolder(MissionWriter.WithHud());
+            Player.Player player = World();
+            Press(player, "Backquote", "Backquote");
+            Assert.False(DevConsole.Open);
+            player.Apply("key Escape");
+            Run(player, 12);
+            Assert.True(SimMenus.Paused);
+        }
     }
 }
