@@ -551,8 +551,9 @@ public sealed class MercsDebrief : MercsScreen
                 first = true;
             }
 
-            string name = item.Id < MercsData.Weapons.Length ? MercsData.Weapons[item.Id].Name : "";
-            if (item.Kind == 0)
+            string name = item.Kind == 2 ? (item.Id < MercsData.Equipment.Length ? MercsData.Equipment[item.Id].Name : "")
+                : item.Id < MercsData.Weapons.Length ? MercsData.Weapons[item.Id].Name : "";
+            if (item.Kind == 0 || item.Kind == 2)
                 phrase = "1 " + name;
             else if (item.Kind == 1)
                 phrase = "1 tons (" + name + ") ammo";
