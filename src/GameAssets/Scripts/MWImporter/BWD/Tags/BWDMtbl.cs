@@ -180,13 +180,13 @@ namespace MWImporter.BWD {
 
       SuccessAudioId = br.ReadInt16();
       SuccessAudioName = System.Text.Encoding.UTF8.GetString(br.ReadBytes(9)).TrimEnd('\0');
-      if(SuccessAudioId != -1) {
+      if(SuccessAudioId > 0 && SuccessAudioId <= sfls.Length) {
         SuccessAudioReference = MWArchive.Instance.Load<MWSFLFile>("SNDS/" + sfls[SuccessAudioId - 1]);
       }
 
       FailAudioId = br.ReadInt16();
       FailAudioName = System.Text.Encoding.UTF8.GetString(br.ReadBytes(9)).TrimEnd('\0');
-      if(FailAudioId != -1) {
+      if(FailAudioId > 0 && FailAudioId <= sfls.Length) {
         FailAudioReference = MWArchive.Instance.Load<MWSFLFile>("SNDS/" + sfls[FailAudioId - 1]);
       }
 
