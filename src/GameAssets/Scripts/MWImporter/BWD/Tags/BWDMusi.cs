@@ -27,9 +27,9 @@ namespace MWImporter.BWD {
 
 
       if(!MissionData.bwdContainer.ContainsKey(tree.FileReference.FullName.ToUpper())) {
-        MissionData.bwdContainer.Add(tree.FileReference.FullName, new MissionData.BWDContainer());
+        MissionData.bwdContainer.Add(tree.FileReference.FullName.ToUpper(), new MissionData.BWDContainer());
       }
-      MissionData.bwdContainer[tree.FileReference.FullName].musi = this;
+      MissionData.bwdContainer[tree.FileReference.FullName.ToUpper()].musi = this;
 
       parent.Children.Add(this);
     }
