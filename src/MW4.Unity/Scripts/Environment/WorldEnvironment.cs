@@ -511,6 +511,11 @@ public sealed class WorldEnvironment : MonoBehaviour
             sun.shadows = LightShadows.None;
         }
         world.Settings.Light = toLight;
+        // A recorded mission sun stays where it is.
+        if (mission != null && mission.HasSun)
+        {
+            return;
+        }
         if (GameEditions.IsTitanium(AssetSource.World.Edition))
         {
             if (sun != null && toLight.sqrMagnitude > 0)
