@@ -724,7 +724,10 @@ public sealed class NetLobby
         HashSet<string> chassis = new HashSet<string>(ownChassis);
         HashSet<string> missions = new HashSet<string>(ownMissions);
         foreach (KeyValuePair<ulong, (HashSet<string>, HashSet<string>)> entry in joinerCatalogs)
+        {
             chassis.IntersectWith(entry.Value.Item1);
+            missions.IntersectWith(entry.Value.Item2);
+        }
         sharedChassis = chassis;
         sharedMissions = missions;
         SendToJoiners(SharedMessage(), 0);
