@@ -517,7 +517,7 @@ public static class MercsMechLab
 
         int points = 0;
         foreach (MekVariant.ArmorLocation arm in variant.Armor)
-            points += arm.Front + arm.Rear;
+            points += arm.Front + Mathf.Max(arm.Rear, 0);
 
         double efficiency = variant.FerroFibrous == 1 ? (Clan(mech) ? 0.052083333333333336 : 0.055803571428571425) : 0.0625;
         int tons = (int)(points * efficiency * 100);
