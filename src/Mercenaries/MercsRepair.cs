@@ -300,8 +300,8 @@ public sealed class MercsRepair : MercsScreen
         { return TakeItem(game.Ammo, usedAmmo,
                           it => it.Id == id && it.Kind == AmmoKind,
                           take); }
-        if (kind != EquipmentKind || id < 0) { return false; }
-        switch ((raw / RowWidth) * RowWidth)
+        if (kind != EquipmentKind || (id < 0 && (raw / 50) * 50 != 9550)) { return false; }
+        switch ((raw / 50) * 50 == 9550 ? 9550 : (raw / RowWidth) * RowWidth)
         {
             case 8000:
                 return TakeItem(game.Weapons, usedWeapons,
@@ -382,7 +382,7 @@ public sealed class MercsRepair : MercsScreen
         if (kind == EquipmentKind)
         { fit = (raw / RowWidth) * RowWidth == 8000; }
         else if (dry) { return cost; }
-        if (fit) { Refit(target, location, slot, raw); Changed(target); }
+        if (fit && !dry) { Refit(target, location, slot, raw); Changed(target); }
         if (!dry)
         {
             if (repairSound != null) { repairSound.Start(); }
@@ -467,6 +467,9 @@ public sealed class MercsRepair : MercsScreen
                 return;
             }
             if (cost > 0) { Game.Funds -= cost; mech.Repaired = false; }
+            backup = mech.Copy();
+            usedWeapons.Clear();
+            usedAmmo.Clear();
             busy = false;
             done(true);
         });
