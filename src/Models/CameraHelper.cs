@@ -46,6 +46,7 @@ public static class CameraHelper
 
 
         bounds.extents *= 4;
+        extents = bounds.extents;
 
         var camPos = camera.transform.position;
         
