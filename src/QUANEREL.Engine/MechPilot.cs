@@ -33,11 +33,10 @@ using MWImporter;
         p_x = (int)other.posX + FixedMul16(s_segmentNormal.x, radius);
         p_y = (int)other.posY + FixedMul16(s_segmentNormal.y, radius);
         p_z = (int)other.posZ + FixedMul16(s_segmentNormal.z, radius);
-        newVelZ = other.newVelZ;
         int velocity = ApproximateVectorLength(
             newVelX - other.newVelX,
             newVelY - other.newVelY,
-            newVelZ);
+            newVelZ - other.newVelZ);
         if (velocity > 0x20000) velocity >>= 1;
         else velocity = 0x10000;
         velX = FixedMul16(s_segmentNormal.x, velocity);
@@ -89,7 +88,7 @@ using MWImporter;
         p_x = shapeX + FixedMul16(s_segmentNormal.x, radius);
         p_y = shapeY + FixedMul16(s_segmentNormal.y, radius);
         p_z = shapeZ + FixedMul16(s_segmentNormal.z, radius);
-        int reverseVelocity = -ApproximateVectorLength(newVelX, newVelY, newVelZ) >> 2;
+        int reverseVelocity = ApproximateVectorLength(newVelX, newVelY, newVelZ) >> 2;
         if (reverseVelocity > 8) reverseVelocity = -reverseVelocity >> 1;
         else reverseVelocity = -4;
         velX = FixedMul16(s_segmentNormal.x, reverseVelocity);
