@@ -400,7 +400,7 @@ public sealed class RadioVoiceDemo : MonoBehaviour
     {
         bool hold = keyDown;
 
-        if (hold && mode != Recording)
+        if (hold && mode != Recording && mode != Coding)
         {
             mode = Recording;
             takeLength = 0;
