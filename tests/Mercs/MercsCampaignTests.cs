@@ -88,6 +88,21 @@ namespace Tests.Mercs
             Assert.Equal("ACE", SimHandoff.PlayerStar.Mechs[0].Pilot);
         }
 
+        [Fact]
+        public void CustomizeWithNoMechsSaysSoAndGoesBack()
+        {
+            using var folder = Folder();
+            Player.Player player = Boot(3);
+            Register(player);
+            Game.Mechs.Clear();
+            ShellMain.Instance.PostMessage(MercsShell.Message(MercsShell.MechOps), MercsShell.Message(MercsShell.Starport));
+            Run(player, 3);
+            Click(player, 120, 240);            // CUSTOMIZE, with no mechs to customize: Ok, and back
+            player.Apply("key Enter");
+            Run(player, 3);
+            Assert.Equal(MercsShell.MechOps, Game.CurrentScreen);
+        }
+
         /// <summary>Folder() with the generator's objective pieces; it writes the enemy's star, then misses the rest of its
         /// templates.</summary>
         private static GameFolder InstantFolder()

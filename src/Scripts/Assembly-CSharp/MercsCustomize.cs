@@ -244,8 +244,8 @@ public sealed class MercsCustomize : MercsScreen
 		{
 			Place(item, stock);
 		}
-		game.Weapons.Clear();
-		game.ItemsForSale.Clear();
+		game.Weapons.RemoveAll(item => item.Kind == 2 || MercsArmsDealer.Category(item.Id) >= 0);
+		game.ItemsForSale.RemoveAll(item => item.Kind == 2 || MercsArmsDealer.Category(item.Id) >= 0);
 	}
 
 	private static void Place(MercsItem item, List<MercsItem>[] lists)
@@ -1103,9 +1103,10 @@ public sealed class MercsCustomize : MercsScreen
 			}
 		}
 		v.HeatSinkType = 2;
+		mech.Repaired = true;
 		for (; upgraded > 0; upgraded--)
 		{
-			categories[3].Add(new MercsItem
+			MercsItem item = new MercsItem
 			{
 				Id = 2,
 				Kind = 2,
@@ -1113,7 +1114,9 @@ public sealed class MercsCustomize : MercsScreen
 				Field0A = -1,
 				Field0E = -1,
 				Field12 = -1
-			});
+			};
+			categories[3].Add(item);
+			returned.Add(item);
 		}
 		ShellDialog.ShowMessage("Upgraded heat sinks have been placed in inventory#Ok", null);
 	}
@@ -1291,6 +1294,12 @@ public sealed class MercsCustomize : MercsScreen
 		{
 			return;
 		}
+		if (raw / 10 == 700)
+		{
+			v.Masc = 0;
+			v.EquipmentMass = 0;
+			MercsMechLab.UpdateTotals(mech);
+		}
 		MercsItem item;
 		if (kind == 0)
 		{
@@ -1438,6 +1447,7 @@ public sealed class MercsCustomize : MercsScreen
 		}
 		MercsMechLab.UpdateEngine(mech);
 		MercsMechLab.UpdateTotals(mech);
+		mech.Repaired = true;
 	}
 
 	private void ChangeSpeed(int step)
@@ -1462,6 +1472,7 @@ public sealed class MercsCustomize : MercsScreen
 		MercsMechLab.UpdateHeatSinks(mech);
 		MercsMechLab.UpdateJumpJets(mech);
 		MercsMechLab.UpdateTotals(mech);
+		mech.Repaired = true;
 	}
 
 	private void ArmorChanged()
@@ -1595,7 +1606,7 @@ public sealed class MercsCustomize : MercsScreen
 		{
 			if (item.Kind == 1)
 			{
-				Game.Ammo.RemoveAll(it => it.Id == item.Id);
+				Game.Ammo.Remove(item);
 			}
 			else
 			{
@@ -1899,10 +1910,17 @@ public sealed class MercsCustomize : MercsScreen
 			ClosePanels();
 			assigning = false;
 			mech = game.Mechs[index];
+			if (mech.Variant.SelectedLocation < 0 || mech.Variant.SelectedLocation > 7)
+			{
+				mech.Variant.SelectedLocation = 0;
+			}
 			ShowParts();
 			MercsMechLab.Recompute(mech);
 			ShowLocation(false);
-			backup = mech.Copy();
+			if (ok)
+			{
+				backup = mech.Copy();
+			}
 			Array.Clear(critSelected, 0, 12);
 			ShowTab(tab);
 			Draw();
@@ -2152,7 +2170,10 @@ public sealed class MercsCustomize : MercsScreen
 
 	protected override void OnClose()
 	{
-		Merge(Game);
+		if (categories[0] != null)
+		{
+			Merge(Game);
+		}
 		MercsFunds.Clear(texts);
 	}
 
