@@ -144,6 +144,18 @@ namespace Tests.Mercs
         }
 
         [Fact]
+        public void InstantActionsMechLabGivesTheCustomMechAFileNoOtherHas()
+        {
+            using var folder = InstantFolder();
+            Player.Player player = Boot(3);
+            InstantAction(player);
+            File.WriteAllBytes(Path.Combine(GameFiles.MekFolder, "tbr00usr.mek"), new byte[] { 1 });
+            for (int i = 0; i < 3; i++) Click(player, 475, 220);   // the player's mech: none, the last chassis, the Timber Wolf
+            Click(player, 70, 450);             // MECH LAB
+            Assert.Equal("tbr01usr.mek", MercsCustomize.InstantMech.File);
+        }
+
+        [Fact]
         public void InstantActionAgainWithMoreEnemiesGivesEachTheGeneratorsCallsignAndWithFewerLeavesNoneOfTheLast()
         {
             using var folder = InstantFolder();

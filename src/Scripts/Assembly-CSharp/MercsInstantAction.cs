@@ -317,7 +317,8 @@ public sealed class MercsInstantAction : MercsScreen {
         if (point.Loaded == null) point.Loaded = MercsMechs.Load(code + "00std");
         if (point.Loaded == null) return;
         int index = 0;
-        while (index < RowWidth && !string.IsNullOrEmpty(point.Variants[index])) index++;
+        while (index < RowWidth && File.Exists(Path.Combine(GameFiles.MekFolder,
+            string.Format("{0}{1:00}usr.mek", code, index)))) index++;
         if (index >= RowWidth) { ShellDialog.ShowMessage("Error: Too many mechs|of this variant to customize.#Ok"); return; }
         MercsMech mech = point.Loaded.Copy();
         mech.Repairable = MercsData.Chassis[point.Chassis].Type;
