@@ -74,8 +74,8 @@ public sealed class MercsInventory : MercsScreen {
         stock[4] = game.AmmoForSale;
         foreach (MercsItem item in game.Weapons) Place(item, categories);
         foreach (MercsItem item in game.ItemsForSale) Place(item, stock);
-        game.Weapons.Clear();
-        game.ItemsForSale.Clear();
+        game.Weapons.RemoveAll(item => item.Kind == 2 || MercsArmsDealer.Category(item.Id) >= 0);
+        game.ItemsForSale.RemoveAll(item => item.Kind == 2 || MercsArmsDealer.Category(item.Id) >= 0);
     }
 
     private static void Place(MercsItem item, List<MercsItem>[] lists) {
