@@ -841,6 +841,11 @@ public static class MercsRandomMissions
     }
     public static string MakeContract(MercsGame game, int digit, int successPay, int failPay, out int seed)
     {
+        if (digit < 0)
+        {
+            var name = game.Scenario ?? "";
+            digit = name.Length > 3 && char.IsDigit(name[3]) ? name[3] - '0' : 0;
+        }
         seed = MakeContract(game, digit, successPay, failPay, false, !game.ContractsSeeded);
         return $"RND{digit}cam1";
     }
