@@ -39,6 +39,7 @@ public static class MissionData
         gamePieces = new Dictionary<int, BWDGp>();
         GPSs = new Dictionary<int, BWDGPS>();
         missionTables = new Dictionary<int, BWDMtbl>();
+        objectives = new Dictionary<int, BWDMtbl.MissionObjective>();
         navPs = new Dictionary<int, BWDNavP>();
         stars = new Dictionary<int, BWDStar>();
         tasks = new Dictionary<int, BWDTsk>();
