@@ -174,13 +174,6 @@ public sealed class MechBayScreen : IShellScreen
             screen.menu.DisableButton(7);
             screen.menu.DisableButton(10);
         }
-        else
-        {
-            if (selectedChassis >= 15)
-                screen.menu.DisableButton(6);
-            if (selectedVariant < 100)
-                screen.menu.DisableButton(10);
-        }
 
         ShellVideo.CloseAll();
         switch (campaign)
@@ -260,6 +253,13 @@ public sealed class MechBayScreen : IShellScreen
             selectedChassis = 0;
         if (selectedChassis >= chassisCount)
             selectedChassis = 0;
+        if (!pickingStarMech)
+        {
+            if (selectedChassis >= 15)
+                screen.menu.DisableButton(6);
+            if (selectedVariant < 100)
+                screen.menu.DisableButton(10);
+        }
 
         variantSound = new ShellSample(shell.gameObject,
             shell.Database.GetItem(VariantSoundItem), "Variant");
@@ -2354,7 +2354,7 @@ public sealed class MechBayScreen : IShellScreen
         chassisVideoTop = 383;
 
         selectedVariant = 0;
-        selectedChassis = Math.Max(0, StarState.GetStarMechChassis(-1));
+        selectedChassis = Math.Max(0, Array.IndexOf(mercsChassis, StarState.GetStarMechChassis(-1)));
         if (selectedChassis >= chassisCount)
             selectedChassis = 0;
 
