@@ -187,7 +187,7 @@ public sealed class GblRosterScreen : IShellScreen
                     armed.TextY, "", ShellText.DefaultColors, 15, 240,
                     (int result, string name) =>
                     {
-                        if (result != 1 || string.IsNullOrWhiteSpace(name)) return;
+                        if (result != 1 || closed || string.IsNullOrWhiteSpace(name)) return;
                         GblPilot pilot = new GblPilot
                         {
                             Name = name.Trim()
