@@ -21,7 +21,8 @@ public class SoundAudition : MonoBehaviour
         for (int i = 0; i < sndFileList.Length; i++)
         {
             MWSFLFile sndFile = MWArchive.Instance.Load<MWSFLFile>("SNDS/" + sndFileList[i]);
-            clips.Add(sndFile?.audioClip);
+            if (sndFile != null && sndFile.audioClip != null)
+                clips.Add(sndFile.audioClip);
         }
         audioClips = clips.ToArray();
         audioSource = gameObject.GetComponent<AudioSource>();
