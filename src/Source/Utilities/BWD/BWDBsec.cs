@@ -23,6 +23,7 @@ namespace MWImporter.BWD
                 frames.Add(bmpj);
                 this.Parent.Children.Remove(bmpj);
             }
+            this.Frames = frames.ToArray();
             this.Parent.Children.Add(this);
         }
     }
