@@ -232,6 +232,8 @@ namespace ArmoredCoreOne.Shell
 
         public void Interrupt(ShellMessage message)
         {
+            exitVideo = -1;
+            exitMessage = ShellMessage.ScreenFrame;
             Done(message);
         }
 
