@@ -67,6 +67,7 @@ public sealed class MercsDropship : MercsScreen
                         MercsMech mech = MercsMechs.Find(game.Mechs, pilot.Mech);
                         if (mech != null) mech.Pilot = -1;
                         pilot.Mech = -1;
+                        break;
                     }
         }
         screen.Register();
@@ -122,7 +123,9 @@ public sealed class MercsDropship : MercsScreen
                 if (!MercsDutyRoster.PlayerHasMech(game)) { click?.Start(); ShellDialog.ShowMessage("Assign yourself a mech on the duty roster!#Ok"); return; }
                 PlayThenGo(click, 49199); return;
             case 6: PlayThenGo(click, 49189); return;
-            case 7: PlayThenGo(click, 49170); return;
+            case 7:
+                if (!MercsDutyRoster.PlayerHasMech(game)) { click?.Start(); ShellDialog.ShowMessage("Assign yourself a mech on the duty roster!#Ok"); return; }
+                PlayThenGo(click, 49170); return;
             case 8:
                 ShellVideo.SetFrame(exit, 1);
                 PlayThenGo(exitSound, 49174);
