@@ -397,7 +397,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             return;
         if (SimRandom.RandomIntBelow(3) != 0)
         {
-            int relative = FixedDiv16(pilot.GetHeadingTo(player.Index), 5898240L) >> 16;
+            int relative = FixedDiv16(pilot.GetHeadingTo(player.Index | TargetPlayer), 5898240L) >> 16;
             int side = SimRandom.RandomIntBelow(2) != 0 ? -1 : 1;
             relative = ((relative + 1) % 4) * 4;
             for (int attempt = 0; attempt < 2; attempt++)
