@@ -42,7 +42,7 @@ public class GameThingAI : AIBase
             else
 
             {
-                if (entity.Value < damageAmounts[attackTarget])
+                if (entity.Value > damageAmounts[attackTarget])
                 {
 
                     attackTarget = entity.Key;
