@@ -226,6 +226,7 @@ public static class GameFiles
     {
         List<string> missing = new List<string>();
         if (string.IsNullOrEmpty(folder) || !GameFs.DirectoryExists(folder)) { missing.Add(folder); return missing; }
+        nameIndexes.Remove(folder);
         foreach (string dir in GameFolderLayout.RequiredFolders(e))
         {
             var alternatives = dir.Split('|');
