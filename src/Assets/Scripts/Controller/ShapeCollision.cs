@@ -20,12 +20,12 @@ public static class ShapeCollision
 
 	public static void RestoreColliders(List<CollisionShape> p_shapes)
 	{
-		List<CollisionShape> list = new List<CollisionShape>();
+		List<CollisionShape> others = new List<CollisionShape>();
 		foreach (CollisionShape collider in s_colliders)
 		{
 			if (!p_shapes.Contains(collider))
 			{
-				list.Add(collider);
+				others.Add(collider);
 			}
 		}
 		s_colliders.Clear();
@@ -34,7 +34,7 @@ public static class ShapeCollision
 			p_shape.Collides = true;
 			s_colliders.Add(p_shape);
 		}
-		s_colliders.AddRange(list);
+		s_colliders.AddRange(others);
 	}
 
 	public static IEnumerable<CollisionShape> AllShapes => s_byMesh.Values;
@@ -61,9 +61,9 @@ public static class ShapeCollision
 
 	public static CollisionShape Of(Transform p_mesh)
 	{
-		if (p_mesh != null && s_byMesh.TryGetValue(p_mesh, out var value))
+		if (p_mesh != null && s_byMesh.TryGetValue(p_mesh, out var shape))
 		{
-			return value;
+			return shape;
 		}
 		return null;
 	}
@@ -117,22 +117,22 @@ public static class ShapeCollision
 
 	public static float ApproximateVectorLength(float p_x, float p_y, float p_z)
 	{
-		float num = Mathf.Abs(p_x);
-		float num2 = Mathf.Abs(p_y);
-		float num3 = Mathf.Abs(p_z);
-		if (num < num2)
+		float largest = Mathf.Abs(p_x);
+		float otherA = Mathf.Abs(p_y);
+		float otherB = Mathf.Abs(p_z);
+		if (largest < otherA)
 		{
-			float num4 = num;
-			num = num2;
-			num2 = num4;
+			float swap = largest;
+			largest = otherA;
+			otherA = swap;
 		}
-		if (num < num3)
+		if (largest < otherB)
 		{
-			float num5 = num;
-			num = num3;
-			num3 = num5;
+			float swap = largest;
+			largest = otherB;
+			otherB = swap;
 		}
-		return (num * 4f + num2 + num3) / 4f;
+		return (largest * 4f + otherA + otherB) / 4f;
 	}
 
 	public static float ApproximateVectorLength(Vector3 p_v)
@@ -142,12 +142,12 @@ public static class ShapeCollision
 
 	public static Vector3 NormalizeGuarded(Vector3 p_v)
 	{
-		float num = ApproximateVectorLength(p_v);
-		if (!(num > 1E-07f))
+		float length = ApproximateVectorLength(p_v);
+		if (!(length > 1E-07f))
 		{
 			return p_v;
 		}
-		return p_v / num;
+		return p_v / length;
 	}
 
 	public static bool IsNegative(float p_value)
@@ -171,8 +171,8 @@ public static class ShapeCollision
 		{
 			return PhysicsSegment(ref p_ray, out p_hit, p_exclude, p_scenery: false);
 		}
-		CollisionShape collisionShape = null;
-		long num = Max;
+		CollisionShape nearestShape = null;
+		long nearestLength = Max;
 		CollisionRay p_ray2 = default(CollisionRay);
 		if (p_ray.GetLength() <= 0)
 		{
@@ -180,31 +180,31 @@ public static class ShapeCollision
 		}
 		for (int i = 0; i < s_colliders.Count; i++)
 		{
-			CollisionShape collisionShape2 = s_colliders[i];
-			if ((collisionShape2.Kind & 0x100) != 0 && (collisionShape2.Owner == p_exclude || p_exclude < 0))
+			CollisionShape shape = s_colliders[i];
+			if ((shape.Kind & 0x100) != 0 && (shape.Owner == p_exclude || p_exclude < 0))
 			{
 				continue;
 			}
-			long num2 = RayShapeDistance(collisionShape2, ref p_ray);
-			if (num2 >= num)
+			long distance = RayShapeDistance(shape, ref p_ray);
+			if (distance >= nearestLength)
 			{
 				continue;
 			}
 			CollisionRay p_ray3 = p_ray;
-			if (TestShapeRay(collisionShape2, ref p_ray3, num2))
+			if (TestShapeRay(shape, ref p_ray3, distance))
 			{
 				long length = p_ray3.GetLength();
-				if (length < num)
+				if (length < nearestLength)
 				{
-					num = length;
+					nearestLength = length;
 					p_ray2 = p_ray3;
-					collisionShape = collisionShape2;
+					nearestShape = shape;
 					SegmentNormal = HitNormal;
 				}
 			}
 		}
-		p_hit = collisionShape;
-		if (collisionShape == null)
+		p_hit = nearestShape;
+		if (nearestShape == null)
 		{
 			return false;
 		}
@@ -218,8 +218,8 @@ public static class ShapeCollision
 		{
 			return PhysicsSegment(ref p_ray, out p_hit, -1, p_scenery: true);
 		}
-		CollisionShape collisionShape = null;
-		long num = Max;
+		CollisionShape nearestShape = null;
+		long nearestLength = Max;
 		CollisionRay p_ray2 = default(CollisionRay);
 		if (p_ray.GetLength() <= 0)
 		{
@@ -227,25 +227,25 @@ public static class ShapeCollision
 		}
 		for (int i = 0; i < s_colliders.Count; i++)
 		{
-			CollisionShape collisionShape2 = s_colliders[i];
-			if ((collisionShape2.Kind & 0x100) == 0 && collisionShape2.CollisionType != 6)
+			CollisionShape shape = s_colliders[i];
+			if ((shape.Kind & 0x100) == 0 && shape.CollisionType != 6)
 			{
-				long num2 = RayShapeDistance(collisionShape2, ref p_ray);
-				if (num2 < num)
+				long distance = RayShapeDistance(shape, ref p_ray);
+				if (distance < nearestLength)
 				{
 					CollisionRay p_ray3 = p_ray;
-					if (TestShapeRay(collisionShape2, ref p_ray3, num2) && p_ray3.GetLength() < num)
+					if (TestShapeRay(shape, ref p_ray3, distance) && p_ray3.GetLength() < nearestLength)
 					{
-						num = p_ray3.GetLength();
+						nearestLength = p_ray3.GetLength();
 						p_ray2 = p_ray3;
-						collisionShape = collisionShape2;
+						nearestShape = shape;
 						SegmentNormal = HitNormal;
 					}
 				}
 			}
 		}
-		p_hit = collisionShape;
-		if (collisionShape == null)
+		p_hit = nearestShape;
+		if (nearestShape == null)
 		{
 			return false;
 		}
@@ -266,13 +266,13 @@ public static class ShapeCollision
 	private static CollisionShape FindNearestShape(FixVec p_at)
 	{
 		CollisionShape result = null;
-		long num = Max;
+		long nearestDistance = Max;
 		foreach (CollisionShape collider in s_colliders)
 		{
-			long num2 = ApproximateShapeDistance(collider, p_at);
-			if (num2 < num)
+			long distance = ApproximateShapeDistance(collider, p_at);
+			if (distance < nearestDistance)
 			{
-				num = num2;
+				nearestDistance = distance;
 				result = collider;
 			}
 		}
@@ -281,11 +281,11 @@ public static class ShapeCollision
 
 	private static long ApproximateShapeDistance(CollisionShape p_shape, FixVec p_at)
 	{
-		FixVec fixVec = p_shape.FxCenter - p_at;
+		FixVec offset = p_shape.FxCenter - p_at;
 		long fxRadius = p_shape.FxRadius;
-		if (fxRadius >= fixVec.X && -fxRadius <= fixVec.X && fxRadius >= fixVec.Y && -fxRadius <= fixVec.Y && fxRadius >= fixVec.Z && -fxRadius <= fixVec.Z && Fixed.Mul16L(fxRadius, fxRadius) - FixVec.Dot(fixVec, fixVec) > 0)
+		if (fxRadius >= offset.X && -fxRadius <= offset.X && fxRadius >= offset.Y && -fxRadius <= offset.Y && fxRadius >= offset.Z && -fxRadius <= offset.Z && Fixed.Mul16L(fxRadius, fxRadius) - FixVec.Dot(offset, offset) > 0)
 		{
-			return fixVec.ApproxLength;
+			return offset.ApproxLength;
 		}
 		return Max;
 	}
@@ -298,30 +298,30 @@ public static class ShapeCollision
 			return Max;
 		}
 		FixVec fxCenter = p_shape.FxCenter;
-		FixVec fixVec = new FixVec(fxCenter.X - p_ray.X0, fxCenter.Y - p_ray.Y0, fxCenter.Z - p_ray.Z0);
-		long num = FixVec.Dot(fixVec, fixVec) - Fixed.Mul16L(fxRadius, fxRadius);
-		if (num < 0)
+		FixVec toCenter = new FixVec(fxCenter.X - p_ray.X0, fxCenter.Y - p_ray.Y0, fxCenter.Z - p_ray.Z0);
+		long tangentSq = FixVec.Dot(toCenter, toCenter) - Fixed.Mul16L(fxRadius, fxRadius);
+		if (tangentSq < 0)
 		{
 			return 655360L;
 		}
-		long num2 = FixVec.Dot(fixVec, new FixVec(p_ray.Dx, p_ray.Dy, p_ray.Dz));
-		if (num2 < 0)
+		long along = FixVec.Dot(toCenter, new FixVec(p_ray.Dx, p_ray.Dy, p_ray.Dz));
+		if (along < 0)
 		{
 			return Max;
 		}
-		num2 = Fixed.Div16L(num2, p_ray.Length);
-		if (Fixed.Mul16L(num2, num2) - num < 0)
+		along = Fixed.Div16L(along, p_ray.Length);
+		if (Fixed.Mul16L(along, along) - tangentSq < 0)
 		{
 			return Max;
 		}
-		num2 -= p_shape.FxRadius;
-		if (num2 < 0)
+		along -= p_shape.FxRadius;
+		if (along < 0)
 		{
 			return 0L;
 		}
-		if (num2 < p_ray.GetLength())
+		if (along < p_ray.GetLength())
 		{
-			return num2;
+			return along;
 		}
 		return Max;
 	}
@@ -414,14 +414,14 @@ public static class ShapeCollision
 		{
 			return false;
 		}
-		int num = 0;
+		int hitAxis = 0;
 		if (CollisionRay.ClipSlab(p_ray.Y0, p_ray.DirY, p_lo.Y, p_hi.Y, out var p_near2, out var p_far2))
 		{
 			return false;
 		}
 		if (p_near < p_near2)
 		{
-			num = 1;
+			hitAxis = 1;
 			p_near = p_near2;
 		}
 		if (p_far > p_far2)
@@ -435,7 +435,7 @@ public static class ShapeCollision
 		if (p_near < p_near2)
 		{
 			p_near = p_near2;
-			num = 2;
+			hitAxis = 2;
 		}
 		if (p_far > p_far2)
 		{
@@ -459,7 +459,7 @@ public static class ShapeCollision
 			return false;
 		}
 		p_ray.SetLength(p_near);
-		switch (num)
+		switch (hitAxis)
 		{
 		case 0:
 			HitNormal = new FixVec((p_ray.Dx <= 0) ? 65536 : (-65536), 0L, 0L);
@@ -496,14 +496,14 @@ public static class ShapeCollision
 		ushort[][] faces = p_shape.Faces;
 		for (int i = 0; i < faces.Length; i++)
 		{
-			ushort[] array = faces[i];
-			FixVec fixVec = fxWorldNormals[i];
-			if (fixVec.Y < 0 && IsPointInFace(array, fxWorldVertices, p_at.X, p_at.Z, 0, 2))
+			ushort[] face = faces[i];
+			FixVec normal = fxWorldNormals[i];
+			if (normal.Y < 0 && IsPointInFace(face, fxWorldVertices, p_at.X, p_at.Z, 0, 2))
 			{
-				FixVec fixVec2 = fxWorldVertices[array[0]];
-				long num = fixVec2.Y - Fixed.Div16L(Fixed.Mul16L(p_at.Z - fixVec2.Z, fixVec.Z) + Fixed.Mul16L(p_at.X - fixVec2.X, fixVec.X), fixVec.Y);
-				HitNormal = fixVec;
-				return num < p_at.Y;
+				FixVec firstVertex = fxWorldVertices[face[0]];
+				long height = firstVertex.Y - Fixed.Div16L(Fixed.Mul16L(p_at.Z - firstVertex.Z, normal.Z) + Fixed.Mul16L(p_at.X - firstVertex.X, normal.X), normal.Y);
+				HitNormal = normal;
+				return height < p_at.Y;
 			}
 		}
 		return false;
@@ -526,8 +526,8 @@ public static class ShapeCollision
 
 	private static bool IsBelowFacePlane(ushort[] p_face, FixVec p_normal, FixVec[] p_vertices, FixVec p_at, out long p_height)
 	{
-		FixVec fixVec = p_vertices[p_face[0]];
-		p_height = fixVec.Y - Fixed.Div16L(Fixed.Mul16L(p_at.X - fixVec.X, p_normal.X) + Fixed.Mul16L(p_at.Z - fixVec.Z, p_normal.Z), p_normal.Y);
+		FixVec firstVertex = p_vertices[p_face[0]];
+		p_height = firstVertex.Y - Fixed.Div16L(Fixed.Mul16L(p_at.X - firstVertex.X, p_normal.X) + Fixed.Mul16L(p_at.Z - firstVertex.Z, p_normal.Z), p_normal.Y);
 		HitNormal = p_normal;
 		return p_at.Y < p_height;
 	}
@@ -543,20 +543,20 @@ public static class ShapeCollision
 		{
 			return false;
 		}
-		long num = -FixVec.Dot(p_vertices[p_face[0]], p_normal);
-		long num2 = FixVec.Dot(p_ray.Start, p_normal) + num;
-		if (num2 <= 0)
+		long planeOffset = -FixVec.Dot(p_vertices[p_face[0]], p_normal);
+		long startDistance = FixVec.Dot(p_ray.Start, p_normal) + planeOffset;
+		if (startDistance <= 0)
 		{
 			return false;
 		}
-		long num3 = -Fixed.Div16L(num2, p_value);
-		if (num3 <= 0 || p_ray.Length < num3)
+		long hitLength = -Fixed.Div16L(startDistance, p_value);
+		if (hitLength <= 0 || p_ray.Length < hitLength)
 		{
 			return false;
 		}
-		long p_x = Fixed.Mul16L(p_ray.DirX, num3) + p_ray.X0;
-		long p_y = Fixed.Mul16L(p_ray.DirY, num3) + p_ray.Y0;
-		long p_z = Fixed.Mul16L(p_ray.DirZ, num3) + p_ray.Z0;
+		long p_x = Fixed.Mul16L(p_ray.DirX, hitLength) + p_ray.X0;
+		long p_y = Fixed.Mul16L(p_ray.DirY, hitLength) + p_ray.Y0;
+		long p_z = Fixed.Mul16L(p_ray.DirZ, hitLength) + p_ray.Z0;
 		if (!IsPointInFace(p_face, p_normal, p_vertices, p_x, p_y, p_z))
 		{
 			return false;
@@ -572,14 +572,14 @@ public static class ShapeCollision
 		{
 			return false;
 		}
-		long num = Math.Abs(p_normal.X);
-		long num2 = Math.Abs(p_normal.Y);
-		long num3 = Math.Abs(p_normal.Z);
-		if (num2 > num && num2 > num3)
+		long absX = Math.Abs(p_normal.X);
+		long absY = Math.Abs(p_normal.Y);
+		long absZ = Math.Abs(p_normal.Z);
+		if (absY > absX && absY > absZ)
 		{
 			return IsPointInFace(p_face, p_vertices, p_x, p_z, 0, 2);
 		}
-		if (num3 < num)
+		if (absZ < absX)
 		{
 			return IsPointInFace(p_face, p_vertices, p_y, p_z, 1, 2);
 		}
@@ -588,107 +588,107 @@ public static class ShapeCollision
 
 	public static bool IsPointInFace(ushort[] p_face, FixVec[] p_vertices, long p_a, long p_b, int p_axisA, int p_axisB)
 	{
-		int num = p_face.Length;
-		if (num < 3)
+		int vertexCount = p_face.Length;
+		if (vertexCount < 3)
 		{
 			return false;
 		}
-		int num2 = 0;
-		int num9 = num;
-		while (num9-- > 0)
+		int sides = 0;
+		int i = vertexCount;
+		while (i-- > 0)
 		{
-			FixVec fixVec = p_vertices[p_face[num9]];
-			num2 |= ((fixVec[p_axisA] <= p_a) ? 1 : 2);
-			num2 |= ((fixVec[p_axisB] <= p_b) ? 4 : 8);
-			if (num2 == 15)
+			FixVec vertex = p_vertices[p_face[i]];
+			sides |= ((vertex[p_axisA] <= p_a) ? 1 : 2);
+			sides |= ((vertex[p_axisB] <= p_b) ? 4 : 8);
+			if (sides == 15)
 			{
 				break;
 			}
 		}
-		if (num2 != 15)
+		if (sides != 15)
 		{
 			return false;
 		}
-		bool flag = false;
-		bool flag2 = false;
-		FixVec fixVec2 = p_vertices[p_face[0]];
-		int num3 = num;
-		while (num3-- > 0)
+		bool crossedLow = false;
+		bool crossedHigh = false;
+		FixVec previous = p_vertices[p_face[0]];
+		int j = vertexCount;
+		while (j-- > 0)
 		{
-			FixVec fixVec3 = p_vertices[p_face[num3]];
-			long num4 = fixVec3[p_axisA];
-			long num5 = fixVec3[p_axisB];
-			long num6 = fixVec2[p_axisA];
-			long num7 = fixVec2[p_axisB];
-			fixVec2 = fixVec3;
-			if ((num5 >= p_b || num7 >= p_b) && (num5 <= p_b || num7 <= p_b))
+			FixVec vertex = p_vertices[p_face[j]];
+			long vertexA = vertex[p_axisA];
+			long vertexB = vertex[p_axisB];
+			long prevA = previous[p_axisA];
+			long prevB = previous[p_axisB];
+			previous = vertex;
+			if ((vertexB >= p_b || prevB >= p_b) && (vertexB <= p_b || prevB <= p_b))
 			{
-				if (num5 == p_b && num7 == p_b)
+				if (vertexB == p_b && prevB == p_b)
 				{
-					if (num4 < p_a && num6 < p_a)
+					if (vertexA < p_a && prevA < p_a)
 					{
 						return false;
 					}
-					if (num4 > p_a && num6 > p_a)
+					if (vertexA > p_a && prevA > p_a)
 					{
 						return false;
 					}
 					return true;
 				}
-				if (num5 == p_b)
+				if (vertexB == p_b)
 				{
 					continue;
 				}
-				if (num4 < p_a && num6 < p_a)
+				if (vertexA < p_a && prevA < p_a)
 				{
-					if (flag)
+					if (crossedLow)
 					{
 						return false;
 					}
-					if (flag2)
+					if (crossedHigh)
 					{
 						return true;
 					}
-					flag = true;
+					crossedLow = true;
 					continue;
 				}
-				if (num4 > p_a && num6 > p_a)
+				if (vertexA > p_a && prevA > p_a)
 				{
-					if (flag2)
+					if (crossedHigh)
 					{
 						return false;
 					}
-					if (flag)
+					if (crossedLow)
 					{
 						return true;
 					}
-					flag2 = true;
+					crossedHigh = true;
 					continue;
 				}
-				long num8 = num4 - p_a + Fixed.Div16L(Fixed.Mul16L(num6 - num4, p_b - num5), num7 - num5);
-				if (num8 < 0)
+				long crossingOffset = vertexA - p_a + Fixed.Div16L(Fixed.Mul16L(prevA - vertexA, p_b - vertexB), prevB - vertexB);
+				if (crossingOffset < 0)
 				{
-					if (flag)
+					if (crossedLow)
 					{
 						return false;
 					}
-					if (flag2)
+					if (crossedHigh)
 					{
 						return true;
 					}
-					flag = true;
+					crossedLow = true;
 				}
-				else if (num8 > 0)
+				else if (crossingOffset > 0)
 				{
-					if (flag2)
+					if (crossedHigh)
 					{
 						return false;
 					}
-					if (flag)
+					if (crossedLow)
 					{
 						return true;
 					}
-					flag2 = true;
+					crossedHigh = true;
 				}
 				else
 				{
@@ -706,190 +706,189 @@ public static class ShapeCollision
 		{
 			return;
 		}
-		FixVec fixVec = fxWorldVertices[0];
-		QuadNode quadNode = new QuadNode
+		FixVec firstVertex = fxWorldVertices[0];
+		QuadNode root = new QuadNode
 		{
-			MinX = fixVec.X,
-			MaxX = fixVec.X,
-			MinY = fixVec.Y,
-			MaxY = fixVec.Y,
-			MinZ = fixVec.Z,
-			MaxZ = fixVec.Z
+			MinX = firstVertex.X,
+			MaxX = firstVertex.X,
+			MinY = firstVertex.Y,
+			MaxY = firstVertex.Y,
+			MinZ = firstVertex.Z,
+			MaxZ = firstVertex.Z
 		};
 		for (int i = 1; i < fxWorldVertices.Length; i++)
 		{
-			FixVec fixVec2 = fxWorldVertices[i];
-			if (quadNode.MaxX < fixVec2.X)
+			FixVec vertex = fxWorldVertices[i];
+			if (root.MaxX < vertex.X)
 			{
-				quadNode.MaxX = fixVec2.X;
+				root.MaxX = vertex.X;
 			}
-			if (fixVec2.X < quadNode.MinX)
+			if (vertex.X < root.MinX)
 			{
-				quadNode.MinX = fixVec2.X;
+				root.MinX = vertex.X;
 			}
-			if (quadNode.MaxZ < fixVec2.Z)
+			if (root.MaxZ < vertex.Z)
 			{
-				quadNode.MaxZ = fixVec2.Z;
+				root.MaxZ = vertex.Z;
 			}
-			if (fixVec2.Z < quadNode.MinZ)
+			if (vertex.Z < root.MinZ)
 			{
-				quadNode.MinZ = fixVec2.Z;
+				root.MinZ = vertex.Z;
 			}
-			if (quadNode.MaxY < fixVec2.Y)
+			if (root.MaxY < vertex.Y)
 			{
-				quadNode.MaxY = fixVec2.Y;
+				root.MaxY = vertex.Y;
 			}
-			if (quadNode.MinY > fixVec2.Y)
+			if (root.MinY > vertex.Y)
 			{
-				quadNode.MinY = fixVec2.Y;
+				root.MinY = vertex.Y;
 			}
 		}
-		p_shape.Quadtree = quadNode;
+		p_shape.Quadtree = root;
 		for (int j = 0; j < 4; j++)
 		{
-			quadNode.Children[j] = BuildChild(quadNode, j, p_shape, 0);
+			root.Children[j] = BuildChild(root, j, p_shape, 0);
 		}
 	}
 
 	private static QuadNode BuildChild(QuadNode p_node, int p_quadrant, CollisionShape p_shape, int p_depth)
 	{
-		long num;
-		long num2;
+		long minX;
+		long maxX;
 		if ((p_quadrant & 1) != 0)
 		{
-			num = (p_node.MaxX + p_node.MinX) / 2 + 65536;
-			num2 = p_node.MaxX;
+			minX = (p_node.MaxX + p_node.MinX) / 2 + 65536;
+			maxX = p_node.MaxX;
 		}
 		else
 		{
-			num = p_node.MinX;
-			num2 = (p_node.MaxX + p_node.MinX) / 2;
+			minX = p_node.MinX;
+			maxX = (p_node.MaxX + p_node.MinX) / 2;
 		}
-		long num3;
-		long num4;
+		long minZ;
+		long maxZ;
 		if ((p_quadrant & 2) != 0)
 		{
-			num3 = (p_node.MaxZ + p_node.MinZ) / 2 + 65536;
-			num4 = p_node.MaxZ;
+			minZ = (p_node.MaxZ + p_node.MinZ) / 2 + 65536;
+			maxZ = p_node.MaxZ;
 		}
 		else
 		{
-			num3 = p_node.MinZ;
-			num4 = (p_node.MaxZ + p_node.MinZ) / 2;
+			minZ = p_node.MinZ;
+			maxZ = (p_node.MaxZ + p_node.MinZ) / 2;
 		}
-		if (num >= num2 || num3 >= num4)
+		if (minX >= maxX || minZ >= maxZ)
 		{
 			return null;
 		}
 		FixVec[] fxWorldVertices = p_shape.FxWorldVertices;
 		ushort[][] faces = p_shape.Faces;
-		List<int> list = new List<int>(25);
-		long num5 = Max;
-		long num6 = -Max;
+		List<int> nodeFaces = new List<int>(25);
+		long minY = Max;
+		long maxY = -Max;
 		for (int i = 0; i < faces.Length; i++)
 		{
-			if (!FaceOverlapsBox(faces[i], fxWorldVertices, num, num2, num3, num4, out var p_minY, out var p_maxY))
+			if (!FaceOverlapsBox(faces[i], fxWorldVertices, minX, maxX, minZ, maxZ, out var p_minY, out var p_maxY))
 			{
 				continue;
 			}
-			if (list.Count + 1 > 25 && p_depth < 24)
+			if (nodeFaces.Count + 1 > 25 && p_depth < 24)
 			{
-				QuadNode quadNode = new QuadNode
+				QuadNode node = new QuadNode
 				{
-					MinX = num,
-					MaxX = num2,
-					MinZ = num3,
-					MaxZ = num4
+					MinX = minX,
+					MaxX = maxX,
+					MinZ = minZ,
+					MaxZ = maxZ
 				};
-				num5 = Max;
-				num6 = -Max;
+				minY = Max;
+				maxY = -Max;
 				for (int j = 0; j < 4; j++)
 				{
-					QuadNode quadNode2 = (quadNode.Children[j] = BuildChild(quadNode, j, p_shape, p_depth + 1));
-					if (quadNode2 != null)
+					QuadNode child = (node.Children[j] = BuildChild(node, j, p_shape, p_depth + 1));
+					if (child != null)
 					{
-						if (quadNode2.MaxY > num6)
+						if (child.MaxY > maxY)
 						{
-							num6 = quadNode2.MaxY;
+							maxY = child.MaxY;
 						}
-						if (quadNode2.MinY < num5)
+						if (child.MinY < minY)
 						{
-							num5 = quadNode2.MinY;
+							minY = child.MinY;
 						}
 					}
 				}
-				quadNode.MaxY = num6;
-				quadNode.MinY = num5;
-				return quadNode;
+				node.MaxY = maxY;
+				node.MinY = minY;
+				return node;
 			}
-			if (p_maxY > num6)
+			if (p_maxY > maxY)
 			{
-				num6 = p_maxY;
+				maxY = p_maxY;
 			}
-			if (num5 > p_minY)
+			if (minY > p_minY)
 			{
-				num5 = p_minY;
+				minY = p_minY;
 			}
-			list.Add(i);
+			nodeFaces.Add(i);
 		}
-		if (list.Count == 0)
+		if (nodeFaces.Count == 0)
 		{
-			num5 = (num6 = 0L);
+			minY = (maxY = 0L);
 		}
 		return new QuadNode
 		{
-			MinX = num,
-			MaxX = num2,
-			MinY = num5,
-			MaxY = num6,
-			MinZ = num3,
-			MaxZ = num4,
-			Faces = list.ToArray()
+			MinX = minX,
+			MaxX = maxX,
+			MinY = minY,
+			MaxY = maxY,
+			MinZ = minZ,
+			MaxZ = maxZ,
+			Faces = nodeFaces.ToArray()
 		};
 	}
 
 	private static bool FaceOverlapsBox(ushort[] p_face, FixVec[] p_vertices, long p_minX, long p_maxX, long p_minZ, long p_maxZ, out long p_minY, out long p_maxY)
 	{
-		long num = Max;
-		long num2 = Max;
-		long num3 = Max;
-		long num4 = -Max;
-		long num5 = -Max;
-		long num6 = -Max;
-		ushort[] array = p_face;
-		foreach (ushort num7 in array)
+		long minX = Max;
+		long minY = Max;
+		long minZ = Max;
+		long maxX = -Max;
+		long maxY = -Max;
+		long maxZ = -Max;
+		foreach (ushort vertexIndex in p_face)
 		{
-			FixVec fixVec = p_vertices[num7];
-			if (fixVec.X < num)
+			FixVec vertex = p_vertices[vertexIndex];
+			if (vertex.X < minX)
 			{
-				num = fixVec.X;
+				minX = vertex.X;
 			}
-			if (fixVec.Y < num2)
+			if (vertex.Y < minY)
 			{
-				num2 = fixVec.Y;
+				minY = vertex.Y;
 			}
-			if (fixVec.Z < num3)
+			if (vertex.Z < minZ)
 			{
-				num3 = fixVec.Z;
+				minZ = vertex.Z;
 			}
-			if (fixVec.X > num4)
+			if (vertex.X > maxX)
 			{
-				num4 = fixVec.X;
+				maxX = vertex.X;
 			}
-			if (fixVec.Y > num5)
+			if (vertex.Y > maxY)
 			{
-				num5 = fixVec.Y;
+				maxY = vertex.Y;
 			}
-			if (fixVec.Z > num6)
+			if (vertex.Z > maxZ)
 			{
-				num6 = fixVec.Z;
+				maxZ = vertex.Z;
 			}
 		}
-		p_minY = num2;
-		p_maxY = num5;
-		if (num <= p_maxX && num4 >= p_minX && num3 <= p_maxZ)
+		p_minY = minY;
+		p_maxY = maxY;
+		if (minX <= p_maxX && maxX >= p_minX && minZ <= p_maxZ)
 		{
-			return num6 >= p_minZ;
+			return maxZ >= p_minZ;
 		}
 		return false;
 	}
@@ -952,10 +951,9 @@ public static class ShapeCollision
 		FixVec[] fxWorldVertices = p_shape.FxWorldVertices;
 		FixVec[] fxWorldNormals = p_shape.FxWorldNormals;
 		ushort[][] faces = p_shape.Faces;
-		int[] faces2 = p_node.Faces;
-		foreach (int num in faces2)
+		foreach (int faceIndex in p_node.Faces)
 		{
-			if (IntersectRayFace(faces[num], fxWorldNormals[num], fxWorldVertices, ref p_ray))
+			if (IntersectRayFace(faces[faceIndex], fxWorldNormals[faceIndex], fxWorldVertices, ref p_ray))
 			{
 				return true;
 			}
@@ -965,7 +963,7 @@ public static class ShapeCollision
 
 	private static bool TestQuadtreeChildrenRay(QuadNode p_node, CollisionShape p_shape, ref CollisionRay p_ray)
 	{
-		long num = Max;
+		long nearestLength = Max;
 		CollisionRay p_ray2 = p_ray;
 		CollisionRay p_ray3 = default(CollisionRay);
 		for (int i = 0; i < 4; i++)
@@ -973,15 +971,15 @@ public static class ShapeCollision
 			if (TestQuadtreeRay(p_node.Children[i], p_shape, ref p_ray2))
 			{
 				long length = p_ray2.GetLength();
-				if (length < num)
+				if (length < nearestLength)
 				{
-					num = length;
+					nearestLength = length;
 					p_ray3 = p_ray2;
 				}
 				p_ray2 = p_ray;
 			}
 		}
-		if (num < 140737488289792L)
+		if (nearestLength < 140737488289792L)
 		{
 			p_ray = p_ray3;
 			return true;
@@ -1020,10 +1018,10 @@ public static class ShapeCollision
 		{
 			for (int i = 0; i < 4; i++)
 			{
-				int num = ClassifyQuadtreePoint(p_node.Children[i], p_shape, p_at);
-				if (num != 0)
+				int classification = ClassifyQuadtreePoint(p_node.Children[i], p_shape, p_at);
+				if (classification != 0)
 				{
-					return num;
+					return classification;
 				}
 			}
 			return 2;
@@ -1031,12 +1029,11 @@ public static class ShapeCollision
 		FixVec[] fxWorldVertices = p_shape.FxWorldVertices;
 		FixVec[] fxWorldNormals = p_shape.FxWorldNormals;
 		ushort[][] faces = p_shape.Faces;
-		int[] faces2 = p_node.Faces;
-		foreach (int num2 in faces2)
+		foreach (int faceIndex in p_node.Faces)
 		{
-			if (fxWorldNormals[num2].Y > 0 && IsPointInFace(faces[num2], fxWorldVertices, p_at.X, p_at.Z, 0, 2))
+			if (fxWorldNormals[faceIndex].Y > 0 && IsPointInFace(faces[faceIndex], fxWorldVertices, p_at.X, p_at.Z, 0, 2))
 			{
-				if (!IsBelowFacePlane(faces[num2], fxWorldNormals[num2], fxWorldVertices, p_at, out var _))
+				if (!IsBelowFacePlane(faces[faceIndex], fxWorldNormals[faceIndex], fxWorldVertices, p_at, out var _))
 				{
 					return 2;
 				}
@@ -1050,37 +1047,37 @@ public static class ShapeCollision
 	{
 		p_hit = null;
 		Transform root = SimShapeObject.Root;
-		Vector3 vector = p_ray.Start.ToFloat();
-		Vector3 vector2 = p_ray.End.ToFloat();
-		Vector3 origin = ToWorld(vector, root);
-		Vector3 vector3 = ToWorld(vector2, root) - origin;
-		float magnitude = vector3.magnitude;
+		Vector3 start = p_ray.Start.ToFloat();
+		Vector3 end = p_ray.End.ToFloat();
+		Vector3 origin = ToWorld(start, root);
+		Vector3 segment = ToWorld(end, root) - origin;
+		float magnitude = segment.magnitude;
 		if (magnitude <= 0f)
 		{
 			return TestPointCollision(p_ray.Start, out p_hit);
 		}
 		Physics.SyncTransforms();
-		int num = Physics.RaycastNonAlloc(origin, vector3 / magnitude, s_hits, magnitude, -1, QueryTriggerInteraction.Ignore);
-		float num2 = float.MaxValue;
-		RaycastHit raycastHit = default(RaycastHit);
-		for (int i = 0; i < num; i++)
+		int hitCount = Physics.RaycastNonAlloc(origin, segment / magnitude, s_hits, magnitude, -1, QueryTriggerInteraction.Ignore);
+		float nearestDistance = float.MaxValue;
+		RaycastHit nearestHit = default(RaycastHit);
+		for (int i = 0; i < hitCount; i++)
 		{
-			CollisionShape collisionShape = ShapeOfCollider(s_hits[i].collider);
-			if (collisionShape == null || !collisionShape.Collides || (p_scenery && ((collisionShape.Kind & 0x100) != 0 || collisionShape.CollisionType == 6)) || (!p_scenery && (collisionShape.Kind & 0x100) != 0 && (collisionShape.Owner == p_exclude || p_exclude < 0)) || !(s_hits[i].distance < num2))
+			CollisionShape shape = ShapeOfCollider(s_hits[i].collider);
+			if (shape == null || !shape.Collides || (p_scenery && ((shape.Kind & 0x100) != 0 || shape.CollisionType == 6)) || (!p_scenery && (shape.Kind & 0x100) != 0 && (shape.Owner == p_exclude || p_exclude < 0)) || !(s_hits[i].distance < nearestDistance))
 			{
 				continue;
 			}
-			num2 = s_hits[i].distance;
-			raycastHit = s_hits[i];
-			p_hit = collisionShape;
+			nearestDistance = s_hits[i].distance;
+			nearestHit = s_hits[i];
+			p_hit = shape;
 		}
 		if (p_hit == null)
 		{
 			return false;
 		}
-		FixVec p_v = FixVec.FromFloat((root != null) ? (root.InverseTransformPoint(raycastHit.point) * 100f) : (raycastHit.point * 100f));
+		FixVec p_v = FixVec.FromFloat((root != null) ? (root.InverseTransformPoint(nearestHit.point) * 100f) : (nearestHit.point * 100f));
 		p_ray.SetEnd(p_v.X, p_v.Y, p_v.Z);
-		Vector3 normal = (root != null) ? root.InverseTransformDirection(raycastHit.normal) : raycastHit.normal;
+		Vector3 normal = (root != null) ? root.InverseTransformDirection(nearestHit.normal) : nearestHit.normal;
 		HitNormal = (SegmentNormal = FixVec.FromFloat(normal));
 		return true;
 	}
@@ -1098,9 +1095,9 @@ public static class ShapeCollision
 	{
 		for (Transform transform = ((p_collider != null) ? p_collider.transform : null); transform != null; transform = transform.parent)
 		{
-			if (s_byMesh.TryGetValue(transform, out var value))
+			if (s_byMesh.TryGetValue(transform, out var shape))
 			{
-				return value;
+				return shape;
 			}
 			if (transform.GetComponent<UseMesh>() != null)
 			{
