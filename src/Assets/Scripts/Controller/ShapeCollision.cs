@@ -29,10 +29,10 @@ public static class ShapeCollision
 			}
 		}
 		s_colliders.Clear();
-		foreach (CollisionShape p_shape in p_shapes)
+		foreach (CollisionShape shape in p_shapes)
 		{
-			p_shape.Collides = true;
-			s_colliders.Add(p_shape);
+			shape.Collides = true;
+			s_colliders.Add(shape);
 		}
 		s_colliders.AddRange(others);
 	}
@@ -173,7 +173,7 @@ public static class ShapeCollision
 		}
 		CollisionShape nearestShape = null;
 		long nearestLength = Max;
-		CollisionRay p_ray2 = default(CollisionRay);
+		CollisionRay nearestRay = default(CollisionRay);
 		if (p_ray.GetLength() <= 0)
 		{
 			return TestPointCollision(p_ray.Start, out p_hit);
@@ -190,14 +190,14 @@ public static class ShapeCollision
 			{
 				continue;
 			}
-			CollisionRay p_ray3 = p_ray;
-			if (TestShapeRay(shape, ref p_ray3, distance))
+			CollisionRay trialRay = p_ray;
+			if (TestShapeRay(shape, ref trialRay, distance))
 			{
-				long length = p_ray3.GetLength();
+				long length = trialRay.GetLength();
 				if (length < nearestLength)
 				{
 					nearestLength = length;
-					p_ray2 = p_ray3;
+					nearestRay = trialRay;
 					nearestShape = shape;
 					SegmentNormal = HitNormal;
 				}
@@ -208,7 +208,7 @@ public static class ShapeCollision
 		{
 			return false;
 		}
-		p_ray = p_ray2;
+		p_ray = nearestRay;
 		return true;
 	}
 
@@ -220,7 +220,7 @@ public static class ShapeCollision
 		}
 		CollisionShape nearestShape = null;
 		long nearestLength = Max;
-		CollisionRay p_ray2 = default(CollisionRay);
+		CollisionRay nearestRay = default(CollisionRay);
 		if (p_ray.GetLength() <= 0)
 		{
 			return TestPointCollision(p_ray.Start, out p_hit);
@@ -233,11 +233,11 @@ public static class ShapeCollision
 				long distance = RayShapeDistance(shape, ref p_ray);
 				if (distance < nearestLength)
 				{
-					CollisionRay p_ray3 = p_ray;
-					if (TestShapeRay(shape, ref p_ray3, distance) && p_ray3.GetLength() < nearestLength)
+					CollisionRay trialRay = p_ray;
+					if (TestShapeRay(shape, ref trialRay, distance) && trialRay.GetLength() < nearestLength)
 					{
-						nearestLength = p_ray3.GetLength();
-						p_ray2 = p_ray3;
+						nearestLength = trialRay.GetLength();
+						nearestRay = trialRay;
 						nearestShape = shape;
 						SegmentNormal = HitNormal;
 					}
@@ -249,7 +249,7 @@ public static class ShapeCollision
 		{
 			return false;
 		}
-		p_ray = p_ray2;
+		p_ray = nearestRay;
 		return true;
 	}
 
@@ -364,8 +364,8 @@ public static class ShapeCollision
 		switch (p_shape.CollisionType)
 		{
 		case 0:
-			ClassifyPointInBox(p_shape, p_at, out var p_inside2, out var _, out var _);
-			return p_inside2;
+			ClassifyPointInBox(p_shape, p_at, out var inside, out var _, out var _);
+			return inside;
 		case 1:
 			return TestPointInBoxColumn(p_shape, p_at);
 		case 2:
@@ -383,82 +383,82 @@ public static class ShapeCollision
 	{
 		p_inside = (p_inColumn = false);
 		p_top = 0L;
-		if (p_shape.Box(out var p_lo, out var p_hi) && p_at.X >= p_lo.X && p_at.X <= p_hi.X && p_at.Z >= p_lo.Z && p_at.Z <= p_hi.Z)
+		if (p_shape.Box(out var lo, out var hi) && p_at.X >= lo.X && p_at.X <= hi.X && p_at.Z >= lo.Z && p_at.Z <= hi.Z)
 		{
 			p_inColumn = true;
-			p_top = p_hi.Y;
-			p_inside = p_at.Y >= p_lo.Y && p_at.Y <= p_hi.Y;
+			p_top = hi.Y;
+			p_inside = p_at.Y >= lo.Y && p_at.Y <= hi.Y;
 		}
 	}
 
 	private static bool TestPointInBoxColumn(CollisionShape p_shape, FixVec p_at)
 	{
-		if (!p_shape.Box(out var p_lo, out var p_hi))
+		if (!p_shape.Box(out var lo, out var hi))
 		{
 			return false;
 		}
-		if (p_at.X >= p_lo.X && p_at.X <= p_hi.X && p_at.Z >= p_lo.Z)
+		if (p_at.X >= lo.X && p_at.X <= hi.X && p_at.Z >= lo.Z)
 		{
-			return p_at.Z <= p_hi.Z;
+			return p_at.Z <= hi.Z;
 		}
 		return false;
 	}
 
 	private static bool TestRayBox(CollisionShape p_shape, ref CollisionRay p_ray)
 	{
-		if (!p_shape.Box(out var p_lo, out var p_hi))
+		if (!p_shape.Box(out var lo, out var hi))
 		{
 			return false;
 		}
-		if (CollisionRay.ClipSlab(p_ray.X0, p_ray.DirX, p_lo.X, p_hi.X, out var p_near, out var p_far))
+		if (CollisionRay.ClipSlab(p_ray.X0, p_ray.DirX, lo.X, hi.X, out var near, out var far))
 		{
 			return false;
 		}
 		int hitAxis = 0;
-		if (CollisionRay.ClipSlab(p_ray.Y0, p_ray.DirY, p_lo.Y, p_hi.Y, out var p_near2, out var p_far2))
+		if (CollisionRay.ClipSlab(p_ray.Y0, p_ray.DirY, lo.Y, hi.Y, out var clipNear, out var clipFar))
 		{
 			return false;
 		}
-		if (p_near < p_near2)
+		if (near < clipNear)
 		{
 			hitAxis = 1;
-			p_near = p_near2;
+			near = clipNear;
 		}
-		if (p_far > p_far2)
+		if (far > clipFar)
 		{
-			p_far = p_far2;
+			far = clipFar;
 		}
-		if (CollisionRay.ClipSlab(p_ray.Z0, p_ray.DirZ, p_lo.Z, p_hi.Z, out p_near2, out p_far2))
+		if (CollisionRay.ClipSlab(p_ray.Z0, p_ray.DirZ, lo.Z, hi.Z, out clipNear, out clipFar))
 		{
 			return false;
 		}
-		if (p_near < p_near2)
+		if (near < clipNear)
 		{
-			p_near = p_near2;
+			near = clipNear;
 			hitAxis = 2;
 		}
-		if (p_far > p_far2)
+		if (far > clipFar)
 		{
-			p_far = p_far2;
+			far = clipFar;
 		}
-		if (p_far < p_near)
-		{
-			return false;
-		}
-		if (p_near < 0)
-		{
-			p_near = 0L;
-		}
-		p_far2 = p_ray.GetLength();
-		if (p_far > p_far2)
-		{
-			p_far = p_far2;
-		}
-		if (p_far < p_near)
+		if (far < near)
 		{
 			return false;
 		}
-		p_ray.SetLength(p_near);
+		if (near < 0)
+		{
+			near = 0L;
+		}
+		clipFar = p_ray.GetLength();
+		if (far > clipFar)
+		{
+			far = clipFar;
+		}
+		if (far < near)
+		{
+			return false;
+		}
+		p_ray.SetLength(near);
 		switch (hitAxis)
 		{
 		case 0:
@@ -538,8 +538,8 @@ public static class ShapeCollision
 		{
 			return false;
 		}
-		long p_value = FixVec.Dot(p_ray.Direction, p_normal);
-		if (p_value >= 0)
+		long dirDotNormal = FixVec.Dot(p_ray.Direction, p_normal);
+		if (dirDotNormal >= 0)
 		{
 			return false;
 		}
@@ -549,19 +549,19 @@ public static class ShapeCollision
 		{
 			return false;
 		}
-		long hitLength = -Fixed.Div16L(startDistance, p_value);
+		long hitLength = -Fixed.Div16L(startDistance, dirDotNormal);
 		if (hitLength <= 0 || p_ray.Length < hitLength)
 		{
 			return false;
 		}
-		long p_x = Fixed.Mul16L(p_ray.DirX, hitLength) + p_ray.X0;
-		long p_y = Fixed.Mul16L(p_ray.DirY, hitLength) + p_ray.Y0;
-		long p_z = Fixed.Mul16L(p_ray.DirZ, hitLength) + p_ray.Z0;
-		if (!IsPointInFace(p_face, p_normal, p_vertices, p_x, p_y, p_z))
+		long hitX = Fixed.Mul16L(p_ray.DirX, hitLength) + p_ray.X0;
+		long hitY = Fixed.Mul16L(p_ray.DirY, hitLength) + p_ray.Y0;
+		long hitZ = Fixed.Mul16L(p_ray.DirZ, hitLength) + p_ray.Z0;
+		if (!IsPointInFace(p_face, p_normal, p_vertices, hitX, hitY, hitZ))
 		{
 			return false;
 		}
-		p_ray.SetEnd(p_x, p_y, p_z);
+		p_ray.SetEnd(hitX, hitY, hitZ);
 		HitNormal = p_normal;
 		return true;
 	}
@@ -788,7 +788,7 @@ public static class ShapeCollision
 		long maxY = -Max;
 		for (int i = 0; i < faces.Length; i++)
 		{
-			if (!FaceOverlapsBox(faces[i], fxWorldVertices, minX, maxX, minZ, maxZ, out var p_minY, out var p_maxY))
+			if (!FaceOverlapsBox(faces[i], fxWorldVertices, minX, maxX, minZ, maxZ, out var faceMinY, out var faceMaxY))
 			{
 				continue;
 			}
@@ -822,13 +822,13 @@ public static class ShapeCollision
 				node.MinY = minY;
 				return node;
 			}
-			if (p_maxY > maxY)
+			if (faceMaxY > maxY)
 			{
-				maxY = p_maxY;
+				maxY = faceMaxY;
 			}
-			if (minY > p_minY)
+			if (minY > faceMinY)
 			{
-				minY = p_minY;
+				minY = faceMinY;
 			}
 			nodeFaces.Add(i);
 		}
@@ -899,48 +899,48 @@ public static class ShapeCollision
 		{
 			return false;
 		}
-		if (CollisionRay.ClipSlab(p_ray.X0, p_ray.DirX, p_node.MinX, p_node.MaxX, out var p_near, out var p_far))
+		if (CollisionRay.ClipSlab(p_ray.X0, p_ray.DirX, p_node.MinX, p_node.MaxX, out var near, out var far))
 		{
 			return false;
 		}
-		if (CollisionRay.ClipSlab(p_ray.Y0, p_ray.DirY, p_node.MinY, p_node.MaxY, out var p_near2, out var p_far2))
+		if (CollisionRay.ClipSlab(p_ray.Y0, p_ray.DirY, p_node.MinY, p_node.MaxY, out var clipNear, out var clipFar))
 		{
 			return false;
 		}
-		if (p_near2 > p_near)
+		if (clipNear > near)
 		{
-			p_near = p_near2;
+			near = clipNear;
 		}
-		if (p_far2 < p_far)
+		if (clipFar < far)
 		{
-			p_far = p_far2;
+			far = clipFar;
 		}
-		if (CollisionRay.ClipSlab(p_ray.Z0, p_ray.DirZ, p_node.MinZ, p_node.MaxZ, out p_near2, out p_far2))
-		{
-			return false;
-		}
-		if (p_near2 > p_near)
-		{
-			p_near = p_near2;
-		}
-		if (p_far2 < p_far)
-		{
-			p_far = p_far2;
-		}
-		if (p_far < p_near)
+		if (CollisionRay.ClipSlab(p_ray.Z0, p_ray.DirZ, p_node.MinZ, p_node.MaxZ, out clipNear, out clipFar))
 		{
 			return false;
 		}
-		if (p_near < 0)
+		if (clipNear > near)
 		{
-			p_near = 0L;
+			near = clipNear;
 		}
-		p_far2 = p_ray.GetLength();
-		if (p_far2 < p_far)
+		if (clipFar < far)
 		{
-			p_far = p_far2;
+			far = clipFar;
 		}
-		if (p_far < p_near)
+		if (far < near)
+		{
+			return false;
+		}
+		if (near < 0)
+		{
+			near = 0L;
+		}
+		clipFar = p_ray.GetLength();
+		if (clipFar < far)
+		{
+			far = clipFar;
+		}
+		if (far < near)
 		{
 			return false;
 		}
@@ -964,24 +964,24 @@ public static class ShapeCollision
 	private static bool TestQuadtreeChildrenRay(QuadNode p_node, CollisionShape p_shape, ref CollisionRay p_ray)
 	{
 		long nearestLength = Max;
-		CollisionRay p_ray2 = p_ray;
-		CollisionRay p_ray3 = default(CollisionRay);
+		CollisionRay childRay = p_ray;
+		CollisionRay nearestRay = default(CollisionRay);
 		for (int i = 0; i < 4; i++)
 		{
-			if (TestQuadtreeRay(p_node.Children[i], p_shape, ref p_ray2))
+			if (TestQuadtreeRay(p_node.Children[i], p_shape, ref childRay))
 			{
-				long length = p_ray2.GetLength();
+				long length = childRay.GetLength();
 				if (length < nearestLength)
 				{
 					nearestLength = length;
-					p_ray3 = p_ray2;
+					nearestRay = childRay;
 				}
-				p_ray2 = p_ray;
+				childRay = p_ray;
 			}
 		}
 		if (nearestLength < 140737488289792L)
 		{
-			p_ray = p_ray3;
+			p_ray = nearestRay;
 			return true;
 		}
 		return false;
@@ -1075,8 +1075,8 @@ public static class ShapeCollision
 		{
 			return false;
 		}
-		FixVec p_v = FixVec.FromFloat((root != null) ? (root.InverseTransformPoint(nearestHit.point) * 100f) : (nearestHit.point * 100f));
-		p_ray.SetEnd(p_v.X, p_v.Y, p_v.Z);
+		FixVec hitPoint = FixVec.FromFloat((root != null) ? (root.InverseTransformPoint(nearestHit.point) * 100f) : (nearestHit.point * 100f));
+		p_ray.SetEnd(hitPoint.X, hitPoint.Y, hitPoint.Z);
 		Vector3 normal = (root != null) ? root.InverseTransformDirection(nearestHit.normal) : nearestHit.normal;
 		HitNormal = (SegmentNormal = FixVec.FromFloat(normal));
 		return true;
