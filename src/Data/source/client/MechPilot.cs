@@ -319,16 +319,16 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
     private void SweepTorso()
     {
-        int num = Steering["throttle"] != 0 ? 32 : 64;
+        int sweepDelay = Steering["throttle"] != 0 ? 32 : 64;
 
         if (Type != 1)
         {
             return;
         }
 
-        if (maneuverEnd > num + SimClock.Current)
+        if (maneuverEnd > sweepDelay + SimClock.Current)
         {
-            maneuverEnd = num + SimClock.Current;
+            maneuverEnd = sweepDelay + SimClock.Current;
         }
 
         if (maneuverEnd > SimClock.Current)
@@ -350,7 +350,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             maneuverParam = maneuverParam != 0 ? 0 : 1;
         }
 
-        maneuverEnd = num + SimClock.Current;
+        maneuverEnd = sweepDelay + SimClock.Current;
     }
 
     private bool RunAIWeapons(int p_heading)
@@ -361,18 +361,18 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         }
 
         bool firing = false;
-        int num = 0;
+        int aimError = 0;
 
         if (nextFireTime <= SimClock.Current)
         {
-            num = SimRandom.RandomIntBelow(gunnery);
-            nextFireTime = (num * 22) + SimClock.Current;
+            aimError = SimRandom.RandomIntBelow(gunnery);
+            nextFireTime = (aimError * 22) + SimClock.Current;
 
-            int num2 = p_heading - TorsoTwist;
-            int num3 = (TorsoPitch + Target.Pitch) % 23592960;
-            bool flag = !WeaponDef.Mercs || (num3 < 655360 && num3 > -655360);
+            int yawOffset = p_heading - TorsoTwist;
+            int pitchOffset = (TorsoPitch + Target.Pitch) % 23592960;
+            bool pitchInRange = !WeaponDef.Mercs || (pitchOffset < 655360 && pitchOffset > -655360);
 
-            if ((num2 < 655360 && num2 > -655360) && flag)
+            if ((yawOffset < 655360 && yawOffset > -655360) && pitchInRange)
             {
                 if (Combat.IsPilot(AiGoal & 0xFF) || SimRandom.RandomIntBelow(3) == 0)
                 {
@@ -380,23 +380,23 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
                     if (WeaponDef.Titanium)
                     {
-                        bool flag3 = false;
+                        bool guided = false;
 
-                        if (num == 0)
+                        if (aimError == 0)
                         {
-                            if (((aiGroupMode != 0) ? ChooseAIWeaponGroup(out flag3) : ChooseAIWeaponTitanium(out flag3)) && CanSeeTarget(true))
+                            if (((aiGroupMode != 0) ? ChooseAIWeaponGroup(out guided) : ChooseAIWeaponTitanium(out guided)) && CanSeeTarget(true))
                             {
                                 Steering[(aiGroupMode != 0) ? "weapon_fire_group" : "weapon_fire"] = 1;
                                 firing = true;
 
-                                if (flag3)
+                                if (guided)
                                 {
                                     TryAILock();
                                 }
                             }
                         }
                     }
-                    else if (num == 0 && DecideAIFire())
+                    else if (aimError == 0 && DecideAIFire())
                     {
                         if (!skillFlags[4] || CanSeeTarget(true))
                         {
@@ -410,129 +410,129 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
         if (!firing)
         {
-            num = 0;
+            aimError = 0;
         }
 
-        Steering["torso_pan"] = AimTorsoPan(p_heading, num) * 11520;
-        Steering["torso_tilt"] = -(AimTorsoTilt(num) * 3840);
+        Steering["torso_pan"] = AimTorsoPan(p_heading, aimError) * 11520;
+        Steering["torso_tilt"] = -(AimTorsoTilt(aimError) * 3840);
         return firing;
     }
 
     private bool RunAIWeaponsLeading(int p_heading)
     {
-        int num = p_heading;
+        int yaw = p_heading;
         int pitch = Target.Pitch;
-        ComputeLeadPoint(ref num, ref pitch);
-        int num2 = num - TorsoTwist;
-        int num3 = (TorsoPitch + pitch) % 23592960;
-        bool result = false;
-        bool flag = false;
-        int num4 = 0;
+        ComputeLeadPoint(ref yaw, ref pitch);
+        int yawOffset = yaw - TorsoTwist;
+        int pitchOffset = (TorsoPitch + pitch) % 23592960;
+        bool firing = false;
+        bool guided = false;
+        int aimError = 0;
 
         if (nextFireTime <= SimClock.Current)
         {
-            num4 = SimRandom.RandomIntBelow(gunnery);
-            nextFireTime = (num4 * 22) + SimClock.Current;
+            aimError = SimRandom.RandomIntBelow(gunnery);
+            nextFireTime = (aimError * 22) + SimClock.Current;
 
-            if ((num2 < 65536 && num2 > -65536) && (num3 < 655360 && num3 > -655360) && (Combat.IsPilot(AiGoal & 0xFF) || SimRandom.RandomIntBelow(3) == 0) && num4 == 0)
+            if ((yawOffset < 65536 && yawOffset > -65536) && (pitchOffset < 655360 && pitchOffset > -655360) && (Combat.IsPilot(AiGoal & 0xFF) || SimRandom.RandomIntBelow(3) == 0) && aimError == 0)
             {
-                if (((aiGroupMode != 0) ? ChooseAIWeaponGroup(out flag) : ChooseAIWeaponTitanium(out flag)) && CanSeeTarget(true))
+                if (((aiGroupMode != 0) ? ChooseAIWeaponGroup(out guided) : ChooseAIWeaponTitanium(out guided)) && CanSeeTarget(true))
                 {
                     Steering[(aiGroupMode != 0) ? "weapon_fire_group" : "weapon_fire"] = 1;
-                    result = true;
+                    firing = true;
                 }
             }
         }
 
-        if (flag && result)
+        if (guided && firing)
         {
             TryAILock();
         }
 
         if (((AiGoal >> 8) & 0xF) == 2)
         {
-            MechPilot mechPilot = MechAt(AiGoal & 0xFF);
+            MechPilot goalMech = MechAt(AiGoal & 0xFF);
 
-            if (!ReferenceEquals(mechPilot, null) && mechPilot.Steering["throttle"] != 0)
+            if (!ReferenceEquals(goalMech, null) && goalMech.Steering["throttle"] != 0)
             {
-                num4 = 0;
+                aimError = 0;
             }
         }
 
-        if (!result)
+        if (!firing)
         {
-            num4 = 0;
+            aimError = 0;
         }
 
-        Steering["torso_pan"] = AimTorsoPan(num, num4) * 11520;
-        Steering["torso_tilt"] = -(AddClamped(pitch / 3840, num4 * 2, true) * 3840);
-        return result;
+        Steering["torso_pan"] = AimTorsoPan(yaw, aimError) * 11520;
+        Steering["torso_tilt"] = -(AddClamped(pitch / 3840, aimError * 2, true) * 3840);
+        return firing;
     }
 
     private void ComputeLeadPoint(ref int p_yaw, ref int p_pitch)
     {
-        int num = IsPilot ? Target.Id : AiGoal;
+        int targetId = IsPilot ? Target.Id : AiGoal;
 
-        if (((num >> 8) & 0xF) != 2 || Config == null)
+        if (((targetId >> 8) & 0xF) != 2 || Config == null)
         {
             return;
         }
 
-        MechPilot mechPilot = MechAt(num & 0xFF);
+        MechPilot targetMech = MechAt(targetId & 0xFF);
 
-        if (mechPilot == null)
+        if (targetMech == null)
         {
             return;
         }
 
         WeaponDef weapon = ((SelectedWeapon >= 0 && SelectedWeapon < Config.Weapons.Length) ? WeaponDef.Of(Config.Weapons[SelectedWeapon].Type) : default(WeaponDef));
-        int num2 = weapon.Speed;
-        Vector3Int direction = mechPilot.ObjectPosition - ObjectPosition;
-        Vector3Int velocity = mechPilot.Velocity;
+        int shotSpeed = weapon.Speed;
+        Vector3Int direction = targetMech.ObjectPosition - ObjectPosition;
+        Vector3Int velocity = targetMech.Velocity;
 
         if (velocity.x == 0 && velocity.y == 0 && velocity.z == 0)
         {
             return;
         }
 
-        long num3 = (long)direction.x * (long)velocity.x >> 16;
-        num3 += (long)direction.z * (long)velocity.z >> 16;
-        num3 += (long)direction.y * (long)velocity.y >> 16;
-        int num4 = (int)Fixed.Sqrt((long)velocity.x * (long)velocity.x + (long)velocity.y * (long)velocity.y + (long)velocity.z * (long)velocity.z) >> 16;
+        long awayComponent = (long)direction.x * (long)velocity.x >> 16;
+        awayComponent += (long)direction.z * (long)velocity.z >> 16;
+        awayComponent += (long)direction.y * (long)velocity.y >> 16;
+        int targetSpeed = (int)Fixed.Sqrt((long)velocity.x * (long)velocity.x + (long)velocity.y * (long)velocity.y + (long)velocity.z * (long)velocity.z) >> 16;
 
-        if (num3 < 0)
+        if (awayComponent < 0)
         {
-            num4 = -num4;
+            targetSpeed = -targetSpeed;
         }
 
-        int num5 = System.Math.Abs(num4) == num2 ? 2 : (num2 - num4 != 0 ? Target.Range / (num2 - num4) : 0);
+        int leadTime = System.Math.Abs(targetSpeed) == shotSpeed ? 2 : (shotSpeed - targetSpeed != 0 ? Target.Range / (shotSpeed - targetSpeed) : 0);
 
-        if (num5 == 0 || num5 > weapon.Lifetime || num5 <= SimClock.Delta)
+        if (leadTime == 0 || leadTime > weapon.Lifetime || leadTime <= SimClock.Delta)
         {
             return;
         }
 
-        Vector3Int objectPosition = mechPilot.ObjectPosition;
-        int x = (int)(objectPosition.x + (((long)velocity.x * (long)num5) >> 16));
-        objectPosition = mechPilot.ObjectPosition;
-        int y = (int)(objectPosition.y + (((long)velocity.y * (long)num5) >> 16));
-        objectPosition = mechPilot.ObjectPosition;
-        int z = (int)(objectPosition.z + (((long)velocity.z * (long)num5) >> 16));
-        Vector3Int p_direction = new Vector3Int(x, y, z) - ObjectPosition;
-        Targeting.GetBearingAndRange(p_direction, out int p_heading, out int _, out int _, out int pitch);
-        int num6 = p_heading - heading;
+        Vector3Int objectPosition = targetMech.ObjectPosition;
+        int x = (int)(objectPosition.x + (((long)velocity.x * (long)leadTime) >> 16));
+        objectPosition = targetMech.ObjectPosition;
+        int y = (int)(objectPosition.y + (((long)velocity.y * (long)leadTime) >> 16));
+        objectPosition = targetMech.ObjectPosition;
+        int z = (int)(objectPosition.z + (((long)velocity.z * (long)leadTime) >> 16));
+        Vector3Int toLeadPoint = new Vector3Int(x, y, z) - ObjectPosition;
+        Targeting.GetBearingAndRange(toLeadPoint, out int leadHeading, out int _, out int _, out int leadPitch);
+        int leadYaw = leadHeading - heading;
 
-        if (num6 > 11796480)
+        if (leadYaw > 11796480)
         {
-            num6 -= 23592960;
+            leadYaw -= 23592960;
         }
-        else if (num6 < -11796480)
+        else if (leadYaw < -11796480)
         {
-            num6 += 23592960;
+            leadYaw += 23592960;
         }
 
-        p_yaw = num6;
-        p_pitch = pitch;
+        p_yaw = leadYaw;
+        p_pitch = leadPitch;
     }
 
     private bool DecideAIFire()
@@ -542,12 +542,12 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             return false;
         }
 
-        bool flag = false;
+        bool fire = false;
         int type = 0;
 
-        for (int i = 0; i < Config.WeaponCount && !flag; i++)
+        for (int i = 0; i < Config.WeaponCount && !fire; i++)
         {
-            flag = true;
+            fire = true;
 
             WeaponSlot weaponSlot = Config.Weapons[SelectedWeapon];
             type = weaponSlot.Type;
@@ -556,17 +556,17 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
             if (targetRangeBand != 1 && targetRangeBand != 2)
             {
-                flag = false;
+                fire = false;
             }
 
-            if (flag)
+            if (fire)
             {
-                flag = false;
+                fire = false;
 
                 if (GblAi && gblGroupFire)
                 {
-                    int num2 = 0;
-                    int num3 = 0;
+                    int groupAmmo = 0;
+                    int groupHeat = 0;
 
                     for (int j = 0; j < Config.WeaponCount && j < Config.Weapons.Length; j++)
                     {
@@ -574,29 +574,29 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
                         if (groupSlot.State == 1 && groupSlot.Ammo != 0)
                         {
-                            num2 += groupSlot.Ammo;
-                            num3 += WeaponDef.Of(groupSlot.Type).HeatFx;
+                            groupAmmo += groupSlot.Ammo;
+                            groupHeat += WeaponDef.Of(groupSlot.Type).HeatFx;
                         }
                     }
 
-                    if (num2 != 0 && (Heat + num3) >> 16 < 65 && SimRandom.RandomIntBelow((weapon.Recycle / 90) + 1) == 0)
+                    if (groupAmmo != 0 && (Heat + groupHeat) >> 16 < 65 && SimRandom.RandomIntBelow((weapon.Recycle / 90) + 1) == 0)
                     {
-                        flag = true;
+                        fire = true;
                     }
                 }
                 else if (weapon.HeatFx + Heat >> 16 < 65 && IsSelectedWeaponReady() == 1 && weaponSlot.Ammo != 0 && SimRandom.RandomIntBelow((weapon.Recycle / 90) + 1) == 0)
                 {
-                    flag = true;
+                    fire = true;
                 }
             }
 
-            if (!flag)
+            if (!fire)
             {
                 SelectNextWeaponInGroup(true);
             }
         }
 
-        if (flag)
+        if (fire)
         {
             if (type == 0)
             {
@@ -621,7 +621,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             }
         }
 
-        return flag;
+        return fire;
     }
 
     private bool ChooseAIWeaponTitanium(out bool p_guided)
@@ -633,14 +633,14 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             return false;
         }
 
-        bool flag = false;
+        bool fire = false;
         int type = 0;
         WeaponDef weapon;
         weapon = default(WeaponDef);
 
-        for (int i = 0; i < Config.WeaponCount && !flag; i++)
+        for (int i = 0; i < Config.WeaponCount && !fire; i++)
         {
-            flag = false;
+            fire = false;
             WeaponSlot weaponSlot = null;
 
             if (SelectedWeapon != -1)
@@ -652,22 +652,22 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
                 if (targetRangeBand > 0 && targetRangeBand < 3)
                 {
-                    flag = true;
+                    fire = true;
                 }
             }
 
-            if (flag)
+            if (fire)
             {
-                flag = (long)Heat + weapon.HeatFx < (long)aiHeatLimit << 16 && IsSelectedWeaponReady() == 1 && Config.TitaniumHasAmmo(weaponSlot) && SimRandom.RandomIntBelow((weapon.Recycle / 90) + 1) == 0;
+                fire = (long)Heat + weapon.HeatFx < (long)aiHeatLimit << 16 && IsSelectedWeaponReady() == 1 && Config.TitaniumHasAmmo(weaponSlot) && SimRandom.RandomIntBelow((weapon.Recycle / 90) + 1) == 0;
             }
 
-            if (!flag)
+            if (!fire)
             {
                 SelectNextWeaponInGroup(true);
             }
         }
 
-        if (flag)
+        if (fire)
         {
             if (type == 0)
             {
@@ -684,7 +684,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             }
         }
 
-        return flag;
+        return fire;
     }
 
     private bool ChooseAIWeaponGroup(out bool p_guided)
@@ -696,10 +696,10 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             return false;
         }
 
-        bool flag = false;
-        long num = 0L;
-        int num2 = 0;
-        int num3 = 0;
+        bool fire = false;
+        long groupHeat = 0L;
+        int tiltAdjust = 0;
+        int guidedSlot = 0;
 
         for (int i = 0; i < Config.WeaponCount && i < Config.Weapons.Length; i++)
         {
@@ -707,61 +707,61 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             int type = (short)weaponSlot.Type;
             WeaponDef weapon = WeaponDef.Of(type);
             weaponSlot.Group = 0;
-            bool flag2 = weaponSlot.Pool == 9999 || (weaponSlot.Pool < Config.PoolCount && Config.Pools[weaponSlot.Pool].Shots != 0);
+            bool hasAmmo = weaponSlot.Pool == 9999 || (weaponSlot.Pool < Config.PoolCount && Config.Pools[weaponSlot.Pool].Shots != 0);
 
-            if (Target.Id != -1 && (Target.Id & 4096) == 0 && GetTargetRangeBand(weapon) == 2 && flag2 && weaponSlot.State != -1)
+            if (Target.Id != -1 && (Target.Id & 4096) == 0 && GetTargetRangeBand(weapon) == 2 && hasAmmo && weaponSlot.State != -1)
             {
-                if (!IsPilot && (long)aiHeatLimit << 16 <= Heat + num + weapon.HeatFx)
+                if (!IsPilot && (long)aiHeatLimit << 16 <= Heat + groupHeat + weapon.HeatFx)
                 {
-                    flag = false;
+                    fire = false;
                     break;
                 }
 
-                flag = true;
+                fire = true;
                 weaponSlot.Group = 1;
-                num += weapon.HeatFx;
+                groupHeat += weapon.HeatFx;
 
-                if (num3 == 0 && weapon.Guided != 0 && weaponSlot.State == 1)
+                if (guidedSlot == 0 && weapon.Guided != 0 && weaponSlot.State == 1)
                 {
-                    num3 = i + 1;
+                    guidedSlot = i + 1;
                 }
 
                 if (type == 0)
                 {
-                    num2 = 122880;
+                    tiltAdjust = 122880;
                 }
 
                 if (type == 4)
                 {
-                    num2 = 245760;
+                    tiltAdjust = 245760;
                 }
             }
         }
 
-        if (!flag)
+        if (!fire)
         {
             SelectNextWeaponInGroup(true);
         }
         else
         {
-            Steering["torso_tilt"] += num2;
+            Steering["torso_tilt"] += tiltAdjust;
 
-            if (num3 == 0)
+            if (guidedSlot == 0)
             {
                 SelectWeaponGroup(1);
             }
             else
             {
-                SelectedWeapon = num3 - 1;
+                SelectedWeapon = guidedSlot - 1;
             }
         }
 
-        if (flag && num3 != 0)
+        if (fire && guidedSlot != 0)
         {
             p_guided = true;
         }
 
-        return flag;
+        return fire;
     }
 
     private void TryAILock()
@@ -806,9 +806,9 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
     private bool CanSeeTarget(bool p_ahead)
     {
-        int num = (heading + TorsoTwist - Target.Heading + 23592960) % 23592960;
+        int relativeBearing = (heading + TorsoTwist - Target.Heading + 23592960) % 23592960;
 
-        if (p_ahead && num < 17694720 && num > 5898240)
+        if (p_ahead && relativeBearing < 17694720 && relativeBearing > 5898240)
         {
             return false;
         }
@@ -848,15 +848,15 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             if ((targetInfo.Id & TargetNav) == 0 || (targetInfo.Id & 4096) != 0)
             {
                 Targeting.CycleNavTarget(this, 0, false);
-                int num = targetInfo.Id & 0xFF;
-                int num2 = num;
+                int navIndex = targetInfo.Id & 0xFF;
+                int firstNav = navIndex;
 
-                while (num < world.Navs.Count && (world.Navs[num].Flags & 32) != 0)
+                while (navIndex < world.Navs.Count && (world.Navs[navIndex].Flags & 32) != 0)
                 {
                     Targeting.CycleNavTarget(this, 1, false);
-                    num = targetInfo.Id & 0xFF;
+                    navIndex = targetInfo.Id & 0xFF;
 
-                    if (num == num2)
+                    if (navIndex == firstNav)
                     {
                         targetInfo.Id |= 4096;
                         return;
@@ -866,12 +866,12 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
             if ((targetInfo.Id & TargetNav) != 0)
             {
-                int num = targetInfo.Id & 0xFF;
-                int num3 = num;
+                int navIndex = targetInfo.Id & 0xFF;
+                int reachedNav = navIndex;
 
-                if (num < world.Navs.Count && world.Navs[num].Radius > targetInfo.Distance && IsPilot)
+                if (navIndex < world.Navs.Count && world.Navs[navIndex].Radius > targetInfo.Distance && IsPilot)
                 {
-                    SceneModel.NavPoint nav = world.Navs[num];
+                    SceneModel.NavPoint nav = world.Navs[navIndex];
 
                     if ((nav.Flags & 32) == 0)
                     {
@@ -882,7 +882,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
                     Targeting.CycleNavTarget(this, 1, false);
 
-                    if ((targetInfo.Id & 0xFF) < num3)
+                    if ((targetInfo.Id & 0xFF) < reachedNav)
                     {
                         Autopilot = 0;
                         targetInfo.Id |= 4096;
@@ -918,8 +918,8 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             return;
         }
 
-        TargetInfo targetInfo2 = TitaniumRoute ? Route : Target;
-        targetInfo2.Heading = (heading + 23592960 + torsoTwist.Value) % 23592960;
+        TargetInfo targetInfo = TitaniumRoute ? Route : Target;
+        targetInfo.Heading = (heading + 23592960 + torsoTwist.Value) % 23592960;
     }
 
     private void FirstArtillery()
@@ -956,17 +956,17 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         DeltaHeat = 0;
         torsoTwist.Update();
         torsoPitch.Update();
-        int num = torsoPitch.Value;
-        int num2 = torsoTwist.Value;
+        int pitch = torsoPitch.Value;
+        int twist = torsoTwist.Value;
 
         if (pitchObj != null)
         {
-            SimNodes.Of(pitchObj).SetLocalRotation(SimRotation.Euler(num, 0L, 0L), Fixed.Rotation(num, 0L, 0L));
+            SimNodes.Of(pitchObj).SetLocalRotation(SimRotation.Euler(pitch, 0L, 0L), Fixed.Rotation(pitch, 0L, 0L));
         }
 
         if (torso != null)
         {
-            SimNodes.Of(torso).SetLocalRotation(SimRotation.Euler(0L, num2, 0L), Fixed.Rotation(0L, num2, 0L));
+            SimNodes.Of(torso).SetLocalRotation(SimRotation.Euler(0L, twist, 0L), Fixed.Rotation(0L, twist, 0L));
         }
     }
 
@@ -999,24 +999,24 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
                 Steering["throttle"] = 0;
             }
 
-            int num = Steering["torso_pan"];
+            int pan = Steering["torso_pan"];
 
             if (maxTorsoTwist >= 23592960)
             {
-                int num2 = num - torsoTwist.Value;
+                int twistDelta = pan - torsoTwist.Value;
 
-                while (num2 > 11796480)
+                while (twistDelta > 11796480)
                 {
-                    num2 -= 23592960;
+                    twistDelta -= 23592960;
                 }
 
-                while (num2 < -11796480)
+                while (twistDelta < -11796480)
                 {
-                    num2 += 23592960;
+                    twistDelta += 23592960;
                 }
 
-                torsoTwist.Target = num;
-                torsoTwist.Value = num - num2;
+                torsoTwist.Target = pan;
+                torsoTwist.Value = pan - twistDelta;
             }
             else if (maxTorsoTwist < torsoTwist.Target)
             {
@@ -1135,25 +1135,25 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
             if (missionObjective != null && missionObjective.Type == TargetNav && missionObjective.TargetCount > 0 && (missionObjective.Targets[0] & 0xFF00) == TargetNav)
             {
-                int num = missionObjective.Targets[0] & 0xFF;
+                int navIndex = missionObjective.Targets[0] & 0xFF;
 
-                if (num < world.Navs.Count)
+                if (navIndex < world.Navs.Count)
                 {
-                    Vector3Int position = world.Navs[num].Position;
-                    int num2 = (int)posX;
-                    int num3 = (int)posY;
-                    int num4 = (int)posZ;
-                    int xExtent = position.x - num2;
-                    int yExtent = position.y - num3;
-                    int zExtent = position.z - num4;
-                    int r = FixedDiv16((long)topSpeed * (long)SimClock.Delta, MechConfig.KphSpeed);
+                    Vector3Int position = world.Navs[navIndex].Position;
+                    int x = (int)posX;
+                    int y = (int)posY;
+                    int z = (int)posZ;
+                    int xExtent = position.x - x;
+                    int yExtent = position.y - y;
+                    int zExtent = position.z - z;
+                    int step = FixedDiv16((long)topSpeed * (long)SimClock.Delta, MechConfig.KphSpeed);
 
-                    if (!IsWithinRadius(xExtent, yExtent, zExtent, r))
+                    if (!IsWithinRadius(xExtent, yExtent, zExtent, step))
                     {
                         NormalizeVectorGuarded(ref xExtent, ref yExtent, ref zExtent);
-                        xExtent = num2 + FixedMul16(xExtent, r);
-                        yExtent = num3 + FixedMul16(yExtent, r);
-                        zExtent = num4 + FixedMul16(zExtent, r);
+                        xExtent = x + FixedMul16(xExtent, step);
+                        yExtent = y + FixedMul16(yExtent, step);
+                        zExtent = z + FixedMul16(zExtent, step);
                     }
                     else
                     {
@@ -1197,40 +1197,40 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
     private static bool IsWithinRadius(int p_x, int p_y, int p_z, int p_radius)
     {
-        ulong num = ((ulong)p_x * (ulong)p_x) + ((ulong)p_y * (ulong)p_y) + ((ulong)p_z * (ulong)p_z);
-        ulong num2 = (ulong)p_radius * (ulong)p_radius;
-        return num < num2 || ((int)(num - num2) == 0);
+        ulong lengthSquared = ((ulong)p_x * (ulong)p_x) + ((ulong)p_y * (ulong)p_y) + ((ulong)p_z * (ulong)p_z);
+        ulong radiusSquared = (ulong)p_radius * (ulong)p_radius;
+        return lengthSquared < radiusSquared || ((int)(lengthSquared - radiusSquared) == 0);
     }
 
     private static void NormalizeVectorGuarded(ref int p_x, ref int p_y, ref int p_z)
     {
-        int num = ApproximateVectorLength(p_x, p_y, p_z);
+        int length = ApproximateVectorLength(p_x, p_y, p_z);
 
-        if (num <= 0)
+        if (length <= 0)
         {
             return;
         }
 
-        p_x = FixedDiv16(p_x, num);
-        p_y = FixedDiv16(p_y, num);
-        p_z = FixedDiv16(p_z, num);
+        p_x = FixedDiv16(p_x, length);
+        p_y = FixedDiv16(p_y, length);
+        p_z = FixedDiv16(p_z, length);
     }
 
     private int MoveMechWithCollisions(ref CollisionShape p_hit, ref MechPilot p_hitPlayer, int p_dx, int p_dy, int p_dz, ref int p_x, ref int p_y, ref int p_z)
     {
-        int num = (int)posX;
-        int num2 = (int)posY;
-        int num3 = (int)posZ;
-        int num4 = p_dx + num;
-        int num5 = p_dy + num2;
-        int num6 = p_dz + num3;
-        p_x = num4;
-        p_y = num5;
-        p_z = num6;
-        bool flag = false;
-        bool flag2 = PowerState == 0 || PowerState == 1 || PowerState == 3;
+        int startX = (int)posX;
+        int startY = (int)posY;
+        int startZ = (int)posZ;
+        int endX = p_dx + startX;
+        int endY = p_dy + startY;
+        int endZ = p_dz + startZ;
+        p_x = endX;
+        p_y = endY;
+        p_z = endZ;
+        bool collided = false;
+        bool unpowered = PowerState == 0 || PowerState == 1 || PowerState == 3;
 
-        if (PowerState != 2 && PowerState != 4 && (!ShutdownStopsJets || !flag2))
+        if (PowerState != 2 && PowerState != 4 && (!ShutdownStopsJets || !unpowered))
         {
             CollisionTicks = 0;
             return 0;
@@ -1239,17 +1239,17 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         if (CollideWithMechs(ref p_x, ref p_y, ref p_z, ref p_hitPlayer))
         {
             CollidedWith = p_hitPlayer.player.Index;
-            flag = true;
+            collided = true;
             CollisionTicks++;
             p_hit = null;
         }
         else
         {
-            if (CollideWithBuildings(ref p_x, ref p_y, ref p_z, out CollisionShape hit))
+            if (CollideWithBuildings(ref p_x, ref p_y, ref p_z, out CollisionShape buildingHit))
             {
-                flag = true;
+                collided = true;
                 CollisionTicks++;
-                p_hit = hit;
+                p_hit = buildingHit;
             }
             else
             {
@@ -1264,54 +1264,54 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
                     return 0;
                 }
 
-                CollisionRay collisionRay = CollisionRay.FromSegment(FixVec.FromUnits(num, num2, num3), FixVec.FromUnits(num4, num5, num6));
+                CollisionRay collisionRay = CollisionRay.FromSegment(FixVec.FromUnits(startX, startY, startZ), FixVec.FromUnits(endX, endY, endZ));
                 long length = collisionRay.GetLength();
-                int num7 = (int)collisionRay.DirY;
+                int reach = (int)collisionRay.DirY;
 
-                if (num7 < 0)
+                if (reach < 0)
                 {
-                    num7 = -num7;
+                    reach = -reach;
                 }
 
-                num7 = FixedMul16(Radius, 65536 - num7) + FixedMul16(height, num7);
-                collisionRay.SetLength(length + ((long)num7 << 16));
+                reach = FixedMul16(Radius, 65536 - reach) + FixedMul16(height, reach);
+                collisionRay.SetLength(length + ((long)reach << 16));
 
-                if (ShapeCollision.TestSceneryCollision(ref collisionRay, out CollisionShape hit2))
+                if (ShapeCollision.TestSceneryCollision(ref collisionRay, out CollisionShape sceneryHit))
                 {
-                    flag = true;
+                    collided = true;
                     CollisionTicks++;
-                    p_hit = hit2;
+                    p_hit = sceneryHit;
                     s_segmentNormal = ToFixed(ShapeCollision.SegmentNormal);
 
-                    if (s_segmentNormal == Vector3Int.zero && hit2 != null)
+                    if (s_segmentNormal == Vector3Int.zero && sceneryHit != null)
                     {
-                        CollisionRay collisionRay2 = CollisionRay.FromSegment(hit2.FxCenter, collisionRay.End);
-                        collisionRay2.BuildFixed();
-                        s_segmentNormal = ToFixed(collisionRay2.Direction);
+                        CollisionRay normalRay = CollisionRay.FromSegment(sceneryHit.FxCenter, collisionRay.End);
+                        normalRay.BuildFixed();
+                        s_segmentNormal = ToFixed(normalRay.Direction);
                     }
 
-                    int num8 = (int)collisionRay.DirX;
-                    int num9 = (int)collisionRay.DirY;
-                    int num10 = (int)collisionRay.DirZ;
-                    int num11 = FixedMul16(s_segmentNormal.x * 2, num8) + FixedMul16(s_segmentNormal.y * 2, num9) + FixedMul16(s_segmentNormal.z * 2, num10);
-                    int num12 = num8 - FixedMul16(num11, s_segmentNormal.x);
-                    int num13 = num9 - FixedMul16(num11, s_segmentNormal.y);
-                    int num14 = num10 - FixedMul16(num11, s_segmentNormal.z);
-                    int num15 = -ApproximateVectorLength(newVelX, newVelY, newVelZ) >> 2;
-                    velX = FixedMul16(num12, num15);
-                    velY = FixedMul16(num13, num15);
-                    velZ = FixedMul16(num14, num15);
-                    collisionRay.SetLength(collisionRay.GetLength() - ((long)num7 << 16));
-                    int num16 = (int)((length - collisionRay.GetLength()) / 65536L);
+                    int dirX = (int)collisionRay.DirX;
+                    int dirY = (int)collisionRay.DirY;
+                    int dirZ = (int)collisionRay.DirZ;
+                    int reflectScale = FixedMul16(s_segmentNormal.x * 2, dirX) + FixedMul16(s_segmentNormal.y * 2, dirY) + FixedMul16(s_segmentNormal.z * 2, dirZ);
+                    int reflX = dirX - FixedMul16(reflectScale, s_segmentNormal.x);
+                    int reflY = dirY - FixedMul16(reflectScale, s_segmentNormal.y);
+                    int reflZ = dirZ - FixedMul16(reflectScale, s_segmentNormal.z);
+                    int bounceSpeed = -ApproximateVectorLength(newVelX, newVelY, newVelZ) >> 2;
+                    velX = FixedMul16(reflX, bounceSpeed);
+                    velY = FixedMul16(reflY, bounceSpeed);
+                    velZ = FixedMul16(reflZ, bounceSpeed);
+                    collisionRay.SetLength(collisionRay.GetLength() - ((long)reach << 16));
+                    int remaining = (int)((length - collisionRay.GetLength()) / 65536L);
 
-                    if (num16 > 0)
+                    if (remaining > 0)
                     {
-                        num12 = FixedMul16(num12, num16) >> 2;
-                        num13 = FixedMul16(num13, num16) >> 2;
-                        num14 = FixedMul16(num14, num16) >> 2;
-                        p_x = (int)(collisionRay.X1 / 65536L) + num12;
-                        p_y = (int)(collisionRay.Y1 / 65536L) + num13;
-                        p_z = (int)(collisionRay.Z1 / 65536L) + num14;
+                        reflX = FixedMul16(reflX, remaining) >> 2;
+                        reflY = FixedMul16(reflY, remaining) >> 2;
+                        reflZ = FixedMul16(reflZ, remaining) >> 2;
+                        p_x = (int)(collisionRay.X1 / 65536L) + reflX;
+                        p_y = (int)(collisionRay.Y1 / 65536L) + reflY;
+                        p_z = (int)(collisionRay.Z1 / 65536L) + reflZ;
                     }
                     else
                     {
@@ -1323,7 +1323,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             }
         }
 
-        if (!flag)
+        if (!collided)
         {
             CollisionTicks = 0;
             p_hit = null;
