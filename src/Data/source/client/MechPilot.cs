@@ -61,11 +61,11 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
         LeaveAIState();
 
-        if (p_state == 5 && p_target == TargetMyLeader)
+        if (p_state == AiFollow && p_target == TargetMyLeader)
         {
             if (world.TeamLeader(player.Team) == player.Index)
             {
-                p_state = 0;
+                p_state = AiIdle;
                 p_target = 0;
             }
         }
@@ -135,7 +135,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
         switch (AiTarget & 0xF00)
         {
-            case 512:
+            case TargetPlayer:
             {
                 MechPilot pilot = MechAt(objectId);
 
@@ -149,7 +149,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
                 z = (int)pilot.posZ;
                 break;
             }
-            case 256:
+            case TargetNav:
             {
                 if (objectId >= world.Navs.Count)
                 {
@@ -243,7 +243,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         }
 
         pilot.AiGoal = (ushort)(p_target | TargetPlayer);
-        pilot.AiState = 3;
+        pilot.AiState = AiAttack;
     }
 
     public void PostAIMessage(int p_message, int p_target, int p_arg)
@@ -282,13 +282,13 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
                 continue;
             }
 
-            if (pilot.AiState == 12 || !pilot.HasAIState(p_state))
+            if (pilot.AiState == AiDead || !pilot.HasAIState(p_state))
             {
                 orderCount++;
                 continue;
             }
 
-            if (p_state == 3)
+            if (p_state == AiAttack)
             {
                 pilot.EngageAtWill = pilot.EngageAtWill == 0 ? 1 : 0;
                 pilot.AiFlags = (short)(pilot.AiFlags & ~0x3);
@@ -296,15 +296,15 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
             else
             {
                 pilot.AiFlags = 0;
-                pilot.SetAIState(p_state, p_target, p_state != 7);
+                pilot.SetAIState(p_state, p_target, p_state != AiPatrol);
 
-                if (p_state == 2)
+                if (p_state == AiTargetState)
                 {
                     pilot.AiFlags |= 17;
                 }
                 else
                 {
-                    if (p_state == 5)
+                    if (p_state == AiFollow)
                     {
                         pilot.EngageAtWill = 0;
                     }
