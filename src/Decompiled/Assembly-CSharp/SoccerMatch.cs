@@ -227,13 +227,13 @@ public sealed class SoccerMatch : MonoBehaviour
         }
         int stepCount = NetMatchDriver.StepCount;
         RollBack(stepCount);
-        MechSample[] array = SampleMechs();
+        MechSample[] mechs = SampleMechs();
         if (phase == 1 || phase == 2)
         {
             MoveBall(SimClock.Delta / 181f);
-            PushByMechs(array);
+            PushByMechs(mechs);
         }
-        kept[stepCount] = (ballAt, ballVelocity, array);
+        kept[stepCount] = (ballAt, ballVelocity, mechs);
         kept.Remove(stepCount - 64);
         drawn.Add((Time.time, ballAt));
     }
@@ -244,36 +244,36 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             return;
         }
-        int num = pendingAck;
+        int ackStep = pendingAck;
         pendingAck = -1;
-        Vector3 vector = ballAt;
+        Vector3 predictedAt = ballAt;
         ballAt = pendingAt;
         ballVelocity = pendingVelocity;
-        if (num > 0 && num < p_step && kept.ContainsKey(num))
+        if (ackStep > 0 && ackStep < p_step && kept.ContainsKey(ackStep))
         {
-            float p_dt = 0.09944751f;
-            for (int i = num + 1; i < p_step && kept.TryGetValue(i, out var value); i++)
+            float stepDt = 0.09944751f;
+            for (int i = ackStep + 1; i < p_step && kept.TryGetValue(i, out var saved); i++)
             {
                 if (phase == 1 || phase == 2)
                 {
-                    MoveBall(p_dt);
-                    PushByMechs(value.mechs);
+                    MoveBall(stepDt);
+                    PushByMechs(saved.mechs);
                 }
-                kept[i] = (ballAt, ballVelocity, value.mechs);
+                kept[i] = (ballAt, ballVelocity, saved.mechs);
             }
         }
-        Vector3 vector2 = vector - ballAt;
-        correction = ((vector2.magnitude < radius * 8f) ? (correction + vector2) : Vector3.zero);
+        Vector3 shift = predictedAt - ballAt;
+        correction = ((shift.magnitude < radius * 8f) ? (correction + shift) : Vector3.zero);
     }
 
     private static MechSample[] SampleMechs()
     {
-        List<MechSample> list = new List<MechSample>();
+        List<MechSample> samples = new List<MechSample>();
         foreach (MechPilot mech in Combat.Mechs)
         {
             if (!((UnityEngine.Object)mech == (UnityEngine.Object)null))
             {
-                list.Add(new MechSample
+                samples.Add(new MechSample
                 {
                     feet = (Vector3)mech.Position,
                     top = (Vector3)mech.ObjectPosition,
@@ -282,7 +282,7 @@ public sealed class SoccerMatch : MonoBehaviour
                 });
             }
         }
-        return list.ToArray();
+        return samples.ToArray();
     }
 
     private void HostStep()
@@ -294,11 +294,11 @@ public sealed class SoccerMatch : MonoBehaviour
         if (!introScheduled)
         {
             introScheduled = true;
-            int num = Cue(0, SimClock.Current);
-            num = Cue(3, num + ClipTicks(0) + 90);
-            num = Cue(2, num + 181);
-            num = Cue(1, num + 181);
-            Cue(6, num + 181);
+            int cueAt = Cue(0, SimClock.Current);
+            cueAt = Cue(3, cueAt + ClipTicks(0) + 90);
+            cueAt = Cue(2, cueAt + 181);
+            cueAt = Cue(1, cueAt + 181);
+            Cue(6, cueAt + 181);
         }
         RunCues();
         if (phase == 0 || phase == 3)
@@ -324,21 +324,21 @@ public sealed class SoccerMatch : MonoBehaviour
         MoveBall(SimClock.Delta / 181f);
         PushByMechs(SampleMechs());
         KeepHostBall();
-        int num2 = CrossedGoal(from, ballAt);
-        if (num2 != 255)
+        int scoringTeam = CrossedGoal(from, ballAt);
+        if (scoringTeam != 255)
         {
-            goals[num2]++;
-            StartResetSequence(Cue(8 + num2, SimClock.Current) + 181);
+            goals[scoringTeam]++;
+            StartResetSequence(Cue(8 + scoringTeam, SimClock.Current) + 181);
         }
         else
         {
-            int num3 = CountStanding(out var p_standing, out var p_soloDown);
-            if (num3 >= 2 && p_standing <= 1)
+            int mechCount = CountStanding(out var standing, out var soloDown);
+            if (mechCount >= 2 && standing <= 1)
             {
                 StartResetSequence(SimClock.Current);
                 return;
             }
-            else if (num3 == 1 && p_soloDown && SimClock.Current >= soloRespawnAfter)
+            else if (mechCount == 1 && soloDown && SimClock.Current >= soloRespawnAfter)
             {
                 soloRespawnAfter = SimClock.Current + 181;
                 NetMatchDriver.SoccerRespawnAll();
@@ -353,17 +353,17 @@ public sealed class SoccerMatch : MonoBehaviour
     private void MoveBall(float p_dt)
     {
         ballVelocity = Vector3.ClampMagnitude(ballVelocity, 20000f);
-        int num = Mathf.Clamp(Mathf.CeilToInt(ballVelocity.magnitude * p_dt / radius), 1, 8);
-        float num2 = p_dt / (float)num;
-        for (int i = 0; i < num; i++)
+        int subSteps = Mathf.Clamp(Mathf.CeilToInt(ballVelocity.magnitude * p_dt / radius), 1, 8);
+        float subDt = p_dt / (float)subSteps;
+        for (int i = 0; i < subSteps; i++)
         {
-            ballVelocity.y -= field.gravity * num2;
-            ballVelocity *= Mathf.Max(0f, 1f - field.drag * num2);
-            ballAt += ballVelocity * num2;
-            float num3 = Ground(ballAt);
-            if (ballAt.y - radius <= num3)
+            ballVelocity.y -= field.gravity * subDt;
+            ballVelocity *= Mathf.Max(0f, 1f - field.drag * subDt);
+            ballAt += ballVelocity * subDt;
+            float ground = Ground(ballAt);
+            if (ballAt.y - radius <= ground)
             {
-                ballAt.y = num3 + radius;
+                ballAt.y = ground + radius;
                 if (ballVelocity.y < 0f)
                 {
                     ballVelocity.y = (0f - ballVelocity.y) * field.restitution;
@@ -372,9 +372,9 @@ public sealed class SoccerMatch : MonoBehaviour
                 {
                     ballVelocity.y = 0f;
                 }
-                float num4 = Mathf.Max(0f, 1f - field.friction * num2);
-                ballVelocity.x *= num4;
-                ballVelocity.z *= num4;
+                float frictionScale = Mathf.Max(0f, 1f - field.friction * subDt);
+                ballVelocity.x *= frictionScale;
+                ballVelocity.z *= frictionScale;
             }
             Bounce(ref ballAt.x, ref ballVelocity.x, field.wallMinX, field.wallMaxX);
             Bounce(ref ballAt.z, ref ballVelocity.z, field.wallMinZ, field.wallMaxZ);
@@ -405,20 +405,20 @@ public sealed class SoccerMatch : MonoBehaviour
         foreach (MechSample mechSample in p_mechs)
         {
             Vector3 feet = mechSample.feet;
-            Vector3 vector = mechSample.top - feet;
-            float num = ((vector.sqrMagnitude > 0f) ? Mathf.Clamp01(Vector3.Dot(ballAt - feet, vector) / vector.sqrMagnitude) : 0f);
-            Vector3 vector2 = feet + vector * num;
-            Vector3 vector3 = ballAt - vector2;
-            float num2 = radius + mechSample.radius;
-            float magnitude = vector3.magnitude;
-            if (!(magnitude >= num2))
+            Vector3 axis = mechSample.top - feet;
+            float along = ((axis.sqrMagnitude > 0f) ? Mathf.Clamp01(Vector3.Dot(ballAt - feet, axis) / axis.sqrMagnitude) : 0f);
+            Vector3 nearest = feet + axis * along;
+            Vector3 offset = ballAt - nearest;
+            float reach = radius + mechSample.radius;
+            float distance = offset.magnitude;
+            if (!(distance >= reach))
             {
-                Vector3 vector4 = ((magnitude > 0.01f) ? (vector3 / magnitude) : Vector3.forward);
-                ballAt = vector2 + vector4 * num2;
-                float num3 = Vector3.Dot(ballVelocity - mechSample.velocity, vector4);
-                if (num3 < 0f)
+                Vector3 normal = ((distance > 0.01f) ? (offset / distance) : Vector3.forward);
+                ballAt = nearest + normal * reach;
+                float closingSpeed = Vector3.Dot(ballVelocity - mechSample.velocity, normal);
+                if (closingSpeed < 0f)
                 {
-                    ballVelocity -= vector4 * num3 * (1f + field.restitution) * field.mechPush;
+                    ballVelocity -= normal * closingSpeed * (1f + field.restitution) * field.mechPush;
                 }
             }
         }
@@ -437,20 +437,20 @@ public sealed class SoccerMatch : MonoBehaviour
             {
                 continue;
             }
-            float num = (goal.OnX ? p_from.x : p_from.z) - goal.line;
-            float num2 = (goal.OnX ? p_to.x : p_to.z) - goal.line;
-            if (num == num2 || (num < 0f == num2 < 0f && num2 != 0f))
+            float fromSide = (goal.OnX ? p_from.x : p_from.z) - goal.line;
+            float toSide = (goal.OnX ? p_to.x : p_to.z) - goal.line;
+            if (fromSide == toSide || (fromSide < 0f == toSide < 0f && toSide != 0f))
             {
                 continue;
             }
-            float num3 = num / (num - num2);
-            if (Mathf.Abs((goal.OnX ? Mathf.Lerp(p_from.z, p_to.z, num3) : Mathf.Lerp(p_from.x, p_to.x, num3)) - goal.center) > goal.width * 0.5f)
+            float fraction = fromSide / (fromSide - toSide);
+            if (Mathf.Abs((goal.OnX ? Mathf.Lerp(p_from.z, p_to.z, fraction) : Mathf.Lerp(p_from.x, p_to.x, fraction)) - goal.center) > goal.width * 0.5f)
             {
                 continue;
             }
-            Vector3 vector = Vector3.Lerp(p_from, p_to, num3);
-            float num4 = Ground(vector);
-            if (!(vector.y < num4) && !(vector.y > num4 + goal.Crossbar))
+            Vector3 crossing = Vector3.Lerp(p_from, p_to, fraction);
+            float ground = Ground(crossing);
+            if (!(crossing.y < ground) && !(crossing.y > ground + goal.Crossbar))
             {
                 return 1 - NetProtocol.CheckTeam(goal.defendingTeam);
             }
@@ -471,12 +471,12 @@ public sealed class SoccerMatch : MonoBehaviour
                 continue;
             }
             result++;
-            bool flag = mechPilot.PowerState != 4 && mechPilot.PowerState != 5 && (mechPilot.PlayerFlags & 6) == 0;
-            if (flag && (mechPilot.Flags & 0x20) == 0)
+            bool upright = mechPilot.PowerState != 4 && mechPilot.PowerState != 5 && (mechPilot.PlayerFlags & 6) == 0;
+            if (upright && (mechPilot.Flags & 0x20) == 0)
             {
                 p_standing++;
             }
-            p_soloDown = !flag;
+            p_soloDown = !upright;
         }
         return result;
     }
@@ -500,21 +500,21 @@ public sealed class SoccerMatch : MonoBehaviour
     private void StartResetSequence(int p_at)
     {
         phase = 2;
-        int num = Cue(7, p_at) + ClipTicks(7) + 90;
-        for (int num2 = 5; num2 >= 1; num2--)
+        int cueAt = Cue(7, p_at) + ClipTicks(7) + 90;
+        for (int count = 5; count >= 1; count--)
         {
-            num = Cue(num2, num) + 181;
+            cueAt = Cue(count, cueAt) + 181;
         }
-        Cue(6, num);
+        Cue(6, cueAt);
     }
 
     private void RunCues()
     {
         while (cues.Count > 0 && cues[0].at <= SimClock.Current)
         {
-            int p_cue = cues[0].cue;
+            int cue = cues[0].cue;
             cues.RemoveAt(0);
-            if (p_cue == 6)
+            if (cue == 6)
             {
                 if (phase == 2)
                 {
@@ -522,7 +522,7 @@ public sealed class SoccerMatch : MonoBehaviour
                 }
                 phase = 1;
             }
-            SendEvent(6, p_cue, 0);
+            SendEvent(6, cue, 0);
         }
     }
 
@@ -536,17 +536,17 @@ public sealed class SoccerMatch : MonoBehaviour
 
     private void EndMatch()
     {
-        int num = ((goals[0] <= goals[1]) ? ((goals[1] > goals[0]) ? 1 : 255) : 0);
-        int p_gain = ((num != 255) ? (-1) : (-2));
-        for (int num2 = 0; num2 < NetMatchDriver.SlotCount && num != 255 && p_gain < 0; num2++)
+        int winningTeam = ((goals[0] <= goals[1]) ? ((goals[1] > goals[0]) ? 1 : 255) : 0);
+        int winner = ((winningTeam != 255) ? (-1) : (-2));
+        for (int slot = 0; slot < NetMatchDriver.SlotCount && winningTeam != 255 && winner < 0; slot++)
         {
-            if (NetMatchDriver.SlotTeam(num2) == num && NetMatchDriver.SlotPlayer(num2) >= 0)
+            if (NetMatchDriver.SlotTeam(slot) == winningTeam && NetMatchDriver.SlotPlayer(slot) >= 0)
             {
-                p_gain = NetMatchDriver.SlotPlayer(num2);
+                winner = NetMatchDriver.SlotPlayer(slot);
             }
         }
-        Combat.Career.Winner = p_gain;
-        SendEvent(4, num, 0);
+        Combat.Career.Winner = winner;
+        SendEvent(4, winningTeam, 0);
     }
 
     private void KeepHostBall()
@@ -559,9 +559,9 @@ public sealed class SoccerMatch : MonoBehaviour
     public static void RewindBall(int p_step)
     {
         SoccerMatch soccerMatch = s_instance;
-        if ((UnityEngine.Object)soccerMatch != (UnityEngine.Object)null && soccerMatch.hostKept.TryGetValue(p_step, out var value))
+        if ((UnityEngine.Object)soccerMatch != (UnityEngine.Object)null && soccerMatch.hostKept.TryGetValue(p_step, out var at))
         {
-            soccerMatch.rewoundAt = value;
+            soccerMatch.rewoundAt = at;
         }
     }
 
@@ -581,37 +581,37 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             return false;
         }
-        Vector3 vector = p_from.ToFloat();
-        Vector3 vector2 = p_to.ToFloat() - vector;
-        float magnitude = vector2.magnitude;
-        if (magnitude < 0.001f)
+        Vector3 from = p_from.ToFloat();
+        Vector3 path = p_to.ToFloat() - from;
+        float length = path.magnitude;
+        if (length < 0.001f)
         {
             return false;
         }
-        Vector3 vector3 = vector2 / magnitude;
-        Vector3 vector4 = vector - (soccerMatch.rewoundAt ?? soccerMatch.ballAt);
-        float num = Vector3.Dot(vector4, vector3);
-        float num2 = vector4.sqrMagnitude - soccerMatch.radius * soccerMatch.radius;
-        if (num2 > 0f && num > 0f)
+        Vector3 direction = path / length;
+        Vector3 offset = from - (soccerMatch.rewoundAt ?? soccerMatch.ballAt);
+        float along = Vector3.Dot(offset, direction);
+        float outside = offset.sqrMagnitude - soccerMatch.radius * soccerMatch.radius;
+        if (outside > 0f && along > 0f)
         {
             return false;
         }
-        float num3 = num * num - num2;
-        if (num3 < 0f)
+        float discriminant = along * along - outside;
+        if (discriminant < 0f)
         {
             return false;
         }
-        float num4 = Mathf.Max(0f, (0f - num) - Mathf.Sqrt(num3));
-        if (num4 > magnitude)
+        float hitDistance = Mathf.Max(0f, (0f - along) - Mathf.Sqrt(discriminant));
+        if (hitDistance > length)
         {
             return false;
         }
-        Vector3 vector5 = vector + vector3 * num4;
-        p_at = FixVec.FromFloat(vector5);
-        p_back = FixVec.FromFloat(vector5 - vector3 * 100f);
+        Vector3 hit = from + direction * hitDistance;
+        p_at = FixVec.FromFloat(hit);
+        p_back = FixVec.FromFloat(hit - direction * 100f);
         if (NetMatchDriver.Hosting && (soccerMatch.phase == 1 || soccerMatch.phase == 2))
         {
-            soccerMatch.ballVelocity += vector3 * (Mathf.Max((float)p_shot.Damage / 65536f * soccerMatch.field.weaponPush, soccerMatch.field.minHitPush) / Mathf.Max(0.01f, soccerMatch.field.mass));
+            soccerMatch.ballVelocity += direction * (Mathf.Max((float)p_shot.Damage / 65536f * soccerMatch.field.weaponPush, soccerMatch.field.minHitPush) / Mathf.Max(0.01f, soccerMatch.field.mass));
         }
         return true;
     }
@@ -621,12 +621,12 @@ public sealed class SoccerMatch : MonoBehaviour
         SoccerMatch soccerMatch = s_instance;
         if (!((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null) && NetMatchDriver.Hosting && (soccerMatch.phase == 1 || soccerMatch.phase == 2))
         {
-            Vector3 vector = soccerMatch.ballAt - p_at.ToFloat();
-            if (!(vector.magnitude >= (float)p_radius / 65536f + soccerMatch.radius))
+            Vector3 offset = soccerMatch.ballAt - p_at.ToFloat();
+            if (!(offset.magnitude >= (float)p_radius / 65536f + soccerMatch.radius))
             {
-                Vector3 vector2 = ((vector.sqrMagnitude > 0.01f) ? vector.normalized : Vector3.up);
-                float num = (float)p_rate * (float)SimClock.Delta / 65536f;
-                soccerMatch.ballVelocity += vector2 * (num * soccerMatch.field.splashPush / Mathf.Max(0.01f, soccerMatch.field.mass));
+                Vector3 direction = ((offset.sqrMagnitude > 0.01f) ? offset.normalized : Vector3.up);
+                float push = (float)p_rate * (float)SimClock.Delta / 65536f;
+                soccerMatch.ballVelocity += direction * (push * soccerMatch.field.splashPush / Mathf.Max(0.01f, soccerMatch.field.mass));
             }
         }
     }
@@ -654,18 +654,18 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             return;
         }
-        int num = (int)p_r.U32();
-        int num2 = (int)p_r.U32();
-        Vector3 value = new Vector3(p_r.F32(), p_r.F32(), p_r.F32());
-        Vector3 value2 = new Vector3(p_r.F32(), p_r.F32(), p_r.F32());
+        int step = (int)p_r.U32();
+        int ack = (int)p_r.U32();
+        Vector3 at = new Vector3(p_r.F32(), p_r.F32(), p_r.F32());
+        Vector3 velocity = new Vector3(p_r.F32(), p_r.F32(), p_r.F32());
         if (p_r.Ok)
         {
-            if (num > soccerMatch.lastBallStep)
+            if (step > soccerMatch.lastBallStep)
             {
-                soccerMatch.lastBallStep = num;
-                soccerMatch.pendingAck = num2;
-                soccerMatch.pendingAt = value;
-                soccerMatch.pendingVelocity = value2;
+                soccerMatch.lastBallStep = step;
+                soccerMatch.pendingAck = ack;
+                soccerMatch.pendingAt = at;
+                soccerMatch.pendingVelocity = velocity;
             }
         }
     }
@@ -689,36 +689,36 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             return;
         }
-        int p_kind = p_r.U8();
-        int p_team = p_r.U8();
-        int num = p_r.U8();
-        int num2 = p_r.U8();
-        int num3 = (int)p_r.U32();
-        int p_countdown = p_r.U16();
+        int kind = p_r.U8();
+        int team = p_r.U8();
+        int goalsA = p_r.U8();
+        int goalsB = p_r.U8();
+        int ticks = (int)p_r.U32();
+        int countdown = p_r.U16();
         if (p_r.Ok)
         {
-            soccerMatch.goals[0] = num;
-            soccerMatch.goals[1] = num2;
-            soccerMatch.ticksLeft = num3;
-            soccerMatch.Apply(p_kind, p_team, p_countdown);
+            soccerMatch.goals[0] = goalsA;
+            soccerMatch.goals[1] = goalsB;
+            soccerMatch.ticksLeft = ticks;
+            soccerMatch.Apply(kind, team, countdown);
         }
     }
 
     private void Apply(int p_kind, int p_team, int p_countdown)
     {
-        string p_score = $"{goals[0]} - {goals[1]}";
+        string score = $"{goals[0]} - {goals[1]}";
         switch (p_kind)
         {
             case 4:
                 if (phase != 3)
                 {
                     phase = 3;
-                    TimedOverlays.ShowInGameMessage((p_team == 255) ? ("DRAW  " + p_score) : (NetProtocol.TeamNames[NetProtocol.CheckTeam(p_team)].ToUpper() + " WINS  " + p_score), 1, 1086, 200);
+                    TimedOverlays.ShowInGameMessage((p_team == 255) ? ("DRAW  " + score) : (NetProtocol.TeamNames[NetProtocol.CheckTeam(p_team)].ToUpper() + " WINS  " + score), 1, 1086, 200);
                     MissionEnd.Resolve();
                 }
                 break;
             case 6:
-                SayCue(p_team, p_score);
+                SayCue(p_team, score);
                 break;
         }
     }
@@ -738,7 +738,7 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             Debug.LogWarning((object)("SoccerMatch: no Resources/Soccer/" + CueClips[p_cue]));
         }
-        string p_text = p_cue switch
+        string text = p_cue switch
         {
             0 => "GAME BEGINS IN",
             6 => "BEGIN!",
@@ -746,7 +746,7 @@ public sealed class SoccerMatch : MonoBehaviour
             _ when p_cue >= 8 => "GOAL! " + NetProtocol.TeamNames[p_cue - 8].ToUpper() + " SCORES  " + p_score,
             _ => p_cue.ToString(),
         };
-        TimedOverlays.ShowInGameMessage(p_text, 1, 181, 200);
+        TimedOverlays.ShowInGameMessage(text, 1, 181, 200);
         if (p_cue == 0)
         {
             phase = 0;
@@ -763,9 +763,9 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             phase = 1;
             drawn.Clear();
-            foreach (MechPilot mech2 in Combat.Mechs)
+            foreach (MechPilot mech in Combat.Mechs)
             {
-                mech2?.SoccerPowerUp();
+                mech?.SoccerPowerUp();
             }
         }
     }
@@ -782,53 +782,53 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             drawn.RemoveAt(0);
         }
-        Vector3 vector = ballAt;
+        Vector3 at = ballAt;
         if (drawn.Count >= 2 && drawn[0].time <= time)
         {
-            float num = drawn[1].time - drawn[0].time;
-            vector = Vector3.Lerp(drawn[0].at, drawn[1].at, (num > 0f) ? Mathf.Clamp01((time - drawn[0].time) / num) : 1f);
+            float span = drawn[1].time - drawn[0].time;
+            at = Vector3.Lerp(drawn[0].at, drawn[1].at, (span > 0f) ? Mathf.Clamp01((time - drawn[0].time) / span) : 1f);
         }
         else if (drawn.Count > 0)
         {
-            vector = drawn[0].at;
+            at = drawn[0].at;
         }
         if (hasDrawn)
         {
-            Vector3 vector2 = vector - lastDrawn;
-            Vector3 vector3 = Vector3.Cross(Vector3.up, vector2);
-            if (vector3.sqrMagnitude > 0.0001f && vector2.magnitude < radius * 4f)
+            Vector3 moved = at - lastDrawn;
+            Vector3 axis = Vector3.Cross(Vector3.up, moved);
+            if (axis.sqrMagnitude > 0.0001f && moved.magnitude < radius * 4f)
             {
-                ball.localRotation = Quaternion.AngleAxis(vector2.magnitude / radius * 57.29578f, vector3.normalized) * ball.localRotation;
+                ball.localRotation = Quaternion.AngleAxis(moved.magnitude / radius * 57.29578f, axis.normalized) * ball.localRotation;
             }
         }
         correction *= Mathf.Exp((0f - Time.deltaTime) * 10f);
-        vector += correction;
-        lastDrawn = vector;
+        at += correction;
+        lastDrawn = at;
         hasDrawn = true;
-        ball.localPosition = vector / 100f;
+        ball.localPosition = at / 100f;
     }
 
     private bool BuildBall()
     {
-        Transform transform = ((SimShapeObject.Root != null) ? SimShapeObject.Root : ((Combat.World != null) ? Combat.World.transform : null));
-        if ((UnityEngine.Object)transform == (UnityEngine.Object)null)
+        Transform root = ((SimShapeObject.Root != null) ? SimShapeObject.Root : ((Combat.World != null) ? Combat.World.transform : null));
+        if ((UnityEngine.Object)root == (UnityEngine.Object)null)
         {
             return false;
         }
         ball = new GameObject("SoccerBall").transform;
-        ball.SetParent(transform, false);
+        ball.SetParent(root, false);
         ballSource = BallSource();
         AssetScope.Mark(ball.gameObject, ballSource);
-        GameObject gameObject = Resources.Load<GameObject>("Prefabs/MeshLoader");
-        if ((UnityEngine.Object)gameObject == (UnityEngine.Object)null)
+        GameObject loader = Resources.Load<GameObject>("Prefabs/MeshLoader");
+        if ((UnityEngine.Object)loader == (UnityEngine.Object)null)
         {
             Debug.LogWarning((object)"SoccerMatch: no MeshLoader prefab");
             return true;
         }
-        shape = BuildPart(gameObject, "S_1TRGTA", ball);
+        shape = BuildPart(loader, "S_1TRGTA", ball);
         StartColorCycle(shape, "S_1TRGTA", "0;53,53,54,54,55,55,56,56,57,57,56,56,55,55,54,54");
-        Transform p_part = BuildPart(gameObject, "S_1TRGTB", shape);
-        StartColorCycle(p_part, "S_1TRGTB", "10;48,48,49,49,50,50,51,51,52,52,51,51,50,50,49,49");
+        Transform body = BuildPart(loader, "S_1TRGTB", shape);
+        StartColorCycle(body, "S_1TRGTB", "10;48,48,49,49,50,50,51,51,52,52,51,51,50,50,49,49");
         return true;
     }
 
@@ -844,35 +844,35 @@ public sealed class SoccerMatch : MonoBehaviour
 
     private static Transform BuildPart(GameObject p_loader, string p_shape, Transform p_parent)
     {
-        GameObject gameObject = UnityEngine.Object.Instantiate(p_loader);
-        gameObject.name = p_shape + ".WTB";
-        gameObject.transform.SetParent(p_parent, false);
-        if (gameObject.TryGetComponent<Collider>(out var component))
+        GameObject part = UnityEngine.Object.Instantiate(p_loader);
+        part.name = p_shape + ".WTB";
+        part.transform.SetParent(p_parent, false);
+        if (part.TryGetComponent<Collider>(out var collider))
         {
-            component.enabled = false;
+            collider.enabled = false;
         }
-        return gameObject.transform;
+        return part.transform;
     }
 
     private void StartColorCycle(Transform p_part, string p_shape, string p_data)
     {
         AssetSource assetSource = ballSource ?? AssetSource.World;
         PrjFile prj = assetSource?.Prj;
-        int num = ((prj != null) ? PrjCache.FindResourceIdByName(prj, 1, p_shape) : (-1));
-        WtbShape p_wtb = ((num > 0) ? WtbShape.Read(PrjCache.Resource(prj, "POLY", num), assetSource.Version == MWImporter.MWArchive.ArchiveVersion.MW_3DFX) : null);
-        if (p_wtb == null)
+        int polyId = ((prj != null) ? PrjCache.FindResourceIdByName(prj, 1, p_shape) : (-1));
+        WtbShape wtb = ((polyId > 0) ? WtbShape.Read(PrjCache.Resource(prj, "POLY", polyId), assetSource.Version == MWImporter.MWArchive.ArchiveVersion.MW_3DFX) : null);
+        if (wtb == null)
         {
             Debug.LogWarning((object)("SoccerMatch: " + p_shape + " not in " + assetSource?.Prj?.Path + "; no color cycle"));
             return;
         }
-        Color[] array = TrainingPaletteColors();
-        if (array == null)
+        Color[] palette = TrainingPaletteColors();
+        if (palette == null)
         {
-            array = assetSource.Palette;
+            palette = assetSource.Palette;
             Debug.LogWarning((object)"SoccerMatch: no 31CC TRNJ_DA.COL found; the ball's colors are the map's palette's");
         }
         SimLoop.Ensure();
-        SimLoop.DetachedTasks.Create(new ColorCycleTask((int _) => p_part, (int _) => p_wtb, array), 10, p_data);
+        SimLoop.DetachedTasks.Create(new ColorCycleTask((int _) => p_part, (int _) => wtb, palette), 10, p_data);
     }
 
     private static Color[] TrainingPaletteColors()
@@ -887,22 +887,22 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             return s_trainingPalette;
         }
-        foreach (var item in GameFiles.SavedInstalls())
+        foreach (var install in GameFiles.SavedInstalls())
         {
-            if (item.Item1 != MechWarriorGame.MW2)
+            if (install.Item1 != MechWarriorGame.MW2)
             {
                 continue;
             }
-            string text2 = GameFiles.LocateIn(item.Item3, item.Item2, "MW2.PRJ");
-            if (text2 != null)
+            string prjPath = GameFiles.LocateIn(install.Item3, install.Item2, "MW2.PRJ");
+            if (prjPath != null)
             {
                 try
                 {
-                    s_trainingPalette = ReadPalette(PrjFile.Open(text2));
+                    s_trainingPalette = ReadPalette(PrjFile.Open(prjPath));
                 }
                 catch (Exception ex)
                 {
-                    Debug.LogWarning((object)("SoccerMatch: " + text2 + ": " + ex.Message));
+                    Debug.LogWarning((object)("SoccerMatch: " + prjPath + ": " + ex.Message));
                 }
                 if (s_trainingPalette != null)
                 {
@@ -920,20 +920,20 @@ public sealed class SoccerMatch : MonoBehaviour
             return null;
         }
         var resourceIds = p_prj.GetResourceIds("PAL");
-        foreach (int num in resourceIds)
+        foreach (int id in resourceIds)
         {
-            string resourceName = p_prj.GetResourceName("PAL", num);
+            string resourceName = p_prj.GetResourceName("PAL", id);
             if (resourceName != null && resourceName.StartsWith("TRNJ_DA", StringComparison.OrdinalIgnoreCase))
             {
-                byte[] array = PrjCache.Resource(p_prj, "PAL", num);
-                if (array != null && array.Length >= 768)
+                byte[] data = PrjCache.Resource(p_prj, "PAL", id);
+                if (data != null && data.Length >= 768)
                 {
-                    Color[] array2 = new Color[256];
+                    Color[] colors = new Color[256];
                     for (int j = 0; j < 256; j++)
                     {
-                        array2[j] = new Color((float)(array[j * 3] & 0x3F) / 63f, (float)(array[j * 3 + 1] & 0x3F) / 63f, (float)(array[j * 3 + 2] & 0x3F) / 63f);
+                        colors[j] = new Color((float)(data[j * 3] & 0x3F) / 63f, (float)(data[j * 3 + 1] & 0x3F) / 63f, (float)(data[j * 3 + 2] & 0x3F) / 63f);
                     }
-                    return array2;
+                    return colors;
                 }
             }
         }
@@ -942,20 +942,20 @@ public sealed class SoccerMatch : MonoBehaviour
 
     private void MeasureShape()
     {
-        if (shapeCentred || !((UnityEngine.Object)shape != (UnityEngine.Object)null) || !((Component)shape).TryGetComponent<MeshFilter>(out var component) || !((UnityEngine.Object)component.sharedMesh != (UnityEngine.Object)null))
+        if (shapeCentred || !((UnityEngine.Object)shape != (UnityEngine.Object)null) || !((Component)shape).TryGetComponent<MeshFilter>(out var meshFilter) || !((UnityEngine.Object)meshFilter.sharedMesh != (UnityEngine.Object)null))
         {
             return;
         }
         shapeCentred = true;
-        Bounds bounds = component.sharedMesh.bounds;
+        Bounds bounds = meshFilter.sharedMesh.bounds;
         shape.localPosition = -Vector3.Scale(bounds.center, shape.localScale);
         if (!(field.radius > 0f))
         {
-            Vector3 vector = Vector3.Scale(bounds.extents, shape.localScale);
-            float num = Mathf.Max(new float[3] { vector.x, vector.y, vector.z }) * 100f;
-            if (num > 1f)
+            Vector3 extents = Vector3.Scale(bounds.extents, shape.localScale);
+            float measuredRadius = Mathf.Max(new float[3] { extents.x, extents.y, extents.z }) * 100f;
+            if (measuredRadius > 1f)
             {
-                radius = num;
+                radius = measuredRadius;
             }
         }
     }
