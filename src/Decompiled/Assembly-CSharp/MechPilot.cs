@@ -83,17 +83,17 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
 	private void FireJumpJetEffects()
 	{
-		Transform transform = null;
+		Transform jetObj = null;
 		for (int j = 6; j <= 7; j++)
 		{
 			if (!(objects[j] == null))
 			{
-				transform = objects[j];
-				firingObj = transform;
+				jetObj = objects[j];
+				firingObj = jetObj;
 				Effects.SpawnLaunchEffect(25, firingObj);
 			}
 		}
-		if (!(transform == null))
+		if (!(jetObj == null))
 		{
 			if (IsLocal && JumpFuel < 452 && JumpFuel + SimClock.Delta > 452)
 			{
@@ -101,7 +101,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 			}
 			else
 			{
-				EffectSound.PlaySoundAt(EffectSound.EyeUnits - UnitsOf(transform), SoundIds.Of(223), CockpitCamera.InCockpitView, false);
+				EffectSound.PlaySoundAt(EffectSound.EyeUnits - UnitsOf(jetObj), SoundIds.Of(223), CockpitCamera.InCockpitView, false);
 			}
 		}
 	}
@@ -119,8 +119,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 	private void BuildPartShapes(MWImporter.PrjFile p_prj, Dictionary<int, int> p_partIds, List<(int objId, int flags, int poly)> p_records)
 	{
 		bool is3Dfx = MWImporter.MWArchive.Instance.Version == MWImporter.MWArchive.ArchiveVersion.MW_3DFX;
-		ObjectParams[] componentsInChildren = player.Model.GetComponentsInChildren<ObjectParams>(includeInactive: true);
-		foreach (ObjectParams objectParams in componentsInChildren)
+		foreach (ObjectParams objectParams in player.Model.GetComponentsInChildren<ObjectParams>(includeInactive: true))
 		{
 			if (!(objectParams.transform == player.Model.transform))
 			{
@@ -166,10 +165,10 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
 	private static string StripExtension(string p_name)
 	{
-		int num = p_name.IndexOfAny(new char[2] { '.', ' ' });
-		if (num >= 0)
+		int nameEnd = p_name.IndexOfAny(new char[2] { '.', ' ' });
+		if (nameEnd >= 0)
 		{
-			return p_name.Substring(0, num);
+			return p_name.Substring(0, nameEnd);
 		}
 		return p_name;
 	}
@@ -185,9 +184,9 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 
 	private IEnumerable<Transform> ChildParts(Transform p_obj)
 	{
-		List<Transform> list = new List<Transform>();
-		CollectChildParts(p_obj, list);
-		return list;
+		List<Transform> parts = new List<Transform>();
+		CollectChildParts(p_obj, parts);
+		return parts;
 	}
 
 	private static void CollectChildParts(Transform p_obj, List<Transform> p_found)
@@ -1044,12 +1043,12 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 					if (ammoPool.Shots == 0)
 					{
 						WeaponSlot[] weapons = Config.Weapons;
-						foreach (WeaponSlot weaponSlot2 in weapons)
+						foreach (WeaponSlot weaponSlot in weapons)
 						{
-							if (weaponSlot2.Type >= 0 && weaponSlot2.Pool == poolIndex)
+							if (weaponSlot.Type >= 0 && weaponSlot.Pool == poolIndex)
 							{
-								weaponSlot2.Status = 0;
-								weaponSlot2.State = -1;
+								weaponSlot.Status = 0;
+								weaponSlot.State = -1;
 							}
 						}
 					}
@@ -1061,12 +1060,12 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
 					{
 						ammoPool.Shots = 0;
 						WeaponSlot[] weapons = Config.Weapons;
-						foreach (WeaponSlot weaponSlot3 in weapons)
+						foreach (WeaponSlot weaponSlot in weapons)
 						{
-							if (weaponSlot3.Type >= 0 && weaponSlot3.Pool == ammoBin.Pool)
+							if (weaponSlot.Type >= 0 && weaponSlot.Pool == ammoBin.Pool)
 							{
-								weaponSlot3.Status = 0;
-								weaponSlot3.State = -1;
+								weaponSlot.Status = 0;
+								weaponSlot.State = -1;
 							}
 						}
 					}

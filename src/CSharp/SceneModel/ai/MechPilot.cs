@@ -78,12 +78,12 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         bool autoAmmo = pool == null || pool.Shots == 0;
         if (autoAmmo) return 0;
         int volley = 2;
-        SceneModel.Player player2 = Combat.PlayerOf(Combat.LocalPlayerId);
+        SceneModel.Player localPlayer = Combat.PlayerOf(Combat.LocalPlayerId);
         if (IsLocal)
         {
             ++Combat.Career.ShotsFired;
         }
-        if (player2 != null && player.Team == player2.Team)
+        if (localPlayer != null && player.Team == localPlayer.Team)
         {
             ++Combat.Career.TeamShotsFired;
         }
@@ -160,8 +160,8 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
     {
         if (p_shot.AmsDistance >= 0) { return; }
 
-        long num = p_distance - 163840000L;
-        if (num <= 0L)
+        long excessDistance = p_distance - 163840000L;
+        if (excessDistance <= 0L)
         {
             p_shot.AmsDistance = 0;
             return;
@@ -174,7 +174,7 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
                 p_shot.AmsDistance = 0;
                 return;
             }
-            p_shot.AmsDistance = num >= 6553600L ? SimRandom.RandomIntBelow((int)(num / 6553600L)) * 100 + 2500 : 2500;
+            p_shot.AmsDistance = excessDistance >= 6553600L ? SimRandom.RandomIntBelow((int)(excessDistance / 6553600L)) * 100 + 2500 : 2500;
         }
     }
 
@@ -218,11 +218,11 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         }
 
         bool energyWeapon = p_shot.Weapon < 35;
-        int num = (energyWeapon && p_mech.InnerSphere) ? 5 :
+        int jamTicks = (energyWeapon && p_mech.InnerSphere) ? 5 :
             !energyWeapon && !p_mech.InnerSphere ? 1 : 3;
-        num *= 181;
-        p_mech.JamLock(num);
-        NetMatchDriver.LockJam(p_mech, num);
+        jamTicks *= 181;
+        p_mech.JamLock(jamTicks);
+        NetMatchDriver.LockJam(p_mech, jamTicks);
     }
 
     public void JamLock(int p_ticks)
@@ -253,10 +253,9 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         }
 
         Flags &= -129;
-        WeaponDef newDef = (SelectedWeapon < 0 || Config == null) ?
+        WeaponDef def = (SelectedWeapon < 0 || Config == null) ?
             default : WeaponDef.Of(Config.Weapons[SelectedWeapon].Type);
 
-        WeaponDef def = newDef;
         int targetId = Target.Id;
         if (SelectedWeapon == -1 || targetId == 0 || (targetId & 4096) != 0 || (targetId & TargetNav) != 0
             || def.Guided == 0)
@@ -270,8 +269,8 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         {
             if ((targetId & TargetPlayer) != 0)
             {
-                MechPilot mech3 = Combat.MechOf(targetId & 255);
-                if (!(mech3 is null) && mech3.Narced)
+                MechPilot targetMech = Combat.MechOf(targetId & 255);
+                if (!(targetMech is null) && targetMech.Narced)
                 {
                     stateTime = 0;
                     Flags |= 32960;
@@ -287,12 +286,12 @@ public sealed partial class MechPilot : MonoBehaviour, ICockpitMech
         if(!IsWithinRadius(offset, def.ShortRange) && IsWithinRadius(offset, def.LongRange))
         {
             locked = 1;
-            int heading_ = ((this.heading % 23592960) + 23592960) % 23592960;
-            int twist_ = torsoTwist.Value % 23592960;
-            int targetHeading = Target.Heading - heading_;
+            int wrappedHeading = ((this.heading % 23592960) + 23592960) % 23592960;
+            int wrappedTwist = torsoTwist.Value % 23592960;
+            int targetHeading = Target.Heading - wrappedHeading;
             targetHeading = targetHeading > 11796480 ? targetHeading - 23592960 :
                 !(targetHeading < -11796480) ? targetHeading : targetHeading + 23592960;
-            targetTwist = targetHeading - twist_;
+            targetTwist = targetHeading - wrappedTwist;
             targetTwist = targetTwist > 11796480 ? targetTwist - 23592960 :
                 targetTwist < -11796480 ? targetTwist + 23592960 : targetTwist;
             targetPitch = (Target.Pitch + torsoPitch.Value) % 23592960;
