@@ -208,12 +208,12 @@ public static class StarState
             {
                 return 0;
             }
-            string item2 = Truncate(variant, 8);
+            string mechVariant = Truncate(variant, 8);
             if (variant.Length == 3)
             {
-                item2 += "00std";
+                mechVariant += "00std";
             }
-            Selected.Mechs[index].Variant = item2;
+            Selected.Mechs[index].Variant = mechVariant;
             Selected.Mechs[index].Chassis = chassis;
         }
         if (Selected.Count == index && Selected.Size > Selected.Count)

@@ -294,7 +294,7 @@ public sealed class StarConfigScreen : IShellScreen
     {
         if (glyph != null)
         {
-            UnityEngine.Object.Destroy(((Component)glyph).gameObject);
+            UnityEngine.Object.Destroy(glyph.gameObject);
         }
         glyph = null;
     }
@@ -358,25 +358,25 @@ public sealed class StarConfigScreen : IShellScreen
                     ShellImage old = positionGlyphs[capturedPosition, 0];
                     Destroy(ref old);
                     positionGlyphs[capturedPosition, 0] = null;
-                    StarMech mech2 = Star.Mechs[mech];
+                    StarMech starMech = Star.Mechs[mech];
 
                     ShellTextEdit.Begin(
                         shell,
                         shell.BodyFont,
                         left,
                         top,
-                        mech2.Pilot,
+                        starMech.Pilot,
                         null,
                         15,
                         100,
                         (int _, string text) =>
                         {
-                            mech2.Pilot = text;
+                            starMech.Pilot = text;
                             positionGlyphs[capturedPosition, 0] = ShellText.AddOverlayText(
                                 shell.BodyFont,
                                 left,
                                 top,
-                                mech2.Pilot,
+                                starMech.Pilot,
                                 null
                             );
                         }
@@ -390,25 +390,25 @@ public sealed class StarConfigScreen : IShellScreen
     {
         for (int i = 0; i < 3; i++)
         {
-            ShellImage item = positionGlyphs[position, i];
-            Destroy(ref item);
+            ShellImage glyph = positionGlyphs[position, i];
+            Destroy(ref glyph);
             positionGlyphs[position, i] = null;
         }
 
-        int label1 = StarConfigScreen.Layout(Star.Formation, position).Label;
+        int label = StarConfigScreen.Layout(Star.Formation, position).Label;
         int mech = StarConfigScreen.Layout(formation, position).Mech;
 
-        menu.DisableButton(label1 + 6);
+        menu.DisableButton(label + 6);
 
         if (mech >= Star.Count)
         {
             ShellVideo.SetFlags(position + 10, 1073741824, 1073741824);
-            ShellVideo.SetFlags(label1 + 1, 32, 32);
+            ShellVideo.SetFlags(label + 1, 32, 32);
             return;
         }
 
-        ShellVideo.Show(label1 + 1);
-        menu.EnableButton(label1 + 6);
+        ShellVideo.Show(label + 1);
+        menu.EnableButton(label + 6);
 
         int chassis = Star.Mechs[mech].Chassis;
         if (chassis < 0 || chassis >= StarState.MechChassis.Length)
@@ -428,8 +428,8 @@ public sealed class StarConfigScreen : IShellScreen
         );
 
         VfxFont font = ShellMain.Instance.BodyFont;
-        int baseLeft = labelLefts[label1];
-        int baseTop = labelTops[label1];
+        int baseLeft = labelLefts[label];
+        int baseTop = labelTops[label];
 
         Star.Mechs[mech].Pilot = FitText(Star.Mechs[mech].Pilot, font, 92);
 

@@ -394,12 +394,12 @@ public sealed class ShellContextMenu : MonoBehaviour
 
         if (pendingIn != null && Time.unscaledTime >= pendingAt)
         {
-            int level2 = open.IndexOf(pendingIn);
-            if (level2 >= 0 && pendingIn.hot == pendingItem)
+            int pendingLevel = open.IndexOf(pendingIn);
+            if (pendingLevel >= 0 && pendingIn.hot == pendingItem)
             {
-                var item2 = pendingIn.menu.items[pendingItem];
-                if (item2.submenu != null && item2.enabled) OpenSubmenu(level2, pendingItem, false);
-                else CloseBelow(level2);
+                var item = pendingIn.menu.items[pendingItem];
+                if (item.submenu != null && item.enabled) OpenSubmenu(pendingLevel, pendingItem, false);
+                else CloseBelow(pendingLevel);
             }
             pendingIn = null;
         }
