@@ -543,19 +543,19 @@ public sealed class XmiSequence
 		{
 			int end = Math.Min(p_data.Length, at + 8 + BigEndian(p_data, at + 4));
 			at += 12;
-			int num = 0;
+			int sequenceNum = 0;
 
 			while (at + 12 <= end)
 			{
 				int length = BigEndian(p_data, at + 4);
 
-				if (num == p_sequenceNum)
+				if (sequenceNum == p_sequenceNum)
 				{
 					return FindChunk(p_data, at + 12, at + 8 + length, "EVNT", out r_at, out r_size);
 				}
 
 				at += 8 + Even(length);
-				num++;
+				sequenceNum++;
 			}
 
 			return false;

@@ -38,8 +38,8 @@ public static class CameraHelper
         Vector3 size = bounds.max - bounds.min;
         float _maxSize = Mathf.Max(size.x, size.y, size.z);
 
-        float num = 2f * Mathf.Tan(0.5f * 1f * 0.01745329f * camera.fieldOfView);
-        d = _minFitDistance * _maxSize / num;
+        float frustumHeightAtUnitDistance = 2f * Mathf.Tan(0.5f * 1f * 0.01745329f * camera.fieldOfView);
+        d = _minFitDistance * _maxSize / frustumHeightAtUnitDistance;
         d += 0.5f * _maxSize;
 
         camera.transform.position = bounds.center - d * camera.transform.forward;

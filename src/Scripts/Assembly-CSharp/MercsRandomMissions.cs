@@ -679,19 +679,19 @@ public static class MercsRandomMissions
             {
                 var (idm, std, cs) = PickMech(config.Date, out int pick);
 
-                int num;
+                int nameIndex;
                 do
                 {
-                    num = Rand(0, 129) / 10;
+                    nameIndex = Rand(0, 129) / 10;
                     for (int i = 0; i < pilot && i < used.Length; ++i)
-                        if (used[i] == num) { num = -1; break; }
+                        if (used[i] == nameIndex) { nameIndex = -1; break; }
                 }
-                while (num == -1);
+                while (nameIndex == -1);
                 if (pilot < used.Length)
-                    used[pilot] = num;
+                    used[pilot] = nameIndex;
 
                 var mechName = abbrev + " " + cs;
-                var pilotName = num < PilotNames.Length ? PilotNames[num] : "";
+                var pilotName = nameIndex < PilotNames.Length ? PilotNames[nameIndex] : "";
                 var variant = idm + "00std";
 
                 MercsBwdWriter.Group = star;

@@ -118,7 +118,7 @@ public class MissionTracker : MonoBehaviour
         {
             CheckMissionEnd();
 
-            descriptionDisplay.text += string.Format("##################\n{0} of {1} mandatory objectives completes\n", count2, count1);
+            descriptionDisplay.text += string.Format("##################\n{0} of {1} mandatory objectives completes\n", mandatoryCompleted, mandatoryCount);
         }
         else
         {
@@ -504,19 +504,19 @@ public class MissionTracker : MonoBehaviour
         missionFinished = true;
     }
 
-    int count1 = 0;
-    int count2 = 0;
+    int mandatoryCount = 0;
+    int mandatoryCompleted = 0;
     private void CheckMissionEnd()
     {
         bool failConditionMet = false;
-        count1 = 0;
-        count2 = 0;
+        mandatoryCount = 0;
+        mandatoryCompleted = 0;
         for (int i = 1; i < mtbls[0].Objectives.Length; i++)
         {
             var objective = mtbls[0].Objectives[i];
             if (objective.Critical == (int)Critical.Mandatory)
             {
-                count1++;
+                mandatoryCount++;
                 if (objective.condition == (int)RecordResult.None)
                 {
                     var result = $"<color=\"yellow\">{i},</color>";
@@ -530,14 +530,14 @@ public class MissionTracker : MonoBehaviour
                 }
                 else
                 {
-                    count2++;
+                    mandatoryCompleted++;
                     var result = $"<color=\"green\">{i},</color>";
                     descriptionDisplay.text += result;
                 }
             }
         }
         descriptionDisplay.text += "\n";
-        if (count1 == count2 || failConditionMet)
+        if (mandatoryCount == mandatoryCompleted || failConditionMet)
         {
             FinishMission();
             return;
@@ -545,12 +545,12 @@ public class MissionTracker : MonoBehaviour
     }
 
     public TMPro.TextMeshProUGUI descriptionDisplay;
-    private void PrintObjective(BWDMtbl.MissionObjective objective, int num, string color)
+    private void PrintObjective(BWDMtbl.MissionObjective objective, int objectiveNumber, string color)
     {
         if (objective.Type == (int)ObjectiveType.Hidden)
             return;
         var result = $"<color={color}>#############" +
-                $"\n{((MissionTracker.Priority)objective.Priority).ToString()} Objective: {num}" +
+                $"\n{((MissionTracker.Priority)objective.Priority).ToString()} Objective: {objectiveNumber}" +
                 $"\n{((MissionTracker.Critical)objective.Critical).ToString()}: {objective.Description.Replace("\0", "")}</color>\n";
 
         descriptionDisplay.text += result;

@@ -39,14 +39,14 @@ public class PathFollower : MonoBehaviour
     void Start()
     {
         childTrans = gameObject.GetComponentInChildren<Transform>();
-        var list0 = new System.Collections.Generic.List<float>();
-        var list = new System.Collections.Generic.List<Vector3>();
-        var list2 = new System.Collections.Generic.List<Vector3>();
+        var nodeTimes = new System.Collections.Generic.List<float>();
+        var nodeRotations = new System.Collections.Generic.List<Vector3>();
+        var nodePositions = new System.Collections.Generic.List<Vector3>();
         subtract = nodes[0].timeToNext;
         rotations = new Vector3[nodes.Length];
-        timeToNexts = list0.ToArray();
-        rotations = list.ToArray();
-        positions = list2.ToArray();
+        timeToNexts = nodeTimes.ToArray();
+        rotations = nodeRotations.ToArray();
+        positions = nodePositions.ToArray();
         index = 0;
         timePassed = 0f;
         length = nodes.Length;
@@ -60,14 +60,14 @@ public class PathFollower : MonoBehaviour
         originalRotation = transform.rotation;
         for (int i = 0; i < nodes.Length; i++)
         {
-            list0.Add(nodes[i].timeToNext);
+            nodeTimes.Add(nodes[i].timeToNext);
             totalTime += nodes[i].timeToNext;
-            list.Add(nodes[i].euler);
-            list2.Add(nodes[i].position);
+            nodeRotations.Add(nodes[i].euler);
+            nodePositions.Add(nodes[i].position);
         }
-        timeToNexts = list0.ToArray();
-        rotations = list.ToArray();
-        positions = list2.ToArray();
+        timeToNexts = nodeTimes.ToArray();
+        rotations = nodeRotations.ToArray();
+        positions = nodePositions.ToArray();
         if (op.parentID == -1)    //if the parentid is -1, arrange all the nodes relative to the ship. Otherwise, we use an existing parent as a root.
         {
             if(childTrans != null)

@@ -604,10 +604,10 @@ public sealed class MechConfig
 				ammoPool.ItemIndex = 0;
 				ammoPool.Current = bin;
 			}
-			AmmoPool ammoPool2 = mechConfig.Pools[pool];
+			AmmoPool binPool = mechConfig.Pools[pool];
 			ammoBin.Pool = pool;
-			ammoPool2.Shots += ammoBin.Shots;
-			ammoPool2.Items[ammoPool2.ItemCount++] = bin;
+			binPool.Shots += ammoBin.Shots;
+			binPool.Items[binPool.ItemCount++] = bin;
 		}
 		mechConfig.AmmoBinCount = binCount;
 		for (int m = 0; m < weaponCount; m++)
@@ -923,9 +923,9 @@ public sealed class MechConfig
 				ammoPool.ItemIndex = 0;
 				ammoPool.Current = bin;
 			}
-			AmmoPool ammoPool2 = mechConfig.Pools[pool];
-			ammoPool2.Shots += ammoBin.Shots;
-			ammoPool2.Items[ammoPool2.ItemCount++] = bin;
+			AmmoPool binPool = mechConfig.Pools[pool];
+			binPool.Shots += ammoBin.Shots;
+			binPool.Items[binPool.ItemCount++] = bin;
 		}
 		mechConfig.AmmoBinCount = binCount;
 		for (int m = 0; m < weaponCount; m++)
@@ -1180,17 +1180,17 @@ public sealed class MechConfig
 	private static byte[] Read(SceneModel.Player p_player, out bool p_fromFile)
 	{
 		p_fromFile = false;
-		string text = ((p_player.Config.Length > 8) ? p_player.Config.Substring(0, 8) : p_player.Config);
-		if (text.IndexOf('.') < 0)
+		string fileName = ((p_player.Config.Length > 8) ? p_player.Config.Substring(0, 8) : p_player.Config);
+		if (fileName.IndexOf('.') < 0)
 		{
-			text += ".mek";
+			fileName += ".mek";
 		}
 		bool standard = ConfigTag(p_player.Config, "STD");
 		if (!((Titanium || Mercs) & standard))
 		{
 			try
 			{
-				string fullPath = Path.Combine(GameFiles.MekFolder, text);
+				string fullPath = Path.Combine(GameFiles.MekFolder, fileName);
 				if (GameFs.FileExists(fullPath))
 				{
 					p_fromFile = true;
