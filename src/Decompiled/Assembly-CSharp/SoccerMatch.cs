@@ -81,7 +81,7 @@ public sealed class SoccerMatch : MonoBehaviour
 
     private int lastBallStep = -1;
 
-    private float radius = 300f;
+    private float radius = DefaultRadius;
 
     private List<(float time, Vector3 at)> drawn = new List<(float, Vector3)>();
 
@@ -135,7 +135,7 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             if ((UnityEngine.Object)s_instance != (UnityEngine.Object)null)
             {
-                return s_instance.phase == 0;
+                return s_instance.phase == PhaseIntro;
             }
             return false;
         }
@@ -170,7 +170,7 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             soccerMatch.radius = soccerMatch.field.radius;
         }
-        soccerMatch.ticksLeft = SoccerField.CheckMinutes(p_minutes) * 60 * 181;
+        soccerMatch.ticksLeft = SoccerField.CheckMinutes(p_minutes) * 60 * Second;
         soccerMatch.ballAt = soccerMatch.SpawnPoint();
         s_instance = soccerMatch;
         Debug.Log((object)$"SoccerMatch: {p_code}, {p_minutes} min, field {SoccerField.PathOf(p_code)}");
@@ -221,20 +221,20 @@ public sealed class SoccerMatch : MonoBehaviour
 
     private void ClientStep()
     {
-        if (phase == 1)
+        if (phase == PhasePlaying)
         {
             ticksLeft -= SimClock.Delta;
         }
         int stepCount = NetMatchDriver.StepCount;
         RollBack(stepCount);
         MechSample[] mechs = SampleMechs();
-        if (phase == 1 || phase == 2)
+        if (phase == PhasePlaying || phase == PhaseSequence)
         {
             MoveBall(SimClock.Delta / 181f);
             PushByMechs(mechs);
         }
         kept[stepCount] = (ballAt, ballVelocity, mechs);
-        kept.Remove(stepCount - 64);
+        kept.Remove(stepCount - KeepSteps);
         drawn.Add((Time.time, ballAt));
     }
 
@@ -254,7 +254,7 @@ public sealed class SoccerMatch : MonoBehaviour
             float stepDt = 0.09944751f;
             for (int i = ackStep + 1; i < p_step && kept.TryGetValue(i, out var saved); i++)
             {
-                if (phase == 1 || phase == 2)
+                if (phase == PhasePlaying || phase == PhaseSequence)
                 {
                     MoveBall(stepDt);
                     PushByMechs(saved.mechs);
@@ -287,26 +287,26 @@ public sealed class SoccerMatch : MonoBehaviour
 
     private void HostStep()
     {
-        if (phase == 3)
+        if (phase == PhaseOver)
         {
             return;
         }
         if (!introScheduled)
         {
             introScheduled = true;
-            int cueAt = Cue(0, SimClock.Current);
-            cueAt = Cue(3, cueAt + ClipTicks(0) + 90);
-            cueAt = Cue(2, cueAt + 181);
-            cueAt = Cue(1, cueAt + 181);
-            Cue(6, cueAt + 181);
+            int cueAt = Cue(CueBeginsIn, SimClock.Current);
+            cueAt = Cue(3, cueAt + ClipTicks(CueBeginsIn) + HalfSecond);
+            cueAt = Cue(2, cueAt + Second);
+            cueAt = Cue(1, cueAt + Second);
+            Cue(CueBegin, cueAt + Second);
         }
         RunCues();
-        if (phase == 0 || phase == 3)
+        if (phase == PhaseIntro || phase == PhaseOver)
         {
             KeepHostBall();
             return;
         }
-        if (phase == 2)
+        if (phase == PhaseSequence)
         {
             MoveBall(SimClock.Delta / 181f);
             PushByMechs(SampleMechs());
@@ -325,10 +325,10 @@ public sealed class SoccerMatch : MonoBehaviour
         PushByMechs(SampleMechs());
         KeepHostBall();
         int scoringTeam = CrossedGoal(from, ballAt);
-        if (scoringTeam != 255)
+        if (scoringTeam != NoTeam)
         {
             goals[scoringTeam]++;
-            StartResetSequence(Cue(8 + scoringTeam, SimClock.Current) + 181);
+            StartResetSequence(Cue(CueTeamAScores + scoringTeam, SimClock.Current) + Second);
         }
         else
         {
@@ -340,19 +340,19 @@ public sealed class SoccerMatch : MonoBehaviour
             }
             else if (mechCount == 1 && soloDown && SimClock.Current >= soloRespawnAfter)
             {
-                soloRespawnAfter = SimClock.Current + 181;
+                soloRespawnAfter = SimClock.Current + Second;
                 NetMatchDriver.SoccerRespawnAll();
             }
-            if (SimClock.Current - statusSent >= 181)
+            if (SimClock.Current - statusSent >= StatusTicks)
             {
-                SendEvent(0, 255, 0);
+                SendEvent(EventStatus, NoTeam, 0);
             }
         }
     }
 
     private void MoveBall(float p_dt)
     {
-        ballVelocity = Vector3.ClampMagnitude(ballVelocity, 20000f);
+        ballVelocity = Vector3.ClampMagnitude(ballVelocity, MaxSpeed);
         int subSteps = Mathf.Clamp(Mathf.CeilToInt(ballVelocity.magnitude * p_dt / radius), 1, 8);
         float subDt = p_dt / (float)subSteps;
         for (int i = 0; i < subSteps; i++)
@@ -428,7 +428,7 @@ public sealed class SoccerMatch : MonoBehaviour
     {
         if (field.goals == null)
         {
-            return 255;
+            return NoTeam;
         }
         for (int i = 0; i < field.goals.Length; i++)
         {
@@ -455,7 +455,7 @@ public sealed class SoccerMatch : MonoBehaviour
                 return 1 - NetProtocol.CheckTeam(goal.defendingTeam);
             }
         }
-        return 255;
+        return NoTeam;
     }
 
     private static int CountStanding(out int p_standing, out bool p_soloDown)
@@ -494,18 +494,18 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             return 0;
         }
-        return Mathf.CeilToInt(audioClip.length * 181f);
+        return Mathf.CeilToInt(audioClip.length * Second);
     }
 
     private void StartResetSequence(int p_at)
     {
-        phase = 2;
-        int cueAt = Cue(7, p_at) + ClipTicks(7) + 90;
+        phase = PhaseSequence;
+        int cueAt = Cue(CueResetting, p_at) + ClipTicks(CueResetting) + HalfSecond;
         for (int count = 5; count >= 1; count--)
         {
-            cueAt = Cue(count, cueAt) + 181;
+            cueAt = Cue(count, cueAt) + Second;
         }
-        Cue(6, cueAt);
+        Cue(CueBegin, cueAt);
     }
 
     private void RunCues()
@@ -514,15 +514,15 @@ public sealed class SoccerMatch : MonoBehaviour
         {
             int cue = cues[0].cue;
             cues.RemoveAt(0);
-            if (cue == 6)
+            if (cue == CueBegin)
             {
-                if (phase == 2)
+                if (phase == PhaseSequence)
                 {
                     Reset();
                 }
-                phase = 1;
+                phase = PhasePlaying;
             }
-            SendEvent(6, cue, 0);
+            SendEvent(EventCue, cue, 0);
         }
     }
 
@@ -536,9 +536,9 @@ public sealed class SoccerMatch : MonoBehaviour
 
     private void EndMatch()
     {
-        int winningTeam = ((goals[0] <= goals[1]) ? ((goals[1] > goals[0]) ? 1 : 255) : 0);
-        int winner = ((winningTeam != 255) ? (-1) : (-2));
-        for (int slot = 0; slot < NetMatchDriver.SlotCount && winningTeam != 255 && winner < 0; slot++)
+        int winningTeam = ((goals[0] <= goals[1]) ? ((goals[1] > goals[0]) ? 1 : NoTeam) : 0);
+        int winner = ((winningTeam != NoTeam) ? (-1) : (-2));
+        for (int slot = 0; slot < NetMatchDriver.SlotCount && winningTeam != NoTeam && winner < 0; slot++)
         {
             if (NetMatchDriver.SlotTeam(slot) == winningTeam && NetMatchDriver.SlotPlayer(slot) >= 0)
             {
@@ -546,14 +546,14 @@ public sealed class SoccerMatch : MonoBehaviour
             }
         }
         Combat.Career.Winner = winner;
-        SendEvent(4, winningTeam, 0);
+        SendEvent(EventOver, winningTeam, 0);
     }
 
     private void KeepHostBall()
     {
         int stepCount = NetMatchDriver.StepCount;
         hostKept[stepCount] = ballAt;
-        hostKept.Remove(stepCount - 64);
+        hostKept.Remove(stepCount - KeepSteps);
     }
 
     public static void RewindBall(int p_step)
@@ -609,7 +609,7 @@ public sealed class SoccerMatch : MonoBehaviour
         Vector3 hit = from + direction * hitDistance;
         p_at = FixVec.FromFloat(hit);
         p_back = FixVec.FromFloat(hit - direction * 100f);
-        if (NetMatchDriver.Hosting && (soccerMatch.phase == 1 || soccerMatch.phase == 2))
+        if (NetMatchDriver.Hosting && (soccerMatch.phase == PhasePlaying || soccerMatch.phase == PhaseSequence))
         {
             soccerMatch.ballVelocity += direction * (Mathf.Max((float)p_shot.Damage / 65536f * soccerMatch.field.weaponPush, soccerMatch.field.minHitPush) / Mathf.Max(0.01f, soccerMatch.field.mass));
         }
@@ -619,7 +619,7 @@ public sealed class SoccerMatch : MonoBehaviour
     public static void SplashBall(FixVec p_at, long p_radius, int p_rate)
     {
         SoccerMatch soccerMatch = s_instance;
-        if (!((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null) && NetMatchDriver.Hosting && (soccerMatch.phase == 1 || soccerMatch.phase == 2))
+        if (!((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null) && NetMatchDriver.Hosting && (soccerMatch.phase == PhasePlaying || soccerMatch.phase == PhaseSequence))
         {
             Vector3 offset = soccerMatch.ballAt - p_at.ToFloat();
             if (!(offset.magnitude >= (float)p_radius / 65536f + soccerMatch.radius))
@@ -709,15 +709,15 @@ public sealed class SoccerMatch : MonoBehaviour
         string score = $"{goals[0]} - {goals[1]}";
         switch (p_kind)
         {
-            case 4:
-                if (phase != 3)
+            case EventOver:
+                if (phase != PhaseOver)
                 {
-                    phase = 3;
-                    TimedOverlays.ShowInGameMessage((p_team == 255) ? ("DRAW  " + score) : (NetProtocol.TeamNames[NetProtocol.CheckTeam(p_team)].ToUpper() + " WINS  " + score), 1, 1086, 200);
+                    phase = PhaseOver;
+                    TimedOverlays.ShowInGameMessage((p_team == NoTeam) ? ("DRAW  " + score) : (NetProtocol.TeamNames[NetProtocol.CheckTeam(p_team)].ToUpper() + " WINS  " + score), 1, 1086, 200);
                     MissionEnd.Resolve();
                 }
                 break;
-            case 6:
+            case EventCue:
                 SayCue(p_team, score);
                 break;
         }
@@ -740,28 +740,28 @@ public sealed class SoccerMatch : MonoBehaviour
         }
         string text = p_cue switch
         {
-            0 => "GAME BEGINS IN",
-            6 => "BEGIN!",
-            7 => "RESETTING",
-            _ when p_cue >= 8 => "GOAL! " + NetProtocol.TeamNames[p_cue - 8].ToUpper() + " SCORES  " + p_score,
+            CueBeginsIn => "GAME BEGINS IN",
+            CueBegin => "BEGIN!",
+            CueResetting => "RESETTING",
+            _ when p_cue >= CueTeamAScores => "GOAL! " + NetProtocol.TeamNames[p_cue - CueTeamAScores].ToUpper() + " SCORES  " + p_score,
             _ => p_cue.ToString(),
         };
         TimedOverlays.ShowInGameMessage(text, 1, 181, 200);
-        if (p_cue == 0)
+        if (p_cue == CueBeginsIn)
         {
-            phase = 0;
+            phase = PhaseIntro;
             foreach (MechPilot mech in Combat.Mechs)
             {
                 mech?.SoccerPowerDown();
             }
         }
-        else if (p_cue == 7 || p_cue >= 8)
+        else if (p_cue == CueResetting || p_cue >= CueTeamAScores)
         {
-            phase = 2;
+            phase = PhaseSequence;
         }
-        else if (p_cue == 6)
+        else if (p_cue == CueBegin)
         {
-            phase = 1;
+            phase = PhasePlaying;
             drawn.Clear();
             foreach (MechPilot mech in Combat.Mechs)
             {
@@ -825,17 +825,17 @@ public sealed class SoccerMatch : MonoBehaviour
             Debug.LogWarning((object)"SoccerMatch: no MeshLoader prefab");
             return true;
         }
-        shape = BuildPart(loader, "S_1TRGTA", ball);
-        StartColorCycle(shape, "S_1TRGTA", "0;53,53,54,54,55,55,56,56,57,57,56,56,55,55,54,54");
-        Transform body = BuildPart(loader, "S_1TRGTB", shape);
-        StartColorCycle(body, "S_1TRGTB", "10;48,48,49,49,50,50,51,51,52,52,51,51,50,50,49,49");
+        shape = BuildPart(loader, BallShape, ball);
+        StartColorCycle(shape, BallShape, CycleData);
+        Transform body = BuildPart(loader, BodyShape, shape);
+        StartColorCycle(body, BodyShape, BodyCycleData);
         return true;
     }
 
     private static AssetSource BallSource()
     {
         AssetSource instance = AssetSource.Local;
-        if (instance?.Prj != null && PrjCache.FindResourceIdByName(instance.Prj, 1, "S_1TRGTA") > 0)
+        if (instance?.Prj != null && PrjCache.FindResourceIdByName(instance.Prj, 1, BallShape) > 0)
         {
             return instance;
         }
@@ -872,7 +872,7 @@ public sealed class SoccerMatch : MonoBehaviour
             Debug.LogWarning((object)"SoccerMatch: no 31CC TRNJ_DA.COL found; the ball's colors are the map's palette's");
         }
         SimLoop.Ensure();
-        SimLoop.DetachedTasks.Create(new ColorCycleTask((int _) => p_part, (int _) => wtb, palette), 10, p_data);
+        SimLoop.DetachedTasks.Create(new ColorCycleTask((int _) => p_part, (int _) => wtb, palette), CyclePeriod, p_data);
     }
 
     private static Color[] TrainingPaletteColors()
@@ -923,7 +923,7 @@ public sealed class SoccerMatch : MonoBehaviour
         foreach (int id in resourceIds)
         {
             string resourceName = p_prj.GetResourceName("PAL", id);
-            if (resourceName != null && resourceName.StartsWith("TRNJ_DA", StringComparison.OrdinalIgnoreCase))
+            if (resourceName != null && resourceName.StartsWith(TrainingPalette, StringComparison.OrdinalIgnoreCase))
             {
                 byte[] data = PrjCache.Resource(p_prj, "PAL", id);
                 if (data != null && data.Length >= 768)
