@@ -133,7 +133,7 @@ public sealed class SoccerMatch : MonoBehaviour
     {
         get
         {
-            if ((UnityEngine.Object)s_instance != (UnityEngine.Object)null)
+            if (s_instance != null)
             {
                 return s_instance.phase == PhaseIntro;
             }
@@ -143,7 +143,7 @@ public sealed class SoccerMatch : MonoBehaviour
 
     public static int Goals(int p_team)
     {
-        if (!((UnityEngine.Object)s_instance != (UnityEngine.Object)null) || p_team < 0 || p_team >= 2)
+        if (!(s_instance != null) || p_team < 0 || p_team >= 2)
         {
             return 0;
         }
@@ -154,7 +154,7 @@ public sealed class SoccerMatch : MonoBehaviour
     {
         get
         {
-            if (!((UnityEngine.Object)s_instance != (UnityEngine.Object)null))
+            if (!(s_instance != null))
             {
                 return 0;
             }
@@ -173,18 +173,18 @@ public sealed class SoccerMatch : MonoBehaviour
         soccerMatch.ticksLeft = SoccerField.CheckMinutes(p_minutes) * 60 * Second;
         soccerMatch.ballAt = soccerMatch.SpawnPoint();
         s_instance = soccerMatch;
-        Debug.Log((object)$"SoccerMatch: {p_code}, {p_minutes} min, field {SoccerField.PathOf(p_code)}");
+        Debug.Log($"SoccerMatch: {p_code}, {p_minutes} min, field {SoccerField.PathOf(p_code)}");
     }
 
     private void OnDestroy()
     {
-        if ((UnityEngine.Object)s_instance == (UnityEngine.Object)this)
+        if (s_instance == this)
         {
             s_instance = null;
         }
-        if ((UnityEngine.Object)ball != (UnityEngine.Object)null)
+        if (ball != null)
         {
-            UnityEngine.Object.Destroy((UnityEngine.Object)ball.gameObject);
+            UnityEngine.Object.Destroy(ball.gameObject);
         }
     }
 
@@ -206,7 +206,7 @@ public sealed class SoccerMatch : MonoBehaviour
 
     public static void Step()
     {
-        if (!((UnityEngine.Object)s_instance == (UnityEngine.Object)null) && NetMatchDriver.Started)
+        if (!(s_instance == null) && NetMatchDriver.Started)
         {
             if (NetMatchDriver.Hosting)
             {
@@ -271,7 +271,7 @@ public sealed class SoccerMatch : MonoBehaviour
         List<MechSample> samples = new List<MechSample>();
         foreach (MechPilot mech in Combat.Mechs)
         {
-            if (!((UnityEngine.Object)mech == (UnityEngine.Object)null))
+            if (!(mech == null))
             {
                 samples.Add(new MechSample
                 {
@@ -466,7 +466,7 @@ public sealed class SoccerMatch : MonoBehaviour
         for (int i = 0; i < NetMatchDriver.SlotCount; i++)
         {
             MechPilot mechPilot = NetMatchDriver.SlotMech(i);
-            if ((UnityEngine.Object)mechPilot == (UnityEngine.Object)null)
+            if (mechPilot == null)
             {
                 continue;
             }
@@ -490,7 +490,7 @@ public sealed class SoccerMatch : MonoBehaviour
     private static int ClipTicks(int p_cue)
     {
         AudioClip audioClip = Resources.Load<AudioClip>("Soccer/" + CueClips[p_cue]);
-        if (!((UnityEngine.Object)audioClip != (UnityEngine.Object)null))
+        if (!(audioClip != null))
         {
             return 0;
         }
@@ -559,7 +559,7 @@ public sealed class SoccerMatch : MonoBehaviour
     public static void RewindBall(int p_step)
     {
         SoccerMatch soccerMatch = s_instance;
-        if ((UnityEngine.Object)soccerMatch != (UnityEngine.Object)null && soccerMatch.hostKept.TryGetValue(p_step, out var at))
+        if (soccerMatch != null && soccerMatch.hostKept.TryGetValue(p_step, out var at))
         {
             soccerMatch.rewoundAt = at;
         }
@@ -567,7 +567,7 @@ public sealed class SoccerMatch : MonoBehaviour
 
     public static void RestoreBall()
     {
-        if ((UnityEngine.Object)s_instance != (UnityEngine.Object)null)
+        if (s_instance != null)
         {
             s_instance.rewoundAt = null;
         }
@@ -577,7 +577,7 @@ public sealed class SoccerMatch : MonoBehaviour
     {
         p_at = (p_back = default(FixVec));
         SoccerMatch soccerMatch = s_instance;
-        if ((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null)
+        if (soccerMatch == null)
         {
             return false;
         }
@@ -619,7 +619,7 @@ public sealed class SoccerMatch : MonoBehaviour
     public static void SplashBall(FixVec p_at, long p_radius, int p_rate)
     {
         SoccerMatch soccerMatch = s_instance;
-        if (!((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null) && NetMatchDriver.Hosting && (soccerMatch.phase == PhasePlaying || soccerMatch.phase == PhaseSequence))
+        if (!(soccerMatch == null) && NetMatchDriver.Hosting && (soccerMatch.phase == PhasePlaying || soccerMatch.phase == PhaseSequence))
         {
             Vector3 offset = soccerMatch.ballAt - p_at.ToFloat();
             if (!(offset.magnitude >= (float)p_radius / 65536f + soccerMatch.radius))
@@ -634,7 +634,7 @@ public sealed class SoccerMatch : MonoBehaviour
     public static void HostAfterStep()
     {
         SoccerMatch m = s_instance;
-        if (!((UnityEngine.Object)m == (UnityEngine.Object)null))
+        if (!(m == null))
         {
             NetMatchDriver.SendSoccerAcked((int ack) => new NetProtocol.Writer(NetProtocol.PeerMsg.SoccerBall).U32((uint)NetMatchDriver.StepCount).U32((uint)ack).F32(m.ballAt.x)
                 .F32(m.ballAt.y)
@@ -650,7 +650,7 @@ public sealed class SoccerMatch : MonoBehaviour
     public static void OnBall(NetProtocol.Reader p_r)
     {
         SoccerMatch soccerMatch = s_instance;
-        if ((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null)
+        if (soccerMatch == null)
         {
             return;
         }
@@ -685,7 +685,7 @@ public sealed class SoccerMatch : MonoBehaviour
     public static void OnEvent(NetProtocol.Reader p_r)
     {
         SoccerMatch soccerMatch = s_instance;
-        if ((UnityEngine.Object)soccerMatch == (UnityEngine.Object)null)
+        if (soccerMatch == null)
         {
             return;
         }
@@ -730,13 +730,13 @@ public sealed class SoccerMatch : MonoBehaviour
             return;
         }
         AudioClip audioClip = Resources.Load<AudioClip>("Soccer/" + CueClips[p_cue]);
-        if ((UnityEngine.Object)audioClip != (UnityEngine.Object)null)
+        if (audioClip != null)
         {
             CockpitBus.Play(audioClip, SoundConfig.VoiceScale, 0f, false);
         }
         else
         {
-            Debug.LogWarning((object)("SoccerMatch: no Resources/Soccer/" + CueClips[p_cue]));
+            Debug.LogWarning("SoccerMatch: no Resources/Soccer/" + CueClips[p_cue]);
         }
         string text = p_cue switch
         {
@@ -772,7 +772,7 @@ public sealed class SoccerMatch : MonoBehaviour
 
     private void Update()
     {
-        if ((UnityEngine.Object)ball == (UnityEngine.Object)null && !BuildBall())
+        if (ball == null && !BuildBall())
         {
             return;
         }
@@ -811,7 +811,7 @@ public sealed class SoccerMatch : MonoBehaviour
     private bool BuildBall()
     {
         Transform root = ((SimShapeObject.Root != null) ? SimShapeObject.Root : ((Combat.World != null) ? Combat.World.transform : null));
-        if ((UnityEngine.Object)root == (UnityEngine.Object)null)
+        if (root == null)
         {
             return false;
         }
@@ -820,9 +820,9 @@ public sealed class SoccerMatch : MonoBehaviour
         ballSource = BallSource();
         AssetScope.Mark(ball.gameObject, ballSource);
         GameObject loader = Resources.Load<GameObject>("Prefabs/MeshLoader");
-        if ((UnityEngine.Object)loader == (UnityEngine.Object)null)
+        if (loader == null)
         {
-            Debug.LogWarning((object)"SoccerMatch: no MeshLoader prefab");
+            Debug.LogWarning("SoccerMatch: no MeshLoader prefab");
             return true;
         }
         shape = BuildPart(loader, BallShape, ball);
@@ -862,14 +862,14 @@ public sealed class SoccerMatch : MonoBehaviour
         WtbShape wtb = ((polyId > 0) ? WtbShape.Read(PrjCache.Resource(prj, "POLY", polyId), assetSource.Version == MWImporter.MWArchive.ArchiveVersion.MW_3DFX) : null);
         if (wtb == null)
         {
-            Debug.LogWarning((object)("SoccerMatch: " + p_shape + " not in " + assetSource?.Prj?.Path + "; no color cycle"));
+            Debug.LogWarning("SoccerMatch: " + p_shape + " not in " + assetSource?.Prj?.Path + "; no color cycle");
             return;
         }
         Color[] palette = TrainingPaletteColors();
         if (palette == null)
         {
             palette = assetSource.Palette;
-            Debug.LogWarning((object)"SoccerMatch: no 31CC TRNJ_DA.COL found; the ball's colors are the map's palette's");
+            Debug.LogWarning("SoccerMatch: no 31CC TRNJ_DA.COL found; the ball's colors are the map's palette's");
         }
         SimLoop.Ensure();
         SimLoop.DetachedTasks.Create(new ColorCycleTask((int _) => p_part, (int _) => wtb, palette), CyclePeriod, p_data);
@@ -902,7 +902,7 @@ public sealed class SoccerMatch : MonoBehaviour
                 }
                 catch (Exception ex)
                 {
-                    Debug.LogWarning((object)("SoccerMatch: " + prjPath + ": " + ex.Message));
+                    Debug.LogWarning("SoccerMatch: " + prjPath + ": " + ex.Message);
                 }
                 if (s_trainingPalette != null)
                 {
@@ -942,7 +942,7 @@ public sealed class SoccerMatch : MonoBehaviour
 
     private void MeasureShape()
     {
-        if (shapeCentred || !((UnityEngine.Object)shape != (UnityEngine.Object)null) || !((Component)shape).TryGetComponent<MeshFilter>(out var meshFilter) || !((UnityEngine.Object)meshFilter.sharedMesh != (UnityEngine.Object)null))
+        if (shapeCentred || !(shape != null) || !shape.TryGetComponent<MeshFilter>(out var meshFilter) || !(meshFilter.sharedMesh != null))
         {
             return;
         }
