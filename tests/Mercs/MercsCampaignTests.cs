@@ -88,6 +88,21 @@ namespace Tests.Mercs
             Assert.Equal("ACE", SimHandoff.PlayerStar.Mechs[0].Pilot);
         }
 
+        [Fact]
+        public void CustomizeWithNoMechsSaysSoAndGoesBack()
+        {
+            using var folder = Folder();
+            Player.Player player = Boot(3);
+            Register(player);
+            Game.Mechs.Clear();
+            ShellMain.Instance.PostMessage(MercsShell.Message(MercsShell.MechOps), MercsShell.Message(MercsShell.Starport));
+            Run(player, 3);
+            Click(player, 120, 240);            // CUSTOMIZE, with no mechs to customize: Ok, and back
+            player.Apply("key Enter");
+            Run(player, 3);
+            Assert.Equal(MercsShell.MechOps, Game.CurrentScreen);
+        }
+
         /// <summary>Folder() with the generator's objective pieces; it writes the enemy's star, then misses the rest of its
         /// templates.</summary>
         private static GameFolder InstantFolder()
@@ -126,6 +141,18 @@ namespace Tests.Mercs
             BwdRecord last = Mechs("en01star.bwd").Last();
             Assert.Equal((rmg.Callsign, rmg.Pilot), (last.Text(54), last.Text(75)));
             Assert.All(Mechs("en01star.bwd"), m => Assert.StartsWith(rmg.Callsign.Split(' ')[0] + " ", m.Text(54)));
+        }
+
+        [Fact]
+        public void InstantActionsMechLabGivesTheCustomMechAFileNoOtherHas()
+        {
+            using var folder = InstantFolder();
+            Player.Player player = Boot(3);
+            InstantAction(player);
+            File.WriteAllBytes(Path.Combine(GameFiles.MekFolder, "tbr00usr.mek"), new byte[] { 1 });
+            for (int i = 0; i < 3; i++) Click(player, 475, 220);   // the player's mech: none, the last chassis, the Timber Wolf
+            Click(player, 70, 450);             // MECH LAB
+            Assert.Equal("tbr01usr.mek", MercsCustomize.InstantMech.File);
         }
 
         [Fact]
