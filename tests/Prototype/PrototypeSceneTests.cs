@@ -15,8 +15,9 @@ namespace Tests.Prototype
         /// <summary>The archive with PINK's briefing, its mission (its map; TGT's block: a depot 10 m wide and 20 m high, a
         /// game thing of health 20 with its rubble, each of scale 1, the factor SceneLoad takes it for; the player's group in a Marauder of STM00STD.MEK, 81 kph, an ER
         /// medium laser and an LRM 15; objective 0 its start, objective 1 to destroy TGT, or the action given), its debriefings, and GREE's briefing (the
-        /// next Clan Jade Falcon mission). Its cel is a 16-bit one, as the accelerated editions' are.</summary>
-        internal static GameFolder Folder(int objective = 2) => new GameFolder(new PrjWriter()
+        /// next Clan Jade Falcon mission); MARY's failed debriefing and briefing (the last). Its cel is a 16-bit one, as the accelerated editions' are.
+        /// With a lance, a computer's Marauder joins the player's group, and the group has a nav point.</summary>
+        internal static GameFolder Folder(int objective = 2, bool lance = false) => new GameFolder(new PrjWriter()
             .Add("CEL", "SKY.CEL", GameData.Cel555(1, 1, 0x7FFF))
             .Add("PAL", "DAY.PAL", GameData.Pal())
             .Add("BWD", "PINKPAL1.BWD", GameData.Bwd(MissionWriter.Palg(1)))
@@ -24,7 +25,8 @@ namespace Tests.Prototype
             .Add("POLY", "DEPOT.WTB", MissionWriter.Box("DEPOT", 500, 2000, 500))
             .Add("BWD", "TGT.BWD", GameData.Bwd(MissionWriter.Blk(0, 0, 0, 0, 0, 0), MissionWriter.Obj(1, -1, 0, 1, x: 5000, z: 9000, scale: 1),
                 MissionWriter.Obj(0, -1, 0, 1, x: 5000, z: 9000, scale: 1), MissionWriter.Gt(0, 1, 0, 20, "DEPOT", "FUEL DEPOT")))
-            .Add("BWD", "PINKSCN1.BWD", PrototypeWriter.Scenario(new[] { "PINKPAL1", "PINKMAP1", "TGT" }, new[] { MissionWriter.Star((1, 0, "")), PrototypeWriter.Group(0, 0, "", "") },
+            .Add("BWD", "PINKSCN1.BWD", PrototypeWriter.Scenario(new[] { "PINKPAL1", "PINKMAP1", "TGT" }, new[] { MissionWriter.Star((1, 0, "")), PrototypeWriter.Group(0, 0, "", "") }
+                    .Concat(lance ? new[] { PrototypeWriter.Group(0, 2, "marauder", "STM00STD"), MissionWriter.Navp(0, 0, -2000, 0, 0, "NAV ALPHA") } : new (string, byte[])[0]).ToArray(),
                 (16, 79, "", "BEGIN"), (objective, 77, "TGT", "DESTROY THE DEPOT")))
             .Add("BWD", "MARAUDER.BWD", GameData.Bwd())
             .Add("SNDS", "BET73.SFL", GameData.Sfl(GameFolder.Raw(8, 200)))
@@ -35,7 +37,9 @@ namespace Tests.Prototype
             .Add("BWD", "PINKBRF1.BWD", MercsWriter.Briefing("PINK ORDERS\\sSITUATION REPORT"))
             .Add("BWD", "PINKDBFS.BWD", MercsWriter.Briefing("WELL DONE %q"))
             .Add("BWD", "PINKDBFF.BWD", MercsWriter.Briefing("FAILED"))
-            .Add("BWD", "GREEBRF1.BWD", MercsWriter.Briefing("GREE ORDERS\\sGREE SITUATION")));
+            .Add("BWD", "GREEBRF1.BWD", MercsWriter.Briefing("GREE ORDERS\\sGREE SITUATION"))
+            .Add("BWD", "MARYDBFF.BWD", MercsWriter.Briefing("MARY FAILED"))
+            .Add("BWD", "MARYBRF1.BWD", MercsWriter.Briefing("MARY ORDERS\\sMARY SITUATION")));
 
         private static TMP_Text Text => GameObject.Find("Briefing (TMP)").GetComponent<TMP_Text>();
 
@@ -219,6 +223,29 @@ namespace Tests.Prototype
             Assert.Equal("Briefing", SceneManager.GetActiveScene().name);
             Assert.Equal("GREE", GameObject.Find("Manager").GetComponent<BaseBWD>().baseBWD);
             Assert.Equal("GREE ORDERS", Text.text.TrimEnd('\0'));
+        }
+
+        [Fact]
+        public void EveryMechOfAGroupWithANavPointIsBuilt()
+        {
+            using var folder = Folder(lance: true);
+            Launch();
+            Assert.Equal(new[] { MWImporter.BWD.BWDGPS.ControlTypes.Player, MWImporter.BWD.BWDGPS.ControlTypes.CPU },
+                UnityEngine.Object.FindObjectsOfType<GPSParams>().Select(g => g.control).OrderBy(c => c));
+        }
+
+        [Fact]
+        public void TheLastMissionsDebriefingLaunchesItsBriefingAgain()
+        {
+            using var folder = Folder();
+            Player.Player player = Launch();
+            GameObject.Find("Manager").GetComponent<BaseBWD>().baseBWD = "MARY";   // the campaign at its last mission
+            player.Apply("key Tab");
+            Run(player, 2);
+            Assert.Equal("MARY FAILED", Text.text.TrimEnd('\0'));
+            Click(player, 560, 20);             // LAUNCH
+            Assert.Equal("Briefing", SceneManager.GetActiveScene().name);
+            Assert.Equal("MARY ORDERS", Text.text.TrimEnd('\0'));
         }
 
         [Fact]

@@ -351,172 +351,172 @@ public class SceneLoad : MonoBehaviour
                         }
                     }
                 }
+            }
 
-                Transform playerParentTransform = null;
-                if (gps.control == BWDGPS.ControlTypes.Player)
+            Transform playerParentTransform = null;
+            if (gps.control == BWDGPS.ControlTypes.Player)
+            {
+                GameObject tempGo = GameObject.Instantiate(rootPrefab);
+                playerParentTransform = tempGo.transform;
+                levelRoots.Add(tempGo.transform);
+                tempGo.name = "USERSTAR.BWD";
+                gps.chassisName = playerMech;
+                gps.configName = playerMek;
+            }
+
+            GameObject loaded;
+            if (!mechs.ContainsKey(gps.chassisName))
+            {
+                loaded = Resources.Load<GameObject>("Prefabs/Mechs/" + gps.chassisName);
+
+
+                if (loaded != null)
                 {
-                    GameObject tempGo = GameObject.Instantiate(rootPrefab);
-                    playerParentTransform = tempGo.transform;
-                    levelRoots.Add(tempGo.transform);
-                    tempGo.name = "USERSTAR.BWD";
-                    gps.chassisName = playerMech;
-                    gps.configName = playerMek;
-                }
-
-                GameObject loaded;
-                if (!mechs.ContainsKey(gps.chassisName))
-                {
-                    loaded = Resources.Load<GameObject>("Prefabs/Mechs/" + gps.chassisName);
-
-
-                    if (loaded != null)
-                    {
-                        mechs.Add(gps.chassisName, loaded);
-                    }
-                    else
-                    {
-                        loaded = mechLoader;
-
-
-                    }
+                    mechs.Add(gps.chassisName, loaded);
                 }
                 else
                 {
-                    loaded = mechs[gps.chassisName];
-                }
-                string matchingMekChasFile = gps.chassisName.ToUpper() + ".BWD";
-                if (MissionData.bwdContainer.ContainsKey(matchingMekChasFile))
-                {
-                    bwd = MissionData.bwdContainer[matchingMekChasFile].bwd;
-                }
-                else
-                {
-                    bwd = mwi.Load<MWBWDFile>("BWD/" + matchingMekChasFile);
-                }
+                    loaded = mechLoader;
 
-                GameObject go2 = GameObject.Instantiate(loaded, pos, Quaternion.Euler(rot));
-                levelRoots.Add(go2.transform);
-                if (gps.control == BWDGPS.ControlTypes.Player)
-                {
-                    go2.transform.parent = playerParentTransform;
-                    go2.GetComponent<WalkCycleTarget>().isPlayer = true;
-                    Destroy(go2.GetComponent<AIBase>());
-                    Destroy(go2.GetComponent<AIControls>());
-                }
-                MechLoad mechLoad = go2.GetComponent<MechLoad>();
-                if (mechLoad != null)
-                {
-                    mechLoad.Load(matchingMekChasFile.ToUpper());
-                }
-                go2.name = gps.control + " / " + MissionData.stars[0].stars[gps.groupID].faction + " / " + gps.chassisName;
-                go2.transform.position = pos;
 
-                go2.transform.rotation = Quaternion.Euler(rot);
-                GPSParams gparms = go2.AddComponent<GPSParams>();
-                parms = go2.AddComponent<ObjectParams>();
-                parms.faction = MissionData.stars[0].stars[gps.groupID].faction;
-                gparms.faction = MissionData.stars[0].stars[gps.groupID].faction;
-                gparms.unk0 = gps.unk0;
-                gparms.groupID = gps.groupID;
-                gparms.authority = gps.authority;
-                gparms.control = gps.control;
-                gparms.gunnerySkill = gps.gunnerySkill;
-                gparms.rubberbandRange = gps.rubberbandRange;
-                gparms.sleepRange = gps.sleepRange;
-                gparms.targetRange = gps.targetRange;
-                gparms.pilotSkill = gps.pilotSkill;
-                gparms.unk1 = gps.unk1;
-                gparms.unk2 = gps.unk2;
-                gparms.actionFlags = gps.actionFlags;
-                gparms.unk3 = gps.unk3;
-                gparms.targeting = gps.targeting;
-                gparms.chassisName = gps.chassisName;
-                gparms.configName = gps.configName;
-                gparms.targetText = gps.targetText;
-                gparms.contentText = gps.contentText;
-                gparms.unk4 = gps.unk4;
-                if (!missionTracker.gpsGroupRegistry.ContainsKey(gps.groupID))
-                {
-                    missionTracker.gpsGroupRegistry.Add(gps.groupID, go2);
                 }
+            }
+            else
+            {
+                loaded = mechs[gps.chassisName];
+            }
+            string matchingMekChasFile = gps.chassisName.ToUpper() + ".BWD";
+            if (MissionData.bwdContainer.ContainsKey(matchingMekChasFile))
+            {
+                bwd = MissionData.bwdContainer[matchingMekChasFile].bwd;
+            }
+            else
+            {
+                bwd = mwi.Load<MWBWDFile>("BWD/" + matchingMekChasFile);
+            }
 
-                string missionName2 = gps.bwdFile.ToLower();
-                missionName2 = missionName2.ToLower();
-                if (!missionTracker.entityRegistry.ContainsKey(missionName2))
+            GameObject go2 = GameObject.Instantiate(loaded, pos, Quaternion.Euler(rot));
+            levelRoots.Add(go2.transform);
+            if (gps.control == BWDGPS.ControlTypes.Player)
+            {
+                go2.transform.parent = playerParentTransform;
+                go2.GetComponent<WalkCycleTarget>().isPlayer = true;
+                Destroy(go2.GetComponent<AIBase>());
+                Destroy(go2.GetComponent<AIControls>());
+            }
+            MechLoad mechLoad = go2.GetComponent<MechLoad>();
+            if (mechLoad != null)
+            {
+                mechLoad.Load(matchingMekChasFile.ToUpper());
+            }
+            go2.name = gps.control + " / " + MissionData.stars[0].stars[gps.groupID].faction + " / " + gps.chassisName;
+            go2.transform.position = pos;
+
+            go2.transform.rotation = Quaternion.Euler(rot);
+            GPSParams gparms = go2.AddComponent<GPSParams>();
+            parms = go2.AddComponent<ObjectParams>();
+            parms.faction = MissionData.stars[0].stars[gps.groupID].faction;
+            gparms.faction = MissionData.stars[0].stars[gps.groupID].faction;
+            gparms.unk0 = gps.unk0;
+            gparms.groupID = gps.groupID;
+            gparms.authority = gps.authority;
+            gparms.control = gps.control;
+            gparms.gunnerySkill = gps.gunnerySkill;
+            gparms.rubberbandRange = gps.rubberbandRange;
+            gparms.sleepRange = gps.sleepRange;
+            gparms.targetRange = gps.targetRange;
+            gparms.pilotSkill = gps.pilotSkill;
+            gparms.unk1 = gps.unk1;
+            gparms.unk2 = gps.unk2;
+            gparms.actionFlags = gps.actionFlags;
+            gparms.unk3 = gps.unk3;
+            gparms.targeting = gps.targeting;
+            gparms.chassisName = gps.chassisName;
+            gparms.configName = gps.configName;
+            gparms.targetText = gps.targetText;
+            gparms.contentText = gps.contentText;
+            gparms.unk4 = gps.unk4;
+            if (!missionTracker.gpsGroupRegistry.ContainsKey(gps.groupID))
+            {
+                missionTracker.gpsGroupRegistry.Add(gps.groupID, go2);
+            }
+
+            string missionName2 = gps.bwdFile.ToLower();
+            missionName2 = missionName2.ToLower();
+            if (!missionTracker.entityRegistry.ContainsKey(missionName2))
+            {
+                missionTracker.entityRegistry.Add(missionName2, new List<GameObject>());
+            }
+            missionTracker.entityRegistry[missionName2].Add(go2);
+            WeaponManager wm = go2.GetComponent<WeaponManager>();
+            if (wm == null)
+            {
+                wm = go2.AddComponent<WeaponManager>();
+            }
+            if (gps.control == BWDGPS.ControlTypes.CPU)
+            {
+                AIControls oc = go2.gameObject.AddComponent<AIControls>();
+                if (go2.GetComponent<AIBase>() == null)
                 {
-                    missionTracker.entityRegistry.Add(missionName2, new List<GameObject>());
+                    go2.AddComponent<BlankAI>();
                 }
-                missionTracker.entityRegistry[missionName2].Add(go2);
-                WeaponManager wm = go2.GetComponent<WeaponManager>();
-                if (wm == null)
+                go2.GetComponent<AIBase>().enabled = true;
+            }
+            else
+            {
+                wm.isAI = false;
+                PlayerControls pc = go2.gameObject.AddComponent<PlayerControls>();
+                go2.AddComponent<PlayerWeapons>();
+                pc.faction = MissionData.stars[0].stars[gps.groupID].faction;
+            }
+            wm.pofos = new Dictionary<PofoParams.BodyPart, Dictionary<int, Transform>>();
+            wm.pofos.Add(PofoParams.BodyPart.Head, new Dictionary<int, Transform>());
+            wm.pofos.Add(PofoParams.BodyPart.RightTorso, new Dictionary<int, Transform>());
+            wm.pofos.Add(PofoParams.BodyPart.CenterTorso, new Dictionary<int, Transform>());
+            wm.pofos.Add(PofoParams.BodyPart.LeftTorso, new Dictionary<int, Transform>());
+            wm.pofos.Add(PofoParams.BodyPart.RightArm, new Dictionary<int, Transform>());
+            wm.pofos.Add(PofoParams.BodyPart.LeftArm, new Dictionary<int, Transform>());
+            wm.pofos.Add(PofoParams.BodyPart.RightJumpJet, new Dictionary<int, Transform>());
+            wm.pofos.Add(PofoParams.BodyPart.LeftJumpJet, new Dictionary<int, Transform>());
+
+
+
+
+
+            parms.bwdFile = gps.bwdFile;
+            parms.ownLocalPos = parms.transform.localPosition;
+            LoadMEK(go2, gps.configName);
+            ObjectParams[] parts = go2.GetComponentsInChildren<ObjectParams>();
+            if (parts.Length != 0)
+            {
+                for (int k = 0; k < parts.Length; k++)
                 {
-                    wm = go2.AddComponent<WeaponManager>();
-                }
-                if (gps.control == BWDGPS.ControlTypes.CPU)
-                {
-                    AIControls oc = go2.gameObject.AddComponent<AIControls>();
-                    if (go2.GetComponent<AIBase>() == null)
+                    for (int l = 0; l < MissionData.bwdContainer[matchingMekChasFile].pofo.Count; l++)
                     {
-                        go2.AddComponent<BlankAI>();
-                    }
-                    go2.GetComponent<AIBase>().enabled = true;
-                }
-                else
-                {
-                    wm.isAI = false;
-                    PlayerControls pc = go2.gameObject.AddComponent<PlayerControls>();
-                    go2.AddComponent<PlayerWeapons>();
-                    pc.faction = MissionData.stars[0].stars[gps.groupID].faction;
-                }
-                wm.pofos = new Dictionary<PofoParams.BodyPart, Dictionary<int, Transform>>();
-                wm.pofos.Add(PofoParams.BodyPart.Head, new Dictionary<int, Transform>());
-                wm.pofos.Add(PofoParams.BodyPart.RightTorso, new Dictionary<int, Transform>());
-                wm.pofos.Add(PofoParams.BodyPart.CenterTorso, new Dictionary<int, Transform>());
-                wm.pofos.Add(PofoParams.BodyPart.LeftTorso, new Dictionary<int, Transform>());
-                wm.pofos.Add(PofoParams.BodyPart.RightArm, new Dictionary<int, Transform>());
-                wm.pofos.Add(PofoParams.BodyPart.LeftArm, new Dictionary<int, Transform>());
-                wm.pofos.Add(PofoParams.BodyPart.RightJumpJet, new Dictionary<int, Transform>());
-                wm.pofos.Add(PofoParams.BodyPart.LeftJumpJet, new Dictionary<int, Transform>());
+                        var part = MissionData.bwdContainer[matchingMekChasFile].pofo[l];
 
-
-
-
-
-                parms.bwdFile = gps.bwdFile;
-                parms.ownLocalPos = parms.transform.localPosition;
-                LoadMEK(go2, gps.configName);
-                ObjectParams[] parts = go2.GetComponentsInChildren<ObjectParams>();
-                if (parts.Length != 0)
-                {
-                    for (int k = 0; k < parts.Length; k++)
-                    {
-                        for (int l = 0; l < MissionData.bwdContainer[matchingMekChasFile].pofo.Count; l++)
+                        if (parts[k].objID == part.objNum)
                         {
-                            var part = MissionData.bwdContainer[matchingMekChasFile].pofo[l];
-
-                            if (parts[k].objID == part.objNum)
+                            PofoParams.BodyPart bodyPart = (PofoParams.BodyPart)part.bodyPart;
+                            parts[k].bodyPart = bodyPart;
+                            if (!wm.pofos.ContainsKey(bodyPart))
                             {
-                                PofoParams.BodyPart bodyPart = (PofoParams.BodyPart)part.bodyPart;
-                                parts[k].bodyPart = bodyPart;
-                                if (!wm.pofos.ContainsKey(bodyPart))
-                                {
-                                    wm.pofos.Add(bodyPart, new Dictionary<int, Transform>());
-                                }
-                                wm.pofos[bodyPart].Add(wm.pofos[bodyPart].Count, parts[k].transform);
+                                wm.pofos.Add(bodyPart, new Dictionary<int, Transform>());
                             }
+                            wm.pofos[bodyPart].Add(wm.pofos[bodyPart].Count, parts[k].transform);
                         }
-
-
                     }
+
+
                 }
-                GameObject backPackMaybe = GameObject.Find("YELLARE6.BWD");
-                if (backPackMaybe != null)
-                {
-                    Transform parent = backPackMaybe.transform.parent;
-                    backPackMaybe.transform.parent = null;
-                    backPackMaybe.transform.position = new Vector3(backPackMaybe.transform.position.x, 0, backPackMaybe.transform.position.z);
-                    backPackMaybe.transform.parent = parent;
-                }
+            }
+            GameObject backPackMaybe = GameObject.Find("YELLARE6.BWD");
+            if (backPackMaybe != null)
+            {
+                Transform parent = backPackMaybe.transform.parent;
+                backPackMaybe.transform.parent = null;
+                backPackMaybe.transform.position = new Vector3(backPackMaybe.transform.position.x, 0, backPackMaybe.transform.position.z);
+                backPackMaybe.transform.parent = parent;
             }
 
 
