@@ -156,6 +156,22 @@ namespace Tests.Mercs
         }
 
         [Fact]
+        public void InstantActionOpenedAgainFromTheMainMenuKeepsTheMissionSettingsItsExitSaved()
+        {
+            using var folder = InstantFolder();
+            Player.Player player = Boot(3);
+            InstantAction(player);
+            Click(player, 250, 450);            // MISSION: HARD, its EXIT, and Ok to the generator's error
+            Click(player, 340, 73);
+            Click(player, 550, 450);
+            player.Apply("key Enter");
+            Run(player, 2);
+            Click(player, 550, 450);            // EXIT to the main menu, and INSTANT ACTION again
+            InstantAction(player);
+            Assert.Equal(3, MercsRandomMissions.Difficulty);
+        }
+
+        [Fact]
         public void InstantActionAgainWithMoreEnemiesGivesEachTheGeneratorsCallsignAndWithFewerLeavesNoneOfTheLast()
         {
             using var folder = InstantFolder();

@@ -56,9 +56,11 @@ public sealed class MercsInstantAction : MercsScreen {
         ((MercsScreen)view).Background(Background);
         MercsRandomMissions.Config rmg = MercsRandomMissions.Current;
         if (!(game != null && game.PreviousScreen == 49201)) {
-            if (!rmg.Load() && !(game != null && game.PreviousScreen == 49195))
-                ShellDialog.ShowMessage("Warning: Could not load RMG config#Ok");
-            rmg.Clear();
+            if (!rmg.Load()) {
+                if (!(game != null && game.PreviousScreen == 49195))
+                    ShellDialog.ShowMessage("Warning: Could not load RMG config#Ok");
+                rmg.Clear();
+            }
             rmg.Planet = "";
         }
         MercsRandom.Seed((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
