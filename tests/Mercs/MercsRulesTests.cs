@@ -37,5 +37,22 @@ namespace Tests.Mercs
             }
             finally { MercsGame.Current = previous; }
         }
+
+        [Fact]
+        public void SalvageTakesAnItemWithADestroyedSlotDamagedAndAKeptChassisIsRepairedWithoutWhatWasDestroyed()
+        {
+            // A wreck with an LRM 15 (C) over two slots, the second destroyed, and a second one in the left torso destroyed.
+            var mech = new MercsMech { File = "TBR00STD.MEK" };
+            mech.Variant.Criticals[1, 0] = mech.Variant.Criticals[1, 1] = 100;
+            mech.Variant.Criticals[2, 0] = mech.Variant.Criticals[2, 1] = 101;
+            var entry = new MercsSalvageEntry { Mech = mech, Pristine = mech.Copy() };
+            entry.Status[1, 1] = entry.Status[2, 0] = 2;
+            var weapons = new System.Collections.Generic.List<MercsItem>();
+            MercsSalvage.TakePart(entry, 100, weapons, new System.Collections.Generic.List<MercsItem>());
+            Assert.Equal(1, Assert.Single(weapons).Field16);
+
+            MercsSalvage.KeepMech(entry, new System.Collections.Generic.List<MercsMech>(), new System.Collections.Generic.List<MercsMech>());
+            Assert.Equal((0, 101), (entry.Pristine.Variant.Criticals[2, 0], entry.Pristine.Variant.Criticals[2, 1]));
+        }
     }
 }

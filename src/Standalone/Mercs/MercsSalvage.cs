@@ -208,7 +208,7 @@ public static class MercsSalvage
             item.Id = MercsItems.IdOf(kind, id);
             MercsItems.SetWeaponPrice(item);
         }
-        item.Field16 = state == SlotDamaged ? 1 : 0;
+        item.Field16 = state >= SlotDamaged ? 1 : 0;
         weapons.Add(item);
     }
 
@@ -220,7 +220,7 @@ public static class MercsSalvage
         for (Int32 at = 0; at < Locations; at++)
             for (Int32 slot = 0; slot < Slots; slot++)
                 if (entry.Status[at, slot] == SlotDestroyed && mech.Variant.Criticals[at, slot] > 0)
-                    mech.Variant.Criticals[at, slot] = 0;
+                    mech.Variant.Criticals[at, slot] = entry.Pristine.Variant.Criticals[at, slot] = 0;
         MercsMechs.Renumber(mech, mechs);
         mech.File = MercsMechs.MerName(mech.File);
         mech.Pilot = entry.Pristine.Pilot = -1;
