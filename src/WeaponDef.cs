@@ -392,7 +392,7 @@ public struct WeaponDef
 		return def;
 	}
 
-	// Missiles fire one shot each, Ultra autocannons two; the rest one.
+	// Missiles fire one shot each, Ultra autocannons two, anti-missile systems bursts of ten; the rest one.
 	private static int VolleyOf(Kind p_kind, string p_name)
 	{
 		switch (p_kind)
@@ -414,6 +414,8 @@ public struct WeaponDef
 				return Math.Max(count, 1);
 			case Kind.Ultra:
 				return 2;
+			case Kind.Ams:
+				return 10;
 			default:
 				return 1;
 		}

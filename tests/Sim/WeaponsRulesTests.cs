@@ -201,6 +201,9 @@ namespace Tests.Sim
 
             Assert.Equal(100, mech.Config.Weapons[0].Ammo);
             Assert.Equal(20 * WeaponDef.Of(0).HeatFx, mech.Heat);
+            // An anti-missile system's (29) burst of ten rounds heats by the table's heat once, not ten times.
+            WeaponDef ams = WeaponDef.Of(29);
+            Assert.InRange(ams.Volley * ams.HeatFx, (int)(ams.Heat * 65536) - ams.Volley, (int)(ams.Heat * 65536));
         }
 
         [Fact]
