@@ -297,7 +297,8 @@ public sealed class AssetScope : MonoBehaviour
 		{
 			return;
 		}
-		var scope = p_node.GetComponent<AssetScope>() ?? p_node.AddComponent<AssetScope>();
+		var scope = p_node.GetComponent<AssetScope>();
+		if (scope == null) scope = p_node.AddComponent<AssetScope>();
 		scope.Source = p_source;
 	}
 }

@@ -923,7 +923,8 @@ public sealed class SceneModel : MonoBehaviour
     /// <summary>Builds one scene BWD of the archive under p_root: its objects, as the mech viewer shows a scene.</summary>
     public static void Create(PrjFile p_prj, int p_bwd, GameObject p_root)
     {
-        SceneModel model = p_root.GetComponent<SceneModel>() ?? p_root.AddComponent<SceneModel>();
+        SceneModel model = p_root.GetComponent<SceneModel>();
+        if (model == null) model = p_root.AddComponent<SceneModel>();
         WorldBuilder.AddObjects(model, p_prj, BwdStream.Read(p_prj, p_bwd).FindAll(r => r.Tag == "OBJ"), p_root.transform, -1);
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for Unity's Entities packages, written from the game's calls: Unity.Entities (Entity, World,
-// EntityManager, DynamicBuffer, LinkedEntityGroup, the component interfaces), Unity.Transforms (LocalTransform) and
+// EntityManager, DynamicBuffer, LinkedEntityGroup, the component interfaces), Unity.Transforms (LocalTransform, Parent) and
 // Unity.Rendering (DisableRendering). Real where the game reads back what it sets: a World keeps its entities and
 // each entity's components and buffers; Instantiate copies an entity with its linked group, as Unity does. Nothing
 // is rendered and no systems run.
@@ -309,6 +309,12 @@ namespace Unity.Transforms
             new LocalTransform { Position = position, Scale = 1f, Rotation = rotation };
 
         public override string ToString() => $"PositionRotationScale(({Position.x}, {Position.y}, {Position.z}), ({Rotation.value.x}, {Rotation.value.y}, {Rotation.value.z}, {Rotation.value.w}), {Scale})";
+    }
+
+    /// <summary>The entity whose space an entity's LocalTransform is in.</summary>
+    public struct Parent : Unity.Entities.IComponentData
+    {
+        public Unity.Entities.Entity Value;
     }
 }
 

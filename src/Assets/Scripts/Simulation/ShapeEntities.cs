@@ -36,6 +36,7 @@ public static class ShapeEntities
             manager.AddComponentData(entity, LocalTransform.FromPositionRotation(
                 p_node.InverseTransformPoint(part.transform.position),
                 Quaternion.Inverse(p_node.rotation) * part.transform.rotation));
+            manager.AddComponentData(entity, new Parent { Value = root });
             if (!part.enabled)
             {
                 manager.AddComponent<DisableRendering>(entity);

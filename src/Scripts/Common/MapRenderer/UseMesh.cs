@@ -71,7 +71,7 @@ public class UseMesh : MonoBehaviour
         source = AssetScope.For(transform);
         sl = source.Textures ? source.Textures : GameObject.FindGameObjectWithTag("SceneManager").GetComponent<SceneLoad>();
 
-        if (MWArchive.Instance == null)
+        if (MWArchive.Instance.Prj == null)
             MWArchive.Instance.Open(GameFiles.Prj);
 
         gameObject.name = gameObject.name.Replace("(Clone)", ""); 
