@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Xunit;
 
 namespace Tests.Mercs
@@ -47,11 +48,11 @@ namespace Tests.Mercs
             mech.Variant.Criticals[2, 0] = mech.Variant.Criticals[2, 1] = 101;
             var entry = new MercsSalvageEntry { Mech = mech, Pristine = mech.Copy() };
             entry.Status[1, 1] = entry.Status[2, 0] = 2;
-            var weapons = new System.Collections.Generic.List<MercsItem>();
-            MercsSalvage.TakePart(entry, 100, weapons, new System.Collections.Generic.List<MercsItem>());
+            var weapons = new List<MercsItem>();
+            MercsSalvage.TakePart(entry, 100, weapons, new List<MercsItem>());
             Assert.Equal(1, Assert.Single(weapons).Field16);
 
-            MercsSalvage.KeepMech(entry, new System.Collections.Generic.List<MercsMech>(), new System.Collections.Generic.List<MercsMech>());
+            MercsSalvage.KeepMech(entry, new List<MercsMech>(), new List<MercsMech>());
             Assert.Equal((0, 101), (entry.Pristine.Variant.Criticals[2, 0], entry.Pristine.Variant.Criticals[2, 1]));
         }
     }
