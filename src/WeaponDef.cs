@@ -355,7 +355,6 @@ public struct WeaponDef
 				break;
 			case Kind.Ams:
 				// Bursts of rounds, re-armed at once while missiles still close in.
-				def.Volley = 10;
 				def.Sound = 226;
 				def.Flags = 2;
 				metresPerSecond = 0f;
